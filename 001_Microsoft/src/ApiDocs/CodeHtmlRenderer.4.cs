@@ -1,0 +1,146 @@
+using EnvDTE;
+using Microsoft.VisualStudio.Shell.Interop;
+using System;
+using System.Collections.Generic;
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Web.Script.Serialization;
+using System.Windows;
+
+namespace ApiDocs
+{
+    internal static partial class CodeHtmlRenderer
+    {
+        /// <summary>
+        /// Text made only of whitespace counts as blank and is replaced.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string FallbackIfBlank(string text)
+        {
+            if (!string.IsNullOrWhiteSpace(text)) return text;
+            return StringTable.StringTable.Lookup(42818);
+        }
+        /// <summary>
+        /// The anchor is the line plus a hash of the declaration text, so two declarations on one
+        /// line get different anchors unless their text is identical. Null text hashes as empty.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+private static string BuildTypeAnchor(Declarations.Declaration declaration) { return StringTable.StringTable.Lookup(53288) + declaration.GetLine() + StringTable.StringTable.Lookup(294) + Math.Abs((declaration.DeclarationText ?? string.Empty).GetHashCode()); }
+
+        /// <summary>
+        /// Same scheme as BuildTypeAnchor but with a different prefix, so a type and a member at
+        /// the same line and text still get distinct anchors.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+private static string BuildMemberAnchor(Declarations.Declaration declaration) { return StringTable.StringTable.Lookup(53302) + declaration.GetLine() + StringTable.StringTable.Lookup(294) + Math.Abs((declaration.DeclarationText ?? string.Empty).GetHashCode()); }
+
+
+        /// <summary>
+        /// One kind maps to its own class, four kinds share a second one, and every other kind,
+        /// including null, gets the default.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string ClassifyVisibility(string kind)
+        {
+            if (kind == StringTable.StringTable.Lookup(2254)) return StringTable.StringTable.Lookup(53318);
+            if (kind == StringTable.StringTable.Lookup(2198) || kind == StringTable.StringTable.Lookup(2212) || kind == StringTable.StringTable.Lookup(2228) || kind == StringTable.StringTable.Lookup(2242))
+                return StringTable.StringTable.Lookup(53326);
+            return StringTable.StringTable.Lookup(53336);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string GetKindLabel(string kind)
+        {
+            if (kind == StringTable.StringTable.Lookup(2254)) return StringTable.StringTable.Lookup(16586);
+            if (kind == StringTable.StringTable.Lookup(2198)) return StringTable.StringTable.Lookup(53348);
+            if (kind == StringTable.StringTable.Lookup(2212)) return StringTable.StringTable.Lookup(53354);
+            if (kind == StringTable.StringTable.Lookup(2228)) return StringTable.StringTable.Lookup(53364);
+            if (kind == StringTable.StringTable.Lookup(2242)) return StringTable.StringTable.Lookup(53372);
+            return StringTable.StringTable.Lookup(2308);
+        }
+
+        /// <summary>
+        /// Unlike GetKindLabel, an unrecognised non-blank kind is shown as is. Only a blank kind
+        /// falls back to the default label.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string GetKindDisplayName(string kind)
+        {
+            if (kind == StringTable.StringTable.Lookup(16782)) return StringTable.StringTable.Lookup(17458);
+            if (kind == StringTable.StringTable.Lookup(16846)) return StringTable.StringTable.Lookup(53388);
+            if (kind == StringTable.StringTable.Lookup(16686)) return StringTable.StringTable.Lookup(17338);
+            if (kind == StringTable.StringTable.Lookup(16896)) return StringTable.StringTable.Lookup(17492);
+            if (kind == StringTable.StringTable.Lookup(2198)) return StringTable.StringTable.Lookup(53348);
+            if (kind == StringTable.StringTable.Lookup(16650)) return StringTable.StringTable.Lookup(53412);
+            if (kind == StringTable.StringTable.Lookup(2228)) return StringTable.StringTable.Lookup(53364);
+            if (kind == StringTable.StringTable.Lookup(16872)) return StringTable.StringTable.Lookup(53400);
+            if (kind == StringTable.StringTable.Lookup(16618)) return StringTable.StringTable.Lookup(53380);
+            if (kind == StringTable.StringTable.Lookup(16940)) return StringTable.StringTable.Lookup(17526);
+            if (kind == StringTable.StringTable.Lookup(16814)) return StringTable.StringTable.Lookup(17422);
+            if (kind == StringTable.StringTable.Lookup(2254)) return StringTable.StringTable.Lookup(16586);
+            if (kind == StringTable.StringTable.Lookup(2212)) return StringTable.StringTable.Lookup(53354);
+            if (kind == StringTable.StringTable.Lookup(16972)) return StringTable.StringTable.Lookup(17562);
+            if (kind == StringTable.StringTable.Lookup(2242)) return StringTable.StringTable.Lookup(53372);
+            if (!string.IsNullOrWhiteSpace(kind)) return kind;
+            return StringTable.StringTable.Lookup(2308);
+        }
+
+        /// <summary>
+        /// Never returns null. Both a null declaration and a name that cannot be extracted give an
+        /// empty string.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string GetDeclarationSource(Declarations.Declaration declaration)
+        {
+            if (declaration != null)
+            {
+                string source = ITeUOUmwgnLcks981Y.CodeTextHelper.ExtractDeclaredName(declaration.DeclarationText);
+                if (source != null) return source;
+                return string.Empty;
+            }
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Blank names are never visible. Otherwise a name is rejected if it starts with the given
+        /// prefix or contains either marker. Ordinal comparison keeps the result independent of the
+        /// current culture.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static bool IsUserVisibleName(string name)
+        {
+            if (string.IsNullOrWhiteSpace(name)) return false;
+            return
+                !name.StartsWith(StringTable.StringTable.Lookup(294), StringComparison.Ordinal) &&
+                name.IndexOf(StringTable.StringTable.Lookup(52974), StringComparison.Ordinal) < 0 &&
+                name.IndexOf(StringTable.StringTable.Lookup(53012), StringComparison.Ordinal) < 0;
+        }
+
+        /// <summary>
+        /// Walks up the parent chain starting from this declaration and hides it if it or any
+        /// ancestor has a non-blank name that is not user-visible. Blank names never hide anything.
+        /// A null declaration counts as exposed. The walk stops when the parent id is 0, when the
+        /// list is null, or when no entry matches the current id.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+private static bool HasOnlyVisibleAncestors(Declarations.Declaration declaration, List<Declarations.Declaration> declarations) { ParentMatcher matcher = new ParentMatcher(); if (declaration == null) return true; string name = GetSymbolName(declaration); if (!string.IsNullOrWhiteSpace(name) && !IsUserVisibleName(name)) return false; matcher.parentId = declaration.GetOffset(); while (matcher.parentId != 0 && declarations != null) { Declarations.Declaration parent = declarations.FirstOrDefault(matcher.MatchesParent); if (parent == null) break; string parentName = GetSymbolName(parent); if (!string.IsNullOrWhiteSpace(parentName) && !IsUserVisibleName(parentName)) return false; matcher.parentId = parent.GetOffset(); } return true; }
+
+        /// <summary>
+        /// Public entry point for filtering. It applies the same rules as HasOnlyVisibleAncestors.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static bool IsExposedSymbol(Declarations.Declaration declaration, List<Declarations.Declaration> declarations) => HasOnlyVisibleAncestors(declaration, declarations);
+
+        /// <summary>
+        /// Children are rendered before the page shell so that the tree and the details are
+        /// complete strings when inserted. Both share one nodeIndex by ref, so the Nth tree entry
+        /// and the Nth details entry come from the same node. A null node yields the error page
+        /// instead of an empty document.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static string RenderDocumentPage(Explorer.Tree.TreeNodeViewModel node,
+Func<string, string> linkResolver
+) { if (node == null) return RenderError(StringTable.StringTable.Lookup(53420)); StringBuilder treeHtml = new StringBuilder(); StringBuilder detailsHtml = new StringBuilder(); int nodeIndex = 0; if (node.Children != null) { foreach (Explorer.Tree.TreeNodeViewModel child in node.Children) WriteNode(child, 0, treeHtml, detailsHtml, ref nodeIndex, linkResolver); } string ownerKey = StringTable.StringTable.Lookup(53436); string ownerLabel = StringTable.StringTable.Lookup(17030); if (node.GetAnnotations() != null && node.GetAnnotations().Count > 0) { Declarations.Declaration first = node.GetAnnotations()[0]; ownerKey = first.GetOwner().ToLowerInvariant(); if (first.GetOwner() == StringTable.StringTable.Lookup(2212)) ownerLabel = StringTable.StringTable.Lookup(17036); else if (first.GetOwner() == StringTable.StringTable.Lookup(2228)) ownerLabel = StringTable.StringTable.Lookup(17042); } StringBuilder html = new StringBuilder(); html.AppendLine(StringTable.StringTable.Lookup(15008)); html.AppendLine(StringTable.StringTable.Lookup(49622)); html.AppendLine(StringTable.StringTable.Lookup(49664)); html.AppendLine(StringTable.StringTable.Lookup(49680)); html.AppendLine(StringTable.StringTable.Lookup(49740)); html.Append(StringTable.StringTable.Lookup(49862)).Append(EscapeHtml(node.Name)).AppendLine(StringTable.StringTable.Lookup(53450)); html.AppendLine(StringTable.StringTable.Lookup(49908)); html.AppendLine(HeaderNote); html.AppendLine(StringTable.StringTable.Lookup(53486)); html.AppendLine(StringTable.StringTable.Lookup(49934)); html.AppendLine(StringTable.StringTable.Lookup(3042)); html.AppendLine(StringTable.StringTable.Lookup(7022)); html.AppendLine(StringTable.StringTable.Lookup(65806)); html.AppendLine(StringTable.StringTable.Lookup(65866)); html.AppendLine(StringTable.StringTable.Lookup(65954)); html.Append(StringTable.StringTable.Lookup(66038)).Append(ownerKey).Append(StringTable.StringTable.Lookup(16042)).Append(EscapeHtml(ownerLabel)).Append(StringTable.StringTable.Lookup(49134)); html.Append(StringTable.StringTable.Lookup(66132)).Append(EscapeHtml(node.Name)).AppendLine(StringTable.StringTable.Lookup(49134)); html.AppendLine(StringTable.StringTable.Lookup(50120)); html.AppendLine(StringTable.StringTable.Lookup(66238)); html.AppendLine(treeHtml.ToString()); html.AppendLine(StringTable.StringTable.Lookup(50120)); html.AppendLine(StringTable.StringTable.Lookup(66318)); html.AppendLine(StringTable.StringTable.Lookup(66350)); html.AppendLine(StringTable.StringTable.Lookup(66492)); html.AppendLine(detailsHtml.ToString()); html.AppendLine(StringTable.StringTable.Lookup(66318)); html.AppendLine(StringTable.StringTable.Lookup(66598)); html.AppendLine(StringTable.StringTable.Lookup(50204)); html.AppendLine(FooterNote); html.AppendLine(StringTable.StringTable.Lookup(66622)); html.AppendLine(StringTable.StringTable.Lookup(50276)); html.AppendLine(StringTable.StringTable.Lookup(7692)); html.AppendLine(StringTable.StringTable.Lookup(50306)); return html.ToString(); } }
+}

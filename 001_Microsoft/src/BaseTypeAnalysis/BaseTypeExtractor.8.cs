@@ -1,0 +1,456 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Samples.VisualStudio.IDE.ToolWindow;
+using Microsoft.VisualStudio.Shell;
+using Task = System.Threading.Tasks.Task;
+
+namespace BaseTypeAnalysis
+{
+    static partial class BaseTypeExtractor
+    {
+
+        private partial class CodeStyleOptions
+        {
+            public bool ForwardBEWindowEvent
+            {
+                [MethodImpl(MethodImplOptions.NoInlining)]
+                get { return this.HjSswei5Gh; }
+                [MethodImpl(MethodImplOptions.NoInlining)]
+                set { this.HjSswei5Gh = value; }
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public CodeStyleOptions()
+            {
+                // New options default to placing braces on a new line. The other flags start
+                // false.
+                braceOnNewLine = true;
+            }
+        }
+
+
+
+        [StructLayout(LayoutKind.Auto)]
+        private struct InitializeStateMachine : IAsyncStateMachine
+        {
+            public int State;
+            public AsyncTaskMethodBuilder<bool> Builder;
+            TaskAwaiter<ValueTuple<int, byte[]>> awaiter;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            void IAsyncStateMachine.MoveNext()
+            {
+                // A state of 0 means this call is resuming after a suspended await. Any other
+                // value starts the check from the beginning.
+                int a = this.State;
+                bool b;
+                try
+                {
+                    try
+                    {
+                        TaskAwaiter<ValueTuple<int, byte[]>> d;
+                        // The result stays false when there is no control instance, and also when
+                        // the call fails.
+                        b = false;
+                        if (a != 0)
+                        {
+                            var c = PersistedWindowWPFControl.Instance;
+                            if (c != null)
+                            {
+                                // The check succeeds only if the reply's first item echoes the
+                                // code that was sent (19000). Any other reply yields false.
+                                d = c.WSCall(19000, null).GetAwaiter();
+                                if (!d.IsCompleted)
+                                {
+                                    a = 0;
+                                    this.State = 0;
+                                    // State 0 and the awaiter are stored before the continuation
+                                    // is registered, so the resumed MoveNext takes the else
+                                    // branch. The method returns here without a result.
+                                    this.awaiter = d;
+                                    this.Builder.AwaitUnsafeOnCompleted(ref d, ref this);
+                                    return;
+                                }
+
+                                // This branch runs when the call completed synchronously, so there
+                                // is no suspension.
+                                b = (d.GetResult().Item1 == 19000);
+                            }
+                        }
+                        else
+                        {
+                            d = this.awaiter;
+                            // The stored awaiter is cleared and the state is set to -1 (running)
+                            // before GetResult, so a second resume cannot reuse it.
+                            this.awaiter = default(TaskAwaiter<ValueTuple<int, byte[]>>);
+                            a = -1;
+                            this.State = -1;
+                            b = (d.GetResult().Item1 == 19000);
+                        }
+                    }
+
+                    catch (Exception)
+                    {
+                        b = false;
+                    }
+                }
+                catch (Exception e)
+                {
+                    this.State = -2;
+                    this.Builder.SetException(e);
+                    return;
+                }
+                // A state of -2 marks the machine as finished. Both the result path and the fault
+                // path end here exactly once.
+                this.State = -2;
+                this.Builder.SetResult(b);
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            [DebuggerHidden]
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+            {
+                this.Builder.SetStateMachine(stateMachine);
+            }
+        }
+
+
+        private sealed class MethodMatch
+        {
+            public string matchKey;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal bool MatchesNodeKey(CodeMember v)
+            {
+                // GetAttributes is compared to the stored key by string value. Both being null
+                // also counts as a match.
+                return (v.GetAttributes() == this.matchKey);
+            }
+        }
+
+        private sealed class FormattingWindowHandlers
+        {
+            public CheckBox chkSpaceBeforeBrace;
+            public CheckBox chkBraceNewLine;
+            public CodeStyleOptions tempSettings;
+            public CheckBox chkDeclarationOnly;
+            public System.Windows.Window window;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal void DisableSpaceBeforeBrace(object s, RoutedEventArgs e)
+            {
+                // The box is unchecked as well as disabled, so a disabled box never saves as true.
+                // Re-enabling it does not restore the earlier check.
+                this.chkSpaceBeforeBrace.IsChecked = new Nullable<bool>(false);
+                this.chkSpaceBeforeBrace.IsEnabled = false;
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal void EnableSpaceBeforeBrace(object s, RoutedEventArgs e)
+            {
+                this.chkSpaceBeforeBrace.IsEnabled = true;
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal void DisableBraceNewLine(object s, RoutedEventArgs e)
+            {
+                this.chkBraceNewLine.IsEnabled = false;
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal void EnableBraceNewLine(object s, RoutedEventArgs e)
+            {
+                this.chkBraceNewLine.IsEnabled = true;
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal void ApplyAndClose(object s, RoutedEventArgs e)
+            {
+                CodeStyleOptions c = this.tempSettings;
+                Nullable<bool> a = this.chkBraceNewLine.IsChecked;
+                bool b = true;
+                // A null (indeterminate) check state counts as false. For example, IsChecked ==
+                // null gives BraceOnNewLine = false.
+                c.BraceOnNewLine = (a.GetValueOrDefault() == b & a.HasValue);
+                CodeStyleOptions d = this.tempSettings;
+                a = this.chkSpaceBeforeBrace.IsChecked;
+                b = true;
+                d.SpaceBeforeBrace = (a.GetValueOrDefault() == b & a.HasValue);
+                CodeStyleOptions f = this.tempSettings;
+                a = this.chkDeclarationOnly.IsChecked;
+                b = true;
+                f.DeclarationOnly = (a.GetValueOrDefault() == b & a.HasValue);
+                SaveFormatOptions(this.tempSettings);
+                this.window.DialogResult = new Nullable<bool>(true);
+                this.window.Close();
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal void CancelDialog(object s, RoutedEventArgs e)
+            {
+                this.window.DialogResult = new Nullable<bool>(false);
+                this.window.Close();
+            }
+        }
+
+
+        private sealed class CollectDirectFilter
+        {
+            public CodeMember Reference;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal bool MatchesReferenceItem(CodeMember v)
+            {
+                // Two members match when their GetAttributes strings are equal. Reference must be
+                // set before this filter is used.
+                return (v.GetAttributes() == this.Reference.GetAttributes());
+            }
+        }
+
+
+        private sealed class CollectInheritedFilter
+        {
+            public CodeMember Reference;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal bool MatchesReferenceFilter(CodeMember v)
+            {
+                return (v.GetAttributes() == this.Reference.GetAttributes());
+            }
+        }
+
+
+        private sealed class CopyInheritedFilter
+        {
+            public CodeMember Reference;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal bool MatchesReferenceChecker(CodeMember v)
+            {
+                return (v.GetAttributes() == this.Reference.GetAttributes());
+            }
+        }
+
+
+        private sealed class MatchCandidate
+        {
+            public string matchKey;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal bool MatchesKeyValue(CodeMember v)
+            {
+                return (v.GetAttributes() == this.matchKey);
+            }
+        }
+
+        private sealed class DialogState
+        {
+            public CheckBox chkForwardBE;
+            public TreeView treeView;
+            public Dictionary<TreeViewItem, CheckBox> checkBoxByNode;
+            public bool isRefresh;
+            public System.Windows.Window window;
+            public List<Tuple<CheckBox, CodeMember>> allCheckBoxes;
+            public Button btnOk;
+            public List<CodeMember> selected;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal async void OnForwardBEChecked(object s, RoutedEventArgs e)
+            {
+                // This runs only on a transition to checked. Unchecking needs no verification.
+                if (this.chkForwardBE.IsChecked != true)
+                    return;
+                // The box is disabled while the check is pending so that repeated clicks cannot
+                // start overlapping checks. The finally block re-enables it even if the await
+                // throws.
+                this.chkForwardBE.IsEnabled = false;
+                try
+                {
+                    bool a = await InitializeAsync();
+                    if (a)
+                        return;
+                    // On failure the box reverts to unchecked before the warning is shown.
+                    this.chkForwardBE.IsChecked = false;
+                    MessageBox.Show(StringTable.StringTable.Lookup(151332), StringTable.StringTable.Lookup(151388), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                }
+                finally
+                {
+                    this.chkForwardBE.IsEnabled = true;
+                }
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal void OnTreeKeyDown(object s, System.Windows.Input.KeyEventArgs e)
+            {
+                if (e.Key != System.Windows.Input.Key.Space)
+                    return;
+                TreeViewItem a = this.treeView.SelectedItem as TreeViewItem;
+                CheckBox b;
+                // Space toggles only an enabled box on the selected node. Otherwise the event is
+                // left unhandled, so the tree keeps its default behaviour.
+                if (a == null || !this.checkBoxByNode.TryGetValue(a, out b) || !b.IsEnabled)
+                    return;
+                // A null state is treated as unchecked, so it becomes checked.
+                b.IsChecked = new Nullable<bool>(!(b.IsChecked == true));
+                e.Handled = true;
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal void OnRefreshClicked(object s, RoutedEventArgs e)
+            {
+                // This closes the dialog the same way Cancel does. The isRefresh flag is the only
+                // thing that lets the caller tell the two apart.
+                this.isRefresh = true;
+                this.window.DialogResult = new Nullable<bool>(false);
+                this.window.Close();
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal void OnSelectAll(object s, RoutedEventArgs e)
+            {
+                foreach (Tuple<CheckBox, CodeMember> b in this.allCheckBoxes)
+                {
+                    // Boxes for static members keep whatever state they had.
+                    if (!b.Item2.IsStatic())
+                        b.Item1.IsChecked = new Nullable<bool>(true);
+                }
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal void OnDeselectAll(object s, RoutedEventArgs e)
+            {
+                foreach (Tuple<CheckBox, CodeMember> b in this.allCheckBoxes)
+                {
+                    if (!b.Item2.IsStatic())
+                        b.Item1.IsChecked = new Nullable<bool>(false);
+                }
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal async void OnOkClicked(object s, RoutedEventArgs e)
+            {
+                // Forwarding is verified before anything is saved. On failure the dialog stays
+                // open, with forwarding unchecked.
+                if (this.chkForwardBE.IsChecked == true)
+                {
+                    this.btnOk.IsEnabled = false;
+                    bool a;
+                    try
+                    {
+                        a = await InitializeAsync();
+                    }
+                    finally
+                    {
+                        this.btnOk.IsEnabled = true;
+                    }
+                    if (!a)
+                    {
+                        this.chkForwardBE.IsChecked = new Nullable<bool>(false);
+                        MessageBox.Show(StringTable.StringTable.Lookup(151400), StringTable.StringTable.Lookup(151388), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        return;
+                    }
+                }
+
+                // The options are reloaded so that only ForwardBEWindowEvent changes and the other
+                // saved settings are kept.
+                CodeStyleOptions m = LoadFormatOptions();
+                m.ForwardBEWindowEvent = this.chkForwardBE.IsChecked == true;
+                SaveFormatOptions(m);
+
+                foreach (Tuple<CheckBox, CodeMember> allCheckBox in this.allCheckBoxes)
+                {
+                    // Static members are never returned, even if their boxes are checked.
+                    if (allCheckBox.Item1.IsChecked == true && !allCheckBox.Item2.IsStatic())
+                        this.selected.Add(allCheckBox.Item2);
+                }
+
+                this.window.DialogResult = new Nullable<bool>(true);
+                this.window.Close();
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal void OnCancelClicked(object s, RoutedEventArgs e)
+            {
+                this.window.DialogResult = new Nullable<bool>(false);
+                this.window.Close();
+            }
+        }
+
+
+        [Serializable]
+        private sealed class CommonHandlers
+        {
+            /// <summary>
+            /// This is one shared instance that supplies the static-member filter and the
+            /// settings-button handler.
+            /// </summary>
+            public static readonly CommonHandlers Instance;
+            public static Func<CodeMember, bool> ItemFilter;
+            public static RoutedEventHandler ClickHandler;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            static CommonHandlers()
+            {
+                BaseTypeExtractor.CommonHandlers.Instance = new CommonHandlers();
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal bool IsExcluded(CodeMember v)
+            {
+                return v.IsStatic();
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal void OnClick(object s, RoutedEventArgs e)
+            {
+                ShowSettingsDialog();
+            }
+        }
+
+
+        private sealed class ContextHolder
+        {
+            public EnvDTE.DTE dte;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal async Task ExecuteCommandAsync()
+            {
+                try
+                {
+                    // The command is executed 300 ms later, on the main thread, because EnvDTE
+                    // calls must run on the UI thread.
+                    await Task.Delay(300);
+                    await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+                    string e = StringTable.StringTable.Lookup(133388);
+                    try
+                    {
+                        // dte must be assigned before ExecuteCommandAsync is called.
+                        this.dte.ExecuteCommand(e, "");
+                    }
+                    catch (Exception)
+                    {
+                        try
+                        {
+                            this.dte.ExecuteCommand(StringTable.StringTable.Lookup(133486), "");
+                        }
+                        catch
+                        {
+                            // ignored
+                        }
+                    }
+                }
+                catch (Exception f)
+                {
+                    Trace.WriteLine(StringTable.StringTable.Lookup(151478) + f.Message);
+                }
+            }
+        }
+
+    } // class
+}

@@ -1,0 +1,50 @@
+using System.ComponentModel.Composition;
+using Microsoft.VisualStudio.Utilities;
+using Microsoft.VisualStudio.Text.Classification;
+using Microsoft.VisualStudio.Text.Editor;
+using Microsoft.VisualStudio.Text.Tagging;
+using Microsoft.VisualStudio.Text;
+
+namespace BracketScrollbarTagging
+{
+    /// <summary>
+    /// Supplies scrollbar bracket tags by wrapping the view's shared BracketTagger.
+    /// </summary>
+    [Export(typeof(IViewTaggerProvider))]
+    [TagType(typeof(ThRurtfMCXn2tZOxdG.BracketTag))]
+    [ContentType("C/C++")]
+    [ContentType("CSharp")]
+    [ContentType("Basic")]
+    internal sealed class BracketScrollbarTaggerProvider : IViewTaggerProvider
+    {
+        [Import]
+        internal IClassificationTypeRegistryService ClassificationTypeRegistry = null;
+
+        [Import]
+        internal IClassifierAggregatorService ClassifierAggregator = null;
+
+        public ITagger<T> CreateTagger<T>(ITextView textView, ITextBuffer buffer) where T : ITag
+        {
+            if (textView == null || buffer == null)
+            {
+                return null;
+            }
+            if (buffer != textView.TextBuffer) // Don't produce results for projections.
+            {
+                return null;
+            }
+
+            var classificationType = ClassificationTypeRegistry.GetClassificationType("bracehighlight");
+
+            var classifier = ClassifierAggregator.GetClassifier(buffer);
+
+            // Reuses the view's BracketTagger if the classification provider already created one,
+            // otherwise creates it under the same key. Whichever provider runs first supplies its
+            // constructor arguments.
+            var bracketTagger = textView.Properties.GetOrCreateSingletonProperty(typeof(AZVU249oe8DMidSDvI.BracketTagger), () => new AZVU249oe8DMidSDvI.BracketTagger(textView, buffer, classificationType, classifier));
+            // Creates one BracketScrollbarTagger per view. The as cast yields null when T is not a
+            // tag type it implements.
+            return textView.Properties.GetOrCreateSingletonProperty(typeof(JZpUKY4aw6sQciSVKGb.BracketScrollbarTagger), () => new JZpUKY4aw6sQciSVKGb.BracketScrollbarTagger(bracketTagger)) as ITagger<T>; ;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Microsoft.VisualStudio.Utilities;
+using System.ComponentModel.Composition;
+
+namespace Classification2
+{
+    static class BracketHighlightClassification
+    {
+        /// <summary>
+        /// This field is only a MEF export marker; the Name string identifies the classification
+        /// type.
+        /// </summary>
+        [Export(typeof(Microsoft.VisualStudio.Text.Classification.ClassificationTypeDefinition))]
+        [Name("BracketHighlight")]
+        internal static Microsoft.VisualStudio.Text.Classification.ClassificationTypeDefinition BracketHighlightType;
+    }
+}

@@ -1,0 +1,241 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Controls;
+
+namespace FileExplorer
+{
+    internal sealed partial class DeclarationTreeControl : System.Windows.Controls.UserControl
+    {
+        private sealed partial class DelegateCache
+        {
+            /// <summary>
+            /// Excludes the same nine kinds that IsNotAnyListedKind excludes. String != compares by
+            /// value, so each lookup need not return the same instance.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsOutsideExcludedKinds(DeclarationTreeControl.DeclarationItem item) { return item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2254) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2198) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2212) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2228) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2242) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(16618) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(16782) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(16650) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(16686); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal string ToDisplayName(DeclarationTreeControl.DeclarationItem reference) { return DeclarationTreeControl.FormatDeclarationName(reference.Declaration()); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal Declarations.Declaration ReferenceSymbol(DeclarationTreeControl.DeclarationItem reference) { return reference.Declaration(); }
+            /// <summary>
+            /// Kind text, then a separator from the lookup, then the base type name. For example, a
+            /// kind of K and a base type of T give K, separator, T.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal string DescribeKindAndName(DeclarationTreeControl.DeclarationItem item) { return item.Declaration().GetOwner() + StringTable.StringTable.Lookup(147800) + DeclarationTreeControl.GetBaseTypeName(item.Declaration()); }
+            /// <summary>
+            /// First throws on an empty group. Groups produced by GroupBy always hold at least one
+            /// element.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal string DescribeGroup(System.Linq.IGrouping<string, DeclarationTreeControl.DeclarationItem> group) { return DeclarationTreeControl.GetBaseTypeName(group.First<DeclarationTreeControl.DeclarationItem>().Declaration()); }
+            /// <summary>
+            /// The selector delegate is created once and kept in a static field, so later calls
+            /// reuse it. The check is not locked: two threads may each create one, and both
+            /// instances map items the same way.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal System.Collections.Generic.IEnumerable<Declarations.Declaration> SelectSymbols(System.Linq.IGrouping<string, DeclarationTreeControl.DeclarationItem> group) { return group.Select<DeclarationTreeControl.DeclarationItem, Declarations.Declaration>(DeclarationTreeControl.DelegateCache.ReferenceOwnerSelector ?? (DeclarationTreeControl.DelegateCache.ReferenceOwnerSelector = new System.Func<DeclarationTreeControl.DeclarationItem, Declarations.Declaration>(DeclarationTreeControl.DelegateCache.Instance.ItemSymbol))); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal Declarations.Declaration ItemSymbol(DeclarationTreeControl.DeclarationItem item) { return item.Declaration(); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal Declarations.Declaration EntrySymbol(DeclarationTreeControl.DeclarationItem item) { return item.Declaration(); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal string RelativePathOf(Parsing.ParsedDocument item) { return item.RelativePath; }
+            /// <summary>
+            /// At offset zero this and IsTopLevelSimpleKind never both hold. This one excludes the
+            /// five kinds 2254, 2198, 2212, 2228 and 2242, and that one requires them. Extension
+            /// methods are left out here regardless of kind.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsReportableDeclaration(Declarations.Declaration e) { return e.GetOffset() == 0 && !ApiDocs.CodeHtmlRenderer.IsExtensionMethod(e) && e.GetOwner() != StringTable.StringTable.Lookup(2254) && e.GetOwner() != StringTable.StringTable.Lookup(2198) && e.GetOwner() != StringTable.StringTable.Lookup(2212) && e.GetOwner() != StringTable.StringTable.Lookup(2228) && e.GetOwner() != StringTable.StringTable.Lookup(2242); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsPrimaryKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16618); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsSecondaryKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16650); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsTertiaryKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16686); }
+            /// <summary>
+            /// The complement of IsPrimaryKind, IsSecondaryKind and IsTertiaryKind, so exactly one
+            /// of the four is true for any declaration.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsOtherKind(Declarations.Declaration e) { return e.GetOwner() != StringTable.StringTable.Lookup(16618) && e.GetOwner() != StringTable.StringTable.Lookup(16650) && e.GetOwner() != StringTable.StringTable.Lookup(16686); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsTopLevelSimpleKind(Declarations.Declaration e) { return e.GetOffset() == 0 && (e.GetOwner() == StringTable.StringTable.Lookup(2254) || e.GetOwner() == StringTable.StringTable.Lookup(2198) || e.GetOwner() == StringTable.StringTable.Lookup(2212) || e.GetOwner() == StringTable.StringTable.Lookup(2228) || e.GetOwner() == StringTable.StringTable.Lookup(2242)); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsOpenKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(2254); }
+            /// <summary>
+            /// Exact negation of IsOpenKind.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsNotOpenKind(Declarations.Declaration e) { return e.GetOwner() != StringTable.StringTable.Lookup(2254); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal string NormalizedDeclaration(Declarations.Declaration e) { return ITeUOUmwgnLcks981Y.CodeTextHelper.ExtractDeclaredName(e.DeclarationText); }
+            /// <summary>
+            /// True exactly when NestingLevel returns non-zero.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool HasNestedItems(Declarations.Declaration e) { return e.GetEndColumn() != 0; }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal int NestingLevel(Declarations.Declaration e) { return e.GetEndColumn(); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsSpecialKindPairA(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16618) || e.GetOwner() == StringTable.StringTable.Lookup(16782); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsSpecialKindThirdA(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16650); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsFinalKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16686); }
+            /// <summary>
+            /// Tests the same kind as IsOpenKind.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsClosedKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(2254); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsSecondKindSet(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(2198) || e.GetOwner() == StringTable.StringTable.Lookup(2212) || e.GetOwner() == StringTable.StringTable.Lookup(2228) || e.GetOwner() == StringTable.StringTable.Lookup(2242); }
+            /// <summary>
+            /// The complement of the union of IsSpecialKindPairA, IsSpecialKindThirdA, IsFinalKind,
+            /// IsClosedKind and IsSecondKindSet. Together the six split every declaration with no
+            /// overlap.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsNotAnyListedKind(Declarations.Declaration e) { return e.GetOwner() != StringTable.StringTable.Lookup(16618) && e.GetOwner() != StringTable.StringTable.Lookup(16782) && e.GetOwner() != StringTable.StringTable.Lookup(16650) && e.GetOwner() != StringTable.StringTable.Lookup(16686) && e.GetOwner() != StringTable.StringTable.Lookup(2254) && e.GetOwner() != StringTable.StringTable.Lookup(2198) && e.GetOwner() != StringTable.StringTable.Lookup(2212) && e.GetOwner() != StringTable.StringTable.Lookup(2228) && e.GetOwner() != StringTable.StringTable.Lookup(2242); }
+            /// <summary>
+            /// Same text as NormalizedDeclaration.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal string DeclarationKeyText(Declarations.Declaration e) { return ITeUOUmwgnLcks981Y.CodeTextHelper.ExtractDeclaredName(e.DeclarationText); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsKind16846Or16872(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16846) || e.GetOwner() == StringTable.StringTable.Lookup(16872); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsKind16814(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16814); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsKind16782(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16782); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsKind16896(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16896); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsKind16940(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16940); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsKind16972(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16972); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsMarkerKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16686); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsThirdKindSet(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(2198) || e.GetOwner() == StringTable.StringTable.Lookup(2212) || e.GetOwner() == StringTable.StringTable.Lookup(2228) || e.GetOwner() == StringTable.StringTable.Lookup(2242); }
+            /// <summary>
+            /// The complement of the IsKind16846Or16872 through IsThirdKindSet tests, including
+            /// IsMarkerKind. Kind 2254 is not in that set, so such declarations fall here.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsUnlistedKind(Declarations.Declaration e) { return e.GetOwner() != StringTable.StringTable.Lookup(16846) && e.GetOwner() != StringTable.StringTable.Lookup(16872) && e.GetOwner() != StringTable.StringTable.Lookup(16814) && e.GetOwner() != StringTable.StringTable.Lookup(16782) && e.GetOwner() != StringTable.StringTable.Lookup(16896) && e.GetOwner() != StringTable.StringTable.Lookup(16940) && e.GetOwner() != StringTable.StringTable.Lookup(16972) && e.GetOwner() != StringTable.StringTable.Lookup(16686) && e.GetOwner() != StringTable.StringTable.Lookup(2198) && e.GetOwner() != StringTable.StringTable.Lookup(2212) && e.GetOwner() != StringTable.StringTable.Lookup(2228) && e.GetOwner() != StringTable.StringTable.Lookup(2242); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsChildVisible(Explorer.Tree.TreeNodeViewModel child) { return child.GetIsSelected(); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool IsChildLeaf(Explorer.Tree.TreeNodeViewModel child) { return child.GetIsDirectory(); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal string ChildName(Explorer.Tree.TreeNodeViewModel child) { return child.Name; }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal int StartPosition(Declarations.Declaration x) { return x.GetLine(); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal int EndPosition(Declarations.Declaration x) { return x.GetEndLine(); }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal string TrimLine(string line) { return line.Trim(); }
+            /// <summary>
+            /// Null and whitespace-only lines both count as having no content.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal bool HasContent(string line) { return !string.IsNullOrWhiteSpace(line); }
+            /// <summary>
+            /// Routes through the static CurrentInstance with a null sender, so that field must be
+            /// set before this runs.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal void RaiseChanged() { DeclarationTreeControl.CurrentInstance.CopyDocumentText(null, System.EventArgs.Empty); }
+        }
+        /// <summary>
+        /// Holds one document's parse result together with the view it updates. entry and View must
+        /// be set before either method runs.
+        /// </summary>
+        private sealed class ParseOutcome
+        {
+            public Sessions.ParseSession entry;
+            public System.Collections.Generic.List<Declarations.Declaration> declarations;
+            public string parseEngine;
+            public System.Exception parseError;
+            public DeclarationTreeControl View;
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal void ApplyEntryStatus()
+            {
+                // The failure status is stored on every document, so switching to it later shows
+                // the right text even if it is not selected now.
+                this.entry.GetDocument().StatusText = StringTable.StringTable.Lookup(147806);
+                // Status bar and preview are touched only when this document is the selected one.
+                if (string.Equals(this.View.SelectedFilePath, this.entry.GetDocument().GetFullPath(), System.StringComparison.OrdinalIgnoreCase))
+                {
+                    this.View.UpdateStatusText(this.entry.GetDocument());
+                    this.View.ShowStatusMessage(this.entry.GetDocument(), null);
+                    // The preview is replaced with a rendered error page instead of keeping the
+                    // last file's content.
+                    this.View.LoadPreview(ApiDocs.CodeHtmlRenderer.RenderError(StringTable.StringTable.Lookup(147816)));
+                }
+
+                // Counts change whether or not the document is selected.
+                this.View.UpdateCounts();
+            }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            internal void CommitParseResult()
+            {
+                // The list is stored even when the parse failed, replacing whatever the document
+                // held before.
+                this.entry.GetDocument().Declarations = this.declarations;
+                this.entry.GetDocument().ParseEngine = this.parseEngine;
+                // IsParsed and HasFailed both derive from parseError, so they are always
+                // opposites.
+                this.entry.GetDocument().IsParsed = this.parseError == null;
+                this.entry.GetDocument().HasFailed = this.parseError != null;
+                // On success the text is formatted with the declaration count, plus an engine
+                // suffix built from two lookups around the engine name only when parseEngine is
+                // not blank. On failure a fixed text is used and the list is not read.
+                // declarations must therefore be non-null whenever parseError is null.
+                this.entry.GetDocument().StatusText = this.parseError == null ? string.Format(StringTable.StringTable.Lookup(147854), this.declarations.Count, string.IsNullOrWhiteSpace(this.parseEngine) ? string.Empty : StringTable.StringTable.Lookup(147878) + this.parseEngine + StringTable.StringTable.Lookup(102920)) : StringTable.StringTable.Lookup(2544);
+                // A missing search box counts as no filter. Trimming keeps a whitespace-only
+                // filter from counting as active.
+                string text = this.View.searchBox == null ? string.Empty : this.View.searchBox.Text.Trim();
+                bool flag = this.View.nodesByPath.ContainsKey(this.entry.GetDocument().GetFullPath());
+                // The tree is rebuilt only when three things hold: a filter is active, this file
+                // has no node yet, and the parse succeeded. Otherwise an existing node only gets
+                // its declaration children added. A failed file without a node leaves the tree
+                // untouched.
+                if (!string.IsNullOrWhiteSpace(text) && !flag && this.parseError == null)
+                    this.View.RebuildTree(DeclarationTreeControl.DefaultTreeFilter);
+                else if (this.View.nodesByPath.TryGetValue(this.entry.GetDocument().GetFullPath(), out Explorer.Tree.TreeNodeViewModel node))
+                    this.View.AddDeclarationNodes(node);
+                // Only the selected file reloads its preview. Paths are compared ordinally and
+                // case-insensitively.
+                if (string.Equals(this.View.SelectedFilePath, this.entry.GetDocument().GetFullPath(), System.StringComparison.OrdinalIgnoreCase))
+                    this.View.LoadFilePreview(this.entry.GetDocument());
+                // Counts are refreshed for every file, selected or not.
+                this.View.UpdateCounts();
+            }
+        }
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+        private partial struct RefreshStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
+        {
+            /// <summary>
+            /// State records where the async method resumes. The awaiter and context fields carry
+            /// values across each await.
+            /// </summary>
+            public int State;
+            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder Builder;
+            public DeclarationTreeControl Owner;
+            /// <summary>
+            /// The cancellation token passed into the refresh is kept here so every resumed step
+            /// can observe it.
+            /// </summary>
+            public System.Threading.CancellationToken token;
+            private DeclarationTreeControl.ParseOutcome context;
+            private System.Runtime.CompilerServices.TaskAwaiter awaiter;
+        }
+    }
+}

@@ -1,0 +1,545 @@
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using Microsoft.VisualStudio;
+using Microsoft.Samples.VisualStudio.IDE.ToolWindow;
+using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.TextManager.Interop;
+using Microsoft.VisualStudio.Text.Editor;
+using System.Runtime.InteropServices;
+using Application = System.Windows.Application;
+using System.Threading;
+using System.Runtime.CompilerServices;
+
+namespace FileExplorer
+{
+    internal sealed partial class DeclarationTreeControl : System.Windows.Controls.UserControl
+    {
+        private readonly TextBox searchBox;
+        private readonly Button clearSearchButton;
+        private readonly TreeView navigationTree;
+        private readonly TextBlock StatusText;
+        private Grid RootGrid;
+        private Border TreeHeaderBorder;
+        private Border LeftPanelBorder;
+        private Border RightPanelBorder;
+        private TextBlock TitleText;
+        private GridSplitter PanelSplitter;
+        private readonly System.Windows.Forms.Integration.WindowsFormsHost browserHost;
+        private readonly System.Windows.Forms.WebBrowser browser;
+        private readonly System.Windows.Forms.ContextMenuStrip BrowserContextMenu;
+        private readonly System.Windows.Controls.ContextMenu treeContextMenu;
+        private readonly System.Windows.Controls.MenuItem exportMenuItem;
+        private readonly System.Windows.Controls.MenuItem menuItemOne;
+        private readonly System.Windows.Controls.MenuItem menuItemThree;
+
+        private Explorer.Tree.TreeNodeViewModel selectedNode;
+        private string currentPath;
+        private int pageIndex;
+        private readonly System.Collections.ObjectModel.ObservableCollection<Parsing.ParsedDocument> documents;
+        private readonly System.Collections.ObjectModel.ObservableCollection<Explorer.Tree.TreeNodeViewModel> rootNodes;
+        private readonly object syncLock;
+        private Dictionary<string, Sessions.ParseSession>
+            iconCache2;
+        private SemaphoreSlim loadSignal;
+        private CancellationTokenSource loadCancellation;
+        private System.Threading.Tasks.Task loadTask;
+        private string SelectedFilePath;
+        private int jobCounter;
+
+        private static string lastDirectory;
+        private Dictionary<string, Explorer.Tree.TreeNodeViewModel>
+            nodesByPath;
+        private string PreviewHtml;
+        private string SourceFilePath;
+        private string tempFilePath;
+
+        private bool IsPageLoaded;
+        private bool emulationSet;
+        private Button forwardButton;
+        private Button backButton;
+        private CheckBox FilterCheckBox;
+        private readonly List<Explorer.Tree.TreeNodeViewModel> navigationHistory;
+        private int historyIndex;
+        private bool isNavigating;
+
+        private bool groupByName;
+        private bool isBusy;
+        private bool isReady;
+        private List<Declarations.Declaration> lastDeclarations;
+        private Parsing.ParsedDocument currentRoot;
+        private string lastTitle;
+
+        [DllImport("user32.dll", SetLastError = true)]
+        static extern IntPtr SetWindowsHookEx(
+            int idHook,
+            HookProc lpfn,
+            IntPtr hMod,
+            uint dwThreadId);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        static extern bool UnhookWindowsHookEx(IntPtr hhk);
+
+        /// <summary>
+        /// A hook procedure passes each message on through this call so that other hooks in the
+        /// chain still receive it.
+        /// </summary>
+        [DllImport("user32.dll")]
+        static extern IntPtr CallNextHookEx(IntPtr hhk,
+        int code, IntPtr wParam, ref System.Windows.Interop.MSG lParam);
+
+        [DllImport("kernel32.dll")]
+        static extern uint GetCurrentThreadId();
+
+        [DllImport("user32.dll")]
+        static extern short GetKeyState(int nVirtKey);
+
+        [DllImport("user32.dll")]
+        static extern bool IsChild(IntPtr hWndParent, IntPtr hwnd);
+
+        /// <summary>
+        /// Static, so cached images are shared across every instance of the control.
+        /// </summary>
+        private static readonly Dictionary<string,
+        System.Windows.Media.ImageSource> iconCache;
+
+        private static readonly Typeface labelTypeface;
+        /// <summary>
+        /// Kept in a static field so the delegate handed to SetWindowsHookEx stays referenced and
+        /// cannot be garbage-collected while the native hook may still call it.
+        /// </summary>
+        private static HookProc hookDelegate;
+        private static IntPtr hookHandle;
+        private static DeclarationTreeControl activeInstance;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public DeclarationTreeControl()
+        {
+            this.documents = new System.Collections.ObjectModel.ObservableCollection<Parsing.ParsedDocument>();
+            this.rootNodes = new System.Collections.ObjectModel.ObservableCollection<Explorer.Tree.TreeNodeViewModel>();
+            this.syncLock = new object();
+            // Keys are compared with OrdinalIgnoreCase, so two paths that differ only in letter
+            // case share one entry.
+            this.iconCache2 = new Dictionary<string, Sessions.ParseSession>(StringComparer.OrdinalIgnoreCase);
+            // The initial count is zero, so any wait on this semaphore blocks until something
+            // releases it.
+            this.loadSignal = new SemaphoreSlim(0);
+            // Keys here are case-insensitive as well, so a lookup by path finds the node whatever
+            // the casing of the path.
+            this.nodesByPath = new Dictionary<string, Explorer.Tree.TreeNodeViewModel>(StringComparer.OrdinalIgnoreCase);
+            this.navigationHistory = new List<Explorer.Tree.TreeNodeViewModel>();
+            // -1 marks an empty history. PushHistory and NavigateBack both depend on this sentinel
+            // rather than on the list count.
+            this.historyIndex = -1;
+
+            System.Windows.Controls.Grid a =
+            new System.Windows.Controls.Grid() { Background = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(244)), ((byte)(246)), ((byte)(248)))) };
+            RootGrid = a;
+            System.Windows.Controls.Border b = new
+            System.Windows.Controls.Border() { Margin = new
+            System.Windows.Thickness(((double)(12))), Background =
+            System.Windows.Media.Brushes.White, BorderBrush = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(221)), ((byte)(226)), ((byte)(232)))), BorderThickness = new
+            System.Windows.Thickness(((double)(1))) };
+            TreeHeaderBorder = b;
+            System.Windows.Controls.Grid c = new System.Windows.Controls.Grid() {
+            Margin = new System.Windows.Thickness(((double)(0))) };
+            b.Child = c;
+            // The 8-unit middle column holds the GridSplitter and must keep the same width as the
+            // splitter. The tree starts at 246 units and the preview takes the rest.
+            c.ColumnDefinitions.Add(new
+            System.Windows.Controls.ColumnDefinition() { Width = new
+            System.Windows.GridLength(((double)(246))) });
+            c.ColumnDefinitions.Add(new
+            System.Windows.Controls.ColumnDefinition() { Width = new
+            System.Windows.GridLength(((double)(8))) });
+            c.ColumnDefinitions.Add(new
+            System.Windows.Controls.ColumnDefinition() { Width = new
+            System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
+            System.Windows.Controls.Grid d = new System.Windows.Controls.Grid();
+            d.RowDefinitions.Add(new System.Windows.Controls.RowDefinition() {
+            Height = System.Windows.GridLength.Auto });
+            d.RowDefinitions.Add(new System.Windows.Controls.RowDefinition() {
+            Height = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
+            System.Windows.Controls.Grid.SetColumn(d, 0);
+            c.Children.Add(d);
+            // Only the bottom edge has a border, which draws a single rule under the header row.
+            System.Windows.Controls.Border e = new
+            System.Windows.Controls.Border() { Background = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(248)), ((byte)(249)), ((byte)(251)))), BorderBrush = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(229)), ((byte)(233)), ((byte)(238)))), BorderThickness = new
+            System.Windows.Thickness(((double)(0)), ((double)(0)),
+            ((double)(0)), ((double)(1))), Padding = new
+            System.Windows.Thickness(((double)(2)), ((double)(9)),
+            ((double)(4)), ((double)(9))) };
+            LeftPanelBorder = e;
+            System.Windows.Controls.Grid f = new System.Windows.Controls.Grid();
+            f.ColumnDefinitions.Add(new
+            System.Windows.Controls.ColumnDefinition() { Width =
+            System.Windows.GridLength.Auto });
+            f.ColumnDefinitions.Add(new
+            System.Windows.Controls.ColumnDefinition() { Width = new
+            System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
+            System.Windows.Controls.TextBlock g = new
+            System.Windows.Controls.TextBlock() { Text =
+            StringTable.StringTable.Lookup(1312),
+            VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new
+            System.Windows.Thickness(((double)(4)), ((double)(0)),
+            ((double)(2)), ((double)(0))), FontSize = ((double)(13)),
+            FontWeight = System.Windows.FontWeights.SemiBold, Foreground = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(40)), ((byte)(47)), ((byte)(54)))) };
+            TitleText = g;
+            System.Windows.Controls.Grid.SetColumn(g, 0);
+            f.Children.Add(g);
+            System.Windows.Controls.DockPanel h = new
+            System.Windows.Controls.DockPanel() { LastChildFill = true,
+            HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, Margin = new
+            System.Windows.Thickness(((double)(0)), ((double)(0)),
+            ((double)(2)), ((double)(0))) };
+            System.Windows.Controls.Grid.SetColumn(h, 1);
+            f.Children.Add(h);
+            clearSearchButton = new System.Windows.Controls.Button() { Width = ((double)(26)),
+            Height = ((double)(24)), Margin = new
+            System.Windows.Thickness(((double)(6)), ((double)(0)),
+            ((double)(0)), ((double)(0))), Padding = new
+            System.Windows.Thickness(((double)(0))), VerticalAlignment =
+            System.Windows.VerticalAlignment.Center, HorizontalAlignment =
+            System.Windows.HorizontalAlignment.Right, HorizontalContentAlignment =
+            System.Windows.HorizontalAlignment.Center, VerticalContentAlignment =
+            System.Windows.VerticalAlignment.Center, ToolTip =
+            StringTable.StringTable.Lookup(1322) };
+            clearSearchButton.Content = CreateClearIcon(false);
+            ApplyButtonTheme(clearSearchButton);
+            clearSearchButton.Click += OnClearSearchClicked;
+            System.Windows.Controls.DockPanel.SetDock(clearSearchButton,
+            System.Windows.Controls.Dock.Right);
+            // The clear button must be added before searchBox. LastChildFill makes the last child,
+            // the text box, take the space left after the right-docked button.
+            h.Children.Add(clearSearchButton);
+            searchBox = new System.Windows.Controls.TextBox() { Height =
+            ((double)(24)), Padding = new System.Windows.Thickness(((double)(6)), ((double)(3)), ((double)(6)), ((double)(3))), VerticalAlignment =
+            System.Windows.VerticalAlignment.Center, HorizontalAlignment =
+            System.Windows.HorizontalAlignment.Stretch, MinWidth = ((double)(0)),
+            Margin = new System.Windows.Thickness(((double)(0)),
+            ((double)(0)), ((double)(0)), ((double)(0))), FontFamily = new
+            System.Windows.Media.FontFamily(StringTable.StringTable.Lookup(1352)), FontSize = ((double)(13)) };
+            ApplyFocusColors(false);
+            searchBox.TextChanged += OnSearchTextChanged;
+            searchBox.GotKeyboardFocus += OnGotKeyboardFocus;
+            searchBox.LostKeyboardFocus += OnLostKeyboardFocus;
+            h.Children.Add(searchBox);
+            e.Child = f;
+            System.Windows.Controls.Grid.SetRow(e, 0);
+            d.Children.Add(e);
+            navigationTree = new System.Windows.Controls.TreeView() { ItemsSource =
+            rootNodes, BorderThickness = new
+            System.Windows.Thickness(((double)(0))), Padding = new
+            System.Windows.Thickness(((double)(4)), ((double)(6)), ((double)(6)), ((double)(6))), Background =
+            System.Windows.Media.Brushes.White, FontFamily = new
+            System.Windows.Media.FontFamily(StringTable.StringTable.Lookup(1352)), FontSize = ((double)(13)), Foreground = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(35)), ((byte)(39)), ((byte)(43)))) };
+            navigationTree.SelectedItemChanged += OnSelectedItemChanged;
+            // Preview events tunnel to the tree before the tree handles the click itself, so this
+            // handler runs before the tree reacts to the right button.
+            navigationTree.PreviewMouseRightButtonDown += OnTreeMouseDown;
+            navigationTree.ContextMenuOpening += OnContextMenuOpening;
+            navigationTree.ItemTemplate = CreateNodeTemplate();
+            navigationTree.ItemContainerStyle = CreateItemStyle();
+            menuItemOne = new System.Windows.Controls.MenuItem() { Header =
+            StringTable.StringTable.Lookup(1392)
+            };
+            menuItemOne.Click += OnExportClicked;
+            exportMenuItem = new System.Windows.Controls.MenuItem() { Header =
+            StringTable.StringTable.Lookup(1422)
+            };
+            exportMenuItem.Click += OnExpandOrOpenClicked;
+            menuItemThree = new System.Windows.Controls.MenuItem() { Header =
+            StringTable.StringTable.Lookup(1438)
+            };
+            menuItemThree.Click += OpenSelectedFolder;
+            treeContextMenu = new System.Windows.Controls.ContextMenu();
+            // SetResourceReference binds to the editor's theme resource dynamically, so the menu
+            // recolours when the theme changes without rebuilding it. The same applies to the
+            // other SetResourceReference calls.
+            treeContextMenu.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty,
+            Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowBackgroundBrushKey);
+            treeContextMenu.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,
+            Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
+            treeContextMenu.Items.Add(menuItemOne);
+            treeContextMenu.Items.Add(exportMenuItem);
+            treeContextMenu.Items.Add(menuItemThree);
+            navigationTree.ContextMenu = treeContextMenu;
+            System.Windows.Controls.Grid.SetRow(navigationTree, 1);
+            d.Children.Add(navigationTree);
+            // Its background repeats the root grid colour, so the gap between the panels blends
+            // with the page.
+            System.Windows.Controls.GridSplitter i = new
+            System.Windows.Controls.GridSplitter() { Width = ((double)(8)), HorizontalAlignment =
+            System.Windows.HorizontalAlignment.Stretch, VerticalAlignment =
+            System.Windows.VerticalAlignment.Stretch, Background = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(244)), ((byte)(246)), ((byte)(248)))) };
+            PanelSplitter = i;
+            System.Windows.Controls.Grid.SetColumn(i, 1);
+            c.Children.Add(i);
+            System.Windows.Controls.Grid k = new System.Windows.Controls.Grid();
+            k.RowDefinitions.Add(new System.Windows.Controls.RowDefinition() {
+            Height = System.Windows.GridLength.Auto });
+            k.RowDefinitions.Add(new System.Windows.Controls.RowDefinition() {
+            Height = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
+            System.Windows.Controls.Grid.SetColumn(k, 2);
+            c.Children.Add(k);
+            System.Windows.Controls.Border l = new
+            System.Windows.Controls.Border() { Background = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(248)), ((byte)(249)), ((byte)(251)))), BorderBrush = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(229)), ((byte)(233)), ((byte)(238)))), BorderThickness = new
+            System.Windows.Thickness(((double)(0)), ((double)(0)),
+            ((double)(0)), ((double)(1))), Padding = new
+            System.Windows.Thickness(((double)(10)), ((double)(9)),
+            ((double)(10)), ((double)(9))) };
+            RightPanelBorder = l;
+            StatusText = new System.Windows.Controls.TextBlock() { Text =
+            StringTable.StringTable.Lookup(1462),
+            FontSize = ((double)(13)), FontWeight =
+            System.Windows.FontWeights.SemiBold, Foreground = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(40)), ((byte)(47)), ((byte)(54)))), TextTrimming =
+            System.Windows.TextTrimming.CharacterEllipsis, VerticalAlignment =
+            System.Windows.VerticalAlignment.Center };
+            System.Windows.Controls.DockPanel m = new System.Windows.Controls.DockPanel() {
+            LastChildFill = true };
+            // Back and forward start dimmed and ignore the mouse because the history is empty.
+            // They are dimmed through IsHitTestVisible and Opacity rather than IsEnabled.
+            backButton = new System.Windows.Controls.Button() { Width = ((double)(26)),
+            Height = ((double)(24)), Margin = new
+            System.Windows.Thickness(((double)(2)), ((double)(0)),
+            ((double)(0)), ((double)(0))), Padding = new
+            System.Windows.Thickness(((double)(0))), VerticalAlignment =
+            System.Windows.VerticalAlignment.Center, IsHitTestVisible =
+            false, Opacity = ((double)(0.45)), ToolTip =
+            StringTable.StringTable.Lookup(1474), Content = CreateArrowIcon(true) };
+            backButton.Click += OnHostUnloaded;
+            ApplyButtonTheme(backButton);
+            System.Windows.Controls.DockPanel.SetDock(backButton,
+            System.Windows.Controls.Dock.Right);
+            // In a DockPanel, right-docked children stack leftwards in the order they are added.
+            // Back is therefore rightmost, then forward, then the filter box, and StatusText,
+            // added last, fills the remaining width. Reordering these Add calls moves the
+            // controls.
+            m.Children.Add(backButton);
+            forwardButton = new System.Windows.Controls.Button() { Width = ((double)(26)),
+            Height = ((double)(24)), Margin = new
+            System.Windows.Thickness(((double)(2)), ((double)(0)),
+            ((double)(0)), ((double)(0))), Padding = new
+            System.Windows.Thickness(((double)(0))), VerticalAlignment =
+            System.Windows.VerticalAlignment.Center, IsHitTestVisible =
+            false, Opacity = ((double)(0.45)), ToolTip =
+            StringTable.StringTable.Lookup(1482), Content = CreateArrowIcon(false) };
+            forwardButton.Click += OnForwardClicked;
+            ApplyButtonTheme(forwardButton);
+            System.Windows.Controls.DockPanel.SetDock(forwardButton,
+            System.Windows.Controls.Dock.Right);
+            m.Children.Add(forwardButton);
+            FilterCheckBox = new System.Windows.Controls.CheckBox() { Content =
+            StringTable.StringTable.Lookup(1490),
+            Margin = new System.Windows.Thickness(((double)(0)),
+            ((double)(0)), ((double)(10)), ((double)(0))), VerticalAlignment =
+            System.Windows.VerticalAlignment.Center, Visibility =
+            System.Windows.Visibility.Visible, Foreground = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(80)), ((byte)(80)), ((byte)(80)))), FontSize = ((double)(12)), ToolTip =
+            StringTable.StringTable.Lookup(1508)
+            };
+            FilterCheckBox.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,
+            Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
+            FilterCheckBox.Checked += OnOptionChanged;
+            FilterCheckBox.Unchecked += OnOptionChanged;
+            System.Windows.Controls.DockPanel.SetDock(FilterCheckBox,
+            System.Windows.Controls.Dock.Right);
+            m.Children.Add(FilterCheckBox);
+            m.Children.Add(StatusText);
+            l.Child = m;
+            System.Windows.Controls.Grid.SetRow(l, 0);
+            k.Children.Add(l);
+            System.Windows.Controls.Grid n = new System.Windows.Controls.Grid();
+            System.Windows.Controls.Grid.SetRow(n, 1);
+            k.Children.Add(n);
+            // The built-in browser context menu is turned off so that BrowserContextMenu, assigned
+            // below, is the menu shown. Script errors are suppressed so broken preview pages do
+            // not raise dialogs.
+            browser = new
+            System.Windows.Forms.WebBrowser() { Dock =
+            System.Windows.Forms.DockStyle.Fill, ScriptErrorsSuppressed =
+            true, IsWebBrowserContextMenuEnabled =
+            false, WebBrowserShortcutsEnabled =
+            true, AllowWebBrowserDrop =
+            false };
+            // The WebBrowser exposes this object to the page's script as window.external, so the
+            // preview page can call back into this control.
+            browser.ObjectForScripting = new
+            Microsoft.Samples.VisualStudio.IDE.ToolWindow.BrowserCallbackHost(this);
+            browser.DocumentCompleted += OnDocumentCompleted;
+            browser.PreviewKeyDown += HandleShortcutKeys;
+            BrowserContextMenu = new System.Windows.Forms.ContextMenuStrip();
+            BrowserContextMenu.Items.Add(StringTable.StringTable.Lookup(1578),
+            null, new System.EventHandler(OnPollTick));
+            BrowserContextMenu.Items.Add(StringTable.StringTable.Lookup(1590),
+            null, new System.EventHandler(OnRefreshTick));
+            BrowserContextMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
+            BrowserContextMenu.Items.Add(StringTable.StringTable.Lookup(1602),
+            null, new System.EventHandler(CopyDocumentText));
+            BrowserContextMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
+            BrowserContextMenu.Items.Add(StringTable.StringTable.Lookup(1610),
+            null, new System.EventHandler(OnRefreshTimerTick));
+            BrowserContextMenu.Opening += OnContextMenuOpening;
+            browser.ContextMenuStrip = BrowserContextMenu;
+            browserHost = new
+            System.Windows.Forms.Integration.WindowsFormsHost();
+            browserHost.SetResourceReference(System.Windows.Controls.Panel.BackgroundProperty,
+            Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowBackgroundBrushKey);
+            browserHost.Child = browser;
+            // The browser starts collapsed. The WinForms host keeps a themed WPF background behind
+            // it.
+            browserHost.Visibility =
+            System.Windows.Visibility.Collapsed;
+            n.Children.Add(browserHost);
+            a.Children.Add(b);
+            this.Content = a;
+            // Theme colours, status and the placeholder preview are set before Loaded, so the
+            // panel has content before it is first shown.
+            ApplyThemeColors();
+            SetStatus(StringTable.StringTable.Lookup(1626), false);
+            UpdateStatusText(null);
+            ShowStatusMessage(null, null);
+            LoadPreview(ApiDocs.CodeHtmlRenderer.RenderError(StringTable.StringTable.Lookup(1642)));
+            this.Loaded += OnLoaded;
+            this.Unloaded += OnUnloaded;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OpenStartupDirectory()
+        {
+            string a = lastDirectory;
+            // Reopens the remembered folder only if it is non-blank and still exists. Otherwise
+            // the user is asked to pick a folder.
+            if (!string.IsNullOrWhiteSpace(a) && System.IO.Directory.Exists(a))
+            {
+                LoadDirectory(a, null);
+                return;
+            }
+            BrowseForFolder();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void
+        OnSearchTextChanged(object a, System.Windows.Controls.TextChangedEventArgs
+        b)
+        { RefreshTree();  }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static System.Windows.FrameworkElement CreateClearIcon(bool a)
+        {
+            System.Windows.Shapes.Path b = new
+            System.Windows.Shapes.Path() { Data =
+            System.Windows.Media.Geometry.Parse(a ?
+            StringTable.StringTable.Lookup(1668) :
+            StringTable.StringTable.Lookup(1668)), Stretch =
+            System.Windows.Media.Stretch.Uniform, Width = ((double)(12)),
+            Height = ((double)(12)), RenderTransform = a ? (System.Windows.Media.Transform)new
+            System.Windows.Media.ScaleTransform(-1, 1, 6, 6)
+            : new System.Windows.Media.TranslateTransform(((double)(0)), ((double)(0))) };
+            b.SetResourceReference(System.Windows.Shapes.Shape.FillProperty,
+            Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
+            return b;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static System.Windows.FrameworkElement CreateArrowIcon(bool a)
+        {
+            // a selects between the two arrow geometries. The back button passes true and the
+            // forward button passes false.
+            System.Windows.Shapes.Path b = new
+            System.Windows.Shapes.Path() { Data =
+            System.Windows.Media.Geometry.Parse(!a ?
+            StringTable.StringTable.Lookup(1798) :
+            StringTable.StringTable.Lookup(1892)), Stretch =
+            System.Windows.Media.Stretch.Uniform, Width = ((double)(10)),
+            Height = ((double)(10)) };
+            b.SetResourceReference(System.Windows.Shapes.Shape.FillProperty,
+            Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
+            return b;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void ApplyButtonTheme(System.Windows.Controls.Button a)
+        {
+            // A null button is ignored.
+            if (a == null) { return; }
+            a.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty,
+            Microsoft.VisualStudio.PlatformUI.EnvironmentColors.SystemButtonFaceBrushKey);
+            a.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,
+            Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
+            a.SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty,
+            Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowBorderBrushKey);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void PushHistory(Explorer.Tree.TreeNodeViewModel a)
+        {
+            // While isNavigating is set, moving through history must not add to it. A null node is
+            // never stored, so every entry in navigationHistory is non-null.
+            if (isNavigating || a == null)
+            {
+                return;
+            }
+            // Selecting the node that is already current adds nothing, so consecutive duplicates
+            // never appear. The bounds check keeps the indexer safe while historyIndex is -1.
+            if (historyIndex >= 0 && historyIndex < navigationHistory.Count && (object)navigationHistory[historyIndex] == (object)a)
+            {
+                return;
+            }
+            // Drops every entry after the current position before appending, so recording a node
+            // after going back discards the forward branch. Example: history [A, B, C] at index 0
+            // after two steps back; pushing D removes 3 - 0 - 1 = 2 entries, leaving [A, D] with
+            // historyIndex 1.
+            if (historyIndex < navigationHistory.Count - 1)
+            {
+                navigationHistory.RemoveRange(historyIndex + 1, navigationHistory.Count - historyIndex - 1);
+            }
+            navigationHistory.Add(a);
+            // historyIndex always ends on the newest entry after a push, so forward navigation is
+            // empty until the user goes back.
+            historyIndex = navigationHistory.Count - 1;
+            UpdateNavigationButtons();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void NavigateBack()
+        {
+            // Index 0 is the oldest entry and -1 means the history is empty. In both cases there
+            // is nothing to go back to.
+            if (historyIndex <= 0)
+            {
+                return;
+            }
+            historyIndex--;
+            // Set before ExpandAncestors so that PushHistory ignores selection changes caused by
+            // this move. If it were set later, stepping back would record the target again and
+            // drop the forward history.
+            isNavigating = true;
+            Explorer.Tree.TreeNodeViewModel a = navigationHistory[historyIndex];
+            ExpandAncestors(a);
+            // The flag is cleared only once the dispatcher reaches ContextIdle, after
+            // higher-priority queued work has run. Any selection change that expanding the
+            // ancestors causes before then finds isNavigating still set, so it is not pushed and
+            // does not cut off the forward entries.
+            this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle, (Action)delegate
+            {
+                isNavigating = false;
+            });
+        }
+    }
+}

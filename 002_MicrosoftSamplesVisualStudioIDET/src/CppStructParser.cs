@@ -1,0 +1,709 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+
+namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
+{
+	/// <summary>
+	/// Reads a C++ SDK header with regexes and computes field offsets by summing field sizes in
+	/// declaration order, with no alignment padding, so offsets match native memory only for packed
+	/// or naturally aligned layouts.
+	/// </summary>
+	public class CppStructParser
+	{
+		public class CppFieldInfo
+		{
+			public string Name { get; set; }
+
+			public string RawType { get; set; }
+
+			public int Offset { get; set; }
+
+			public int Size { get; set; }
+
+			public bool IsPointer { get; set; }
+
+			public int ArrayCount { get; set; } = 1;
+
+			public string StringEncoding { get; set; } = "none";
+		}
+
+		public class CppStructLayout
+		{
+			public string Name { get; set; }
+
+			public int TotalSize { get; set; }
+
+			public string BaseName { get; set; }
+
+			public List<CppFieldInfo> Fields { get; set; } = new List<CppFieldInfo>();
+
+			public CppFieldInfo FindField(string fieldName)
+			{
+				return Fields.FirstOrDefault((CppFieldInfo f) => f.Name == fieldName);
+			}
+
+			public int GetFieldOffset(string fieldName)
+			{
+				return FindField(fieldName)?.Offset ?? -1;
+			}
+		}
+
+		private class RawStructDef
+		{
+			public string Name;
+
+			public string BaseName;
+
+			public string Body;
+		}
+
+		private struct RawField
+		{
+			public string type;
+
+			public string name;
+
+			public int arrayCount;
+		}
+
+		/// <summary>
+		/// One shared instance; the same lock guards creation of the instance and the parse, so the
+		/// two never run at once.
+		/// </summary>
+		private static CppStructParser _instance;
+		private static readonly object _lock = new object();
+		private Dictionary<string, CppStructLayout> _cachedLayouts;
+		/// <summary>
+		/// Volatile so the unlocked fast path in EnsureParsed and StartPreParseAsync sees a parse
+		/// finished on another thread.
+		/// </summary>
+		private volatile bool _parsed;
+		private string _parsedFilePath;
+
+		public static CppStructParser Instance
+		{
+			get
+			{
+				lock (_lock)
+				{
+					if (_instance == null)
+					{
+						_instance = new CppStructParser();
+					}
+					return _instance;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Starts parsing on the thread pool so a later GetLayout finds the cache ready; failures
+		/// are swallowed and the next EnsureParsed retries.
+		/// </summary>
+		public static void StartPreParseAsync()
+		{
+			var instance = Instance;
+			if (instance._parsed)
+			{
+				return;
+			}
+
+			Task.Run(delegate
+			{
+				try
+				{
+					instance.DoParseInternal();
+				}
+				catch (Exception)
+				{
+				}
+			});
+		}
+
+		/// <summary>
+		/// Unlocked fast check; the same check is repeated under the lock in DoParseInternal so two
+		/// racing callers parse only once.
+		/// </summary>
+		public bool EnsureParsed()
+		{
+			if (_parsed && _cachedLayouts != null)
+			{
+				return true;
+			}
+			return DoParseInternal();
+		}
+
+		private bool DoParseInternal()
+		{
+			lock (_lock)
+			{
+				if (_parsed && _cachedLayouts != null)
+				{
+					return true;
+				}
+
+				string vsDllSDKHeaderPath = GetVSDllSDKHeaderPath();
+				// A missing header leaves _parsed false, so every later call retries instead of
+				// caching a failure.
+				if (string.IsNullOrEmpty(vsDllSDKHeaderPath) || !File.Exists(vsDllSDKHeaderPath))
+				{
+					return false;
+				}
+
+				// ParseHeaderFile swallows its own errors, so a broken header still marks the
+				// cache as parsed, possibly with an empty or partial dictionary.
+				_cachedLayouts = ParseHeaderFile(vsDllSDKHeaderPath);
+				_parsedFilePath = vsDllSDKHeaderPath;
+				_parsed = true;
+
+				return true;
+			}
+		}
+
+		/// <summary>
+		/// Returns null when the header cannot be found or the struct name is unknown; names are
+		/// matched case-sensitively.
+		/// </summary>
+		public CppStructLayout GetLayout(string structName)
+		{
+			if (!EnsureParsed())
+			{
+				return null;
+			}
+			_cachedLayouts.TryGetValue(structName, out var value);
+			return value;
+		}
+
+		/// <summary>
+		/// Forces the next GetLayout to re-read the header, for example after the plugin path
+		/// changes.
+		/// </summary>
+		public void ClearCache()
+		{
+			lock (_lock)
+			{
+				_cachedLayouts = null;
+				_parsed = false;
+				_parsedFilePath = null;
+			}
+		}
+
+		private string GetVSDllSDKHeaderPath()
+		{
+			try
+			{
+				string pluginPath = GlobalConfig.PluginPath;
+				if (string.IsNullOrEmpty(pluginPath))
+				{
+					return null;
+				}
+				return Path.Combine(pluginPath, "BEModG", "BEWin32UI", "VSDllSDK.hpp");
+			}
+			catch (Exception)
+			{
+				return null;
+			}
+		}
+
+		private Dictionary<string, CppStructLayout> ParseHeaderFile(string filePath)
+		{
+			Dictionary<string, CppStructLayout> dictionary = new Dictionary<string, CppStructLayout>();
+			try
+			{
+				string content = File.ReadAllText(filePath, Encoding.UTF8);
+				content = RemoveComments(content);
+				List<RawStructDef> list = ExtractStructDefinitions(content);
+				// Pointer-sized fields take the size of the current process, 4 in a 32-bit process
+				// and 8 in a 64-bit one.
+				int size = IntPtr.Size;
+				foreach (RawStructDef sdef in list)
+				{
+					CppStructLayout cppStructLayout = BuildLayout(sdef, list, size);
+					if (cppStructLayout != null)
+					{
+						// A later definition with the same name replaces an earlier one.
+						dictionary[cppStructLayout.Name] = cppStructLayout;
+					}
+				}
+				return dictionary;
+			}
+			catch (Exception)
+			{
+				return dictionary;
+			}
+		}
+
+		private string RemoveComments(string source)
+		{
+			// Block comments go first so a "//" inside them is not mistaken for a line comment;
+			// each is replaced with a space so surrounding tokens stay apart.
+			source = Regex.Replace(source, "/\\*.*?\\*/", " ", RegexOptions.Singleline);
+			source = Regex.Replace(source, "//[^\\r\\n]*", " ");
+			return source;
+		}
+
+		private List<RawStructDef> ExtractStructDefinitions(string content)
+		{
+			List<RawStructDef> list = new List<RawStructDef>();
+			// Matches "struct Name {" or "struct Name : Base {"; forward declarations lack the
+			// brace and are skipped, and nested structs are also picked up as their own entries.
+			Regex regex = new Regex("struct\\s+(\\w+)\\s*(?::\\s*(\\w+))?\\s*\\{", RegexOptions.Singleline);
+			foreach (Match item in regex.Matches(content))
+			{
+				string value = item.Groups[1].Value;
+				string value2 = (item.Groups[2].Success ? item.Groups[2].Value : null);
+				// Index of the opening brace, the last character of the match.
+				int num = item.Index + item.Length - 1;
+				int num2 = FindMatchingBrace(content, num);
+				if (num2 >= 0)
+				{
+					string body = content.Substring(num + 1, num2 - num - 1);
+					list.Add(new RawStructDef
+					{
+						Name = value,
+						BaseName = value2,
+						Body = body
+					});
+				}
+			}
+			return list;
+		}
+
+		private int FindMatchingBrace(string content, int openBraceIndex)
+		{
+			int num = 0;
+			// Starts at the opening brace so the count reaches 1 at once and returns when it drops
+			// back to 0; returns -1 when braces are unbalanced.
+			for (int i = openBraceIndex; i < content.Length; i++)
+			{
+				if (content[i] == '{')
+				{
+					num++;
+				}
+				else
+				{
+					if (content[i] != '}')
+					{
+						continue;
+					}
+					num--;
+					if (num == 0)
+					{
+						return i;
+					}
+				}
+			}
+			return -1;
+		}
+
+		/// <summary>
+		/// Base fields are copied first with their own offsets and the derived fields continue at
+		/// the base's TotalSize; a base that is not in the header contributes nothing and derived
+		/// offsets start at 0.
+		/// </summary>
+		private CppStructLayout BuildLayout(RawStructDef sd, List<RawStructDef> allStructs, int ptrSize)
+		{
+			CppStructLayout cppStructLayout = new CppStructLayout
+			{
+				Name = sd.Name,
+				BaseName = sd.BaseName
+			};
+			int num = 0;
+			if (!string.IsNullOrEmpty(sd.BaseName))
+			{
+				RawStructDef rawStructDef = allStructs.FirstOrDefault((RawStructDef s) => s.Name == sd.BaseName);
+				if (rawStructDef != null)
+				{
+					// Recursive, so a chain of bases is laid out in full; a struct that names
+					// itself as its base would recurse without end.
+					CppStructLayout cppStructLayout2 = BuildLayout(rawStructDef, allStructs, ptrSize);
+					if (cppStructLayout2 != null)
+					{
+						foreach (CppFieldInfo field in cppStructLayout2.Fields)
+						{
+							cppStructLayout.Fields.Add(new CppFieldInfo
+							{
+								Name = field.Name,
+								RawType = field.RawType,
+								Offset = field.Offset,
+								Size = field.Size,
+								ArrayCount = field.ArrayCount,
+								IsPointer = field.IsPointer,
+								StringEncoding = field.StringEncoding
+							});
+						}
+						num = cppStructLayout2.TotalSize;
+					}
+				}
+			}
+			List<RawField> list = ParseStructBody(sd.Body);
+			foreach (RawField item in list)
+			{
+				// Example: "WORD v[3]" gives 2 * 3 = 6 bytes, and the next field starts 6 bytes
+				// later.
+				int num2 = CalculateFieldSize(item.type, item.arrayCount, ptrSize);
+				bool isPointer = IsPointerType(item.type);
+				string stringEncoding = GetStringEncoding(item.type);
+				CppFieldInfo cppFieldInfo = new CppFieldInfo
+				{
+					Name = item.name,
+					RawType = item.type,
+					Offset = num,
+					Size = num2,
+					ArrayCount = item.arrayCount,
+					IsPointer = isPointer,
+					StringEncoding = stringEncoding
+				};
+				cppStructLayout.Fields.Add(cppFieldInfo);
+				num += num2;
+			}
+			cppStructLayout.TotalSize = num;
+			return cppStructLayout;
+		}
+
+		private List<RawField> ParseStructBody(string body)
+		{
+			List<RawField> list = new List<RawField>();
+			body = RemoveNestedBlocks(body);
+			// Declarations are split on ';' after nested bodies are stripped, so a member's body
+			// cannot break the split.
+			string[] array = body.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+			foreach (string text in array)
+			{
+				string text2 = text.Trim();
+				if (string.IsNullOrWhiteSpace(text2) || text2.StartsWith("#") || text2.StartsWith("enum") || text2.StartsWith("constexpr"))
+				{
+					continue;
+				}
+				// Drops default member initialisers, for example "int x = 5" becomes "int x".
+				int num = FindTopLevelEquals(text2);
+				if (num >= 0)
+				{
+					text2 = text2.Substring(0, num).TrimEnd();
+				}
+				int num2 = 1;
+				// Only a single trailing numeric dimension is taken; "char buf[32]" gives count
+				// 32, while a named dimension is left in the name.
+				Match match = Regex.Match(text2, "\\[(\\d+)\\]\\s*$");
+				if (match.Success)
+				{
+					num2 = int.Parse(match.Groups[1].Value);
+					text2 = text2.Substring(0, match.Index).TrimEnd();
+				}
+				(string, string)? valueTuple = SplitTypeAndName(text2);
+				if (valueTuple.HasValue)
+				{
+					list.Add(new RawField
+					{
+						type = valueTuple.Value.Item1,
+						name = valueTuple.Value.Item2,
+						arrayCount = num2
+					});
+				}
+			}
+			return list;
+		}
+
+		/// <summary>
+		/// Drops every top-level brace block. A block preceded by "union" or "union Name" is
+		/// replaced with the placeholder type __union_8bytes so the member after it keeps an 8-byte
+		/// slot; other blocks, such as method bodies, vanish with only the text before them kept.
+		/// </summary>
+		private string RemoveNestedBlocks(string body)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			int num = 0;
+			string text = "";
+			for (int i = 0; i < body.Length; i++)
+			{
+				char c = body[i];
+				if (c == '{')
+				{
+					if (num == 0)
+					{
+						text = stringBuilder.ToString();
+					}
+					num++;
+					continue;
+				}
+				if (c == '}')
+				{
+					num--;
+					if (num == 0)
+					{
+						// text holds the builder as it was at the matching opening brace, so the
+						// block's contents never reach the output.
+						string trimmed = text.TrimEnd();
+						if (trimmed.EndsWith("union") || Regex.IsMatch(trimmed, "union\\s+\\w+\\s*$"))
+						{
+							int num2 = trimmed.LastIndexOf("union", StringComparison.Ordinal);
+							stringBuilder.Clear();
+							stringBuilder.Append(text.Substring(0, num2));
+							stringBuilder.Append("__union_8bytes ");
+						}
+						else
+						{
+							stringBuilder.Clear();
+							stringBuilder.Append(text);
+						}
+					}
+				}
+				else if (num == 0)
+				{
+					stringBuilder.Append(c);
+				}
+			}
+			return stringBuilder.ToString();
+		}
+
+		/// <summary>
+		/// Finds the first '=' outside (), {} and &lt;&gt;; a '=' followed by '=' is skipped so
+		/// "==" is not taken as an initialiser.
+		/// </summary>
+		private int FindTopLevelEquals(string stmt)
+		{
+			int num = 0;
+			for (int i = 0; i < stmt.Length; i++)
+			{
+				char c = stmt[i];
+				switch (c)
+				{
+				case '(':
+				case '{':
+				case '<':
+					num++;
+					continue;
+				case ')':
+				case '}':
+				case '>':
+					num--;
+					continue;
+				}
+				if (c == '=' && num == 0)
+				{
+					if (i + 1 >= stmt.Length || stmt[i + 1] != '=')
+					{
+						return i;
+					}
+				}
+			}
+			return -1;
+		}
+
+		private (string type, string name)? SplitTypeAndName(string stmt)
+		{
+			stmt = stmt.Trim();
+			if (string.IsNullOrWhiteSpace(stmt))
+			{
+				return null;
+			}
+			// A union placeholder with no declarator after it is given the name __anon_union.
+			if (stmt.StartsWith("__union_8bytes"))
+			{
+				string item = stmt.Substring("__union_8bytes".Length).Trim();
+				if (string.IsNullOrEmpty(item))
+				{
+					item = "__anon_union";
+				}
+				return ("__union_8bytes", item);
+			}
+			stmt = Regex.Replace(stmt, "\\s+", " ");
+			// Moves '*' onto the type, so "char *p" becomes "char* p" and the last space separates
+			// the type from the name.
+			stmt = Regex.Replace(stmt, "\\s*\\*\\s*", "* ");
+			int num = stmt.LastIndexOf(' ');
+			if (num <= 0)
+			{
+				return null;
+			}
+			string text = stmt.Substring(0, num).Trim();
+			string text2 = stmt.Substring(num + 1).Trim();
+			if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(text2))
+			{
+				return null;
+			}
+			// A name containing parentheses is a method or function declaration, not a data field.
+			if (text2.Contains("(") || text2.Contains(")"))
+			{
+				return null;
+			}
+			return (text, text2);
+		}
+
+		private bool IsPointerType(string type)
+		{
+			type = type.Trim();
+			// The LP string typedefs count as pointers even though they carry no '*'.
+			return type.EndsWith("*") || type == "LPSTR" || type == "LPWSTR" || type == "LPCSTR" || type == "LPCWSTR";
+		}
+
+		/// <summary>
+		/// Decides how ReadStringFieldAuto reads the field: utf8 and utf16 are followed as strings,
+		/// while raw and none return null there.
+		/// </summary>
+		private string GetStringEncoding(string type)
+		{
+			type = type.Trim();
+			if (type == "LPSTR" || type == "LPCSTR")
+			{
+				return "utf8";
+			}
+			if (type == "LPWSTR" || type == "LPCWSTR")
+			{
+				return "utf16";
+			}
+			if (type.EndsWith("*"))
+			{
+				return "raw";
+			}
+			return "none";
+		}
+
+		private int CalculateFieldSize(string type, int arrayCount, int ptrSize)
+		{
+			int num = GetTypeSize(type, ptrSize);
+			return num * arrayCount;
+		}
+
+		/// <summary>
+		/// Any type not listed, including user structs and enums, is treated as pointer-sized, so
+		/// an embedded struct gets a wrong size and shifts every later offset.
+		/// </summary>
+		private int GetTypeSize(string type, int ptrSize)
+		{
+			type = type.Trim();
+			if (type.EndsWith("*") || type == "LPSTR" || type == "LPWSTR" || type == "LPCSTR" || type == "LPCWSTR")
+			{
+				return ptrSize;
+			}
+			switch (type)
+			{
+			case "DWORD":
+			case "UINT":
+			case "uint":
+			case "int":
+			case "INT":
+			case "LONG":
+			case "ULONG":
+			case "BOOL":
+			case "COLORREF":
+			case "HRESULT":
+			case "float":
+				return 4;
+			case "double":
+			case "long long":
+			case "LONGLONG":
+			case "ULONGLONG":
+			case "__int64":
+			case "uint64_t":
+			case "int64_t":
+				return 8;
+			case "short":
+			case "SHORT":
+			case "WORD":
+			case "USHORT":
+			case "wchar_t":
+			case "WCHAR":
+				return 2;
+			case "char":
+			case "CHAR":
+			case "BYTE":
+			case "byte":
+			case "UCHAR":
+			case "bool":
+			case "BOOLEAN":
+				return 1;
+			case "__union_8bytes":
+				return 8;
+			case "HWND":
+			case "HANDLE":
+			case "HINSTANCE":
+			case "HMODULE":
+			case "WPARAM":
+			case "LPARAM":
+			case "LRESULT":
+			case "SIZE_T":
+			case "size_t":
+			case "UINT_PTR":
+			case "INT_PTR":
+			case "LONG_PTR":
+			case "ULONG_PTR":
+			case "IntPtr":
+				return ptrSize;
+			default:
+				return ptrSize;
+			}
+		}
+
+		/// <summary>
+		/// Reads at basePtr + field.Offset with no bounds check; the base must point to a live
+		/// struct with this layout.
+		/// </summary>
+		public static int ReadInt32Field(IntPtr basePtr, CppFieldInfo field)
+		{
+			return Marshal.ReadInt32(basePtr, field.Offset);
+		}
+
+		public static IntPtr ReadIntPtrField(IntPtr basePtr, CppFieldInfo field)
+		{
+			return Marshal.ReadIntPtr(basePtr, field.Offset);
+		}
+
+		public static string ReadUtf8StringField(IntPtr basePtr, CppFieldInfo field)
+		{
+			IntPtr intPtr = Marshal.ReadIntPtr(basePtr, field.Offset);
+			if (intPtr == IntPtr.Zero)
+			{
+				return null;
+			}
+			return Utf8PtrToString(intPtr);
+		}
+
+		public static string ReadUtf16StringField(IntPtr basePtr, CppFieldInfo field)
+		{
+			IntPtr ptr = Marshal.ReadIntPtr(basePtr, field.Offset);
+			if (ptr == IntPtr.Zero)
+			{
+				return null;
+			}
+			return Marshal.PtrToStringUni(ptr);
+		}
+
+		private static string Utf8PtrToString(IntPtr ptr)
+		{
+			if (ptr == IntPtr.Zero)
+			{
+				return null;
+			}
+			int num = 0;
+			// Scans for the NUL terminator byte by byte, so the native string must be
+			// NUL-terminated.
+			while (Marshal.ReadByte(ptr, num) != 0)
+			{
+				num++;
+			}
+			if (num == 0)
+			{
+				return string.Empty;
+			}
+			byte[] array = new byte[num];
+			Marshal.Copy(ptr, array, 0, num);
+			return Encoding.UTF8.GetString(array);
+		}
+
+		public static string ReadStringFieldAuto(IntPtr basePtr, CppFieldInfo field)
+		{
+			return field.StringEncoding switch
+			{
+				"utf8" => ReadUtf8StringField(basePtr, field), 
+				"utf16" => ReadUtf16StringField(basePtr, field), 
+				_ => null, 
+			};
+		}
+	}
+}

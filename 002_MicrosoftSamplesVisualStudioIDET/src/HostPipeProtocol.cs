@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using System.Text;
+
+namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
+{
+	internal sealed class HostRequestFrame
+	{
+		public int Message;
+
+		public int RequestId;
+
+		public byte[] Payload;
+	}
+
+	internal sealed class HostResponseFrame
+	{
+		public int Result;
+
+		public int RequestId;
+
+		public byte[] Payload;
+	}
+
+	internal static class HostFrameCodec
+	{
+		/// <summary>
+		/// 64 MiB cap applied before allocating a payload buffer, so a corrupt length cannot
+		/// trigger a huge allocation.
+		/// </summary>
+		public const int MaxPayloadLength = 67108864;
+
+		public static void WriteRequest(Stream stream, int message, int requestId, byte[] payload)
+		{
+			payload = payload ?? new byte[0];
+			ValidateLength(payload.Length);
+			using (BinaryWriter binaryWriter = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true))
+			{
+				// Request header, 16 bytes in the writer's little-endian order: length, message,
+				// request id, then a reserved -1 that ReadRequest ignores.
+				binaryWriter.Write(payload.Length);
+				binaryWriter.Write(message);
+				binaryWriter.Write(requestId);
+				binaryWriter.Write(-1);
+				if (payload.Length != 0)
+				{
+					binaryWriter.Write(payload);
+				}
+				binaryWriter.Flush();
+			}
+		}
+
+		public static HostRequestFrame ReadRequest(Stream stream)
+		{
+			byte[] array = ReadExact(stream, 16);
+			int num = BitConverter.ToInt32(array, 0);
+			ValidateLength(num);
+			return new HostRequestFrame
+			{
+				Message = BitConverter.ToInt32(array, 4),
+				RequestId = BitConverter.ToInt32(array, 8),
+				Payload = ReadExact(stream, num)
+			};
+		}
+
+		public static void WriteResponse(Stream stream, int result, int requestId, byte[] payload)
+		{
+			payload = payload ?? new byte[0];
+			ValidateLength(payload.Length);
+			using (BinaryWriter binaryWriter = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true))
+			{
+				// The response layout differs from the request: result, length, payload, then the
+				// request id last. ReadResponse depends on this order.
+				binaryWriter.Write(result);
+				binaryWriter.Write(payload.Length);
+				if (payload.Length != 0)
+				{
+					binaryWriter.Write(payload);
+				}
+				binaryWriter.Write(requestId);
+				binaryWriter.Flush();
+			}
+		}
+
+		public static HostResponseFrame ReadResponse(Stream stream)
+		{
+			byte[] array = ReadExact(stream, 8);
+			int num = BitConverter.ToInt32(array, 4);
+			ValidateLength(num);
+			byte[] payload = ReadExact(stream, num);
+			byte[] array2 = ReadExact(stream, 4);
+			return new HostResponseFrame
+			{
+				Result = BitConverter.ToInt32(array, 0),
+				RequestId = BitConverter.ToInt32(array2, 0),
+				Payload = payload
+			};
+		}
+
+		private static byte[] ReadExact(Stream stream, int length)
+		{
+			byte[] array = new byte[length];
+			int num = 0;
+			while (num < length)
+			{
+				// Stream.Read may return fewer bytes than asked, so loop until the frame part is
+				// complete; 0 means the pipe closed.
+				int num2 = stream.Read(array, num, length - num);
+				if (num2 <= 0)
+				{
+					throw new EndOfStreamException("Host pipe closed while reading " + length + " bytes.");
+				}
+				num += num2;
+			}
+			return array;
+		}
+
+		private static void ValidateLength(int length)
+		{
+			if (length < 0 || length > 67108864)
+			{
+				throw new InvalidDataException("Invalid host payload length: " + length);
+			}
+		}
+	}
+}
