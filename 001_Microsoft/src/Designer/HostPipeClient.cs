@@ -6,10 +6,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Threading;
 using System.Windows;
-using Chunking;
-using FieldEncoding;
 using Microsoft.Samples.VisualStudio.IDE.ToolWindow;
-using Serialization;
 using Designer;
 
 namespace Designer
@@ -49,16 +46,16 @@ namespace Designer
         public byte[] FetchState()
         {
             EnsureConnected();
-            return SendRequest(2, FieldEncoder.PackFields(new byte[][] { }));
+            return SendRequest(2, HostFb.Pack(new byte[][] { }));
         }
         public IntPtr CreateWindow(string windowName, string windowClass, byte[] definition, string parentName = null)
         {
-            byte[] handle = FieldEncoder.DecodeBytes(SendRequest(3, FieldEncoder.PackFields(new[]
+            byte[] handle = HostFb.GetBytes(SendRequest(3, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(windowName),
-                FieldEncoder.EncodeString(windowClass),
-                FieldEncoder.EncodeBytes(definition),
-                FieldEncoder.EncodeString(parentName ?? string.Empty)
+                HostFb.String(windowName),
+                HostFb.String(windowClass),
+                HostFb.Bytes(definition),
+                HostFb.String(parentName ?? string.Empty)
             })), 0);
 
             // A reply shorter than 4 bytes carries no handle, and the caller gets IntPtr.Zero.
@@ -74,15 +71,15 @@ namespace Designer
 
         public IntPtr CreateControl(string windowName, string controlName, string controlType, string parentName, byte[] definition, string text = null, int index = -1)
         {
-            byte[] handle = FieldEncoder.DecodeBytes(SendRequest(12, FieldEncoder.PackFields(new[]
+            byte[] handle = HostFb.GetBytes(SendRequest(12, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(windowName),
-                FieldEncoder.EncodeString(controlName),
-                FieldEncoder.EncodeString(controlType),
-                FieldEncoder.EncodeString(parentName),
-                FieldEncoder.EncodeBytes(definition),
-                FieldEncoder.EncodeString(text ?? string.Empty),
-                FieldEncoder.EncodeInt(index)
+                HostFb.String(windowName),
+                HostFb.String(controlName),
+                HostFb.String(controlType),
+                HostFb.String(parentName),
+                HostFb.Bytes(definition),
+                HostFb.String(text ?? string.Empty),
+                HostFb.Int32(index)
             })), 0);
 
             if (handle.Length < 4)
@@ -94,14 +91,14 @@ namespace Designer
         }
         public bool EmbedWindow(string windowName, IntPtr handle, int x, int y, int width, int height)
         {
-            SendRequest(4, FieldEncoder.PackFields(new[]
+            SendRequest(4, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(windowName),
-                FieldEncoder.EncodeUInt((uint)handle.ToInt64()),
-                FieldEncoder.EncodeInt(x),
-                FieldEncoder.EncodeInt(y),
-                FieldEncoder.EncodeInt(width),
-                FieldEncoder.EncodeInt(height)
+                HostFb.String(windowName),
+                HostFb.UInt32((uint)handle.ToInt64()),
+                HostFb.Int32(x),
+                HostFb.Int32(y),
+                HostFb.Int32(width),
+                HostFb.Int32(height)
             }));
             // The result is always true; failures surface only as exceptions from SendRequest.
             return true;
@@ -109,25 +106,25 @@ namespace Designer
 
         public bool SetProperty(string controlName, string propertyName, int valueType, byte[] value)
         {
-            SendRequest(5, FieldEncoder.PackFields(new[]
+            SendRequest(5, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(controlName),
-                FieldEncoder.EncodeString(propertyName),
-                FieldEncoder.EncodeInt(valueType),
-                FieldEncoder.EncodeBytes(value)
+                HostFb.String(controlName),
+                HostFb.String(propertyName),
+                HostFb.Int32(valueType),
+                HostFb.Bytes(value)
             }));
             return true;
         }
 
         public IntPtr CreateItemHandle(string windowName, string controlName, string itemName, int index, byte[] data)
         {
-            byte[] handle = FieldEncoder.DecodeBytes(SendRequest(13, FieldEncoder.PackFields(new[]
+            byte[] handle = HostFb.GetBytes(SendRequest(13, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(windowName),
-                FieldEncoder.EncodeString(controlName),
-                FieldEncoder.EncodeString(itemName),
-                FieldEncoder.EncodeInt(index),
-                FieldEncoder.EncodeBytes(data)
+                HostFb.String(windowName),
+                HostFb.String(controlName),
+                HostFb.String(itemName),
+                HostFb.Int32(index),
+                HostFb.Bytes(data)
             })), 0);
 
             if (handle.Length < 4)
@@ -140,13 +137,13 @@ namespace Designer
 
         public IntPtr CreateNodeHandle(string controlName, string parentNode, string text, int index, string key)
         {
-            byte[] handle = FieldEncoder.DecodeBytes(SendRequest(19, FieldEncoder.PackFields(new[]
+            byte[] handle = HostFb.GetBytes(SendRequest(19, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(controlName),
-                FieldEncoder.EncodeString(parentNode ?? ""),
-                FieldEncoder.EncodeString(text),
-                FieldEncoder.EncodeInt(index),
-                FieldEncoder.EncodeString(key ?? "")
+                HostFb.String(controlName),
+                HostFb.String(parentNode ?? ""),
+                HostFb.String(text),
+                HostFb.Int32(index),
+                HostFb.String(key ?? "")
             })), 0);
 
             if (handle.Length < 4)
@@ -159,63 +156,63 @@ namespace Designer
 
         public bool SetEnabled(string controlName, bool enabled)
         {
-            SendRequest(14, FieldEncoder.PackFields(new[]
+            SendRequest(14, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(controlName),
-                FieldEncoder.EncodeBool(enabled)
+                HostFb.String(controlName),
+                HostFb.Bool(enabled)
             }));
             return true;
         }
 
         public bool SetSelectedIndex(string controlName, int index)
         {
-            SendRequest(16, FieldEncoder.PackFields(new[]
+            SendRequest(16, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(controlName),
-                FieldEncoder.EncodeInt(index)
+                HostFb.String(controlName),
+                HostFb.Int32(index)
             }));
             return true;
         }
 
         public bool SetText(string controlName, string text)
         {
-            SendRequest(15, FieldEncoder.PackFields(new[]
+            SendRequest(15, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(controlName),
-                FieldEncoder.EncodeString(text)
+                HostFb.String(controlName),
+                HostFb.String(text)
             }));
             return true;
         }
 
         public bool SetBoolProperty(string controlName, string propertyName, bool value)
         {
-            SendRequest(17, FieldEncoder.PackFields(new[]
+            SendRequest(17, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(controlName),
-                FieldEncoder.EncodeString(propertyName),
-                FieldEncoder.EncodeBool(value)
+                HostFb.String(controlName),
+                HostFb.String(propertyName),
+                HostFb.Bool(value)
             }));
             return true;
         }
 
         public bool Activate(string windowName)
         {
-            SendRequest(18, FieldEncoder.PackFields(new[]
+            SendRequest(18, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(windowName)
+                HostFb.String(windowName)
             }));
             return true;
         }
 
         public bool SetBounds(string controlName, int x, int y, int width, int height)
         {
-            SendRequest(6, FieldEncoder.PackFields(new[]
+            SendRequest(6, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(controlName),
-                FieldEncoder.EncodeInt(x),
-                FieldEncoder.EncodeInt(y),
-                FieldEncoder.EncodeInt(width),
-                FieldEncoder.EncodeInt(height)
+                HostFb.String(controlName),
+                HostFb.Int32(x),
+                HostFb.Int32(y),
+                HostFb.Int32(width),
+                HostFb.Int32(height)
             }));
             return true;
         }
@@ -231,9 +228,9 @@ namespace Designer
 
             try
             {
-                SendRequest(7, FieldEncoder.PackFields(new[]
+                SendRequest(7, HostFb.Pack(new[]
                 {
-                    FieldEncoder.EncodeString(windowName)
+                    HostFb.String(windowName)
                 }));
             }
             catch (Exception)
@@ -250,10 +247,10 @@ namespace Designer
                 return;
             }
 
-            SendRequest(9, FieldEncoder.PackFields(new[]
+            SendRequest(9, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(windowName),
-                FieldEncoder.EncodeString(parentName)
+                HostFb.String(windowName),
+                HostFb.String(parentName)
             }));
         }
 
@@ -265,11 +262,11 @@ namespace Designer
                 return;
             }
 
-            SendRequest(22, FieldEncoder.PackFields(new[]
+            SendRequest(22, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(windowName),
-                FieldEncoder.EncodeString(eventName),
-                FieldEncoder.EncodeString(argument)
+                HostFb.String(windowName),
+                HostFb.String(eventName),
+                HostFb.String(argument)
             }));
         }
 
@@ -283,9 +280,9 @@ namespace Designer
 
             try
             {
-                SendRequest(10, FieldEncoder.PackFields(new[]
+                SendRequest(10, HostFb.Pack(new[]
                 {
-                    FieldEncoder.EncodeString(windowName)
+                    HostFb.String(windowName)
                 }));
             }
             catch (Exception)
@@ -302,36 +299,36 @@ namespace Designer
                 {
                     // Each property is sent as a packed key/value pair in the order the dictionary
                     // enumerates.
-                    packedProperties.Add(FieldEncoder.PackFields(new[] { FieldEncoder.EncodeString(pair.Key), FieldEncoder.EncodeString(pair.Value) }));
+                    packedProperties.Add(HostFb.Pack(new[] { HostFb.String(pair.Key), HostFb.String(pair.Value) }));
                 }
             }
 
-            byte[] response = SendRequest(8, FieldEncoder.PackFields(new[]
+            byte[] response = SendRequest(8, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(windowName),
-                FieldEncoder.EncodeString(controlName),
-                FieldEncoder.EncodeString(itemType),
-                FieldEncoder.EncodeString(filter),
-                FieldEncoder.PackList(packedProperties),
-                FieldEncoder.EncodeInt(flags)
+                HostFb.String(windowName),
+                HostFb.String(controlName),
+                HostFb.String(itemType),
+                HostFb.String(filter),
+                HostFb.List(packedProperties),
+                HostFb.Int32(flags)
             }));
             // Field 0 is the success flag and field 1 is a packed list. Each item is
             // [id][name][value][enabled].
             ItemQueryResult result = new ItemQueryResult
             {
-                Succeeded = FieldEncoder.DecodeBool(response, 0)
+                Succeeded = HostFb.GetBool(response, 0)
             };
-            byte[] items = FieldEncoder.DecodeBytes(response, 1);
-            int count = ArgumentPacker.GetCount(items);
+            byte[] items = HostFb.GetBytes(response, 1);
+            int count = FB.GetCount(items);
             for (int index = 0; index < count; index++)
             {
-                byte[] item = ArgumentPacker.GetBytes(items, index);
+                byte[] item = FB.GetBytes(items, index);
                 result.Items.Add(new RemoteItem
                 {
-                    Id = ArgumentPacker.GetInt(item, 0),
-                    Name = ArgumentPacker.GetString(item, 1),
-                    Value = ArgumentPacker.GetString(item, 2),
-                    IsEnabled = ArgumentPacker.GetBool(item, 3)
+                    Id = FB.GetInt(item, 0),
+                    Name = FB.GetString(item, 1),
+                    Value = FB.GetString(item, 2),
+                    IsEnabled = FB.GetBool(item, 3)
                 });
             }
 
@@ -340,24 +337,24 @@ namespace Designer
 
         public List<WindowDescriptor> ListWindows(string className, string titleFilter)
         {
-            byte[] response = SendRequest(21, FieldEncoder.PackFields(new[]
+            byte[] response = SendRequest(21, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(className ?? string.Empty),
-                FieldEncoder.EncodeString(titleFilter ?? string.Empty)
+                HostFb.String(className ?? string.Empty),
+                HostFb.String(titleFilter ?? string.Empty)
             }));
             List<WindowDescriptor> windows = new List<WindowDescriptor>();
             // Here the reply itself is the list with no wrapping field. Each entry is
             // [name][class][visible][title].
-            int count = ArgumentPacker.GetCount(response);
+            int count = FB.GetCount(response);
             for (int index = 0; index < count; index++)
             {
-                byte[] window = ArgumentPacker.GetBytes(response, index);
+                byte[] window = FB.GetBytes(response, index);
                 windows.Add(new WindowDescriptor
                 {
-                    WindowName = ArgumentPacker.GetString(window, 0),
-                    ClassName = ArgumentPacker.GetString(window, 1),
-                    IsVisible = ArgumentPacker.GetBool(window, 2),
-                    Title = ArgumentPacker.GetString(window, 3)
+                    WindowName = FB.GetString(window, 0),
+                    ClassName = FB.GetString(window, 1),
+                    IsVisible = FB.GetBool(window, 2),
+                    Title = FB.GetString(window, 3)
                 });
             }
 
@@ -378,26 +375,26 @@ namespace Designer
             {
                 foreach (KeyValuePair<string, byte[]> pair in contextDataBinary)
                 {
-                    context.Add(FieldEncoder.PackFields(new[]
+                    context.Add(HostFb.Pack(new[]
                     {
-                        FieldEncoder.EncodeString(pair.Key),
-                        FieldEncoder.EncodeBytes(pair.Value ?? new byte[0])
+                        HostFb.String(pair.Key),
+                        HostFb.Bytes(pair.Value ?? new byte[0])
                     }));
                 }
             }
 
-            byte[] response = SendRequest(20, FieldEncoder.PackFields(new[]
+            byte[] response = SendRequest(20, HostFb.Pack(new[]
             {
-                FieldEncoder.EncodeString(funcType),
-                FieldEncoder.EncodeString(eventType),
-                FieldEncoder.EncodeString(windowSample),
-                FieldEncoder.EncodeString(windowName ?? string.Empty),
-                FieldEncoder.EncodeBytes(eventDataBinary ?? new byte[0]),
-                FieldEncoder.PackList(context)
+                HostFb.String(funcType),
+                HostFb.String(eventType),
+                HostFb.String(windowSample),
+                HostFb.String(windowName ?? string.Empty),
+                HostFb.Bytes(eventDataBinary ?? new byte[0]),
+                HostFb.List(context)
             }));
-            bool handled = FieldEncoder.DecodeBool(response, 0);
+            bool handled = HostFb.GetBool(response, 0);
             // Reply data is read only when the event was handled; otherwise the out value is null.
-            resultEventDataBinary = handled ? FieldEncoder.DecodeBytes(response, 1) : null;
+            resultEventDataBinary = handled ? HostFb.GetBytes(response, 1) : null;
             return handled;
         }
         public bool IsHostAlive()
@@ -502,9 +499,9 @@ namespace Designer
                 // Passing false keeps the handshake from re-entering the start path while
                 // startLock is held. The helper must report exactly version 1.4, or the start
                 // throws.
-                byte[] handshake = SendRequest(1, FieldEncoder.PackFields(new byte[][] { }), false);
-                int versionMajor = FieldEncoder.DecodeInt(handshake, 0);
-                int versionMinor = FieldEncoder.DecodeInt(handshake, 1);
+                byte[] handshake = SendRequest(1, HostFb.Pack(new byte[][] { }), false);
+                int versionMajor = HostFb.GetInt(handshake, 0);
+                int versionMinor = HostFb.GetInt(handshake, 1);
                 if (versionMajor != 1 || versionMinor != 4)
                 {
                     throw new InvalidDataException(StringTable.StringTable.Lookup(140390) + versionMajor + StringTable.StringTable.Lookup(1124) + versionMinor);
@@ -535,14 +532,14 @@ namespace Designer
                 // shared pipe.
                 lock (writeLock)
                 {
-                    PayloadStreamer.WriteFrame(pipe, command, invokeId, payload);
+                    HostFrameCodec.WriteRequest(pipe, command, invokeId, payload);
                 }
 
                 // There is no timeout here. The wait ends either when ReadLoop attaches the
                 // matching response or when ReadLoop's finally block wakes every waiter after the
                 // pipe drops; in that case Response stays null.
                 context.Signal.Wait();
-                Chunk response = context.Response;
+                HostResponseFrame response = context.Response;
                 if (response == null)
                 {
                     throw new EndOfStreamException(StringTable.StringTable.Lookup(140548));
@@ -550,14 +547,14 @@ namespace Designer
 
                 // A nonzero tag marks a failed request, and field 0 of its data carries the
                 // message that is rethrown to the caller.
-                if (response.Tag != 0)
+                if (response.Result != 0)
                 {
-                    throw new InvalidOperationException(FieldEncoder.DecodeString(response.Data, 0));
+                    throw new InvalidOperationException(HostFb.GetString(response.Payload, 0));
                 }
 
                 // Null data is turned into an empty array, so callers always decode from a
                 // non-null buffer.
-                return response.Data ?? new byte[0];
+                return response.Payload ?? new byte[0];
             }
             finally
             {
@@ -577,17 +574,17 @@ namespace Designer
                 // RPC waiters through the finally block below.
                 while (pipe != null && pipe.IsConnected)
                 {
-                    Chunk chunk = PayloadStreamer.ReadChunk(pipe);
-                    if (chunk.Checksum == 0)
+                    HostResponseFrame chunk = HostFrameCodec.ReadResponse(pipe);
+                    if (chunk.RequestId == 0)
                     {
                         // invokeId == 0 means this is an event notification instead of an RPC response.
-                        HandleNotification(chunk.Tag, chunk.Data);
+                        HandleNotification(chunk.Result, chunk.Payload);
                     }
                     else
                     {
                         PendingRequest pending;
                         // A reply whose id is no longer registered is discarded.
-                        if (pendingRequests.TryGetValue(chunk.Checksum, out pending))
+                        if (pendingRequests.TryGetValue(chunk.RequestId, out pending))
                         {
                             // Attach the response and wake up the caller waiting in SendRequest(...).
                             pending.Response = chunk;
@@ -612,7 +609,7 @@ namespace Designer
 
         private static void HandleNotification(int tag, byte[] payload)
         {
-            string windowName = FieldEncoder.DecodeString(payload, 0);
+            string windowName = HostFb.GetString(payload, 0);
             Action action = null;
 
             // Payload layouts:
@@ -623,8 +620,8 @@ namespace Designer
             if (tag == 101)
             {
                 // Resize is the only event that carries explicit rectangle sizes.
-                int width = FieldEncoder.DecodeInt(payload, 1);
-                int height = FieldEncoder.DecodeInt(payload, 2);
+                int width = HostFb.GetInt(payload, 1);
+                int height = HostFb.GetInt(payload, 2);
                 // Fields are decoded on the reader thread, and only the captured values go into
                 // the delegate that runs on the UI thread.
                 action = delegate
@@ -634,8 +631,8 @@ namespace Designer
             }
             else if (tag == 105)
             {
-                string controlName = FieldEncoder.DecodeString(payload, 1);
-                int tabIndex = FieldEncoder.DecodeInt(payload, 2);
+                string controlName = HostFb.GetString(payload, 1);
+                int tabIndex = HostFb.GetInt(payload, 2);
                 action = delegate
                 {
                     DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName)?.SelectTab(controlName, tabIndex);
@@ -655,15 +652,15 @@ namespace Designer
             }
             else if (tag == 104)
             {
-                int pointerAction = FieldEncoder.DecodeInt(payload, 1);
-                string controlName = FieldEncoder.DecodeString(payload, 2);
-                int rootX = FieldEncoder.DecodeInt(payload, 3);
-                int rootY = FieldEncoder.DecodeInt(payload, 4);
+                int pointerAction = HostFb.GetInt(payload, 1);
+                string controlName = HostFb.GetString(payload, 2);
+                int rootX = HostFb.GetInt(payload, 3);
+                int rootY = HostFb.GetInt(payload, 4);
                 // Field 5 is decoded only when the payload's leading 32-bit value is greater than
                 // 5. Otherwise modifiers stay 0, so a pointer payload without that value still
                 // dispatches.
                 int modifiers = payload != null && payload.Length >= 4 && BitConverter.ToInt32(payload, 0) > 5
-                    ? FieldEncoder.DecodeInt(payload, 5)
+                    ? HostFb.GetInt(payload, 5)
                     : 0;
                 action = delegate
                 {
@@ -725,7 +722,7 @@ namespace Designer
                     {
                         // Passing false ensures the shutdown request can never launch a fresh
                         // helper, and any failure is ignored.
-                        SendRequest(11, FieldEncoder.PackFields(new byte[][] { }), false);
+                        SendRequest(11, HostFb.Pack(new byte[][] { }), false);
                     }
                     catch
                     {
@@ -793,7 +790,7 @@ namespace Designer
             /// shutdown arrives first.
             /// </summary>
             public readonly ManualResetEventSlim Signal = new ManualResetEventSlim(initialState: false);
-            public Chunk Response;
+            public HostResponseFrame Response;
 
             public void Dispose()
             {

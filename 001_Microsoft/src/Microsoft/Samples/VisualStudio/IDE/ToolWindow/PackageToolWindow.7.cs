@@ -277,7 +277,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     return;
                 }
 
-                byte[] data = ArgumentPacker.Pack(outputPath, outputName);
+                byte[] data = FB.Pack(outputPath, outputName);
                 var response = await control.WSCall(5, data);
                 int code = response.Item1;
                 byte[] payload = response.Item2;

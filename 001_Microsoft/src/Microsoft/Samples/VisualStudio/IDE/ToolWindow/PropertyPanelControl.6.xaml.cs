@@ -138,7 +138,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     {
                         return;
                     }
-                    byte[] request = ArgumentPacker.PackW(new object[] { typeId, oldVal });
+                    byte[] request = FB.PackW(new object[] { typeId, oldVal });
                     Window ownerWindow = Application.Current?.MainWindow;
                     if (ownerWindow != null)
                     {

@@ -354,11 +354,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // For types 5 and 10 the caller's packedParams are replaced with bytes built from
                 // project data. The same types also bypass the unchanged-value shortcut below.
                 if (dataType == 5)
-                    packedParams = ArgumentPacker.Pack(new object[] { LibraryArchive.ArchiveCache.ReadMember(windowData.ProjectPath, propertyTextValue) });
+                    packedParams = FB.Pack(new object[] { LibraryArchive.ArchiveCache.ReadMember(windowData.ProjectPath, propertyTextValue) });
                 else if (dataType == 10)
                 {
                     var colorRecord = ProjectPaths.CustomDataStore.BuildStoredColorValueBytes(windowData.ProjectPath, windowData.WindowName, objectName, propertyName);
-                    packedParams = ArgumentPacker.Pack(new object[] { colorRecord });
+                    packedParams = FB.Pack(new object[] { colorRecord });
                 }
 
                 if (componentType == "BEVWindow")

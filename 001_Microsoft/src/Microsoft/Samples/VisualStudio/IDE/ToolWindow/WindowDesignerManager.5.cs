@@ -330,7 +330,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 rawClassName,
                 objectName,
                 change.PropertyIndex,
-                ArgumentPacker.Pack(value),
+                FB.Pack(value),
                 change.PropertyName,
                 key,
                 false,
@@ -534,53 +534,53 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                         if (int.TryParse(intValue, out int intVal))
                         {
-                            return ArgumentPacker.Pack(intVal);
+                            return FB.Pack(intVal);
                         }
-                        return ArgumentPacker.Pack(0);
+                        return FB.Pack(0);
 
                     case 1:
                         // Only these four exact, case-sensitive strings give true, so "TRUE" packs
                         // false.
                         bool boolVal = (value == "是" || value == "True" || value == "true" || value == "Yes");
-                        return ArgumentPacker.Pack(boolVal);
+                        return FB.Pack(boolVal);
 
                     case 2:
                         if (int.TryParse(value, out int colorVal))
                         {
-                            return ArgumentPacker.Pack(colorVal);
+                            return FB.Pack(colorVal);
                         }
 
-                        return ArgumentPacker.Pack(0);
+                        return FB.Pack(0);
 
                     case 3:
                         if (int.TryParse(value, out int numberVal))
                         {
-                            return ArgumentPacker.Pack(numberVal);
+                            return FB.Pack(numberVal);
                         }
 
-                        return ArgumentPacker.Pack(0);
+                        return FB.Pack(0);
 
                     case 4:
                         // Parsing uses the current culture's decimal separator.
                         if (double.TryParse(value, out double doubleVal))
                         {
-                            return ArgumentPacker.Pack(doubleVal);
+                            return FB.Pack(doubleVal);
                         }
-                        return ArgumentPacker.Pack(0.0);
+                        return FB.Pack(0.0);
 
                     // Types 5 and 7 always pack 0, whatever the value.
                     case 5:
 
-                        return ArgumentPacker.Pack(0);
+                        return FB.Pack(0);
 
                     case 6:
 
                         // Null packs as an empty wide string.
-                        return ArgumentPacker.PackW(value ?? "");
+                        return FB.PackW(value ?? "");
 
                     case 7:
 
-                        return ArgumentPacker.Pack(0);
+                        return FB.Pack(0);
                     default:
 
                         return null;

@@ -275,13 +275,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     var memberValue = LibraryArchive.ArchiveCache.ReadMember(windowInfo.ProjectPath, valueText);
                     // For type 5 and type 10 the caller's valueData is replaced by newly packed
                     // data, and only valueText from the caller is used.
-                    valueData = ArgumentPacker.Pack(new object[] { memberValue });
+                    valueData = FB.Pack(new object[] { memberValue });
                 }
                 // ===== 类型10：取得图片绝对路径后打包传给DLL =====
                 else if (propertyType == 10)
                 {
                     var picAbsPath = ProjectPaths.CustomDataStore.GetPictureAbsolutePath(windowInfo.ProjectPath, windowInfo.WindowName, objectName, propertyName);
-                    valueData = ArgumentPacker.Pack(new object[] { picAbsPath });
+                    valueData = FB.Pack(new object[] { picAbsPath });
                 }
 
                 // ===== 标题栏按键图片：写入 XML + 重建嵌入窗口 =====

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
-using VisualStudio.MenuDesigner;
-using VisualStudio.MenuDesigner.QuickApp4D;
 
 namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 {
@@ -340,7 +338,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         }
                         int.TryParse(intStr, out intValue);
                     }
-                    binaryStorage[currentIdx] = ArgumentPacker.Pack(new object[] { intValue, isNull });
+                    binaryStorage[currentIdx] = FB.Pack(new object[] { intValue, isNull });
                     break;
                 case 1:
                     bool boolValue = false;
@@ -348,27 +346,27 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     {
                         boolValue = val.ToLower() == "true" || val == "1" || val == "真";
                     }
-                    binaryStorage[currentIdx] = ArgumentPacker.Pack(new object[] { boolValue, isNull });
+                    binaryStorage[currentIdx] = FB.Pack(new object[] { boolValue, isNull });
                     break;
                 case 4:
                     if (propName == "m_L" || propName == "m_T" || propName == "m_R" || propName == "m_B")
                     {
                         float floatVal = 0.0f;
                         if (isNull) float.TryParse(val, out floatVal);
-                        binaryStorage[currentIdx] = ArgumentPacker.Pack(new object[] { floatVal, isNull });
+                        binaryStorage[currentIdx] = FB.Pack(new object[] { floatVal, isNull });
                     }
                     else
                     {
                         double doubleVal = 0.0;
                         if (isNull) double.TryParse(val, out doubleVal);
-                        binaryStorage[currentIdx] = ArgumentPacker.Pack(new object[] { doubleVal, isNull });
+                        binaryStorage[currentIdx] = FB.Pack(new object[] { doubleVal, isNull });
                     }
                     break;
                 case 6:
-                    binaryStorage[currentIdx] = ArgumentPacker.Pack(new object[] { 0, false });
+                    binaryStorage[currentIdx] = FB.Pack(new object[] { 0, false });
                     break;
                 case 5:
-                    binaryStorage[currentIdx] = ArgumentPacker.Pack(new object[] { LibraryArchive.ArchiveCache.ReadCachedMember(projectPath, val), isNull });
+                    binaryStorage[currentIdx] = FB.Pack(new object[] { LibraryArchive.ArchiveCache.ReadCachedMember(projectPath, val), isNull });
                     break;
                 case 10: // Binary / Memo
                     {
@@ -379,14 +377,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 ? ProjectPaths.CustomDataStore.GetImageAsBinary(projectPath, ownerWindowName, ownerName, propName)
                                 : ProjectPaths.CustomDataStore.ReadBinaryValue(projectPath, val);
                         }
-                        binaryStorage[currentIdx] = ArgumentPacker.Pack(new object[] { image, isNull });
+                        binaryStorage[currentIdx] = FB.Pack(new object[] { image, isNull });
                     }
                     break;
                 case 7:
-                    binaryStorage[currentIdx] = ArgumentPacker.Pack(new object[] { 0, isNull });
+                    binaryStorage[currentIdx] = FB.Pack(new object[] { 0, isNull });
                     break;
                 default:
-                    binaryStorage[currentIdx] = ArgumentPacker.Pack(new object[] { 0, false });
+                    binaryStorage[currentIdx] = FB.Pack(new object[] { 0, false });
                     break;
             }
             // The null placeholder keeps the item count and the later indexes aligned. Its bytes

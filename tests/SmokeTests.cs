@@ -1,0 +1,2 @@
+using Xunit;
+namespace Tests { public class SmokeTests { [Fact] public void Lookup() { Assert.Equal("s5", StringTable.StringTable.Lookup(5)); } } }
