@@ -41,7 +41,7 @@ namespace ApiDocs
             e.AppendLine(StringTable.StringTable.Lookup(49664));
             e.AppendLine(StringTable.StringTable.Lookup(49680));
             e.AppendLine(StringTable.StringTable.Lookup(49740));
-            e.Append(StringTable.StringTable.Lookup(49862)).Append(EncodeHtml(a)).AppendLine(StringTable.StringTable.Lookup(49888));
+            e.Append(StringTable.StringTable.Lookup(49862)).Append(HtmlEncode(a)).AppendLine(StringTable.StringTable.Lookup(49888));
             e.AppendLine(StringTable.StringTable.Lookup(49908));
             e.AppendLine(HeaderNote);
             e.AppendLine(StringTable.StringTable.Lookup(49934));
@@ -51,7 +51,7 @@ namespace ApiDocs
             e.Append(StringTable.StringTable.Lookup(50048));
             // RenderDocument never passes d, so this anchor appears only for other callers.
             if (!string.IsNullOrWhiteSpace(d)) {
-                e.Append(' ').Append(FormatAnchor(d));
+                e.Append(' ').Append(HtmlEncode(d));
             }
             e.AppendLine(StringTable.StringTable.Lookup(16042));
             // b is already markup and is added without escaping. The title goes through EncodeHtml
@@ -114,17 +114,17 @@ namespace ApiDocs
                 a.Append(StringTable.StringTable.Lookup(50356)).Append(g ? StringTable.StringTable.Lookup(50456) : StringTable.StringTable.Lookup(50442))
                     .Append(StringTable.StringTable.Lookup(50468)).Append(b.GetLine())
                     .Append(StringTable.StringTable.Lookup(50498))
-                    .Append(FormatAnchor(h)).Append(StringTable.StringTable.Lookup(50666))
-                    .Append(ClassifyVisibility(b.GetOwner())).Append(StringTable.StringTable.Lookup(16042)).Append(EncodeHtml(GetKindLabel(b.GetOwner()))).Append(StringTable.StringTable.Lookup(50796)).Append(EncodeHtml(GetSymbolName(b)))
+                    .Append(HtmlEncode(h)).Append(StringTable.StringTable.Lookup(50666))
+                    .Append(ClassifyVisibility(b.GetOwner())).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(GetKindLabel(b.GetOwner()))).Append(StringTable.StringTable.Lookup(50796)).Append(HtmlEncode(GetSymbolName(b)))
                     .AppendLine(StringTable.StringTable.Lookup(50864));
-                a.Append(StringTable.StringTable.Lookup(50894)).Append(FormatAnchor(h)).AppendLine(StringTable.StringTable.Lookup(16042));
+                a.Append(StringTable.StringTable.Lookup(50894)).Append(HtmlEncode(h)).AppendLine(StringTable.StringTable.Lookup(16042));
                 a.AppendLine(StringTable.StringTable.Lookup(50952));
             }
             AppendMemberDoc(a, b, c, d);
-            // Nested members are the entries of c whose GetEndColumn equals this declaration's. An
-            // end column of 0 means no nested lookup is done.
+            // Nested members are the entries of c whose parent id (GetOffset) is this declaration's
+            // own id (GetEndColumn). An end column of 0 means no nested lookup is done.
             if (b.GetEndColumn() != 0) {
-                List<Declaration> i = c.Where(j => j.GetEndColumn() == b.GetEndColumn()).OrderBy(k => k.GetLine()).ToList();
+                List<Declaration> i = c.Where(j => j.GetOffset() == b.GetEndColumn()).OrderBy(k => k.GetLine()).ToList();
                 if (i.Count > 0) {
                     WriteMembers(a, i, c, d, e);
                 }
@@ -169,7 +169,7 @@ namespace ApiDocs
             // end.
             if (string.IsNullOrWhiteSpace(i)) {
                 string m;
-                k = ExtractModifiers(k, out m);
+                k = ExtractInlineComment(k, out m);
                 if (!string.IsNullOrWhiteSpace(m)) {
                     i = m;
                 }
@@ -178,43 +178,43 @@ namespace ApiDocs
             a.Append(StringTable.StringTable.Lookup(51022)).Append(g ? StringTable.StringTable.Lookup(50456) : StringTable.StringTable.Lookup(50442))
                 .Append(StringTable.StringTable.Lookup(50468)).Append(b.GetLine()).AppendLine(StringTable.StringTable.Lookup(16042));
             a.AppendLine(StringTable.StringTable.Lookup(51120));
-            l = FormatDeclaration(b, StringTable.StringTable.Lookup(51176));
-            a.Append(StringTable.StringTable.Lookup(51188)).Append(EncodeHtml(l)).AppendLine(StringTable.StringTable.Lookup(51232));
+            l = GetQualifiedName(b, StringTable.StringTable.Lookup(51176));
+            a.Append(StringTable.StringTable.Lookup(51188)).Append(HtmlEncode(l)).AppendLine(StringTable.StringTable.Lookup(51232));
             a.Append(StringTable.StringTable.Lookup(51354));
             a.Append(StringTable.StringTable.Lookup(51438));
             a.Append(StringTable.StringTable.Lookup(51556))
-                .Append(FormatAnchor(h))
+                .Append(HtmlEncode(h))
                 .Append(StringTable.StringTable.Lookup(51672));
-            a.Append(FormatIdentifier(f.Name, b.GetModifiers()));
+            a.Append(FormatSignatureName(f.Name, b.GetModifiers()));
             a.Append(StringTable.StringTable.Lookup(49134))
-                .Append(StringTable.StringTable.Lookup(51700)).Append(EncodeHtml(FallbackIfBlank(f.GetSummary())))
-                .Append(StringTable.StringTable.Lookup(51770)).Append(FormatInlineText(i))
+                .Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(f.GetSummary())))
+                .Append(StringTable.StringTable.Lookup(51770)).Append(HtmlEncode(i))
                 .AppendLine(StringTable.StringTable.Lookup(51846));
             // The parameter header row is written only when at least one parameter was parsed.
             if (f.Parameters.Count > 0) {
-                a.Append(StringTable.StringTable.Lookup(51870)).Append(FormatAnchor(h)).AppendLine(StringTable.StringTable.Lookup(51906));
+                a.Append(StringTable.StringTable.Lookup(51870)).Append(HtmlEncode(h)).AppendLine(StringTable.StringTable.Lookup(51906));
                 foreach (Parameter o in f.Parameters) {
-                    a.Append(StringTable.StringTable.Lookup(51870)).Append(FormatAnchor(h))
+                    a.Append(StringTable.StringTable.Lookup(51870)).Append(HtmlEncode(h))
                         .Append(StringTable.StringTable.Lookup(52180))
-                        .Append(FormatIdentifier(o.Name, b.GetModifiers()))
+                        .Append(FormatSignatureName(o.Name, b.GetModifiers()))
                         .Append(StringTable.StringTable.Lookup(51700))
-                        .Append(EncodeHtml(FallbackIfBlank(o.GetKind())))
+                        .Append(HtmlEncode(FallbackIfBlank(o.GetKind())))
                         .Append(StringTable.StringTable.Lookup(52244))
-                        .Append(EncodeHtml(FallbackIfBlank(o.GetDescription())))
+                        .Append(HtmlEncode(FallbackIfBlank(o.GetDescription())))
                         .Append(StringTable.StringTable.Lookup(52244))
-                        .Append(EncodeHtml(FallbackIfBlank(o.GetAlias())))
+                        .Append(HtmlEncode(FallbackIfBlank(o.GetAlias())))
                         .Append(StringTable.StringTable.Lookup(52316))
-                        .Append(EncodeHtml(FallbackIfBlank(o.DefaultValue)))
+                        .Append(HtmlEncode(FallbackIfBlank(o.DefaultValue)))
                         .Append(StringTable.StringTable.Lookup(52388))
-                        .Append(FormatInlineText(o.GetExample()))
+                        .Append(HtmlEncode(o.GetExample()))
                         .AppendLine(StringTable.StringTable.Lookup(51846));
                 }
             }
             a.AppendLine(StringTable.StringTable.Lookup(52440));
             a.Append(StringTable.StringTable.Lookup(52460))
-                .Append(FormatAnchor(h))
+                .Append(HtmlEncode(h))
                 .Append(StringTable.StringTable.Lookup(16042))
-                .Append(EncodeHtml(BuildSignatureText(b.GetName(), k)))
+                .Append(HtmlEncode(BuildSourceSnippet(b.GetName(), k)))
                 .AppendLine(StringTable.StringTable.Lookup(45958));
             a.AppendLine(StringTable.StringTable.Lookup(45958));
         }

@@ -21,7 +21,7 @@ namespace ApiDocs
             String qualifiedName;
             // The text from GetName is what gets parsed as the doc comment here.
             doc = ParseXmlDoc(declaration.GetName());
-            command = BuildCommand(declaration, doc);
+            command = ParseFunctionPointer(declaration, doc);
             visible = HasOnlyVisibleAncestors(declaration, ancestors);
             // The filter applies only when visibleOnly is set. Otherwise entries are still
             // written, and `visible` selects a different marker for the row.
@@ -66,22 +66,22 @@ namespace ApiDocs
             builder.Append(StringTable.StringTable.Lookup(51188)).Append(HtmlEncode(qualifiedName)).AppendLine(StringTable.StringTable.Lookup(51232));
             builder.Append(StringTable.StringTable.Lookup(51354));
             builder.Append(StringTable.StringTable.Lookup(51438));
-            builder.Append(StringTable.StringTable.Lookup(51556)).Append(AttributeEncode(anchor)).Append(StringTable.StringTable.Lookup(51672));
+            builder.Append(StringTable.StringTable.Lookup(51556)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(51672));
             builder.Append(FormatSignatureName(command.Name, declaration.GetModifiers()));
-            builder.Append(StringTable.StringTable.Lookup(49134)).Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(command.GetSummary()))).Append(StringTable.StringTable.Lookup(51770)).Append(FormatDocText(description)).AppendLine(StringTable.StringTable.Lookup(51846));
+            builder.Append(StringTable.StringTable.Lookup(49134)).Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(command.GetSummary()))).Append(StringTable.StringTable.Lookup(51770)).Append(HtmlEncode(description)).AppendLine(StringTable.StringTable.Lookup(51846));
             // The header row is written only when at least one parameter exists. Each parameter
             // row reuses the same anchor.
             if (command.Parameters.Count > 0)
             {
-                builder.Append(StringTable.StringTable.Lookup(51870)).Append(AttributeEncode(anchor)).AppendLine(StringTable.StringTable.Lookup(51906));
+                builder.Append(StringTable.StringTable.Lookup(51870)).Append(HtmlEncode(anchor)).AppendLine(StringTable.StringTable.Lookup(51906));
                 foreach (CodeHtmlRenderer.Parameter parameter in command.Parameters)
                 {
-                    builder.Append(StringTable.StringTable.Lookup(51870)).Append(AttributeEncode(anchor)).Append(StringTable.StringTable.Lookup(52180)).Append(FormatSignatureName(parameter.Name, declaration.GetModifiers())).Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(parameter.GetKind()))).Append(StringTable.StringTable.Lookup(52244)).Append(HtmlEncode(FallbackIfBlank(parameter.GetDescription()))).Append(StringTable.StringTable.Lookup(52244)).Append(HtmlEncode(FallbackIfBlank(parameter.GetAlias()))).Append(StringTable.StringTable.Lookup(52316)).Append(HtmlEncode(FallbackIfBlank(parameter.DefaultValue))).Append(StringTable.StringTable.Lookup(52388)).Append(FormatDocText(parameter.GetExample())).AppendLine(StringTable.StringTable.Lookup(51846));
+                    builder.Append(StringTable.StringTable.Lookup(51870)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(52180)).Append(FormatSignatureName(parameter.Name, declaration.GetModifiers())).Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(parameter.GetKind()))).Append(StringTable.StringTable.Lookup(52244)).Append(HtmlEncode(FallbackIfBlank(parameter.GetDescription()))).Append(StringTable.StringTable.Lookup(52244)).Append(HtmlEncode(FallbackIfBlank(parameter.GetAlias()))).Append(StringTable.StringTable.Lookup(52316)).Append(HtmlEncode(FallbackIfBlank(parameter.DefaultValue))).Append(StringTable.StringTable.Lookup(52388)).Append(HtmlEncode(parameter.GetExample())).AppendLine(StringTable.StringTable.Lookup(51846));
                 }
             }
 
             builder.AppendLine(StringTable.StringTable.Lookup(52440));
-            builder.Append(StringTable.StringTable.Lookup(52460)).Append(AttributeEncode(anchor)).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(BuildSourceSnippet(declaration.GetName(), source))).AppendLine(StringTable.StringTable.Lookup(45958));
+            builder.Append(StringTable.StringTable.Lookup(52460)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(BuildSourceSnippet(declaration.GetName(), source))).AppendLine(StringTable.StringTable.Lookup(45958));
             builder.AppendLine(StringTable.StringTable.Lookup(45958));
         }
 
@@ -135,22 +135,22 @@ namespace ApiDocs
                 builder.Append(StringTable.StringTable.Lookup(51188)).Append(HtmlEncode(qualifiedName)).AppendLine(StringTable.StringTable.Lookup(52554));
                 builder.Append(StringTable.StringTable.Lookup(52670));
                 builder.Append(StringTable.StringTable.Lookup(51438));
-                builder.Append(StringTable.StringTable.Lookup(51556)).Append(AttributeEncode(anchor)).Append(StringTable.StringTable.Lookup(51672));
+                builder.Append(StringTable.StringTable.Lookup(51556)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(51672));
                 builder.Append(FormatSignatureName(GetSymbolName(declaration), declaration.GetModifiers()));
-                builder.Append(StringTable.StringTable.Lookup(49134)).Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(returnType))).Append(StringTable.StringTable.Lookup(51770)).Append(FormatDocText(description)).AppendLine(StringTable.StringTable.Lookup(51846));
+                builder.Append(StringTable.StringTable.Lookup(49134)).Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(returnType))).Append(StringTable.StringTable.Lookup(51770)).Append(HtmlEncode(description)).AppendLine(StringTable.StringTable.Lookup(51846));
             }
             else
             {
                 builder.Append(StringTable.StringTable.Lookup(51188)).Append(HtmlEncode(qualifiedName)).AppendLine(StringTable.StringTable.Lookup(52738));
                 builder.Append(StringTable.StringTable.Lookup(52670));
                 builder.Append(StringTable.StringTable.Lookup(51438));
-                builder.Append(StringTable.StringTable.Lookup(51556)).Append(AttributeEncode(anchor)).Append(StringTable.StringTable.Lookup(51672));
+                builder.Append(StringTable.StringTable.Lookup(51556)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(51672));
                 builder.Append(FormatSignatureName(GetSymbolName(declaration), declaration.GetModifiers()));
-                builder.Append(StringTable.StringTable.Lookup(49134)).Append(StringTable.StringTable.Lookup(51770)).Append(FormatDocText(description)).AppendLine(StringTable.StringTable.Lookup(51846));
+                builder.Append(StringTable.StringTable.Lookup(49134)).Append(StringTable.StringTable.Lookup(51770)).Append(HtmlEncode(description)).AppendLine(StringTable.StringTable.Lookup(51846));
             }
 
             builder.AppendLine(StringTable.StringTable.Lookup(52440));
-            builder.Append(StringTable.StringTable.Lookup(52460)).Append(AttributeEncode(anchor)).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(BuildSourceSnippet(declaration.GetName(), source))).AppendLine(StringTable.StringTable.Lookup(45958));
+            builder.Append(StringTable.StringTable.Lookup(52460)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(BuildSourceSnippet(declaration.GetName(), source))).AppendLine(StringTable.StringTable.Lookup(45958));
             builder.AppendLine(StringTable.StringTable.Lookup(45958));
         }
 
@@ -197,7 +197,7 @@ namespace ApiDocs
             String comment;
             // The trailing comment is removed before the '=' search so that text inside it cannot
             // be taken as a default.
-            String text = StripTrailingComment(source.Trim(), out comment);
+            String text = ExtractInlineComment(source.Trim(), out comment);
             String defaultValue = String.Empty;
             Int32 separator = FindDefaultValueSeparator(text);
             if (separator >= 0)

@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Windows;
 
 namespace ApiDocs
@@ -142,5 +141,236 @@ private static bool HasOnlyVisibleAncestors(Declarations.Declaration declaration
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string RenderDocumentPage(Explorer.Tree.TreeNodeViewModel node,
 Func<string, string> linkResolver
-) { if (node == null) return RenderError(StringTable.StringTable.Lookup(53420)); StringBuilder treeHtml = new StringBuilder(); StringBuilder detailsHtml = new StringBuilder(); int nodeIndex = 0; if (node.Children != null) { foreach (Explorer.Tree.TreeNodeViewModel child in node.Children) WriteNode(child, 0, treeHtml, detailsHtml, ref nodeIndex, linkResolver); } string ownerKey = StringTable.StringTable.Lookup(53436); string ownerLabel = StringTable.StringTable.Lookup(17030); if (node.GetAnnotations() != null && node.GetAnnotations().Count > 0) { Declarations.Declaration first = node.GetAnnotations()[0]; ownerKey = first.GetOwner().ToLowerInvariant(); if (first.GetOwner() == StringTable.StringTable.Lookup(2212)) ownerLabel = StringTable.StringTable.Lookup(17036); else if (first.GetOwner() == StringTable.StringTable.Lookup(2228)) ownerLabel = StringTable.StringTable.Lookup(17042); } StringBuilder html = new StringBuilder(); html.AppendLine(StringTable.StringTable.Lookup(15008)); html.AppendLine(StringTable.StringTable.Lookup(49622)); html.AppendLine(StringTable.StringTable.Lookup(49664)); html.AppendLine(StringTable.StringTable.Lookup(49680)); html.AppendLine(StringTable.StringTable.Lookup(49740)); html.Append(StringTable.StringTable.Lookup(49862)).Append(EscapeHtml(node.Name)).AppendLine(StringTable.StringTable.Lookup(53450)); html.AppendLine(StringTable.StringTable.Lookup(49908)); html.AppendLine(HeaderNote); html.AppendLine(StringTable.StringTable.Lookup(53486)); html.AppendLine(StringTable.StringTable.Lookup(49934)); html.AppendLine(StringTable.StringTable.Lookup(3042)); html.AppendLine(StringTable.StringTable.Lookup(7022)); html.AppendLine(StringTable.StringTable.Lookup(65806)); html.AppendLine(StringTable.StringTable.Lookup(65866)); html.AppendLine(StringTable.StringTable.Lookup(65954)); html.Append(StringTable.StringTable.Lookup(66038)).Append(ownerKey).Append(StringTable.StringTable.Lookup(16042)).Append(EscapeHtml(ownerLabel)).Append(StringTable.StringTable.Lookup(49134)); html.Append(StringTable.StringTable.Lookup(66132)).Append(EscapeHtml(node.Name)).AppendLine(StringTable.StringTable.Lookup(49134)); html.AppendLine(StringTable.StringTable.Lookup(50120)); html.AppendLine(StringTable.StringTable.Lookup(66238)); html.AppendLine(treeHtml.ToString()); html.AppendLine(StringTable.StringTable.Lookup(50120)); html.AppendLine(StringTable.StringTable.Lookup(66318)); html.AppendLine(StringTable.StringTable.Lookup(66350)); html.AppendLine(StringTable.StringTable.Lookup(66492)); html.AppendLine(detailsHtml.ToString()); html.AppendLine(StringTable.StringTable.Lookup(66318)); html.AppendLine(StringTable.StringTable.Lookup(66598)); html.AppendLine(StringTable.StringTable.Lookup(50204)); html.AppendLine(FooterNote); html.AppendLine(StringTable.StringTable.Lookup(66622)); html.AppendLine(StringTable.StringTable.Lookup(50276)); html.AppendLine(StringTable.StringTable.Lookup(7692)); html.AppendLine(StringTable.StringTable.Lookup(50306)); return html.ToString(); } }
+) { if (node == null) return RenderError(StringTable.StringTable.Lookup(53420)); StringBuilder treeHtml = new StringBuilder(); StringBuilder detailsHtml = new StringBuilder(); int nodeIndex = 0; if (node.Children != null) { foreach (Explorer.Tree.TreeNodeViewModel child in node.Children) WriteNode(child, 0, treeHtml, detailsHtml, ref nodeIndex, linkResolver); } string ownerKey = StringTable.StringTable.Lookup(53436); string ownerLabel = StringTable.StringTable.Lookup(17030); if (node.GetAnnotations() != null && node.GetAnnotations().Count > 0) { Declarations.Declaration first = node.GetAnnotations()[0]; ownerKey = first.GetOwner().ToLowerInvariant(); if (first.GetOwner() == StringTable.StringTable.Lookup(2212)) ownerLabel = StringTable.StringTable.Lookup(17036); else if (first.GetOwner() == StringTable.StringTable.Lookup(2228)) ownerLabel = StringTable.StringTable.Lookup(17042); } StringBuilder html = new StringBuilder(); html.AppendLine(StringTable.StringTable.Lookup(15008)); html.AppendLine(StringTable.StringTable.Lookup(49622)); html.AppendLine(StringTable.StringTable.Lookup(49664)); html.AppendLine(StringTable.StringTable.Lookup(49680)); html.AppendLine(StringTable.StringTable.Lookup(49740)); html.Append(StringTable.StringTable.Lookup(49862)).Append(HtmlEncode(node.Name)).AppendLine(StringTable.StringTable.Lookup(53450)); html.AppendLine(StringTable.StringTable.Lookup(49908)); html.AppendLine(HeaderNote); html.AppendLine(StringTable.StringTable.Lookup(53486)); html.AppendLine(StringTable.StringTable.Lookup(49934)); html.AppendLine(StringTable.StringTable.Lookup(3042)); html.AppendLine(StringTable.StringTable.Lookup(7022)); html.AppendLine(StringTable.StringTable.Lookup(65806)); html.AppendLine(StringTable.StringTable.Lookup(65866)); html.AppendLine(StringTable.StringTable.Lookup(65954)); html.Append(StringTable.StringTable.Lookup(66038)).Append(ownerKey).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(ownerLabel)).Append(StringTable.StringTable.Lookup(49134)); html.Append(StringTable.StringTable.Lookup(66132)).Append(HtmlEncode(node.Name)).AppendLine(StringTable.StringTable.Lookup(49134)); html.AppendLine(StringTable.StringTable.Lookup(50120)); html.AppendLine(StringTable.StringTable.Lookup(66238)); html.AppendLine(treeHtml.ToString()); html.AppendLine(StringTable.StringTable.Lookup(50120)); html.AppendLine(StringTable.StringTable.Lookup(66318)); html.AppendLine(StringTable.StringTable.Lookup(66350)); html.AppendLine(StringTable.StringTable.Lookup(66492)); html.AppendLine(detailsHtml.ToString()); html.AppendLine(StringTable.StringTable.Lookup(66318)); html.AppendLine(StringTable.StringTable.Lookup(66598)); html.AppendLine(StringTable.StringTable.Lookup(50204)); html.AppendLine(FooterNote); html.AppendLine(StringTable.StringTable.Lookup(66622)); html.AppendLine(StringTable.StringTable.Lookup(50276)); html.AppendLine(StringTable.StringTable.Lookup(7692)); html.AppendLine(StringTable.StringTable.Lookup(50306)); return html.ToString(); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string HtmlEncode(string text) { return System.Net.WebUtility.HtmlEncode(text); }
+
+        /// <summary>
+        /// Letters, digits and '_' are kept and anything else becomes '_', so the id is safe in
+        /// markup and script.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string ToAnchorId(string name) { return new string((name ?? string.Empty).Select(c => char.IsLetterOrDigit(c) || c == '_' ? c : '_').ToArray()); }
+
+        /// <summary>
+        /// The declaration text on one line, with whitespace runs collapsed to one space.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string NormalizeDeclaration(string text) { return System.Text.RegularExpressions.Regex.Replace(text ?? string.Empty, @"\s+", " ").Trim(); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void AppendDocLine(StringBuilder builder, string line)
+        {
+            if (string.IsNullOrWhiteSpace(line)) return;
+            if (builder.Length > 0) builder.Append(' ');
+            builder.Append(line.Trim());
+        }
+
+        /// <summary>
+        /// The name alone; the owner is already shown in the qualified header above it.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string FormatSignatureName(string name, string modifiers) { return HtmlEncode(name); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string BuildSourceSnippet(string docComment, string source) { return string.IsNullOrWhiteSpace(docComment) ? source : docComment + Environment.NewLine + source; }
+
+        /// <summary>
+        /// Splits off the first comment outside a string literal. The text before it is returned and
+        /// the comment text, without its markers, goes to comment (null when there is none).
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string ExtractInlineComment(string text, out string comment)
+        {
+            int start = FindCommentStart(text ?? string.Empty);
+            if (start < 0) { comment = null; return text; }
+            comment = text.Substring(start).Trim().TrimStart('/', '*', '!', '<').TrimEnd('*', '/').Trim();
+            return text.Substring(0, start).TrimEnd();
+        }
+
+        /// <summary>
+        /// The owner name (held in Modifiers), the separator and the symbol name; the symbol name
+        /// alone at top level.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string GetQualifiedName(Declarations.Declaration declaration, string separator)
+        {
+            string name = GetSymbolName(declaration);
+            return string.IsNullOrWhiteSpace(declaration.GetModifiers()) ? name : declaration.GetModifiers() + separator + name;
+        }
+
+        /// <summary>
+        /// Finds the first top-level parameter list: its '(' and matching ')', or -1 for both.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void FindParameterList(string text, out int open, out int close)
+        {
+            open = -1;
+            close = -1;
+            int angle = 0;
+            int depth = 0;
+            for (int i = 0; i < text.Length; i++)
+            {
+                char c = text[i];
+                if (c == '<') angle++;
+                else if (c == '>' && angle > 0) angle--;
+                else if (angle > 0) continue;
+                else if (c == '(' && depth++ == 0 && open < 0) open = i;
+                else if (c == ')' && depth > 0 && --depth == 0 && open >= 0) { close = i; return; }
+            }
+        }
+
+        /// <summary>
+        /// The last top-level word of the text before the parameter list, without pointer or
+        /// reference marks.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string ExtractFunctionName(string head, Declarations.Declaration declaration) { return head.Substring(LastTopLevelSpace(head) + 1).TrimStart('*', '&').Trim(); }
+
+        /// <summary>
+        /// The text in front of the name, such as "const int" for "const int *count".
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string ExtractReturnType(string head, string name, Declarations.Declaration declaration)
+        {
+            int index = string.IsNullOrEmpty(name) ? -1 : head.LastIndexOf(name, StringComparison.Ordinal);
+            return index > 0 ? head.Substring(0, index).Trim() : string.Empty;
+        }
+
+        private static int LastTopLevelSpace(string text)
+        {
+            int depth = 0;
+            int last = -1;
+            for (int i = 0; i < text.Length; i++)
+            {
+                if (text[i] == '<') depth++;
+                else if (text[i] == '>' && depth > 0) depth--;
+                else if (char.IsWhiteSpace(text[i]) && depth == 0) last = i;
+            }
+            return last;
+        }
+
+        /// <summary>
+        /// Splits at each separator that lies outside (), [], {} and &lt;&gt;.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static List<string> SplitTopLevel(string text, char separator)
+        {
+            List<string> parts = new List<string>();
+            int depth = 0;
+            int start = 0;
+            for (int i = 0; i < text.Length; i++)
+            {
+                char c = text[i];
+                if (c == '(' || c == '[' || c == '{' || c == '<') depth++;
+                else if ((c == ')' || c == ']' || c == '}' || c == '>') && depth > 0) depth--;
+                else if (c == separator && depth == 0) { parts.Add(text.Substring(start, i - start)); start = i + 1; }
+            }
+            parts.Add(text.Substring(start));
+            return parts;
+        }
+
+        /// <summary>
+        /// Index of the first top-level '=' that is not part of ==, !=, &lt;= or &gt;=, or -1.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int FindDefaultValueSeparator(string text)
+        {
+            int depth = 0;
+            for (int i = 0; i < text.Length; i++)
+            {
+                char c = text[i];
+                if (c == '(' || c == '[' || c == '{') depth++;
+                else if ((c == ')' || c == ']' || c == '}') && depth > 0) depth--;
+                else if (c == '=' && depth == 0 && (i + 1 >= text.Length || text[i + 1] != '=') && (i == 0 || "=!<>".IndexOf(text[i - 1]) < 0)) return i;
+            }
+            return -1;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string StripInitializer(string text)
+        {
+            int separator = FindDefaultValueSeparator(text);
+            return separator >= 0 ? text.Substring(0, separator).TrimEnd() : text;
+        }
+
+        /// <summary>
+        /// Removes a leading array suffix such as "[16]" from text and returns it, or "".
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string TakeArraySuffix(ref string text)
+        {
+            int end = 0;
+            while (end < text.Length && text[end] == '[')
+            {
+                int close = text.IndexOf(']', end);
+                if (close < 0) break;
+                end = close + 1;
+            }
+            string suffix = text.Substring(0, end);
+            text = text.Substring(end).Trim();
+            return suffix;
+        }
+
+        /// <summary>
+        /// Index of the last whole-word occurrence of name in text, or -1.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int FindIdentifier(string text, string name)
+        {
+            for (int i = text.LastIndexOf(name, StringComparison.Ordinal); i >= 0; i = i > 0 ? text.LastIndexOf(name, i - 1, StringComparison.Ordinal) : -1)
+            {
+                int end = i + name.Length;
+                if ((i == 0 || !IsIdentifierChar(text[i - 1])) && (end >= text.Length || !IsIdentifierChar(text[end]))) return i;
+            }
+            return -1;
+        }
+
+        private static bool IsIdentifierChar(char c) { return char.IsLetterOrDigit(c) || c == '_'; }
+
+        /// <summary>
+        /// A documented parameter name that occurs in the text, else the text's last identifier.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string GuessParameterName(string text, CommandSet doc)
+        {
+            string documented = doc?.Parameters.Keys.FirstOrDefault(key => !string.IsNullOrWhiteSpace(key) && FindIdentifier(text, key) >= 0);
+            if (documented != null) return documented;
+            System.Text.RegularExpressions.MatchCollection words = System.Text.RegularExpressions.Regex.Matches(text, @"[A-Za-z_]\w*");
+            return words.Count > 0 ? words[words.Count - 1].Value : string.Empty;
+        }
+
+        /// <summary>
+        /// One doc-comment line without its comment marks.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string StripCommentMarker(string line) { return line.Trim().TrimStart('/', '*', '!', '<').TrimEnd('*', '/').Trim(); }
+
+        /// <summary>
+        /// Splits "name text" at the first whitespace.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SplitParamTag(string text, out string name, out string rest)
+        {
+            int space = text.IndexOfAny(new[] { ' ', '\t' });
+            name = space < 0 ? text : text.Substring(0, space);
+            rest = space < 0 ? string.Empty : text.Substring(space + 1).Trim();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string ExtractSummaryText(string docComment) { return ParseXmlDoc(docComment).GetTitle(); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string GetFunctionPointerName(string text) { return ParseFunctionPointer(new Declarations.Declaration { DeclarationText = text }, new CommandSet()).Name; }
+
+        /// <summary>
+        /// Matches the declaration whose own id (end column) is parentId.
+        /// </summary>
+        private sealed class ParentMatcher
+        {
+            public int parentId;
+            internal bool MatchesParent(Declarations.Declaration d) { return d.GetEndColumn() == parentId; }
+        }
+    }
 }

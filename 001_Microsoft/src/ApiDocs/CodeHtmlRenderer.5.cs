@@ -122,11 +122,11 @@ namespace ApiDocs
         {
             // A null list is treated as empty and yields the placeholder returned on the next
             // line.
-            var sorted = declarations != null ? declarations.OrderBy(CallbackCache.Instance.GetRefId).ToList() : new List<Declarations.Declaration>();
+            var sorted = declarations != null ? declarations.OrderBy(d => d.GetLine()).ToList() : new List<Declarations.Declaration>();
             if (sorted.Count == 0) return StringTable.StringTable.Lookup(71942);
             var html = new StringBuilder();
             // Without document declarations, the sorted input itself serves as the full set.
-            var all = document != null && document.Declarations != null ? document.Declarations.OrderBy(CallbackCache.Instance.GetIdentifier).ToList() : sorted;
+            var all = document != null && document.Declarations != null ? document.Declarations.OrderBy(d => d.GetLine()).ToList() : sorted;
             // A lone declaration of a direct kind renders as a type block. Anything else renders
             // as a member list.
             if (sorted.Count == 1 && DirectDeclarationKinds.Contains(sorted[0].GetOwner()))

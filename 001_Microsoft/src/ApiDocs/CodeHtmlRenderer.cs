@@ -562,10 +562,9 @@ namespace ApiDocs
 				return RenderError(StringTable.StringTable.Lookup(49524));
 			}
 			System.Text.StringBuilder builder = new System.Text.StringBuilder();
-			// The sort key is read through dynamic binding, so it is resolved only at run time and
-			// must convert to int. OrderBy is stable, so declarations with equal keys keep their
+			// Sorted by start line. OrderBy is stable, so declarations with equal keys keep their
 			// source order.
-			List<Declarations.Declaration> declarations = ((document.Declarations != null) ? Enumerable.ToList(Enumerable.OrderBy(document.Declarations, (Declarations.Declaration d) => (int)((dynamic)d.Info.Properties)[StringTable.StringTable.Lookup(8714)])) : new List<Declarations.Declaration>());
+			List<Declarations.Declaration> declarations = ((document.Declarations != null) ? Enumerable.ToList(Enumerable.OrderBy(document.Declarations, (Declarations.Declaration d) => d.GetLine())) : new List<Declarations.Declaration>());
 			if (declarations.Count == 0)
 			{
 				builder.Append(StringTable.StringTable.Lookup(49540));
@@ -574,7 +573,7 @@ namespace ApiDocs
 			{
 				// Only root declarations are passed as the top level. The full sorted list is
 				// passed as well, for lookups below the roots.
-				WriteMembers(builder, Enumerable.ToList(Enumerable.Where(declarations, (Declarations.Declaration d) => d.IsRoot)), declarations, includeAll, detailed);
+				WriteMembers(builder, Enumerable.ToList(Enumerable.Where(declarations, (Declarations.Declaration d) => d.GetOffset() == 0)), declarations, includeAll, detailed);
 			}
 			return WrapInTemplate(StringTable.StringTable.Lookup(49460), builder.ToString(), document.GetFullPath(), null);
 		}

@@ -17,17 +17,17 @@ namespace FileExplorer
         /// isReady guards the static ThemeChanged subscription, so Loaded firing again does not
         /// subscribe twice.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private void OnLoaded(object sender, RoutedEventArgs e) { gg6fRUEXFR = this; InstallHook(); if (!isReady) { VSColorTheme.ThemeChanged += OnThemeChanged; isReady = true; } ApplyBrowserColors(); }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private void OnLoaded(object sender, RoutedEventArgs e) { activeInstance = this; InstallHook(); if (!isReady) { VSColorTheme.ThemeChanged += OnThemeChanged; isReady = true; } ApplyBrowserColors(); }
         /// <summary>
-        /// The static ThemeChanged event would otherwise keep this control referenced. gg6fRUEXFR
+        /// The static ThemeChanged event would otherwise keep this control referenced. activeInstance
         /// is cleared only if it still holds this instance.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private void OnUnloaded(object sender, RoutedEventArgs e) { if (isReady) { VSColorTheme.ThemeChanged -= OnThemeChanged; isReady = false; } if (gg6fRUEXFR == this) { gg6fRUEXFR = null; } UninstallHook(); ClearPreview(); }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private void OnUnloaded(object sender, RoutedEventArgs e) { if (isReady) { VSColorTheme.ThemeChanged -= OnThemeChanged; isReady = false; } if (activeInstance == this) { activeInstance = null; } UninstallHook(); ClearPreview(); }
         /// <summary>
         /// Reinstalls after an unload; InstallHook returns early when a hook already exists.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private void OnGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) { gg6fRUEXFR = this; InstallHook(); ApplyFocusColors(true); }
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private void OnLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) { gg6fRUEXFR = this; ApplyFocusColors(false); }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private void OnGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) { activeInstance = this; InstallHook(); ApplyFocusColors(true); }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private void OnLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) { activeInstance = this; ApplyFocusColors(false); }
         /// <summary>
         /// Resource references, not fixed brushes, so the colors follow later theme changes.
         /// </summary>
@@ -37,7 +37,31 @@ namespace FileExplorer
         /// second hook. The delegate is kept in a static field so it stays referenced while
         /// unmanaged code holds the callback.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private static void InstallHook() { if (hookHandle != IntPtr.Zero) { return; } hookDelegate = KeyboardHookProc; hookHandle = SetWindowsHookEx(3, hookDelegate, IntPtr.Zero, OJautcUg8C()); }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private static void InstallHook() { if (hookHandle != IntPtr.Zero) { return; } hookDelegate = KeyboardHookProc; hookHandle = SetWindowsHookEx(3, hookDelegate, IntPtr.Zero, GetCurrentThreadId()); }
+
+        /// <summary>
+        /// Ctrl+C taken from the queue for the preview browser would be eaten by the host's
+        /// accelerators, so it is turned into WM_NULL and the selection is copied here.
+        /// </summary>
+        private static IntPtr KeyboardHookProc(int code, IntPtr wParam, ref System.Windows.Interop.MSG msg)
+        {
+            DeclarationTreeControl control = activeInstance;
+            if (code >= 0 && wParam == (IntPtr)1 && msg.message == 0x0100 && (int)msg.wParam == 0x43 && GetKeyState(0x11) < 0
+                && control != null && control.browser.IsHandleCreated && IsChild(control.browser.Handle, msg.hwnd))
+            {
+                msg.message = 0;
+                control.Dispatcher.BeginInvoke(new Action(DelegateCache.Instance.RaiseChanged));
+            }
+            return CallNextHookEx(hookHandle, code, wParam, ref msg);
+        }
+
+        private static void UninstallHook()
+        {
+            if (hookHandle == IntPtr.Zero) { return; }
+            UnhookWindowsHookEx(hookHandle);
+            hookHandle = IntPtr.Zero;
+            hookDelegate = null;
+        }
 
         /// <summary>
         /// lineNumber is 1-based. Attribute and #if lines above the declaration come first. Then up

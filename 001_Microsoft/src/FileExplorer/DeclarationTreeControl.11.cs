@@ -10,6 +10,8 @@ namespace FileExplorer
     {
         private sealed partial class DelegateCache
         {
+            internal static readonly DelegateCache Instance = new DelegateCache();
+            internal static Func<DeclarationItem, Declarations.Declaration> ReferenceOwnerSelector;
             /// <summary>
             /// Excludes the same nine kinds that IsNotAnyListedKind excludes. String != compares by
             /// value, so each lookup need not return the same instance.
@@ -17,7 +19,7 @@ namespace FileExplorer
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal bool IsOutsideExcludedKinds(DeclarationTreeControl.DeclarationItem item) { return item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2254) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2198) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2212) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2228) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2242) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(16618) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(16782) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(16650) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(16686); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal string ToDisplayName(DeclarationTreeControl.DeclarationItem reference) { return DeclarationTreeControl.FormatDeclarationName(reference.Declaration()); }
+            internal string ToDisplayName(DeclarationTreeControl.DeclarationItem reference) { return DeclarationTreeControl.GetDisplayText(reference.Declaration()); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal Declarations.Declaration ReferenceSymbol(DeclarationTreeControl.DeclarationItem reference) { return reference.Declaration(); }
             /// <summary>
@@ -151,7 +153,7 @@ namespace FileExplorer
             /// set before this runs.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal void RaiseChanged() { DeclarationTreeControl.CurrentInstance.CopyDocumentText(null, System.EventArgs.Empty); }
+            internal void RaiseChanged() { DeclarationTreeControl.activeInstance.CopyDocumentText(null, System.EventArgs.Empty); }
         }
         /// <summary>
         /// Holds one document's parse result together with the view it updates. entry and View must
@@ -208,7 +210,7 @@ namespace FileExplorer
                 // its declaration children added. A failed file without a node leaves the tree
                 // untouched.
                 if (!string.IsNullOrWhiteSpace(text) && !flag && this.parseError == null)
-                    this.View.RebuildTree(DeclarationTreeControl.DefaultTreeFilter);
+                    this.View.RebuildTree(DeclarationTreeControl.lastDirectory);
                 else if (this.View.nodesByPath.TryGetValue(this.entry.GetDocument().GetFullPath(), out Explorer.Tree.TreeNodeViewModel node))
                     this.View.AddDeclarationNodes(node);
                 // Only the selected file reloads its preview. Paths are compared ordinally and
@@ -219,23 +221,65 @@ namespace FileExplorer
                 this.View.UpdateCounts();
             }
         }
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private partial struct RefreshStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
+        /// <summary>
+        /// Takes one queued file per permit of loadSignal, parses it off the UI thread and hands
+        /// the result to the UI thread. Runs until the token is cancelled.
+        /// </summary>
+        private async System.Threading.Tasks.Task ProcessScanQueueAsync(System.Threading.CancellationToken token)
         {
-            /// <summary>
-            /// State records where the async method resumes. The awaiter and context fields carry
-            /// values across each await.
-            /// </summary>
-            public int State;
-            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder Builder;
-            public DeclarationTreeControl Owner;
-            /// <summary>
-            /// The cancellation token passed into the refresh is kept here so every resumed step
-            /// can observe it.
-            /// </summary>
-            public System.Threading.CancellationToken token;
-            private DeclarationTreeControl.ParseOutcome context;
-            private System.Runtime.CompilerServices.TaskAwaiter awaiter;
+            SemaphoreSlim signal;
+            lock (syncLock) signal = loadSignal;
+            while (true)
+            {
+                await signal.WaitAsync(token);
+                ParseOutcome context = new ParseOutcome { View = this };
+                lock (syncLock) context.entry = PickNextScanJob();
+                if (context.entry == null) continue;
+                Parsing.ParsedDocument document = context.entry.GetDocument();
+                Dispatcher.Invoke(new Action(delegate () { document.IsParsing = true; context.ApplyEntryStatus(); }));
+                try
+                {
+                    context.declarations = GetDeclarationsForFile(document.GetFullPath(), out context.parseEngine);
+                }
+                catch (Exception ex)
+                {
+                    context.parseError = ex;
+                }
+                context.entry.SetIsComplete(true);
+                token.ThrowIfCancellationRequested();
+                Dispatcher.Invoke(new Action(delegate () { document.IsParsing = false; context.CommitParseResult(); }));
+            }
+        }
+
+        /// <summary>
+        /// One declaration together with the parsed file it comes from.
+        /// </summary>
+        private sealed class DeclarationItem
+        {
+            private readonly Declarations.Declaration declaration;
+            private readonly Parsing.ParsedDocument tree;
+            public DeclarationItem(Declarations.Declaration declaration, Parsing.ParsedDocument tree) { this.declaration = declaration; this.tree = tree; }
+            public Declarations.Declaration Declaration() { return declaration; }
+            public Parsing.ParsedDocument Tree() { return tree; }
+        }
+
+        /// <summary>
+        /// Matches the members of one type: the entries whose parent id (offset) is the type's own
+        /// id (end column).
+        /// </summary>
+        private sealed class StructuralMatcher
+        {
+            public Declarations.Declaration structural;
+            internal bool Matches(Declarations.Declaration x) { return x.GetOffset() == structural.GetEndColumn(); }
+        }
+
+        /// <summary>
+        /// Matches the members of any of several types, by their parent id.
+        /// </summary>
+        private sealed class ScopeFilter
+        {
+            public System.Collections.Generic.HashSet<int> scopeIds;
+            internal bool Matches(Declarations.Declaration x) { return scopeIds.Contains(x.GetOffset()); }
         }
     }
 }

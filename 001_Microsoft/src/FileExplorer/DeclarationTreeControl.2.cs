@@ -34,7 +34,7 @@ namespace FileExplorer
             }
 
             historyIndex += 1;
-            // Raised before the deferred selection is queued, and not cleared here.
+            // Raised before the deferred selection is queued, and cleared once it has run.
             isNavigating = true;
 
             var target = navigationHistory[historyIndex];
@@ -43,14 +43,14 @@ namespace FileExplorer
             // just expanded exist before the selection callback runs.
             Dispatcher.BeginInvoke(
                 System.Windows.Threading.DispatcherPriority.ContextIdle,
-                new Action(delegate () { DXD7gt1fvt.j5ptykYwpB(target, DXD7gt1fvt.qrntSuhRXC); }));
+                new Action(delegate () { RevealNode(target); isNavigating = false; }));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void UpdateNavigationButtons()
         {
-            SetButtonState(forwardButton, historyIndex > 0);
-            SetButtonState(backButton, historyIndex < navigationHistory.Count - 1);
+            SetButtonState(backButton, historyIndex > 0);
+            SetButtonState(forwardButton, historyIndex < navigationHistory.Count - 1);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -100,10 +100,10 @@ namespace FileExplorer
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void BrowseForFolder()
         {
-            string reopenSeed = Q6mfiv0sON;
+            string reopenSeed = lastDirectory;
             if (string.IsNullOrWhiteSpace(reopenSeed))
             {
-                reopenSeed = Q6mfiv0sON;
+                reopenSeed = lastDirectory;
             }
 
             string chosen;
@@ -123,7 +123,7 @@ namespace FileExplorer
             // A null directory throws on Trim, and a blank one throws in GetFullPath, before any
             // state changes.
             directoryPath = Path.GetFullPath(directoryPath.Trim());
-            Q6mfiv0sON = directoryPath;
+            lastDirectory = directoryPath;
             SingletonToolWindow.SetTitle(directoryPath, caption);
 
             // The previous scan is cancelled before the document list and sessions are replaced.
@@ -136,7 +136,7 @@ namespace FileExplorer
                 .OrderBy(x => x, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
-            RBouz0dING.Clear();
+            documents.Clear();
             rootNodes.Clear();
             groupByName = false;
             UpdateToggleButton(false);
@@ -151,7 +151,7 @@ namespace FileExplorer
                 document.SetFullPath(filePath);
                 document.RelativePath = GetRelativePath(directoryPath, filePath);
                 document.StatusText = "Queued";
-                RBouz0dING.Add(document);
+                documents.Add(document);
             }
 
             // History refers to nodes of the old tree, so it is emptied and the index goes back to
@@ -162,7 +162,7 @@ namespace FileExplorer
 
             RebuildTree(directoryPath);
 
-            if (RBouz0dING.Count == 0)
+            if (documents.Count == 0)
             {
                 SetStatus("(No files)", false);
                 return;
@@ -171,13 +171,13 @@ namespace FileExplorer
             // The preferred initial file is named after the folder: folder "Foo" gives "Foo.pas",
             // matched ignoring case.
             string targetFileName = Path.GetFileName(directoryPath) + ".pas";
-            ParsedDocument match = RBouz0dING.FirstOrDefault(a => 0.Equals(
+            ParsedDocument match = documents.FirstOrDefault(a => 0.Equals(
                 string.Compare(Path.GetFileName(a.GetFullPath()), targetFileName, StringComparison.OrdinalIgnoreCase)));
             if (match == null)
             {
                 // Fallback: a relative path equal to "./." ignoring case, after dropping one
                 // trailing ':'.
-                match = RBouz0dING.FirstOrDefault(a => 0.Equals(
+                match = documents.FirstOrDefault(a => 0.Equals(
                     string.Compare(a.RelativePath.EndsWith(":", StringComparison.Ordinal)
                         ? a.RelativePath.Substring(0, a.RelativePath.Length - 1)
                         : a.RelativePath, "./.", StringComparison.OrdinalIgnoreCase)));
@@ -190,7 +190,7 @@ namespace FileExplorer
                 // is selected.
                 Dispatcher.BeginInvoke(
                     System.Windows.Threading.DispatcherPriority.ContextIdle,
-                    new Action(delegate () { DXD7gt1fvt.j5ptykYwpB(fileNode, DXD7gt1fvt.qrntSuhRXC); }));
+                    new Action(delegate () { RevealNode(fileNode); }));
             }
 
             var sessions = new Dictionary<string, ParseSession>(StringComparer.OrdinalIgnoreCase);
@@ -198,7 +198,7 @@ namespace FileExplorer
             var newCts = new CancellationTokenSource();
             jobCounter = 0;
 
-            foreach (var fileItem in RBouz0dING)
+            foreach (var fileItem in documents)
             {
                 var session = new ParseSession();
                 session.SetDocument(fileItem);
@@ -221,12 +221,32 @@ namespace FileExplorer
             }
 
             // One permit is released per queued file, after the task has started.
-            for (int i = 0; i < RBouz0dING.Count; i++)
+            for (int i = 0; i < documents.Count; i++)
             {
                 signal.Release();
             }
 
-            SetStatus($"Scanning {RBouz0dING.Count} files...", true);
+            SetStatus($"Scanning {documents.Count} files...", true);
+        }
+
+        private static List<Declaration> GetDeclarationsForFile(string path, out string engine)
+        {
+            engine = null;
+            return CodeTextHelper.ReadDeclarations(path);
+        }
+
+        private static string GetRelativePath(string root, string file)
+        {
+            return file.Substring(root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length + 1);
+        }
+
+        /// <summary>
+        /// The C/C++ source and header extensions, compared ignoring case.
+        /// </summary>
+        private static bool IsSupportedExtension(string path)
+        {
+            string extension = Path.GetExtension(path);
+            return new[] { 2110, 16916, 104818, 16928 }.Any(id => string.Equals(extension, global::StringTable.StringTable.Lookup(id), StringComparison.OrdinalIgnoreCase));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -467,10 +487,10 @@ namespace FileExplorer
                 && (node.GetSourceItem() != null || node.GetIsDirectory() || (node.GetAnnotations() != null && node.GetAnnotations().Count > 0));
             bool isRoot = node != null && node.GetIsSelected();
 
-            if (g8RulZYown != null)
+            if (menuItemOne != null)
             {
-                g8RulZYown.Visibility = canOpenFile ? Visibility.Visible : Visibility.Collapsed;
-                g8RulZYown.IsEnabled = canOpenFile;
+                menuItemOne.Visibility = canOpenFile ? Visibility.Visible : Visibility.Collapsed;
+                menuItemOne.IsEnabled = canOpenFile;
             }
             if (exportMenuItem != null)
             {
@@ -523,7 +543,7 @@ namespace FileExplorer
 
             if (node.GetSourceItem() != null)
             {
-                OpenSourceItem(node);
+                ExportFileNode(node);
                 return;
             }
 
@@ -565,8 +585,8 @@ namespace FileExplorer
             {
                 Filter = "Text file (*.txt)|*.txt|All Files (*.*)|*.*",
                 FileName = name + ".txt",
-                InitialDirectory = !string.IsNullOrWhiteSpace(Q6mfiv0sON) && Directory.Exists(Q6mfiv0sON)
-                    ? Q6mfiv0sON
+                InitialDirectory = !string.IsNullOrWhiteSpace(lastDirectory) && Directory.Exists(lastDirectory)
+                    ? lastDirectory
                     : node.GetItemModel() != null ? Path.GetDirectoryName(node.GetItemModel().GetFullPath()) : null,
             };
 

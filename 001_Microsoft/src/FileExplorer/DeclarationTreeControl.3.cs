@@ -52,7 +52,7 @@ namespace FileExplorer {
 				if (declaration.GetOwner() == StringTable.StringTable.Lookup(2198) || declaration.GetOwner() == StringTable.StringTable.Lookup(2212) ||
 				    declaration.GetOwner() == StringTable.StringTable.Lookup(2228) || declaration.GetOwner() == StringTable.StringTable.Lookup(2254))
 				{
-					suggestBase = kGV6YWtunZrt9P3Zon.ExtractDeclaredName(declaration.DeclarationText);
+					suggestBase = CodeTextHelper.ExtractDeclaredName(declaration.DeclarationText);
 				}
 			}
 			// Both branches sanitize, because either name may hold characters that are invalid in
@@ -60,14 +60,14 @@ namespace FileExplorer {
 			if (string.IsNullOrWhiteSpace(suggestBase)) suggestBase = SanitizeFileName(node.Name);
 			else suggestBase = SanitizeFileName(suggestBase);
 
-			// The starting folder is Q6mfiv0sON only when it names an existing directory.
+			// The starting folder is lastDirectory only when it names an existing directory.
 			// Otherwise it is the document's folder, or the dialog default when there is no
 			// document.
 			SaveFileDialog sd = new SaveFileDialog {
 				Filter = StringTable.StringTable.Lookup(2316),
 				FileName = suggestBase + StringTable.StringTable.Lookup(2366),
-				InitialDirectory = (!string.IsNullOrWhiteSpace(Q6mfiv0sON) && Directory.Exists(Q6mfiv0sON))
-					? Q6mfiv0sON
+				InitialDirectory = (!string.IsNullOrWhiteSpace(lastDirectory) && Directory.Exists(lastDirectory))
+					? lastDirectory
 					: (document != null ? Path.GetDirectoryName(document.GetFullPath()) : null)
 			};
 
@@ -129,8 +129,8 @@ namespace FileExplorer {
 			SaveFileDialog sd = new SaveFileDialog {
 				Filter = StringTable.StringTable.Lookup(2316),
 				FileName = Path.GetFileNameWithoutExtension(document.GetFullPath()) + StringTable.StringTable.Lookup(2366),
-				InitialDirectory = (!string.IsNullOrWhiteSpace(Q6mfiv0sON) && Directory.Exists(Q6mfiv0sON))
-					? Q6mfiv0sON
+				InitialDirectory = (!string.IsNullOrWhiteSpace(lastDirectory) && Directory.Exists(lastDirectory))
+					? lastDirectory
 					: Path.GetDirectoryName(document.GetFullPath())
 			};
 
@@ -166,7 +166,7 @@ namespace FileExplorer {
 				prefix += Path.DirectorySeparatorChar;
 			}
 
-			List<ParsedDocument> items = RBouz0dING.Where(x => x != null && x.GetFullPath() != null && x.GetFullPath().StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).ToList();
+			List<ParsedDocument> items = documents.Where(x => x != null && x.GetFullPath() != null && x.GetFullPath().StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).ToList();
 			if (items.Count == 0) {
 				System.Windows.MessageBox.Show(Window.GetWindow(this), StringTable.StringTable.Lookup(2658), StringTable.StringTable.Lookup(1422), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
 				return;
@@ -175,9 +175,9 @@ namespace FileExplorer {
 			using (System.Windows.Forms.FolderBrowserDialog dlg = new System.Windows.Forms.FolderBrowserDialog()) {
 				dlg.ShowNewFolderButton = true;
 				dlg.Description = StringTable.StringTable.Lookup(2690);
-				// The picker starts at Q6mfiv0sON when it exists, else at the parent of the
+				// The picker starts at lastDirectory when it exists, else at the parent of the
 				// exported folder. SelectedPath is set only for an existing directory.
-				string baseFolder = !string.IsNullOrWhiteSpace(Q6mfiv0sON) && Directory.Exists(Q6mfiv0sON) ? Q6mfiv0sON : Path.GetDirectoryName(folderPath);
+				string baseFolder = !string.IsNullOrWhiteSpace(lastDirectory) && Directory.Exists(lastDirectory) ? lastDirectory : Path.GetDirectoryName(folderPath);
 				if (!string.IsNullOrWhiteSpace(baseFolder) && Directory.Exists(baseFolder)) {
 					dlg.SelectedPath = baseFolder;
 				}
@@ -300,8 +300,8 @@ namespace FileExplorer {
 			using (System.Windows.Forms.FolderBrowserDialog dlg = new System.Windows.Forms.FolderBrowserDialog()) {
 				dlg.ShowNewFolderButton = true;
 				dlg.Description = StringTable.StringTable.Lookup(2690);
-				string baseFolder = !string.IsNullOrWhiteSpace(Q6mfiv0sON) && Directory.Exists(Q6mfiv0sON)
-					? Q6mfiv0sON
+				string baseFolder = !string.IsNullOrWhiteSpace(lastDirectory) && Directory.Exists(lastDirectory)
+					? lastDirectory
 					: Path.GetDirectoryName(doc.GetFullPath());
 				if (!string.IsNullOrWhiteSpace(baseFolder) && Directory.Exists(baseFolder)) {
 					dlg.SelectedPath = baseFolder;

@@ -153,15 +153,15 @@ namespace FileExplorer
 
         private void UpdateCounts()
         {
-            // For example, 10 files with 2 loading, 3 parsing and 1 failed give the arguments 10,
-            // 5, 3, 1. The second argument is loading plus parsing.
-            int loading = sourceFiles.Count(file => file.IsLoading || file.IsPending);
-            int parsing = sourceFiles.Count(file => file.IsDirty && !file.HasFailed && (file.IsParsePending || file.IsParsing));
-            int failed = sourceFiles.Count(file => file.HasFailed);
+            // For example, 10 files with 2 pending, 3 parsing and 1 failed give the arguments 10,
+            // 5, 3, 1. The second argument is pending plus parsing.
+            int loading = documents.Count(file => file.IsPending);
+            int parsing = documents.Count(file => file.IsParsing);
+            int failed = documents.Count(file => file.HasFailed);
             SetStatus(
                 string.Format(
                     StringTable.StringTable.Lookup(16398),
-                    sourceFiles.Count,
+                    documents.Count,
                     loading + parsing,
                     parsing,
                     failed),
@@ -169,12 +169,13 @@ namespace FileExplorer
         }
         private void SetStatus(string text, bool busy)
         {
+            StatusText.Text = text;
             if (clearSearchButton != null)
             {
-                // Ready requires at least one file, and no file may be loading, pending or dirty.
+                // Ready requires at least one file, and no file may be pending or parsing.
                 bool ready = !busy &&
-                    sourceFiles.Count > 0 &&
-                    sourceFiles.All(x => !x.IsLoading && !x.IsPending && !x.IsDirty);
+                    documents.Count > 0 &&
+                    documents.All(x => !x.IsPending && !x.IsParsing);
 
                 clearSearchButton.ToolTip = ready
                     ? (groupByName ? StringTable.StringTable.Lookup(16520) : StringTable.StringTable.Lookup(16502))
@@ -182,7 +183,7 @@ namespace FileExplorer
             }
 
             // The tree is disabled while there are no files.
-            navigationTree.IsEnabled = sourceFiles.Count > 0;
+            navigationTree.IsEnabled = documents.Count > 0;
             Cursor = busy ? Cursors.AppStarting : Cursors.Arrow;
         }
         private void UpdateToggleButton(bool grouped)
@@ -200,8 +201,8 @@ namespace FileExplorer
 
         private void ToggleGroupMode()
         {
-            // The mode only changes when files exist and none is dirty.
-            if (sourceFiles.Count == 0 || sourceFiles.Any(file => file.IsDirty))
+            // The mode only changes when files exist and none is still pending or parsing.
+            if (documents.Count == 0 || documents.Any(file => file.IsPending || file.IsParsing))
             {
                 return;
             }
@@ -236,7 +237,7 @@ namespace FileExplorer
                     return;
                 }
 
-                RebuildTree(lastFilterText);
+                RebuildTree(lastDirectory);
             }
             finally
             {
@@ -250,15 +251,15 @@ namespace FileExplorer
             rootNodes.Clear();
             nodesByPath.Clear();
 
-            var items = sourceFiles
+            var items = documents
                 .Where(x => x.Declarations.Any())
                 .SelectMany(file => file.Declarations.Select(declaration => new DeclarationItem(declaration, file)))
                 .ToList();
-            if (IsFilterChecked())
+            if (IsFilterChecked)
             {
                 // The override filter runs before the search text, so a search only matches among
                 // overrides when the box is checked.
-                items = items.Where(item => item.Declaration().IsOverride()).ToList();
+                items = items.Where(item => ContainsDeclaration(item.Declaration(), item.Tree().Declarations)).ToList();
             }
 
             if (items.Count == 0)
@@ -270,19 +271,19 @@ namespace FileExplorer
             if (!string.IsNullOrWhiteSpace(filter))
             {
                 // The search is a case-insensitive substring match on the trimmed text.
-                items = items.Where(item => item.Declaration().Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+                items = items.Where(item => GetDisplayText(item.Declaration()).IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             }
 
-            IEnumerable<DeclarationItem> firstFlat = items.Where(item => item.Declaration().Kind == StringTable.StringTable.Lookup(2254));
-            IEnumerable<DeclarationItem> secondFlat = items.Where(item => item.Declaration().Kind == StringTable.StringTable.Lookup(2198));
+            IEnumerable<DeclarationItem> firstFlat = items.Where(item => item.Declaration().GetKind() == StringTable.StringTable.Lookup(2254));
+            IEnumerable<DeclarationItem> secondFlat = items.Where(item => item.Declaration().GetKind() == StringTable.StringTable.Lookup(2198));
 
-            var firstNamed = items.Where(item => item.Declaration().Kind == StringTable.StringTable.Lookup(155));
+            var firstNamed = items.Where(item => item.Declaration().GetKind() == StringTable.StringTable.Lookup(155));
             // This group takes declarations of two kinds.
             var secondNamed = items.Where(
-                item => item.Declaration().Kind == StringTable.StringTable.Lookup(55)
-                    || item.Declaration().Kind == StringTable.StringTable.Lookup(161));
-            var thirdNamed = items.Where(item => item.Declaration().Kind == StringTable.StringTable.Lookup(157));
-            var fourthNamed = items.Where(item => item.Declaration().Kind == StringTable.StringTable.Lookup(149));
+                item => item.Declaration().GetKind() == StringTable.StringTable.Lookup(55)
+                    || item.Declaration().GetKind() == StringTable.StringTable.Lookup(161));
+            var thirdNamed = items.Where(item => item.Declaration().GetKind() == StringTable.StringTable.Lookup(157));
+            var fourthNamed = items.Where(item => item.Declaration().GetKind() == StringTable.StringTable.Lookup(149));
 
             AddFlatGroup(StringTable.StringTable.Lookup(16586), StringTable.StringTable.Lookup(2254), firstFlat);
             AddFlatGroup(StringTable.StringTable.Lookup(16598), StringTable.StringTable.Lookup(2198), secondFlat);
@@ -296,7 +297,7 @@ namespace FileExplorer
 
         private void AddFlatGroup(string groupName, string iconKey, IEnumerable<DeclarationItem> entries)
         {
-            var sorted = entries.OrderBy(item => item.Declaration().Name, StringComparer.OrdinalIgnoreCase).ToList();
+            var sorted = entries.OrderBy(item => GetDisplayText(item.Declaration()), StringComparer.OrdinalIgnoreCase).ToList();
             // Empty groups are not added. The count in the label is the number of declarations.
             if (sorted.Count == 0)
             {
@@ -314,12 +315,12 @@ namespace FileExplorer
                 // Each node gets the declaration list of its whole file, and that list is pruned
                 // when the filter is on.
                 var node = BuildDeclarationNode(item.Declaration(), item.Tree().Declarations, item.Tree());
-                if (IsFilterChecked())
+                if (IsFilterChecked)
                 {
                     PruneNonMatchingNodes(node, item.Tree().Declarations);
                 }
 
-                node.SetToolTip(groupName + StringTable.StringTable.Lookup(16756) + DescribeDeclaration(item.Declaration()));
+                node.SetToolTip(groupName + StringTable.StringTable.Lookup(16756) + GetBaseTypeName(item.Declaration()));
                 group.Children.Add(node);
             }
 
@@ -329,7 +330,7 @@ namespace FileExplorer
         {
             // Grouping is case-sensitive but sorting is not, so "Foo" and "foo" become separate,
             // adjacent nodes.
-            var groups = entries.GroupBy(item => item.Declaration().Name, StringComparer.Ordinal).OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase).ToList();
+            var groups = entries.GroupBy(item => GetDisplayText(item.Declaration()), StringComparer.Ordinal).OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase).ToList();
             if (groups.Count == 0)
             {
                 return;

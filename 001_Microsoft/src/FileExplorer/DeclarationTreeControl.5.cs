@@ -25,7 +25,7 @@ namespace FileExplorer
                 return string.Empty;
             }
 
-            var name = kGV6YWtunZrt9P3Zon.ExtractDeclaredName(declaration.DeclarationText);
+            var name = CodeTextHelper.ExtractDeclaredName(declaration.DeclarationText);
             if (string.IsNullOrWhiteSpace(name))
             {
                 name = declaration.DeclarationText ?? string.Empty;
@@ -127,7 +127,7 @@ namespace FileExplorer
             // empty tree rather than stale nodes.
             rootNodes.Clear();
             nodesByPath.Clear();
-            if (RBouz0dING.Count == 0)
+            if (documents.Count == 0)
             {
                 return;
             }
@@ -138,7 +138,7 @@ namespace FileExplorer
             // A missing search box means an empty filter. The text is trimmed, so surrounding
             // spaces do not change the match.
             var filter = searchBox != null ? searchBox.Text.Trim() : string.Empty;
-            foreach (var file in RBouz0dING.OrderBy(DelegateCache.Instance.RelativePathOf, StringComparer.OrdinalIgnoreCase))
+            foreach (var file in documents.OrderBy(DelegateCache.Instance.RelativePathOf, StringComparer.OrdinalIgnoreCase))
             {
                 if (!MatchesFilter(file, filter))
                 {
@@ -155,7 +155,7 @@ namespace FileExplorer
                     folderPath = Path.Combine(folderPath, segments[i]);
                     if (!folderNodes.TryGetValue(folderPath, out var folderNode))
                     {
-                        folderNode = new TreeNodeViewModel(segments[i], folderPath, true, null, CwUXPByf0KFkg9Ffid.GetIcon(folderPath, true));
+                        folderNode = new TreeNodeViewModel(segments[i], folderPath, true, null, FileIconHelper.GetIcon(folderPath, true));
                         if (parent == null)
                         {
                             rootNodes.Add(folderNode);
@@ -172,7 +172,7 @@ namespace FileExplorer
                 }
 
                 var fileName = Path.GetFileName(file.GetFullPath());
-                var fileNode = new TreeNodeViewModel(fileName, file.GetFullPath(), false, file, CwUXPByf0KFkg9Ffid.GetIcon(file.GetFullPath(), false));
+                var fileNode = new TreeNodeViewModel(fileName, file.GetFullPath(), false, file, FileIconHelper.GetIcon(file.GetFullPath(), false));
                 // Files at the root are compared against the root folder's own name instead.
                 var parentName = parent != null ? parent.Name : Path.GetFileName(rootPath);
                 if (!string.IsNullOrEmpty(parentName))

@@ -145,6 +145,25 @@ namespace FileExplorer {
 			return false;
 		}
 
+		/// <summary>
+		/// Resolver for the dependency tree: the base list of the type declared under this name in
+		/// any parsed file, or null.
+		/// </summary>
+		private string FindDeclarationSource(string name) {
+			foreach (ParsedDocument document in documents) {
+				foreach (Declaration declaration in document.Declarations) {
+					if (CodeTextHelper.ExtractDeclaredName(declaration.DeclarationText) != name) {
+						continue;
+					}
+					string bases = ParseBaseTypeName(declaration.DeclarationText);
+					if (!string.IsNullOrWhiteSpace(bases)) {
+						return bases;
+					}
+				}
+			}
+			return null;
+		}
+
 		private bool IsFilterChecked => FilterCheckBox != null && FilterCheckBox.IsChecked == true;
 
 		private static bool ContainsDeclaration(Declaration entry, List<Declaration> allEntries) {
@@ -185,7 +204,7 @@ namespace FileExplorer {
 		}
 
 		/// <summary>
-		/// Orders each level as "File" kind nodes first, then directories, then by relative path
+		/// Orders each level as selected (main file) nodes first, then directories, then by name
 		/// ignoring case. Children are sorted the same way.
 		/// </summary>
 		private void SortNodesRecursive(ObservableCollection<TreeNodeViewModel> roots) {
@@ -196,9 +215,9 @@ namespace FileExplorer {
 			// The order is copied into a list before Clear. The query reads from roots lazily, so
 			// clearing first would leave nothing to re-add.
 			List<TreeNodeViewModel> ordered = roots
-				.OrderByDescending(node => string.Equals(node.Kind, "File", StringComparison.OrdinalIgnoreCase))
-				.ThenByDescending(node => node.GetIsDirectory())
-				.ThenBy(node => node.RelativePath, StringComparer.OrdinalIgnoreCase)
+				.OrderByDescending(DelegateCache.Instance.IsChildVisible)
+				.ThenByDescending(DelegateCache.Instance.IsChildLeaf)
+				.ThenBy(DelegateCache.Instance.ChildName, StringComparer.OrdinalIgnoreCase)
 				.ToList();
 
 			roots.Clear();
@@ -248,7 +267,7 @@ namespace FileExplorer {
 			imageFactory.SetValue(System.Windows.Controls.Image.MarginProperty, new Thickness(0, 0, 4, 0));
 			imageFactory.SetValue(System.Windows.Controls.Image.StretchProperty, Stretch.Uniform);
 			imageFactory.SetValue(RenderOptions.BitmapScalingModeProperty, BitmapScalingMode.HighQuality);
-			imageFactory.SetBinding(System.Windows.Controls.Image.SourceProperty, new Binding("KindIconSource"));
+			imageFactory.SetBinding(System.Windows.Controls.Image.SourceProperty, new Binding("IconSource"));
 			var spFactory = new FrameworkElementFactory(typeof(System.Windows.Controls.StackPanel));
 			spFactory.SetValue(System.Windows.Controls.StackPanel.OrientationProperty, System.Windows.Controls.Orientation.Horizontal);
 			spFactory.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 1, 0, 1));

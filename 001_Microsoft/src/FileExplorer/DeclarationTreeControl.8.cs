@@ -11,17 +11,7 @@ namespace FileExplorer
 {
     internal sealed partial class DeclarationTreeControl : System.Windows.Controls.UserControl
     {
-        readonly WebBrowser browser;
-        readonly ContextMenuStrip BrowserContextMenu;
-
         string contextFilePath;
-        int pageIndex;
-        string SelectedFilePath;
-        string PreviewHtml;
-        string tempFilePath;
-        bool IsPageLoaded;
-        bool emulationSet;
-        Parsing.ParsedDocument currentRoot;
         [MethodImpl(MethodImplOptions.NoInlining)]
         void ShowContent()
         {
@@ -120,7 +110,7 @@ namespace FileExplorer
                 var document = browser.Document;
                 if (document != null && document.Body != null)
                 {
-                    HtmlElement element = document.GetElementFromPoint(browser.PointToClient(Cursor.Position));
+                    HtmlElement element = document.GetElementFromPoint(browser.PointToClient(System.Windows.Forms.Cursor.Position));
                     // This walks up from the element under the cursor. The nearest ancestor with
                     // an integer attribute wins, even when it is 0 or negative, and that disables
                     // the entry.

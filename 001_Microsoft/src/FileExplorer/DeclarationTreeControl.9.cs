@@ -91,11 +91,11 @@ namespace FileExplorer
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void OnRefreshTimerTick(object sender, EventArgs e)
         {
-            // Navigation happens only for a positive pageIndex and a non-blank J3jurbR6kD.
+            // Navigation happens only for a positive pageIndex and a non-blank contextFilePath.
             // Otherwise the tick does nothing.
-            if (pageIndex > 0 && !string.IsNullOrWhiteSpace(J3jurbR6kD))
+            if (pageIndex > 0 && !string.IsNullOrWhiteSpace(contextFilePath))
             {
-                NavigateToSource(J3jurbR6kD, pageIndex);
+                NavigateToSource(contextFilePath, pageIndex);
             }
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -142,6 +142,21 @@ namespace FileExplorer
                     RevealNode(found);
                 });
             }
+        }
+        /// <summary>
+        /// Selects the file node loaded from this path, if the tree has one.
+        /// </summary>
+        internal void SelectPath(string path)
+        {
+            if (string.IsNullOrWhiteSpace(path) || !nodesByPath.TryGetValue(Path.GetFullPath(path), out TreeNodeViewModel node))
+            {
+                return;
+            }
+            ExpandAncestors(node);
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle, (Action)delegate
+            {
+                RevealNode(node);
+            });
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static TreeNodeViewModel FindNode(IEnumerable<TreeNodeViewModel> nodes, Func<TreeNodeViewModel, bool> predicate)

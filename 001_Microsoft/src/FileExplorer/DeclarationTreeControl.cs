@@ -323,7 +323,7 @@ namespace FileExplorer
             System.Windows.VerticalAlignment.Center, IsHitTestVisible =
             false, Opacity = ((double)(0.45)), ToolTip =
             StringTable.StringTable.Lookup(1474), Content = CreateArrowIcon(true) };
-            backButton.Click += OnHostUnloaded;
+            backButton.Click += OnBackClicked;
             ApplyButtonTheme(backButton);
             System.Windows.Controls.DockPanel.SetDock(backButton,
             System.Windows.Controls.Dock.Right);
@@ -538,8 +538,59 @@ namespace FileExplorer
             // does not cut off the forward entries.
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle, (Action)delegate
             {
+                RevealNode(a);
                 isNavigating = false;
             });
+        }
+
+        static DeclarationTreeControl()
+        {
+            iconCache = new Dictionary<string, ImageSource>();
+            labelTypeface = new Typeface(StringTable.StringTable.Lookup(1352));
+        }
+
+        private void OnClearSearchClicked(object sender, System.Windows.RoutedEventArgs e) { ToggleGroupMode(); }
+
+        private void OnBackClicked(object sender, System.Windows.RoutedEventArgs e) { NavigateBack(); }
+
+        private void OnForwardClicked(object sender, System.Windows.RoutedEventArgs e) { ShowNextHit(); }
+
+        private void OnPollTick(object sender, EventArgs e) { NavigateBack(); }
+
+        private void OnRefreshTick(object sender, EventArgs e) { ShowNextHit(); }
+
+        /// <summary>
+        /// Lets the hosted browser take arrow, tab and shortcut keys as its own input.
+        /// </summary>
+        private void HandleShortcutKeys(object sender, System.Windows.Forms.PreviewKeyDownEventArgs e) { e.IsInputKey = true; }
+
+        internal void CopyDocumentText(object sender, EventArgs e) { browser.Document?.ExecCommand("Copy", false, null); }
+
+        private void ApplyTheme()
+        {
+            ApplyThemeColors();
+            ApplyBrowserColors();
+            LoadPreview(SourceFilePath);
+        }
+
+        private void ClearPreview()
+        {
+            try { if (!string.IsNullOrWhiteSpace(tempFilePath)) File.Delete(tempFilePath); } catch { }
+            tempFilePath = null;
+        }
+
+        /// <summary>
+        /// Opens the file in the editor with the caret on the 1-based line.
+        /// </summary>
+        internal void NavigateToSource(string file, int line)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            VsShellUtilities.OpenDocument(ServiceProvider.GlobalProvider, file, Guid.Empty, out _, out _, out _, out IVsTextView view);
+            if (view != null && line > 0)
+            {
+                view.SetCaretPos(line - 1, 0);
+                view.CenterLines(line - 1, 1);
+            }
         }
     }
 }

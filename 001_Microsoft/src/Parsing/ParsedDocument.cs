@@ -103,6 +103,16 @@ namespace Parsing
             }
         }
 
+        /// <summary>
+        /// Set while the background scan parses this file.
+        /// </summary>
+        public bool IsParsing { get; set; }
+
+        /// <summary>
+        /// Queued: neither parsed, failed nor being parsed.
+        /// </summary>
+        public bool IsPending => !IsParsed && !HasFailed && !IsParsing;
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         public string DisplayText

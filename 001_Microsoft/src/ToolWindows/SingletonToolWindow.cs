@@ -165,7 +165,8 @@ namespace ToolWindows
             }
 
             instance.Activate();
-            instance.treeControl.LoadDirectory(path, selectedPath);
+            instance.treeControl.LoadDirectory(path, null);
+            instance.treeControl.SelectPath(selectedPath);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
