@@ -260,6 +260,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 : Path.GetFullPath(pluginPath.Trim('"'));
         }
 
+        // The COLORREF (red in the low byte) of the Visual Studio theme's tool window background.
+        // Only the extension calls it, so the host never loads the shell assembly it names.
+        public static uint GetVsThemeBackgroundColor()
+        {
+            System.Drawing.Color color = Microsoft.VisualStudio.PlatformUI.VSColorTheme.GetThemedColor(
+                Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowBackgroundColorKey);
+            return (uint)(color.R | color.G << 8 | color.B << 16);
+        }
+
         private static string ReadPluginPath(RegistryView view)
         {
             try

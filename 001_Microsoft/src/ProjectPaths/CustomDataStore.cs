@@ -65,7 +65,7 @@ namespace ProjectPaths
                 try
                 {
                     entries = File.Exists(storeFile)
-                        ? PackedArchive.ArchiveFile.N9VSKEN3g(storeFile)
+                        ? PackedArchive.ArchiveFile.ReadArchive(storeFile)
                         : new Dictionary<string, byte[]>(StringComparer.Ordinal);
                 }
                 catch
@@ -234,7 +234,7 @@ namespace ProjectPaths
                     !string.Equals(snapshotFile, workspaceFile, StringComparison.OrdinalIgnoreCase))
                 {
                     snapshot = File.Exists(workspaceFile)
-                        ? PackedArchive.ArchiveFile.N9VSKEN3g(workspaceFile)
+                        ? PackedArchive.ArchiveFile.ReadArchive(workspaceFile)
                         : new Dictionary<string, byte[]>(StringComparer.Ordinal);
                     lock (localLock)
                     {
@@ -301,7 +301,7 @@ namespace ProjectPaths
             if (!File.Exists(workspaceFile))
                 return new byte[0];
             // Parses the whole archive on every call, since this path does not use the snapshot.
-            if (!PackedArchive.ArchiveFile.N9VSKEN3g(workspaceFile).TryGetValue(
+            if (!PackedArchive.ArchiveFile.ReadArchive(workspaceFile).TryGetValue(
                 key,
                 out diskCopy))
                 return new byte[0];
@@ -332,7 +332,7 @@ namespace ProjectPaths
             lock (GetFileGate(workspaceFile))
             {
                 Dictionary<string, byte[]> diskCopy = File.Exists(workspaceFile)
-                    ? PackedArchive.ArchiveFile.N9VSKEN3g(workspaceFile)
+                    ? PackedArchive.ArchiveFile.ReadArchive(workspaceFile)
                     : new Dictionary<string, byte[]>(StringComparer.Ordinal);
                 lock (localLock)
                 {
@@ -370,7 +370,7 @@ namespace ProjectPaths
             string workspaceFile = GetStoreFile(root);
             suffix = ScopeSuffix(scope);
             Dictionary<string, byte[]> diskCopy = File.Exists(workspaceFile)
-                ? PackedArchive.ArchiveFile.N9VSKEN3g(workspaceFile)
+                ? PackedArchive.ArchiveFile.ReadArchive(workspaceFile)
                 : new Dictionary<string, byte[]>(StringComparer.Ordinal);
             // Keys are compared as storage keys, and any key not ending in this scope's suffix is
             // dropped without error. A null replacement marks every disk key of the scope deleted.
@@ -538,7 +538,7 @@ namespace ProjectPaths
                         return;
                 }
                 diskCopy = File.Exists(workspaceFile)
-                    ? PackedArchive.ArchiveFile.N9VSKEN3g(workspaceFile)
+                    ? PackedArchive.ArchiveFile.ReadArchive(workspaceFile)
                     : new Dictionary<string, byte[]>(StringComparer.Ordinal);
                 foreach (var pair in local)
                 {
@@ -683,7 +683,7 @@ namespace ProjectPaths
             lock (GetFileGate(workspaceFile))
             {
                 Dictionary<string, byte[]> diskCopy = File.Exists(workspaceFile)
-                    ? PackedArchive.ArchiveFile.N9VSKEN3g(workspaceFile)
+                    ? PackedArchive.ArchiveFile.ReadArchive(workspaceFile)
                     : new Dictionary<string, byte[]>(StringComparer.Ordinal);
 
                 foreach (string key in diskCopy.Keys.Where(
