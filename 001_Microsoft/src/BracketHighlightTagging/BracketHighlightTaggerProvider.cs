@@ -36,7 +36,7 @@ namespace BracketHighlightTagging
                 return null;
             }
 
-            var classificationType = ClassificationTypeRegistry.GetClassificationType("bracehighlight");
+            var classificationType = ClassificationTypeRegistry.GetClassificationType("BracketHighlight");
 
             var classifier = ClassifierAggregator.GetClassifier(buffer);
 

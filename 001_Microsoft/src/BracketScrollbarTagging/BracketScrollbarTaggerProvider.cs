@@ -34,7 +34,7 @@ namespace BracketScrollbarTagging
                 return null;
             }
 
-            var classificationType = ClassificationTypeRegistry.GetClassificationType("bracehighlight");
+            var classificationType = ClassificationTypeRegistry.GetClassificationType("BracketHighlight");
 
             var classifier = ClassifierAggregator.GetClassifier(buffer);
 

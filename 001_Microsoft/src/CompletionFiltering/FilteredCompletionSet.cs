@@ -40,8 +40,8 @@ namespace CompletionFiltering
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Filter()
         {
-            // base.Filter must run first because it prunes WritableCompletions by prefix, and the
-            // loop below only adds back what that pruning removed.
+            // base.Filter must run first: it narrows the Completions view by prefix, and the view
+            // is then widened below by what that narrowing hid.
             base.Filter();
             try
             {
@@ -49,14 +49,15 @@ namespace CompletionFiltering
                 if (string.IsNullOrEmpty(applicableText))
                     return;
 
-                // This set is built once before the loop, so an entry that is already present is
-                // never added a second time.
-                var existing = new HashSet<Completion>(this.WritableCompletions);
+                // WritableCompletions keeps every entry; only the Completions view is filtered, so
+                // the view is filtered again to what it shows plus the entries matched here.
+                var existing = new HashSet<Completion>(this.Completions);
                 foreach (var c in _originalCompletions)
                 {
                     if (!existing.Contains(c) && PinyinCompletionSource.IsChineseText(c.DisplayText) && IsMatch(c.DisplayText, applicableText))
-                        this.WritableCompletions.Add(c);
+                        existing.Add(c);
                 }
+                (this.Completions as FilteredObservableCollection<Completion>)?.Filter(existing.Contains);
             }
             catch (Exception)
             {

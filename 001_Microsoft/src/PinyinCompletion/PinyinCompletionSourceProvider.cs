@@ -7,7 +7,7 @@ using System.Windows.Threading;
 using Microsoft.VisualStudio.Shell;
 using EnvDTE;
 using EnvDTE80;
-using aM3Nwx4rOAfvCLiGchm;
+using PinyinCompletion2;
 
 namespace PinyinCompletion
 {

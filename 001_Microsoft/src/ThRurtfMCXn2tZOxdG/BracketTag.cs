@@ -1,0 +1,12 @@
+using Microsoft.VisualStudio.Text.Tagging;
+
+namespace ThRurtfMCXn2tZOxdG
+{
+    /// <summary>
+    /// Scrollbar mark of a matched bracket, drawn in the "BracketScrollbarHighlight" format.
+    /// </summary>
+    internal sealed class BracketTag : IOverviewMarkTag
+    {
+        public string MarkKindName => "BracketScrollbarHighlight";
+    }
+}
