@@ -420,15 +420,17 @@ namespace App.LineFormatting
                     // Differences of half a pixel or less count as no scroll.
                     if (Math.Abs(dxLeft) > 0.5)
                     {
-                        // The pixel difference from the saved offset is passed in. With a saved
-                        // top of 340 and a current top of 0, 340 is passed.
+                        // Positive values scroll the viewport right, so the saved-minus-current
+                        // difference is passed in.
                         textView.ViewScroller.ScrollViewportHorizontallyByPixels(dxLeft);
                     }
 
                     double dyTop = savedTop - textView.ViewportTop;
                     if (Math.Abs(dyTop) > 0.5)
                     {
-                        textView.ViewScroller.ScrollViewportVerticallyByPixels(dyTop);
+                        // Positive values scroll the viewport up, so the difference is negated:
+                        // with a saved top of 340 and a current top of 0, -340 is passed.
+                        textView.ViewScroller.ScrollViewportVerticallyByPixels(-dyTop);
                     }
                 }
                 catch (Exception) { }

@@ -429,7 +429,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void ApplyDefaultValues(FunctionInfo functionInfo, string fullText)
+        internal static void ApplyDefaultValues(FunctionInfo functionInfo, string fullText)
         {
             if (functionInfo == null || string.IsNullOrWhiteSpace(fullText)) return;
 
@@ -527,121 +527,134 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     EndLine = commentEndLineIdx
                 };
 
-                ep.MoveToLineAndOffset(commentStartLineIdx, 1);
-                string firstLineText = ep.GetLines(commentStartLineIdx, commentStartLineIdx + 1);
-                string indent = GetIndent(firstLineText);
-
-                bool inDescription = false;
-                bool inReturn = false;
-
+                List<string> rawLines = new List<string>();
                 for (int line = commentStartLineIdx; line <= commentEndLineIdx; line++)
                 {
                     ep.MoveToLineAndOffset(line, 1);
-                    string rawLine = ep.GetLines(line, line + 1);
-                    string trimmed = rawLine.Trim();
-
-                    // The block's own indent is removed, so continuation lines keep their relative
-                    // indentation when BuildCommentBlock adds the new indent.
-                    string content = rawLine.StartsWith(indent)
-                        ? rawLine.Substring(indent.Length)
-                        : rawLine.TrimStart();
-                    content = content.TrimEnd('\r', '\n');
-
-                    if (line == commentStartLineIdx)
-                    {
-                        int titleIdx = trimmed.IndexOf("/**");
-                        if (titleIdx >= 0)
-                        {
-                            string extractedTitle = trimmed.Substring(titleIdx + 3).Trim();
-                            if (!string.IsNullOrEmpty(extractedTitle))
-                            {
-                                info.Title = extractedTitle;
-                            }
-                        }
-                        // Lines after the title line count as description until a \param or
-                        // \return line appears.
-                        inDescription = true;
-                    }
-                    else if (trimmed == "*/" || trimmed == "**/")
-                    {
-                        inDescription = false;
-                        inReturn = false;
-                    }
-                    else if (trimmed.StartsWith("* \\param") || trimmed.StartsWith("\\param"))
-                    {
-                        inDescription = false;
-                        inReturn = false;
-                        string paramContent = trimmed;
-                        if (paramContent.StartsWith("/**"))
-                        {
-                            paramContent = paramContent.Substring(paramContent.IndexOf("\\param") + 6).Trim();
-                        }
-                        else
-                        {
-                            paramContent = paramContent.Substring(6).Trim();
-                        }
-                        string paramDesc = ExtractParamDescription(paramContent);
-                        info.ParamDescriptions.Add(paramDesc);
-                    }
-                    else if (trimmed.StartsWith("* \\return") || trimmed.StartsWith("\\return"))
-                    {
-                        inDescription = false;
-                        inReturn = true;
-                        string retContent = trimmed;
-                        if (retContent.StartsWith("/**"))
-                        {
-                            retContent = retContent.Substring(retContent.IndexOf("\\return") + 7).Trim();
-                        }
-                        else
-                        {
-                            retContent = retContent.Substring(7).Trim();
-                        }
-                        // A "{type}" prefix is dropped, so "\return {int} count" becomes "count".
-                        // If nothing follows the brace, the text is kept as it is.
-                        if (retContent.StartsWith("{"))
-                        {
-                            int braceEnd = retContent.IndexOf('}');
-                            if (braceEnd > 0 && braceEnd + 1 < retContent.Length)
-                            {
-                                retContent = retContent.Substring(braceEnd + 1).Trim();
-                            }
-                        }
-                        info.ReturnDescription = retContent;
-                    }
-                    else if (inDescription)
-                    {
-                        info.DescriptionLines.Add(content);
-                    }
-                    else if (inReturn)
-                    {
-                        if (!string.IsNullOrEmpty(info.ReturnDescription))
-                        {
-                            info.ReturnDescription = info.ReturnDescription + "\r\n" + content;
-                        }
-                        else
-                        {
-                            info.ReturnDescription = content;
-                        }
-                    }
-                    else if (info.ParamDescriptions.Count > 0)
-                    {
-                        int lastIdx = info.ParamDescriptions.Count - 1;
-                        if (!string.IsNullOrEmpty(info.ParamDescriptions[lastIdx]))
-                        {
-                            info.ParamDescriptions[lastIdx] = info.ParamDescriptions[lastIdx] + "\r\n" + content;
-                        }
-                        else
-                        {
-                            info.ParamDescriptions[lastIdx] = content;
-                        }
-                    }
+                    rawLines.Add(ep.GetLines(line, line + 1));
                 }
 
+                ParseCommentLines(info, rawLines);
                 return info;
             }
             catch (Exception)
             {
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// Reads the title, description, \param and \return texts from the lines of a comment
+        /// block, the first line being the one that holds "/**".
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        internal static void ParseCommentLines(ExistingCommentInfo info, List<string> rawLines)
+        {
+            string indent = GetIndent(rawLines[0]);
+
+            bool inDescription = false;
+            bool inReturn = false;
+
+            for (int i = 0; i < rawLines.Count; i++)
+            {
+                string rawLine = rawLines[i];
+                string trimmed = rawLine.Trim();
+
+                // The block's own indent is removed, so continuation lines keep their relative
+                // indentation when BuildCommentBlock adds the new indent.
+                string content = rawLine.StartsWith(indent)
+                    ? rawLine.Substring(indent.Length)
+                    : rawLine.TrimStart();
+                content = content.TrimEnd('\r', '\n');
+
+                if (i == 0)
+                {
+                    int titleIdx = trimmed.IndexOf("/**");
+                    if (titleIdx >= 0)
+                    {
+                        string extractedTitle = trimmed.Substring(titleIdx + 3).Trim();
+                        if (!string.IsNullOrEmpty(extractedTitle))
+                        {
+                            info.Title = extractedTitle;
+                        }
+                    }
+                    // Lines after the title line count as description until a \param or
+                    // \return line appears.
+                    inDescription = true;
+                }
+                else if (trimmed == "*/" || trimmed == "**/")
+                {
+                    inDescription = false;
+                    inReturn = false;
+                }
+                else if (trimmed.StartsWith("* \\param") || trimmed.StartsWith("\\param"))
+                {
+                    inDescription = false;
+                    inReturn = false;
+                    string paramContent = trimmed;
+                    if (paramContent.StartsWith("/**"))
+                    {
+                        paramContent = paramContent.Substring(paramContent.IndexOf("\\param") + 6).Trim();
+                    }
+                    else
+                    {
+                        paramContent = paramContent.Substring(paramContent.IndexOf("\\param") + 6).Trim();
+                    }
+                    string paramDesc = ExtractParamDescription(paramContent);
+                    info.ParamDescriptions.Add(paramDesc);
+                }
+                else if (trimmed.StartsWith("* \\return") || trimmed.StartsWith("\\return"))
+                {
+                    inDescription = false;
+                    inReturn = true;
+                    string retContent = trimmed;
+                    if (retContent.StartsWith("/**"))
+                    {
+                        retContent = retContent.Substring(retContent.IndexOf("\\return") + 7).Trim();
+                    }
+                    else
+                    {
+                        retContent = retContent.Substring(retContent.IndexOf("\\return") + 7).Trim();
+                    }
+                    // A "{type}" prefix is dropped, so "\return {int} count" becomes "count".
+                    // If nothing follows the brace, the text is kept as it is.
+                    if (retContent.StartsWith("{"))
+                    {
+                        int braceEnd = retContent.IndexOf('}');
+                        if (braceEnd > 0 && braceEnd + 1 < retContent.Length)
+                        {
+                            retContent = retContent.Substring(braceEnd + 1).Trim();
+                        }
+                    }
+                    info.ReturnDescription = retContent;
+                }
+                else if (inDescription)
+                {
+                    info.DescriptionLines.Add(content);
+                }
+                else if (inReturn)
+                {
+                    if (!string.IsNullOrEmpty(info.ReturnDescription))
+                    {
+                        info.ReturnDescription = info.ReturnDescription + "\r\n" + content;
+                    }
+                    else
+                    {
+                        info.ReturnDescription = content;
+                    }
+                }
+                else if (info.ParamDescriptions.Count > 0)
+                {
+                    int lastIdx = info.ParamDescriptions.Count - 1;
+                    if (!string.IsNullOrEmpty(info.ParamDescriptions[lastIdx]))
+                    {
+                        info.ParamDescriptions[lastIdx] = info.ParamDescriptions[lastIdx] + "\r\n" + content;
+                    }
+                    else
+                    {
+                        info.ParamDescriptions[lastIdx] = content;
+                    }
+                }
             }
         }
 
@@ -673,7 +686,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void MergeExistingComment(FunctionInfo functionInfo, ExistingCommentInfo existingComment)
+        internal static void MergeExistingComment(FunctionInfo functionInfo, ExistingCommentInfo existingComment)
         {
             if (!string.IsNullOrEmpty(existingComment.Title))
             {
@@ -701,7 +714,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static string BuildCommentBlock(FunctionInfo functionInfo, string indent)
+        internal static string BuildCommentBlock(FunctionInfo functionInfo, string indent)
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine(indent + "/**" + functionInfo.Title);

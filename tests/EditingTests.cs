@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BlockRemoval;
+using Microsoft.Samples.VisualStudio.IDE.ToolWindow;
+using Xunit;
+
+namespace Tests
+{
+    public class EditingTests
+    {
+        private static FunctionCommentGenerator.FunctionInfo SumFunction()
+        {
+            var info = new FunctionCommentGenerator.FunctionInfo { Name = "Sum", Title = "Sum", ReturnType = "int" };
+            info.Parameters.Add(new FunctionCommentGenerator.ParameterInfo { Type = "int", Name = "count" });
+            info.Parameters.Add(new FunctionCommentGenerator.ParameterInfo { Type = "const char*", Name = "name" });
+            // Defaults come from the source text, which may split the signature over lines.
+            FunctionCommentGenerator.ApplyDefaultValues(info, "int Sum(int count = 10,\r\n        const char* name)");
+            return info;
+        }
+
+        [Fact]
+        public void FunctionCommentIsRegeneratedWithoutRepeatingNames()
+        {
+            var info = SumFunction();
+            info.Parameters[0].Description = "number of items";
+            info.ReturnDescription = "the total";
+            string comment = FunctionCommentGenerator.BuildCommentBlock(info, "    ");
+            Assert.Equal(new[] { "    /**Sum", "     * \\param count=10 number of items", "     * \\param name", "     * \\return the total", "     */" },
+                comment.Replace("\r", "").Split('\n'));
+
+            // Regenerating reads the existing block back and merges it into the fresh function info.
+            var existing = new FunctionCommentGenerator.ExistingCommentInfo();
+            FunctionCommentGenerator.ParseCommentLines(existing, comment.Split('\n').ToList());
+            var again = SumFunction();
+            FunctionCommentGenerator.MergeExistingComment(again, existing);
+            Assert.Equal(comment, FunctionCommentGenerator.BuildCommentBlock(again, "    "));
+        }
+
+        [Fact]
+        public void DefaultValuesSplitOnlyOnTopLevelCommas()
+        {
+            var info = new FunctionCommentGenerator.FunctionInfo();
+            info.Parameters.Add(new FunctionCommentGenerator.ParameterInfo { Name = "m" });
+            info.Parameters.Add(new FunctionCommentGenerator.ParameterInfo { Name = "n" });
+            FunctionCommentGenerator.ApplyDefaultValues(info, "void f(std::map<int, int> m, int n = 2)");
+            Assert.Null(info.Parameters[0].DefaultValue);
+            Assert.Equal("2", info.Parameters[1].DefaultValue);
+        }
+
+        [Fact]
+        public void BlockBoundsIgnoreBracesInLiteralsAndComments()
+        {
+            string text = "struct {\n    const char* s = \"}\"; // }\n    char c = '}'; /* } */\n    struct { int x; } inner;\n    MARK\n} Foo;\n";
+            int mark = text.IndexOf("MARK");
+            int open = BlockRemover.FindEnclosingOpenBrace(text, mark);
+            Assert.Equal(text.IndexOf('{'), open);
+            int close = BlockRemover.FindMatchingCloseBrace(text, open);
+            Assert.Equal(text.IndexOf("} Foo"), close);
+            Assert.Equal("Foo", BlockRemover.ReadIdentifier(text, close + 1));
+            // Members directly inside the block are at depth 1, those of a nested block deeper.
+            Assert.Equal(1, BlockRemover.GetBraceDepth(text, open, mark));
+            Assert.Equal(2, BlockRemover.GetBraceDepth(text, open, text.IndexOf("int x")));
+            Assert.Equal(-1, BlockRemover.FindMatchingCloseBrace("{ {", 0));
+        }
+
+        [Fact]
+        public void ClosingParenthesisSkipsStringLiterals()
+        {
+            string text = "Call(\")\", g(')'), \"\\\")\")";
+            Assert.Equal(text.Length - 1, BlockRemover.FindClosingParenthesis(text, 4));
+            Assert.Equal(-1, BlockRemover.FindClosingParenthesis(text, 0));
+        }
+    }
+}
