@@ -117,7 +117,7 @@ namespace BaseTypeAnalysis
                 // Lines were gathered bottom-up, so they are reversed into document order before
                 // joining.
                 lines.Reverse();
-                return JoinCommentLines(lines);
+                return TrimCommonIndent(lines);
             }
             catch (Exception ex)
             {
@@ -663,7 +663,7 @@ namespace BaseTypeAnalysis
                         // stopping the loop.
                         if (child.Kind == EnvDTE.vsCMElement.vsCMElementFunction)
                         {
-                            string signature = GetMemberSignature(child);
+                            string signature = GetFunctionSignature(child);
                             if (!string.IsNullOrEmpty(signature))
                             {
                                 names.Add(signature);

@@ -158,7 +158,7 @@ namespace BaseTypeAnalysis
             // check covers every level.
             ThreadHelper.ThrowIfNotOnUIThread(
                 StringTable.Lookup(101380));
-            var baseNames = GetBaseTypeNames(classElement);
+            var baseNames = GetCppDeclarations(classElement);
             // A class with no bases ends this branch of the walk.
             if (baseNames.Count == 0)
             {
@@ -198,8 +198,8 @@ namespace BaseTypeAnalysis
                     {
                         var reference = cachedMember;
                         if (members.Any(existing => string.Equals(
-                            existing.GetAccess(),
-                            reference.GetAccess(),
+                            existing.GetAttributes(),
+                            reference.GetAttributes(),
                             StringComparison.Ordinal)))
                         {
                             continue;
@@ -334,7 +334,7 @@ namespace BaseTypeAnalysis
                 // methods.
                 var startCount = members.Count;
                 CollectMethods(baseElement, baseName, members, attributeNames);
-                var baseTypes = GetBaseTypeNames(baseElement);
+                var baseTypes = GetCppDeclarations(baseElement);
                 var newMembers = new List<CodeMember>();
                 for (var index = startCount; index < members.Count; index++)
                 {
@@ -433,8 +433,8 @@ namespace BaseTypeAnalysis
                 {
                     var reference = cachedMember;
                     if (members.Any(existing => string.Equals(
-                        existing.GetAccess(),
-                        reference.GetAccess(),
+                        existing.GetAttributes(),
+                        reference.GetAttributes(),
                         StringComparison.Ordinal)))
                     {
                         continue;
@@ -519,7 +519,7 @@ namespace BaseTypeAnalysis
             {
                 var startCount = members.Count;
                 CollectMethods(baseElement, baseName, members, attributeNames);
-                var baseTypes = GetBaseTypeNames(baseElement);
+                var baseTypes = GetCppDeclarations(baseElement);
                 var newMembers = new List<CodeMember>();
                 for (var index = startCount; index < members.Count; index++)
                 {
@@ -554,8 +554,8 @@ namespace BaseTypeAnalysis
             {
                 var reference = cachedMember;
                 if (members.Any(existing => string.Equals(
-                    existing.GetAccess(),
-                    reference.GetAccess(),
+                    existing.GetAttributes(),
+                    reference.GetAttributes(),
                     StringComparison.Ordinal)))
                 {
                     continue;

@@ -102,7 +102,7 @@ namespace BaseTypeAnalysis
                     System.Diagnostics.Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(103944), member.Name, isVirtual, (declaration ?? StringTable.StringTable.Lookup(99484)).Substring(0, System.Math.Min(80, (declaration ?? "").Length))));
                     if (!isVirtual) continue;
 
-                    candidate.matchKey = GetMatchKey(member);
+                    candidate.matchKey = GetFunctionSignature(member);
                     // A key missing from validKeys does not filter the member out; the result is
                     // only stored on it.
                     bool isValid = validKeys.Contains(candidate.matchKey);

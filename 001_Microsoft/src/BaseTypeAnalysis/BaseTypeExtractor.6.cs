@@ -15,6 +15,9 @@ namespace BaseTypeAnalysis
 {
     internal static partial class BaseTypeExtractor
     {
+        // The picker's reload request: a list whose only entry is null.
+        private static readonly List<CodeMember> Um3PPPFET5 = new List<CodeMember> { null };
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static List<CodeMember> ShowMemberPicker(List<CodeMember> members, string ownerName)
         {

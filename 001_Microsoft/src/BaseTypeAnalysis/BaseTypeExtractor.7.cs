@@ -357,11 +357,10 @@ namespace BaseTypeAnalysis
                         {
                             if (child.Kind == vsCMElement.vsCMElementFunction)
                             {
-                                // Keys are the bare element names, and lookups use
-                                // "className::memberName". Parameters are never compared, so one
-                                // overload with a matching name marks every overload of that name
-                                // as existing. A later child with the same name replaces the
-                                // earlier entry.
+                                // Keys are the bare element names, and so are the lookups.
+                                // Parameters are never compared, so one overload with a matching
+                                // name marks every overload of that name as existing. A later child
+                                // with the same name replaces the earlier entry.
                                 existingFunctions[child.Name] = child;
                             }
                         }
@@ -385,13 +384,13 @@ namespace BaseTypeAnalysis
 
                     var qualifiedName = string.Concat(className, "::", memberName);
 
-                    if (existingFunctions.ContainsKey(qualifiedName))
+                    if (existingFunctions.ContainsKey(memberName))
                     {
                         // Only the first skipped member is remembered. It is the cursor target
                         // when nothing new is inserted.
                         if (existingElement == null)
                         {
-                            existingElement = existingFunctions[qualifiedName];
+                            existingElement = existingFunctions[memberName];
                         }
 
                         Trace.WriteLine("  [SKIP] Already exists: " + qualifiedName);
@@ -506,11 +505,11 @@ namespace BaseTypeAnalysis
                     else
                         builder.Append("{");
 
-                    builder.Append(indent).Append("\t// TODO\r\n");
+                    builder.Append("\r\n").Append(indent).Append("\t// TODO\r\n");
 
                     if (!string.IsNullOrEmpty(typeStyleGlue))
                     {
-                        builder.Append(indent).Append("\t").Append(typeStyleGlue);
+                        builder.Append(indent).Append("\t").Append(typeStyleGlue).Append("\r\n");
                     }
                     builder.Append(indent).Append("}");
 
@@ -641,6 +640,64 @@ namespace BaseTypeAnalysis
             }
 
             return false;
+        }
+
+        // 고른 함수들을 클래스에 넣고, 성공하면 이어지는 편집기 명령을 실행합니다.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void InsertGeneratedMembers(EnvDTE.DTE dte, CodeElement classElement, List<CodeMember> members)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            if (InsertMethodStubs(dte, classElement, members, ReadDeclaredName(classElement)))
+            {
+                _ = new ContextHolder { dte = dte }.ExecuteCommandAsync();
+            }
+        }
+
+        // The last line of the last member inside the class body, or 0 when the body has none.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int FindLastMemberLine(CodeElement classElement)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            int lastLine = 0;
+            try
+            {
+                // Children can also hold the base list, which lies before the body.
+                int bodyLine = classElement.GetStartPoint(vsCMPart.vsCMPartBody).Line;
+                foreach (CodeElement child in classElement.Children)
+                {
+                    try
+                    {
+                        if (child.GetStartPoint(vsCMPart.vsCMPartWholeWithAttributes).Line >= bodyLine)
+                        {
+                            lastLine = Math.Max(lastLine, child.GetEndPoint(vsCMPart.vsCMPartWholeWithAttributes).Line);
+                        }
+                    }
+                    catch { }
+                }
+            }
+            catch { }
+            return lastLine;
+        }
+
+        // The indentation of the last member's line in the active document; with no member, the
+        // class line's indentation plus a tab.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string GetMemberIndent(EnvDTE.DTE dte, CodeElement classElement)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            try
+            {
+                var textDocument = (TextDocument)dte.ActiveDocument.Object("TextDocument");
+                int memberLine = FindLastMemberLine(classElement);
+                int line = memberLine > 0 ? memberLine : classElement.GetStartPoint(vsCMPart.vsCMPartWholeWithAttributes).Line;
+                string text = textDocument.StartPoint.CreateEditPoint().GetLines(line, line + 1) ?? "";
+                string indent = text.Substring(0, text.Length - text.TrimStart(' ', '\t').Length);
+                return memberLine > 0 ? indent : indent + "\t";
+            }
+            catch
+            {
+                return "\t";
+            }
         }
     }
 }

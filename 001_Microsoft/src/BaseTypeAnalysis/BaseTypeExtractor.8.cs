@@ -20,9 +20,9 @@ namespace BaseTypeAnalysis
             public bool ForwardBEWindowEvent
             {
                 [MethodImpl(MethodImplOptions.NoInlining)]
-                get { return this.HjSswei5Gh; }
+                get { return this.reservedFlag; }
                 [MethodImpl(MethodImplOptions.NoInlining)]
-                set { this.HjSswei5Gh = value; }
+                set { this.reservedFlag = value; }
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -36,87 +36,22 @@ namespace BaseTypeAnalysis
 
 
 
-        [StructLayout(LayoutKind.Auto)]
-        private struct InitializeStateMachine : IAsyncStateMachine
+        /// <summary>
+        /// Checks that the host answers: the reply's first item must echo the code that was sent
+        /// (19000). The result is false when there is no control instance, for any other reply,
+        /// and when the call fails.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static async Task<bool> InitializeAsync()
         {
-            public int State;
-            public AsyncTaskMethodBuilder<bool> Builder;
-            TaskAwaiter<ValueTuple<int, byte[]>> awaiter;
-
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            void IAsyncStateMachine.MoveNext()
+            try
             {
-                // A state of 0 means this call is resuming after a suspended await. Any other
-                // value starts the check from the beginning.
-                int a = this.State;
-                bool b;
-                try
-                {
-                    try
-                    {
-                        TaskAwaiter<ValueTuple<int, byte[]>> d;
-                        // The result stays false when there is no control instance, and also when
-                        // the call fails.
-                        b = false;
-                        if (a != 0)
-                        {
-                            var c = PersistedWindowWPFControl.Instance;
-                            if (c != null)
-                            {
-                                // The check succeeds only if the reply's first item echoes the
-                                // code that was sent (19000). Any other reply yields false.
-                                d = c.WSCall(19000, null).GetAwaiter();
-                                if (!d.IsCompleted)
-                                {
-                                    a = 0;
-                                    this.State = 0;
-                                    // State 0 and the awaiter are stored before the continuation
-                                    // is registered, so the resumed MoveNext takes the else
-                                    // branch. The method returns here without a result.
-                                    this.awaiter = d;
-                                    this.Builder.AwaitUnsafeOnCompleted(ref d, ref this);
-                                    return;
-                                }
-
-                                // This branch runs when the call completed synchronously, so there
-                                // is no suspension.
-                                b = (d.GetResult().Item1 == 19000);
-                            }
-                        }
-                        else
-                        {
-                            d = this.awaiter;
-                            // The stored awaiter is cleared and the state is set to -1 (running)
-                            // before GetResult, so a second resume cannot reuse it.
-                            this.awaiter = default(TaskAwaiter<ValueTuple<int, byte[]>>);
-                            a = -1;
-                            this.State = -1;
-                            b = (d.GetResult().Item1 == 19000);
-                        }
-                    }
-
-                    catch (Exception)
-                    {
-                        b = false;
-                    }
-                }
-                catch (Exception e)
-                {
-                    this.State = -2;
-                    this.Builder.SetException(e);
-                    return;
-                }
-                // A state of -2 marks the machine as finished. Both the result path and the fault
-                // path end here exactly once.
-                this.State = -2;
-                this.Builder.SetResult(b);
+                var c = PersistedWindowWPFControl.Instance;
+                return c != null && (await c.WSCall(19000, null)).Item1 == 19000;
             }
-
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            [DebuggerHidden]
-            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+            catch (Exception)
             {
-                this.Builder.SetStateMachine(stateMachine);
+                return false;
             }
         }
 

@@ -602,14 +602,14 @@ internal static partial class BaseTypeExtractor
 								{
 									var parameters = afterOn.Substring(parenOpen + 1, closePos - parenOpen - 1).Trim();
 									var afterClose = afterOn.Substring(closePos + 1).Trim();
-									var isPureVirtual = afterClose.StartsWith(" = 0", StringComparison.Ordinal);
+									var isPureVirtual = afterClose.StartsWith("= 0", StringComparison.Ordinal);
 									var hasOverride = System.Text.RegularExpressions.Regex.IsMatch(afterClose, @"^(\s+virtual\s+)?override");
 
 									var matchKey = BuildSignature(funcName, parameters, isPureVirtual);
 									var isDeclaredInHeader = existingKeys.Contains(matchKey);
 									// The first declaration with a given key wins. Later ones are
 									// ignored even if their text differs.
-									if (!results.Any(r => r.MatchKey == matchKey))
+									if (!results.Any(r => r.GetAttributes() == matchKey))
 									{
 										var declaration = returnType + " " + funcName + "(" + parameters + ")";
 										if (isPureVirtual) declaration += " = 0";
@@ -622,8 +622,8 @@ internal static partial class BaseTypeExtractor
 										member.Parameters = parameters;
 										member.SetSummary(declaration);
 										member.DeclarationText = line;
-										member.SetIsConst(isPureVirtual);
-										member.IsPureVirtual = hasOverride;
+										member.SetIsConst(hasOverride);
+										member.IsPureVirtual = isPureVirtual;
 										member.SetIsStatic(isDeclaredInHeader);
 										member.SetAttributes(matchKey);
 										member.SetAccess(fullDecl);
