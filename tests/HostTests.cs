@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Threading.Tasks;
+using Microsoft.Samples.VisualStudio.IDE.ToolWindow;
+using Xunit;
+
+namespace Tests
+{
+    public class HostTests
+    {
+        private static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "hosttest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public void ProbeOnFolderWithoutDllsExits2AndWritesCatalog()
+        {
+            string plugin = TempDir();
+            string output = Path.Combine(plugin, "out", "catalog.fb");
+            var main = typeof(HostCatalog).Assembly.EntryPoint;
+            int rc = (int)main.Invoke(null, new object[] { new[] { "--plugin-path", plugin, "--fb-output", output } });
+
+            Assert.Equal(2, rc);
+            byte[] fb = File.ReadAllBytes(output);
+            Assert.Equal(10, FB.GetCount(fb));
+            Assert.Equal(1, FB.GetInt(fb, 0));
+            Assert.Equal(IntPtr.Size, FB.GetInt(fb, 1));
+            Assert.Equal(0, FB.GetCount(FB.GetBytes(fb, 9)));
+        }
+
+        [Fact]
+        public async Task PipeModeAnswersHandshakeCatalogAndComponentEvents()
+        {
+            string plugin = TempDir();
+            string module = Path.Combine(plugin, "BEModG", "ModA");
+            Directory.CreateDirectory(Path.Combine(module, "base"));
+            File.WriteAllText(Path.Combine(module, "Button.h"),
+                "class Button : public Base {\npublic:\n  void 事件_单击(int x);\n  void 通用事件_获得焦点();\n};");
+            File.WriteAllText(Path.Combine(module, "base", "Base.h"),
+                "struct Base { void 事件_单击(); void 事件_被双击() { } };");
+
+            string pipeName = "hosttest" + Guid.NewGuid().ToString("N");
+            using (var server = new HostServer(pipeName, plugin, 0, null))
+            using (var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+            {
+                Task<int> run = Task.Run(() => server.Run());
+                await pipe.ConnectAsync(10000);
+
+                byte[] hello = Request(pipe, 1, HostFb.Pack());
+                Assert.Equal(IntPtr.Size, FB.GetInt(hello, 1));
+                Assert.Equal("BEWin32.host", FB.GetString(hello, 2));
+
+                byte[] catalog = Request(pipe, 2, HostFb.Pack());
+                Assert.Equal(10, FB.GetCount(catalog));
+                Assert.Equal(1, FB.GetInt(catalog, 0));
+
+                byte[] events = Request(pipe, 21, HostFb.Pack(HostFb.String("ModA"), HostFb.String("Button")));
+                Assert.Equal(3, FB.GetCount(events));
+                byte[] first = FB.GetBytes(events, 0), second = FB.GetBytes(events, 1), common = FB.GetBytes(events, 2);
+                Assert.Equal("事件_单击", FB.GetString(first, 0));
+                Assert.Equal("Button", FB.GetString(first, 3));
+                Assert.Equal("事件_被双击", FB.GetString(second, 0));
+                Assert.Equal("Base", FB.GetString(second, 3));
+                Assert.Equal("通用事件_获得焦点", FB.GetString(common, 0));
+                Assert.True(FB.GetBool(common, 2));
+
+                HostFrameCodec.WriteRequest(pipe, 99, 7, HostFb.Pack());
+                HostResponseFrame unknown = HostFrameCodec.ReadResponse(pipe);
+                Assert.Equal(-1, unknown.Result);
+                Assert.Equal(7, unknown.RequestId);
+
+                Request(pipe, 11, HostFb.Pack());
+                Assert.Same(run, await Task.WhenAny(run, Task.Delay(10000)));
+                Assert.Equal(0, await run);
+            }
+        }
+
+        [Fact]
+        public async Task PipeModeStartsWithoutPluginPath()
+        {
+            string pipeName = "hosttest" + Guid.NewGuid().ToString("N");
+            using (var server = new HostServer(pipeName, null, 0, null))
+            using (var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+            {
+                Task<int> run = Task.Run(() => server.Run());
+                await pipe.ConnectAsync(10000);
+                Assert.Equal(1, FB.GetInt(Request(pipe, 1, HostFb.Pack()), 0));
+                Request(pipe, 11, HostFb.Pack());
+                Assert.Same(run, await Task.WhenAny(run, Task.Delay(10000)));
+            }
+        }
+
+        private static byte[] Request(Stream pipe, int message, byte[] payload)
+        {
+            HostFrameCodec.WriteRequest(pipe, message, message + 100, payload);
+            HostResponseFrame response = HostFrameCodec.ReadResponse(pipe);
+            Assert.Equal(message + 100, response.RequestId);
+            Assert.Equal(0, response.Result);
+            return response.Payload;
+        }
+    }
+}
