@@ -169,7 +169,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             return Invoke(() =>
             {
                 if (_window == IntPtr.Zero) return false;
-                int style = (int)WindowLong(_window, GWL_STYLE, IntPtr.Zero, false);
+                int style = (int)WindowLong(_window, GWL_STYLE, IntPtr.Zero, false).ToInt64();
                 WindowLong(_window, GWL_STYLE, new IntPtr((style & ~WS_POPUP) | WS_CHILD), true);
                 SetParent(_window, parent);
                 return SetWindowPos(_window, IntPtr.Zero, x, y, width, height,
