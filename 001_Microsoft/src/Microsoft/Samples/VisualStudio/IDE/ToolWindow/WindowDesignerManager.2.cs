@@ -132,7 +132,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // using the same NUL-separated layout.
             if (tabs.Count == 0)
             {
-                var data = ProjectPaths.CustomDataStore.GenerateComponentData(
+                var data = ProjectPaths.CustomDataStore.ReadEntry(
                     xmlData.ProjectPath,
                     xmlData.WindowName,
                     parentControlName,
@@ -599,7 +599,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (action.Id != 2) continue;
                 var member = GetPropertyMetadata(componentType, action.Name);
                 if (member == null) continue;
-                var data = PersistedWindowWPFControl.ConvertAndPackPropertyValueStatic(member.类型, action.Value, action.Name);
+                var data = ConvertPropertyValue(member.类型, action.Value);
                 // Write the stored value first, then refresh the panel row with the same text.
                 SetPropertyValue(componentType, objectName, member.序号, data, action.Name, action.Value, windowName);
                 panel?.UpdatePropertyValue(action.Name, action.Value);

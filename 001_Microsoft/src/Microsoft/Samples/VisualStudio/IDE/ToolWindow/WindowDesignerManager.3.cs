@@ -102,7 +102,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             var componentTypeName = element.Name.LocalName;
             if (string.Equals(componentTypeName, "BEVButtonEx", StringComparison.OrdinalIgnoreCase))
-                componentTypeName = "BEVWindow";
+                componentTypeName = StringTable.StringTable.Lookup(109760);
 
             var meta = GetPropertyMetadata(componentTypeName, propertyName);
             // The fallback is used when there is no metadata or no default string. A null fallback
@@ -133,15 +133,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (string.IsNullOrWhiteSpace(text))
                 return false;
             var normalized = text.Trim();
-            // Only 真/1/True and 假/0/False are accepted (True and False in any case). Any other
+            // Only the true text/1/True and the false text/0/False are accepted (True and False in any case). Any other
             // text, such as "2", fails, so ValuesEqualForType keeps the attribute.
-            if (normalized == "真" || normalized == "1" ||
+            if (normalized == StringTable.StringTable.Lookup(50456) || normalized == "1" ||
                 normalized.Equals("True", StringComparison.OrdinalIgnoreCase))
             {
                 parsed = true;
                 return true;
             }
-            if (normalized == "假" || normalized == "0" ||
+            if (normalized == StringTable.StringTable.Lookup(50442) || normalized == "0" ||
                 normalized.Equals("False", StringComparison.OrdinalIgnoreCase))
             {
                 parsed = false;
@@ -223,7 +223,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // BEVButtonEx elements are checked against the BEVWindow property catalog, as in
                 // GetEffectivePropertyValue.
                 if (string.Equals(componentType, "BEVButtonEx", StringComparison.OrdinalIgnoreCase))
-                    componentType = "BEVWindow";
+                    componentType = StringTable.StringTable.Lookup(109760);
 
                 foreach (var meta in GetComponentProperties(componentType))
                 {
@@ -236,11 +236,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         continue;
                     // Position, size and name are always written out, even when they match the
                     // defaults.
-                    if (string.Equals(meta.名称, "左边") ||
-                        string.Equals(meta.名称, "顶边") ||
-                        string.Equals(meta.名称, "宽度") ||
-                        string.Equals(meta.名称, "高度") ||
-                        string.Equals(meta.名称, "名称"))
+                    if (StructuredPanelItemsProperty.IsPropertyName(meta.名称) ||
+                        string.Equals(meta.名称, StringTable.StringTable.Lookup(134806)))
                         continue;
 
                     var attr = element.Attribute(meta.名称);
@@ -357,33 +354,34 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     packedParams = FB.Pack(new object[] { LibraryArchive.ArchiveCache.ReadMember(windowData.ProjectPath, propertyTextValue) });
                 else if (dataType == 10)
                 {
-                    var colorRecord = ProjectPaths.CustomDataStore.BuildStoredColorValueBytes(windowData.ProjectPath, windowData.WindowName, objectName, propertyName);
+                    var colorRecord = ProjectPaths.CustomDataStore.ReadEntry(windowData.ProjectPath, windowData.WindowName, objectName, propertyName);
                     packedParams = FB.Pack(new object[] { colorRecord });
                 }
 
-                if (componentType == "BEVWindow")
+                if (componentType == StringTable.StringTable.Lookup(109760))
                 {
-                    if (propertyName == "左边" || propertyName == "顶边" || propertyName == "宽度" || propertyName == "高度")
+                    if (StructuredPanelItemsProperty.IsPropertyName(propertyName))
                     {
-                        // Bounds is read as "x,y,w,h". A missing or unparseable width or height
+                        // The rect is read as "x,y,w,h". A missing or unparseable width or height
                         // falls back to 380 or 250.
-                        var windowSize = (windowData.RootElement.Attribute("Bounds")?.Value ?? "").Split(',');
+                        var windowSize = (windowData.RootElement.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? "")
+                            .Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                         float nWinW, nWinH;
                         nWinW = windowSize.Length > 2 && float.TryParse(windowSize[2], out nWinW) ? nWinW : 380;
                         nWinH = windowSize.Length > 3 && float.TryParse(windowSize[3], out nWinH) ? nWinH : 250;
 
                         float nVal;
                         float.TryParse(propertyTextValue, out nVal);
-                        if (propertyName == "宽度") nWinW = nVal;
-                        if (propertyName == "高度") nWinH = nVal;
+                        if (propertyName == StringTable.StringTable.Lookup(133886)) nWinW = nVal;
+                        if (propertyName == StringTable.StringTable.Lookup(133894)) nWinH = nVal;
 
                         float fDpiScale = 1.0f;
                         using (var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero)) // Get DPI scale
                         {
                             fDpiScale = g.DpiX / 96f;
                         }
-                        // The host window always sits at a fixed 10,10 offset scaled by DPI; 左边
-                        // and 顶边 change only the XML. Example: 144 DPI gives scale 1.5, so the
+                        // The host window always sits at a fixed 10,10 offset scaled by DPI; x
+                        // and y change only the XML. Example: 144 DPI gives scale 1.5, so the
                         // offset is 15,15 and a width of 380 becomes 570.
                         Designer.HostPipeClient.Instance().SetBounds(
                             windowData.WindowName,
@@ -393,7 +391,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         WriteXmlPropertyValue(windowData, propertyName, propertyTextValue, null);
 
                         var ptrControl = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName);
-                        ptrControl?.RefreshEmbeddedLayout(false);
+                        ptrControl?.RefreshEmbeddedLayout();
 
                         // This branch returns before the unchanged-value check and without a
                         // native property call, so a change is recorded even when the value is the
@@ -404,7 +402,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     }
                 }
 
-                if (componentType == "BEVWindow" && propertyName == "刷新界面")
+                if (componentType == StringTable.StringTable.Lookup(109760) && propertyName == StringTable.StringTable.Lookup(138770))
                 {
                     WriteXmlPropertyValue(windowData, propertyName, propertyTextValue, null);
                     RecordPropertyChange(windowData.WindowName, propertyName, beforeValue, propertyTextValue, propertyIndex, dataType, 0, null);
@@ -415,10 +413,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     return ptrControl?.RecreateEmbeddedWindowForBorderChange(true) == true;
                 }
 
-                if (componentType == "BEVWindow")
+                if (componentType == StringTable.StringTable.Lookup(109760))
                 {
-                    if (propertyName == "SkinButtonExStyle" || propertyName == "SkinButtonNormalState" ||
-                        propertyName == "SkinButtonInset")
+                    if (propertyName == StringTable.StringTable.Lookup(138784) || propertyName == StringTable.StringTable.Lookup(138796) ||
+                        propertyName == StringTable.StringTable.Lookup(138810))
                     {
                         // The XML is written before the styles are applied, because
                         // ApplyRootCaptionButtonStylesFromXml reads from it.
@@ -443,12 +441,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // both layout and history untouched.
                 if (!setResult) return false;
 
-                // Setting 自动显示 on a window also moves the host's selected index.
+                // Setting the design background on a window also sends it to the host.
                 ApplyIndexedPropertyChange(windowData, componentType, propertyName, propertyTextValue);
 
                 WriteXmlPropertyValue(windowData, propertyName, propertyTextValue, objElement);
-                if (propertyName == "宽度" || propertyName == "高度")
-                    DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName)?.RefreshEmbeddedLayout(false);
+                if (propertyName == StringTable.StringTable.Lookup(133886) || propertyName == StringTable.StringTable.Lookup(133894))
+                    DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName)?.RefreshEmbeddedLayout();
                 // The object name is recorded as null when the target is the window itself.
                 RecordPropertyChange(windowData.WindowName, propertyName, beforeValue, propertyTextValue, propertyIndex, dataType, 0, isWindowObject ? null : objectName);
                 MarkDirty(windowData.WindowName);
@@ -510,10 +508,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             string componentType, string propertyName, string propertyTextValue)
         {
             if (windowData == null) return;
-            if (!string.Equals(componentType, "BEVWindow", StringComparison.Ordinal))
+            if (!string.Equals(componentType, StringTable.StringTable.Lookup(109760), StringComparison.Ordinal))
                 return;
 
-            if (string.Equals(propertyName, "自动显示", StringComparison.Ordinal))
+            if (string.Equals(propertyName, StringTable.StringTable.Lookup(138708), StringComparison.Ordinal))
             {
                 // Text that is not an integer leaves the host's selected index unchanged.
                 if (int.TryParse(propertyTextValue, out var autoShown))

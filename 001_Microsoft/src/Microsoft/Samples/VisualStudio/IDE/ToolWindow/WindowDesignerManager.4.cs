@@ -7,6 +7,8 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
+using ItemModel;
+using ProjectPaths;
 
 namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 {
@@ -21,28 +23,28 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 if (winData?.RootElement == null) return;
                 XElement elem = targetElem ?? winData.RootElement;
-                // A null value is written as the filtered empty string, not skipped.
-                string cVal = FilterValueCharacters(textVal ?? "");
+                // A null value is written as the empty string, not skipped.
+                string cVal = textVal ?? "";
 
-                if (propName == StringTable.Lookup(133886) || propName == StringTable.Lookup(133894) ||
-                    propName == StringTable.Lookup(133870) || propName == StringTable.Lookup(133878))
+                if (propName == StringTable.StringTable.Lookup(133886) || propName == StringTable.StringTable.Lookup(133894) ||
+                    propName == StringTable.StringTable.Lookup(133870) || propName == StringTable.StringTable.Lookup(133878))
                 {
                     // The four margin-style properties share one attribute that holds four
                     // comma-separated fields. When the attribute is missing, the looked-up default
                     // string is split instead. Anything other than exactly four fields leaves the
                     // attribute untouched.
-                    string[] sparts = (elem.Attribute(StringTable.Lookup(136618))?.Value ?? StringTable.Lookup(138740)).Split(',');
+                    string[] sparts = (elem.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? StringTable.StringTable.Lookup(138740)).Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                     if (sparts.Length == 4)
                     {
                         // Field positions must match ReadXmlPropertyValue: 133870 is 0, 133878 is
                         // 1, 133886 is 2 and 133894 is 3.
-                        if (propName == StringTable.Lookup(133870)) sparts[0] = cVal;
-                        else if (propName == StringTable.Lookup(133878)) sparts[1] = cVal;
-                        else if (propName == StringTable.Lookup(133886)) sparts[2] = cVal;
-                        else if (propName == StringTable.Lookup(133894)) sparts[3] = cVal;
+                        if (propName == StringTable.StringTable.Lookup(133870)) sparts[0] = cVal;
+                        else if (propName == StringTable.StringTable.Lookup(133878)) sparts[1] = cVal;
+                        else if (propName == StringTable.StringTable.Lookup(133886)) sparts[2] = cVal;
+                        else if (propName == StringTable.StringTable.Lookup(133894)) sparts[3] = cVal;
 
-                        string combinedVal = string.Join(StringTable.Lookup(99150), sparts);
-                        elem.SetAttributeValue(StringTable.Lookup(136618), combinedVal);
+                        string combinedVal = string.Join(StringTable.StringTable.Lookup(99150), sparts);
+                        elem.SetAttributeValue(StringTable.StringTable.Lookup(136618), combinedVal);
                     }
                 }
                 else
@@ -59,8 +61,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                     // These two names are stored under different names. The comparison happens
                     // after the dot trimming above.
-                    if (colorName == StringTable.Lookup(133864)) colorName = StringTable.Lookup(50456);
-                    else if (colorName == StringTable.Lookup(140976)) colorName = StringTable.Lookup(50442);
+                    if (colorName == StringTable.StringTable.Lookup(133864)) colorName = StringTable.StringTable.Lookup(50456);
+                    else if (colorName == StringTable.StringTable.Lookup(140976)) colorName = StringTable.StringTable.Lookup(50442);
 
                     elem.SetAttributeValue(propName, colorName);
                 }
@@ -80,23 +82,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 // The first descendant in document order whose name matches wins, so duplicate
                 // names resolve to the earliest element.
-                XElement childElem = winData.RootElement.Descendants().FirstOrDefault(el =>
-                {
-                    string cName = el.Attribute(d9523c82_eaa1_4e8d_a331_99798caa0e24.DebugControlString(42))?.Value;
-                    if (cName == null)
-                    {
-                        // Elements without the name attribute fall back to the second
-                        // comma-separated field of the other attribute. Fewer than two fields
-                        // means no match.
-                        XAttribute paramAttr = el.Attribute(d9523c82_eaa1_4e8d_a331_99798caa0e24.DebugControlString(57));
-                        if (paramAttr != null)
-                        {
-                            string[] parts = paramAttr.Value.Split(',');
-                            if (parts.Length >= 2) cName = parts[1];
-                        }
-                    }
-                    return cName == controlName;
-                });
+                XElement childElem = winData.RootElement.Descendants().FirstOrDefault(el => el.GetNameOrIndex() == controlName);
 
                 if (childElem == null) return false;
 
@@ -116,22 +102,22 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (winData?.RootElement == null) return "";
                 XElement elem = targetElem ?? winData.RootElement;
 
-                if (propName == StringTable.Lookup(133886) || propName == StringTable.Lookup(133894) ||
-                    propName == StringTable.Lookup(133870) || propName == StringTable.Lookup(133878))
+                if (propName == StringTable.StringTable.Lookup(133886) || propName == StringTable.StringTable.Lookup(133894) ||
+                    propName == StringTable.StringTable.Lookup(133870) || propName == StringTable.StringTable.Lookup(133878))
                 {
                     // If the combined attribute is missing, empty or not four fields, the code
                     // falls through and reads an attribute named after the property itself.
-                    string paramVal = elem.Attribute(StringTable.Lookup(136618))?.Value;
+                    string paramVal = elem.Attribute(StringTable.StringTable.Lookup(136618))?.Value;
                     if (!string.IsNullOrEmpty(paramVal))
                     {
-                        string[] parts = paramVal.Split(',');
+                        string[] parts = paramVal.Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                         if (parts.Length == 4)
                         {
                             string resultVal = "";
-                            if (propName == StringTable.Lookup(133870)) resultVal = parts[0];
-                            else if (propName == StringTable.Lookup(133878)) resultVal = parts[1];
-                            else if (propName == StringTable.Lookup(133886)) resultVal = parts[2];
-                            else if (propName == StringTable.Lookup(133894)) resultVal = parts[3];
+                            if (propName == StringTable.StringTable.Lookup(133870)) resultVal = parts[0];
+                            else if (propName == StringTable.StringTable.Lookup(133878)) resultVal = parts[1];
+                            else if (propName == StringTable.StringTable.Lookup(133886)) resultVal = parts[2];
+                            else if (propName == StringTable.StringTable.Lookup(133894)) resultVal = parts[3];
                             return resultVal;
                         }
                     }
@@ -276,7 +262,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             }
 
                             // Overlay data is synced only after the file has been written.
-                            CustomDataStore.SyncFromWindowOverlays(data.ProjectPath, data.WindowName);
+                            CustomDataStore.FlushScope(data.ProjectPath, data.WindowName);
 
                             if (translateCpp)
                             {
@@ -286,7 +272,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 ItemStatus result = WindowDesignerCodeGen.WindowDesignerSync.GenerateInsideIde(data.XmlFilePath, waitForMakeBec);
                                 if (!result.GetEnabled())
                                 {
-                                    throw new InvalidOperationException(StringTable.Lookup(141124) + result.GetLabel());
+                                    throw new InvalidOperationException(StringTable.StringTable.Lookup(141124) + result.GetLabel());
                                 }
                             }
                             saved = true;
@@ -328,10 +314,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             lastCloseDialogTick = nowTick;
 
-            string joinedNames = string.Join(StringTable.Lookup(43184), unsavedNames);
+            string joinedNames = string.Join(StringTable.StringTable.Lookup(43184), unsavedNames);
             var result = System.Windows.MessageBox.Show(
-                StringTable.Lookup(141156) + joinedNames,
-                StringTable.Lookup(141202),
+                StringTable.StringTable.Lookup(141156) + joinedNames,
+                StringTable.StringTable.Lookup(141202),
                 System.Windows.MessageBoxButton.YesNoCancel,
                 System.Windows.MessageBoxImage.Exclamation
             );
@@ -357,7 +343,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 WindowXmlData data = GetLoadedWindow(wName);
                 if (data != null)
                 {
-                    CustomDataStore.RestoreCurrentOverlaysFromBaselineIfUntouched(data.ProjectPath, data.WindowName);
+                    CustomDataStore.DiscardScope(data.ProjectPath, data.WindowName);
                 }
                 ClearDirty(wName);
             }
@@ -385,8 +371,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             lastUpdateTimes[windowName] = nowTick;
 
             var result = System.Windows.MessageBox.Show(
-                StringTable.Lookup(141156) + windowName,
-                StringTable.Lookup(141202),
+                StringTable.StringTable.Lookup(141156) + windowName,
+                StringTable.StringTable.Lookup(141202),
                 System.Windows.MessageBoxButton.YesNoCancel,
                 System.Windows.MessageBoxImage.Exclamation
             );
@@ -407,7 +393,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             WindowXmlData data = GetLoadedWindow(windowName);
             if (data != null)
             {
-                CustomDataStore.RestoreCurrentOverlaysFromBaselineIfUntouched(data.ProjectPath, data.WindowName);
+                CustomDataStore.DiscardScope(data.ProjectPath, data.WindowName);
             }
             ClearDirty(windowName);
             dirtyFlags[windowName] = true;
@@ -478,7 +464,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         redoStacks[windowName].Push(first);
                         LastPropertyHistoryObjectName = first.ObjectName;
                         LastWindowSnapshotHistory = true;
-                        appliedChanges.Add((first.PropertyName, StringTable.Lookup(136716)));
+                        appliedChanges.Add((first.PropertyName, StringTable.StringTable.Lookup(136716)));
                         MarkDirty(windowName);
                         return true;
                     }
@@ -496,7 +482,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     {
                         redoStacks[windowName].Push(first);
                         LastPropertyHistoryObjectName = first.ObjectName;
-                        appliedChanges.Add((first.PropertyName, first.OldData != null && first.OldData.Length > 0 ? StringTable.Lookup(136716) : string.Empty));
+                        appliedChanges.Add((first.PropertyName, first.OldData != null && first.OldData.Length > 0 ? StringTable.StringTable.Lookup(136716) : string.Empty));
                         MarkDirty(windowName);
                         return true;
                     }
@@ -631,13 +617,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // itself and one of the four position properties was in the batch.
                 if (anyApplied && string.Equals(LastPropertyHistoryObjectName, windowName, StringComparison.Ordinal))
                 {
-                    if (changes.Any(x => x.PropertyName == d9523c82_eaa1_4e8d_a331_99798caa0e24.DebugControlString(6) || x.PropertyName == d9523c82_eaa1_4e8d_a331_99798caa0e24.DebugControlString(7) ||
-                                   x.PropertyName == d9523c82_eaa1_4e8d_a331_99798caa0e24.DebugControlString(8) || x.PropertyName == d9523c82_eaa1_4e8d_a331_99798caa0e24.DebugControlString(9)))
+                    if (changes.Any(x => StructuredPanelItemsProperty.IsPropertyName(x.PropertyName)))
                     {
                         ApplyWindowBounds(targetWindowState);
                     }
                 }
 
+                if (anyApplied)
+                    MarkDirty(windowName);
                 return anyApplied;
             }
             catch (Exception) { return false; }

@@ -47,7 +47,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     LastPropertyHistoryObjectName = redoChange.ObjectName;
                     LastWindowSnapshotHistory = true;
                     // The display value is fixed text rather than the property value.
-                    appliedChanges.Add((redoChange.PropertyName, "已撤销"));
+                    appliedChanges.Add((redoChange.PropertyName, StringTable.StringTable.Lookup(136716)));
                     MarkDirty(windowName);
                     return true;
                 }
@@ -63,7 +63,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     undoStacks[windowName].Push(redoChange);
                     LastPropertyHistoryObjectName = redoChange.ObjectName;
                     // Null or empty new data is reported with an empty display value.
-                    appliedChanges.Add((redoChange.PropertyName, redoChange.NewData != null && redoChange.NewData.Length > 0 ? "已撤销" : string.Empty));
+                    appliedChanges.Add((redoChange.PropertyName, redoChange.NewData != null && redoChange.NewData.Length > 0 ? StringTable.StringTable.Lookup(136716) : string.Empty));
                     MarkDirty(windowName);
                     return true;
                 }
@@ -86,7 +86,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     var restoredRectChanges = new List<ControlRectHistoryChange>();
                     foreach (var rectChange in rectChanges)
                     {
-                        // This writes the rect into the control's 位置 attribute. It returns false
+                        // This writes the rect into the control's rect attribute. It returns false
                         // when no control has that name or the rect is empty.
                         if (!RenameControl(windowName, rectChange.ControlName, rectChange.NewValue))
                             continue;
@@ -207,6 +207,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     ApplyWindowBounds(windowData);
                 }
 
+                if (changed)
+                    MarkDirty(windowName);
                 return changed;
             }
             catch (Exception)
@@ -226,7 +228,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             return new WindowStateSnapshot
             {
                 RootXml = new XElement(windowData.RootElement),
-                CustomData = CustomDataStore.CaptureDocument(windowData.ProjectPath, windowData.WindowName)
+                CustomData = CustomDataStore.GetScopeEntries(windowData.ProjectPath, windowData.WindowName)
             };
         }
 
@@ -273,7 +275,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Old and new values both hold the binding key. The actual bytes live in
             // OldData/NewData, and ToArray copies them so later caller edits cannot alter the
             // history.
-            var binding = CustomDataStore.GetBinding(windowName, objectName, propertyName);
+            var binding = CustomDataStore.BuildId(windowName, objectName, propertyName);
             undoStacks[windowName].Push(new PropertyChange
             {
                 Kind = PropertyChange.ChangeKind.CustomData,
@@ -301,7 +303,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return false;
 
             // Custom data is replaced before the XML is touched.
-            CustomDataStore.ReplaceDocument(windowData.ProjectPath, windowData.WindowName, snapshot.CustomData);
+            CustomDataStore.ReplaceScopeEntries(windowData.ProjectPath, windowData.WindowName, snapshot.CustomData);
 
             // The snapshot is copied so it stays reusable across repeated undo and redo.
             var restoredRoot = new XElement(snapshot.RootXml);
@@ -322,9 +324,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (!TryResolveTarget(windowData, change, out var objectName, out var rawClassName))
                 return false;
 
-            var key = CustomDataStore.GetBinding(windowData.WindowName, objectName, change.PropertyName);
+            var key = CustomDataStore.BuildId(windowData.WindowName, objectName, change.PropertyName);
             var value = data ?? [];
-            CustomDataStore.Set(windowData.ProjectPath, key, value);
+            CustomDataStore.Write(windowData.ProjectPath, key, value);
             SyncMultiTabPages(windowData.WindowName, objectName, value);
             var updated = ApplyPropertyChange(
                 rawClassName,
@@ -350,15 +352,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (windowData?.RootElement == null || change == null)
                 return false;
 
-            // An empty ObjectName targets the window itself. Controls are matched on the literal
-            // "name" attribute, and the first hit in document order wins.
+            // An empty ObjectName targets the window itself. Controls are matched on the name
+            // attribute, and the first hit in document order wins.
             var targetObjectName = string.IsNullOrEmpty(change.ObjectName)
                 ? windowData.WindowName
                 : change.ObjectName;
             var targetElement = string.Equals(targetObjectName, windowData.WindowName, StringComparison.Ordinal)
                 ? windowData.RootElement
                 : windowData.RootElement.Descendants().FirstOrDefault(element =>
-                    string.Equals(element.Attribute("name")?.Value, targetObjectName, StringComparison.Ordinal));
+                    string.Equals(element.Attribute(DesignerControlIdentityStore.NameAttributeName)?.Value, targetObjectName, StringComparison.Ordinal));
 
             if (targetElement == null)
                 return false;
@@ -438,7 +440,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (windowData == null || controlXml == null)
                 return result;
 
-            var currentData = CustomDataStore.CaptureDocument(windowData.ProjectPath, windowData.WindowName);
+            var currentData = CustomDataStore.GetScopeEntries(windowData.ProjectPath, windowData.WindowName);
             foreach (var node in controlXml.DescendantsAndSelf())
             {
                 var controlName = node.Attribute(DesignerControlIdentityStore.NameAttributeName)?.Value;
@@ -451,9 +453,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 foreach (var property in componentInfo.属性列表.Where(static property => property.IsCustomProperty))
                 {
-                    var key = CustomDataStore.GetBinding(windowData.WindowName, controlName, property.名称);
-                    if (CustomDataStore.TryGetProjectPath(key, out var projectPath)
-                        && currentData.TryGetValue(projectPath, out var value))
+                    var key = CustomDataStore.BuildId(windowData.WindowName, controlName, property.名称);
+                    if (CustomDataStore.TryNormalizeId(key, out var storageKey)
+                        && currentData.TryGetValue(storageKey, out var value))
                         result[key] = value == null ? [] : (byte[])value.Clone();
                     else
                         result[key] = null;
@@ -473,9 +475,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // Restoring sets non-null values and removes null ones, while removal deletes
                 // every key.
                 if (restore && item.Value != null)
-                    CustomDataStore.Set(windowData.ProjectPath, item.Key, item.Value);
+                    CustomDataStore.Write(windowData.ProjectPath, item.Key, item.Value);
                 else
-                    CustomDataStore.Remove(windowData.ProjectPath, item.Key);
+                    CustomDataStore.Delete(windowData.ProjectPath, item.Key);
             }
         }
 
@@ -491,7 +493,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (control == null || string.IsNullOrEmpty(rect))
                 return false;
 
-            control.SetAttributeValue("位置", rect);
+            control.SetAttributeValue(StringTable.StringTable.Lookup(136618), rect);
             return true;
         }
 
@@ -539,10 +541,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         return FB.Pack(0);
 
                     case 1:
-                        // Only these four exact, case-sensitive strings give true, so "TRUE" packs
-                        // false.
-                        bool boolVal = (value == "是" || value == "True" || value == "true" || value == "Yes");
-                        return FB.Pack(boolVal);
+                        // The same texts as the stored defaults and TryParseBooleanText; anything else
+                        // packs false.
+                        bool boolVal;
+                        return FB.Pack(TryParseBooleanText(value, out boolVal) && boolVal);
 
                     case 2:
                         if (int.TryParse(value, out int colorVal))
@@ -597,9 +599,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (windowData?.RootElement == null)
                 return;
 
-            // A missing 位置 attribute falls back to the default rect. The value must split into
+            // A missing rect attribute falls back to the default rect. The value must split into
             // exactly four parts, and parts 2 and 3 are read as width and height.
-            var rect = (windowData.RootElement.Attribute("位置")?.Value ?? "10,10,473,281").Split(',');
+            var rect = (windowData.RootElement.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? StringTable.StringTable.Lookup(138740))
+                .Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
             if (rect.Length != 4)
                 return;
 

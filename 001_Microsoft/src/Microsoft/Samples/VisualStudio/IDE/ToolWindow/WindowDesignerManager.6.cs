@@ -153,6 +153,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             public int 子项 { get; set; }
 
             /// <summary>
+            /// Type 10 values live in the project's custom-data store rather than in the XML.
+            /// </summary>
+            public bool IsCustomProperty => 类型 == 10;
+
+            /// <summary>
             /// 获取默认值的字符串表示
             /// </summary>
             public string GetDefaultValueString()
@@ -261,7 +266,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 bool isWindowXmlNode = string.Equals(objectName, windowInfo.WindowName, StringComparison.Ordinal);
                 XElement controlXml = isWindowXmlNode
                     ? windowInfo.RootElement
-                    : windowInfo.RootElement.Descendants().FirstOrDefault(e => string.Equals(e.Attribute("名称")?.Value, objectName, StringComparison.Ordinal));
+                    : windowInfo.RootElement.Descendants().FirstOrDefault(e => string.Equals(e.Attribute(StringTable.StringTable.Lookup(134806))?.Value, objectName, StringComparison.Ordinal));
                 if (controlXml == null)
                     return false;
 
@@ -280,7 +285,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // ===== 类型10：取得图片绝对路径后打包传给DLL =====
                 else if (propertyType == 10)
                 {
-                    var picAbsPath = ProjectPaths.CustomDataStore.GetPictureAbsolutePath(windowInfo.ProjectPath, windowInfo.WindowName, objectName, propertyName);
+                    var picAbsPath = ProjectPaths.CustomDataStore.ReadEntry(windowInfo.ProjectPath, windowInfo.WindowName, objectName, propertyName);
                     valueData = FB.Pack(new object[] { picAbsPath });
                 }
 
@@ -317,7 +322,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     string rectAttr = windowInfo.RootElement.Attribute(StringTable.StringTable.Lookup(136618))?.Value
                         ?? StringTable.StringTable.Lookup(138740);
-                    string[] parts = rectAttr.Split(',');
+                    string[] parts = rectAttr.Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                     // Falls back to 380 by 250 when the rect attribute has too few comma-separated
                     // parts or a part does not parse.
                     float oldW = parts.Length > 2 && float.TryParse(parts[2], out float pow) ? pow : 380f;
@@ -423,7 +428,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var windowInfo = GetLoadedWindow(windowName);
                 XElement control = windowInfo?.RootElement
                     ?.Descendants()
-                    .FirstOrDefault(e => string.Equals(e.Attribute("名称")?.Value, controlName, StringComparison.Ordinal));
+                    .FirstOrDefault(e => string.Equals(e.Attribute(StringTable.StringTable.Lookup(134806))?.Value, controlName, StringComparison.Ordinal));
                 // A missing window or control returns false before anything changes.
                 if (control == null)
                     return false;
@@ -490,7 +495,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var windowInfo = GetLoadedWindow(windowName);
                 XElement control = windowInfo?.RootElement
                     ?.Descendants()
-                    .FirstOrDefault(e => string.Equals(e.Attribute("名称")?.Value, controlName, StringComparison.Ordinal));
+                    .FirstOrDefault(e => string.Equals(e.Attribute(StringTable.StringTable.Lookup(134806))?.Value, controlName, StringComparison.Ordinal));
                 if (control == null)
                     return false;
 

@@ -227,9 +227,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 // 获取根元素
                 XElement rootElement = xmlDocument.Root;
-                // A document whose root is not named "window" is rejected, and loadedWindows is
-                // left unchanged.
-                if (rootElement == null || rootElement.Name.LocalName != "window")
+                // A document whose root is not the window component is rejected, and loadedWindows
+                // is left unchanged.
+                if (rootElement == null || rootElement.Name.LocalName != StringTable.StringTable.Lookup(109760))
                 {
                     return null;
                 }
@@ -279,15 +279,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     Directory.CreateDirectory(directory);
                 }
 
-                // Component metadata must be loaded before the "window" property list is queried.
+                // Component metadata must be loaded before the window property list is queried.
                 EnsureComponentsLoaded();
                 // 获取组件属性元数据
-                List<DynamicPropertyMeta> meta = GetComponentProperties("window");
+                List<DynamicPropertyMeta> meta = GetComponentProperties(StringTable.StringTable.Lookup(109760));
 
                 // 从元数据中获取基础属性的默认值
                 string left = "0";
                 // These values are used when the metadata is missing or lacks an entry. With all
-                // four, the root gets rect="0,0,1280,800".
+                // four, the root gets the rect 0,0,1280,800.
                 string top = "0";
                 string width = "1280";
                 string height = "800";
@@ -296,19 +296,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     foreach (DynamicPropertyMeta meta1 in meta)
                     {
-                        if (meta1.名称 == "left")
+                        if (meta1.名称 == StringTable.StringTable.Lookup(133870))
                         {
                             left = meta1.GetDefaultValueString();
                         }
-                        else if (meta1.名称 == "top")
+                        else if (meta1.名称 == StringTable.StringTable.Lookup(133878))
                         {
                             top = meta1.GetDefaultValueString();
                         }
-                        else if (meta1.名称 == "width")
+                        else if (meta1.名称 == StringTable.StringTable.Lookup(133886))
                         {
                             width = meta1.GetDefaultValueString();
                         }
-                        else if (meta1.名称 == "height")
+                        else if (meta1.名称 == StringTable.StringTable.Lookup(133894))
                         {
                             height = meta1.GetDefaultValueString();
                         }
@@ -318,9 +318,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // 创建XML文档
                 XDocument xmlDocument = new XDocument(
                     new XDeclaration("1.0", "utf-8", null),
-                    new XElement("window",
-                        new XAttribute("xmlns", "1.0"),
-                        new XAttribute("rect", left + "," + top + "," + width + "," + height))
+                    new XElement(StringTable.StringTable.Lookup(109760),
+                        new XAttribute(StringTable.StringTable.Lookup(136618), string.Join(StringTable.StringTable.Lookup(99150), left, top, width, height)))
                 );
 
                 // 获取根元素
@@ -331,8 +330,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     foreach (DynamicPropertyMeta meta1 in meta)
                     {
-                        if (meta1.名称 == "left" || meta1.名称 == "top" ||
-                            meta1.名称 == "width" || meta1.名称 == "height")
+                        if (StructuredPanelItemsProperty.IsPropertyName(meta1.名称))
                         {
                             // Position and size are already packed into the single rect attribute,
                             // so they are not written again as separate attributes.
@@ -388,6 +386,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         /// <summary>
+        /// The host's handle of a created window, or IntPtr.Zero when it is not loaded or not
+        /// created.
+        /// </summary>
+        public static IntPtr GetWindowHandleByName(string windowName)
+        {
+            return Instance.GetLoadedWindow(windowName ?? string.Empty)?.WindowObjectPtr ?? IntPtr.Zero;
+        }
+
+        /// <summary>
         /// 重新从当前窗口管理器引用的 XML 路径加载窗口数据。
         /// </summary>
         public bool ReloadWindowXml(string windowName, bool acceptAsSavedState = false)
@@ -413,7 +420,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (acceptAsSavedState)
                 {
                     // 让内部撤销/脏标基线跟随新 XML，然后替换根树引用。
-                    ProjectPaths.CustomDataStore.WD_RefreshCurrentWindowDefinition(current.ProjectPath, current.WindowName);
+                    ProjectPaths.CustomDataStore.DiscardScope(current.ProjectPath, current.WindowName);
 
                     ClearUndoRedoStacks(windowName);
                     ClearDirty(windowName);
@@ -490,14 +497,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Descendants() skips the root element, so only controls are searched here and in the
             // duplicate check below.
             var oldElement = data.RootElement.Descendants()
-                .FirstOrDefault(e => string.Equals(e.Attribute("name")?.Value, oldName, StringComparison.Ordinal));
+                .FirstOrDefault(e => string.Equals(e.Attribute(StringTable.StringTable.Lookup(134806))?.Value, oldName, StringComparison.Ordinal));
             if (oldElement == null)
             {
                 return false;
             }
 
             var duplicate = data.RootElement.Descendants()
-                .Any(e => string.Equals(e.Attribute("name")?.Value, newName, StringComparison.Ordinal));
+                .Any(e => string.Equals(e.Attribute(StringTable.StringTable.Lookup(134806))?.Value, newName, StringComparison.Ordinal));
             if (duplicate)
             {
                 return false;
@@ -507,7 +514,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // are all left untouched.
             try
             {
-                ProjectPaths.CustomDataStore.RenameControlFile(
+                ProjectPaths.CustomDataStore.RenameNamespace(
                     data.ProjectPath,
                     data.WindowName,
                     oldName,
@@ -518,7 +525,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return false;
             }
 
-            oldElement.SetAttributeValue("name", newName);
+            oldElement.SetAttributeValue(StringTable.StringTable.Lookup(134806), newName);
             // This rewrites attribute values that point into the control's own folder. Renaming
             // btn1 to btn2 in window Main turns "SPA/Main/btn1/a.png" into "SPA/Main/btn2/a.png".
             // The trailing slash keeps "SPA/Main/btn10/" from matching.
@@ -700,7 +707,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // renamed as well.
             foreach (var element in root.DescendantsAndSelf())
             {
-                var nameAttr = element.Attribute("name");
+                var nameAttr = element.Attribute(StringTable.StringTable.Lookup(134806));
                 if (nameAttr != null && nameAttr.Value == oldName)
                 {
                     nameAttr.Value = newName;

@@ -123,7 +123,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     if (moduleIndex > 0)
                         jsonBuilder.Append(",\n");
-                    jsonBuilder.Append("  \"window\": {\n");
+                    jsonBuilder.Append("  \"" + EscapeJsonString(kvp.Key) + "\": {\n");
                     jsonBuilder.Append("    \"class_name\": \"" + EscapeJsonString(kvp.Key) + "\",\n");
                     jsonBuilder.Append("    \"methods\": [\n");
                     for (int i = 0; i < kvp.Value.Count; i++)
@@ -175,20 +175,20 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // Both caches are cleared before the parameters are built, and reset if anything
                 // throws. Any exception makes this method return IntPtr.Zero.
                 ArchiveCache.ClearCache();
-                CustomDataStore.ClearCache();
+                CustomDataStore.ClearSnapshot();
 
-                DynamicComponentInfo windowMetadata = FindComponentInfo("Window");
+                DynamicComponentInfo windowMetadata = FindComponentInfo(StringTable.StringTable.Lookup(109760));
                 if (windowMetadata == null || windowMetadata.fn创建 == IntPtr.Zero)
                 {
                     return IntPtr.Zero;
                 }
 
-                // Works on a copy, so setting 自身方法 and X2 never alters the caller's element.
+                // Works on a copy, so setting 自身方法 and the name never alters the caller's element.
                 XElement windowCopy = new XElement(windowElement);
                 windowCopy.SetAttributeValue("自身方法", "1");
                 if (!string.IsNullOrEmpty(windowName))
                 {
-                    windowCopy.SetAttributeValue("X2", windowName);
+                    windowCopy.SetAttributeValue(StringTable.StringTable.Lookup(134806), windowName);
                 }
 
                 // 获取当前窗口的 ProjectPath
@@ -206,7 +206,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 IntPtr windowHandle = HostPipeClient.Instance().CreateWindow(
                     windowName,
-                    "Window",
+                    StringTable.StringTable.Lookup(109760),
                     windowParamBytes,
                     customData
                 );
@@ -217,8 +217,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     var windowDataAfter = GetLoadedWindow(windowName);
                     if (windowDataAfter != null)
                     {
-                        // 使用非空指针标记已创建状态
-                        windowDataAfter.WindowObjectPtr = new IntPtr(1);
+                        // 非空的窗口句柄同时标记已创建状态
+                        windowDataAfter.WindowObjectPtr = windowHandle;
                     }
                 }
 
@@ -227,7 +227,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             catch (Exception ex)
             {
                 ArchiveCache.ResetCache();
-                CustomDataStore.ResetCache();
+                CustomDataStore.ResetSnapshot();
                 return IntPtr.Zero;
             }
         }
@@ -248,7 +248,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var metadata = FindComponentInfo(componentType);
 
                 // Window is rejected here; windows are created only through CreateWindowFromXml.
-                if (windowData?.RootElement == null || metadata == null || metadata.fn创建 == IntPtr.Zero || componentType == "Window")
+                if (windowData?.RootElement == null || metadata == null || metadata.fn创建 == IntPtr.Zero || componentType == StringTable.StringTable.Lookup(109760))
                 {
                     return null;
                 }
@@ -348,9 +348,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         public bool RecordControlCreationHistory(string windowName, string controlName, string parentControlName, int parentTabIndex, WindowStateSnapshot oldSnapshot, WindowStateSnapshot newSnapshot)
         {
             var windowData = GetLoadedWindow(windowName);
-            // Matches the first descendant whose X2 equals the name exactly (ordinal). No match
+            // Matches the first descendant whose name equals the name exactly (ordinal). No match
             // returns false.
-            XElement childElement = windowData?.RootElement?.Descendants().FirstOrDefault(element => string.Equals(element.Attribute("X2")?.Value, controlName, StringComparison.Ordinal));
+            XElement childElement = windowData?.RootElement?.Descendants().FirstOrDefault(element => string.Equals(element.Attribute(StringTable.StringTable.Lookup(134806))?.Value, controlName, StringComparison.Ordinal));
             if (childElement == null || childElement.Parent == null)
             {
                 return false;
@@ -425,14 +425,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             List<DesignerClipboardCustomData> customList = customData?.Where(item => item != null && !string.IsNullOrEmpty(item.ObjectName) && !string.IsNullOrEmpty(item.PropertyName)).ToList() ?? new List<DesignerClipboardCustomData>();
             HashSet<string> existingNames = new HashSet<string>(
                 windowData.RootElement.Descendants()
-                    .Select(element => element.Attribute("X2")?.Value)
+                    .Select(element => element.Attribute(StringTable.StringTable.Lookup(134806))?.Value)
                     .Where(name => !string.IsNullOrWhiteSpace(name)),
                 StringComparer.Ordinal);
-            // Collects X2 values from every pasted node, nested ones included, so clashes inside
+            // Collects names from every pasted node, nested ones included, so clashes inside
             // the clipboard are found as well as clashes with the window.
             List<string> oldNames = sourceList
                 .SelectMany(element => element.DescendantsAndSelf())
-                .Select(element => element.Attribute("X2")?.Value)
+                .Select(element => element.Attribute(StringTable.StringTable.Lookup(134806))?.Value)
                 .Where(name => !string.IsNullOrWhiteSpace(name))
                 .ToList();
             // A name that occurs more than once in the clipboard is never seeded into
@@ -454,13 +454,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             reservedNames.UnionWith(generatedNames);
 
             // The reference point is the smallest left and the smallest top among the top-level
-            // sources whose X3 has four parts and parses. These may come from different controls,
+            // sources whose rect has four parts and parses. These may come from different controls,
             // so the pasted group keeps its relative layout.
             float referenceLeft = float.MaxValue;
             float referenceTop = float.MaxValue;
             foreach (XElement element in sourceList)
             {
-                string[] coords = (element.Attribute("X3")?.Value ?? "0,0,0,0").Split(',');
+                string[] coords = (element.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? StringTable.StringTable.Lookup(140982)).Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                 float parsedLeft;
                 float parsedTop;
                 if (coords.Length == 4 &&
@@ -472,7 +472,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
             }
 
-            // When no source X3 parses, the reference falls back to 0, so stored coordinates are
+            // When no source rect parses, the reference falls back to 0, so stored coordinates are
             // shifted by 8 only.
             if (referenceLeft == float.MaxValue)
             {
@@ -496,7 +496,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 foreach (XElement element in pasteElement.DescendantsAndSelf())
                 {
-                    XAttribute nameAttribute = element.Attribute("X2");
+                    XAttribute nameAttribute = element.Attribute(StringTable.StringTable.Lookup(134806));
                     if (nameAttribute == null)
                     {
                         continue;
@@ -519,12 +519,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         continue;
                     }
 
-                    string pasteCustomDataKey = CustomDataStore.BuildCustomDataKey(windowData.WindowName, newObjectName, customItem.PropertyName);
+                    string pasteCustomDataKey = CustomDataStore.BuildId(windowData.WindowName, newObjectName, customItem.PropertyName);
                     // A missing payload is saved as an empty array rather than skipped.
-                    CustomDataStore.SaveDesignerCustomData(windowData.ProjectPath, pasteCustomDataKey, customItem.Data ?? Array.Empty<byte>());
+                    CustomDataStore.Write(windowData.ProjectPath, pasteCustomDataKey, customItem.Data ?? Array.Empty<byte>());
                 }
 
-                string[] pasteCoords = (pasteElement.Attribute("X3")?.Value ?? "0,0,0,0").Split(',');
+                string[] pasteCoords = (pasteElement.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? StringTable.StringTable.Lookup(140982)).Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                 if (pasteCoords.Length == 4)
                 {
                     float parsedLeft;
@@ -540,12 +540,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                     // Moves the group so that its reference corner lands at 8,8. "F0" rounds to
                     // whole numbers. For example, sources at 100,50 and 130,90 become 8,8 and
-                    // 38,48. Only the top-level X3 is rewritten; nested controls keep their stored
+                    // 38,48. Only the top-level rect is rewritten; nested controls keep their stored
                     // positions. A part that does not parse falls back to the reference and
                     // becomes 8.
                     pasteCoords[0] = (8 + parsedLeft - referenceLeft).ToString("F0", CultureInfo.InvariantCulture);
                     pasteCoords[1] = (8 + parsedTop - referenceTop).ToString("F0", CultureInfo.InvariantCulture);
-                    pasteElement.SetAttributeValue("X3", string.Join(",", pasteCoords));
+                    pasteElement.SetAttributeValue(StringTable.StringTable.Lookup(136618), string.Join(StringTable.StringTable.Lookup(99150), pasteCoords));
                 }
 
                 // The index is taken before Add, so it is the new element's own position under the
@@ -607,14 +607,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return items;
             }
 
-            Dictionary<string, byte[]> allCustomData = CustomDataStore.GetAllDesignerCustomData(windowData.ProjectPath, windowData.WindowName);
+            Dictionary<string, byte[]> allCustomData = CustomDataStore.GetScopeEntries(windowData.ProjectPath, windowData.WindowName);
             HashSet<string> captured = new HashSet<string>(StringComparer.Ordinal);
 
             foreach (XElement element in sourceElements.Where(root => root != null))
             {
                 foreach (XElement node in element.DescendantsAndSelf())
                 {
-                    string objectName = node.Attribute("X2")?.Value;
+                    string objectName = node.Attribute(StringTable.StringTable.Lookup(134806))?.Value;
                     if (string.IsNullOrEmpty(objectName))
                     {
                         continue;
@@ -626,9 +626,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         continue;
                     }
 
-                    // Only properties with 是否需要特殊对话框 set are checked. The object::property key
+                    // Only custom-data properties are checked. The object::property key
                     // keeps each pair to one item even if a node is listed twice.
-                    foreach (DynamicPropertyMeta propertyMeta in metadata.属性列表.Where(meta => meta.是否需要特殊对话框))
+                    foreach (DynamicPropertyMeta propertyMeta in metadata.属性列表.Where(meta => meta.IsCustomProperty))
                     {
                         string uniqueKey = objectName + "::" + propertyMeta.名称;
                         string key;
@@ -636,7 +636,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         // The stored key is resolved first and then looked up in the set fetched
                         // once above; pairs with no stored data are skipped.
                         if (!captured.Add(uniqueKey) ||
-                            !CustomDataStore.TryGetDesignerCustomDataKey(CustomDataStore.BuildCustomDataKey(windowData.WindowName, objectName, propertyMeta.名称), out key) ||
+                            !CustomDataStore.TryNormalizeId(CustomDataStore.BuildId(windowData.WindowName, objectName, propertyMeta.名称), out key) ||
                             !allCustomData.TryGetValue(key, out data))
                         {
                             continue;

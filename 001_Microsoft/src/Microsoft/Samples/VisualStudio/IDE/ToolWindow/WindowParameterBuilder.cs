@@ -19,13 +19,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             try
             {
                 string componentName = string.IsNullOrEmpty(windowElement.Name.LocalName)
-                    ? "窗口"
+                    ? StringTable.StringTable.Lookup(109760)
                     : windowElement.Name.LocalName;
 
                 // A document wrapper element is treated as the window itself.
                 if (componentName == "xml" || componentName == "root")
                 {
-                    componentName = "窗口";
+                    componentName = StringTable.StringTable.Lookup(109760);
                 }
 
                 // 从 XML 中获取Owner 窗口名称
@@ -52,6 +52,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     ["m_B"] = clientSize.Length > 3 ? clientSize[3].ToString("G17") : "0"
                 };
 
+                // Position and size are stored together in the rect attribute, not as attributes of
+                // their own.
+                var rect = windowElement.Attribute(StringTable.StringTable.Lookup(136618))?.Value
+                    ?.Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
+
                 foreach (var prop in properties)
                 {
                     string name = prop.名称;
@@ -61,6 +66,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     if (numericAliases.TryGetValue(name, out string alias))
                     {
                         val = alias;
+                    }
+                    else if (rect != null && rect.Length == 4 && StructuredPanelItemsProperty.RectFieldIndex(name) >= 0)
+                    {
+                        val = rect[StructuredPanelItemsProperty.RectFieldIndex(name)];
                     }
                     else
                     {
@@ -295,8 +304,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         if (image == null)
                         {
                             image = !string.IsNullOrEmpty(ownerWindowName) && !string.IsNullOrEmpty(ownerName)
-                                ? ProjectPaths.CustomDataStore.GetImageAsBinary(projectPath, ownerWindowName, ownerName, propName)
-                                : ProjectPaths.CustomDataStore.ReadBinaryValue(projectPath, val);
+                                ? ProjectPaths.CustomDataStore.ReadEntry(projectPath, ownerWindowName, ownerName, propName)
+                                : ProjectPaths.CustomDataStore.Read(projectPath, val);
                         }
                         numericBuffer.Add((object)image);
                     }
@@ -374,8 +383,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         if (image == null)
                         {
                             image = !string.IsNullOrEmpty(ownerWindowName) && !string.IsNullOrEmpty(ownerName)
-                                ? ProjectPaths.CustomDataStore.GetImageAsBinary(projectPath, ownerWindowName, ownerName, propName)
-                                : ProjectPaths.CustomDataStore.ReadBinaryValue(projectPath, val);
+                                ? ProjectPaths.CustomDataStore.ReadEntry(projectPath, ownerWindowName, ownerName, propName)
+                                : ProjectPaths.CustomDataStore.Read(projectPath, val);
                         }
                         binaryStorage[currentIdx] = FB.Pack(new object[] { image, isNull });
                     }
