@@ -63,8 +63,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     return;
                 }
 
-                double dpiScale = GetPrimaryScreenDpiScale();
-                ResizeOrMoveWindow(
+                double dpiScale = GetDesignerRenderDpiScale();
+                MoveWindow(
                     control.WindowHandle,
                     (int)Math.Round(x * dpiScale),
                     (int)Math.Round(y * dpiScale),
@@ -134,7 +134,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             try
             {
-                double dpiScale = GetPrimaryScreenDpiScale();
+                double dpiScale = GetDesignerRenderDpiScale();
                 List<string> currentOrder = selectedControls.Select(control => control.Name).ToList();
                 string previousPrimaryName = selectedDesigner?.Name;
                 List<WindowDesignerManager.CreatedDesignerControl> appliedControls = new List<WindowDesignerManager.CreatedDesignerControl>();
@@ -159,7 +159,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         continue;
                     }
 
-                    ResizeOrMoveWindow(
+                    MoveWindow(
                         control.WindowHandle,
                         (int)Math.Round(x * dpiScale),
                         (int)Math.Round(y * dpiScale),
@@ -293,7 +293,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // Dot spacing is 8 at scale 1.0 with the first dot at 4, and 10 at 1.25 with the
                 // first dot at 5. It is never below 4.
-                int spacing = Math.Max(4, (int)Math.Round(8 * GetPrimaryScreenDpiScale()));
+                int spacing = Math.Max(4, (int)Math.Round(8 * GetDesignerRenderDpiScale()));
                 int offset = Math.Max(2, spacing / 2);
                 int dotSize = ScaleToDevice(1);
                 for (int y = offset; y < clientRect.Bottom; y += spacing)
@@ -706,7 +706,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Minimum width and height in device pixels: 12 at scale 1.0 and 18 at 1.5, never
             // below 8. When a left or top handle crosses past this, the dragged edge is clamped
             // and the opposite edge stays put. Otherwise the right or bottom edge is extended.
-            int minExtent = Math.Max(8, (int)Math.Round(12 * GetPrimaryScreenDpiScale()));
+            int minExtent = Math.Max(8, (int)Math.Round(12 * GetDesignerRenderDpiScale()));
             if (rect.Right - rect.Left < minExtent)
             {
                 if (interactionState == ResizeHandle.Left || interactionState == ResizeHandle.TopLeft || interactionState == ResizeHandle.BottomLeft)
@@ -780,7 +780,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SnapRectToGrid(ref RECT rect)
         {
-            double dpiScale = GetPrimaryScreenDpiScale();
+            double dpiScale = GetDesignerRenderDpiScale();
             // Grid step in device pixels, at least 1: 8 at scale 1.0, 10 at 1.25, 12 at 1.5.
             int grid = Math.Max(1, (int)Math.Round(8 * dpiScale, MidpointRounding.AwayFromZero));
 

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using System.Xml.Linq;
-using WindowDesignerManager;
+using static Microsoft.Samples.VisualStudio.IDE.ToolWindow.WindowDesignerManager;
 using Designer;
 
 namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
@@ -20,7 +20,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             // The menu items are prepared before the popup is resized, so they are rebuilt even
             // when no popup part is found.
-            PrepareDropdownMenu();
+            UpdateSelectionSubmenu();
             Popup A_0;
             // The popup is found by its template part name, so a template without that part leaves
             // the dropdown at its default size.
@@ -103,7 +103,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
         private void OnRedoClick(object a, RoutedEventArgs b)
         {
-            Redo();
+            UpdateMenuState();
         }
         private bool MatchesComponentType(DynamicComponentInfo a)
         {
@@ -432,7 +432,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             /// </summary>
             internal void Evaluate()
             {
-                result = Context.Owner.CheckLogicalSize(Context.logicalWidth, Context.logicalHeight);
+                result = Context.Owner.TrySetLogicalSize(Context.logicalWidth, Context.logicalHeight);
             }
         }
 

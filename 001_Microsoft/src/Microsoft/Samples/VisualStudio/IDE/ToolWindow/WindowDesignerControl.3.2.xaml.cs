@@ -134,7 +134,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             // When resizing, only the edges the active handle moves are snapped, so the opposite
             // edges stay fixed. Corner handles snap one vertical and one horizontal edge.
-            if (interactionState == ResizeHandle.Left || interactionState == ResizeHandle.NW || interactionState == ResizeHandle.SW)
+            if (interactionState == ResizeHandle.Left || interactionState == ResizeHandle.TopLeft || interactionState == ResizeHandle.BottomLeft)
             {
                 rect.Left += FindNearestSnapOffset(new int[] { rect.Left }, targetXs, snapThreshold, out int alignedLeft);
                 if (alignedLeft != int.MinValue)
@@ -143,7 +143,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
             }
 
-            if (interactionState == ResizeHandle.Right || interactionState == ResizeHandle.NE || interactionState == ResizeHandle.SE)
+            if (interactionState == ResizeHandle.Right || interactionState == ResizeHandle.TopRight || interactionState == ResizeHandle.BottomRight)
             {
                 rect.Right += FindNearestSnapOffset(new int[] { rect.Right }, targetXs, snapThreshold, out int alignedRight);
                 if (alignedRight != int.MinValue)
@@ -152,7 +152,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
             }
 
-            if (interactionState == ResizeHandle.Top || interactionState == ResizeHandle.NW || interactionState == ResizeHandle.NE)
+            if (interactionState == ResizeHandle.Top || interactionState == ResizeHandle.TopLeft || interactionState == ResizeHandle.TopRight)
             {
                 rect.Top += FindNearestSnapOffset(new int[] { rect.Top }, targetYs, snapThreshold, out int alignedTop);
                 if (alignedTop != int.MinValue)
@@ -161,7 +161,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
             }
 
-            if (interactionState == ResizeHandle.Bottom || interactionState == ResizeHandle.SW || interactionState == ResizeHandle.SE)
+            if (interactionState == ResizeHandle.Bottom || interactionState == ResizeHandle.BottomLeft || interactionState == ResizeHandle.BottomRight)
             {
                 rect.Bottom += FindNearestSnapOffset(new int[] { rect.Bottom }, targetYs, snapThreshold, out int alignedBottom);
                 if (alignedBottom != int.MinValue)
@@ -226,7 +226,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             ResizeHandle finishedResizeMode = interactionState;
             string propertyChangeName = null;
             int propertyChangeDelta = -1;
-            ResizePropertyKind resizePropertyKind = ResizePropertyKind.None;
+            PlacementEdge resizePropertyKind = PlacementEdge.None;
             int actualResizeWidth = -1;
             int actualResizeHeight = -1;
             // This branch and the next apply only when exactly one control was dragged. The values
@@ -282,7 +282,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             // When TryReparentControl succeeds, the drop is handled there. When it fails, the code
             // falls through to the position handling below.
-            if (resizePropertyKind != ResizePropertyKind.None
+            if (resizePropertyKind != PlacementEdge.None
                 && !string.IsNullOrEmpty(propertyChangeName)
                 && selectedControls.Count == 1
                 && TryReparentControl(selectedControls[0], propertyChangeName, propertyChangeDelta, resizePropertyKind))
@@ -290,7 +290,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
 
-            double zoomScale = GetZoomScale();
+            double zoomScale = GetDesignerRenderDpiScale();
             // In screen mode only the right, bottom and lower-right handles are allowed, so the
             // origin stays at the drag start and only the size changes. The stored size is in
             // unzoomed units, rounded away from zero and at least 1, and the window is resized
@@ -301,7 +301,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 int width = Math.Max(1, (int)Math.Round((currentDragRect.Right - currentDragRect.Left) / zoomScale, MidpointRounding.AwayFromZero));
                 int height = Math.Max(1, (int)Math.Round((currentDragRect.Bottom - currentDragRect.Top) / zoomScale, MidpointRounding.AwayFromZero));
                 Point localPosition = hostPanel.PointToClient(new Point(dragStartRect.Left, dragStartRect.Top));
-                SetWindowBounds(hostWindowHandle, localPosition.X, localPosition.Y, (int)Math.Round(width * zoomScale), (int)Math.Round(height * zoomScale), true);
+                MoveWindow(hostWindowHandle, localPosition.X, localPosition.Y, (int)Math.Round(width * zoomScale), (int)Math.Round(height * zoomScale), true);
                 ApplyRemoteResize(width, height);
                 if (GetWindowRect(hostWindowHandle, out RECT parentRect))
                 {
@@ -316,7 +316,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // rectangle and keeps each saved size.
             if (finishedResizeMode == ResizeHandle.Move && savedRectangles.Count > 1)
             {
-                double resizedZoomScale = GetZoomScale();
+                double resizedZoomScale = GetDesignerRenderDpiScale();
                 int formDelta = currentDragRect.Left - dragStartRect.Left;
                 int topDelta = currentDragRect.Top - dragStartRect.Top;
                 WindowDesignerManager manager = WindowDesignerManager.Instance;
@@ -348,7 +348,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         int y = Math.Max(0, (int)Math.Round((initialRect.Top + topDelta - parentRectangle.Y) / resizedZoomScale));
                         int width = Math.Max(1, (int)Math.Round((initialRect.Right - initialRect.Left) / resizedZoomScale));
                         int height = Math.Max(1, (int)Math.Round((initialRect.Bottom - initialRect.Top) / resizedZoomScale));
-                        SetWindowBounds(selectedControl.WindowHandle, (int)Math.Round(x * resizedZoomScale), (int)Math.Round(y * resizedZoomScale), (int)Math.Round(width * resizedZoomScale), (int)Math.Round(height * resizedZoomScale), true);
+                        MoveWindow(selectedControl.WindowHandle, (int)Math.Round(x * resizedZoomScale), (int)Math.Round(y * resizedZoomScale), (int)Math.Round(width * resizedZoomScale), (int)Math.Round(height * resizedZoomScale), true);
                         manager.UpdateChildControlRect(fallbackName, selectedControl.Name, x, y, width, height);
                     }
                 }
@@ -384,10 +384,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             int actualHeight = Math.Max(1, (int)Math.Round((currentDragRect.Bottom - currentDragRect.Top) / zoomScale, MidpointRounding.AwayFromZero));
             // The real window is moved before the layout data is updated. Its bounds come from the
             // rounded stored values, so the view matches what is saved.
-            SetWindowBounds(selectedDesigner.WindowHandle, (int)Math.Round(actualX * zoomScale), (int)Math.Round(actualY * zoomScale), (int)Math.Round(actualWidth * zoomScale), (int)Math.Round(actualHeight * zoomScale), true);
+            MoveWindow(selectedDesigner.WindowHandle, (int)Math.Round(actualX * zoomScale), (int)Math.Round(actualY * zoomScale), (int)Math.Round(actualWidth * zoomScale), (int)Math.Round(actualHeight * zoomScale), true);
 
-            RefreshWindow(selectedDesigner.WindowHandle, IntPtr.Zero, true);
-            RefreshWindow(hostWindowHandle, IntPtr.Zero, false);
+            InvalidateRect(selectedDesigner.WindowHandle, IntPtr.Zero, true);
+            InvalidateRect(hostWindowHandle, IntPtr.Zero, false);
             if (GetWindowRect(selectedDesigner.WindowHandle, out RECT updatedParentRect))
             {
                 LayoutResizeHandles(updatedParentRect);
@@ -595,7 +595,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private ResizeHandle GetResizeHandleAt(POINT point)
         {
             // The lookup relies on the full set of 12 panels that CreateResizeHandles builds.
-            if ((selectedDesigner == null && !useFallbackName) || resizeHandlePanels.Count != 12)
+            if ((selectedDesigner == null && !useFallbackName) || resizeHandles.Count != 12)
             {
                 return ResizeHandle.None;
             }
@@ -604,19 +604,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // CreateResizeHandles: NW on panel 4, then clockwise to Left on panel 11.
             ResizeHandle[] resizeDirections = new[]
             {
-                ResizeHandle.NW,
+                ResizeHandle.TopLeft,
                 ResizeHandle.Top,
-                ResizeHandle.NE,
+                ResizeHandle.TopRight,
                 ResizeHandle.Right,
-                ResizeHandle.SE,
+                ResizeHandle.BottomRight,
                 ResizeHandle.Bottom,
-                ResizeHandle.SW,
+                ResizeHandle.BottomLeft,
                 ResizeHandle.Left
             };
 
             for (int i = 0; i < resizeDirections.Length; i++)
             {
-                Rectangle handleRect = resizeHandlePanels[i + 4].RectangleToScreen(resizeHandlePanels[i + 4].ClientRectangle);
+                Rectangle handleRect = resizeHandles[i + 4].RectangleToScreen(resizeHandles[i + 4].ClientRectangle);
                 // Each side of the hit area grows by ScaleToDevice(3) pixels. When that returns 3,
                 // a handle 5 pixels wide accepts clicks across 11 pixels.
                 int inflate = ScaleToDevice(3);
@@ -649,7 +649,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             return direction == ResizeHandle.Right
                 || direction == ResizeHandle.Bottom
-                || direction == ResizeHandle.SE;
+                || direction == ResizeHandle.BottomRight;
         }
 
         /// <summary>
@@ -780,7 +780,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private void CreateResizeHandles()
         {
             // Handles are built once; later calls return while panels exist.
-            if (resizeHandlePanels.Count > 0 || hostPanel == null)
+            if (resizeHandles.Count > 0 || hostPanel == null)
             {
                 return;
             }
@@ -811,18 +811,18 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 handleBrush.MouseMove += OnHandleMouseMove;
                 handleBrush.MouseUp += OnHandleMouseUp;
                 hostPanel.Controls.Add(handle);
-                resizeHandlePanels.Add(handle);
+                resizeHandles.Add(handle);
             }
 
             // Panels 0 to 3 keep the default cursor; GetResizeHandleAt reads only panels 4 to 11.
-            resizeHandlePanels[4].Cursor = Cursors.SizeNWSE;
-            resizeHandlePanels[5].Cursor = Cursors.SizeNS;
-            resizeHandlePanels[6].Cursor = Cursors.SizeNESW;
-            resizeHandlePanels[7].Cursor = Cursors.SizeWE;
-            resizeHandlePanels[8].Cursor = Cursors.SizeNWSE;
-            resizeHandlePanels[9].Cursor = Cursors.SizeNS;
-            resizeHandlePanels[10].Cursor = Cursors.SizeNESW;
-            resizeHandlePanels[11].Cursor = Cursors.SizeWE;
+            resizeHandles[4].Cursor = Cursors.SizeNWSE;
+            resizeHandles[5].Cursor = Cursors.SizeNS;
+            resizeHandles[6].Cursor = Cursors.SizeNESW;
+            resizeHandles[7].Cursor = Cursors.SizeWE;
+            resizeHandles[8].Cursor = Cursors.SizeNWSE;
+            resizeHandles[9].Cursor = Cursors.SizeNS;
+            resizeHandles[10].Cursor = Cursors.SizeNESW;
+            resizeHandles[11].Cursor = Cursors.SizeWE;
         }
 
         /// <summary>

@@ -77,7 +77,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // The zero-handle test comes first, so IsLiveWindow is only asked about non-zero
                 // handles.
-                return string.Equals(item.ParentName, ContainerFilter.mapped.Name, StringComparison.Ordinal) && item.ParentTabIndex == activeIndex && item.WindowHandle != IntPtr.Zero && WindowDesignerControl.IsLiveWindow(item.WindowHandle);
+                return string.Equals(item.ParentName, ContainerFilter.mapped.Name, StringComparison.Ordinal) && item.ParentTabIndex == activeIndex && item.WindowHandle != IntPtr.Zero && WindowDesignerControl.IsWindow(item.WindowHandle);
             }
         }
 
@@ -229,7 +229,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // Same rule as TabPageFilter: Filter.mapped must be non-null, and IsLiveWindow is
                 // only reached for non-zero handles.
-                return string.Equals(item.ParentName, Filter.mapped.Name, StringComparison.Ordinal) && item.ParentTabIndex == activeTabIndex && item.WindowHandle != IntPtr.Zero && WindowDesignerControl.IsLiveWindow(item.WindowHandle);
+                return string.Equals(item.ParentName, Filter.mapped.Name, StringComparison.Ordinal) && item.ParentTabIndex == activeTabIndex && item.WindowHandle != IntPtr.Zero && WindowDesignerControl.IsWindow(item.WindowHandle);
             }
         }
 
@@ -333,13 +333,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             /// <summary>
             /// Resets selection, hides the loaded window in the host, then selects the window
-            /// again, always in this order. Owner.loadedWindowName is read when Run executes.
+            /// again, always in this order. Owner.fallbackName is read when Run executes.
             /// </summary>
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void Run()
             {
                 Owner.ResetSelectionState();
-                Designer.HostPipeClient.Instance().HideWindow(Owner.loadedWindowName);
+                Designer.HostPipeClient.Instance().HideWindow(Owner.fallbackName);
                 Owner.SelectWindow(refreshPropertyPanelOnDeferredSelection);
             }
         }

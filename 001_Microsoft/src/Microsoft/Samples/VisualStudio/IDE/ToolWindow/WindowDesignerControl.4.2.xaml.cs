@@ -16,7 +16,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
     /// <summary>
     /// WindowDesignerControl.xaml 的交互逻辑
     /// </summary>
-    public partial class WindowDesignerControl : UserControl, System.Windows.Markup.IComponentConnector
+    public partial class WindowDesignerControl : UserControl
     {
         [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -39,7 +39,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             ResolveCreateTargetParent(dropPoint, null);
             string parentName = pendingParentName;
             int insertIndex = pendingInsertIndex;
-            EmbeddedControlPlacementMode placementMode =
+            PlacementEdge placementMode =
                 pendingCreationMode;
 
             pendingWindowName = null;
@@ -60,7 +60,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
 
-            if (placementMode != default(EmbeddedControlPlacementMode) &&
+            if (placementMode != default(PlacementEdge) &&
                 !string.IsNullOrEmpty(parentName))
             {
                 pendingDropTargetName = null;
@@ -145,7 +145,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
 
             double scale =
-                GetDpiScale();
+                GetDesignerRenderDpiScale();
             float localX = (float)Math.Max(
                 0.0,
                 (dropRect.Left - parentOffset.X) / scale);
@@ -189,7 +189,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 createdChildControl.Name);
             RefreshOpenWindowFromManager(false, false);
             SelectControl(createdChildControl, true);
-            if (TryGetNativeWindowScreenRectForCreate(
+            if (TryGetWindowRect(
                     createdChildControl.WindowHandle,
                     out RECT childRect))
             {
@@ -393,7 +393,6 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             DesignerRegistry.WindowDesignerRegistry.UnregisterDesigner(this);
             selectionTimer?.Stop();
             layoutTimer?.Stop();
-            dragTimer.Stop();
             interactionState =
                 ResizeHandle.None;
             selectedDesigner = null;
@@ -422,7 +421,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 if (hostWindowHandle != IntPtr.Zero)
                 {
-                    NativeShowWindow(hostWindowHandle, 0);
+                    ShowWindow(hostWindowHandle, 0);
                 }
 
                 if (!string.IsNullOrEmpty(fallbackName))
@@ -435,7 +434,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             finally
             {
-                monitorTimer.Stop();
+                syncTimer.Stop();
 
                 isSizeSynced = false;
                 hostWindowHandle = IntPtr.Zero;
@@ -866,7 +865,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 oldName,
                 newName);
             RenameDictionaryKey<int>(
-                savedZOrders,
+                controlPageIndexes,
                 oldName,
                 newName);
 
@@ -964,7 +963,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             Task.Run(() =>
             {
                 SyncTry.TryCatch(
-                    () => BEWin32ControlHost.ForceActivateTitleBar(windowName),
+                    () => Designer.HostPipeClient.Instance().HideWindow(windowName),
                     exception =>
                     {
                     });
@@ -992,52 +991,6 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
         }
 
-        /// <summary>
-        /// 初始化组件
-        /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(
-            System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [System.Diagnostics.DebuggerNonUserCode]
-        public void InitializeComponent() {
-            if (isComponentLoaded) {
-                return;
-            }
-            isComponentLoaded = true;
-            System.Uri resourceLocater = new System.Uri(StringTable.StringTable.Lookup(138852), System.UriKind.Relative);
-
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-
-        [System.Runtime.CompilerServices.MethodImpl(
-            System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [System.Diagnostics.DebuggerNonUserCode]
-        internal System.Delegate CreateHandler(System.Type delegateType, string handler) {
-            return System.Delegate.CreateDelegate(delegateType, this, handler);
-        }
-
-        [System.Runtime.CompilerServices.MethodImpl(
-            System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1033:InterfaceMethodsShouldBeCallableByChildTypes")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1800:DoNotCastUnnecessarily")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity")]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            switch (connectionId)
-            {
-            case 1:
-                this.designerHost = ((WpfInterop.NonTabbableHost)(target));
-                break;
-            default:
-                this.isComponentLoaded = true;
-                break;
-            }
-        }
-        
         #region 菜单命令事件处理
         [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

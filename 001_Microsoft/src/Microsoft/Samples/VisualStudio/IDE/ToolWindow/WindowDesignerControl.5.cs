@@ -22,9 +22,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
     public partial class WindowDesignerControl : UserControl
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool InsertEdgeTrack(string targetName, string childName, DockSide side)
+        private bool InsertEdgeTrack(string targetName, string childName, PlacementEdge side)
         {
-            if (side == DockSide.None || string.IsNullOrEmpty(targetName)
+            if (side == PlacementEdge.None || string.IsNullOrEmpty(targetName)
                 || string.IsNullOrEmpty(childName)) return false;
             var mgr = WindowDesignerManager.Instance;
             var win = mgr.GetLoadedWindow(fallbackName)?.RootElement;
@@ -40,16 +40,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     ?.Value, out var rows)
                 || !TryParseGridTracks(targetElement.Attribute(StringTable.StringTable.Lookup(134422))
                     ?.Value, out var columns) || rows.Count == 0 || columns.Count == 0) return false;
-            var childElement = GetGridChildren(targetElement).FirstOrDefault(n => string.Equals(GetElementName(n),
+            var childElement = GetLayoutChildren(targetElement).FirstOrDefault(n => string.Equals(GetElementName(n),
                 childName, StringComparison.Ordinal));
             if (childElement == null) return false;
-            var t = side == DockSide.Top; var d = side == DockSide.Bottom;
-            var l = side == DockSide.Left; var r = side == DockSide.Right;
+            var t = side == PlacementEdge.Top; var d = side == PlacementEdge.Bottom;
+            var l = side == PlacementEdge.Left; var r = side == PlacementEdge.Right;
             // Shifts every other child before the new track is added. A top edge moves each row
             // index (cell[0]) down by one, and a left edge moves each column index (cell[1]) right
             // by one. Bottom and right edges add a track past the existing ones, so nothing
             // shifts. A cell that fails to parse is rewritten as 0,0,1,1.
-            foreach (var nd in GetGridChildren(targetElement))
+            foreach (var nd in GetLayoutChildren(targetElement))
             {
                 if (nd == childElement) continue; ResetDesignerAttachments(nd);
                 if (!TryParseIntList(nd.Attribute(StringTable.StringTable.Lookup(134356))?.Value, 4, new[] { 0, 0, 1, 1 }, out var cell))
@@ -78,7 +78,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool TryReparentControl(WindowDesignerManager.CreatedDesignerControl control, string targetName,
-            int pageIndex, DockSide side)
+            int pageIndex, PlacementEdge side)
         {
             if (control == null || HasControlElement(control.Name)) return false;
             var mgr = WindowDesignerManager.Instance;
@@ -132,7 +132,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void DrawOverlayRectangle(RECT rect, bool single)
         {
-            disposableLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom), single, (float)GetDpiScale(), null, false, 1f);
+            disposableLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom), single, (float)GetDesignerRenderDpiScale(), null, false, 1f);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -150,15 +150,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (control == null || !IsValidControlChain(control) || !TryGetWindowRect(control.WindowHandle, out var rect)) { HideHighlight(); return; }
             // Created once, and only when the host panel has a live handle. Until then, ShowBorder
             // is skipped.
-            if (highlightWindow == null && hostPanel != null && !hostPanel.IsDisposed && hostPanel.IsHandleCreated) highlightWindow = new BorderOverlay.LayeredBorderWindow(GetAncestor(hostPanel.Handle, 2u));
-            highlightWindow?.ShowBorder(System.Drawing.Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom), false, (float)GetDpiScale(), System.Drawing.Color.Magenta, true, 3f);
+            if (overlayLayer == null && hostPanel != null && !hostPanel.IsDisposed && hostPanel.IsHandleCreated) overlayLayer = new BorderOverlay.LayeredBorderWindow(GetAncestor(hostPanel.Handle, 2u));
+            overlayLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom), false, (float)GetDesignerRenderDpiScale(), System.Drawing.Color.Magenta, true, 3f);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void HideHighlight()
         {
             if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke((Action)(HideHighlight)); return; }
-            highlightWindow?.HideBorder();
+            overlayLayer?.HideBorder();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -177,7 +177,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // At scale 1.0: handle 6, half 3, visual offset 4, design offset 3, border 1. At scale
             // 1.5: handle 9, half 4, visual offset 6, design offset round(4.5) = 5, border 1. The
             // minimums keep grips visible at very low scales.
-            var scale = GetDpiScale(); var handleSize = Math.Max(3, (int)Math.Round(6 * scale, MidpointRounding.AwayFromZero));
+            var scale = GetDesignerRenderDpiScale(); var handleSize = Math.Max(3, (int)Math.Round(6 * scale, MidpointRounding.AwayFromZero));
             var half = handleSize / 2;
             var visualOffset = Math.Max(1, (int)Math.Round(4 * scale, MidpointRounding.AwayFromZero));
             var designOffset = Math.Max(1, (int)Math.Round(3 * scale, MidpointRounding.AwayFromZero));
@@ -298,7 +298,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (current.ParentTabIndex >= 0)
                 {
                     // A parent with no recorded tab selection counts as having tab 0 selected.
-                    if (!selectedTabIndices.TryGetValue(current.ParentName ?? string.Empty, out var selected)) selected = 0;
+                    if (!controlPageIndexes.TryGetValue(current.ParentName ?? string.Empty, out var selected)) selected = 0;
                     if (selected != current.ParentTabIndex) return false;
                 }
                 if (string.IsNullOrEmpty(current.ParentName) || string.Equals(current.ParentName, fallbackName, StringComparison.Ordinal)) break;
@@ -339,7 +339,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
                 guidePanels[controlName]=panels;
             }
-            var scale = GetDpiScale();
+            var scale = GetDesignerRenderDpiScale();
             var handleSize = Math.Max(3, (int)Math.Round(6 * scale));
             var half = handleSize / 2; var offset = Math.Max(1, (int)Math.Round(3 * scale));
             var borderWidth = Math.Max(1, (int)Math.Round(0.75 * scale));

@@ -236,7 +236,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 BuildContextMenu();
             }
-            UpdateContextMenuItems();
+            UpdateMenuState();
             try
             {
                 // PointFromScreen throws when this control is not connected to a presentation
@@ -424,7 +424,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // none was recorded.
             if (c.组件类型 == 2)
             {
-                if (!selectedTabIndexes.TryGetValue(selectedDesigner.Name, out b))
+                if (!controlPageIndexes.TryGetValue(selectedDesigner.Name, out b))
                 {
                     b = 0;
                 }

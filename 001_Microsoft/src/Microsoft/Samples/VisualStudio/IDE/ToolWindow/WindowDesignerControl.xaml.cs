@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -43,7 +42,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ScrollByWheel(int delta, bool horizontal)
         {
-            if (designSurface == null || designSurface.IsDisposed || delta == 0)
+            if (hostPanel == null || hostPanel.IsDisposed || delta == 0)
             {
                 return;
             }
@@ -63,15 +62,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             // The line height scales with DPI, with a floor of 12 px. At a scale of 1.5 it is 24
             // px, so three lines move 72 px per notch; at 1.0 it is 16 px, or 48 px.
-            int lineStep = Math.Max(12, (int)Math.Round(16d * GetDpiScale(), MidpointRounding.AwayFromZero));
+            int lineStep = Math.Max(12, (int)Math.Round(16d * GetDesignerRenderDpiScale(), MidpointRounding.AwayFromZero));
             int step = Math.Max(lineStep, lineStep * lines);
-            Point position = designSurface.AutoScrollPosition;
+            Point position = hostPanel.AutoScrollPosition;
             // AutoScrollPosition reads back as negative offsets but is set with positive ones, so
             // the sign is flipped before clamping.
             int x = -position.X;
             int y = -position.Y;
-            int maxX = Math.Max(0, designSurface.DisplayRectangle.Width - designSurface.ClientSize.Width);
-            int maxY = Math.Max(0, designSurface.DisplayRectangle.Height - designSurface.ClientSize.Height);
+            int maxX = Math.Max(0, hostPanel.DisplayRectangle.Width - hostPanel.ClientSize.Width);
+            int maxY = Math.Max(0, hostPanel.DisplayRectangle.Height - hostPanel.ClientSize.Height);
             if (horizontal)
             {
                 x = Math.Max(0, Math.Min(maxX, x + notches * step));
@@ -82,7 +81,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // added. Both are clamped to 0 through the scrollable overflow.
                 y = Math.Max(0, Math.Min(maxY, y - notches * step));
             }
-            designSurface.AutoScrollPosition = new Point(x, y);
+            hostPanel.AutoScrollPosition = new Point(x, y);
             UpdateScrollState();
             // Scrolling moves the hosted window on screen, so the handles or selection must be
             // repositioned afterwards.
@@ -97,23 +96,23 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (useFallbackName)
             {
                 WindowDesignerControl.RECT bounds;
-                if (targetHandle != IntPtr.Zero && IsWindow(targetHandle) && GetWindowRect(targetHandle, out bounds))
+                if (hostWindowHandle != IntPtr.Zero && IsWindow(hostWindowHandle) && GetWindowRect(hostWindowHandle, out bounds))
                 {
                     LayoutResizeHandles(bounds);
                 }
                 return;
             }
-            RefreshSelection();
+            RefreshAllHandles();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal void RefreshLayout()
+        internal void RefreshEmbeddedLayout()
         {
             // Off the UI thread this only queues the refresh and returns at once, so callers
             // cannot rely on it having run.
             if (!Dispatcher.CheckAccess())
             {
-                Dispatcher.BeginInvoke(new Action(RefreshLayout));
+                Dispatcher.BeginInvoke(new Action(RefreshEmbeddedLayout));
                 return;
             }
             if (!useFallbackName)
@@ -122,21 +121,21 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             // Handles are hidden first and stay hidden if the target window no longer exists.
             HideResizeHandles();
-            if (targetHandle == IntPtr.Zero || !IsWindow(targetHandle))
+            if (hostWindowHandle == IntPtr.Zero || !IsWindow(hostWindowHandle))
             {
                 return;
             }
             UpdateCanvasExtent();
             UpdateScrollState();
-            if (designSurface != null && !designSurface.IsDisposed)
+            if (hostPanel != null && !hostPanel.IsDisposed)
             {
                 // Invalidate(true) includes child controls. Update paints synchronously so the
                 // handles are laid out over the repainted window.
-                designSurface.Invalidate(true);
-                designSurface.Update();
+                hostPanel.Invalidate(true);
+                hostPanel.Update();
             }
             WindowDesignerControl.RECT bounds;
-            if (GetWindowRect(targetHandle, out bounds))
+            if (GetWindowRect(hostWindowHandle, out bounds))
             {
                 LayoutResizeHandles(bounds);
             }
@@ -146,12 +145,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private void ApplyTargetBounds()
         {
             // Same handle placement as the end of RefreshLayout, without hiding or repainting.
-            if (!useFallbackName || targetHandle == IntPtr.Zero || !IsWindow(targetHandle))
+            if (!useFallbackName || hostWindowHandle == IntPtr.Zero || !IsWindow(hostWindowHandle))
             {
                 return;
             }
             WindowDesignerControl.RECT bounds;
-            if (GetWindowRect(targetHandle, out bounds))
+            if (GetWindowRect(hostWindowHandle, out bounds))
             {
                 LayoutResizeHandles(bounds);
             }
@@ -172,22 +171,22 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // Off the UI thread the call blocks in Dispatcher.Invoke. The result is read from
                 // the state object after it returns.
-                WindowDesignerControl.InvokeState state = new WindowDesignerControl.InvokeState();
+                WindowDesignerControl.LayoutCheck state = new WindowDesignerControl.LayoutCheck();
                 state.Context = context;
                 state.result = false;
-                Dispatcher.Invoke(new Action(state.Execute));
+                Dispatcher.Invoke(new Action(state.Evaluate));
                 return state.result;
             }
             // Fails without side effects when the surface or target window is gone, a size is not
             // positive, or the window rectangle cannot be read.
-            if (designSurface == null || designSurface.IsDisposed || targetHandle == IntPtr.Zero || !IsWindow(targetHandle) || context.logicalWidth <= 0f || context.logicalHeight <= 0f || !GetWindowRect(targetHandle, out bounds))
+            if (hostPanel == null || hostPanel.IsDisposed || hostWindowHandle == IntPtr.Zero || !IsWindow(hostWindowHandle) || context.logicalWidth <= 0f || context.logicalHeight <= 0f || !GetWindowRect(hostWindowHandle, out bounds))
             {
                 return false;
             }
-            // GetWindowRect returns screen coordinates. The top-left is converted to designSurface
+            // GetWindowRect returns screen coordinates. The top-left is converted to hostPanel
             // client coordinates so the window keeps its position and only its size changes.
-            origin = designSurface.PointToClient(new Point(bounds.Left, bounds.Top));
-            scale = GetDpiScale();
+            origin = hostPanel.PointToClient(new Point(bounds.Left, bounds.Top));
+            scale = GetDesignerRenderDpiScale();
             // Logical size times DPI scale, rounded half away from zero and never below 1 px. For
             // example, 400 x 300 at scale 1.25 becomes 500 x 375.
             pixelWidth = Math.Max(1, (int)Math.Round((double)context.logicalWidth * scale, MidpointRounding.AwayFromZero));
@@ -197,14 +196,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 HideResizeHandles();
             }
             // When MoveWindow fails, nothing is committed or notified.
-            if (!MoveWindow(targetHandle, origin.X, origin.Y, pixelWidth, pixelHeight, true))
+            if (!MoveWindow(hostWindowHandle, origin.X, origin.Y, pixelWidth, pixelHeight, true))
             {
                 return false;
             }
             // Bounds are committed before the layout refresh and the change notification, so both
             // see the new size.
             CommitBounds(false, false);
-            RefreshLayout();
+            RefreshEmbeddedLayout();
             NotifyLayoutChanged();
             return true;
         }
@@ -212,123 +211,123 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void BuildContextMenu()
         {
-            contextMenu = new ContextMenu();
+            designerContextMenu = new ContextMenu();
             // Styles are optional. If the resource is not found, the menu keeps the default WPF
             // look.
-            if (TryFindResource(LookupStrings.StringTable.GetString(139234)) is Style ctxMenuStyle)
+            if (TryFindResource(StringTable.StringTable.Lookup(137980)) is Style ctxMenuStyle)
             {
-                contextMenu.Style = ctxMenuStyle;
+                designerContextMenu.Style = ctxMenuStyle;
             }
 
-            undoMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139286), InputGestureText = LookupStrings.StringTable.GetString(139294) };
-            undoMenuItem.Click += OnUndoClicked;
-            contextMenu.Items.Add(undoMenuItem);
+            undoMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138032), InputGestureText = StringTable.StringTable.Lookup(138040) };
+            undoMenuItem.Click += OnUndoClick;
+            designerContextMenu.Items.Add(undoMenuItem);
 
-            cutMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(132288), InputGestureText = LookupStrings.StringTable.GetString(139310) };
-            cutMenuItem.Click += OnPrimaryActionClicked;
-            contextMenu.Items.Add(cutMenuItem);
+            cutMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(132288), InputGestureText = StringTable.StringTable.Lookup(138056) };
+            cutMenuItem.Click += OnRefreshClick;
+            designerContextMenu.Items.Add(cutMenuItem);
 
-            copyMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(1602), InputGestureText = LookupStrings.StringTable.GetString(139320) };
-            copyMenuItem.Click += OnLayoutDesignerDisabled;
-            contextMenu.Items.Add(copyMenuItem);
+            copyMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(1594), InputGestureText = StringTable.StringTable.Lookup(138066) };
+            copyMenuItem.Click += OnGuidesOffClick;
+            designerContextMenu.Items.Add(copyMenuItem);
 
-            deleteMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(132272), InputGestureText = LookupStrings.StringTable.GetString(139336) };
-            deleteMenuItem.Click += OnLayoutDesignerEnabled;
-            contextMenu.Items.Add(deleteMenuItem);
+            deleteMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(132272), InputGestureText = StringTable.StringTable.Lookup(138082) };
+            deleteMenuItem.Click += OnGuidesOnClick;
+            designerContextMenu.Items.Add(deleteMenuItem);
 
-            pasteMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(132280), InputGestureText = LookupStrings.StringTable.GetString(139352) };
-            pasteMenuItem.Click += OnPrimaryCommandClicked;
-            contextMenu.Items.Add(pasteMenuItem);
+            pasteMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(132280), InputGestureText = StringTable.StringTable.Lookup(138098) };
+            pasteMenuItem.Click += OnAutoSizeClick;
+            designerContextMenu.Items.Add(pasteMenuItem);
 
-            contextMenu.Items.Add(CreateSeparator());
+            designerContextMenu.Items.Add(CreateSeparator());
 
-            viewCodeMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139368) };
-            viewCodeMenuItem.Click += OnViewCodeClicked;
-            contextMenu.Items.Add(viewCodeMenuItem);
+            gridLayoutMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138114) };
+            gridLayoutMenuItem.Click += OnAlignmentClick;
+            designerContextMenu.Items.Add(gridLayoutMenuItem);
 
-            pasteSpecialMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139382) };
+            pasteSpecialMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138128) };
             // This item is not added to the top level. It lives only inside the submenu below.
-            pasteSpecialMenuItem.Click += OnTertiaryCommandClicked;
+            pasteSpecialMenuItem.Click += OnLayoutCommandClick;
 
-            popupMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139414) };
+            dropdownMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138160) };
             // A disabled item that only serves as a caption at the top of the submenu.
-            var headerItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139428), IsEnabled = false };
-            popupMenuItem.SubmenuOpened += ResizePopupContent;
-            popupMenuItem.Items.Add(headerItem);
-            popupMenuItem.Items.Add(CreateSeparator());
-            popupMenuItem.Items.Add(pasteSpecialMenuItem);
-            popupMenuItem.Items.Add(CreateSeparator());
+            var headerItem = new MenuItem { Header = StringTable.StringTable.Lookup(138174), IsEnabled = false };
+            dropdownMenuItem.SubmenuOpened += OnDropdownOpened;
+            dropdownMenuItem.Items.Add(headerItem);
+            dropdownMenuItem.Items.Add(CreateSeparator());
+            dropdownMenuItem.Items.Add(pasteSpecialMenuItem);
+            dropdownMenuItem.Items.Add(CreateSeparator());
 
-            alignLeftMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139458) };
-            alignLeftMenuItem.Click += AlignLeftEdge;
-            popupMenuItem.Items.Add(alignLeftMenuItem);
+            alignLeftMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138204) };
+            alignLeftMenuItem.Click += OnAlignLeftClick;
+            dropdownMenuItem.Items.Add(alignLeftMenuItem);
 
-            alignRightMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139468) };
-            alignRightMenuItem.Click += AlignRightEdge;
-            popupMenuItem.Items.Add(alignRightMenuItem);
+            alignRightMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138214) };
+            alignRightMenuItem.Click += OnAlignRightClick;
+            dropdownMenuItem.Items.Add(alignRightMenuItem);
 
-            alignTopMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139478) };
-            alignTopMenuItem.Click += AlignTopEdge;
-            popupMenuItem.Items.Add(alignTopMenuItem);
+            alignTopMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138224) };
+            alignTopMenuItem.Click += OnAlignTopClick;
+            dropdownMenuItem.Items.Add(alignTopMenuItem);
 
-            alignBottomMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139488) };
-            alignBottomMenuItem.Click += AlignBottomEdge;
-            popupMenuItem.Items.Add(alignBottomMenuItem);
+            alignBottomMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138234) };
+            alignBottomMenuItem.Click += OnAlignBottomClick;
+            dropdownMenuItem.Items.Add(alignBottomMenuItem);
 
-            centerHorizontalMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139498) };
-            centerHorizontalMenuItem.Click += AlignToHorizontalCenter;
-            popupMenuItem.Items.Add(centerHorizontalMenuItem);
+            centerHorizontalMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138244) };
+            centerHorizontalMenuItem.Click += OnAlignCenterHorizontalClick;
+            dropdownMenuItem.Items.Add(centerHorizontalMenuItem);
 
-            centerVerticalMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139506) };
-            centerVerticalMenuItem.Click += AlignToVerticalCenter;
-            popupMenuItem.Items.Add(centerVerticalMenuItem);
+            centerVerticalMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138252) };
+            centerVerticalMenuItem.Click += OnAlignCenterVerticalClick;
+            dropdownMenuItem.Items.Add(centerVerticalMenuItem);
 
-            sameSizeMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139514) };
-            sameSizeMenuItem.Click += DistributeHorizontally;
-            popupMenuItem.Items.Add(sameSizeMenuItem);
-            popupMenuItem.Items.Add(CreateSeparator());
+            sameSizeMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138260) };
+            sameSizeMenuItem.Click += OnDistributeHorizontalClick;
+            dropdownMenuItem.Items.Add(sameSizeMenuItem);
+            dropdownMenuItem.Items.Add(CreateSeparator());
 
-            bringToFrontMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139524) };
-            bringToFrontMenuItem.Click += DistributeVertically;
-            popupMenuItem.Items.Add(bringToFrontMenuItem);
+            bringToFrontMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138270) };
+            bringToFrontMenuItem.Click += OnDistributeVerticalClick;
+            dropdownMenuItem.Items.Add(bringToFrontMenuItem);
 
-            sendToBackMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139536) };
-            sendToBackMenuItem.Click += MatchSize;
-            popupMenuItem.Items.Add(sendToBackMenuItem);
+            sendToBackMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138282) };
+            sendToBackMenuItem.Click += OnMatchSizeClick;
+            dropdownMenuItem.Items.Add(sendToBackMenuItem);
 
             // These three items are created but not added here. UpdateSelectionSubmenu adds or
             // removes them as the selection count changes.
             groupSeparator = CreateSeparator();
 
-            selectDesignerMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139548) };
-            selectDesignerMenuItem.Click += EnableSnapping;
+            selectDesignerMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138294) };
+            selectDesignerMenuItem.Click += OnShowGridClick;
 
-            closeAllMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139564) };
-            closeAllMenuItem.Click += DisableSnapping;
+            closeAllMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138310) };
+            closeAllMenuItem.Click += OnHideGridClick;
 
-            contextMenu.Items.Add(popupMenuItem);
+            designerContextMenu.Items.Add(dropdownMenuItem);
 
-            selectAllMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139580) };
-            selectAllMenuItem.Click += ShowGuides;
-            contextMenu.Items.Add(selectAllMenuItem);
+            selectAllMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138326) };
+            selectAllMenuItem.Click += OnEnableSnapClick;
+            designerContextMenu.Items.Add(selectAllMenuItem);
 
-            lockMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139592) };
-            lockMenuItem.Click += HideGuides;
-            contextMenu.Items.Add(lockMenuItem);
+            lockMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138338) };
+            lockMenuItem.Click += OnDisableSnapClick;
+            designerContextMenu.Items.Add(lockMenuItem);
 
-            hideMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139604) };
-            hideMenuItem.Click += ShowRulers;
-            contextMenu.Items.Add(hideMenuItem);
+            hideMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138350) };
+            hideMenuItem.Click += OnShowRulersClick;
+            designerContextMenu.Items.Add(hideMenuItem);
 
-            showMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139612) };
-            showMenuItem.Click += HideRulers;
-            contextMenu.Items.Add(showMenuItem);
+            showMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138358) };
+            showMenuItem.Click += OnHideRulersClick;
+            designerContextMenu.Items.Add(showMenuItem);
 
-            renameMenuItem = new MenuItem { Header = LookupStrings.StringTable.GetString(139624) };
-            renameMenuItem.Click += ResetLayout;
-            contextMenu.Items.Add(renameMenuItem);
+            renameMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138370) };
+            renameMenuItem.Click += OnUndoClick2;
+            designerContextMenu.Items.Add(renameMenuItem);
 
-            contextMenu.Opened += RefreshDesigner;
+            designerContextMenu.Opened += OnRedoClick;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -337,7 +336,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // A new separator is made on every call because a WPF element can have only one
             // logical parent.
             Separator separator = new Separator();
-            if (TryFindResource(LookupStrings.StringTable.GetString(139632)) is Style style)
+            if (TryFindResource(StringTable.StringTable.Lookup(138378)) is Style style)
             {
                 separator.Style = style;
             }
@@ -370,15 +369,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             if (pasteMenuItem != null)
             {
-                pasteMenuItem.IsEnabled = Clipboard.ContainsData(LookupStrings.StringTable.GetString(139688));
+                pasteMenuItem.IsEnabled = Clipboard.ContainsData(StringTable.StringTable.Lookup(138434));
             }
             if (pasteSpecialMenuItem != null)
             {
-                pasteSpecialMenuItem.IsEnabled = CanPasteSpecial();
+                pasteSpecialMenuItem.IsEnabled = CanSwapTwoControls();
             }
-            if (popupMenuItem != null)
+            if (dropdownMenuItem != null)
             {
-                popupMenuItem.IsEnabled = hasSelection;
+                dropdownMenuItem.IsEnabled = hasSelection;
             }
             // Alignment and sizing need at least two selected controls.
             bool hasMultiple = selectedControls.Count > 1 && !useFallbackName;
@@ -435,18 +434,18 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 showMenuItem.IsEnabled = hasSelection;
             }
-            if (viewCodeMenuItem != null)
+            if (gridLayoutMenuItem != null)
             {
                 bool isVisibleRoot = TryGetComponentName(out string targetName);
                 // The item is collapsed, not just disabled, when no component name applies.
-                viewCodeMenuItem.Visibility = isVisibleRoot ? Visibility.Visible : Visibility.Collapsed;
-                viewCodeMenuItem.IsEnabled = isVisibleRoot;
+                gridLayoutMenuItem.Visibility = isVisibleRoot ? Visibility.Visible : Visibility.Collapsed;
+                gridLayoutMenuItem.IsEnabled = isVisibleRoot;
                 if (isVisibleRoot)
                 {
                     // The header switches when the element carries both attributes checked by
                     // HasDesignerAttributes.
                     bool isBound = HasDesignerAttributes(targetName);
-                    viewCodeMenuItem.Header = isBound ? LookupStrings.StringTable.GetString(139750) : LookupStrings.StringTable.GetString(139368);
+                    gridLayoutMenuItem.Header = isBound ? StringTable.StringTable.Lookup(138496) : StringTable.StringTable.Lookup(138114);
                 }
             }
             if (renameMenuItem != null)
@@ -458,30 +457,30 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void UpdateSelectionSubmenu()
         {
-            if (popupMenuItem == null || groupSeparator == null || selectDesignerMenuItem == null || closeAllMenuItem == null)
+            if (dropdownMenuItem == null || groupSeparator == null || selectDesignerMenuItem == null || closeAllMenuItem == null)
             {
                 return;
             }
             bool hasMultiple = selectedControls.Count > 1 && !useFallbackName;
             // The separator's presence marks whether all three group items are in the submenu.
             // They are added in order and removed in reverse.
-            bool hasGroupItems = popupMenuItem.Items.Contains(groupSeparator);
+            bool hasGroupItems = dropdownMenuItem.Items.Contains(groupSeparator);
             if (hasMultiple && !hasGroupItems)
             {
-                popupMenuItem.Items.Add(groupSeparator);
-                popupMenuItem.Items.Add(selectDesignerMenuItem);
-                popupMenuItem.Items.Add(closeAllMenuItem);
+                dropdownMenuItem.Items.Add(groupSeparator);
+                dropdownMenuItem.Items.Add(selectDesignerMenuItem);
+                dropdownMenuItem.Items.Add(closeAllMenuItem);
             }
             else if (!hasMultiple & hasGroupItems)
             {
-                popupMenuItem.Items.Remove(closeAllMenuItem);
-                popupMenuItem.Items.Remove(selectDesignerMenuItem);
-                popupMenuItem.Items.Remove(groupSeparator);
+                dropdownMenuItem.Items.Remove(closeAllMenuItem);
+                dropdownMenuItem.Items.Remove(selectDesignerMenuItem);
+                dropdownMenuItem.Items.Remove(groupSeparator);
             }
             // Enabled state is refreshed only while the items are shown.
             if (hasMultiple)
             {
-                bool hasContainer = TryGetSelectionContainer(out List<WindowDesignerManager.CreatedDesignerControl> controls, out IntPtr containerHandle);
+                bool hasContainer = TryGetCommonParentHandle(out List<WindowDesignerManager.CreatedDesignerControl> controls, out IntPtr containerHandle);
                 selectDesignerMenuItem.IsEnabled = hasContainer;
                 closeAllMenuItem.IsEnabled = hasContainer;
             }
@@ -497,7 +496,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             // In useFallbackName mode, or with no current designer, the name is fallbackName
             // itself.
-            if (useFallbackName || currentDesigner == null)
+            if (useFallbackName || selectedDesigner == null)
             {
                 name = fallbackName;
                 return true;
@@ -508,7 +507,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return false;
             }
-            WindowDesignerManager.DynamicComponentInfo info = WindowDesignerManager.Instance.GetAllComponentsMetadata().FirstOrDefault(component => component.控件 == currentDesigner);
+            WindowDesignerManager.DynamicComponentInfo info = WindowDesignerManager.Instance.GetAllComponentsMetadata().FirstOrDefault(MatchesComponentType);
             if (info == null)
             {
                 return false;
@@ -517,14 +516,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return false;
             }
-            name = currentDesigner.Name;
+            name = selectedDesigner.Name;
             return !string.IsNullOrEmpty(name);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private XElement FindElementByName(string name)
         {
-            WindowDesignerControl.ElementLookup lookup = new WindowDesignerControl.ElementLookup();
+            WindowDesignerControl.NameMatcher lookup = new WindowDesignerControl.NameMatcher();
             lookup.targetName = name;
             if (string.IsNullOrEmpty(fallbackName) || string.IsNullOrEmpty(lookup.targetName))
             {
@@ -542,7 +541,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return window.RootElement;
             }
             // The first match in document order wins when names repeat.
-            return window.RootElement.Descendants().FirstOrDefault(lookup.Matches);
+            return window.RootElement.Descendants().FirstOrDefault(lookup.MatchesTargetName);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -550,7 +549,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             XElement element = FindElementByName(name);
             // False when the element is not found; both attributes must be present.
-            return element?.Attribute(LookupStrings.StringTable.GetString(135638)) != null && element.Attribute(LookupStrings.StringTable.GetString(135676)) != null;
+            return element?.Attribute(StringTable.StringTable.Lookup(134384)) != null && element.Attribute(StringTable.StringTable.Lookup(134422)) != null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -561,21 +560,21 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
             // Only missing attributes are added. Existing values are never overwritten.
-            if (element.Attribute(LookupStrings.StringTable.GetString(135610)) == null)
+            if (element.Attribute(StringTable.StringTable.Lookup(134356)) == null)
             {
-                element.SetAttributeValue(LookupStrings.StringTable.GetString(135610), LookupStrings.StringTable.GetString(135828));
+                element.SetAttributeValue(StringTable.StringTable.Lookup(134356), StringTable.StringTable.Lookup(134574));
             }
-            if (element.Attribute(LookupStrings.StringTable.GetString(135858)) == null)
+            if (element.Attribute(StringTable.StringTable.Lookup(134604)) == null)
             {
-                element.SetAttributeValue(LookupStrings.StringTable.GetString(135858), LookupStrings.StringTable.GetString(1184));
+                element.SetAttributeValue(StringTable.StringTable.Lookup(134604), StringTable.StringTable.Lookup(1176));
             }
-            if (element.Attribute(LookupStrings.StringTable.GetString(135956)) == null)
+            if (element.Attribute(StringTable.StringTable.Lookup(134702)) == null)
             {
-                element.SetAttributeValue(LookupStrings.StringTable.GetString(135956), LookupStrings.StringTable.GetString(1184));
+                element.SetAttributeValue(StringTable.StringTable.Lookup(134702), StringTable.StringTable.Lookup(1176));
             }
-            if (element.Attribute(LookupStrings.StringTable.GetString(136020)) == null)
+            if (element.Attribute(StringTable.StringTable.Lookup(134766)) == null)
             {
-                element.SetAttributeValue(LookupStrings.StringTable.GetString(136020), LookupStrings.StringTable.GetString(136042));
+                element.SetAttributeValue(StringTable.StringTable.Lookup(134766), StringTable.StringTable.Lookup(134788));
             }
         }
 
@@ -589,11 +588,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             // Both definition lists must parse and be non-empty. Only their counts are used for
             // placement.
-            if (!TryParseGridDefinitions(element.Attribute(LookupStrings.StringTable.GetString(135638))?.Value, out List<WindowDesignerControl.GridCell> rows) || !TryParseGridDefinitions(element.Attribute(LookupStrings.StringTable.GetString(135676))?.Value, out List<WindowDesignerControl.GridCell> columns) || rows.Count == 0 || columns.Count == 0)
+            if (!TryParseGridTracks(element.Attribute(StringTable.StringTable.Lookup(134384))?.Value, out List<WindowDesignerControl.GridTrack> rows) || !TryParseGridTracks(element.Attribute(StringTable.StringTable.Lookup(134422))?.Value, out List<WindowDesignerControl.GridTrack> columns) || rows.Count == 0 || columns.Count == 0)
             {
                 return false;
             }
-            return ArrangeGridCells(element, GetChildElements(element).Where(IsNotExcludedElement).ToList(), rows.Count, columns.Count);
+            return ArrangeGridCells(element, GetChildElements(element).Where(HasEditableName).ToList(), rows.Count, columns.Count);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -613,7 +612,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 EnsureLayoutAttributes(child);
                 // The cell is read as row, column, row span, column span. A missing or unparsable
                 // value counts as 0, 0, 1, 1.
-                if (!TryParseIntList(child.Attribute(LookupStrings.StringTable.GetString(135610))?.Value, 4, new int[] { 0, 0, 1, 1 }, out int[] cell))
+                if (!TryParseIntList(child.Attribute(StringTable.StringTable.Lookup(134356))?.Value, 4, new int[] { 0, 0, 1, 1 }, out int[] cell))
                 {
                     cell = new int[] { 0, 0, 1, 1 };
                 }
@@ -660,12 +659,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     break;
                 }
                 MarkOccupied(occupied, row, column, 1, 1);
-                string value = row.ToString(CultureInfo.InvariantCulture) + LookupStrings.StringTable.GetString(99158) + column.ToString(CultureInfo.InvariantCulture) + LookupStrings.StringTable.GetString(139764);
+                string value = row.ToString(CultureInfo.InvariantCulture) + StringTable.StringTable.Lookup(99150) + column.ToString(CultureInfo.InvariantCulture) + StringTable.StringTable.Lookup(138510);
                 // The attribute is rewritten only when the text differs, so the result is true
                 // only if at least one child actually moved.
-                if (!string.Equals(element.Attribute(LookupStrings.StringTable.GetString(135610))?.Value ?? string.Empty, value, StringComparison.Ordinal))
+                if (!string.Equals(element.Attribute(StringTable.StringTable.Lookup(134356))?.Value ?? string.Empty, value, StringComparison.Ordinal))
                 {
-                    element.SetAttributeValue(LookupStrings.StringTable.GetString(135610), value);
+                    element.SetAttributeValue(StringTable.StringTable.Lookup(134356), value);
                     changed = true;
                 }
             }

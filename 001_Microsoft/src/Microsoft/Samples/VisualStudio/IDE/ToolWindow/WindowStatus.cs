@@ -1,0 +1,9 @@
+using System;
+
+namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
+{
+    public class WindowStatus
+    {
+        public event EventHandler StatusChange;
+    }
+}
