@@ -517,7 +517,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             return parent.Elements(XName.Get(DesignerTabPageIndexService.TabPageElementName)).ElementAtOrDefault(parentTabIndex);
         }
 
-        private byte[] ConvertPropertyValue(int propType, string value)
+        internal byte[] ConvertPropertyValue(int propType, string value)
         {
             try
             {
