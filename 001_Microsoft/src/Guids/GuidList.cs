@@ -9,7 +9,9 @@ namespace Guids
     static class GuidList
     {
         [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        public static readonly Guid PackageGuid = new Guid("c49e32c6-ba5b-4f0b-9ca3-0aef20cbf6f5");
+        public const string PackageGuidString = "c49e32c6-ba5b-4f0b-9ca3-0aef20cbf6f5";
+
+        public static readonly Guid PackageGuid = new Guid(PackageGuidString);
 
         public static readonly Guid CommandSetGuid = new Guid("D16E6DFB-1439-48D3-9ADE-C6F856778CF0");
 

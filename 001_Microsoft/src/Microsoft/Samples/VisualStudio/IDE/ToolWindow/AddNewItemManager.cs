@@ -75,7 +75,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         dynamic target = item.ProjectItem.Object;
                         // Only items whose Kind equals the looked-up value enable the command. Any
                         // other kind, or an exception reading the item, keeps it hidden.
-                        if (target != null && item.ProjectItem.Kind == StringTable.Lookup(112746)) //排除文件情况
+                        if (target != null && item.ProjectItem.Kind == StringTable.StringTable.Lookup(112746)) //排除文件情况
                         {
                             cmd.Visible = true;
                             cmd.Enabled = true;

@@ -299,7 +299,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (File.Exists(filePath) || Directory.Exists(filePath))
                 {
                     // Open Explorer with the item selected
-                    Process.Start("explorer.exe", $"/select,\"{filePath}\"");
+                    System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{filePath}\"");
                 }
                 else
                 {
@@ -436,7 +436,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     startInfo.Arguments = "\"" + solutionDir + "\"";
                 }
 
-                Process.Start(startInfo);
+                System.Diagnostics.Process.Start(startInfo);
             }
             catch (Exception ex)
             {

@@ -341,7 +341,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 				{
 					editPoint.MoveToLineAndOffset(j, 1);
 					string bodyLine = editPoint.GetLines(j, j + 1);
-					if (bodyLine.Contains("("))
+					if (bodyLine.Contains("{"))
 					{
 						hasBody = true;
 						bodyStartLine = j;
@@ -383,9 +383,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 					// Text holds the file path, Index the start line and Level the end line.
 					// FilePath holds the display label cut to 80 characters plus "...", which the
 					// picker reads back.
-					location.set_Text(filePath);
-					location.set_Index(i);
-					location.set_Level(bodyEndLine);
+					location.Text = filePath;
+					location.Index = i;
+					location.Level = bodyEndLine;
 					location.SetFilePath(lineText.Length > 80 ? lineText.Substring(0, 80) + "..." : lineText);
 					results.Add(location);
 					Trace.WriteLine(string.Format("SearchMethodByText: Candidate '{0}' at lines {1}-{2}", lineText.Substring(0, Math.Min(60, lineText.Length)), i, bodyEndLine));
@@ -481,8 +481,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
 		foreach (var item in candidates)
 		{
-			string fileName = System.IO.Path.GetFileName(item.get_Text());
-			listbox.Items.Add(string.Format("{0}  [{1}]  -  {2}", item.GetFilePath(), fileName, item.get_Index()));
+			string fileName = System.IO.Path.GetFileName(item.Text);
+			listbox.Items.Add(string.Format("{0}  [{1}]  -  {2}", item.GetFilePath(), fileName, item.Index));
 		}
 		if (listbox.Items.Count > 0)
 		{
@@ -499,7 +499,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			// indexes candidates directly.
 			var candidate = candidates[sel];
 			// Only opens the file, and the dialog stays open.
-			dte.ItemOperations.OpenFile(candidate.get_Text(), EnvDTE.Constants.vsViewKindTextView);
+			dte.ItemOperations.OpenFile(candidate.Text, EnvDTE.Constants.vsViewKindTextView);
 		};
 
 		listbox.MouseDoubleClick += delegate(object s, System.Windows.Input.MouseButtonEventArgs e) { goToAction(); };

@@ -610,19 +610,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (isCSharp)
                 {
                     // C# format
-                    comment = string.Format("{0}/* Method {1} */{0}{0}", indent, newMethodNumber, indent, indent, indentUnit, indent);
-                    cursorLineOffset = 4;
+                    comment = string.Format("\r\n{0}/* Method {1} */\r\n{2}\r\n{3}{4}\r\n{5}", indent, newMethodNumber, indent, indent, indentUnit, indent);
+                    cursorLineOffset = 3;
                 }
                 else if (isCOrCpp)
                 {
                     // C/C++: use preprocessing directive format
-                    comment = string.Format("{0}/* Method {1} */{0}#ifdef _METHOD_{1}_USE_{0}{0}#else{0}{0}#endif{0}{0}", indent, newMethodNumber, indent, indentUnit, indent);
+                    comment = string.Format("\r\n{0}/* Method {1} */\r\n{2}#ifdef _METHOD_{1}_USE_\r\n{2}{3}\r\n{4}#else\r\n{4}\r\n{4}#endif", indent, newMethodNumber, indent, indentUnit, indent);
                     cursorLineOffset = 3;
                 }
                 else
                 {
                     // other file types
-                    comment = string.Format("{0}/* Method {1} */{0}{0}", indent, newMethodNumber, indent, indentUnit, indent);
+                    comment = string.Format("\r\n{0}/* Method {1} */\r\n{2}\r\n{2}{3}\r\n{4}", indent, newMethodNumber, indent, indentUnit, indent);
                     cursorLineOffset = 3;
                 }
                 
@@ -633,7 +633,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 editPoint.EndOfLine();
                 editPoint.Insert(comment);
                 
-                // move cursor into the inserted block
+                // move cursor into the inserted block: the third new line, indented one unit
                 selection.MoveToLineAndOffset(insertLine + cursorLineOffset, indent.Length + indentUnit.Length + 1, false);
             }
             catch (Exception)

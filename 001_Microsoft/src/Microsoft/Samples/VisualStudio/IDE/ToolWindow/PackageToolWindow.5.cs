@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Interop;
+using DesignerWindows;
 using EnvDTE;
 using EnvDTE80;
 using Microsoft.VisualStudio;
@@ -404,7 +405,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 DTE2 dte2 = GetService(typeof(DTE)) as DTE2;
                 if (dte2 != null && dte2.MainWindow != null)
-                    return new IntPtr(dte2.MainWindow.HWnd);
+                    return dte2.MainWindow.HWnd;
             }
             catch { }
             // Zero tells the caller that no owner was found.

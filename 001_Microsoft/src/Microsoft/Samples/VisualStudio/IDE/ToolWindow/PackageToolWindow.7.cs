@@ -63,7 +63,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     StringTable.StringTable.Lookup(148468),
                     StringTable.StringTable.Lookup(148484)
                 });
-                string localBaseVer = ReadVersionFromFile(basePath);
+                string localBaseVer = UpdateVersions.GetLocalBaseLibVersion(basePath);
                 baseInfo.LocalVersion = localBaseVer;
 
                 using (HttpClient client = new HttpClient())
@@ -113,9 +113,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         baseInfo.RemoteVersion = remoteVer;
                         baseInfo.LogText = bodyText;
                         baseInfo.DownloadUrl = dlUrl;
-                        baseInfo.Filename = SanitizeLabel(remoteVer) + StringTable.StringTable.Lookup(136814);
+                        baseInfo.Filename = UpdateVersions.CleanFilename(remoteVer) + StringTable.StringTable.Lookup(136814);
 
-                        if (IsNewerVersion(localBaseVer, remoteVer))
+                        if (UpdateVersions.IsRemoteNewer(localBaseVer, remoteVer))
                         {
                             baseInfo.HasUpdate = true;
                         }
@@ -127,7 +127,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             try
             {
                 string pluginDllPath = System.IO.Path.Combine(pluginPath, StringTable.StringTable.Lookup(149142));
-                string localPluginVer = ReadVersionFromZip(pluginDllPath);
+                string localPluginVer = UpdateVersions.GetLocalVsixVersion(pluginDllPath);
                 pluginInfo.LocalVersion = localPluginVer;
 
                 string pluginInfoUrl = StringTable.StringTable.Lookup(149168);
@@ -213,7 +213,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                         pluginInfo.Filename = fname;
 
-                        if (IsNewerVersion(localPluginVer, remoteVer))
+                        if (UpdateVersions.IsRemoteNewer(localPluginVer, remoteVer))
                         {
                             pluginInfo.HasUpdate = true;
                         }

@@ -47,7 +47,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     // Derives the owning type path by dropping the last segment, e.g.
                     // "Ns::Cls::Run" gives "Ns::Cls". A path that starts with "::" (lastSep of 0)
                     // gets no parent.
-                    string classPath = FindClassPath(fileCM.CodeElements, methodFullName);
+                    string classPath = ResolveQualifiedBaseName(fileCM.CodeElements, methodFullName);
                     string parentClassPath = null;
                     if (classPath != null && classPath.Contains("::"))
                     {
@@ -377,8 +377,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 {
                                     // Index is used as the first line and Level as the last line
                                     // of the chosen block.
-                                    Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(115418), chosenDef.FilePath, chosenDef.Index, chosenDef.Level));
-                                    if (string.Equals(chosenDef.FilePath, currentFilePath, StringComparison.OrdinalIgnoreCase))
+                                    Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(115418), chosenDef.Text, chosenDef.Index, chosenDef.Level));
+                                    if (string.Equals(chosenDef.Text, currentFilePath, StringComparison.OrdinalIgnoreCase))
                                     {
                                         // Same ordering rule as above, applied to the picked block
                                         // and the declaration line.
@@ -402,13 +402,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                         // Paths are compared case-insensitively.
                                         var docToUse = System.Linq.Enumerable.FirstOrDefault(
                                             System.Linq.Enumerable.Cast<EnvDTE.Document>(dte.Documents),
-                                            d => string.Equals(d.FullName, chosenDef.FilePath, StringComparison.OrdinalIgnoreCase));
+                                            d => string.Equals(d.FullName, chosenDef.Text, StringComparison.OrdinalIgnoreCase));
                                         // DeleteLines and RemoveStatement receive only dte and
                                         // line numbers, so the file they act on is picked by
                                         // activating it first. The current file is activated again
                                         // before the declaration is removed.
                                         if (docToUse != null) docToUse.Activate();
-                                        else dte.ItemOperations.OpenFile(chosenDef.FilePath, StringTable.StringTable.Lookup(108918));
+                                        else dte.ItemOperations.OpenFile(chosenDef.Text, StringTable.StringTable.Lookup(108918));
 
                                         DeleteLines(dte, chosenDef.Index, chosenDef.Level);
                                         Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(115550), chosenDef.Index, chosenDef.Level));
@@ -448,7 +448,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     {
                         string prototype = GetPropertyValue(codeElement, StringTable.StringTable.Lookup(43096)) as string;
                         Trace.WriteLine(StringTable.StringTable.Lookup(115790) + prototype);
-                        string elementPath = FindClassPath(fileCM.CodeElements, methodFullName);
+                        string elementPath = ResolveQualifiedBaseName(fileCM.CodeElements, methodFullName);
                         Trace.WriteLine(StringTable.StringTable.Lookup(115858) + elementPath);
                         string ownerPath = null;
                         if (elementPath.Contains("::"))
