@@ -97,7 +97,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 string propName = parts[1];
                 string value = parts.Length > 2 ? parts[2] : "";
 
-                if (cmd == TrnnCK76DXlpUOLR48ND.InputValueNew)
+                if (cmd == StringTable.StringTable.Lookup(136644))
                 {
                     HandleColorPicker(propName, value);
                 }

@@ -254,7 +254,7 @@ public partial class PropertyPanelControl : UserControl
 		}
 		// Input that fails normalization is dropped silently, and nothing is written, recorded or
 		// saved.
-		if (IsNumberListAttribute(attributeName))
+		if (IsRequiredLayoutAttribute(attributeName))
 		{
 			if (!TryNormalizeNumberList(value, out var selectionArtifactId))
 			{
@@ -285,7 +285,7 @@ public partial class PropertyPanelControl : UserControl
 		// SetAttributeValue with null would remove the attribute, so null is written as an empty
 		// value and the attribute stays.
 		targetElement.SetAttributeValue(attributeName, value ?? string.Empty);
-		if (IsNumberListAttribute(attributeName))
+		if (IsRequiredLayoutAttribute(attributeName))
 		{
 			string settingsSummary = ((targetElement == designDocument?.Root) ? windowName2 : targetElement.Attribute(StringTable.StringTable.Lookup(134806))?.Value);
 			DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.RefreshSelection(settingsSummary);
@@ -329,7 +329,7 @@ public partial class PropertyPanelControl : UserControl
 			// object is not the window itself". Rows already present also skip the load.
 			if (designDocument != null && objectInfos != null && !string.IsNullOrEmpty(currentObjectName) && multiSelectedObjects.Count <= 0 && (!(currentObjectName == windowName2) || multiSelectedObjects.Count >= 2) && !HasPropertyRows)
 			{
-				await RefreshCurrentSelectionAsync();
+				await ReloadCurrentObjectAsync();
 			}
 		}
 		catch (Exception e)
@@ -360,7 +360,7 @@ public partial class PropertyPanelControl : UserControl
 		SizeChanged += OnPanelSizeChanged;
 		objectComboBox.Loaded += DisableComboPopupAnimation;
 		objectComboBox.DropDownClosed += OnPendingRefreshTick;
-		eventComboBox.PreviewMouseLeftButtonDown += OnMouseButtonDown;
+		eventComboBox.PreviewMouseLeftButtonDown += EventComboBox_MouseDown;
 		eventComboBox.SelectionChanged += OnEventSelectionChanged;
 	}
 
@@ -423,9 +423,9 @@ public partial class PropertyPanelControl : UserControl
 			return null;
 		}
 		string itemText = item.ToString() ?? string.Empty;
-		// The split is at the full-width '（', so "Type（name）" yields "Type". Text without it, or
-		// starting with it, is returned whole. ComboBoxItem entries yield null.
-		int bracket = itemText.IndexOf('（');
+		// The split is at " (", so "name (Type)" yields "name". Text without it, or starting with
+		// it, is returned whole. ComboBoxItem entries yield null.
+		int bracket = itemText.IndexOf(" (", StringComparison.Ordinal);
 		if (bracket <= 0)
 		{
 			return itemText;
@@ -443,7 +443,7 @@ public partial class PropertyPanelControl : UserControl
 		{
 			menu.IsOpen = false;
 		}
-		DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.ClearHighlights();
+		DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.HideHighlight();
 		if (multiSelectionItem != null && objectComboBox.Items.Contains(multiSelectionItem))
 		{
 			objectComboBox.Items.Remove(multiSelectionItem);

@@ -256,7 +256,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             foreach (var child in element.Elements())
             {
-                string objectName = child.Attribute("name")?.Value;
+                string objectName = child.Attribute(StringTable.StringTable.Lookup(134806))?.Value;
                 
                 if (!string.IsNullOrEmpty(objectName))
                 {
@@ -290,7 +290,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
 
-            // Changing SelectedIndex raises OnObjectSelectionChanged, which redraws the panel. A
+            // Changing SelectedIndex raises objectComboBox_SelectionChanged, which redraws the panel. A
             // name that is not found leaves the selection as it was.
             for (int i = 0; i < objectComboBox.Items.Count; i++)
             {
@@ -358,7 +358,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             foreach (var child in element.Elements())
             {
-                string childName = child.Attribute("name")?.Value;
+                string childName = child.Attribute(StringTable.StringTable.Lookup(134806))?.Value;
                 // Depth-first, so the first element in document order with that name wins.
                 if (childName == name)
                 {
@@ -445,22 +445,22 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // ignores case.
             if (string.IsNullOrEmpty(objectTypeName) || objectTypeName.ToLower() == "root")
             {
-                objectTypeName = "Window";
+                objectTypeName = StringTable.StringTable.Lookup(109760);
             }
             
             var attributes = new Dictionary<string, string>();
-            var attr = element.Attribute("attr");
+            var attr = element.Attribute(StringTable.StringTable.Lookup(136618));
             if (attr != null)
             {
-                // "attr" holds "x,y,w,h". For example "10, 20, 100, 30" gives x=10, y=20, w=100,
-                // h=30. Fewer than four parts are ignored, and parts after the fourth are dropped.
-                var parts = attr.Value.Split(',');
+                // The rect attribute holds x, y, w and h, as the designer writes them. Fewer than
+                // four parts are ignored, and parts after the fourth are dropped.
+                var parts = attr.Value.Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                 if (parts.Length >= 4)
                 {
-                    attributes["x"] = parts[0].Trim();
-                    attributes["y"] = parts[1].Trim();
-                    attributes["w"] = parts[2].Trim();
-                    attributes["h"] = parts[3].Trim();
+                    attributes[StringTable.StringTable.Lookup(133870)] = parts[0].Trim();
+                    attributes[StringTable.StringTable.Lookup(133878)] = parts[1].Trim();
+                    attributes[StringTable.StringTable.Lookup(133886)] = parts[2].Trim();
+                    attributes[StringTable.StringTable.Lookup(133894)] = parts[3].Trim();
                 }
             }
             
@@ -496,7 +496,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     {
                         enumDef = manager.GetPropertyEnumDefinition(objectTypeName, propertyName);
                         if (!string.IsNullOrEmpty(enumDef))
-                            type = "enumeration";
+                            type = "ENUM";
                     }
 
                     bool isSubItem = meta.子项 != 0;
@@ -519,19 +519,20 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         private string GetTypeName(int typeNum)
         {
-            // Ids 5 and 6 both show as text. Any other id, including the custom-data id 10, also
-            // falls back to "string".
+            // The names are those the PropertyRow constructor picks its editor by. Ids 5, 6, 7 and
+            // the custom-data id 10 take the row editor, which tells them apart by the id.
             switch (typeNum)
             {
-                case 0: return "enumeration";
-                case 1: return "point";
-                case 2: return "size";
-                case 3: return "rectangular";
-                case 4: return "picture";
-                case 5: return "string";
-                case 6: return "string";
-                case 7: return "boolean";
-                default: return "string"; 
+                case 0: return "EDITNUMBER";
+                case 1: return "ON/OFF";
+                case 2: return "ACTION";
+                case 3: return "EDITNUMBER";
+                case 4: return "EDITNUMBER";
+                case 5: return StringTable.StringTable.Lookup(136676);
+                case 6: return StringTable.StringTable.Lookup(136668);
+                case 7: return StringTable.StringTable.Lookup(136684);
+                case 10: return StringTable.StringTable.Lookup(136676);
+                default: return "EDITSTRING";
             }
         }
 
@@ -567,16 +568,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // empty otherwise.
                 if (r.TypeId == 10 && multiSelectedObjects.Count == 0 && !string.IsNullOrEmpty(windowName2) && !string.IsNullOrEmpty(objectName))
                 {
-                    string propKey = CustomDataStore.BuildPropertyKey(windowName2, objectName, r.名称);
+                    string propKey = CustomDataStore.BuildId(windowName2, objectName, r.名称);
                     var windowData = WindowDesignerManager.Instance.GetLoadedWindow(windowName2);
-                    displayValue = windowData != null && CustomDataStore.ReadData(windowData.ProjectPath, propKey).Length > 0
+                    displayValue = windowData != null && CustomDataStore.Read(windowData.ProjectPath, propKey).Length > 0
                         ? "..."
                         : string.Empty;
                 }
 
                 var row = new PropertyRowInfo
                 {
-                    名称 = r.子项 ? "  " + r.名称 : r.名称,
+                    名称 = r.子项 ? "\u3000\u3000" + r.名称 : r.名称,
                     类型 = r.类型,
                     TypeId = r.TypeId,
                     值 = displayValue,
@@ -594,7 +595,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var uiRow = new PropertyRow(this, rowInfo.名称, rowInfo.类型, rowInfo.TypeId, rowInfo.值, rowInfo.可空, rowInfo.枚举值, isReadOnly, rowInfo.不确定值);
             
             propertyRows.Add(uiRow);
-            propListPanel.Children.Add(uiRow.BuildElement());
+            propListPanel.Children.Add(uiRow.GetRoot());
         }
 
         private bool IsRowSelected(PropertyRow row)

@@ -3,7 +3,7 @@ using App.Search;
 using App.Views;
 using Designer;
 using DesignerRegistry;
-using iauepIHWE2s05QHEnq7;
+using DesignerWindows;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -370,7 +370,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 ApplyFileChanges(dte, affectedFiles, outcomeLines);
 
                 try { WindowDesignerManager.Instance.RenameWindowInMaps(oldName, newName); } catch (Exception) { }
-                try { iauepIHWE2s05QHEnq7.DesignerToolWindow.RenameWindow(oldName, newName); } catch (Exception) { }
+                try { DesignerToolWindow.RenameWindow(oldName, newName); } catch (Exception) { }
                 try { PersistedWindowWPFControl.RenameLastActivatedWindow(oldName, newName); } catch (Exception) { }
                 try { RenameObject(oldName, newName); } catch (Exception) { }
                 try { PersistedWindowWPFControl.SendWindowRenamedAsync(oldName, newName); } catch (Exception) { }
@@ -440,12 +440,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 // The first descendant whose Name attribute equals oldName ordinally is the
                 // target. Elements without the attribute never match.
-                var elem = xmlData.RootElement.Descendants().FirstOrDefault(e => (string)e.Attribute("Name") == oldName);
+                var elem = xmlData.RootElement.Descendants().FirstOrDefault(e => (string)e.Attribute(StringTable.StringTable.Lookup(134806)) == oldName);
                 if (elem == null)
                     return false;
 
                 // 检查新名是否已被占用
-                var clash = xmlData.RootElement.Descendants().Any(e => (string)e.Attribute("Name") == newNameTrim);
+                var clash = xmlData.RootElement.Descendants().Any(e => (string)e.Attribute(StringTable.StringTable.Lookup(134806)) == newNameTrim);
                 if (clash)
                 {
                     return false;
@@ -540,7 +540,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // 同时覆盖磁盘枚举 + 已开编辑器文档
             var docsToProcess = new HashSet<string>(StringComparer.OrdinalIgnoreCase);  // 含磁盘 + DTE 已开文档
 
-            foreach (var path in EnumerateSourceFiles(projectPath, candidates))
+            foreach (var path in EnumerateFiles(projectPath, candidates))
             {
                 var ext = (Path.GetExtension(path) ?? string.Empty).ToLowerInvariant();
                 if (!IsReservedFolderName(ext)) continue;

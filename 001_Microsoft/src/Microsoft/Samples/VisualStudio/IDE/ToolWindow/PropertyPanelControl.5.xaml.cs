@@ -213,7 +213,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 };
                 editBox.SetResourceReference(Control.ForegroundProperty, EnvironmentColors.ToolWindowTextBrushKey);
 
-                GetOwner().ApplyCaretBrush(editBox);
+                Owner.ApplyCaretBrush(editBox);
 
                 if (type == "EDITNUMBER")
                 {
@@ -302,7 +302,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 var cb = new ComboBox
                 {
-                    Style = (Style)GetOwner().FindResource("singleBorderComboBox"),
+                    Style = (Style)Owner.FindResource("singleBorderComboBox"),
                     BorderThickness = new Thickness(0),
                     Background = Brushes.Transparent,
                     Padding = new Thickness(2, 0, 0, 0),
@@ -363,7 +363,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 var cb = new ComboBox
                 {
-                    Style = (Style)GetOwner().FindResource("singleBorderComboBox"),
+                    Style = (Style)Owner.FindResource("singleBorderComboBox"),
                     BorderThickness = new Thickness(0),
                     Background = Brushes.Transparent,
                     Padding = new Thickness(2, 0, 0, 0),

@@ -29,8 +29,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     if (typeId == 10)
                     {
                         WindowDesignerManager designer = WindowDesignerManager.Instance;
-                        WindowDesignerManager.WindowXmlData windowData = designer.GetLoadedWindow(Owner.GetPanel().GetCurrentWindowName());
-                        WindowDesignerManager.DynamicPropertyMeta propertyMeta = designer.GetPropertyMetadata(Owner.GetPanel().GetCurrentObjectType(), Owner.GetTrimmedTitle());
+                        WindowDesignerManager.WindowXmlData windowData = designer.GetLoadedWindow(Owner.Owner.GetCurrentWindowName());
+                        WindowDesignerManager.DynamicPropertyMeta propertyMeta = designer.GetPropertyMetadata(Owner.Owner.GetCurrentObjectType(), Owner.GetTrimmedTitle());
                         // Returning here happens before the session flag is taken, so nothing
                         // needs resetting.
                         if (windowData == null || propertyMeta == null)
@@ -44,11 +44,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         {
                             return;
                         }
-                        string objectName = Owner.GetPanel().GetCurrentObjectName();
-                        string dataKey = ProjectPaths.CustomDataStore.BuildKey(Owner.GetPanel().GetCurrentWindowName(), objectName, Owner.GetTrimmedTitle());
+                        string objectName = Owner.Owner.GetCurrentObjectName();
+                        string dataKey = ProjectPaths.CustomDataStore.BuildId(Owner.Owner.GetCurrentWindowName(), objectName, Owner.GetTrimmedTitle());
                         // This may be null when nothing has been saved yet. Null is treated as
                         // empty below.
-                        byte[] currentData = ProjectPaths.CustomDataStore.Load(windowData.ProjectPath, dataKey);
+                        byte[] currentData = ProjectPaths.CustomDataStore.Read(windowData.ProjectPath, dataKey);
                         Window mainWindow = Application.Current?.MainWindow;
                         if (mainWindow != null)
                         {
@@ -65,16 +65,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 // component, including the one being edited, so the helper sees
                                 // the related values. Keys are compared ordinally.
                                 Dictionary<string, byte[]> relatedCustomProperties = new Dictionary<string, byte[]>(StringComparer.Ordinal);
-                                foreach (WindowDesignerManager.DynamicPropertyMeta meta in designer.GetComponentProperties(Owner.GetPanel().GetCurrentObjectType()).Where(HandlerCache.Instance.IsTypeTenItem))
+                                foreach (WindowDesignerManager.DynamicPropertyMeta meta in designer.GetComponentProperties(Owner.Owner.GetCurrentObjectType()).Where(HandlerCache.Instance.IsTypeTenItem))
                                 {
-                                    string key = ProjectPaths.CustomDataStore.BuildKey(Owner.GetPanel().GetCurrentWindowName(), objectName, meta.名称);
-                                    relatedCustomProperties[meta.名称] = ProjectPaths.CustomDataStore.Load(windowData.ProjectPath, key);
+                                    string key = ProjectPaths.CustomDataStore.BuildId(Owner.Owner.GetCurrentWindowName(), objectName, meta.名称);
+                                    relatedCustomProperties[meta.名称] = ProjectPaths.CustomDataStore.Read(windowData.ProjectPath, key);
                                 }
                                 byte[] editedData = null;
                                 // The blocking pipe call runs on a worker thread so the UI stays
                                 // responsive. The continuation then resumes on the calling
                                 // context.
-                                bool accepted = await Task.Run(() => Designer.HostPipeClient.Instance().EditCustomProperty(Owner.GetPanel().GetCurrentWindowName(), Owner.GetPanel().GetCurrentObjectType(), Owner.GetTrimmedTitle(), oldVal, currentData, relatedCustomProperties, out editedData));
+                                bool accepted = await Task.Run(() => Designer.HostPipeClient.Instance().InvokeEvent(Owner.Owner.GetCurrentWindowName(), Owner.Owner.GetCurrentObjectType(), Owner.GetTrimmedTitle(), oldVal, currentData, relatedCustomProperties, out editedData));
                                 if (!accepted)
                                 {
                                     return;
@@ -93,27 +93,27 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 // The page count is compared only for multi-tab components. When
                                 // it changes, undo needs a whole-window snapshot, not just the old
                                 // and new bytes.
-                                bool pageCountChanged = designer.IsMultiTabComponent(Owner.GetPanel().GetCurrentObjectType()) && WindowDesignerManager.GetMultiTabPageCount(currentData) != WindowDesignerManager.GetMultiTabPageCount(editedData);
+                                bool pageCountChanged = designer.IsMultiTabComponent(Owner.Owner.GetCurrentObjectType()) && WindowDesignerManager.GetMultiTabPageCount(currentData) != WindowDesignerManager.GetMultiTabPageCount(editedData);
                                 // The snapshot must be taken before Save and SyncMultiTabPages, or
                                 // it would already hold the edited state.
-                                WindowDesignerManager.WindowStateSnapshot before = pageCountChanged ? designer.CaptureWindowStateSnapshot(Owner.GetPanel().GetCurrentWindowName()) : null;
-                                ProjectPaths.CustomDataStore.Save(windowData.ProjectPath, dataKey, editedData);
-                                designer.SyncMultiTabPages(Owner.GetPanel().GetCurrentWindowName(), objectName, editedData);
+                                WindowDesignerManager.WindowStateSnapshot before = pageCountChanged ? designer.CaptureWindowStateSnapshot(Owner.Owner.GetCurrentWindowName()) : null;
+                                ProjectPaths.CustomDataStore.Write(windowData.ProjectPath, dataKey, editedData);
+                                designer.SyncMultiTabPages(Owner.Owner.GetCurrentWindowName(), objectName, editedData);
                                 Owner.SetValueText(editedData != null && editedData.Length != 0 ? StringTable.StringTable.Lookup(136716) : string.Empty);
                                 // The property value stores the data key, not the bytes
                                 // themselves.
-                                Owner.GetPanel().SetPropertyValue(Owner.GetTrimmedTitle(), dataKey);
-                                DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(Owner.GetPanel().GetCurrentWindowName())?.RefreshObject(objectName);
+                                Owner.Owner.SetPropertyValue(Owner.GetTrimmedTitle(), dataKey);
+                                DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(Owner.Owner.GetCurrentWindowName())?.RefreshObject(objectName);
                                 if (pageCountChanged)
                                 {
-                                    WindowDesignerManager.WindowStateSnapshot after = designer.CaptureWindowStateSnapshot(Owner.GetPanel().GetCurrentWindowName());
-                                    designer.RecordWindowSnapshotChange(Owner.GetPanel().GetCurrentWindowName(), objectName, Owner.GetTrimmedTitle(), propertyMeta.序号, before, after);
+                                    WindowDesignerManager.WindowStateSnapshot after = designer.CaptureWindowStateSnapshot(Owner.Owner.GetCurrentWindowName());
+                                    designer.RecordWindowSnapshotChange(Owner.Owner.GetCurrentWindowName(), objectName, Owner.GetTrimmedTitle(), propertyMeta.序号, before, after);
                                 }
                                 else
                                 {
                                     // Undo for a plain edit keeps the old and new bytes. An empty
                                     // array stands for "no data".
-                                    designer.RecordCustomPropertyChange(Owner.GetPanel().GetCurrentWindowName(), objectName, Owner.GetTrimmedTitle(), propertyMeta.序号, currentData, editedData);
+                                    designer.RecordCustomPropertyChange(Owner.Owner.GetCurrentWindowName(), objectName, Owner.GetTrimmedTitle(), propertyMeta.序号, currentData, editedData);
                                 }
                             }
                             catch (Exception)
@@ -156,10 +156,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             string newVal = Encoding.Unicode.GetString(result.Item2).TrimEnd('\0');
                             // The update is marshalled onto the panel's dispatcher, so it does not
                             // depend on which thread the awaited call resumes on.
-                            Owner.GetPanel().Dispatcher.Invoke(new Action(() =>
+                            Owner.Owner.Dispatcher.Invoke(new Action(() =>
                             {
                                 Owner.SetValueText(newVal);
-                                Owner.GetPanel().SetPropertyValue(Owner.GetTrimmedTitle(), newVal);
+                                Owner.Owner.SetPropertyValue(Owner.GetTrimmedTitle(), newVal);
                             }));
                         }
                     }
@@ -227,7 +227,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // Blank input falls back to the default. Any other input is trimmed.
                 string value = string.IsNullOrWhiteSpace(textBox.Text) ? defaultValue : textBox.Text.Trim();
-                if (PropertyPanelControl.IsNumberListAttribute(valueAttributeName))
+                if (PropertyPanelControl.IsRequiredLayoutAttribute(valueAttributeName))
                 {
                     string normalized;
                     // On invalid input the box is restored from the stored attribute, or the
@@ -277,7 +277,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             internal void CommitText()
             {
                 string value = string.IsNullOrWhiteSpace(textBox.Text) ? defaultValue : textBox.Text.Trim();
-                if (PropertyPanelControl.IsNumberListAttribute(attributeName))
+                if (PropertyPanelControl.IsRequiredLayoutAttribute(attributeName))
                 {
                     string normalized;
                     if (!PropertyPanelControl.TryNormalizeNumberList(value, out normalized))
@@ -364,7 +364,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
         }
 
-        private async Task ReloadCurrentObjectAsync()
+        internal async Task ReloadCurrentObjectAsync()
         {
             // This is a no-op when no object is shown.
             if (string.IsNullOrEmpty(currentObjectName))
@@ -415,12 +415,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             internal int GetOrder(App.Search.TextMatch match)
             {
-                return match.LineNumber;
+                return match.Line;
             }
 
             internal int GetSecondaryOrder(App.Search.TextMatch match)
             {
-                return match.LineNumber;
+                return match.Line;
             }
         }
     }

@@ -181,7 +181,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             RefreshMultiSelectionItem();
 
             await ShowObjectProperties(selectedText);
-            DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.SwitchFocusXAndPaintConnections(selectedText);
+            DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.SelectByObjectName(selectedText);
 
             if (isRefreshQueued && !objectComboBox.IsDropDownOpen)
             {

@@ -54,7 +54,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             DockPanel propertyArea = new DockPanel();
             this.objectComboBox = new ComboBox();
-            this.objectComboBox.SelectionChanged += new SelectionChangedEventHandler(this.OnObjectSelectionChanged);
+            this.objectComboBox.SelectionChanged += new SelectionChangedEventHandler(this.objectComboBox_SelectionChanged);
             DockPanel.SetDock(this.objectComboBox, Dock.Top);
             propertyArea.Children.Add(this.objectComboBox);
             this.propListPanel = new StackPanel();
@@ -328,7 +328,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             string objectName = (sender as MenuItem)?.Tag as string;
             if (!string.IsNullOrEmpty(objectName))
             {
-                WindowDesignerRegistry.FindDesignerByWindowName(this.windowName2)?.HighlightObject(objectName);
+                WindowDesignerRegistry.FindDesignerByWindowName(this.windowName2)?.HighlightControl(objectName);
             }
         }
 

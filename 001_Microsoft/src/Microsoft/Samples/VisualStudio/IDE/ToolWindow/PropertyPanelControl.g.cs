@@ -6,7 +6,20 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow {
     /// <summary>
     /// PropertyPanelControl
     /// </summary>
-    public partial class PropertyPanelControl : global::System.Windows.Controls.UserControl, global::System.Windows.Markup.IComponentConnector, global::System.Windows.Markup.IStyleConnector {
+    public partial class PropertyPanelControl : global::System.Windows.Controls.UserControl {
+        
+        internal System.Windows.Controls.Grid propertyPanelRootGrid;
+        internal System.Windows.Controls.RowDefinition propertyAreaRow;
+        internal System.Windows.Controls.RowDefinition layoutSplitterRow;
+        internal System.Windows.Controls.RowDefinition layoutAreaRow;
+        internal System.Windows.Controls.ComboBox objectComboBox;
+        internal System.Windows.Controls.ComboBox eventComboBox;
+        internal System.Windows.Controls.StackPanel propListPanel;
+        internal System.Windows.Controls.StackPanel layoutPropertyPanel;
+        internal System.Windows.Controls.GridSplitter layoutSplitterHost;
+        internal System.Windows.Controls.Border layoutDesignerPanel;
+        internal System.Windows.Controls.Button layoutHelpButton;
+        internal System.Windows.Controls.TextBlock layoutDesignerTitle;
         
         
         private partial class PropertyRow
@@ -18,7 +31,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow {
                 context.colorPreview.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
                 context.EditorTextBox = new System.Windows.Controls.TextBox() { Text = value, BorderThickness = new System.Windows.Thickness(0), Background = global::System.Windows.Media.Brushes.Transparent, Padding = new System.Windows.Thickness(2, 0, 2, 0), VerticalContentAlignment = System.Windows.VerticalAlignment.Center, FontFamily = new System.Windows.Media.FontFamily(StringTable.StringTable.Lookup(134918)), FontSize = 12 };
                 context.EditorTextBox.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
-                GetPanel().ApplyCaretBrush(context.EditorTextBox); System.Windows.Controls.Grid.SetColumn(context.colorPreview, 0); System.Windows.Controls.Grid.SetColumn(context.EditorTextBox, 1); innerGrid.Children.Add(context.colorPreview); innerGrid.Children.Add(context.EditorTextBox); context.actionBtn = new System.Windows.Controls.Primitives.ToggleButton() { Margin = new System.Windows.Thickness(0), Visibility = System.Windows.Visibility.Collapsed, Style = (System.Windows.Style)GetPanel().FindResource(StringTable.StringTable.Lookup(150322)) }; int parsedValue;
+                Owner.ApplyCaretBrush(context.EditorTextBox); System.Windows.Controls.Grid.SetColumn(context.colorPreview, 0); System.Windows.Controls.Grid.SetColumn(context.EditorTextBox, 1); innerGrid.Children.Add(context.colorPreview); innerGrid.Children.Add(context.EditorTextBox); context.actionBtn = new System.Windows.Controls.Primitives.ToggleButton() { Margin = new System.Windows.Thickness(0), Visibility = System.Windows.Visibility.Collapsed, Style = (System.Windows.Style)Owner.FindResource(StringTable.StringTable.Lookup(150322)) }; int parsedValue;
                 if (!string.IsNullOrEmpty(value) && int.TryParse(value, out parsedValue)) {
                     context.colorPreview.Background = new System.Windows.Media.SolidColorBrush(BgrToColor(parsedValue));
                 }
@@ -27,7 +40,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow {
                 popupBorder.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ComboBoxBackgroundBrushKey);
                 popupBorder.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ComboBoxPopupBorderBrushKey);
                 System.Windows.Controls.StackPanel popupPanel = new System.Windows.Controls.StackPanel();
-                string objectType = GetPanel().GetCurrentObjectType();
+                string objectType = Owner.GetCurrentObjectType();
                 WindowDesignerManager.DynamicPropertyMeta meta = WindowDesignerManager.Instance.GetPropertyMetadata(objectType, GetTrimmedTitle());
                 context.defaultVal = meta?.GetDefaultValueString() ?? StringTable.StringTable.Lookup(1184);
                 System.Windows.Controls.Button defaultButton = new System.Windows.Controls.Button() { Content = StringTable.StringTable.Lookup(150372), Margin = new System.Windows.Thickness(2), Padding = new System.Windows.Thickness(0, 2, 0, 2) };
@@ -82,7 +95,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow {
                 container.Children.Add(innerGrid); container.Children.Add(context.actionBtn); container.Children.Add(context.popup); SetEditor(context.EditorTextBox); SetEditorButton(context.actionBtn); SetValueEditor(context.colorPreview); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private void BuildRowEditor(System.Windows.Controls.Grid container, string value, string typeName, int typeId, bool isTitle) { PropertyChangeHandler handler = new PropertyChangeHandler(); handler.typeId = typeId; handler.Owner = this; handler.type = typeName; handler.isTitle = isTitle; handler.InputBox = new System.Windows.Controls.TextBox() { Text = value, BorderThickness = new System.Windows.Thickness(0), Background = global::System.Windows.Media.Brushes.Transparent, Padding = new System.Windows.Thickness(2, 0, 2, 0), VerticalContentAlignment = System.Windows.VerticalAlignment.Center, FontFamily = new System.Windows.Media.FontFamily(StringTable.StringTable.Lookup(134918)), FontSize = 12 };
                 handler.InputBox.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
-                GetPanel().ApplyCaretBrush(handler.InputBox); SetEditorButton(new System.Windows.Controls.Button() { Content = StringTable.StringTable.Lookup(114484), Width = 20, FontSize = 10, Padding = new System.Windows.Thickness(0, -2, 0, 0), BorderThickness = new System.Windows.Thickness(1, 0, 0, 0), Visibility = System.Windows.Visibility.Collapsed }); GetEditorButton().SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.SystemButtonFaceBrushKey);
+                Owner.ApplyCaretBrush(handler.InputBox); SetEditorButton(new System.Windows.Controls.Button() { Content = StringTable.StringTable.Lookup(114484), Width = 20, FontSize = 10, Padding = new System.Windows.Thickness(0, -2, 0, 0), BorderThickness = new System.Windows.Thickness(1, 0, 0, 0), Visibility = System.Windows.Visibility.Collapsed }); GetEditorButton().SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.SystemButtonFaceBrushKey);
                 GetEditorButton().SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowBorderBrushKey);
                 GetEditorButton().SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
                 GetEditorButton().Style = new System.Windows.Style(typeof(System.Windows.Controls.Button));
@@ -161,46 +174,48 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow {
                 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public override string ToString() { return Display ?? ""; }
               }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private static System.Windows.Media.Color BgrToColor(int bgr) { return global::System.Windows.Media.Color.FromRgb((byte)((bgr) & 0xFF), (byte)((bgr >> 8) & 0xFF), (byte)((bgr >> 16) & 0xFF)); }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private void OnEditorClick(object sender, System.Windows.Input.MouseButtonEventArgs e) { GetPanel().SelectRow(this); }
-            internal sealed class CommitHandler
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] private void OnEditorClick(object sender, System.Windows.Input.MouseButtonEventArgs e) { Owner.SelectRow(this); }
+            internal sealed partial class PropertyChangeHandler
               {
-                public PropertyPanelControl.PropertyRow owner;
+                public PropertyPanelControl.PropertyRow Owner;
                 
-                public bool isTitle;
-                
-                public System.Windows.Controls.TextBox textBox2;
+                public int typeId;
                 
                 public string type;
                 
-                public System.Action commit;
+                public bool isTitle;
+                
+                public System.Windows.Controls.TextBox InputBox;
+                
+                public System.Action commitBtn;
                 
                 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-                internal void CommitText() {
-                    if (!this.owner.isUpdating && !this.isTitle) {
-                        if (this.owner.suppressDefaults && string.IsNullOrWhiteSpace(this.textBox2.Text)) {
+                internal void CommitTextChange() {
+                    if (!this.Owner.isUpdating && !this.isTitle) {
+                        if (this.Owner.suppressDefaults && string.IsNullOrWhiteSpace(this.InputBox.Text)) {
                             return;
                         }
-                        if ((this.type == StringTable.StringTable.Lookup(136652) || this.type == StringTable.StringTable.Lookup(136660)) && !this.owner.allowEmpty && string.IsNullOrWhiteSpace(this.textBox2.Text)) {
-                            this.textBox2.Text = StringTable.StringTable.Lookup(1184);
+                        if ((this.type == StringTable.StringTable.Lookup(136652) || this.type == StringTable.StringTable.Lookup(136660)) && !this.Owner.allowEmpty && string.IsNullOrWhiteSpace(this.InputBox.Text)) {
+                            this.InputBox.Text = StringTable.StringTable.Lookup(1184);
                         }
-                        if (this.textBox2.Text != this.owner.currentText) {
-                            this.owner.suppressDefaults = false;
-                            this.owner.currentText = this.textBox2.Text;
-                            this.owner.GetPanel().SetPropertyValue(this.owner.GetTrimmedTitle(), this.textBox2.Text);
+                        if (this.InputBox.Text != this.Owner.currentText) {
+                            this.Owner.suppressDefaults = false;
+                            this.Owner.currentText = this.InputBox.Text;
+                            this.Owner.Owner.SetPropertyValue(this.Owner.GetTrimmedTitle(), this.InputBox.Text);
                         }
                         return;
                     }
-                    if (!this.owner.isUpdating && this.isTitle && this.textBox2.Text != this.owner.currentText) {
-                        string previousText = this.owner.currentText;
-                        this.owner.currentText = this.textBox2.Text;
-                        if (!this.owner.GetPanel().TryRenameObject(this.textBox2.Text)) {
-                            this.owner.isUpdating = true;
+                    if (!this.Owner.isUpdating && this.isTitle && this.InputBox.Text != this.Owner.currentText) {
+                        string previousText = this.Owner.currentText;
+                        this.Owner.currentText = this.InputBox.Text;
+                        if (!this.Owner.Owner.TryRenameObject(this.InputBox.Text)) {
+                            this.Owner.isUpdating = true;
                             try {
-                                this.textBox2.Text = previousText;
-                                this.owner.currentText = previousText;
+                                this.InputBox.Text = previousText;
+                                this.Owner.currentText = previousText;
                             }
                             finally {
-                                this.owner.isUpdating = false;
+                                this.Owner.isUpdating = false;
                             }
                         }
                     }
@@ -208,20 +223,101 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow {
                 
                 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
                 internal void OnCommitClick(object sender, System.Windows.RoutedEventArgs e) {
-                    this.commit();
+                    this.commitBtn();
                 }
                 
                 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-                internal void OnCommitKey(object sender, System.Windows.Input.KeyEventArgs e) {
+                internal void OnCommitKeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
                     if (e.Key == System.Windows.Input.Key.Return) {
-                        this.commit();
+                        this.commitBtn();
                         e.Handled = true;
                     }
                 }
                 
                 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-                internal void OnOwnerClick(object sender, System.Windows.Input.MouseButtonEventArgs e) {
-                    this.owner.GetPanel().SelectRow(this.owner);
+                internal void OnNavigateMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+                    this.Owner.Owner.SelectRow(this.Owner);
+                }
+                
+                internal void OnApplyClickAsync(object sender, System.Windows.RoutedEventArgs e) {
+                    this.ApplyEdit();
+                }
+                
+                internal void SendPropertyValue(object sender, System.Windows.RoutedEventArgs e) {
+                    this.commitBtn();
+                }
+                
+                internal void OnPreviewClick(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+                    this.Owner.Owner.SelectRow(this.Owner);
+                    if (e.ClickCount == 2) {
+                        this.ApplyEdit();
+                        e.Handled = true;
+                    }
+                }
+                
+                internal void ApplyWindowChange(object sender, System.Windows.RoutedEventArgs e) {
+                    this.ApplyEdit();
+                }
+                
+                internal void ClearValue(object sender, System.Windows.RoutedEventArgs e) {
+                    this.Owner.SetValueText(string.Empty);
+                    this.Owner.Owner.SetPropertyValue(this.Owner.GetTrimmedTitle(), string.Empty);
+                }
+                
+                internal void ClearTextValue(object sender, System.Windows.RoutedEventArgs e) {
+                    this.ClearValue(sender, e);
+                }
+              }
+            internal sealed class ColorEditContext
+              {
+                public PropertyPanelControl.PropertyRow Owner;
+                public System.Windows.Controls.Border colorPreview;
+                public System.Windows.Controls.TextBox EditorTextBox;
+                public System.Windows.Controls.Primitives.ToggleButton actionBtn;
+                public System.Windows.Controls.Primitives.Popup popup;
+                public string defaultVal;
+                public System.DateTime lastClosedTime;
+                public System.Action commitColor;
+                
+                internal void ApplyTextColor() {
+                    string text = this.EditorTextBox.Text;
+                    this.colorPreview.Background = int.TryParse(text, out int bgr) ? new System.Windows.Media.SolidColorBrush(BgrToColor(bgr)) : (System.Windows.Media.Brush)System.Windows.Media.Brushes.Transparent;
+                    if (!this.Owner.isUpdating && text != this.Owner.currentText) {
+                        this.Owner.currentText = text;
+                        this.Owner.Owner.SetPropertyValue(this.Owner.GetTrimmedTitle(), text);
+                    }
+                }
+                internal void SetTextAndClose(string text) {
+                    this.EditorTextBox.Text = text;
+                    this.popup.IsOpen = false;
+                    this.commitColor();
+                }
+                internal void ResetAndClose(object sender, System.Windows.RoutedEventArgs e) { this.SetTextAndClose(this.defaultVal); }
+                internal void ClearAndClose(object sender, System.Windows.RoutedEventArgs e) { this.SetTextAndClose(string.Empty); }
+                internal void CommitAndClose(object sender, System.Windows.RoutedEventArgs e) { this.SetTextAndClose(this.EditorTextBox.Text); }
+                internal void OpenPopup(object sender, System.Windows.RoutedEventArgs e) {
+                    // The click that closed the popup (StaysOpen is false) must not open it again.
+                    if ((System.DateTime.Now - this.lastClosedTime).TotalMilliseconds > 200) this.popup.IsOpen = true;
+                    else this.actionBtn.IsChecked = false;
+                }
+                internal void OnPopupOpened(object sender, System.EventArgs e) { this.actionBtn.IsChecked = true; }
+                internal void OnPopupClosed(object sender, System.EventArgs e) { this.actionBtn.IsChecked = false; this.lastClosedTime = System.DateTime.Now; }
+                internal void InvokeCommit(object sender, System.Windows.RoutedEventArgs e) { this.commitColor(); }
+                internal void OnCommitKeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
+                    if (e.Key == System.Windows.Input.Key.Return) {
+                        this.commitColor();
+                        e.Handled = true;
+                    }
+                }
+                internal void OnPreviewMouseClickEditor(object sender, System.Windows.Input.MouseButtonEventArgs e) { this.Owner.Owner.SelectRow(this.Owner); }
+              }
+            internal sealed class ColorSwatchContext
+              {
+                public ColorEditContext Editor;
+                public int bgrVal;
+                internal void ResetToChannelValue(object sender, System.Windows.RoutedEventArgs e) {
+                    this.Editor.EditorTextBox.Text = this.bgrVal.ToString();
+                    this.Editor.colorPreview.Background = new System.Windows.Media.SolidColorBrush(BgrToColor(this.bgrVal));
                 }
               }
             [global::System.Serializable]
@@ -233,6 +329,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow {
               public static System.EventHandler ClosedHandler; 
               public static System.Windows.Input.TextCompositionEventHandler TextCompositionHandler; 
               public static System.Func<WindowDesignerManager.DynamicPropertyMeta, bool> FilterPredicate; 
+              internal void OnDigitTextInputRepeat(object sender, System.Windows.Input.TextCompositionEventArgs e) { foreach (char c in e.Text) if (!char.IsDigit(c)) { e.Handled = true; return; } }
+              internal bool IsTypeTenItem(WindowDesignerManager.DynamicPropertyMeta meta) { return meta.类型 == 10; }
             }
           }
     }
