@@ -76,6 +76,7 @@ namespace DesignerWindows
             {
             };
             Content = designer;
+            RegisterSaveCommandTarget();
             // This is a static event, so it holds this pane until OnClose unsubscribes.
             WindowDesignerManager.DirtyStateChanged += OnDirtyStateChanged;
         }
@@ -144,7 +145,7 @@ namespace DesignerWindows
             ThreadHelper.ThrowIfNotOnUIThread(Strings.Lookup(141270));
             try
             {
-                if (Package.GetGlobalService(typeof(SVsShellMonitorSelection)) is IVsMonitorSelection
+                if (Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(SVsShellMonitorSelection)) is IVsMonitorSelection
                     vsMonitorSelection && vsMonitorSelection.GetCurrentElementValue((uint)VSConstants.VSSELELEMID.SEID_WindowFrame, out var pvarValue) ==
                     0)
                 {
@@ -212,7 +213,7 @@ namespace DesignerWindows
                 return false;
             }
             // A pane without a designer counts as clean.
-            bool? dirty = pane.designer?.rECQObleMu();
+            bool? dirty = pane.designer == null ? (bool?)null : WindowDesignerManager.Instance.HasUnsavedChanges(pane.windowName);
             return dirty == true;
         }
 
@@ -369,6 +370,47 @@ namespace DesignerWindows
             pane.NotifyDocumentOpened();
             return pane;
         }
+
+        /// <summary>
+        /// Opens a window's design document: loads its XML, opens its designer pane, has the host
+        /// program create the window and embeds it in the pane.
+        /// </summary>
+        public static DesignerToolWindow OpenWindowDesigner(Package contextPackage, string windowName, string projectPath)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            WindowDesignerManager.WindowXmlData data = WindowDesignerManager.Instance.LoadWindowData(windowName, projectPath);
+            if (data?.RootElement == null) return null;
+            DesignerToolWindow pane = OpenDesigner(contextPackage, data.WindowName);
+            if (pane?.designer == null) return pane;
+            pane.FilePath = data.XmlFilePath;
+            pane.designer.SetXmlFilePath(data.XmlFilePath);
+            if (pane.designer.EmbeddedWindowHandle == IntPtr.Zero)
+            {
+                pane.StartUiThread();
+                IntPtr handle = pane.uiThread.CreateWindow(data.RootElement, data.WindowName);
+                if (handle != IntPtr.Zero && !pane.designer.EmbedExternalWindow(handle, data.RootElement))
+                    global::Designer.HostPipeClient.Instance().ShowWindow(data.WindowName);
+            }
+            return pane;
+        }
+
+        internal WindowDesignerControl GetPersistedControl() => designer;
+
+        private static uint saveCommandTargetCookie;
+
+        /// <summary>
+        /// Save and Save Project Item reach the active designer through a priority command target,
+        /// registered once; it refuses every command while no designer pane is active.
+        /// </summary>
+        private static void RegisterSaveCommandTarget()
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            if (saveCommandTargetCookie != 0) return;
+            if (Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(SVsRegisterPriorityCommandTarget)) is IVsRegisterPriorityCommandTarget registry)
+                registry.RegisterPriorityCommandTarget(0, new ToolWindowCommands.ToolWindowCommandTarget(), out saveCommandTargetCookie);
+        }
+
+        public string GetUueClassName() => windowName;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static int GetWindowId(string name)

@@ -33,10 +33,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             componentTreeView.ItemsSource = _componentCategories;
 
             // 订阅全局的组件选中事件
-            WindowDesignerRegistry.AddComponentChangedHandler((componentName) =>
+            WindowDesignerRegistry.ComponentChanged += (componentName) =>
             {
                 SetSelectedComponent(componentName);
-            });
+            };
 
             // 延迟加载组件，确保 DLL 已完全初始化
             this.Loaded += DynamicWindowWPFControl_Loaded;

@@ -89,7 +89,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             bool refreshPropertyPanelOnDeferredSelection = true)
         {
             DeferredSelectionRefresh deferredRefresh = new DeferredSelectionRefresh();
-            deferredRefresh.box = this;
+            deferredRefresh.Owner = this;
             deferredRefresh.refreshPropertyPanelOnDeferredSelection = refreshPropertyPanelOnDeferredSelection;
             try
             {
@@ -210,10 +210,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     controlsByHandle[control.WindowHandle] = control;
                 }
 
-                RefreshSelectionAdorners(false, false);
+                RefreshOpenWindowFromManager(false, false);
                 Designer.HostPipeClient.Instance().Activate(fallbackName);
                 LibraryArchive.ArchiveCache.ResetCache();
-                ProjectPaths.CustomDataStore.ClearCache();
+                ProjectPaths.CustomDataStore.ClearSnapshot();
 
                 ShowWindow(windowHandle, 5);
                 Designer.HostPipeClient.Instance().HideWindow(fallbackName);
@@ -228,7 +228,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // The caches are reset on failure as well, matching the success path.
                 LibraryArchive.ArchiveCache.ResetCache();
-                ProjectPaths.CustomDataStore.ClearCache();
+                ProjectPaths.CustomDataStore.ClearSnapshot();
                 return false;
             }
         }
@@ -680,7 +680,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             controlsByHandle[control.WindowHandle] = control;
             EnsureControlAttributes(control.Name);
-            RefreshSelectionAdorners(false, false);
+            RefreshOpenWindowFromManager(false, false);
             SelectControl(control, true);
         }
 

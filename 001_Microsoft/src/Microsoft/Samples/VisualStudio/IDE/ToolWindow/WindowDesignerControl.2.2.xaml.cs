@@ -44,7 +44,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Any exception is swallowed, and steps already taken stay in place.
             try
             {
-                var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.CorrespondsToPath(change.Path));
+                var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.Name == change.ControlName);
                 if (control == null)
                 {
                     return;
@@ -73,7 +73,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     true);
                 InvalidateRect(control.WindowHandle, IntPtr.Zero, true);
                 InvalidateRect(hostWindowHandle, IntPtr.Zero, false);
-                RefreshOverlay(false, false);
+                RefreshOpenWindowFromManager(false, false);
 
                 // The changed control becomes selectedDesigner and window mode is left, even if
                 // the control was not selected before.
@@ -143,7 +143,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // named by several changes ends at the last one's rect but is listed once.
                 foreach (var change in snapshot)
                 {
-                    var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.CorrespondsToPath(change.Path));
+                    var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.Name == change.ControlName);
                     if (control == null || !IsWindow(control.WindowHandle))
                     {
                         continue;
@@ -181,7 +181,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 InvalidateRect(hostWindowHandle, IntPtr.Zero, false);
-                RefreshOverlay(false, false);
+                RefreshOpenWindowFromManager(false, false);
 
                 // The new selection holds only controls that were applied: first in their previous
                 // selection order, then the rest in change order. Previously selected controls not
@@ -242,7 +242,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             foreach (var child in parent.Elements())
             {
                 string name = child.Attribute("Name")?.Value;
-                var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.MatchesXmlName(name));
+                var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.Name == name);
                 if (control != null && IsWindow(control.WindowHandle))
                 {
                     HostPipeClient.Instance().SetBoolProperty(fallbackName, control.Name, true);

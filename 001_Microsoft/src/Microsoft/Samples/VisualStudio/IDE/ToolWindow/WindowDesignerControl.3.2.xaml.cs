@@ -358,7 +358,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 savedRectangles.Clear();
-                RefreshDesigner(false, false);
+                RefreshOpenWindowFromManager(false, false);
                 RefreshAllHandles();
                 ShowSelectionInPanel();
                 RaiseAllWindows();
@@ -401,7 +401,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     actualWidth,
                     actualHeight);
 
-            RefreshDesigner(false, false);
+            RefreshOpenWindowFromManager(false, false);
             RefreshAllHandles();
             ScheduleRefresh(selectedDesigner.Name);
             UpdatePreview();
@@ -449,7 +449,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             XElement controlElement = windowData?.RootElement?
                 .Descendants()
                 .FirstOrDefault(e => string.Equals(
-                    e.Attribute(XNameConstants.Name)?.Value,
+                    e.Attribute(StringTable.StringTable.Lookup(134806))?.Value,
                     objectName,
                     StringComparison.Ordinal));
             XElement parentElement = controlElement?.Parent;
@@ -460,7 +460,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return hostWindowHandle;
             }
 
-            string parentName = parentElement.Attribute(XNameConstants.Name)?.Value;
+            string parentName = parentElement.Attribute(StringTable.StringTable.Lookup(134806))?.Value;
             if (!string.IsNullOrEmpty(parentName))
             {
                 WindowDesignerManager.CreatedDesignerControl parentControl = controlsByHandle.Values

@@ -338,7 +338,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void Run()
             {
-                Owner.ResetSelectionState();
+                Owner.ClearSelection();
                 Designer.HostPipeClient.Instance().HideWindow(Owner.fallbackName);
                 Owner.SelectWindow(refreshPropertyPanelOnDeferredSelection);
             }

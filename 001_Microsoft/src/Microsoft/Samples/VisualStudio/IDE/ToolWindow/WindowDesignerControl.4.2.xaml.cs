@@ -86,7 +86,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 controlsByHandle[createdControl.WindowHandle] = createdControl;
-                if (!CreateExternalControlWaitCursorFromBorderName(
+                if (!InsertEdgeTrack(
                         parentName,
                         createdControl.Name,
                         placementMode))
@@ -193,7 +193,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     createdChildControl.WindowHandle,
                     out RECT childRect))
             {
-                ShowCreateDimensionHint(childRect);
+                ShowCornerMarker(childRect);
             }
         }
 
@@ -314,24 +314,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 ((IEnumerable<WindowDesignerManager.CreatedDesignerControl>)selectedControls).Select(control =>
                     new PropertyPanelControl.MultiSelectionObject
                     {
-                        WindowHandle = control.WindowHandle,
                         Name = control.Name,
-                        ParentName = control.ParentName,
-                        X = control.X,
-                        Y = control.Y,
-                        Width = control.Width,
-                        Height = control.Height,
-                        ZOrder = control.ZOrder.ToString(),
-                        Node = control.Node,
-                        BorderName = control.BorderName,
-                        ControlHandle = control.ControlHandle,
-                        DesignWindowHandle = control.DesignWindowHandle,
-                        TitleBarHandle = control.TitleBarHandle,
-                        MarginLeft = control.MarginLeft,
-                        MarginTop = control.MarginTop,
-                        MarginRight = control.MarginRight,
-                        MarginBottom = control.MarginBottom,
-                        ControlType = control.ControlType
+                        ObjectType = control.ComponentType
                     }));
             propertyPanel.SetLayoutDesignerEnabled(false, null);
         }
@@ -706,7 +690,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     oldHeight == height.ToString())
                 {
                     RefreshOpenWindowFromManager(false, false);
-                    UpdateSelectionRect();
+                    ApplyTargetBounds();
                     return;
                 }
 
@@ -716,7 +700,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     StringTable.StringTable.Lookup(136618),
                     string.Join(StringTable.StringTable.Lookup(99150), sizeParts));
                 RefreshOpenWindowFromManager(false, false);
-                UpdateSelectionRect();
+                ApplyTargetBounds();
                 UpdatePropertyPanelSize(width, height);
 
                 var widthMeta = manager.GetPropertyMetadata(

@@ -40,7 +40,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     ?.Value, out var rows)
                 || !TryParseGridTracks(targetElement.Attribute(StringTable.StringTable.Lookup(134422))
                     ?.Value, out var columns) || rows.Count == 0 || columns.Count == 0) return false;
-            var childElement = GetLayoutChildren(targetElement).FirstOrDefault(n => string.Equals(GetElementName(n),
+            var childElement = GetNamedElements(targetElement).FirstOrDefault(n => string.Equals(GetElementName(n),
                 childName, StringComparison.Ordinal));
             if (childElement == null) return false;
             var t = side == PlacementEdge.Top; var d = side == PlacementEdge.Bottom;
@@ -49,7 +49,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // index (cell[0]) down by one, and a left edge moves each column index (cell[1]) right
             // by one. Bottom and right edges add a track past the existing ones, so nothing
             // shifts. A cell that fails to parse is rewritten as 0,0,1,1.
-            foreach (var nd in GetLayoutChildren(targetElement))
+            foreach (var nd in GetNamedElements(targetElement))
             {
                 if (nd == childElement) continue; ResetDesignerAttachments(nd);
                 if (!TryParseIntList(nd.Attribute(StringTable.StringTable.Lookup(134356))?.Value, 4, new[] { 0, 0, 1, 1 }, out var cell))
@@ -92,11 +92,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     targetName, StringComparison.Ordinal));
             // Rejects a target that is the element itself or lies inside it, since moving the
             // element there would detach it from the tree.
-            if (element == null || target == null || !IsGridElement(target) || ReferenceEquals(element, target)
+            if (element == null || target == null || !IsGridContainer(target) || ReferenceEquals(element, target)
                 || target.Ancestors().Any(n => ReferenceEquals(n, element))) return false;
             // Proceeds only when the control's designer parent is already this grid, so the move
             // stays within the same container.
-            if (!ReferenceEquals(FindDesignerParent(root, element), target)) return false;
+            if (!ReferenceEquals(GetLayoutParent(root, element), target)) return false;
             var originalXmlParent = element.Parent;
             // Position of the control's page among its parent's page elements, or -1 when the XML
             // parent is not a page. It must equal pageIndex, so a control never changes page here.

@@ -143,7 +143,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 						}
 						// Recursion goes into an unnamed child only, so a deep chain of unnamed
 						// elements nests one enumerator per level.
-						this.innerEnumerator2 = Microsoft.Samples.VisualStudio.IDE.ToolWindow.WindowDesignerControl.EnumerateNamedElements(child).GetEnumerator();
+						this.innerEnumerator2 = Microsoft.Samples.VisualStudio.IDE.ToolWindow.WindowDesignerControl.GetNamedElements(child).GetEnumerator();
 						this.state = -4;
 						resumeNested = true;
 					}

@@ -82,11 +82,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ToggleGridLayout()
         {
-            if (!TryGetSelectedContainerName(out string a))
+            if (!TryGetComponentName(out string a))
             {
                 return;
             }
-            XElement b = GetControlElement(a);
+            XElement b = FindElementByName(a);
             if (b == null)
             {
                 return;
@@ -95,7 +95,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // This must be captured before any attribute is touched, or the recorded "before"
             // state would already contain the edit.
             WindowDesignerManager.WindowStateSnapshot d = c.CaptureWindowStateSnapshot(fallbackName);
-            bool e = !IsGridLayout(a);
+            bool e = !HasDesignerAttributes(a);
             if (e)
             {
                 b.SetAttributeValue((XName)StringTable.StringTable.Lookup(134384), (object)StringTable.StringTable.Lookup(97548));
@@ -116,11 +116,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
                 // Children get their grid attributes before ArrangeGridChildren runs, since
                 // arranging reads them.
-                foreach (XElement w in GetLayoutChildren(b))
+                foreach (XElement w in GetNamedElements(b))
                 {
-                    AddGridAttributes(w);
+                    EnsureLayoutAttributes(w);
                 }
-                ArrangeGridChildren(a);
+                TryAutoArrange(a);
             }
             else
             {
@@ -130,7 +130,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 b.Attribute((XName)StringTable.StringTable.Lookup(134860))?.Remove();
                 b.Attribute((XName)StringTable.StringTable.Lookup(134464))?.Remove();
                 b.Attribute((XName)StringTable.StringTable.Lookup(134530))?.Remove();
-                foreach (XElement x in GetLayoutChildren(b))
+                foreach (XElement x in GetNamedElements(b))
                 {
                     RemoveGridAttributes(x);
                 }
@@ -372,7 +372,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 ArrangeControlBounds(n);
             }
-            ReloadDesignerControls(false, false);
+            RefreshOpenWindowFromManager(false, false);
             selectedControls.Clear();
             selectedControls.AddRange(m);
             // The last pasted control becomes the primary selection.
@@ -533,7 +533,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // under the container's own attribute.
             string j = object.ReferenceEquals(c, a.GetLoadedWindow(fallbackName)?.RootElement) ? fallbackName : c.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value;
             a.RecordWindowSnapshotChange(fallbackName, j, StringTable.StringTable.Lookup(133828), -1, f, i);
-            ReloadDesignerControls(false, false);
+            RefreshOpenWindowFromManager(false, false);
             RefreshAllHandles();
             ShowSelectionInPanel();
             RaiseSelectionChanged();

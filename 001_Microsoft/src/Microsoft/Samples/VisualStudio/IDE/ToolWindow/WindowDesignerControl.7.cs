@@ -102,5 +102,119 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             layoutTimer.Tick += OnLayoutTimerTick;
             syncTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(200) };
         }
+
+        private static string GetDesignerAttribute(XElement element, string attributeName) => element?.Attribute(attributeName)?.Value;
+
+        private static string GetElementName(XElement element) => element?.Attribute(StringTable.StringTable.Lookup(134806))?.Value;
+
+        // A grid container carries both track lists.
+        private static bool IsGridContainer(XElement element) =>
+            element?.Attribute(StringTable.StringTable.Lookup(134384)) != null && element.Attribute(StringTable.StringTable.Lookup(134422)) != null;
+
+        // The nearest named ancestor, or the root: page elements in between are skipped.
+        private static XElement GetLayoutParent(XElement root, XElement element)
+        {
+            for (XElement parent = element?.Parent; parent != null; parent = parent.Parent)
+            {
+                if (ReferenceEquals(parent, root) || GetElementName(parent) != null)
+                    return parent;
+            }
+            return null;
+        }
+
+        private static void RemoveGridAttributes(XElement element) => element?.Attribute(StringTable.StringTable.Lookup(134356))?.Remove();
+
+        private static void ResetDesignerAttachments(XElement element) => element?.SetAttributeValue(StringTable.StringTable.Lookup(134356), null);
+
+        // Track lists are comma separated sizes; each entry must parse as a number.
+        private static bool TryParseGridTracks(string text, out List<GridTrack> tracks)
+        {
+            tracks = new List<GridTrack>();
+            if (string.IsNullOrWhiteSpace(text))
+                return false;
+            foreach (string part in text.Split(','))
+            {
+                if (!double.TryParse(part.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double size))
+                    return false;
+                tracks.Add(new GridTrack { Value = size, isActive = true });
+            }
+            return true;
+        }
+
+        // Reads exactly count comma separated integers; anything else gives the defaults and false.
+        private static bool TryParseIntList(string text, int count, int[] defaults, out int[] values)
+        {
+            values = (int[])defaults.Clone();
+            string[] parts = text?.Split(',');
+            if (parts == null || parts.Length != count)
+                return false;
+            int[] parsed = new int[count];
+            for (int i = 0; i < count; i++)
+            {
+                if (!int.TryParse(parts[i].Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out parsed[i]))
+                    return false;
+            }
+            values = parsed;
+            return true;
+        }
+
+        // Marks the span, clipped to the grid, as taken.
+        private static void MarkOccupied(bool[,] occupied, int row, int column, int rowSpan, int columnSpan)
+        {
+            for (int r = Math.Max(0, row); r < Math.Min(occupied.GetLength(0), row + rowSpan); r++)
+                for (int c = Math.Max(0, column); c < Math.Min(occupied.GetLength(1), column + columnSpan); c++)
+                    occupied[r, c] = true;
+        }
+
+        // Host event 105: the user switched a multi-page control's page.
+        internal void SelectTab(string controlName, int pageIndex) => RegisterControlOrder(controlName, pageIndex);
+
+        // Host event 106: the window itself was clicked.
+        internal void ActivateDialog() => SelectWindow(true);
+
+        // Host event 104: pointer input on the designed window, in screen coordinates.
+        internal void HandlePointerEvent(int action, string controlName, int x, int y, int modifiers)
+        {
+            modifierFlags = modifiers;
+            POINT point = new POINT { X = x, Y = y };
+            switch (action)
+            {
+                case 1:
+                    if (DesignerRegistry.WindowDesignerRegistry.HasPendingComponent())
+                    {
+                        lastDropPoint = point;
+                        HandleDrop(point);
+                    }
+                    else
+                    {
+                        BeginDrag(point);
+                    }
+                    break;
+                case 2:
+                    NotifyPointerMove(x, y);
+                    break;
+                case 3:
+                    CompleteInteraction();
+                    break;
+                case 4:
+                    ShowContextMenuAt(point);
+                    break;
+                case 5:
+                    ResetInteractionState();
+                    break;
+                case 8:
+                    OpenControlDesigner(controlName);
+                    break;
+            }
+        }
+
+        // Keeps the panel's scroll extent at the embedded window's size plus its 10-pixel offset.
+        private void UpdateCanvasSize()
+        {
+            if (hostPanel == null || hostPanel.IsDisposed || hostWindowHandle == IntPtr.Zero || !GetWindowRect(hostWindowHandle, out RECT rect))
+                return;
+            int margin = ScaleToDevice(20);
+            hostPanel.AutoScrollMinSize = new System.Drawing.Size(rect.Right - rect.Left + margin, rect.Bottom - rect.Top + margin);
+        }
     }
 }

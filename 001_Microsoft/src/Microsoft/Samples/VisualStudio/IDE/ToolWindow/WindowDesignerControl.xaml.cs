@@ -125,7 +125,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return;
             }
-            UpdateCanvasExtent();
+            UpdateCanvasSize();
             UpdateScrollState();
             if (hostPanel != null && !hostPanel.IsDisposed)
             {
@@ -592,7 +592,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return false;
             }
-            return ArrangeGridCells(element, GetChildElements(element).Where(HasEditableName).ToList(), rows.Count, columns.Count);
+            return ArrangeGridCells(element, GetNamedElements(element).Where(HasEditableName).ToList(), rows.Count, columns.Count);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
