@@ -54,7 +54,7 @@ namespace BrowserWindows
         /// </summary>
         public static async void ShowHtml(Package package, string projectName, string htmlContent)
         {
-            ThreadHelper.ThrowIfNotOnUIThread();
+            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
             var window = package.FindToolWindow(typeof(BrowserToolWindow), 0, true) as BrowserToolWindow;
 
             if (window == null || window.Frame == null)

@@ -248,7 +248,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private async void ShowProjectReport()
         {
             // DTE and the project objects must be used on the UI thread.
-            ThreadHelper.ThrowIfNotOnUIThread(StringTable.StringTable.Lookup(149336));
+            await JoinableTaskFactory.SwitchToMainThreadAsync();
             try
             {
                 DTE dte = (DTE)GetService(typeof(DTE));
