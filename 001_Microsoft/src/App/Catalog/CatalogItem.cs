@@ -8,6 +8,7 @@ namespace App.Catalog
     {
         public string SourceName { get; set; }
         public string TargetName { get; set; }
+        public string NewText { get; set; }
         public List<TextMatch> Matches { get; } = new List<TextMatch>();
         public int Occurrences
         {

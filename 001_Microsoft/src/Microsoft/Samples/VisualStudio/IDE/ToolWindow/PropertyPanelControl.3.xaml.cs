@@ -63,7 +63,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var menuItem = item as CheckableMenuItem;
                 if (menuItem?.GetEventInfo() != null)
                 {
-                    menuItem.SetChecked(supports.Contains(menuItem.GetEventInfo().Name));
+                    menuItem.SetChecked(supports.Contains(menuItem.GetEventInfo().WindowName));
                 }
             }
             // Regenerates the item views so the new check states are drawn.
@@ -629,6 +629,81 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
         }
 
+        private void CommitEdit(TextBox editBox, PropertyRow row)
+        {
+            string previousName = currentObjectName;
+            if (!row.TakeText(editBox.Text))
+            {
+                return;
+            }
+            // The name row (id -1) renames the object; a refused rename puts the old name back.
+            if (row.GetIndex() >= 0)
+            {
+                SetPropertyValue(row.GetTrimmedTitle(), editBox.Text);
+            }
+            else if (!TryRenameObject(editBox.Text))
+            {
+                row.SetValueText(previousName);
+            }
+        }
+
+        private void OnComboSelectionChanged(ComboBox comboBox, PropertyRow row)
+        {
+            string value = row.GetValueText();
+            if (row.TakeText(value))
+            {
+                SetPropertyValue(row.GetTrimmedTitle(), value);
+            }
+        }
+
+        private void BeginAttrEditIfNeeded(FrameworkElement editor, PropertyRow row)
+        {
+            SelectRow(row);
+        }
+
+        private string GetDefaultValueByName(string propertyName)
+        {
+            return WindowDesignerManager.Instance.GetPropertyMetadata(GetCurrentObjectType(), propertyName)?.GetDefaultValueString();
+        }
+
+        private void RenameObject(string oldName, string newName)
+        {
+            if (objectInfos.TryGetValue(oldName, out ObjectInfo info))
+            {
+                objectInfos.Remove(oldName);
+                objectInfos[newName] = info;
+            }
+            if (windowName2 == oldName)
+            {
+                windowName2 = newName;
+            }
+            if (currentObjectName == oldName)
+            {
+                currentObjectName = newName;
+            }
+            // isRefreshing keeps the item swap from reloading the panel.
+            isRefreshing = true;
+            try
+            {
+                for (int i = 0; i < objectComboBox.Items.Count; i++)
+                {
+                    if (objectComboBox.Items[i] is string text && GetObjectTypeFromItem(text) == oldName)
+                    {
+                        bool selected = objectComboBox.SelectedIndex == i;
+                        objectComboBox.Items[i] = newName + text.Substring(oldName.Length);
+                        if (selected)
+                        {
+                            objectComboBox.SelectedIndex = i;
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                isRefreshing = false;
+            }
+        }
+
         private bool TryRenameObject(string newValue)
         {
             // Renaming to the current name counts as success with no change made.
@@ -641,7 +716,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             // Windows are renamed through RenameWindow and then get their 名称 property written.
             // Controls go only through RenameControl.
-            if (string.Equals(GetCurrentObjectType(), "Window", StringComparison.Ordinal))
+            if (string.Equals(GetCurrentObjectType(), StringTable.StringTable.Lookup(109760), StringComparison.Ordinal))
             {
                 if (!RenameWindow(oldValue, newValue))
                 {

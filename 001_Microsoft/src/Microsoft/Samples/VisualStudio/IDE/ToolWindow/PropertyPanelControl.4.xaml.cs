@@ -1,3 +1,4 @@
+using App.Catalog;
 using App.Records;
 using App.Search;
 using App.Views;
@@ -12,6 +13,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -703,6 +705,191 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // After "::" the token must equal the looked-up prefix followed by expected, not
             // expected alone.
             return string.Equals(token, StringTable.StringTable.Lookup(300) + expected, StringComparison.Ordinal);
+        }
+
+        /// <summary>
+        /// Renames the identifier oldName to newName in a source text and lists each rename. In
+        /// the file that declares the window every occurrence counts, with the object's handlers
+        /// (oldName_event); elsewhere only names qualified by the window.
+        /// </summary>
+        private static string RewriteSourceNames(string text, string windowName, string oldName, string newName, List<TextMatch> matches, bool isDeclFile)
+        {
+            if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(oldName))
+                return text;
+            var result = new StringBuilder(text.Length);
+            int copied = 0;
+            for (int i = text.IndexOf(oldName, StringComparison.Ordinal); i >= 0; i = text.IndexOf(oldName, i + oldName.Length, StringComparison.Ordinal))
+            {
+                int end = i + oldName.Length;
+                bool wholeStart = i == 0 || !IsIdentifierPart(text[i - 1]);
+                bool whole = end >= text.Length || !IsIdentifierPart(text[end]);
+                bool handler = isDeclFile && !whole && text[end] == '_';
+                if (!wholeStart || !(whole || handler))
+                    continue;
+                if (!isDeclFile && !MatchesQualifiedName(text, i, windowName))
+                    continue;
+                result.Append(text, copied, i - copied).Append(newName);
+                copied = end;
+                matches.Add(new TextMatch { Line = GetLineNumber(text, i) });
+            }
+            return copied == 0 ? text : result.Append(text, copied, text.Length - copied).ToString();
+        }
+
+        /// <summary>
+        /// Lists the project's sources that a window rename rewrites: the window's names and its
+        /// module name as identifiers, and includes of the window's renamed files. Files named
+        /// after the window get the new name.
+        /// </summary>
+        private static List<CatalogItem> CollectFilesToRename(string projectPath, string oldName, string newName, string oldDllName, string newDllName)
+        {
+            var sources = EnumerateFiles(projectPath, new HashSet<string>()).Where(path => IsReservedFolderName((Path.GetExtension(path) ?? string.Empty).ToLowerInvariant())).ToList();
+            var renamedFiles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var path in sources)
+            {
+                if (string.Equals(Path.GetFileNameWithoutExtension(path), oldName, StringComparison.Ordinal))
+                    renamedFiles[Path.GetFullPath(path)] = Path.Combine(Path.GetDirectoryName(path), newName + Path.GetExtension(path));
+            }
+            var items = new List<CatalogItem>();
+            foreach (var path in sources)
+            {
+                string content;
+                Encoding encoding;
+                bool isBOM;
+                try { DetectEncoding(File.ReadAllBytes(path), out content, out encoding, out isBOM); }
+                catch { continue; }
+                var item = new CatalogItem { SourceName = path };
+                string text = RewriteSourceNames(content, oldName, oldDllName, newDllName, item.Matches, true);
+                text = RewriteSourceNames(text, oldName, oldName, newName, item.Matches, true);
+                text = RenameIncludeHeaders(text, Path.GetDirectoryName(Path.GetFullPath(path)), renamedFiles, item.Matches);
+                renamedFiles.TryGetValue(Path.GetFullPath(path), out string target);
+                item.TargetName = target ?? path;
+                item.NewText = text;
+                if (item.Matches.Count > 0 || target != null)
+                    items.Add(item);
+            }
+            return items;
+        }
+
+        private static string SanitizeFileName(string name)
+        {
+            return string.Concat((name ?? string.Empty).Where(c => Array.IndexOf(Path.GetInvalidFileNameChars(), c) < 0)).Trim();
+        }
+
+        /// <summary>Backs the files up as they are before the rename, by their project paths.</summary>
+        private static void WriteZipArchive(string zipPath, string projectPath, List<CatalogItem> files)
+        {
+            string root = Path.GetFullPath(projectPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            using (var archive = new System.IO.Compression.ZipArchive(File.Create(zipPath), System.IO.Compression.ZipArchiveMode.Create))
+            {
+                foreach (var file in files)
+                {
+                    string full = Path.GetFullPath(file.SourceName);
+                    string entry = full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full.Substring(root.Length) : Path.GetFileName(full);
+                    using (Stream target = archive.CreateEntry(entry.Replace('\\', '/')).Open())
+                    {
+                        byte[] data = File.ReadAllBytes(full);
+                        target.Write(data, 0, data.Length);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes each rewritten text to its target file, in the encoding it was read in; a file
+        /// open in the editor is rewritten in its buffer and saved there.
+        /// </summary>
+        private static void ApplyFileChanges(EnvDTE.DTE dte, List<CatalogItem> files, List<string> outcomeLines)
+        {
+            foreach (var file in files)
+            {
+                try
+                {
+                    var doc = FindOpenDocument(dte, file.SourceName);
+                    if (doc != null && doc.Object(StringTable.StringTable.Lookup(98566)) is EnvDTE.TextDocument textDoc)
+                    {
+                        textDoc.StartPoint.CreateEditPoint().ReplaceText(textDoc.EndPoint, file.NewText, (int)EnvDTE.vsEPReplaceTextOptions.vsEPReplaceTextKeepMarkers);
+                        doc.Save(file.TargetName);
+                        continue;
+                    }
+                    DetectEncoding(File.ReadAllBytes(file.SourceName), out _, out Encoding encoding, out bool isBOM);
+                    File.WriteAllBytes(file.TargetName, EncodeWithPreamble(file.NewText, encoding, isBOM));
+                }
+                catch (Exception ex)
+                {
+                    outcomeLines.Add(StringTable.StringTable.Lookup(136900) + Path.GetFileName(file.SourceName) + StringTable.StringTable.Lookup(136914) + ex.Message);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A byte order mark decides the encoding; without one, text that is valid UTF-8 is read
+        /// as UTF-8, anything else in the system's ANSI code page.
+        /// </summary>
+        private static void DetectEncoding(byte[] bytes, out string content, out Encoding encoding, out bool isBOM)
+        {
+            foreach (var candidate in new Encoding[] { Encoding.UTF8, Encoding.Unicode, Encoding.BigEndianUnicode })
+            {
+                byte[] preamble = candidate.GetPreamble();
+                if (bytes.Length >= preamble.Length && bytes.Take(preamble.Length).SequenceEqual(preamble))
+                {
+                    encoding = candidate;
+                    isBOM = true;
+                    content = candidate.GetString(bytes, preamble.Length, bytes.Length - preamble.Length);
+                    return;
+                }
+            }
+            isBOM = false;
+            try
+            {
+                content = new UTF8Encoding(false, true).GetString(bytes);
+                encoding = new UTF8Encoding(false);
+            }
+            catch (DecoderFallbackException)
+            {
+                encoding = Encoding.Default;
+                content = encoding.GetString(bytes);
+            }
+        }
+
+        private static byte[] EncodeWithPreamble(string text, Encoding encoding, bool isBOM)
+        {
+            byte[] body = encoding.GetBytes(text);
+            return isBOM ? encoding.GetPreamble().Concat(body).ToArray() : body;
+        }
+
+        /// <summary>
+        /// Rewrites one include of a renamed file (by its path resolved from fileDir) to the new
+        /// file name.
+        /// </summary>
+        private sealed class HeaderRenamer
+        {
+            public string fileDir;
+            public Dictionary<string, string> renamedHeaders;
+            public string src;
+            public List<TextMatch> matches;
+
+            internal string RewriteIncludeMatch(Match match)
+            {
+                string text = match.Value;
+                int open = text.IndexOfAny(new[] { '"', '<' });
+                int close = open < 0 ? -1 : text.IndexOfAny(new[] { '"', '>' }, open + 1);
+                if (close < 0)
+                    return text;
+                string included = text.Substring(open + 1, close - open - 1);
+                string target;
+                try
+                {
+                    if (!renamedHeaders.TryGetValue(Path.GetFullPath(Path.Combine(fileDir, included)), out target))
+                        return text;
+                }
+                catch (Exception)
+                {
+                    return text;
+                }
+                int nameStart = included.LastIndexOfAny(new[] { '/', '\\' }) + 1;
+                matches?.Add(new TextMatch { Line = GetLineNumber(src, match.Index) });
+                return text.Substring(0, open + 1) + included.Substring(0, nameStart) + Path.GetFileName(target) + text.Substring(close);
+            }
         }
     }
 }

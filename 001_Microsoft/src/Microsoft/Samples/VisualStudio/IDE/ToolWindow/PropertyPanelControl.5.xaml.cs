@@ -72,6 +72,21 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 commitAction = value;
             }
 
+            /// <summary>
+            /// Takes text as the row's value unless it is being set by code or is unchanged, so a
+            /// second commit of the same edit does nothing.
+            /// </summary>
+            public bool TakeText(string text)
+            {
+                if (isUpdating || text == currentText)
+                {
+                    return false;
+                }
+                currentText = text;
+                suppressDefaults = false;
+                return true;
+            }
+
             public Border GetRightCell()
             {
                 return rightCell;
@@ -302,7 +317,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 var cb = new ComboBox
                 {
-                    Style = (Style)Owner.FindResource("singleBorderComboBox"),
+                    Style = (Style)Owner.FindResource(StringTable.StringTable.Lookup(134952)),
                     BorderThickness = new Thickness(0),
                     Background = Brushes.Transparent,
                     Padding = new Thickness(2, 0, 0, 0),
@@ -363,7 +378,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 var cb = new ComboBox
                 {
-                    Style = (Style)Owner.FindResource("singleBorderComboBox"),
+                    Style = (Style)Owner.FindResource(StringTable.StringTable.Lookup(134952)),
                     BorderThickness = new Thickness(0),
                     Background = Brushes.Transparent,
                     Padding = new Thickness(2, 0, 0, 0),

@@ -60,8 +60,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 eventComboBox.Items.Clear();
                 var defaultEvents = EventBindings.BindingService.GetDefaultEvents(windowName2, reqWindow, objectType);
-                var methodEventItems = items.Where(item => item.类型 == "Method" && !string.Equals(item.类型, "Property", StringComparison.OrdinalIgnoreCase)).ToList();
-                var propertyEventItems = items.Where(item => item.类型 == "Property" || !string.Equals(item.类型, "Method", StringComparison.OrdinalIgnoreCase)).ToList();
+                // The component's own events come first, the common events (IsVisible carries the
+                // host's IsCommon) after the separator.
+                var methodEventItems = items.Where(CachedSelectors.Instance.IsVisibleItem).ToList();
+                var propertyEventItems = items.Where(CachedSelectors.Instance.IsHiddenItem).ToList();
 
                 foreach (var item in methodEventItems)
                 {

@@ -44,6 +44,18 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             bringIntoViewStyle.Setters.Add(new EventSetter(FrameworkElement.RequestBringIntoViewEvent, new RequestBringIntoViewEventHandler(this.OnRequestBringIntoView)));
             this.Resources.Add(typeof(Grid), bringIntoViewStyle);
 
+            // The styles the rows look up: the borderless combo, the colour row's drop-down
+            // button and the line between the two groups of the event list.
+            this.Resources.Add(StringTable.StringTable.Lookup(134952), new Style(typeof(ComboBox)));
+            Style dropDownStyle = new Style(typeof(ToggleButton));
+            dropDownStyle.Setters.Add(new Setter(ContentControl.ContentProperty, StringTable.StringTable.Lookup(114484)));
+            dropDownStyle.Setters.Add(new Setter(FrameworkElement.WidthProperty, 20.0));
+            this.Resources.Add(StringTable.StringTable.Lookup(150322), dropDownStyle);
+            Style separatorStyle = new Style(typeof(ComboBoxItem));
+            separatorStyle.Setters.Add(new Setter(FrameworkElement.HeightProperty, 1.0));
+            separatorStyle.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension(Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowBorderBrushKey)));
+            this.Resources.Add("DefaultEventSeparatorStyle", separatorStyle);
+
             this.propertyPanelRootGrid = new Grid();
             this.propertyAreaRow = new RowDefinition { Height = new GridLength(1, GridUnitType.Star) };
             this.layoutSplitterRow = new RowDefinition { Height = GridLength.Auto };
@@ -591,6 +603,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     }
                     return text;
                 }
+            }
+            public HostPipeClient.WindowDescriptor GetEventInfo()
+            {
+                return this.Window;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             public void SetChecked(bool value)
