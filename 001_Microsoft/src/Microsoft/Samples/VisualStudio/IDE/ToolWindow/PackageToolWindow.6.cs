@@ -9,7 +9,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private partial class IDefinitionLocation
         {
             /// <summary>
-            /// The path is kept in the description field; there is no separate member.
+            /// The picker's display label is kept in the description field; the path is in Text.
             /// </summary>
             public string GetFilePath() { return this.description; }
             /// <summary>

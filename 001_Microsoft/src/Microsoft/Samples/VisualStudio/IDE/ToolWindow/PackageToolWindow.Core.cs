@@ -58,6 +58,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             AddCommand(mcs, set, 0x202F, (s, e) => _ = JoinableTaskFactory.RunAsync(() => CheckForUpdatesAsync(true)), null);
             AddCommand(mcs, set, 0x2030, (s, e) => global::ToolWindows.SingletonToolWindow.ShowOrActivate(), null);
             AddCommand(mcs, set, 0x2031, ShowPersistedWindow, null);
+            AddCommand(mcs, set, 0x2032, OnOpenDesignerInvoked, (s, e) => ((OleMenuCommand)s).Visible = TryGetDesignerSource(out _, out _));
 
             DTE2 dte = (DTE2)dte2;
             new AddNewItemManager(this, dte).Register(mcs);
@@ -101,6 +102,34 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             ThreadHelper.ThrowIfNotOnUIThread();
             ToolWindowPane pane = FindToolWindow(typeof(PersistedWindows.PersistedWindowToolWindow), 0, true);
             ErrorHandler.ThrowOnFailure(((IVsWindowFrame)pane.Frame).Show());
+        }
+
+        /// <summary>
+        /// The window whose source is the active document: projectPath\SPA\name.cpp or
+        /// projectPath\SPA\xml\name.wndxml, the files WindowDesignerManager.LoadWindowData reads.
+        /// </summary>
+        private bool TryGetDesignerSource(out string windowName, out string projectPath)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            windowName = projectPath = null;
+            string path = (GetService(typeof(DTE)) as DTE)?.ActiveDocument?.FullName;
+            if (string.IsNullOrEmpty(path)) return false;
+            string dir = System.IO.Path.GetDirectoryName(path);
+            if (string.Equals(System.IO.Path.GetFileName(dir), "xml", StringComparison.OrdinalIgnoreCase)) dir = System.IO.Path.GetDirectoryName(dir);
+            if (!string.Equals(System.IO.Path.GetFileName(dir), "SPA", StringComparison.OrdinalIgnoreCase)) return false;
+            windowName = System.IO.Path.GetFileNameWithoutExtension(path);
+            projectPath = System.IO.Path.GetDirectoryName(dir);
+            return true;
+        }
+
+        /// <summary>
+        /// Opens the active document's window in the designer, with the panel beside it.
+        /// </summary>
+        private void OnOpenDesignerInvoked(object sender, EventArgs e)
+        {
+            if (!TryGetDesignerSource(out string windowName, out string projectPath)) return;
+            ShowPersistedWindow(sender, e);
+            DesignerWindows.DesignerToolWindow.OpenWindowDesigner(this, windowName, projectPath);
         }
 
         private IVsOutputWindowPane GetOutputPane()
