@@ -104,8 +104,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 bool applied = undo ? WindowDesignerManager.Instance.Undo(name) : WindowDesignerManager.Instance.Redo(name);
                 if (applied)
                 {
-                    WindowDesignerRegistry.FindDesignerByWindowName(name)?.Reload();
-                    Instance?.RefreshTheGrid();
+                    WindowDesignerRegistry.FindDesignerByWindowName(name)?.SelectNamedObject(Instance?.propertyPanelControl?.CurrentObjectName);
                 }
             }));
         }

@@ -288,7 +288,7 @@ public partial class PropertyPanelControl : UserControl
 		if (IsRequiredLayoutAttribute(attributeName))
 		{
 			string settingsSummary = ((targetElement == designDocument?.Root) ? windowName2 : targetElement.Attribute(StringTable.StringTable.Lookup(134806))?.Value);
-			DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.RefreshSelection(settingsSummary);
+			DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.SelectByObjectName(settingsSummary);
 		}
 		WindowDesignerManager.WindowStateSnapshot afterSnapshot = instance.CaptureWindowStateSnapshot(windowName2);
 		// The window root is identified by the window name. A child is identified by its name
@@ -297,7 +297,7 @@ public partial class PropertyPanelControl : UserControl
 		instance.RecordWindowSnapshotChange(windowName2, targetArtifactId, StringTable.StringTable.Lookup(133814), -1, beforeSnapshot, afterSnapshot);
 		instance.SaveWindowXml(windowName2, true, false);
 		instance.MarkDirty(windowName2);
-		DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.Refresh(false);
+		DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.RefreshEmbeddedLayout();
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]

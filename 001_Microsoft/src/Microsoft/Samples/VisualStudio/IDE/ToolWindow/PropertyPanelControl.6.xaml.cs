@@ -103,7 +103,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 // The property value stores the data key, not the bytes
                                 // themselves.
                                 Owner.Owner.SetPropertyValue(Owner.GetTrimmedTitle(), dataKey);
-                                DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(Owner.Owner.GetCurrentWindowName())?.RefreshObject(objectName);
+                                DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(Owner.Owner.GetCurrentWindowName())?.SelectNamedObject(objectName, false);
                                 if (pageCountChanged)
                                 {
                                     WindowDesignerManager.WindowStateSnapshot after = designer.CaptureWindowStateSnapshot(Owner.Owner.GetCurrentWindowName());
@@ -188,7 +188,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     Owner.isRefreshQueued = true;
                     return;
                 }
-                DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName)?.Reload();
+                DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName)?.SelectNamedObject(Owner.currentObjectName, false);
             }
         }
 

@@ -328,7 +328,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         private void OnHelpClicked(object sender, RoutedEventArgs e)
         {
-            WindowDesignerRegistry.FindDesignerByWindowName(this.windowName2)?.ShowHelp();
+            WindowDesignerRegistry.FindDesignerByWindowName(this.windowName2)?.HideHighlight();
         }
 
         /// <summary>
