@@ -337,10 +337,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 key,
                 false,
                 windowData.WindowName);
-            // For multi-tab components, the result depends on the designer refresh and is false
+            // For multi-tab components the designer rebuilds the window from the XML, so the result is false
             // when no designer is open for the window.
             if (updated && IsMultiTabComponent(rawClassName))
-                updated = WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName)?.RefreshTabPagesProperty(objectName) ?? false;
+                updated = WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName)?.RecreateEmbeddedWindowForBorderChange() ?? false;
 
             return updated;
         }
@@ -611,7 +611,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             // An open designer resizing its own panel takes precedence over the host call.
             var control = WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName);
-            if (control?.RefreshPanelContainer(width, height) == true)
+            if (control?.TrySetLogicalSize(width, height) == true)
                 return;
 
             // The scale is the screen's horizontal DPI over 96. At 144 DPI the scale is 1.5, so

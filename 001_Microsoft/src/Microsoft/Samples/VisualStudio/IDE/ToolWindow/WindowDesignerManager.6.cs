@@ -353,7 +353,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         WindowDesignerControl designer = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowInfo.WindowName);
                         if (designer != null)
                         {
-                            designer.UpdateShadowFormSize();
+                            designer.RefreshEmbeddedLayout();
                         }
                     }
                 }
