@@ -777,7 +777,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 SelectControl(control, true);
             }
-            InvalidateDesigner();
+            RestackWindows();
         }
     }
 }

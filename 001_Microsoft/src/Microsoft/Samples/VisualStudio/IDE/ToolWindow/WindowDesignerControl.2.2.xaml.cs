@@ -241,7 +241,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Depth-first over all descendants; recursion depth equals the XML nesting depth.
             foreach (var child in parent.Elements())
             {
-                string name = child.Attribute("Name")?.Value;
+                string name = GetElementName(child);
                 var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.Name == name);
                 if (control != null && IsWindow(control.WindowHandle))
                 {
@@ -255,7 +255,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void DrawGridDots()
         {
-            if (hostWindowHandle == IntPtr.Zero || !GetClientRect(hostWindowHandle, out RECT clientRect))
+            if (gridDotsHidden || hostWindowHandle == IntPtr.Zero || !GetClientRect(hostWindowHandle, out RECT clientRect))
             {
                 return;
             }

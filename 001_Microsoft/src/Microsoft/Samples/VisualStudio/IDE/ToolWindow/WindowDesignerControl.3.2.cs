@@ -145,7 +145,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // refresh.
             layoutTimer.Stop();
             ShowSelectionInPanel();
-            RefreshWorkspace();
+            RaiseAllWindows();
         }
         private void ScheduleRefresh()
         {

@@ -308,7 +308,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     LayoutResizeHandles(parentRect);
                 }
 
-                UpdatePreview();
+                ScheduleRefresh();
                 return;
             }
 
@@ -404,7 +404,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             RefreshOpenWindowFromManager(false, false);
             RefreshAllHandles();
             ScheduleRefresh(selectedDesigner.Name);
-            UpdatePreview();
+            ScheduleRefresh();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -773,7 +773,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 LayoutResizeHandles(actualRect);
             }
 
-            UpdatePreview();
+            ScheduleRefresh();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

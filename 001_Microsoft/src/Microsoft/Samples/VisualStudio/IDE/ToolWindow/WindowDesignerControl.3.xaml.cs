@@ -18,7 +18,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // A named element is returned without visiting its children; only unnamed elements
                 // are searched deeper.
-                if (element.Attribute("Name") != null) yield return element;
+                if (GetElementName(element) != null) yield return element;
                 else foreach (XElement element2 in GetNamedElements(element)) yield return element2;
             }
         }

@@ -31,7 +31,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var targetElement = string.Equals(targetName, fallbackName,
                 StringComparison.Ordinal) ? win
                 : win?.Descendants().FirstOrDefault(n => string.Equals(
-                    GetDesignerAttribute(n, StringTable.StringTable.Lookup(63971)),
+                    GetDesignerAttribute(n, StringTable.StringTable.Lookup(134806)),
                     targetName, StringComparison.Ordinal));
             if (targetElement == null) return false;
             // Both track lists must parse and be non-empty. Otherwise the spans computed below
@@ -84,11 +84,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var mgr = WindowDesignerManager.Instance;
             var root = mgr.GetLoadedWindow(fallbackName)?.RootElement;
             var element = root?.Descendants().FirstOrDefault(n => string.Equals(
-                GetDesignerAttribute(n, StringTable.StringTable.Lookup(63971)),
+                GetDesignerAttribute(n, StringTable.StringTable.Lookup(134806)),
                 control.Name, StringComparison.Ordinal));
             var target = string.Equals(targetName, fallbackName, StringComparison.Ordinal) ? root
                 : root?.Descendants().FirstOrDefault(n => string.Equals(
-                    GetDesignerAttribute(n, StringTable.StringTable.Lookup(63971)),
+                    GetDesignerAttribute(n, StringTable.StringTable.Lookup(134806)),
                     targetName, StringComparison.Ordinal));
             // Rejects a target that is the element itself or lies inside it, since moving the
             // element there would detach it from the tree.

@@ -251,7 +251,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 			internal void InvokeRefresh()
 			{
-				this.Owner.RefreshDesigner(this.restoreUnmanagedControls, this.refreshVisuals);
+				this.Owner.RefreshOpenWindowFromManager(this.restoreUnmanagedControls, this.refreshVisuals);
 			}
 		}
 		private sealed class ControlMatchContext

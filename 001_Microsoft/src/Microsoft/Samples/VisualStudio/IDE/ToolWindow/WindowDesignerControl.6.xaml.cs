@@ -42,7 +42,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             XElement c = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName)?.RootElement;
             // Finds the first element anywhere in the window tree whose name attribute matches
             // exactly (ordinal, case-sensitive). If names repeat, later matches are ignored.
-            XElement d = c?.Descendants().FirstOrDefault((XElement e) => string.Equals(e.Attribute((XName)StringTable.StringTable.Lookup(82983))?.Value, b, StringComparison.Ordinal));
+            XElement d = c?.Descendants().FirstOrDefault((XElement e) => string.Equals(e.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, b, StringComparison.Ordinal));
             if (d == null)
             {
                 return false;
@@ -270,7 +270,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
             // Selected controls with no matching XML element are dropped silently.
-            List<XElement> c = selectedControls.Select(a0 => b.RootElement.Descendants().FirstOrDefault(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(82983))?.Value, a0.Name, StringComparison.Ordinal))).Where(a0 => a0 != null).ToList();
+            List<XElement> c = selectedControls.Select(a0 => b.RootElement.Descendants().FirstOrDefault(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, a0.Name, StringComparison.Ordinal))).Where(a0 => a0 != null).ToList();
             List<WindowDesignerManager.DesignerClipboardCustomData> d = WindowDesignerManager.Instance.CaptureCustomDataForClipboard(fallbackName, c);
             // Elements are deep-copied, so the clipboard XML is detached from the live tree. Null
             // names become empty strings and null data becomes an empty array before Base64
@@ -356,7 +356,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Only controls that have a native handle and appear in the loaded XML are kept. If
             // none qualify, all created controls are used, so the selection is never empty here.
             List<WindowDesignerManager.CreatedDesignerControl> m = j
-                .Where(n => n.WindowHandle != System.IntPtr.Zero && l?.RootElement?.Descendants().Any(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(82983))?.Value, n.Name, StringComparison.Ordinal)) == true)
+                .Where(n => n.WindowHandle != System.IntPtr.Zero && l?.RootElement?.Descendants().Any(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, n.Name, StringComparison.Ordinal)) == true)
                 .ToList();
             if (m.Count == 0)
             {
@@ -381,7 +381,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             ApplyLoadedWindow();
             RefreshAllHandles();
             ShowSelectionInPanel();
-            RaiseSelectionChanged();
+            ScheduleRefresh();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -392,7 +392,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
             WindowDesignerManager.WindowXmlData b = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName);
-            XElement c = b?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(82983))?.Value, a.Name, StringComparison.Ordinal));
+            XElement c = b?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, a.Name, StringComparison.Ordinal));
             if (c == null || !IsGridContainer(c) || !GetWindowRect(a.WindowHandle, out RECT d))
             {
                 return;
@@ -453,7 +453,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return false;
             }
-            b = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName)?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(82983))?.Value, d, StringComparison.Ordinal));
+            b = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName)?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, d, StringComparison.Ordinal));
             if (b == null)
             {
                 return false;
@@ -536,7 +536,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             RefreshOpenWindowFromManager(false, false);
             RefreshAllHandles();
             ShowSelectionInPanel();
-            RaiseSelectionChanged();
+            ScheduleRefresh();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -54,6 +54,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private RECT resizeTrackRect;
         private int actualGeometryWidth;
         private int actualGeometryHeight;
+        private bool gridDotsHidden;
 
         // Handles, guides and overlays.
         private readonly List<WinFormsPanel> resizeHandles = new List<WinFormsPanel>();
@@ -98,9 +99,20 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             hostPanel = new WinFormsPanel { AutoScroll = true };
             hostPanel.PreviewKeyDown += DelegateCache.Instance.OnPreviewKeyDownArrows;
             designerHost.Child = hostPanel;
+            hostPanel.HandleCreated += OnHostPanelHandleCreated;
             layoutTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(200) };
             layoutTimer.Tick += OnLayoutTimerTick;
             syncTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(200) };
+            syncTimer.Tick += OnSyncTimerTick;
+        }
+
+        // The host window's class background follows the VS theme: dark unless all three channels
+        // of its background exceed 200.
+        private void OnHostPanelHandleCreated(object sender, EventArgs e)
+        {
+            uint themeColor = GlobalConfig.GetVsThemeBackgroundColor();
+            isDarkTheme = (themeColor & 0xFF) <= 200 || ((themeColor >> 8) & 0xFF) <= 200 || ((themeColor >> 16) & 0xFF) <= 200;
+            ApplyDesignerCursor();
         }
 
         private static string GetDesignerAttribute(XElement element, string attributeName) => element?.Attribute(attributeName)?.Value;
@@ -141,11 +153,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             return true;
         }
 
-        // Reads exactly count comma separated integers; anything else gives the defaults and false.
+        // Reads exactly count integers joined by the list separator; anything else gives the defaults and false.
         private static bool TryParseIntList(string text, int count, int[] defaults, out int[] values)
         {
             values = (int[])defaults.Clone();
-            string[] parts = text?.Split(',');
+            string[] parts = text?.Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
             if (parts == null || parts.Length != count)
                 return false;
             int[] parsed = new int[count];
@@ -172,11 +184,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         // Host event 106: the window itself was clicked.
         internal void ActivateDialog() => SelectWindow(true);
 
-        // Host event 104: pointer input on the designed window, in screen coordinates.
+        // Host event 104: pointer input on the designed window; modifiers is the message's wParam.
         internal void HandlePointerEvent(int action, string controlName, int x, int y, int modifiers)
         {
             modifierFlags = modifiers;
+            // The host reports client coordinates of the designed window; the designer works in
+            // screen coordinates.
             POINT point = new POINT { X = x, Y = y };
+            if (hostWindowHandle == IntPtr.Zero || !ClientToScreen(hostWindowHandle, ref point))
+                return;
             switch (action)
             {
                 case 1:
@@ -191,7 +207,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     }
                     break;
                 case 2:
-                    NotifyPointerMove(x, y);
+                    NotifyPointerMove(point.X, point.Y);
                     break;
                 case 3:
                     CompleteInteraction();
@@ -201,6 +217,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     break;
                 case 5:
                     ResetInteractionState();
+                    break;
+                case 6:
+                case 7:
+                    // The wheel delta is the high word of wParam.
+                    ScrollByWheel((short)(modifiers >> 16), action == 7);
                     break;
                 case 8:
                     OpenControlDesigner(controlName);

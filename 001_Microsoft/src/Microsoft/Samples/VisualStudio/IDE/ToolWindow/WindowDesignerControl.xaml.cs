@@ -82,7 +82,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 y = Math.Max(0, Math.Min(maxY, y - notches * step));
             }
             hostPanel.AutoScrollPosition = new Point(x, y);
-            UpdateScrollState();
+            RestackWindows();
             // Scrolling moves the hosted window on screen, so the handles or selection must be
             // repositioned afterwards.
             SyncTargetBounds();
@@ -126,7 +126,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
             UpdateCanvasSize();
-            UpdateScrollState();
+            RestackWindows();
             if (hostPanel != null && !hostPanel.IsDisposed)
             {
                 // Invalidate(true) includes child controls. Update paints synchronously so the
@@ -202,9 +202,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             // Bounds are committed before the layout refresh and the change notification, so both
             // see the new size.
-            CommitBounds(false, false);
+            RefreshOpenWindowFromManager(false, false);
             RefreshEmbeddedLayout();
-            NotifyLayoutChanged();
+            ScheduleRefresh();
             return true;
         }
 
