@@ -51,9 +51,6 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             SelectNamedObject(last == null ? null : last.IsCreation == isUndo ? last.ParentControlName : last.ControlName);
         }
 
-        // After undo or redo of a multi-page control's pages the window is rebuilt from its XML.
-        internal bool RefreshTabPagesProperty(string objectName) => SelectNamedObject(objectName, false);
-
         private void ReloadDesigner() => SelectNamedObject(selectedDesigner?.Name);
 
         // Removes the selected controls from the window's XML as one undo step, then rebuilds the
