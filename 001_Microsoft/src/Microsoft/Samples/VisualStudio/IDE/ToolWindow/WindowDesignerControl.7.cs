@@ -100,6 +100,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             hostPanel.PreviewKeyDown += DelegateCache.Instance.OnPreviewKeyDownArrows;
             designerHost.Child = hostPanel;
             hostPanel.HandleCreated += OnHostPanelHandleCreated;
+            // BeginDrag captures the mouse for the panel, so the rest of a drag arrives here.
+            hostPanel.MouseMove += (sender, e) => NotifyPointerMove(System.Windows.Forms.Control.MousePosition.X, System.Windows.Forms.Control.MousePosition.Y);
+            hostPanel.MouseUp += (sender, e) =>
+            {
+                CompleteInteraction();
+                EndDragCapture();
+            };
             layoutTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(200) };
             layoutTimer.Tick += OnLayoutTimerTick;
             syncTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(200) };
@@ -216,7 +223,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     ShowContextMenuAt(point);
                     break;
                 case 5:
-                    ResetInteractionState();
+                    // The host also loses the capture when a drag here takes it over.
+                    if (GetCapture() != hostPanel.Handle)
+                        ResetInteractionState();
                     break;
                 case 6:
                 case 7:
