@@ -44,6 +44,18 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             bringIntoViewStyle.Setters.Add(new EventSetter(FrameworkElement.RequestBringIntoViewEvent, new RequestBringIntoViewEventHandler(this.OnRequestBringIntoView)));
             this.Resources.Add(typeof(Grid), bringIntoViewStyle);
 
+            // The styles the rows look up: the borderless combo, the colour row's drop-down
+            // button and the line between the two groups of the event list.
+            this.Resources.Add(StringTable.StringTable.Lookup(134952), new Style(typeof(ComboBox)));
+            Style dropDownStyle = new Style(typeof(ToggleButton));
+            dropDownStyle.Setters.Add(new Setter(ContentControl.ContentProperty, StringTable.StringTable.Lookup(114484)));
+            dropDownStyle.Setters.Add(new Setter(FrameworkElement.WidthProperty, 20.0));
+            this.Resources.Add(StringTable.StringTable.Lookup(150322), dropDownStyle);
+            Style separatorStyle = new Style(typeof(ComboBoxItem));
+            separatorStyle.Setters.Add(new Setter(FrameworkElement.HeightProperty, 1.0));
+            separatorStyle.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension(Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowBorderBrushKey)));
+            this.Resources.Add("DefaultEventSeparatorStyle", separatorStyle);
+
             this.propertyPanelRootGrid = new Grid();
             this.propertyAreaRow = new RowDefinition { Height = new GridLength(1, GridUnitType.Star) };
             this.layoutSplitterRow = new RowDefinition { Height = GridLength.Auto };
@@ -54,7 +66,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             DockPanel propertyArea = new DockPanel();
             this.objectComboBox = new ComboBox();
-            this.objectComboBox.SelectionChanged += new SelectionChangedEventHandler(this.OnObjectSelectionChanged);
+            this.objectComboBox.SelectionChanged += new SelectionChangedEventHandler(this.objectComboBox_SelectionChanged);
             DockPanel.SetDock(this.objectComboBox, Dock.Top);
             propertyArea.Children.Add(this.objectComboBox);
             this.propListPanel = new StackPanel();
@@ -316,7 +328,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         private void OnHelpClicked(object sender, RoutedEventArgs e)
         {
-            WindowDesignerRegistry.FindDesignerByWindowName(this.windowName2)?.ShowHelp();
+            WindowDesignerRegistry.FindDesignerByWindowName(this.windowName2)?.HideHighlight();
         }
 
         /// <summary>
@@ -328,7 +340,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             string objectName = (sender as MenuItem)?.Tag as string;
             if (!string.IsNullOrEmpty(objectName))
             {
-                WindowDesignerRegistry.FindDesignerByWindowName(this.windowName2)?.HighlightObject(objectName);
+                WindowDesignerRegistry.FindDesignerByWindowName(this.windowName2)?.HighlightControl(objectName);
             }
         }
 
@@ -591,6 +603,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     }
                     return text;
                 }
+            }
+            public HostPipeClient.WindowDescriptor GetEventInfo()
+            {
+                return this.Window;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             public void SetChecked(bool value)

@@ -44,7 +44,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Any exception is swallowed, and steps already taken stay in place.
             try
             {
-                var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.CorrespondsToPath(change.Path));
+                var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.Name == change.ControlName);
                 if (control == null)
                 {
                     return;
@@ -63,8 +63,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     return;
                 }
 
-                double dpiScale = GetPrimaryScreenDpiScale();
-                ResizeOrMoveWindow(
+                double dpiScale = GetDesignerRenderDpiScale();
+                MoveWindow(
                     control.WindowHandle,
                     (int)Math.Round(x * dpiScale),
                     (int)Math.Round(y * dpiScale),
@@ -73,7 +73,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     true);
                 InvalidateRect(control.WindowHandle, IntPtr.Zero, true);
                 InvalidateRect(hostWindowHandle, IntPtr.Zero, false);
-                RefreshOverlay(false, false);
+                RefreshOpenWindowFromManager(false, false);
 
                 // The changed control becomes selectedDesigner and window mode is left, even if
                 // the control was not selected before.
@@ -134,7 +134,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             try
             {
-                double dpiScale = GetPrimaryScreenDpiScale();
+                double dpiScale = GetDesignerRenderDpiScale();
                 List<string> currentOrder = selectedControls.Select(control => control.Name).ToList();
                 string previousPrimaryName = selectedDesigner?.Name;
                 List<WindowDesignerManager.CreatedDesignerControl> appliedControls = new List<WindowDesignerManager.CreatedDesignerControl>();
@@ -143,7 +143,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // named by several changes ends at the last one's rect but is listed once.
                 foreach (var change in snapshot)
                 {
-                    var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.CorrespondsToPath(change.Path));
+                    var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.Name == change.ControlName);
                     if (control == null || !IsWindow(control.WindowHandle))
                     {
                         continue;
@@ -159,7 +159,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         continue;
                     }
 
-                    ResizeOrMoveWindow(
+                    MoveWindow(
                         control.WindowHandle,
                         (int)Math.Round(x * dpiScale),
                         (int)Math.Round(y * dpiScale),
@@ -181,7 +181,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 InvalidateRect(hostWindowHandle, IntPtr.Zero, false);
-                RefreshOverlay(false, false);
+                RefreshOpenWindowFromManager(false, false);
 
                 // The new selection holds only controls that were applied: first in their previous
                 // selection order, then the rest in change order. Previously selected controls not
@@ -241,8 +241,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Depth-first over all descendants; recursion depth equals the XML nesting depth.
             foreach (var child in parent.Elements())
             {
-                string name = child.Attribute("Name")?.Value;
-                var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.MatchesXmlName(name));
+                string name = GetElementName(child);
+                var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.Name == name);
                 if (control != null && IsWindow(control.WindowHandle))
                 {
                     HostPipeClient.Instance().SetBoolProperty(fallbackName, control.Name, true);
@@ -255,7 +255,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void DrawGridDots()
         {
-            if (hostWindowHandle == IntPtr.Zero || !GetClientRect(hostWindowHandle, out RECT clientRect))
+            if (gridDotsHidden || hostWindowHandle == IntPtr.Zero || !GetClientRect(hostWindowHandle, out RECT clientRect))
             {
                 return;
             }
@@ -293,7 +293,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // Dot spacing is 8 at scale 1.0 with the first dot at 4, and 10 at 1.25 with the
                 // first dot at 5. It is never below 4.
-                int spacing = Math.Max(4, (int)Math.Round(8 * GetPrimaryScreenDpiScale()));
+                int spacing = Math.Max(4, (int)Math.Round(8 * GetDesignerRenderDpiScale()));
                 int offset = Math.Max(2, spacing / 2);
                 int dotSize = ScaleToDevice(1);
                 for (int y = offset; y < clientRect.Bottom; y += spacing)
@@ -706,7 +706,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Minimum width and height in device pixels: 12 at scale 1.0 and 18 at 1.5, never
             // below 8. When a left or top handle crosses past this, the dragged edge is clamped
             // and the opposite edge stays put. Otherwise the right or bottom edge is extended.
-            int minExtent = Math.Max(8, (int)Math.Round(12 * GetPrimaryScreenDpiScale()));
+            int minExtent = Math.Max(8, (int)Math.Round(12 * GetDesignerRenderDpiScale()));
             if (rect.Right - rect.Left < minExtent)
             {
                 if (interactionState == ResizeHandle.Left || interactionState == ResizeHandle.TopLeft || interactionState == ResizeHandle.BottomLeft)
@@ -780,7 +780,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SnapRectToGrid(ref RECT rect)
         {
-            double dpiScale = GetPrimaryScreenDpiScale();
+            double dpiScale = GetDesignerRenderDpiScale();
             // Grid step in device pixels, at least 1: 8 at scale 1.0, 10 at 1.25, 12 at 1.5.
             int grid = Math.Max(1, (int)Math.Round(8 * dpiScale, MidpointRounding.AwayFromZero));
 

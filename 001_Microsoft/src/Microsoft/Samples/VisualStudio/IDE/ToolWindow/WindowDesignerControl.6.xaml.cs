@@ -42,7 +42,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             XElement c = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName)?.RootElement;
             // Finds the first element anywhere in the window tree whose name attribute matches
             // exactly (ordinal, case-sensitive). If names repeat, later matches are ignored.
-            XElement d = c?.Descendants().FirstOrDefault((XElement e) => string.Equals(e.Attribute((XName)StringTable.StringTable.Lookup(82983))?.Value, b, StringComparison.Ordinal));
+            XElement d = c?.Descendants().FirstOrDefault((XElement e) => string.Equals(e.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, b, StringComparison.Ordinal));
             if (d == null)
             {
                 return false;
@@ -82,11 +82,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ToggleGridLayout()
         {
-            if (!TryGetSelectedContainerName(out string a))
+            if (!TryGetComponentName(out string a))
             {
                 return;
             }
-            XElement b = GetControlElement(a);
+            XElement b = FindElementByName(a);
             if (b == null)
             {
                 return;
@@ -95,7 +95,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // This must be captured before any attribute is touched, or the recorded "before"
             // state would already contain the edit.
             WindowDesignerManager.WindowStateSnapshot d = c.CaptureWindowStateSnapshot(fallbackName);
-            bool e = !IsGridLayout(a);
+            bool e = !HasDesignerAttributes(a);
             if (e)
             {
                 b.SetAttributeValue((XName)StringTable.StringTable.Lookup(134384), (object)StringTable.StringTable.Lookup(97548));
@@ -116,11 +116,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
                 // Children get their grid attributes before ArrangeGridChildren runs, since
                 // arranging reads them.
-                foreach (XElement w in GetLayoutChildren(b))
+                foreach (XElement w in GetNamedElements(b))
                 {
-                    AddGridAttributes(w);
+                    EnsureLayoutAttributes(w);
                 }
-                ArrangeGridChildren(a);
+                TryAutoArrange(a);
             }
             else
             {
@@ -130,7 +130,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 b.Attribute((XName)StringTable.StringTable.Lookup(134860))?.Remove();
                 b.Attribute((XName)StringTable.StringTable.Lookup(134464))?.Remove();
                 b.Attribute((XName)StringTable.StringTable.Lookup(134530))?.Remove();
-                foreach (XElement x in GetLayoutChildren(b))
+                foreach (XElement x in GetNamedElements(b))
                 {
                     RemoveGridAttributes(x);
                 }
@@ -236,7 +236,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 BuildContextMenu();
             }
-            UpdateContextMenuItems();
+            UpdateMenuState();
             try
             {
                 // PointFromScreen throws when this control is not connected to a presentation
@@ -270,7 +270,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
             // Selected controls with no matching XML element are dropped silently.
-            List<XElement> c = selectedControls.Select(a0 => b.RootElement.Descendants().FirstOrDefault(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(82983))?.Value, a0.Name, StringComparison.Ordinal))).Where(a0 => a0 != null).ToList();
+            List<XElement> c = selectedControls.Select(a0 => b.RootElement.Descendants().FirstOrDefault(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, a0.Name, StringComparison.Ordinal))).Where(a0 => a0 != null).ToList();
             List<WindowDesignerManager.DesignerClipboardCustomData> d = WindowDesignerManager.Instance.CaptureCustomDataForClipboard(fallbackName, c);
             // Elements are deep-copied, so the clipboard XML is detached from the live tree. Null
             // names become empty strings and null data becomes an empty array before Base64
@@ -356,7 +356,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Only controls that have a native handle and appear in the loaded XML are kept. If
             // none qualify, all created controls are used, so the selection is never empty here.
             List<WindowDesignerManager.CreatedDesignerControl> m = j
-                .Where(n => n.WindowHandle != System.IntPtr.Zero && l?.RootElement?.Descendants().Any(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(82983))?.Value, n.Name, StringComparison.Ordinal)) == true)
+                .Where(n => n.WindowHandle != System.IntPtr.Zero && l?.RootElement?.Descendants().Any(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, n.Name, StringComparison.Ordinal)) == true)
                 .ToList();
             if (m.Count == 0)
             {
@@ -372,7 +372,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 ArrangeControlBounds(n);
             }
-            ReloadDesignerControls(false, false);
+            RefreshOpenWindowFromManager(false, false);
             selectedControls.Clear();
             selectedControls.AddRange(m);
             // The last pasted control becomes the primary selection.
@@ -381,7 +381,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             ApplyLoadedWindow();
             RefreshAllHandles();
             ShowSelectionInPanel();
-            RaiseSelectionChanged();
+            ScheduleRefresh();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -392,7 +392,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
             WindowDesignerManager.WindowXmlData b = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName);
-            XElement c = b?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(82983))?.Value, a.Name, StringComparison.Ordinal));
+            XElement c = b?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, a.Name, StringComparison.Ordinal));
             if (c == null || !IsGridContainer(c) || !GetWindowRect(a.WindowHandle, out RECT d))
             {
                 return;
@@ -424,7 +424,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // none was recorded.
             if (c.组件类型 == 2)
             {
-                if (!selectedTabIndexes.TryGetValue(selectedDesigner.Name, out b))
+                if (!controlPageIndexes.TryGetValue(selectedDesigner.Name, out b))
                 {
                     b = 0;
                 }
@@ -453,7 +453,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return false;
             }
-            b = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName)?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(82983))?.Value, d, StringComparison.Ordinal));
+            b = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName)?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, d, StringComparison.Ordinal));
             if (b == null)
             {
                 return false;
@@ -533,10 +533,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // under the container's own attribute.
             string j = object.ReferenceEquals(c, a.GetLoadedWindow(fallbackName)?.RootElement) ? fallbackName : c.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value;
             a.RecordWindowSnapshotChange(fallbackName, j, StringTable.StringTable.Lookup(133828), -1, f, i);
-            ReloadDesignerControls(false, false);
+            RefreshOpenWindowFromManager(false, false);
             RefreshAllHandles();
             ShowSelectionInPanel();
-            RaiseSelectionChanged();
+            ScheduleRefresh();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
