@@ -645,7 +645,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// <summary>
         /// Get current option setting.
         /// </summary>
-        private bool IsPluginFlagEnabled()
+        internal static bool IsPluginFlagEnabled()
         {
             try
             {
