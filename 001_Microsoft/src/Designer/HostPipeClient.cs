@@ -498,12 +498,15 @@ namespace Designer
 
                 // Passing false keeps the handshake from re-entering the start path while
                 // startLock is held. The helper must report exactly version 1.4, or the start
-                // throws.
+                // throws, and the rejected helper is stopped so the next request starts over.
                 byte[] handshake = SendRequest(1, HostFb.Pack(new byte[][] { }), false);
                 int versionMajor = HostFb.GetInt(handshake, 0);
                 int versionMinor = HostFb.GetInt(handshake, 1);
                 if (versionMajor != 1 || versionMinor != 4)
                 {
+                    try { hostProcess.Kill(); } catch { }
+                    pipe.Dispose();
+                    pipe = null;
                     throw new InvalidDataException(StringTable.StringTable.Lookup(140390) + versionMajor + StringTable.StringTable.Lookup(1124) + versionMinor);
                 }
             }
