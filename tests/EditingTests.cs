@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using BaseTypeAnalysis;
 using BlockRemoval;
 using Microsoft.Samples.VisualStudio.IDE.ToolWindow;
 using Xunit;
@@ -70,6 +73,34 @@ namespace Tests
             string text = "Call(\")\", g(')'), \"\\\")\")";
             Assert.Equal(text.Length - 1, BlockRemover.FindClosingParenthesis(text, 4));
             Assert.Equal(-1, BlockRemover.FindClosingParenthesis(text, 0));
+        }
+
+        [Fact]
+        public void HeaderParsingFindsTheBaseClassVirtualsAndMarksPureOnes()
+        {
+            // A declaration line is the looked-up marker; the parser skips its first eight characters.
+            string v = StringTable.StringTable.Lookup(44608).PadRight(8), comment = StringTable.StringTable.Lookup(42802) + " Draws";
+            string header = string.Join("\r\n", "BEGIN_MESSAGE_MAPCBase {", "    " + comment, "    " + v + "void OnDraw(int x, int y) = 0;",
+                "    int count;", "    " + v + "bool OnClose() override;", "};", v + "void Outside();");
+            string file = Path.Combine(Path.GetTempPath(), "EditingTests_" + Guid.NewGuid().ToString("N") + ".h");
+            File.WriteAllText(file, header);
+            const BindingFlags Any = BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+            Type member = typeof(BaseTypeExtractor).GetNestedType("CodeMember", Any);
+            var results = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(member));
+            try
+            {
+                typeof(BaseTypeExtractor).GetMethod("ParseMethodDeclarations", Any).Invoke(null, new object[] { file, "CBase", "CBase", results, new HashSet<string>() });
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+            Func<object, string, object> get = (m, name) => member.GetMethod(name, Any).Invoke(m, null);
+            var found = results.Cast<object>().ToList();
+            Assert.Equal(new[] { "OnDraw", "OnClose" }, found.Select(m => get(m, "GetName")));
+            Assert.Equal(new object[] { true, false }, found.Select(m => get(m, "get_IsPureVirtual")));
+            Assert.Equal("void OnDraw(int x, int y) = 0", get(found[0], "GetSummary"));
+            Assert.Equal(comment, get(found[0], "GetAccess"));
         }
     }
 }

@@ -482,11 +482,10 @@ namespace BaseTypeAnalysis
 
                     var fullName = string.Concat(className, "::", functionName);
 
-                    // This produces text such as "static Foo::Bar (int x) const". Modifiers come
+                    // This produces text such as "static Foo::Bar (int x)". Modifiers come
                     // first, and a space always separates the name from the parameter list.
                     builder.Append(fullName);
                     builder.Append(" (").Append(newMember.Parameters).Append(")");
-                    if (newMember.IsConst()) builder.Append(" const");
 
                     var typeStyleGlue = "";
                         if (!string.IsNullOrEmpty(newMember.GetModifiers()))
