@@ -337,10 +337,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 key,
                 false,
                 windowData.WindowName);
-            // For multi-tab components the designer rebuilds the window from the XML, so the result is false
-            // when no designer is open for the window.
+            // For multi-tab components the designer rebuilds the window from the XML, keeping the
+            // object selected, so the result is false when no designer is open for the window.
             if (updated && IsMultiTabComponent(rawClassName))
-                updated = WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName)?.RecreateEmbeddedWindowForBorderChange() ?? false;
+                updated = WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName)?.SelectNamedObject(objectName, false) ?? false;
 
             return updated;
         }
