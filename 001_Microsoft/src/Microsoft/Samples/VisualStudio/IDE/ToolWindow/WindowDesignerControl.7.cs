@@ -124,7 +124,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         private static string GetDesignerAttribute(XElement element, string attributeName) => element?.Attribute(attributeName)?.Value;
 
-        private static string GetElementName(XElement element) => element?.Attribute(StringTable.StringTable.Lookup(134806))?.Value;
+        private static string GetElementName(XElement element) => element.GetNameOrIndex();
 
         // A grid container carries both track lists.
         private static bool IsGridContainer(XElement element) =>
