@@ -117,9 +117,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
         }
 
+        /// <summary>
+        /// The host hears of the rename once, from DesignerToolWindow.RenameWindow through
+        /// WindowUIThread.RenameCurrentWindow; a second rename there would be refused.
+        /// </summary>
         public static Task SendWindowRenamedAsync(string oldName, string newName)
         {
-            return Task.Run(() => Designer.HostPipeClient.Instance().AttachWindow(oldName, newName));
+            return Task.CompletedTask;
         }
 
         public static void SetWindowDesignerTabActive(bool active)
