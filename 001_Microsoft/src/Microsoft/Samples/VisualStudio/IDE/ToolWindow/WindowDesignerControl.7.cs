@@ -145,15 +145,20 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         private static void ResetDesignerAttachments(XElement element) => element?.SetAttributeValue(StringTable.StringTable.Lookup(134356), null);
 
-        // Track lists are comma separated sizes; each entry must parse as a number.
+        // Track lists are sizes joined as the property panel writes them (PropertyPanelControl.
+        // TryNormalizeNumberList), each a number with or without the suffix the panel allows.
         private static bool TryParseGridTracks(string text, out List<GridTrack> tracks)
         {
             tracks = new List<GridTrack>();
             if (string.IsNullOrWhiteSpace(text))
                 return false;
-            foreach (string part in text.Split(','))
+            string suffix = StringTable.StringTable.Lookup(134896);
+            foreach (string part in text.Split(new[] { StringTable.StringTable.Lookup(2296) }, StringSplitOptions.None))
             {
-                if (!double.TryParse(part.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double size))
+                string item = part.Trim();
+                if (item.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+                    item = item.Substring(0, item.Length - suffix.Length);
+                if (!double.TryParse(item.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double size))
                     return false;
                 tracks.Add(new GridTrack { Value = size, isActive = true });
             }
