@@ -111,7 +111,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 Designer.HostPipeClient.Instance().SetSelectedIndex(fallbackName, xmlIndex);
 
                 string windowSize = windowElement?.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? StringTable.StringTable.Lookup(138740);
-                string[] coords = windowSize.Split(',');
+                string[] coords = windowSize.Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                 // The third and fourth fields of the size attribute are width and height in
                 // logical units. A missing or unparsable field falls back to 380 or 250.
                 float designerWidth = coords.Length > 2 && float.TryParse(coords[2], out float designerWidthValue) ? designerWidthValue : 380f;
@@ -248,7 +248,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 _currentWindowElement = windowElement;
 
                 string windowSizeStr = windowElement?.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? StringTable.StringTable.Lookup(138740);
-                string[] coords = windowSizeStr.Split(',');
+                string[] coords = windowSizeStr.Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                 float designerWidth = coords.Length > 2 && float.TryParse(coords[2], out float w) ? w : 380;
                 float designerHeight = coords.Length > 3 && float.TryParse(coords[3], out float h) ? h : 250;
                 double dpiScale = GetDesignerRenderDpiScale();
@@ -514,7 +514,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             WindowDesignerManager.WindowXmlData windowData = manager.GetLoadedWindow(fallbackName);
                             if (windowData?.RootElement != null)
                             {
-                                string[] coords = (windowData.RootElement.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? StringTable.StringTable.Lookup(138740)).Split(',');
+                                string[] coords = (windowData.RootElement.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? StringTable.StringTable.Lookup(138740)).Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                                 string oldWidthText = coords.Length > 2 ? coords[2] : StringTable.StringTable.Lookup(138824);
                                 string oldHeightText = coords.Length > 3 ? coords[3] : StringTable.StringTable.Lookup(138834);
                                 float oldWidth = coords.Length > 2 && float.TryParse(coords[2], out float parsedWidth) ? parsedWidth : 380f;

@@ -53,7 +53,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // The rect is "x,y,width,height" in logical units. Null, fewer or extra fields, or
                 // non-integers are ignored. It is scaled to device pixels with width and height at
                 // least 1, so "10,20,100,0" at scale 1.5 becomes 15,30,150,1.
-                string[] parts = (change.Rect ?? string.Empty).Split(',');
+                string[] parts = (change.Rect ?? string.Empty).Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                 if (parts.Length != 4 ||
                     !int.TryParse(parts[0], out int x) ||
                     !int.TryParse(parts[1], out int y) ||
@@ -149,7 +149,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         continue;
                     }
 
-                    string[] parts = (change.Rect ?? string.Empty).Split(',');
+                    string[] parts = (change.Rect ?? string.Empty).Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                     if (parts.Length != 4 ||
                         !int.TryParse(parts[0], out int x) ||
                         !int.TryParse(parts[1], out int y) ||
