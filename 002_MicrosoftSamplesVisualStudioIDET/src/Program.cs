@@ -41,7 +41,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         return server.Run();
                 }
 
-                Console.WriteLine("window.x86Host metadata probe");
+                Console.WriteLine("BEWin32.host metadata probe");
                 Console.WriteLine("Process bitness : " + (IntPtr.Size * 8) + "-bit");
                 Console.WriteLine("Framework       : " + Environment.Version);
                 Console.WriteLine("Plugin path     : " + (pluginRoot ?? "(null)"));
@@ -207,7 +207,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         private static void PrintUsage()
         {
-            Console.WriteLine("window.x86Host.exe [options]");
+            Console.WriteLine("BEWin32.host.exe [options]");
             Console.WriteLine("  --plugin-path <dir>  覆盖注册表中的插件安装路径");
             Console.WriteLine("  --fb-output <file>   将完整元数据目录写为嵌套 FB 二进制");
             Console.WriteLine("  --verbose            输出每个属性的详细信息");
