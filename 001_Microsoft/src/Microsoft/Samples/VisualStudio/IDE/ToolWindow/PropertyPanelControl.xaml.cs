@@ -284,7 +284,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             return changed;
         }
 
-        private static bool ApplyExtendedDefaults(XElement element)
+        internal static bool ApplyExtendedDefaults(XElement element)
         {
             if (element == null)
             {

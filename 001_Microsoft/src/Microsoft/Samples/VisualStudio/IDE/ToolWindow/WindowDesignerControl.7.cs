@@ -141,9 +141,17 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             return null;
         }
 
-        private static void RemoveGridAttributes(XElement element) => element?.Attribute(StringTable.StringTable.Lookup(134356))?.Remove();
+        // A grid child's attachments, as the property panel edits them: its cell, the two
+        // alignments and the margin.
+        private static void RemoveGridAttributes(XElement element)
+        {
+            foreach (int id in new[] { 134356, 134604, 134702, 134766 })
+                element?.Attribute(StringTable.StringTable.Lookup(id))?.Remove();
+        }
 
-        private static void ResetDesignerAttachments(XElement element) => element?.SetAttributeValue(StringTable.StringTable.Lookup(134356), null);
+        // Gives a grid child the attachments it lacks, with the panel's defaults; the ones it has
+        // are kept, since the callers shift its cell next.
+        private static void ResetDesignerAttachments(XElement element) => PropertyPanelControl.ApplyExtendedDefaults(element);
 
         // Track lists are sizes joined as the property panel writes them (PropertyPanelControl.
         // TryNormalizeNumberList), each a number with or without the suffix the panel allows.
