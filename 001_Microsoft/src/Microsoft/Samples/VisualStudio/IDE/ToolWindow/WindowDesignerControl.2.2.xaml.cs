@@ -587,13 +587,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 : (selectedDesigner?.WindowHandle ?? IntPtr.Zero);
             // In window mode the host window is the drag target, otherwise the primary selected
             // control. Without a readable rect the gesture ends before the mouse is captured.
-            if (activeHandle == IntPtr.Zero || !GetWindowRect(activeHandle, out dragStartWindowRect))
+            if (activeHandle == IntPtr.Zero || !GetWindowRect(activeHandle, out dragStartRect))
             {
                 interactionState = ResizeHandle.None;
                 return;
             }
 
-            resizeStartWindowRect = dragStartWindowRect;
+            currentDragRect = dragStartRect;
             dragStartMouse = screenPoint;
             isDraggingControl = false;
             savedRectangles.Clear();
@@ -612,19 +612,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         savedRectangles[controlView.Name] = rect;
                         if (first)
                         {
-                            dragStartWindowRect = rect;
+                            dragStartRect = rect;
                             first = false;
                         }
                         else
                         {
-                            dragStartWindowRect.Left = Math.Min(dragStartWindowRect.Left, rect.Left);
-                            dragStartWindowRect.Top = Math.Min(dragStartWindowRect.Top, rect.Top);
-                            dragStartWindowRect.Right = Math.Max(dragStartWindowRect.Right, rect.Right);
-                            dragStartWindowRect.Bottom = Math.Max(dragStartWindowRect.Bottom, rect.Bottom);
+                            dragStartRect.Left = Math.Min(dragStartRect.Left, rect.Left);
+                            dragStartRect.Top = Math.Min(dragStartRect.Top, rect.Top);
+                            dragStartRect.Right = Math.Max(dragStartRect.Right, rect.Right);
+                            dragStartRect.Bottom = Math.Max(dragStartRect.Bottom, rect.Bottom);
                         }
                     }
                 }
-                resizeStartWindowRect = dragStartWindowRect;
+                currentDragRect = dragStartRect;
             }
 
             if (selectedDesigner != null)
@@ -664,7 +664,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Each move rebuilds the rectangle from the drag-start rectangle plus the total mouse
             // delta, so rounding and clamping never build up across mouse events. In a
             // multi-control move the start rectangle is the bounding box of all selected controls.
-            RECT rect = dragStartWindowRect;
+            RECT rect = dragStartRect;
             switch (interactionState)
             {
                 case ResizeHandle.Move:
@@ -763,17 +763,17 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 ResetInsertionMarker();
             }
 
-            // resizeStartWindowRect doubles as the last rectangle drawn, so an unchanged result
-            // skips the overlay redraw. BeginDrag resets it to the start rectangle.
-            if (rect.Left == resizeStartWindowRect.Left &&
-                rect.Top == resizeStartWindowRect.Top &&
-                rect.Right == resizeStartWindowRect.Right &&
-                rect.Bottom == resizeStartWindowRect.Bottom)
+            // currentDragRect is the last rectangle drawn, which CommitMove commits, so an
+            // unchanged result skips the overlay redraw. BeginDrag resets it to the start rectangle.
+            if (rect.Left == currentDragRect.Left &&
+                rect.Top == currentDragRect.Top &&
+                rect.Right == currentDragRect.Right &&
+                rect.Bottom == currentDragRect.Bottom)
             {
                 return;
             }
 
-            resizeStartWindowRect = rect;
+            currentDragRect = rect;
             DrawOverlayRectangle(rect, interactionState == ResizeHandle.Move);
         }
 

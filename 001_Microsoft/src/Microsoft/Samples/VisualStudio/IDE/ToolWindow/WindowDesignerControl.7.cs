@@ -48,9 +48,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private POINT dragStartMouse;
         private RECT currentDragRect;
         private RECT dragStartRect;
-        private RECT dragStartWindowRect;
         private RECT resizeStartRect;
-        private RECT resizeStartWindowRect;
         private RECT resizeTrackRect;
         private int actualGeometryWidth;
         private int actualGeometryHeight;
