@@ -672,7 +672,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     .Attribute(StringTable.StringTable.Lookup(136618))
                     ?.Value ?? StringTable.StringTable.Lookup(138740);
                 string[] sizeParts = sizeText.Split(
-                    new char[] { ',' });
+                    new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                 if (sizeParts.Length != 4)
                 {
                     sizeParts = new[]
