@@ -382,7 +382,6 @@ namespace DesignerWindows
             if (data?.RootElement == null) return null;
             DesignerToolWindow pane = OpenDesigner(contextPackage, data.WindowName);
             if (pane?.designer == null) return pane;
-            pane.FilePath = data.XmlFilePath;
             pane.designer.SetXmlFilePath(data.XmlFilePath);
             if (pane.designer.EmbeddedWindowHandle == IntPtr.Zero)
             {
