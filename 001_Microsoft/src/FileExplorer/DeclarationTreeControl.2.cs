@@ -34,6 +34,7 @@ namespace FileExplorer
             }
 
             historyIndex += 1;
+            UpdateNavigationButtons();
             // Raised before the deferred selection is queued, and cleared once it has run.
             isNavigating = true;
 

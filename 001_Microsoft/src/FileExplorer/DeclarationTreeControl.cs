@@ -526,6 +526,7 @@ namespace FileExplorer
                 return;
             }
             historyIndex--;
+            UpdateNavigationButtons();
             // Set before ExpandAncestors so that PushHistory ignores selection changes caused by
             // this move. If it were set later, stepping back would record the target again and
             // drop the forward history.
