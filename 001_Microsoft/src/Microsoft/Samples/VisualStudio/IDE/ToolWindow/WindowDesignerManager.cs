@@ -386,15 +386,6 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         /// <summary>
-        /// The host's handle of a created window, or IntPtr.Zero when it is not loaded or not
-        /// created.
-        /// </summary>
-        public static IntPtr GetWindowHandleByName(string windowName)
-        {
-            return Instance.GetLoadedWindow(windowName ?? string.Empty)?.WindowObjectPtr ?? IntPtr.Zero;
-        }
-
-        /// <summary>
         /// 重新从当前窗口管理器引用的 XML 路径加载窗口数据。
         /// </summary>
         public bool ReloadWindowXml(string windowName, bool acceptAsSavedState = false)
