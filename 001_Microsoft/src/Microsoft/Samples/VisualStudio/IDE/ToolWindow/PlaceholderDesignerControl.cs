@@ -173,6 +173,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             try
             {
                 NativeMethods.DestroyWindow(_embeddedWindowHandle);
+
+                // DestroyWindow cannot destroy a window owned by another thread, so detach it
+                // from the panel in case it still exists.
+                NativeMethods.SetParent(_embeddedWindowHandle, IntPtr.Zero);
             }
             catch (Exception)
             {
