@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using ApiDocs;
 using Declarations;
-using ITeUOUmwgnLcks981Y;
+using CodeText;
 using Parsing;
 using Xunit;
 

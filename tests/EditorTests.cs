@@ -16,7 +16,7 @@ namespace Tests
         [Fact]
         public void CompletionSourceKeysChineseIdentifierByFullPinyinAndInitials()
         {
-            var keys = ((List<string>, List<string>))Call("PinyinCompletion2.PinyinCompletionSource", "GetReadingKeys", "中文件_A1");
+            var keys = ((List<string>, List<string>))Call("PinyinCompletion.PinyinCompletionSource", "GetReadingKeys", "中文件_A1");
             Assert.Equal(new[] { "ZWJ_A1" }, keys.Item1);
             Assert.Equal(new[] { "ZhongWenJian_A1" }, keys.Item2);
         }
@@ -24,8 +24,8 @@ namespace Tests
         [Fact]
         public void CommandFilterMatchesChineseIdentifierByFullPinyinAndInitials()
         {
-            var full = (List<string>)Call("PinyinCompletion3.CompletionCommandFilter", "GeneratePossiblePinyinCombinations", "中文件_A1");
-            var initials = (List<string>)Call("PinyinCompletion3.CompletionCommandFilter", "GeneratePinyinInitialCombinations", "中文件_A1");
+            var full = (List<string>)Call("PinyinCompletion.CompletionCommandFilter", "GeneratePossiblePinyinCombinations", "中文件_A1");
+            var initials = (List<string>)Call("PinyinCompletion.CompletionCommandFilter", "GeneratePinyinInitialCombinations", "中文件_A1");
             Assert.Equal(new[] { "zhongwenjian_a1" }, full);
             Assert.Equal(new[] { "zwj_a1" }, initials);
         }
@@ -47,7 +47,7 @@ namespace Tests
         {
             const string text = "f(a[1], {b\")\"}) }";
             Func<int, bool> inString = i => i >= 10 && i <= 12;
-            Func<int, int> find = at => (int)Call("AZVU249oe8DMidSDvI.BracketTagger", "FindPartner", new Func<int, char>(i => text[i]), text.Length, at, inString);
+            Func<int, int> find = at => (int)Call("BracketHighlightTagging.BracketTagger", "FindPartner", new Func<int, char>(i => text[i]), text.Length, at, inString);
             Assert.Equal(14, find(1));
             Assert.Equal(1, find(14));
             Assert.Equal(5, find(3));

@@ -499,7 +499,7 @@ namespace ApiDocs
             // rule wins.
             if (DirectDeclarationKinds.Contains(declaration.GetOwner()))
             {
-                return ITeUOUmwgnLcks981Y.CodeTextHelper.ExtractDeclaredName(declaration.DeclarationText);
+                return CodeText.CodeTextHelper.ExtractDeclaredName(declaration.DeclarationText);
             }
 
             String text = NormalizeDeclaration(declaration.DeclarationText);

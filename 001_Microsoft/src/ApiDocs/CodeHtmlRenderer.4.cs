@@ -95,7 +95,7 @@ private static string BuildMemberAnchor(Declarations.Declaration declaration) { 
         {
             if (declaration != null)
             {
-                string source = ITeUOUmwgnLcks981Y.CodeTextHelper.ExtractDeclaredName(declaration.DeclarationText);
+                string source = CodeText.CodeTextHelper.ExtractDeclaredName(declaration.DeclarationText);
                 if (source != null) return source;
                 return string.Empty;
             }

@@ -43,7 +43,7 @@ namespace BracketHighlightTagging
             // There is one BracketTagger per view, stored in its property bag under this type key.
             // The scrollbar provider fetches the same instance, so the constructor arguments there
             // must match these. The as cast yields null for unrelated T.
-            return textView.Properties.GetOrCreateSingletonProperty(typeof(AZVU249oe8DMidSDvI.BracketTagger), () => new AZVU249oe8DMidSDvI.BracketTagger(textView, buffer, classificationType, classifier)) as ITagger<T>;
+            return textView.Properties.GetOrCreateSingletonProperty(typeof(BracketTagger), () => new BracketTagger(textView, buffer, classificationType, classifier)) as ITagger<T>;
         }
     }
 }

@@ -11,7 +11,7 @@ namespace BracketScrollbarTagging
     /// Supplies scrollbar bracket tags by wrapping the view's shared BracketTagger.
     /// </summary>
     [Export(typeof(IViewTaggerProvider))]
-    [TagType(typeof(ThRurtfMCXn2tZOxdG.BracketTag))]
+    [TagType(typeof(BracketTag))]
     [ContentType("C/C++")]
     [ContentType("CSharp")]
     [ContentType("Basic")]
@@ -41,10 +41,10 @@ namespace BracketScrollbarTagging
             // Reuses the view's BracketTagger if the classification provider already created one,
             // otherwise creates it under the same key. Whichever provider runs first supplies its
             // constructor arguments.
-            var bracketTagger = textView.Properties.GetOrCreateSingletonProperty(typeof(AZVU249oe8DMidSDvI.BracketTagger), () => new AZVU249oe8DMidSDvI.BracketTagger(textView, buffer, classificationType, classifier));
+            var bracketTagger = textView.Properties.GetOrCreateSingletonProperty(typeof(BracketHighlightTagging.BracketTagger), () => new BracketHighlightTagging.BracketTagger(textView, buffer, classificationType, classifier));
             // Creates one BracketScrollbarTagger per view. The as cast yields null when T is not a
             // tag type it implements.
-            return textView.Properties.GetOrCreateSingletonProperty(typeof(JZpUKY4aw6sQciSVKGb.BracketScrollbarTagger), () => new JZpUKY4aw6sQciSVKGb.BracketScrollbarTagger(bracketTagger)) as ITagger<T>; ;
+            return textView.Properties.GetOrCreateSingletonProperty(typeof(BracketScrollbarTagger), () => new BracketScrollbarTagger(bracketTagger)) as ITagger<T>; ;
         }
     }
 }

@@ -1,6 +1,6 @@
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
-using PinyinCompletion2;
+using PinyinCompletion;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;

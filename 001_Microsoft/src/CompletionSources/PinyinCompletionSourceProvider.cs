@@ -5,7 +5,7 @@ using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Utilities;
 
-using PinyinCompletion2;
+using PinyinCompletion;
 
 namespace CompletionSources
 {

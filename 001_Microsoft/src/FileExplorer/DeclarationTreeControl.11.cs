@@ -76,7 +76,7 @@ namespace FileExplorer
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal bool IsNotOpenKind(Declarations.Declaration e) { return e.GetOwner() != StringTable.StringTable.Lookup(2254); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal string NormalizedDeclaration(Declarations.Declaration e) { return ITeUOUmwgnLcks981Y.CodeTextHelper.ExtractDeclaredName(e.DeclarationText); }
+            internal string NormalizedDeclaration(Declarations.Declaration e) { return CodeText.CodeTextHelper.ExtractDeclaredName(e.DeclarationText); }
             /// <summary>
             /// True exactly when NestingLevel returns non-zero.
             /// </summary>
@@ -108,7 +108,7 @@ namespace FileExplorer
             /// Same text as NormalizedDeclaration.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal string DeclarationKeyText(Declarations.Declaration e) { return ITeUOUmwgnLcks981Y.CodeTextHelper.ExtractDeclaredName(e.DeclarationText); }
+            internal string DeclarationKeyText(Declarations.Declaration e) { return CodeText.CodeTextHelper.ExtractDeclaredName(e.DeclarationText); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal bool IsKind16846Or16872(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16846) || e.GetOwner() == StringTable.StringTable.Lookup(16872); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -13,7 +13,7 @@ using System.Windows.Forms.Integration;
 using System.Windows.Input;
 using System.Xml.Serialization;
 using ToolWindows;
-using ITeUOUmwgnLcks981Y;
+using CodeText;
 using Explorer.Tree;
 using Explorer.Dialogs;
 using ApiDocs;

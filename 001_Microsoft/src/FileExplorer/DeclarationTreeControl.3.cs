@@ -9,7 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Microsoft.Win32;
-using ITeUOUmwgnLcks981Y;
+using CodeText;
 using Parsing;
 using Explorer.Tree;
 using Declarations;

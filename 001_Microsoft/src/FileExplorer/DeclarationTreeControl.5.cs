@@ -6,10 +6,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using ITeUOUmwgnLcks981Y;
+using CodeText;
 using Declarations;
 using ApiDocs;
-using Ejj9u71oHBtIcUVxVw;
+using FileIcons;
 using Parsing;
 using Explorer.Tree;
 

@@ -10,7 +10,7 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.TextManager.Interop;
 using FileExplorer;
-using ITeUOUmwgnLcks981Y;
+using CodeText;
 
 namespace FileExplorer
 {

@@ -11,7 +11,7 @@ using System.Windows.Media;
 using ApiDocs;
 using Declarations;
 using Explorer.Tree;
-using ITeUOUmwgnLcks981Y;
+using CodeText;
 using Microsoft.VisualStudio.PlatformUI;
 using Parsing;
 using WinForms = System.Windows.Forms;

@@ -38,12 +38,12 @@ namespace PinyinCompletion
                     return;
                 // The filter type is the property key, so a view that already holds one never gets
                 // a second.
-                if (textView.Properties.ContainsProperty(typeof(PinyinCompletion3.CompletionCommandFilter)))
+                if (textView.Properties.ContainsProperty(typeof(CompletionCommandFilter)))
                     return;
-                PinyinCompletion3.CompletionCommandFilter commandFilter = new PinyinCompletion3.CompletionCommandFilter(textViewAdapter, textView, CompletionBroker);
+                CompletionCommandFilter commandFilter = new CompletionCommandFilter(textViewAdapter, textView, CompletionBroker);
                 // Storing under that key is what makes the check above skip later calls for this
                 // view.
-                textView.Properties.AddProperty(typeof(PinyinCompletion3.CompletionCommandFilter), commandFilter);
+                textView.Properties.AddProperty(typeof(CompletionCommandFilter), commandFilter);
             }
             catch (Exception) { /*Ignore exception*/ }
         }

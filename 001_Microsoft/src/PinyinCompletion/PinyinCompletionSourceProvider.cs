@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using Microsoft.VisualStudio.Shell;
 using EnvDTE;
 using EnvDTE80;
-using PinyinCompletion2;
 
 namespace PinyinCompletion
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using Declarations;
 
-namespace ITeUOUmwgnLcks981Y
+namespace CodeText
 {
     internal static class CodeTextHelper
     {

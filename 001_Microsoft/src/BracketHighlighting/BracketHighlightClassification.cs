@@ -1,7 +1,7 @@
 using Microsoft.VisualStudio.Utilities;
 using System.ComponentModel.Composition;
 
-namespace Classification2
+namespace BracketHighlighting
 {
     static class BracketHighlightClassification
     {

@@ -11,7 +11,7 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.TextManager.Interop;
 
-namespace PinyinCompletion2
+namespace PinyinCompletion
 {
     /// <summary>
     /// 补全数据源 - 每个文本缓冲区创建一个实例

@@ -1,4 +1,4 @@
-namespace ITeUOUmwgnLcks981Y
+namespace CodeText
 {
     /// <summary>
     /// The 32-bit FNV-1a hash the compiler uses for switch statements on strings; the case

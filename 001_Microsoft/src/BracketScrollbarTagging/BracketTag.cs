@@ -1,6 +1,6 @@
 using Microsoft.VisualStudio.Text.Tagging;
 
-namespace ThRurtfMCXn2tZOxdG
+namespace BracketScrollbarTagging
 {
     /// <summary>
     /// Scrollbar mark of a matched bracket, drawn in the "BracketScrollbarHighlight" format.

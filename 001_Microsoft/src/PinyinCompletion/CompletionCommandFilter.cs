@@ -9,7 +9,7 @@ using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio;
 
-namespace PinyinCompletion3
+namespace PinyinCompletion
 {
     /// <summary>
     /// Command filter that intercepts typing for accelerated IntelliSense triggering
@@ -289,7 +289,7 @@ namespace PinyinCompletion3
                             {
                                 // Looks up the full insertionText, not the trimmed textToInsert,
                                 // among the snippet titles.
-                                var cats = PinyinCompletion2.PinyinCompletionSource.GetSnippetTitles();
+                                var cats = PinyinCompletionSource.GetSnippetTitles();
                                 if (cats != null && cats.ContainsKey(insertionText))
                                 {
                                     Guid cmdGroup = Microsoft.VisualStudio.VSConstants.VSStd2K;

@@ -8,7 +8,7 @@ using System.Windows.Media;
 using System.Windows;
 using System.Windows.Media.Imaging;
 
-namespace Ejj9u71oHBtIcUVxVw
+namespace FileIcons
 {
     /// <summary>
     /// Icons are cached per kind and extension, so every path with the same extension shares the

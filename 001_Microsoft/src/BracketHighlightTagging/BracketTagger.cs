@@ -7,7 +7,7 @@ using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Tagging;
 
-namespace AZVU249oe8DMidSDvI
+namespace BracketHighlightTagging
 {
     /// <summary>
     /// Follows the caret and tags the bracket beside it and its partner. Brackets that the

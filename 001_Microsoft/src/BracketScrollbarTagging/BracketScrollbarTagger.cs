@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AZVU249oe8DMidSDvI;
+using BracketHighlightTagging;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Tagging;
-using ThRurtfMCXn2tZOxdG;
 
-namespace JZpUKY4aw6sQciSVKGb
+namespace BracketScrollbarTagging
 {
     /// <summary>
     /// Passes the view's bracket spans on as scrollbar marks.
