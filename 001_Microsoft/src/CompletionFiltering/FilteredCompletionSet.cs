@@ -98,10 +98,10 @@ namespace CompletionFiltering
                     var displayText = completion.DisplayText;
                     if (!PinyinCompletionSource.IsChineseText(displayText)) continue;
 
-                    int s = GetMatchScore(displayText, applicableText);
-                    if (s > bestScore)
+                    int score = GetMatchScore(displayText, applicableText);
+                    if (score > bestScore)
                     {
-                        bestScore = s;
+                        bestScore = score;
                         bestMatch = completion;
                     }
                 }
@@ -121,59 +121,60 @@ namespace CompletionFiltering
         /// <summary>
         /// 判断补全项是否与查询匹配
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)] private static bool IsMatch(string s, string m) => GetMatchScore(s, m) > 0;
+        [MethodImpl(MethodImplOptions.NoInlining)] private static bool IsMatch(string displayText, string typedText) => GetMatchScore(displayText, typedText) > 0;
 
         /// <summary>
         /// 计算补全项匹配分数（越高越匹配，0=不匹配）
         /// 分数: 300/250=交叉匹配, 200=第二组读音键前缀匹配, 100=第一组读音键前缀匹配, 0=不匹配
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static int GetMatchScore(string a, string b)
+        private static int GetMatchScore(string displayText, string typedText)
         {
-            // Each score adds b.Length, so a longer query ranks higher within a tier. For example,
-            // typing "zw" that prefixes a second-group key scores 202.
-            var (l, l2) = PinyinCompletionSource.GetReadingKeys(a);
+            // Each score adds typedText.Length, so a longer query ranks higher within a tier. For
+            // example, typing "zw" that prefixes a second-group key scores 202.
+            var (initials, fullPinyins) = PinyinCompletionSource.GetReadingKeys(displayText);
 
             // 第二组读音键的前缀匹配（StartsWith 忽略大小写）
-            foreach (var w in l2)
+            foreach (var w in fullPinyins)
             {
-                if (w.StartsWith(b, StringComparison.OrdinalIgnoreCase))
-                    return 200 + b.Length;
+                if (w.StartsWith(typedText, StringComparison.OrdinalIgnoreCase))
+                    return 200 + typedText.Length;
             }
 
             // 第一组读音键的前缀匹配
-            foreach (var w in l)
+            foreach (var w in initials)
             {
-                if (w.StartsWith(b, StringComparison.OrdinalIgnoreCase))
-                    return 100 + b.Length;
+                if (w.StartsWith(typedText, StringComparison.OrdinalIgnoreCase))
+                    return 100 + typedText.Length;
             }
 
             // 交叉匹配：查询与显示文本有包含中文字符的公共前缀时，
             // 用查询的剩余部分去匹配显示文本剩余部分的读音键
-            int cp = 0;
+            int commonPrefixLength = 0;
             bool isChinese = false;
-            int minLen = Math.Min(a.Length, b.Length);
-            // For example, a="中文件" and b="中wj" share "中", so cp=1 and "wj" is matched against the
-            // keys of "文件".
-            while (cp < minLen && a[cp] == b[cp])
+            int minLen = Math.Min(displayText.Length, typedText.Length);
+            // For example, displayText="中文件" and typedText="中wj" share "中", so
+            // commonPrefixLength=1 and "wj" is matched against the keys of "文件".
+            while (commonPrefixLength < minLen && displayText[commonPrefixLength] == typedText[commonPrefixLength])
             {
-                char c = b[cp];
+                char c = typedText[commonPrefixLength];
                 if (c >= '\u4e00' && c <= '\u9fff') isChinese = true;
-                cp++;
+                commonPrefixLength++;
             }
-            // isChinese needs a common-prefix character in U+4E00..U+9FFF. cp < b.Length keeps
-            // extra non-empty, and cp < a.Length keeps the suffix of a non-empty.
-            if (isChinese && cp > 0 && cp < b.Length && cp < a.Length)
+            // isChinese needs a common-prefix character in U+4E00..U+9FFF. commonPrefixLength <
+            // typedText.Length keeps extra non-empty, and commonPrefixLength < displayText.Length
+            // keeps the suffix of displayText non-empty.
+            if (isChinese && commonPrefixLength > 0 && commonPrefixLength < typedText.Length && commonPrefixLength < displayText.Length)
             {
-                // 公共前缀长度 cp，用 a、b 中的后缀做匹配
-                string extra = b.Substring(cp);
-                var (wa, wa2) = PinyinCompletionSource.GetReadingKeys(a.Substring(cp));
-                foreach (var w in wa2)
+                // 公共前缀长度 commonPrefixLength，用 displayText、typedText 中的后缀做匹配
+                string extra = typedText.Substring(commonPrefixLength);
+                var (suffixInitials, suffixFullPinyins) = PinyinCompletionSource.GetReadingKeys(displayText.Substring(commonPrefixLength));
+                foreach (var w in suffixFullPinyins)
                     if (w.StartsWith(extra, StringComparison.OrdinalIgnoreCase))
-                        return 300 + b.Length;  // 最高交叉匹配优先级
-                foreach (var w in wa)
+                        return 300 + typedText.Length;  // 最高交叉匹配优先级
+                foreach (var w in suffixInitials)
                     if (w.StartsWith(extra, StringComparison.OrdinalIgnoreCase))
-                        return 250 + b.Length;  // 交叉匹配优先级
+                        return 250 + typedText.Length;  // 交叉匹配优先级
             }
             return 0;
         }
