@@ -395,66 +395,66 @@ namespace PinyinCompletion
         /// Keyed by the exact text, and entries are never removed, so the cache grows with each
         /// distinct text seen.
         /// </summary>
-        private static readonly Dictionary<string, (List<string> Pinyin, List<string> Expansion)> AliasExpansionCache = 
+        private static readonly Dictionary<string, (List<string> Initials, List<string> FullPinyins)> ReadingKeyCache = 
             new Dictionary<string, (List<string>, List<string>)>();
         
         /// <summary>
         /// 获取中文文本的拼音首字母键和全拼键（带缓存）
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static (List<string> Pinyin, List<string> Expansion) GetAliasExpansions(string chineseText)
+        private static (List<string> Initials, List<string> FullPinyins) GetCachedReadingKeys(string chineseText)
         {
             // 先从缓存获取
-            if (AliasExpansionCache.TryGetValue(chineseText, out var cached))
+            if (ReadingKeyCache.TryGetValue(chineseText, out var cached))
             {
                 return cached;
             }
             
             // 计算并缓存
-            var pinyin = GetPinyinInitials(chineseText);
-            var expansion = GetV2VDynamicPinyins(chineseText);
+            var initials = GetPinyinInitials(chineseText);
+            var fullPinyins = GetFullPinyins(chineseText);
             
             // 去重 + 限制数量
-            var deduplicatedPinyin = new List<string>();
-            var seenPinyin = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var p in pinyin)
+            var deduplicatedInitials = new List<string>();
+            var seenInitials = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var initialsKey in initials)
             {
                 // At most five keys are kept, in generation order. Empty candidates are skipped,
                 // so empty input yields an empty list rather than [""].
-                if (deduplicatedPinyin.Count >= 5)
+                if (deduplicatedInitials.Count >= 5)
                     break;
-                if (string.IsNullOrEmpty(p))
+                if (string.IsNullOrEmpty(initialsKey))
                     continue;
                 // Initial keys are stored upper case, even though GetPinyinInitials lower-cases
                 // them, and duplicates are compared case-insensitively.
-                var key = p.ToUpper();
-                if (seenPinyin.Add(key))
+                var key = initialsKey.ToUpper();
+                if (seenInitials.Add(key))
                 {
-                    deduplicatedPinyin.Add(key);
+                    deduplicatedInitials.Add(key);
                 }
             }
             
-            var deduplicatedExpansion = new List<string>();
-            var seenExpansion = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var e in expansion)
+            var deduplicatedFullPinyins = new List<string>();
+            var seenFullPinyins = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var fullPinyin in fullPinyins)
             {
-                if (deduplicatedExpansion.Count >= 5)
+                if (deduplicatedFullPinyins.Count >= 5)
                     break;
-                if (string.IsNullOrEmpty(e))
+                if (string.IsNullOrEmpty(fullPinyin))
                     continue;
                 // Keys are cased after expansion and compared case-insensitively, so readings that
                 // differ only in case collapse into one key.
-                var key = ApplySyllableCasing(chineseText, e);
-                if (seenExpansion.Add(key))
+                var key = ApplySyllableCasing(chineseText, fullPinyin);
+                if (seenFullPinyins.Add(key))
                 {
-                    deduplicatedExpansion.Add(key);
+                    deduplicatedFullPinyins.Add(key);
                 }
             }
             
-            var result = (deduplicatedPinyin, deduplicatedExpansion);
+            var result = (deduplicatedInitials, deduplicatedFullPinyins);
             // The same list instances are returned to every later caller, including callers of
             // GetReadingKeys. Mutating a returned list changes the cached keys.
-            AliasExpansionCache[chineseText] = result;
+            ReadingKeyCache[chineseText] = result;
             return result;
         }
         
@@ -560,9 +560,9 @@ namespace PinyinCompletion
         /// 获取中文文本的拼音首字母键和全拼键（供其他组件使用）
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static (List<string> Pinyin, List<string> Expansion) GetReadingKeys(string chineseText)
+        internal static (List<string> Initials, List<string> FullPinyins) GetReadingKeys(string chineseText)
         {
-            return GetAliasExpansions(chineseText);
+            return GetCachedReadingKeys(chineseText);
         }
 
         /// <summary>
@@ -640,7 +640,7 @@ namespace PinyinCompletion
         /// 逐字累积，多音字完全展开（笛卡尔积）
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static List<string> GetV2VDynamicPinyins(string chineseText)
+        private static List<string> GetFullPinyins(string chineseText)
         {
             // The list starts with one empty prefix so the first character's readings expand from
             // it; each known character multiplies the list by its reading count. Two characters
@@ -709,7 +709,7 @@ namespace PinyinCompletion
                 // Only characters with map entries consume a whole syllable. Any other character
                 // consumes exactly one character of the pinyin and copies it unchanged, which
                 // keeps the "." placeholder and ASCII characters aligned with the output of
-                // GetV2VDynamicPinyins.
+                // GetFullPinyins.
                 if (c >= '\u4E00' && c <= '\u9FFF' && PinyinMap.TryGetValue(c, out var readings))
                 {
                     // 找到与当前位置匹配的读音
