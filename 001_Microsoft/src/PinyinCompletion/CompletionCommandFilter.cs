@@ -289,8 +289,8 @@ namespace PinyinCompletion
                             {
                                 // Looks up the full insertionText, not the trimmed textToInsert,
                                 // among the snippet titles.
-                                var cats = PinyinCompletionSource.GetSnippetTitles();
-                                if (cats != null && cats.ContainsKey(insertionText))
+                                var snippetTitles = PinyinCompletionSource.GetSnippetTitles();
+                                if (snippetTitles != null && snippetTitles.ContainsKey(insertionText))
                                 {
                                     Guid cmdGroup = Microsoft.VisualStudio.VSConstants.VSStd2K;
                                     // TAB goes straight to the next target, so this filter's Exec

@@ -471,7 +471,7 @@ namespace PinyinCompletion
             bool wasTransformed = false;
             
             // 获取片段快捷方式 → 标题
-            var userDictionary = GetSnippetTitles();
+            var snippetTitles = GetSnippetTitles();
             
             foreach (var completion in completions)
             {
@@ -479,12 +479,12 @@ namespace PinyinCompletion
                 if (string.IsNullOrEmpty(completion.DisplayText))
                     continue;
                 
-                string chineseAlias;
+                string snippetTitle;
                 
                 // Items whose display text is already Chinese never get a title. The shortcut
                 // lookup ignores case, matching the dictionary comparer.
-                if (!ContainsChinese(completion.DisplayText) && userDictionary is not null && 
-                    userDictionary.TryGetValue(completion.DisplayText, out chineseAlias))
+                if (!ContainsChinese(completion.DisplayText) && snippetTitles is not null && 
+                    snippetTitles.TryGetValue(completion.DisplayText, out snippetTitle))
                 {
                     // 创建富补全项，在后缀中显示片段标题
                     // 保持原始图标不变
@@ -500,7 +500,7 @@ namespace PinyinCompletion
                             richCompletion.IconMoniker,
                             richCompletion.IconAutomationText, 
                             null, 
-                            chineseAlias);
+                            snippetTitle);
                         transformed.Add(richItem);
                     }
                     else
@@ -827,9 +827,9 @@ namespace PinyinCompletion
         #region 静态片段标题表（线程安全缓存）
         
         // 线程安全的懒加载词典缓存
-        private static Dictionary<string, string> _cachedUserDictionary;
-        private static bool _userDictionaryInitialized;
-        private static readonly object _dictionaryLock = new object();
+        private static Dictionary<string, string> _cachedSnippetTitles;
+        private static bool _snippetTitlesInitialized;
+        private static readonly object _snippetTitlesLock = new object();
         
         /// <summary>
         /// 获取代码片段标题表（外部调用入口）
@@ -841,28 +841,28 @@ namespace PinyinCompletion
         {
             // Loading runs at most once per process. A failed or partial load still sets the flag,
             // so the empty or partial table is kept and never retried.
-            if (_userDictionaryInitialized)
-                return _cachedUserDictionary;
+            if (_snippetTitlesInitialized)
+                return _cachedSnippetTitles;
             
-            lock (_dictionaryLock)
+            lock (_snippetTitlesLock)
             {
-                if (_userDictionaryInitialized)
-                    return _cachedUserDictionary;
+                if (_snippetTitlesInitialized)
+                    return _cachedSnippetTitles;
                     
-                _cachedUserDictionary = LoadUserDictionaryInternal();
+                _cachedSnippetTitles = LoadSnippetTitles();
                 // The flag is set only after the dictionary is assigned, so a reader that sees it
                 // true also finds the table.
-                _userDictionaryInitialized = true;
+                _snippetTitlesInitialized = true;
             }
             
-            return _cachedUserDictionary;
+            return _cachedSnippetTitles;
         }
         
         /// <summary>
         /// 内部加载逻辑 - 从 Visual Studio 代码片段管理器读取片段快捷方式和标题
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static Dictionary<string, string> LoadUserDictionaryInternal()
+        private static Dictionary<string, string> LoadSnippetTitles()
         {
             // Shortcuts are case-insensitive. A later snippet with the same shortcut overwrites
             // the earlier title.
