@@ -27,7 +27,7 @@ namespace PinyinCompletion
         // Pinyin filtering state
         private static bool _pinyinFilterApplied = false;
         private static bool _pinyinFilterRetryScheduled = false;
-        private static readonly Dictionary<char, List<string>> _pinyinInitials = LoadPinyinInitials();
+        private static readonly Dictionary<char, List<string>> _pinyinReadings = LoadPinyinReadings();
 
         public CompletionCommandFilter(IVsTextView vsTextView, ITextView textView, ICompletionBroker completionBroker)
         {
@@ -886,7 +886,7 @@ namespace PinyinCompletion
 
             foreach (char c in chineseText)
             {
-                if (_pinyinInitials.TryGetValue(c, out var pinyinOptions))
+                if (_pinyinReadings.TryGetValue(c, out var pinyinOptions))
                 {
                     var newResult = new List<string>();
                     foreach (var existing in result)
@@ -928,7 +928,7 @@ namespace PinyinCompletion
 
             foreach (char c in chineseText)
             {
-                if (_pinyinInitials.TryGetValue(c, out var pinyinOptions))
+                if (_pinyinReadings.TryGetValue(c, out var pinyinOptions))
                 {
                     var newResult = new List<string>();
                     foreach (var existing in result)
@@ -973,7 +973,7 @@ namespace PinyinCompletion
         /// unit, and repeated readings are ignored. Several lines for one character add readings in
         /// file order.
         /// </summary>
-        private static Dictionary<char, List<string>> LoadPinyinInitials()
+        private static Dictionary<char, List<string>> LoadPinyinReadings()
         {
             var result = new Dictionary<char, List<string>>();
 
