@@ -411,19 +411,19 @@ namespace PinyinCompletion
                             // 3-character name. If the map gives the third character a reading
                             // starting with m, prefixLen = 2, remainder "m", score 320+3 = 323.
                             int prefixLen = 0;
-                            bool containsNonAsciiInPrefix = false;
+                            bool containsChineseInPrefix = false;
                             for (int i = 0; i < Math.Min(displayText.Length, typedText.Length); i++)
                             {
                                 if (displayText[i] != typedText[i]) break;
                                 char c = typedText[i];
-                                if (c >= '\u4E00' && c <= '\u9FFF') containsNonAsciiInPrefix = true;
+                                if (c >= '\u4E00' && c <= '\u9FFF') containsChineseInPrefix = true;
                                 prefixLen++;
                             }
 
                             // Needs at least one Chinese character in the matched prefix and
                             // something left on both sides. A purely ASCII shared prefix never
                             // reaches this path.
-                            if (containsNonAsciiInPrefix && prefixLen > 0 && prefixLen < typedText.Length && prefixLen < displayText.Length)
+                            if (containsChineseInPrefix && prefixLen > 0 && prefixLen < typedText.Length && prefixLen < displayText.Length)
                             {
                                 string typedRemainder = typedText.Substring(prefixLen);
                                 string remainingChineseDisplayText = displayText.Substring(prefixLen);
@@ -578,10 +578,10 @@ namespace PinyinCompletion
 
                 if (isPunctuation && (prevChar < '\u4E00' || prevChar > '\u9FFF'))
                 {
-                    bool isCommentOrStringTrigger = false;
-                    if (prevChar == '.') isCommentOrStringTrigger = true;
-                    else if (prevChar == '>' && caret >= 2 && textBuffer[caret - 2] == '-') isCommentOrStringTrigger = true;
-                    else if (prevChar == ':' && caret >= 2 && textBuffer[caret - 2] == ':') isCommentOrStringTrigger = true;
+                    bool isMemberAccessTrigger = false;
+                    if (prevChar == '.') isMemberAccessTrigger = true;
+                    else if (prevChar == '>' && caret >= 2 && textBuffer[caret - 2] == '-') isMemberAccessTrigger = true;
+                    else if (prevChar == ':' && caret >= 2 && textBuffer[caret - 2] == ':') isMemberAccessTrigger = true;
 
                     var existingSessions = _completionBroker.GetSessions(_textView);
                     if (existingSessions != null)
@@ -592,7 +592,7 @@ namespace PinyinCompletion
                         }
                     }
 
-                    if (isCommentOrStringTrigger)
+                    if (isMemberAccessTrigger)
                     {
                         Guid cmdGroup = Microsoft.VisualStudio.VSConstants.VSStd2K;
                         _nextTarget.Exec(ref cmdGroup, (uint)Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.COMPLETEWORD, 0, IntPtr.Zero, IntPtr.Zero);
