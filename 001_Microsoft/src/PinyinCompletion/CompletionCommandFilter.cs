@@ -559,7 +559,7 @@ namespace PinyinCompletion
         {
             try
             {
-                var textBuffer = _textView.TextBuffer.CurrentSnapshot;
+                var snapshot = _textView.TextBuffer.CurrentSnapshot;
                 var caretBuffer = _textView.Caret.Position.BufferPosition;
                 int caret = caretBuffer.Position;
 
@@ -572,7 +572,7 @@ namespace PinyinCompletion
                     return;
                 }
 
-                char prevChar = textBuffer[caret - 1];
+                char prevChar = snapshot[caret - 1];
 
                 bool isPunctuation = !char.IsLetterOrDigit(prevChar) && prevChar != '_';
 
@@ -580,8 +580,8 @@ namespace PinyinCompletion
                 {
                     bool isMemberAccessTrigger = false;
                     if (prevChar == '.') isMemberAccessTrigger = true;
-                    else if (prevChar == '>' && caret >= 2 && textBuffer[caret - 2] == '-') isMemberAccessTrigger = true;
-                    else if (prevChar == ':' && caret >= 2 && textBuffer[caret - 2] == ':') isMemberAccessTrigger = true;
+                    else if (prevChar == '>' && caret >= 2 && snapshot[caret - 2] == '-') isMemberAccessTrigger = true;
+                    else if (prevChar == ':' && caret >= 2 && snapshot[caret - 2] == ':') isMemberAccessTrigger = true;
 
                     var existingSessions = _completionBroker.GetSessions(_textView);
                     if (existingSessions != null)
@@ -605,7 +605,7 @@ namespace PinyinCompletion
                 int identifierStart = caret;
                 while (identifierStart > 0)
                 {
-                    char c = textBuffer[identifierStart - 1];
+                    char c = snapshot[identifierStart - 1];
                     if (char.IsLetterOrDigit(c) || c == '_' || (c >= '\u4E00' && c <= '\u9FFF'))
                         identifierStart--;
                     else
@@ -618,7 +618,7 @@ namespace PinyinCompletion
                 bool hasLetterOrChinese = false;
                 for (int i = identifierStart; i < caret; i++)
                 {
-                    char c = textBuffer[i];
+                    char c = snapshot[i];
                     if (c >= '\u4E00' && c <= '\u9FFF')
                         hasLetterOrChinese = true;
                     else if (char.IsLetter(c) || c == '_')
@@ -631,15 +631,15 @@ namespace PinyinCompletion
                 bool afterPunctuation = false;
                 if (identifierStart >= 1)
                 {
-                    char beforeIdentifier = textBuffer[identifierStart - 1];
+                    char beforeIdentifier = snapshot[identifierStart - 1];
                     if (beforeIdentifier == '.') afterPunctuation = true;
-                    else if (beforeIdentifier == '>' && identifierStart >= 2 && textBuffer[identifierStart - 2] == '-') afterPunctuation = true;
-                    else if (beforeIdentifier == ':' && identifierStart >= 2 && textBuffer[identifierStart - 2] == ':') afterPunctuation = true;
+                    else if (beforeIdentifier == '>' && identifierStart >= 2 && snapshot[identifierStart - 2] == '-') afterPunctuation = true;
+                    else if (beforeIdentifier == ':' && identifierStart >= 2 && snapshot[identifierStart - 2] == ':') afterPunctuation = true;
                 }
 
                 if (identifierStart >= 1)
                 {
-                    char delimiter = textBuffer[identifierStart - 1];
+                    char delimiter = snapshot[identifierStart - 1];
                     // An identifier right after a quote character is left alone.
                     if (delimiter == '"' || delimiter == '\'')
                     {
