@@ -560,8 +560,7 @@ namespace PinyinCompletion
             try
             {
                 var snapshot = _textView.TextBuffer.CurrentSnapshot;
-                var caretBuffer = _textView.Caret.Position.BufferPosition;
-                int caret = caretBuffer.Position;
+                int caret = _textView.Caret.Position.BufferPosition.Position;
 
                 // At the very start of the buffer there is nothing to complete, so any open list
                 // is closed.
