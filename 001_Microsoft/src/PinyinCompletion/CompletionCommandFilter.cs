@@ -856,9 +856,9 @@ namespace PinyinCompletion
                 if (typedSpan.Start.Position < 1)
                     return false;
 
-                int contextLength = Math.Max(0, typedSpan.Start.Position - 2);
-                int spanLength = typedSpan.Start.Position - contextLength;
-                string beforeContext = snapshot.GetText(contextLength, spanLength);
+                int contextStart = Math.Max(0, typedSpan.Start.Position - 2);
+                int contextLength = typedSpan.Start.Position - contextStart;
+                string beforeContext = snapshot.GetText(contextStart, contextLength);
 
                 if (beforeContext.EndsWith("->")) return true;
                 if (beforeContext.EndsWith("::")) return true;
