@@ -143,10 +143,10 @@ namespace PinyinCompletion
                     // when the punctuation is inserted.
                     try
                     {
-                        var s = _completionBroker.GetSessions(_textView);
-                        if (s != null)
+                        var sessions = _completionBroker.GetSessions(_textView);
+                        if (sessions != null)
                         {
-                            foreach (var session in s)
+                            foreach (var session in sessions)
                             {
                                 if (!session.IsDismissed)
                                 {
@@ -379,11 +379,11 @@ namespace PinyinCompletion
                     if (IsChineseText(displayText))
                     {
                         validPinyinMatches++;
-                        var regularPinyinLists = GeneratePossiblePinyinCombinations(displayText);
-                        var pinyinLists = GeneratePinyinInitialCombinations(displayText);
+                        var fullPinyinVariants = GeneratePossiblePinyinCombinations(displayText);
+                        var initialVariants = GeneratePinyinInitialCombinations(displayText);
                         int pinyinScore = 0;
 
-                        foreach (var variant in regularPinyinLists)
+                        foreach (var variant in fullPinyinVariants)
                         {
                             if (variant.StartsWith(typedText, StringComparison.OrdinalIgnoreCase))
                             {
@@ -393,7 +393,7 @@ namespace PinyinCompletion
                         }
                         if (pinyinScore == 0)
                         {
-                            foreach (var pinyin in pinyinLists)
+                            foreach (var pinyin in initialVariants)
                             {
                                 if (pinyin.StartsWith(typedText, StringComparison.OrdinalIgnoreCase))
                                 {
