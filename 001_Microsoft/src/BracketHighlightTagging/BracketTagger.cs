@@ -54,7 +54,7 @@ namespace BracketHighlightTagging
         {
             var snapshot = _buffer.CurrentSnapshot;
             var caret = _textView.Caret.Position.Point.GetPoint(_buffer, PositionAffinity.Predecessor);
-            bool had = _spans.Length > 0;
+            bool hadSpans = _spans.Length > 0;
             _spans = new SnapshotSpan[0];
             if (caret.HasValue)
             {
@@ -69,7 +69,7 @@ namespace BracketHighlightTagging
                     }
                 }
             }
-            if (had || _spans.Length > 0)
+            if (hadSpans || _spans.Length > 0)
                 TagsChanged?.Invoke(this, new SnapshotSpanEventArgs(new SnapshotSpan(snapshot, 0, snapshot.Length)));
         }
 
