@@ -44,7 +44,7 @@ namespace BracketScrollbarTagging
             var bracketTagger = textView.Properties.GetOrCreateSingletonProperty(typeof(BracketHighlightTagging.BracketTagger), () => new BracketHighlightTagging.BracketTagger(textView, buffer, classificationType, classifier));
             // Creates one BracketScrollbarTagger per view. The as cast yields null when T is not a
             // tag type it implements.
-            return textView.Properties.GetOrCreateSingletonProperty(typeof(BracketScrollbarTagger), () => new BracketScrollbarTagger(bracketTagger)) as ITagger<T>; ;
+            return textView.Properties.GetOrCreateSingletonProperty(typeof(BracketScrollbarTagger), () => new BracketScrollbarTagger(bracketTagger)) as ITagger<T>;
         }
     }
 }
