@@ -212,29 +212,29 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
 		private Dictionary<string, CppStructLayout> ParseHeaderFile(string filePath)
 		{
-			Dictionary<string, CppStructLayout> dictionary = new Dictionary<string, CppStructLayout>();
+			Dictionary<string, CppStructLayout> layouts = new Dictionary<string, CppStructLayout>();
 			try
 			{
 				string content = File.ReadAllText(filePath, Encoding.UTF8);
 				content = RemoveComments(content);
-				List<RawStructDef> list = ExtractStructDefinitions(content);
+				List<RawStructDef> structDefs = ExtractStructDefinitions(content);
 				// Pointer-sized fields take the size of the current process, 4 in a 32-bit process
 				// and 8 in a 64-bit one.
-				int size = IntPtr.Size;
-				foreach (RawStructDef sdef in list)
+				int ptrSize = IntPtr.Size;
+				foreach (RawStructDef sdef in structDefs)
 				{
-					CppStructLayout cppStructLayout = BuildLayout(sdef, list, size);
-					if (cppStructLayout != null)
+					CppStructLayout layout = BuildLayout(sdef, structDefs, ptrSize);
+					if (layout != null)
 					{
 						// A later definition with the same name replaces an earlier one.
-						dictionary[cppStructLayout.Name] = cppStructLayout;
+						layouts[layout.Name] = layout;
 					}
 				}
-				return dictionary;
+				return layouts;
 			}
 			catch (Exception)
 			{
-				return dictionary;
+				return layouts;
 			}
 		}
 
@@ -249,41 +249,41 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
 		private List<RawStructDef> ExtractStructDefinitions(string content)
 		{
-			List<RawStructDef> list = new List<RawStructDef>();
+			List<RawStructDef> structDefs = new List<RawStructDef>();
 			// Matches "struct Name {" or "struct Name : Base {"; forward declarations lack the
 			// brace and are skipped, and nested structs are also picked up as their own entries.
 			Regex regex = new Regex("struct\\s+(\\w+)\\s*(?::\\s*(\\w+))?\\s*\\{", RegexOptions.Singleline);
-			foreach (Match item in regex.Matches(content))
+			foreach (Match match in regex.Matches(content))
 			{
-				string value = item.Groups[1].Value;
-				string value2 = (item.Groups[2].Success ? item.Groups[2].Value : null);
+				string name = match.Groups[1].Value;
+				string baseName = (match.Groups[2].Success ? match.Groups[2].Value : null);
 				// Index of the opening brace, the last character of the match.
-				int num = item.Index + item.Length - 1;
-				int num2 = FindMatchingBrace(content, num);
-				if (num2 >= 0)
+				int openBraceIndex = match.Index + match.Length - 1;
+				int closeBraceIndex = FindMatchingBrace(content, openBraceIndex);
+				if (closeBraceIndex >= 0)
 				{
-					string body = content.Substring(num + 1, num2 - num - 1);
-					list.Add(new RawStructDef
+					string body = content.Substring(openBraceIndex + 1, closeBraceIndex - openBraceIndex - 1);
+					structDefs.Add(new RawStructDef
 					{
-						Name = value,
-						BaseName = value2,
+						Name = name,
+						BaseName = baseName,
 						Body = body
 					});
 				}
 			}
-			return list;
+			return structDefs;
 		}
 
 		private int FindMatchingBrace(string content, int openBraceIndex)
 		{
-			int num = 0;
+			int depth = 0;
 			// Starts at the opening brace so the count reaches 1 at once and returns when it drops
 			// back to 0; returns -1 when braces are unbalanced.
 			for (int i = openBraceIndex; i < content.Length; i++)
 			{
 				if (content[i] == '{')
 				{
-					num++;
+					depth++;
 				}
 				else
 				{
@@ -291,8 +291,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 					{
 						continue;
 					}
-					num--;
-					if (num == 0)
+					depth--;
+					if (depth == 0)
 					{
 						return i;
 					}
@@ -308,25 +308,25 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 		/// </summary>
 		private CppStructLayout BuildLayout(RawStructDef sd, List<RawStructDef> allStructs, int ptrSize)
 		{
-			CppStructLayout cppStructLayout = new CppStructLayout
+			CppStructLayout layout = new CppStructLayout
 			{
 				Name = sd.Name,
 				BaseName = sd.BaseName
 			};
-			int num = 0;
+			int offset = 0;
 			if (!string.IsNullOrEmpty(sd.BaseName))
 			{
-				RawStructDef rawStructDef = allStructs.FirstOrDefault((RawStructDef s) => s.Name == sd.BaseName);
-				if (rawStructDef != null)
+				RawStructDef baseDef = allStructs.FirstOrDefault((RawStructDef s) => s.Name == sd.BaseName);
+				if (baseDef != null)
 				{
 					// Recursive, so a chain of bases is laid out in full; a struct that names
 					// itself as its base would recurse without end.
-					CppStructLayout cppStructLayout2 = BuildLayout(rawStructDef, allStructs, ptrSize);
-					if (cppStructLayout2 != null)
+					CppStructLayout baseLayout = BuildLayout(baseDef, allStructs, ptrSize);
+					if (baseLayout != null)
 					{
-						foreach (CppFieldInfo field in cppStructLayout2.Fields)
+						foreach (CppFieldInfo field in baseLayout.Fields)
 						{
-							cppStructLayout.Fields.Add(new CppFieldInfo
+							layout.Fields.Add(new CppFieldInfo
 							{
 								Name = field.Name,
 								RawType = field.RawType,
@@ -337,7 +337,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 								StringEncoding = field.StringEncoding
 							});
 						}
-						num = cppStructLayout2.TotalSize;
+						offset = baseLayout.TotalSize;
 					}
 				}
 			}
@@ -346,67 +346,67 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			{
 				// Example: "WORD v[3]" gives 2 * 3 = 6 bytes, and the next field starts 6 bytes
 				// later.
-				int num2 = CalculateFieldSize(item.type, item.arrayCount, ptrSize);
+				int fieldSize = CalculateFieldSize(item.type, item.arrayCount, ptrSize);
 				bool isPointer = IsPointerType(item.type);
 				string stringEncoding = GetStringEncoding(item.type);
 				CppFieldInfo cppFieldInfo = new CppFieldInfo
 				{
 					Name = item.name,
 					RawType = item.type,
-					Offset = num,
-					Size = num2,
+					Offset = offset,
+					Size = fieldSize,
 					ArrayCount = item.arrayCount,
 					IsPointer = isPointer,
 					StringEncoding = stringEncoding
 				};
-				cppStructLayout.Fields.Add(cppFieldInfo);
-				num += num2;
+				layout.Fields.Add(cppFieldInfo);
+				offset += fieldSize;
 			}
-			cppStructLayout.TotalSize = num;
-			return cppStructLayout;
+			layout.TotalSize = offset;
+			return layout;
 		}
 
 		private List<RawField> ParseStructBody(string body)
 		{
-			List<RawField> list = new List<RawField>();
+			List<RawField> fields = new List<RawField>();
 			body = RemoveNestedBlocks(body);
 			// Declarations are split on ';' after nested bodies are stripped, so a member's body
 			// cannot break the split.
 			string[] array = body.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-			foreach (string text in array)
+			foreach (string rawStatement in array)
 			{
-				string text2 = text.Trim();
-				if (string.IsNullOrWhiteSpace(text2) || text2.StartsWith("#") || text2.StartsWith("enum") || text2.StartsWith("constexpr"))
+				string statement = rawStatement.Trim();
+				if (string.IsNullOrWhiteSpace(statement) || statement.StartsWith("#") || statement.StartsWith("enum") || statement.StartsWith("constexpr"))
 				{
 					continue;
 				}
 				// Drops default member initialisers, for example "int x = 5" becomes "int x".
-				int num = FindTopLevelEquals(text2);
-				if (num >= 0)
+				int equalsIndex = FindTopLevelEquals(statement);
+				if (equalsIndex >= 0)
 				{
-					text2 = text2.Substring(0, num).TrimEnd();
+					statement = statement.Substring(0, equalsIndex).TrimEnd();
 				}
-				int num2 = 1;
+				int arrayCount = 1;
 				// Only a single trailing numeric dimension is taken; "char buf[32]" gives count
 				// 32, while a named dimension is left in the name.
-				Match match = Regex.Match(text2, "\\[(\\d+)\\]\\s*$");
+				Match match = Regex.Match(statement, "\\[(\\d+)\\]\\s*$");
 				if (match.Success)
 				{
-					num2 = int.Parse(match.Groups[1].Value);
-					text2 = text2.Substring(0, match.Index).TrimEnd();
+					arrayCount = int.Parse(match.Groups[1].Value);
+					statement = statement.Substring(0, match.Index).TrimEnd();
 				}
-				(string, string)? valueTuple = SplitTypeAndName(text2);
-				if (valueTuple.HasValue)
+				(string, string)? typeAndName = SplitTypeAndName(statement);
+				if (typeAndName.HasValue)
 				{
-					list.Add(new RawField
+					fields.Add(new RawField
 					{
-						type = valueTuple.Value.Item1,
-						name = valueTuple.Value.Item2,
-						arrayCount = num2
+						type = typeAndName.Value.Item1,
+						name = typeAndName.Value.Item2,
+						arrayCount = arrayCount
 					});
 				}
 			}
-			return list;
+			return fields;
 		}
 
 		/// <summary>
@@ -416,49 +416,49 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 		/// </summary>
 		private string RemoveNestedBlocks(string body)
 		{
-			StringBuilder stringBuilder = new StringBuilder();
-			int num = 0;
-			string text = "";
+			StringBuilder output = new StringBuilder();
+			int depth = 0;
+			string textBeforeBlock = "";
 			for (int i = 0; i < body.Length; i++)
 			{
 				char c = body[i];
 				if (c == '{')
 				{
-					if (num == 0)
+					if (depth == 0)
 					{
-						text = stringBuilder.ToString();
+						textBeforeBlock = output.ToString();
 					}
-					num++;
+					depth++;
 					continue;
 				}
 				if (c == '}')
 				{
-					num--;
-					if (num == 0)
+					depth--;
+					if (depth == 0)
 					{
-						// text holds the builder as it was at the matching opening brace, so the
-						// block's contents never reach the output.
-						string trimmed = text.TrimEnd();
+						// textBeforeBlock holds the output as it was at the matching opening brace,
+						// so the block's contents never reach the output.
+						string trimmed = textBeforeBlock.TrimEnd();
 						if (trimmed.EndsWith("union") || Regex.IsMatch(trimmed, "union\\s+\\w+\\s*$"))
 						{
-							int num2 = trimmed.LastIndexOf("union", StringComparison.Ordinal);
-							stringBuilder.Clear();
-							stringBuilder.Append(text.Substring(0, num2));
-							stringBuilder.Append("__union_8bytes ");
+							int unionIndex = trimmed.LastIndexOf("union", StringComparison.Ordinal);
+							output.Clear();
+							output.Append(textBeforeBlock.Substring(0, unionIndex));
+							output.Append("__union_8bytes ");
 						}
 						else
 						{
-							stringBuilder.Clear();
-							stringBuilder.Append(text);
+							output.Clear();
+							output.Append(textBeforeBlock);
 						}
 					}
 				}
-				else if (num == 0)
+				else if (depth == 0)
 				{
-					stringBuilder.Append(c);
+					output.Append(c);
 				}
 			}
-			return stringBuilder.ToString();
+			return output.ToString();
 		}
 
 		/// <summary>
@@ -467,7 +467,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 		/// </summary>
 		private int FindTopLevelEquals(string stmt)
 		{
-			int num = 0;
+			int depth = 0;
 			for (int i = 0; i < stmt.Length; i++)
 			{
 				char c = stmt[i];
@@ -476,15 +476,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 				case '(':
 				case '{':
 				case '<':
-					num++;
+					depth++;
 					continue;
 				case ')':
 				case '}':
 				case '>':
-					num--;
+					depth--;
 					continue;
 				}
-				if (c == '=' && num == 0)
+				if (c == '=' && depth == 0)
 				{
 					if (i + 1 >= stmt.Length || stmt[i + 1] != '=')
 					{
@@ -505,34 +505,34 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			// A union placeholder with no declarator after it is given the name __anon_union.
 			if (stmt.StartsWith("__union_8bytes"))
 			{
-				string item = stmt.Substring("__union_8bytes".Length).Trim();
-				if (string.IsNullOrEmpty(item))
+				string unionName = stmt.Substring("__union_8bytes".Length).Trim();
+				if (string.IsNullOrEmpty(unionName))
 				{
-					item = "__anon_union";
+					unionName = "__anon_union";
 				}
-				return ("__union_8bytes", item);
+				return ("__union_8bytes", unionName);
 			}
 			stmt = Regex.Replace(stmt, "\\s+", " ");
 			// Moves '*' onto the type, so "char *p" becomes "char* p" and the last space separates
 			// the type from the name.
 			stmt = Regex.Replace(stmt, "\\s*\\*\\s*", "* ");
-			int num = stmt.LastIndexOf(' ');
-			if (num <= 0)
+			int lastSpace = stmt.LastIndexOf(' ');
+			if (lastSpace <= 0)
 			{
 				return null;
 			}
-			string text = stmt.Substring(0, num).Trim();
-			string text2 = stmt.Substring(num + 1).Trim();
-			if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(text2))
+			string type = stmt.Substring(0, lastSpace).Trim();
+			string name = stmt.Substring(lastSpace + 1).Trim();
+			if (string.IsNullOrEmpty(type) || string.IsNullOrEmpty(name))
 			{
 				return null;
 			}
 			// A name containing parentheses is a method or function declaration, not a data field.
-			if (text2.Contains("(") || text2.Contains(")"))
+			if (name.Contains("(") || name.Contains(")"))
 			{
 				return null;
 			}
-			return (text, text2);
+			return (type, name);
 		}
 
 		private bool IsPointerType(string type)
@@ -656,12 +656,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
 		public static string ReadUtf8StringField(IntPtr basePtr, CppFieldInfo field)
 		{
-			IntPtr intPtr = Marshal.ReadIntPtr(basePtr, field.Offset);
-			if (intPtr == IntPtr.Zero)
+			IntPtr ptr = Marshal.ReadIntPtr(basePtr, field.Offset);
+			if (ptr == IntPtr.Zero)
 			{
 				return null;
 			}
-			return Utf8PtrToString(intPtr);
+			return Utf8PtrToString(ptr);
 		}
 
 		public static string ReadUtf16StringField(IntPtr basePtr, CppFieldInfo field)
@@ -680,20 +680,20 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			{
 				return null;
 			}
-			int num = 0;
+			int length = 0;
 			// Scans for the NUL terminator byte by byte, so the native string must be
 			// NUL-terminated.
-			while (Marshal.ReadByte(ptr, num) != 0)
+			while (Marshal.ReadByte(ptr, length) != 0)
 			{
-				num++;
+				length++;
 			}
-			if (num == 0)
+			if (length == 0)
 			{
 				return string.Empty;
 			}
-			byte[] array = new byte[num];
-			Marshal.Copy(ptr, array, 0, num);
-			return Encoding.UTF8.GetString(array);
+			byte[] bytes = new byte[length];
+			Marshal.Copy(ptr, bytes, 0, length);
+			return Encoding.UTF8.GetString(bytes);
 		}
 
 		public static string ReadStringFieldAuto(IntPtr basePtr, CppFieldInfo field)
