@@ -262,12 +262,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 				int closeBraceIndex = FindMatchingBrace(content, openBraceIndex);
 				if (closeBraceIndex >= 0)
 				{
-					string body = content.Substring(openBraceIndex + 1, closeBraceIndex - openBraceIndex - 1);
 					structDefs.Add(new RawStructDef
 					{
 						Name = name,
 						BaseName = baseName,
-						Body = body
+						Body = content.Substring(openBraceIndex + 1, closeBraceIndex - openBraceIndex - 1)
 					});
 				}
 			}
@@ -341,25 +340,21 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 					}
 				}
 			}
-			List<RawField> list = ParseStructBody(sd.Body);
-			foreach (RawField item in list)
+			foreach (RawField item in ParseStructBody(sd.Body))
 			{
 				// Example: "WORD v[3]" gives 2 * 3 = 6 bytes, and the next field starts 6 bytes
 				// later.
 				int fieldSize = CalculateFieldSize(item.type, item.arrayCount, ptrSize);
-				bool isPointer = IsPointerType(item.type);
-				string stringEncoding = GetStringEncoding(item.type);
-				CppFieldInfo cppFieldInfo = new CppFieldInfo
+				layout.Fields.Add(new CppFieldInfo
 				{
 					Name = item.name,
 					RawType = item.type,
 					Offset = offset,
 					Size = fieldSize,
 					ArrayCount = item.arrayCount,
-					IsPointer = isPointer,
-					StringEncoding = stringEncoding
-				};
-				layout.Fields.Add(cppFieldInfo);
+					IsPointer = IsPointerType(item.type),
+					StringEncoding = GetStringEncoding(item.type)
+				});
 				offset += fieldSize;
 			}
 			layout.TotalSize = offset;
@@ -372,8 +367,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			body = RemoveNestedBlocks(body);
 			// Declarations are split on ';' after nested bodies are stripped, so a member's body
 			// cannot break the split.
-			string[] array = body.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-			foreach (string rawStatement in array)
+			foreach (string rawStatement in body.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries))
 			{
 				string statement = rawStatement.Trim();
 				if (string.IsNullOrWhiteSpace(statement) || statement.StartsWith("#") || statement.StartsWith("enum") || statement.StartsWith("constexpr"))
@@ -566,8 +560,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
 		private int CalculateFieldSize(string type, int arrayCount, int ptrSize)
 		{
-			int num = GetTypeSize(type, ptrSize);
-			return num * arrayCount;
+			return GetTypeSize(type, ptrSize) * arrayCount;
 		}
 
 		/// <summary>
