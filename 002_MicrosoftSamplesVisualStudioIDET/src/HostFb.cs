@@ -18,19 +18,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			// Checked arithmetic makes an offset past int.MaxValue throw instead of wrapping.
 			checked
 			{
-				int len = (fields.Length + 2) * 4;
+				int offset = (fields.Length + 2) * 4;
 				using MemoryStream memoryStream = new MemoryStream();
 				using (BinaryWriter binaryWriter = new BinaryWriter(memoryStream, Encoding.UTF8, leaveOpen: true))
 				{
 					binaryWriter.Write(fields.Length);
 					for (int i = 0; i < fields.Length; i++)
 					{
-						binaryWriter.Write(len);
+						binaryWriter.Write(offset);
 						// A null field takes zero bytes, so it reads back the same as an empty
 						// field.
-						len += (fields[i]?.Length).GetValueOrDefault();
+						offset += (fields[i]?.Length).GetValueOrDefault();
 					}
-					binaryWriter.Write(len);
+					binaryWriter.Write(offset);
 					byte[][] array = fields;
 					foreach (byte[] array2 in array)
 					{
@@ -51,12 +51,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 				// Null or empty input packs to a count of 0 and a single end offset of 8.
 				return Pack();
 			}
-			byte[][] array = new byte[records.Count][];
-			for (int i = 0; i < array.Length; i++)
+			byte[][] fields = new byte[records.Count][];
+			for (int i = 0; i < fields.Length; i++)
 			{
-				array[i] = records[i];
+				fields[i] = records[i];
 			}
-			return Pack(array);
+			return Pack(fields);
 		}
 
 		public static byte[] Int32(int value)

@@ -52,14 +52,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
 		public static HostRequestFrame ReadRequest(Stream stream)
 		{
-			byte[] array = ReadExact(stream, 16);
-			int num = BitConverter.ToInt32(array, 0);
-			ValidateLength(num);
+			byte[] header = ReadExact(stream, 16);
+			int length = BitConverter.ToInt32(header, 0);
+			ValidateLength(length);
 			return new HostRequestFrame
 			{
-				Message = BitConverter.ToInt32(array, 4),
-				RequestId = BitConverter.ToInt32(array, 8),
-				Payload = ReadExact(stream, num)
+				Message = BitConverter.ToInt32(header, 4),
+				RequestId = BitConverter.ToInt32(header, 8),
+				Payload = ReadExact(stream, length)
 			};
 		}
 
@@ -84,35 +84,35 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
 		public static HostResponseFrame ReadResponse(Stream stream)
 		{
-			byte[] array = ReadExact(stream, 8);
-			int num = BitConverter.ToInt32(array, 4);
-			ValidateLength(num);
-			byte[] payload = ReadExact(stream, num);
-			byte[] array2 = ReadExact(stream, 4);
+			byte[] header = ReadExact(stream, 8);
+			int length = BitConverter.ToInt32(header, 4);
+			ValidateLength(length);
+			byte[] payload = ReadExact(stream, length);
+			byte[] requestId = ReadExact(stream, 4);
 			return new HostResponseFrame
 			{
-				Result = BitConverter.ToInt32(array, 0),
-				RequestId = BitConverter.ToInt32(array2, 0),
+				Result = BitConverter.ToInt32(header, 0),
+				RequestId = BitConverter.ToInt32(requestId, 0),
 				Payload = payload
 			};
 		}
 
 		private static byte[] ReadExact(Stream stream, int length)
 		{
-			byte[] array = new byte[length];
-			int num = 0;
-			while (num < length)
+			byte[] buffer = new byte[length];
+			int total = 0;
+			while (total < length)
 			{
 				// Stream.Read may return fewer bytes than asked, so loop until the frame part is
 				// complete; 0 means the pipe closed.
-				int num2 = stream.Read(array, num, length - num);
-				if (num2 <= 0)
+				int read = stream.Read(buffer, total, length - total);
+				if (read <= 0)
 				{
 					throw new EndOfStreamException("Host pipe closed while reading " + length + " bytes.");
 				}
-				num += num2;
+				total += read;
 			}
-			return array;
+			return buffer;
 		}
 
 		private static void ValidateLength(int length)
