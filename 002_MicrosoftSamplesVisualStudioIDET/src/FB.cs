@@ -50,8 +50,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     if (arg is string s)
                     {
-                        byte[] bytes = Encoding.UTF8.GetBytes(s);
-                        w.Write(bytes);
+                        w.Write(Encoding.UTF8.GetBytes(s));
                     }
                     else if (arg is byte[] b)
                     {
@@ -123,8 +122,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     if (arg is string s)
                     {
-                        byte[] bytes = Encoding.Unicode.GetBytes(s);
-                        w.Write(bytes);
+                        w.Write(Encoding.Unicode.GetBytes(s));
                         w.Write((byte)0);
                         w.Write((byte)0);
                     }
@@ -190,14 +188,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         public static string GetString(byte[] data, int index)
         {
-            byte[] bytes = GetBytes(data, index);
-            return Encoding.UTF8.GetString(bytes);
+            return Encoding.UTF8.GetString(GetBytes(data, index));
         }
 
         public static string GetStringW(byte[] data, int index)
         {
-            byte[] bytes = GetBytes(data, index);
-            return Encoding.Unicode.GetString(bytes);
+            return Encoding.Unicode.GetString(GetBytes(data, index));
         }
 
         /// <summary>

@@ -31,12 +31,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 						offset += (fields[i]?.Length).GetValueOrDefault();
 					}
 					binaryWriter.Write(offset);
-					byte[][] array = fields;
-					foreach (byte[] array2 in array)
+					foreach (byte[] field in fields)
 					{
-						if (array2 != null && array2.Length != 0)
+						if (field != null && field.Length != 0)
 						{
-							binaryWriter.Write(array2);
+							binaryWriter.Write(field);
 						}
 					}
 					return memoryStream.ToArray();

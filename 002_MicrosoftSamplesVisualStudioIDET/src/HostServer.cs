@@ -341,11 +341,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // When the order field is missing it defaults to 0.
             int order = FB.GetCount(payload) > 5 ? HostFb.GetInt(payload, 5) : 0;
             var contextValues = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.Ordinal);
-            byte[] values = context;
-            int count = FB.GetCount(values);
+            int count = FB.GetCount(context);
             for (int index = 0; index < count; index++)
             {
-                byte[] item = FB.GetBytes(values, index);
+                byte[] item = FB.GetBytes(context, index);
                 // Context entries are (name, string) pairs, and a duplicate name keeps its last
                 // value.
                 contextValues[FB.GetString(item, 0)] = FB.GetString(item, 1);
