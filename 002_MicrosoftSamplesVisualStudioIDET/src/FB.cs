@@ -171,18 +171,18 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             if (data == null || data.Length < 8)
                 return new byte[0];
-            int begin = 4 * (index + 1);
-            int end = 4 * (index + 2);
+            int startSlot = 4 * (index + 1);
+            int endSlot = 4 * (index + 2);
             // Both offset slots must lie inside the packet before they are read.
-            if (begin + 4 > data.Length || end + 4 > data.Length)
+            if (startSlot + 4 > data.Length || endSlot + 4 > data.Length)
                 return new byte[0];
-            int b = BitConverter.ToInt32(data, begin);
-            int e = BitConverter.ToInt32(data, end);
-            int size = e - b;
-            if (b < 0 || e > data.Length || size < 0)
+            int itemStart = BitConverter.ToInt32(data, startSlot);
+            int itemEnd = BitConverter.ToInt32(data, endSlot);
+            int size = itemEnd - itemStart;
+            if (itemStart < 0 || itemEnd > data.Length || size < 0)
                 return new byte[0];
             byte[] result = new byte[size];
-            Array.Copy(data, b, result, 0, size);
+            Array.Copy(data, itemStart, result, 0, size);
             return result;
         }
 
@@ -204,23 +204,23 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             if (data == null || data.Length < 8)
                 return 0;
-            int begin = 4 * (index + 1);
-            int end = 4 * (index + 2);
-            if (begin + 4 > data.Length || end + 4 > data.Length)
+            int startSlot = 4 * (index + 1);
+            int endSlot = 4 * (index + 2);
+            if (startSlot + 4 > data.Length || endSlot + 4 > data.Length)
                 return 0;
-            int b = BitConverter.ToInt32(data, begin);
-            int e = BitConverter.ToInt32(data, end);
-            int size = e - b;
-            if (b < 0 || e > data.Length || size < 0)
+            int itemStart = BitConverter.ToInt32(data, startSlot);
+            int itemEnd = BitConverter.ToInt32(data, endSlot);
+            int size = itemEnd - itemStart;
+            if (itemStart < 0 || itemEnd > data.Length || size < 0)
                 return 0;
             if (size == 4)
-                return BitConverter.ToInt32(data, b);
+                return BitConverter.ToInt32(data, itemStart);
             else if (size == 2)
-                return BitConverter.ToInt16(data, b);
+                return BitConverter.ToInt16(data, itemStart);
             else if (size == 1)
-                return (sbyte)data[b];
+                return (sbyte)data[itemStart];
             else if (size == 8)
-                return (int)BitConverter.ToInt64(data, b);
+                return (int)BitConverter.ToInt64(data, itemStart);
             return 0;
         }
 
@@ -228,23 +228,23 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             if (data == null || data.Length < 8)
                 return 0L;
-            int begin = 4 * (index + 1);
-            int end = 4 * (index + 2);
-            if (begin + 4 > data.Length || end + 4 > data.Length)
+            int startSlot = 4 * (index + 1);
+            int endSlot = 4 * (index + 2);
+            if (startSlot + 4 > data.Length || endSlot + 4 > data.Length)
                 return 0L;
-            int b = BitConverter.ToInt32(data, begin);
-            int e = BitConverter.ToInt32(data, end);
-            int size = e - b;
-            if (b < 0 || e > data.Length || size < 0)
+            int itemStart = BitConverter.ToInt32(data, startSlot);
+            int itemEnd = BitConverter.ToInt32(data, endSlot);
+            int size = itemEnd - itemStart;
+            if (itemStart < 0 || itemEnd > data.Length || size < 0)
                 return 0L;
             if (size == 8)
-                return BitConverter.ToInt64(data, b);
+                return BitConverter.ToInt64(data, itemStart);
             else if (size == 4)
-                return BitConverter.ToInt32(data, b);
+                return BitConverter.ToInt32(data, itemStart);
             else if (size == 2)
-                return BitConverter.ToInt16(data, b);
+                return BitConverter.ToInt16(data, itemStart);
             else if (size == 1)
-                return (sbyte)data[b];
+                return (sbyte)data[itemStart];
             return 0L;
         }
 
@@ -252,21 +252,21 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             if (data == null || data.Length < 8)
                 return 0.0;
-            int begin = 4 * (index + 1);
-            int end = 4 * (index + 2);
-            if (begin + 4 > data.Length || end + 4 > data.Length)
+            int startSlot = 4 * (index + 1);
+            int endSlot = 4 * (index + 2);
+            if (startSlot + 4 > data.Length || endSlot + 4 > data.Length)
                 return 0.0;
-            int b = BitConverter.ToInt32(data, begin);
-            int e = BitConverter.ToInt32(data, end);
-            int size = e - b;
-            if (b < 0 || e > data.Length || size < 0)
+            int itemStart = BitConverter.ToInt32(data, startSlot);
+            int itemEnd = BitConverter.ToInt32(data, endSlot);
+            int size = itemEnd - itemStart;
+            if (itemStart < 0 || itemEnd > data.Length || size < 0)
                 return 0.0;
             // An 8-byte item is read as a double and a 4-byte item as a float; other widths give
             // 0.
             if (size == 8)
-                return BitConverter.ToDouble(data, b);
+                return BitConverter.ToDouble(data, itemStart);
             else if (size == 4)
-                return BitConverter.ToSingle(data, b);
+                return BitConverter.ToSingle(data, itemStart);
             return 0.0;
         }
 
