@@ -117,7 +117,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
 		private static void ValidateLength(int length)
 		{
-			if (length < 0 || length > 67108864)
+			if (length < 0 || length > MaxPayloadLength)
 			{
 				throw new InvalidDataException("Invalid host payload length: " + length);
 			}
