@@ -107,15 +107,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 switch (request.Message)
                 {
-                    case 1:
+                    case HostMessage.Hello:
                         // The handshake reports IntPtr.Size, so the client can confirm it is
                         // talking to the 32-bit host, where this value is 4.
-                        response = HostFb.Pack(HostFb.Int32(1), HostFb.Int32(IntPtr.Size), HostFb.String("BEWin32.host"));
+                        response = HostFb.Pack(HostFb.Int32(HostMessage.ProtocolVersion), HostFb.Int32(IntPtr.Size), HostFb.String("BEWin32.host"));
                         break;
-                    case 2:
+                    case HostMessage.GetCatalog:
                         response = CatalogFbSerializer.Serialize(_catalog);
                         break;
-                    case 3:
+                    case HostMessage.CreateWindow:
                     {
                         string windowName = HostFb.GetString(request.Payload, 0);
                         string componentName = HostFb.GetString(request.Payload, 1);
@@ -131,7 +131,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         response = HostFb.Pack(HostFb.UInt32((uint)window.ToInt32()));
                         break;
                     }
-                    case 12:
+                    case HostMessage.CreateControl:
                     {
                         string windowName = HostFb.GetString(request.Payload, 0);
                         string controlName = HostFb.GetString(request.Payload, 1);
@@ -148,7 +148,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         response = HostFb.Pack(HostFb.UInt32((uint)control.ToInt32()));
                         break;
                     }
-                    case 4:
+                    case HostMessage.AttachWindow:
                     {
                         string window = HostFb.GetString(request.Payload, 0);
                         // The parent handle arrives as raw bytes. At least the first 4 are read as
@@ -159,12 +159,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             throw new InvalidOperationException("嵌入窗口失败：" + window);
                         break;
                     }
-                    case 5:
+                    case HostMessage.SetProperty:
                         if (!_windows.SetProperty(HostFb.GetString(request.Payload, 0), HostFb.GetString(request.Payload, 1),
                             HostFb.GetInt(request.Payload, 2), HostFb.GetBytes(request.Payload, 3)))
                             throw new InvalidOperationException("设置原生属性失败。");
                         break;
-                    case 13:
+                    case HostMessage.SetControlProperty:
                     {
                         // Setting a property may recreate the control, so the handle it returns
                         // may be new. The client has to replace the handle it stored with this
@@ -177,7 +177,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         response = HostFb.Pack(HostFb.UInt32((uint)replacement.ToInt32()));
                         break;
                     }
-                    case 19:
+                    case HostMessage.SetFontProperty:
                     {
                         IntPtr replacement = _windows.SetFontProperty(HostFb.GetString(request.Payload, 0),
                             HostFb.GetString(request.Payload, 1), HostFb.GetString(request.Payload, 2),
@@ -187,55 +187,55 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         response = HostFb.Pack(HostFb.UInt32((uint)replacement.ToInt32()));
                         break;
                     }
-                    case 14:
+                    case HostMessage.SetDesignCursor:
                         if (!_windows.SetDesignCursor(HostFb.GetString(request.Payload, 0), HostFb.GetBool(request.Payload, 1)))
                             throw new InvalidOperationException("设置设计器光标失败。");
                         break;
-                    case 16:
+                    case HostMessage.SetDesignBackground:
                         if (!_windows.SetDesignBackground(HostFb.GetString(request.Payload, 0), HostFb.GetInt(request.Payload, 1)))
                             throw new InvalidOperationException("设置设计器背景色失败。");
                         break;
-                    case 15:
+                    case HostMessage.DestroyControl:
                         if (!_windows.DestroyControl(HostFb.GetString(request.Payload, 0), HostFb.GetString(request.Payload, 1)))
                             throw new InvalidOperationException("删除设计控件失败。");
                         break;
-                    case 17:
+                    case HostMessage.ReorderControl:
                         if (!_windows.ReorderControl(HostFb.GetString(request.Payload, 0), HostFb.GetString(request.Payload, 1),
                             HostFb.GetBool(request.Payload, 2)))
                             throw new InvalidOperationException("调整控件层级失败。");
                         break;
-                    case 18:
+                    case HostMessage.RestoreControlZOrder:
                         if (!_windows.RestoreControlZOrder(HostFb.GetString(request.Payload, 0)))
                             throw new InvalidOperationException("恢复控件层级失败。");
                         break;
-                    case 6:
+                    case HostMessage.ResizeWindow:
                         if (!_windows.Resize(HostFb.GetString(request.Payload, 0), HostFb.GetInt(request.Payload, 1),
                             HostFb.GetInt(request.Payload, 2), HostFb.GetInt(request.Payload, 3), HostFb.GetInt(request.Payload, 4)))
                             throw new InvalidOperationException("调整原生窗口失败。");
                         break;
                     // Destroying a window that is not known counts as success, and the result is
                     // ignored, so a close request never fails.
-                    case 7:
+                    case HostMessage.DestroyWindow:
                         _windows.Destroy(HostFb.GetString(request.Payload, 0));
                         break;
-                    case 9:
+                    case HostMessage.RenameWindow:
                         if (!_windows.Rename(HostFb.GetString(request.Payload, 0), HostFb.GetString(request.Payload, 1)))
                             throw new InvalidOperationException("重命名 Host 窗口映射失败。");
                         break;
-                    case 22:
+                    case HostMessage.RenameControl:
                         if (!_windows.RenameControl(HostFb.GetString(request.Payload, 0),
                             HostFb.GetString(request.Payload, 1), HostFb.GetString(request.Payload, 2)))
                             throw new InvalidOperationException("重命名 Host 控件映射失败。");
                         break;
-                    case 10:
+                    case HostMessage.ForceActivate:
                         // The bool result is ignored, so activating an unknown window still
                         // reports success.
                         _windows.ForceActivate(HostFb.GetString(request.Payload, 0));
                         break;
-                    case 8:
+                    case HostMessage.InvokePropertyPanel:
                         response = InvokePropertyPanel(request.Payload);
                         break;
-                    case 21:
+                    case HostMessage.GetComponentEvents:
                     {
                         string componentName = HostFb.GetString(request.Payload, 0);
                         string declaringType = HostFb.GetString(request.Payload, 1);
@@ -252,10 +252,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     // The editor can block while the user works in it. Running it on the thread
                     // pool keeps the read loop serving other requests. Its reply is written later
                     // with the same RequestId.
-                    case 20:
+                    case HostMessage.InvokeCustomPropertyEditor:
                         ThreadPool.QueueUserWorkItem(_ => HandleCustomPropertyEditor(request));
                         return;
-                    case 11:
+                    case HostMessage.Shutdown:
                         // The response is still written after this, so the client sees the
                         // shutdown acknowledged before the loop stops.
                         _running = false;

@@ -289,7 +289,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
     public sealed class HostCatalog
     {
-        public int ProtocolVersion { get; set; } = 1;
+        public int ProtocolVersion { get; set; } = HostMessage.ProtocolVersion;
         public int PointerSize { get; set; }
         public string PluginPath { get; set; }
         public string HeaderPath { get; set; }
