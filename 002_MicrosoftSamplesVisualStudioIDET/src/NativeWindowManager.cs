@@ -16,16 +16,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
     /// </summary>
     internal sealed class NativeWindowManager : IDisposable
     {
-        private readonly UiLibraryMetadataLoader _runtime;
+        private readonly UiLibraryMetadataLoader _loader;
         private readonly Action<int, byte[]> _eventSink;
         private readonly Action<string> _log;
         private readonly Dictionary<string, NativeWindowThread> _windows =
             new Dictionary<string, NativeWindowThread>(StringComparer.Ordinal);
         private readonly object _sync = new object();
 
-        public NativeWindowManager(UiLibraryMetadataLoader runtime, Action<int, byte[]> eventSink, Action<string> log)
+        public NativeWindowManager(UiLibraryMetadataLoader loader, Action<int, byte[]> eventSink, Action<string> log)
         {
-            _runtime = runtime;
+            _loader = loader;
             _eventSink = eventSink;
             _log = log ?? new Action<string>(_ => { });
         }
@@ -45,7 +45,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         ? existing.WindowHandle
                         : existing.Create(packedParameters, fontText);
 
-                var thread = new NativeWindowThread(windowName, componentName, _runtime, _eventSink, _log);
+                var thread = new NativeWindowThread(windowName, componentName, _loader, _eventSink, _log);
                 thread.Start();
                 var handle = thread.Create(packedParameters, fontText);
                 // A window that failed to create is disposed and never registered, so a later
