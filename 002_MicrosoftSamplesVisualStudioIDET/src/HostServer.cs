@@ -242,11 +242,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         var events = _eventCache != null
                             ? _eventCache.GetEvents(componentName, declaringType)
                             : new System.Collections.Generic.List<HostComponentEventInfo>();
-                        var list = new System.Collections.Generic.List<byte[]>();
+                        var packedEvents = new System.Collections.Generic.List<byte[]>();
                         foreach (HostComponentEventInfo evt in events)
-                            list.Add(HostFb.Pack(HostFb.String(evt.MethodName), HostFb.String(evt.Signature),
+                            packedEvents.Add(HostFb.Pack(HostFb.String(evt.MethodName), HostFb.String(evt.Signature),
                                 HostFb.Bool(evt.IsCommon), HostFb.String(evt.DeclaringType)));
-                        response = HostFb.List(list);
+                        response = HostFb.List(packedEvents);
                         break;
                     }
                     // The editor can block while the user works in it. Running it on the thread
