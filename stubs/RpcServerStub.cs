@@ -73,8 +73,7 @@ namespace Stubs
                     while (true)
                     {
                         int opcode = stream.ReadByte() & 0x0F;
-                        int b1 = stream.ReadByte();
-                        long length = b1 & 0x7F;
+                        long length = stream.ReadByte() & 0x7F;
                         if (length == 126) length = (stream.ReadByte() << 8) | stream.ReadByte();
                         else if (length == 127) { length = 0; for (int i = 0; i < 8; i++) length = (length << 8) | (uint)stream.ReadByte(); }
                         byte[] mask = Read(stream, 4);
