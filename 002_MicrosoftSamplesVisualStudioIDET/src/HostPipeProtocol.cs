@@ -88,11 +88,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			int length = BitConverter.ToInt32(header, 4);
 			ValidateLength(length);
 			byte[] payload = ReadExact(stream, length);
-			byte[] requestId = ReadExact(stream, 4);
+			byte[] requestIdBytes = ReadExact(stream, 4);
 			return new HostResponseFrame
 			{
 				Result = BitConverter.ToInt32(header, 0),
-				RequestId = BitConverter.ToInt32(requestId, 0),
+				RequestId = BitConverter.ToInt32(requestIdBytes, 0),
 				Payload = payload
 			};
 		}
