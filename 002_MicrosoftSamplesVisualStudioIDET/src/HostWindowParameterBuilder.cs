@@ -47,8 +47,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     ? BuildNullable(property.Type, value, property.Name)
                     : BuildValue(property.Type, value, property.Name));
             }
-            // HostFb.Pack is not shown here; the per-property byte arrays are handed over in
-            // order.
+            // The per-property byte arrays are handed to HostFb.Pack in order.
             return HostFb.Pack(parameters.ToArray());
         }
 
