@@ -100,10 +100,10 @@ namespace FileExplorer
         [MethodImpl(MethodImplOptions.NoInlining)]
         void OnContextMenuOpening(object sender, CancelEventArgs e)
         {
-            contextFilePath = !string.IsNullOrWhiteSpace(SelectedFilePath) ? SelectedFilePath : currentRoot != null ? currentRoot.GetFullPath() : null;
-            // This is reset on every opening so that an index from an earlier element cannot
+            contextFilePath = !string.IsNullOrWhiteSpace(SelectedFilePath) ? SelectedFilePath : lastDocument != null ? lastDocument.GetFullPath() : null;
+            // This is reset on every opening so that a line from an earlier element cannot
             // enable the entry.
-            pageIndex = 0;
+            contextLine = 0;
 
             try
             {
@@ -117,9 +117,9 @@ namespace FileExplorer
                     while (element != null)
                     {
                         string attributeValue = element.GetAttribute(StringTable.StringTable.Lookup(40008));
-                        if (!string.IsNullOrWhiteSpace(attributeValue) && int.TryParse(attributeValue, out int parsedIndex))
+                        if (!string.IsNullOrWhiteSpace(attributeValue) && int.TryParse(attributeValue, out int parsedLine))
                         {
-                            pageIndex = parsedIndex;
+                            contextLine = parsedLine;
                             break;
                         }
 
@@ -145,7 +145,7 @@ namespace FileExplorer
 
                     // These indexes depend on the item order in BrowserContextMenu.
                     BrowserContextMenu.Items[3].Enabled = hasSelection;
-                    BrowserContextMenu.Items[5].Enabled = pageIndex > 0 && !string.IsNullOrWhiteSpace(contextFilePath);
+                    BrowserContextMenu.Items[5].Enabled = contextLine > 0 && !string.IsNullOrWhiteSpace(contextFilePath);
                 }
             }
             catch

@@ -18,7 +18,7 @@ using ApiDocs;
 namespace FileExplorer {
 	internal sealed partial class DeclarationTreeControl : UserControl
 	{
-		private void ExportNode2(TreeNodeViewModel node) {
+		private void ExportDeclarations(TreeNodeViewModel node) {
 			// A node without annotations has nothing to render.
 			if (node == null || node.GetAnnotations() == null || node.GetAnnotations().Count == 0) {
 				return;
@@ -85,14 +85,14 @@ namespace FileExplorer {
 			}
 		}
 
-		private void OpenSelectedFolder(object sender, RoutedEventArgs e) {
+		private void OnExportContainingFolderClicked(object sender, RoutedEventArgs e) {
 			// The stored selectedNode takes precedence over the tree's own selection.
 			TreeNodeViewModel node = selectedNode ?? navigationTree.SelectedItem as TreeNodeViewModel;
 			if (node == null || !node.GetIsSelected() || string.IsNullOrWhiteSpace(node.FullPath)) {
 				return;
 			}
 
-			// This exports the folder that contains the node's path. OpenNodeFolder, by contrast,
+			// This exports the folder that contains the node's path. ExportNodeFolder, by contrast,
 			// exports node.FullPath itself.
 			string directory = Path.GetDirectoryName(node.FullPath);
 			ExportFolder(directory);
@@ -146,7 +146,7 @@ namespace FileExplorer {
 			}
 		}
 
-		private void OpenNodeFolder(TreeNodeViewModel node) {
+		private void ExportNodeFolder(TreeNodeViewModel node) {
 			if (node == null) {
 				return;
 			}

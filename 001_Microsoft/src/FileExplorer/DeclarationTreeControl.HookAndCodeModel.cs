@@ -50,7 +50,7 @@ namespace FileExplorer
                 && control != null && control.browser.IsHandleCreated && IsChild(control.browser.Handle, msg.hwnd))
             {
                 msg.message = 0;
-                control.Dispatcher.BeginInvoke(new Action(DelegateCache.Instance.RaiseChanged));
+                control.Dispatcher.BeginInvoke(new Action(DelegateCache.Instance.CopyActiveDocumentText));
             }
             return CallNextHookEx(hookHandle, code, wParam, ref msg);
         }

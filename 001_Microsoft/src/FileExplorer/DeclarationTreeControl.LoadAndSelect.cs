@@ -26,7 +26,7 @@ namespace FileExplorer
     internal sealed partial class DeclarationTreeControl : System.Windows.Controls.UserControl
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ShowNextHit()
+        private void NavigateForward()
         {
             if (historyIndex >= navigationHistory.Count - 1)
             {
@@ -215,7 +215,7 @@ namespace FileExplorer
             // syncLock, so CancelScan and the worker see one consistent set.
             lock (syncLock)
             {
-                iconCache2 = sessions;
+                sessionsByPath = sessions;
                 loadSignal = signal;
                 loadCancellation = newCts;
                 loadTask = Task.Run(() => ProcessScanQueueAsync(newCts.Token), newCts.Token);
@@ -285,7 +285,7 @@ namespace FileExplorer
         private ParseSession PickNextScanJob()
         {
             ParseSession best = null;
-            foreach (var item in iconCache2.Values)
+            foreach (var item in sessionsByPath.Values)
             {
                 if (!item.GetIsRunning() || item.GetIsCancelled() || item.GetIsComplete())
                 {
@@ -322,7 +322,7 @@ namespace FileExplorer
             }
 
             lastDeclarations = null;
-            currentRoot = null;
+            lastDocument = null;
             lastTitle = null;
 
             if (!(e.NewValue is TreeNodeViewModel selectedItem))
@@ -468,7 +468,7 @@ namespace FileExplorer
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static bool IsSingleFileNode(TreeNodeViewModel node)
+        private static bool IsSingleFunctionNode(TreeNodeViewModel node)
         {
             // Only functions and procedures qualify, unlike the selection preview, which also
             // accepts constructors, destructors and operators.
@@ -483,15 +483,15 @@ namespace FileExplorer
         private void OnContextMenuOpening(object sender, System.Windows.Controls.ContextMenuEventArgs e)
         {
             var node = selectedNode ?? navigationTree.SelectedItem as TreeNodeViewModel;
-            bool canOpenFile = IsSingleFileNode(node);
+            bool canOpenFile = IsSingleFunctionNode(node);
             bool canCopyDeclaration = node != null
                 && (node.GetSourceItem() != null || node.GetIsDirectory() || (node.GetAnnotations() != null && node.GetAnnotations().Count > 0));
             bool isRoot = node != null && node.GetIsSelected();
 
-            if (menuItemOne != null)
+            if (exportDeclarationMenuItem != null)
             {
-                menuItemOne.Visibility = canOpenFile ? Visibility.Visible : Visibility.Collapsed;
-                menuItemOne.IsEnabled = canOpenFile;
+                exportDeclarationMenuItem.Visibility = canOpenFile ? Visibility.Visible : Visibility.Collapsed;
+                exportDeclarationMenuItem.IsEnabled = canOpenFile;
             }
             if (exportMenuItem != null)
             {
@@ -499,9 +499,9 @@ namespace FileExplorer
                 exportMenuItem.IsEnabled = canCopyDeclaration;
                 exportMenuItem.Visibility = Visibility.Visible;
             }
-            if (menuItemThree != null)
+            if (exportContainingFolderMenuItem != null)
             {
-                menuItemThree.Visibility = isRoot ? Visibility.Visible : Visibility.Collapsed;
+                exportContainingFolderMenuItem.Visibility = isRoot ? Visibility.Visible : Visibility.Collapsed;
             }
 
             // Marking the event handled stops the context menu from opening when neither Export
@@ -513,7 +513,7 @@ namespace FileExplorer
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnOpenItemClicked(object sender, RoutedEventArgs e)
+        private void OnExportAsFolderClicked(object sender, RoutedEventArgs e)
         {
             var node = selectedNode ?? navigationTree.SelectedItem as TreeNodeViewModel;
             // Only file nodes can be handed to ExportNodeAsFolder.
@@ -526,7 +526,7 @@ namespace FileExplorer
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnExpandOrOpenClicked(object sender, RoutedEventArgs e)
+        private void OnExportNodeClicked(object sender, RoutedEventArgs e)
         {
             var node = selectedNode ?? navigationTree.SelectedItem as TreeNodeViewModel;
             if (node == null)
@@ -538,7 +538,7 @@ namespace FileExplorer
             // nothing.
             if (node.GetIsDirectory())
             {
-                OpenNodeFolder(node);
+                ExportNodeFolder(node);
                 return;
             }
 
@@ -550,12 +550,12 @@ namespace FileExplorer
 
             if (node.GetAnnotations() != null && node.GetAnnotations().Count > 0)
             {
-                ExportNode2(node);
+                ExportDeclarations(node);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnExportClicked(object sender, RoutedEventArgs e)
+        private void OnExportDeclarationClicked(object sender, RoutedEventArgs e)
         {
             var node = selectedNode ?? navigationTree.SelectedItem as TreeNodeViewModel;
             if (node == null)
@@ -563,11 +563,11 @@ namespace FileExplorer
                 return;
             }
 
-            ExportNode(node);
+            ExportDeclarationPage(node);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ExportNode(TreeNodeViewModel node)
+        private void ExportDeclarationPage(TreeNodeViewModel node)
         {
             if (node == null || node.GetAnnotations() == null || node.GetAnnotations().Count == 0)
             {

@@ -132,9 +132,9 @@ namespace FileExplorer
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal bool IsUnlistedKind(Declarations.Declaration e) { return e.GetOwner() != StringTable.StringTable.Lookup(16846) && e.GetOwner() != StringTable.StringTable.Lookup(16872) && e.GetOwner() != StringTable.StringTable.Lookup(16814) && e.GetOwner() != StringTable.StringTable.Lookup(16782) && e.GetOwner() != StringTable.StringTable.Lookup(16896) && e.GetOwner() != StringTable.StringTable.Lookup(16940) && e.GetOwner() != StringTable.StringTable.Lookup(16972) && e.GetOwner() != StringTable.StringTable.Lookup(16686) && e.GetOwner() != StringTable.StringTable.Lookup(2198) && e.GetOwner() != StringTable.StringTable.Lookup(2212) && e.GetOwner() != StringTable.StringTable.Lookup(2228) && e.GetOwner() != StringTable.StringTable.Lookup(2242); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsChildVisible(Explorer.Tree.TreeNodeViewModel child) { return child.GetIsSelected(); }
+            internal bool IsChildSelected(Explorer.Tree.TreeNodeViewModel child) { return child.GetIsSelected(); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsChildLeaf(Explorer.Tree.TreeNodeViewModel child) { return child.GetIsDirectory(); }
+            internal bool IsChildDirectory(Explorer.Tree.TreeNodeViewModel child) { return child.GetIsDirectory(); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal string ChildName(Explorer.Tree.TreeNodeViewModel child) { return child.Name; }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -149,11 +149,11 @@ namespace FileExplorer
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal bool HasContent(string line) { return !string.IsNullOrWhiteSpace(line); }
             /// <summary>
-            /// Routes through the static CurrentInstance with a null sender, so that field must be
+            /// Routes through the static activeInstance with a null sender, so that field must be
             /// set before this runs.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal void RaiseChanged() { DeclarationTreeControl.activeInstance.CopyDocumentText(null, System.EventArgs.Empty); }
+            internal void CopyActiveDocumentText() { DeclarationTreeControl.activeInstance.CopyDocumentText(null, System.EventArgs.Empty); }
         }
         /// <summary>
         /// Holds one document's parse result together with the view it updates. entry and View must

@@ -12,7 +12,7 @@ namespace FileExplorer
     internal sealed partial class DeclarationTreeControl : UserControl
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool ProcessBrowserDocument()
+        private bool PasteIntoBrowserDocument()
         {
             try
             {
@@ -89,17 +89,17 @@ namespace FileExplorer
             }
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void OnRefreshTimerTick(object sender, EventArgs e)
+        private void OnGoToSourceClicked(object sender, EventArgs e)
         {
-            // Navigation happens only for a positive pageIndex and a non-blank contextFilePath.
+            // Navigation happens only for a positive contextLine and a non-blank contextFilePath.
             // Otherwise the tick does nothing.
-            if (pageIndex > 0 && !string.IsNullOrWhiteSpace(contextFilePath))
+            if (contextLine > 0 && !string.IsNullOrWhiteSpace(contextFilePath))
             {
-                NavigateToSource(contextFilePath, pageIndex);
+                NavigateToSource(contextFilePath, contextLine);
             }
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void InvokeScript2(string value)
+        private void InvokeSetVisible(string value)
         {
             try
             {

@@ -27,7 +27,7 @@ namespace FileExplorer
         {
             lastDeclarations = declarations;
             lastTitle = title;
-            currentRoot = document;
+            lastDocument = document;
             if (StatusText != null)
             {
                 // In group-by-name mode the relative path is shown when it has text. Otherwise
@@ -65,7 +65,7 @@ namespace FileExplorer
             {
                 if (lastDeclarations != null)
                 {
-                    ShowDeclarations(lastDeclarations, lastTitle, currentRoot);
+                    ShowDeclarations(lastDeclarations, lastTitle, lastDocument);
                 }
                 return;
             }
@@ -92,7 +92,7 @@ namespace FileExplorer
             SemaphoreSlim signal = null;
             lock (syncLock)
             {
-                if (!iconCache2.TryGetValue(path, out ParseSession session) ||
+                if (!sessionsByPath.TryGetValue(path, out ParseSession session) ||
                     session.GetIsComplete() ||
                     session.GetIsCancelled())
                 {
@@ -170,14 +170,14 @@ namespace FileExplorer
         private void SetStatus(string text, bool busy)
         {
             StatusText.Text = text;
-            if (clearSearchButton != null)
+            if (groupToggleButton != null)
             {
                 // Ready requires at least one file, and no file may be pending or parsing.
                 bool ready = !busy &&
                     documents.Count > 0 &&
                     documents.All(x => !x.IsPending && !x.IsParsing);
 
-                clearSearchButton.ToolTip = ready
+                groupToggleButton.ToolTip = ready
                     ? (groupByName ? StringTable.StringTable.Lookup(16520) : StringTable.StringTable.Lookup(16502))
                     : StringTable.StringTable.Lookup(16466);
             }
@@ -188,13 +188,13 @@ namespace FileExplorer
         }
         private void UpdateToggleButton(bool grouped)
         {
-            if (clearSearchButton == null)
+            if (groupToggleButton == null)
             {
                 return;
             }
 
-            clearSearchButton.Content = CreateClearIcon(grouped);
-            clearSearchButton.ToolTip = grouped
+            groupToggleButton.Content = CreateGroupToggleIcon(grouped);
+            groupToggleButton.ToolTip = grouped
                 ? StringTable.StringTable.Lookup(16520)
                 : StringTable.StringTable.Lookup(16502);
         }

@@ -215,8 +215,8 @@ namespace FileExplorer {
 			// The order is copied into a list before Clear. The query reads from roots lazily, so
 			// clearing first would leave nothing to re-add.
 			List<TreeNodeViewModel> ordered = roots
-				.OrderByDescending(DelegateCache.Instance.IsChildVisible)
-				.ThenByDescending(DelegateCache.Instance.IsChildLeaf)
+				.OrderByDescending(DelegateCache.Instance.IsChildSelected)
+				.ThenByDescending(DelegateCache.Instance.IsChildDirectory)
 				.ThenBy(DelegateCache.Instance.ChildName, StringComparer.OrdinalIgnoreCase)
 				.ToList();
 
@@ -228,7 +228,7 @@ namespace FileExplorer {
 			}
 		}
 
-		private void UpdateSelectedPath() {
+		private void PreviewFirstFile() {
 			TreeNodeViewModel match = FindFirstFileNode(rootNodes);
 			// When the tree has no file node, the current selection and preview are left
 			// unchanged.
@@ -325,9 +325,9 @@ namespace FileExplorer {
 			Color textBrush = isDark ? Color.FromRgb(212, 212, 212) : Color.FromRgb(40, 47, 54);
 
 			if (RootGrid != null) RootGrid.Background = new SolidColorBrush(contentBackground);
-			if (TreeHeaderBorder != null) { TreeHeaderBorder.Background = new SolidColorBrush(panelBackground); TreeHeaderBorder.BorderBrush = new SolidColorBrush(isDark ? borderBrush : Color.FromRgb(221, 226, 232)); }
-			if (LeftPanelBorder != null) { LeftPanelBorder.Background = new SolidColorBrush(headerBackground); LeftPanelBorder.BorderBrush = new SolidColorBrush(borderBrush); }
-			if (RightPanelBorder != null) { RightPanelBorder.Background = new SolidColorBrush(headerBackground); RightPanelBorder.BorderBrush = new SolidColorBrush(borderBrush); }
+			if (OuterBorder != null) { OuterBorder.Background = new SolidColorBrush(panelBackground); OuterBorder.BorderBrush = new SolidColorBrush(isDark ? borderBrush : Color.FromRgb(221, 226, 232)); }
+			if (LeftHeaderBorder != null) { LeftHeaderBorder.Background = new SolidColorBrush(headerBackground); LeftHeaderBorder.BorderBrush = new SolidColorBrush(borderBrush); }
+			if (RightHeaderBorder != null) { RightHeaderBorder.Background = new SolidColorBrush(headerBackground); RightHeaderBorder.BorderBrush = new SolidColorBrush(borderBrush); }
 			if (TitleText != null) TitleText.Foreground = new SolidColorBrush(textBrush);
 			if (StatusText != null) StatusText.Foreground = new SolidColorBrush(textBrush);
 			if (PanelSplitter != null) PanelSplitter.Background = new SolidColorBrush(isDark ? Color.FromRgb(30, 30, 30) : Color.FromRgb(244, 246, 248));
@@ -392,8 +392,8 @@ namespace FileExplorer {
 		/// A null argument is replaced by a rendered error page before styling.
 		/// </summary>
 		private void LoadPreview(string documentationHtml) {
-			SourceFilePath = documentationHtml ?? CodeHtmlRenderer.RenderError("View Doc (Preview)");
-			PreviewHtml = ApplyDarkStyleToHtml(SourceFilePath);
+			RawPreviewHtml = documentationHtml ?? CodeHtmlRenderer.RenderError("View Doc (Preview)");
+			PreviewHtml = ApplyDarkStyleToHtml(RawPreviewHtml);
 			ApplyBrowserColors();
 			SetEmulationVersion();
 
@@ -402,7 +402,7 @@ namespace FileExplorer {
 				// Each preview gets a new uniquely named temp file. The previous file is deleted
 				// only after navigation to the new one has started.
 				tempFilePath = Path.Combine(Path.GetTempPath(), "SELVOVEL++_Preview_" + Guid.NewGuid().ToString("N") + ".html");
-				File.WriteAllText(tempFilePath, EnsureHtmlCharset(PreviewHtml), Encoding.UTF8);
+				File.WriteAllText(tempFilePath, EnsureSelectedSection(PreviewHtml), Encoding.UTF8);
 				// The page is marked as not loaded before Navigate starts loading the new file.
 				IsPageLoaded = false;
 				browser.Navigate(tempFilePath);
@@ -481,7 +481,7 @@ namespace FileExplorer {
 		/// Inserts an empty "selvovel-selected-section" section. HTML that already contains that id
 		/// is returned unchanged, so repeated calls add it only once.
 		/// </summary>
-		private static string EnsureHtmlCharset(string html) {
+		private static string EnsureSelectedSection(string html) {
 			if (string.IsNullOrEmpty(html) || html.IndexOf("selvovel-selected-section", StringComparison.OrdinalIgnoreCase) >= 0) {
 				return html;
 			}
@@ -498,7 +498,7 @@ namespace FileExplorer {
 			return "<section id=\"selvovel-selected-section\"></section>" + html;
 		}
 
-		private static string EscapeAngleBrackets(string html) {
+		private static string RenameLegacyAttributes(string html) {
 			if (string.IsNullOrEmpty(html)) {
 				return html;
 			}

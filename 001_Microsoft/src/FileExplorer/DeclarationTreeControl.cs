@@ -22,13 +22,13 @@ namespace FileExplorer
     internal sealed partial class DeclarationTreeControl : System.Windows.Controls.UserControl
     {
         private readonly TextBox searchBox;
-        private readonly Button clearSearchButton;
+        private readonly Button groupToggleButton;
         private readonly TreeView navigationTree;
         private readonly TextBlock StatusText;
         private Grid RootGrid;
-        private Border TreeHeaderBorder;
-        private Border LeftPanelBorder;
-        private Border RightPanelBorder;
+        private Border OuterBorder;
+        private Border LeftHeaderBorder;
+        private Border RightHeaderBorder;
         private TextBlock TitleText;
         private GridSplitter PanelSplitter;
         private readonly System.Windows.Forms.Integration.WindowsFormsHost browserHost;
@@ -36,17 +36,17 @@ namespace FileExplorer
         private readonly System.Windows.Forms.ContextMenuStrip BrowserContextMenu;
         private readonly System.Windows.Controls.ContextMenu treeContextMenu;
         private readonly System.Windows.Controls.MenuItem exportMenuItem;
-        private readonly System.Windows.Controls.MenuItem menuItemOne;
-        private readonly System.Windows.Controls.MenuItem menuItemThree;
+        private readonly System.Windows.Controls.MenuItem exportDeclarationMenuItem;
+        private readonly System.Windows.Controls.MenuItem exportContainingFolderMenuItem;
 
         private Explorer.Tree.TreeNodeViewModel selectedNode;
         private string currentPath;
-        private int pageIndex;
+        private int contextLine;
         private readonly System.Collections.ObjectModel.ObservableCollection<Parsing.ParsedDocument> documents;
         private readonly System.Collections.ObjectModel.ObservableCollection<Explorer.Tree.TreeNodeViewModel> rootNodes;
         private readonly object syncLock;
         private Dictionary<string, Sessions.ParseSession>
-            iconCache2;
+            sessionsByPath;
         private SemaphoreSlim loadSignal;
         private CancellationTokenSource loadCancellation;
         private System.Threading.Tasks.Task loadTask;
@@ -57,7 +57,7 @@ namespace FileExplorer
         private Dictionary<string, Explorer.Tree.TreeNodeViewModel>
             nodesByPath;
         private string PreviewHtml;
-        private string SourceFilePath;
+        private string RawPreviewHtml;
         private string tempFilePath;
 
         private bool IsPageLoaded;
@@ -73,7 +73,7 @@ namespace FileExplorer
         private bool isBusy;
         private bool isReady;
         private List<Declarations.Declaration> lastDeclarations;
-        private Parsing.ParsedDocument currentRoot;
+        private Parsing.ParsedDocument lastDocument;
         private string lastTitle;
 
         [DllImport("user32.dll", SetLastError = true)]
@@ -126,7 +126,7 @@ namespace FileExplorer
             this.syncLock = new object();
             // Keys are compared with OrdinalIgnoreCase, so two paths that differ only in letter
             // case share one entry.
-            this.iconCache2 = new Dictionary<string, Sessions.ParseSession>(StringComparer.OrdinalIgnoreCase);
+            this.sessionsByPath = new Dictionary<string, Sessions.ParseSession>(StringComparer.OrdinalIgnoreCase);
             // The initial count is zero, so any wait on this semaphore blocks until something
             // releases it.
             this.loadSignal = new SemaphoreSlim(0);
@@ -148,7 +148,7 @@ namespace FileExplorer
             System.Windows.Media.Brushes.White, BorderBrush = new
             System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(221)), ((byte)(226)), ((byte)(232)))), BorderThickness = new
             System.Windows.Thickness(((double)(1))) };
-            TreeHeaderBorder = b;
+            OuterBorder = b;
             System.Windows.Controls.Grid c = new System.Windows.Controls.Grid() {
             Margin = new System.Windows.Thickness(((double)(0))) };
             b.Child = c;
@@ -179,7 +179,7 @@ namespace FileExplorer
             ((double)(0)), ((double)(1))), Padding = new
             System.Windows.Thickness(((double)(2)), ((double)(9)),
             ((double)(4)), ((double)(9))) };
-            LeftPanelBorder = e;
+            LeftHeaderBorder = e;
             System.Windows.Controls.Grid f = new System.Windows.Controls.Grid();
             f.ColumnDefinitions.Add(new
             System.Windows.Controls.ColumnDefinition() { Width =
@@ -205,7 +205,7 @@ namespace FileExplorer
             ((double)(2)), ((double)(0))) };
             System.Windows.Controls.Grid.SetColumn(h, 1);
             f.Children.Add(h);
-            clearSearchButton = new System.Windows.Controls.Button() { Width = ((double)(26)),
+            groupToggleButton = new System.Windows.Controls.Button() { Width = ((double)(26)),
             Height = ((double)(24)), Margin = new
             System.Windows.Thickness(((double)(6)), ((double)(0)),
             ((double)(0)), ((double)(0))), Padding = new
@@ -215,14 +215,14 @@ namespace FileExplorer
             System.Windows.HorizontalAlignment.Center, VerticalContentAlignment =
             System.Windows.VerticalAlignment.Center, ToolTip =
             StringTable.StringTable.Lookup(1322) };
-            clearSearchButton.Content = CreateClearIcon(false);
-            ApplyButtonTheme(clearSearchButton);
-            clearSearchButton.Click += OnClearSearchClicked;
-            System.Windows.Controls.DockPanel.SetDock(clearSearchButton,
+            groupToggleButton.Content = CreateGroupToggleIcon(false);
+            ApplyButtonTheme(groupToggleButton);
+            groupToggleButton.Click += OnGroupToggleClicked;
+            System.Windows.Controls.DockPanel.SetDock(groupToggleButton,
             System.Windows.Controls.Dock.Right);
-            // The clear button must be added before searchBox. LastChildFill makes the last child,
+            // The group toggle button must be added before searchBox. LastChildFill makes the last child,
             // the text box, take the space left after the right-docked button.
-            h.Children.Add(clearSearchButton);
+            h.Children.Add(groupToggleButton);
             searchBox = new System.Windows.Controls.TextBox() { Height =
             ((double)(24)), Padding = new System.Windows.Thickness(((double)(6)), ((double)(3)), ((double)(6)), ((double)(3))), VerticalAlignment =
             System.Windows.VerticalAlignment.Center, HorizontalAlignment =
@@ -252,18 +252,18 @@ namespace FileExplorer
             navigationTree.ContextMenuOpening += OnContextMenuOpening;
             navigationTree.ItemTemplate = CreateNodeTemplate();
             navigationTree.ItemContainerStyle = CreateItemStyle();
-            menuItemOne = new System.Windows.Controls.MenuItem() { Header =
+            exportDeclarationMenuItem = new System.Windows.Controls.MenuItem() { Header =
             StringTable.StringTable.Lookup(1392)
             };
-            menuItemOne.Click += OnExportClicked;
+            exportDeclarationMenuItem.Click += OnExportDeclarationClicked;
             exportMenuItem = new System.Windows.Controls.MenuItem() { Header =
             StringTable.StringTable.Lookup(1422)
             };
-            exportMenuItem.Click += OnExpandOrOpenClicked;
-            menuItemThree = new System.Windows.Controls.MenuItem() { Header =
+            exportMenuItem.Click += OnExportNodeClicked;
+            exportContainingFolderMenuItem = new System.Windows.Controls.MenuItem() { Header =
             StringTable.StringTable.Lookup(1438)
             };
-            menuItemThree.Click += OpenSelectedFolder;
+            exportContainingFolderMenuItem.Click += OnExportContainingFolderClicked;
             treeContextMenu = new System.Windows.Controls.ContextMenu();
             // SetResourceReference binds to the editor's theme resource dynamically, so the menu
             // recolours when the theme changes without rebuilding it. The same applies to the
@@ -272,9 +272,9 @@ namespace FileExplorer
             Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowBackgroundBrushKey);
             treeContextMenu.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,
             Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
-            treeContextMenu.Items.Add(menuItemOne);
+            treeContextMenu.Items.Add(exportDeclarationMenuItem);
             treeContextMenu.Items.Add(exportMenuItem);
-            treeContextMenu.Items.Add(menuItemThree);
+            treeContextMenu.Items.Add(exportContainingFolderMenuItem);
             navigationTree.ContextMenu = treeContextMenu;
             System.Windows.Controls.Grid.SetRow(navigationTree, 1);
             d.Children.Add(navigationTree);
@@ -303,7 +303,7 @@ namespace FileExplorer
             ((double)(0)), ((double)(1))), Padding = new
             System.Windows.Thickness(((double)(10)), ((double)(9)),
             ((double)(10)), ((double)(9))) };
-            RightPanelBorder = l;
+            RightHeaderBorder = l;
             StatusText = new System.Windows.Controls.TextBlock() { Text =
             StringTable.StringTable.Lookup(1462),
             FontSize = ((double)(13)), FontWeight =
@@ -386,15 +386,15 @@ namespace FileExplorer
             browser.PreviewKeyDown += HandleShortcutKeys;
             BrowserContextMenu = new System.Windows.Forms.ContextMenuStrip();
             BrowserContextMenu.Items.Add(StringTable.StringTable.Lookup(1578),
-            null, new System.EventHandler(OnPollTick));
+            null, new System.EventHandler(OnBrowserBackClicked));
             BrowserContextMenu.Items.Add(StringTable.StringTable.Lookup(1590),
-            null, new System.EventHandler(OnRefreshTick));
+            null, new System.EventHandler(OnBrowserForwardClicked));
             BrowserContextMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
             BrowserContextMenu.Items.Add(StringTable.StringTable.Lookup(1602),
             null, new System.EventHandler(CopyDocumentText));
             BrowserContextMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
             BrowserContextMenu.Items.Add(StringTable.StringTable.Lookup(1610),
-            null, new System.EventHandler(OnRefreshTimerTick));
+            null, new System.EventHandler(OnGoToSourceClicked));
             BrowserContextMenu.Opening += OnContextMenuOpening;
             browser.ContextMenuStrip = BrowserContextMenu;
             browserHost = new
@@ -441,7 +441,7 @@ namespace FileExplorer
         { RefreshTree();  }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static System.Windows.FrameworkElement CreateClearIcon(bool a)
+        private static System.Windows.FrameworkElement CreateGroupToggleIcon(bool a)
         {
             System.Windows.Shapes.Path b = new
             System.Windows.Shapes.Path() { Data =
@@ -550,15 +550,15 @@ namespace FileExplorer
             labelTypeface = new Typeface(StringTable.StringTable.Lookup(1352));
         }
 
-        private void OnClearSearchClicked(object sender, System.Windows.RoutedEventArgs e) { ToggleGroupMode(); }
+        private void OnGroupToggleClicked(object sender, System.Windows.RoutedEventArgs e) { ToggleGroupMode(); }
 
         private void OnBackClicked(object sender, System.Windows.RoutedEventArgs e) { NavigateBack(); }
 
-        private void OnForwardClicked(object sender, System.Windows.RoutedEventArgs e) { ShowNextHit(); }
+        private void OnForwardClicked(object sender, System.Windows.RoutedEventArgs e) { NavigateForward(); }
 
-        private void OnPollTick(object sender, EventArgs e) { NavigateBack(); }
+        private void OnBrowserBackClicked(object sender, EventArgs e) { NavigateBack(); }
 
-        private void OnRefreshTick(object sender, EventArgs e) { ShowNextHit(); }
+        private void OnBrowserForwardClicked(object sender, EventArgs e) { NavigateForward(); }
 
         /// <summary>
         /// Lets the hosted browser take arrow, tab and shortcut keys as its own input.
@@ -571,7 +571,7 @@ namespace FileExplorer
         {
             ApplyThemeColors();
             ApplyBrowserColors();
-            LoadPreview(SourceFilePath);
+            LoadPreview(RawPreviewHtml);
         }
 
         private void ClearPreview()
