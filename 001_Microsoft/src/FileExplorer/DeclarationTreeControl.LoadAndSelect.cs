@@ -341,9 +341,9 @@ namespace FileExplorer
             {
                 browserHost.Visibility = Visibility.Visible;
                 PushHistory(selectedItem);
-                var background = selectedItem.GetItemModel();
-                SelectedFilePath = background?.GetFullPath();
-                string fileName = background == null ? string.Empty : Path.GetFileName(background.GetFullPath());
+                var document = selectedItem.GetItemModel();
+                SelectedFilePath = document?.GetFullPath();
+                string fileName = document == null ? string.Empty : Path.GetFileName(document.GetFullPath());
                 string sourceContext = selectedItem.GetToolTip() ?? "Raw";
                 if (StatusText != null)
                 {
@@ -351,7 +351,7 @@ namespace FileExplorer
                         ? sourceContext
                         : fileName + " • " + sourceContext;
                 }
-                ShowStatusMessage(background, sourceContext);
+                ShowStatusMessage(document, sourceContext);
                 LoadPreview(CodeHtmlRenderer.RenderDependencyTree(selectedItem.GetIdentifier(), FindDeclarationSource));
                 return;
             }
@@ -385,19 +385,19 @@ namespace FileExplorer
                 {
                     browserHost.Visibility = Visibility.Visible;
                     PushHistory(selectedItem);
-                    var section = selectedItem.GetItemModel();
-                    SelectedFilePath = section?.GetFullPath();
+                    var document = selectedItem.GetItemModel();
+                    SelectedFilePath = document?.GetFullPath();
                     // A parse starts only once: not while parsed, and never again after a failure.
-                    if (section != null && !section.IsParsed && !section.HasFailed)
+                    if (document != null && !document.IsParsed && !document.HasFailed)
                     {
-                        StartParseJob(section.GetFullPath());
+                        StartParseJob(document.GetFullPath());
                     }
 
-                    if (section != null && declaration.GetLine() > 0 && declaration.GetColumn() >= declaration.GetLine())
+                    if (document != null && declaration.GetLine() > 0 && declaration.GetColumn() >= declaration.GetLine())
                     {
                         try
                         {
-                            var lines = File.ReadAllLines(section.GetFullPath(), Encoding.UTF8);
+                            var lines = File.ReadAllLines(document.GetFullPath(), Encoding.UTF8);
                             int first = Math.Max(0, declaration.GetLine() - 1);
                             int last = Math.Min(lines.Length - 1, declaration.GetColumn() - 1);
                             var sb = new StringBuilder();
@@ -407,9 +407,9 @@ namespace FileExplorer
                             }
 
                             string snippet = sb.ToString();
-                            string fileName = Path.GetFileName(section.GetFullPath());
-                            UpdateStatusText(section);
-                            ShowStatusMessage(section, selectedItem.GetToolTip() ?? "Declaration Only");
+                            string fileName = Path.GetFileName(document.GetFullPath());
+                            UpdateStatusText(document);
+                            ShowStatusMessage(document, selectedItem.GetToolTip() ?? "Declaration Only");
                             LoadPreview(CodeHtmlRenderer.RenderCodeListing(fileName + " • Lines " + declaration.GetLine() + "-" + declaration.GetColumn() + global::StringTable.StringTable.Lookup(2302), snippet));
                             return;
                         }
@@ -430,14 +430,14 @@ namespace FileExplorer
             {
                 browserHost.Visibility = Visibility.Visible;
                 PushHistory(selectedItem);
-                var section = selectedItem.GetItemModel();
-                SelectedFilePath = section?.GetFullPath();
-                if (section != null && !section.IsParsed && !section.HasFailed)
+                var document = selectedItem.GetItemModel();
+                SelectedFilePath = document?.GetFullPath();
+                if (document != null && !document.IsParsed && !document.HasFailed)
                 {
-                    StartParseJob(section.GetFullPath());
+                    StartParseJob(document.GetFullPath());
                 }
 
-                ShowDeclarations(selectedItem.GetAnnotations(), selectedItem.GetToolTip() ?? "Declaration Only", section);
+                ShowDeclarations(selectedItem.GetAnnotations(), selectedItem.GetToolTip() ?? "Declaration Only", document);
                 return;
             }
 
@@ -483,30 +483,30 @@ namespace FileExplorer
         private void OnContextMenuOpening(object sender, System.Windows.Controls.ContextMenuEventArgs e)
         {
             var node = selectedNode ?? navigationTree.SelectedItem as TreeNodeViewModel;
-            bool canOpenFile = IsSingleFunctionNode(node);
-            bool canCopyDeclaration = node != null
+            bool canExportDeclaration = IsSingleFunctionNode(node);
+            bool canExport = node != null
                 && (node.GetSourceItem() != null || node.GetIsDirectory() || (node.GetAnnotations() != null && node.GetAnnotations().Count > 0));
-            bool isRoot = node != null && node.GetIsSelected();
+            bool isMainFile = node != null && node.GetIsSelected();
 
             if (exportDeclarationMenuItem != null)
             {
-                exportDeclarationMenuItem.Visibility = canOpenFile ? Visibility.Visible : Visibility.Collapsed;
-                exportDeclarationMenuItem.IsEnabled = canOpenFile;
+                exportDeclarationMenuItem.Visibility = canExportDeclaration ? Visibility.Visible : Visibility.Collapsed;
+                exportDeclarationMenuItem.IsEnabled = canExportDeclaration;
             }
             if (exportMenuItem != null)
             {
                 exportMenuItem.Header = "Export";
-                exportMenuItem.IsEnabled = canCopyDeclaration;
+                exportMenuItem.IsEnabled = canExport;
                 exportMenuItem.Visibility = Visibility.Visible;
             }
             if (exportContainingFolderMenuItem != null)
             {
-                exportContainingFolderMenuItem.Visibility = isRoot ? Visibility.Visible : Visibility.Collapsed;
+                exportContainingFolderMenuItem.Visibility = isMainFile ? Visibility.Visible : Visibility.Collapsed;
             }
 
             // Marking the event handled stops the context menu from opening when neither Export
             // nor the root-only item applies.
-            if (!canCopyDeclaration && !isRoot)
+            if (!canExport && !isMainFile)
             {
                 e.Handled = true;
             }

@@ -138,40 +138,40 @@ namespace FileExplorer
             // rather than on the list count.
             this.historyIndex = -1;
 
-            System.Windows.Controls.Grid a =
+            System.Windows.Controls.Grid rootGrid =
             new System.Windows.Controls.Grid() { Background = new
             System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(244)), ((byte)(246)), ((byte)(248)))) };
-            RootGrid = a;
-            System.Windows.Controls.Border b = new
+            RootGrid = rootGrid;
+            System.Windows.Controls.Border outerBorder = new
             System.Windows.Controls.Border() { Margin = new
             System.Windows.Thickness(((double)(12))), Background =
             System.Windows.Media.Brushes.White, BorderBrush = new
             System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(221)), ((byte)(226)), ((byte)(232)))), BorderThickness = new
             System.Windows.Thickness(((double)(1))) };
-            OuterBorder = b;
-            System.Windows.Controls.Grid c = new System.Windows.Controls.Grid() {
+            OuterBorder = outerBorder;
+            System.Windows.Controls.Grid columnsGrid = new System.Windows.Controls.Grid() {
             Margin = new System.Windows.Thickness(((double)(0))) };
-            b.Child = c;
+            outerBorder.Child = columnsGrid;
             // The 8-unit middle column holds the GridSplitter and must keep the same width as the
             // splitter. The tree starts at 246 units and the preview takes the rest.
-            c.ColumnDefinitions.Add(new
+            columnsGrid.ColumnDefinitions.Add(new
             System.Windows.Controls.ColumnDefinition() { Width = new
             System.Windows.GridLength(((double)(246))) });
-            c.ColumnDefinitions.Add(new
+            columnsGrid.ColumnDefinitions.Add(new
             System.Windows.Controls.ColumnDefinition() { Width = new
             System.Windows.GridLength(((double)(8))) });
-            c.ColumnDefinitions.Add(new
+            columnsGrid.ColumnDefinitions.Add(new
             System.Windows.Controls.ColumnDefinition() { Width = new
             System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            System.Windows.Controls.Grid d = new System.Windows.Controls.Grid();
-            d.RowDefinitions.Add(new System.Windows.Controls.RowDefinition() {
+            System.Windows.Controls.Grid leftPanel = new System.Windows.Controls.Grid();
+            leftPanel.RowDefinitions.Add(new System.Windows.Controls.RowDefinition() {
             Height = System.Windows.GridLength.Auto });
-            d.RowDefinitions.Add(new System.Windows.Controls.RowDefinition() {
+            leftPanel.RowDefinitions.Add(new System.Windows.Controls.RowDefinition() {
             Height = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            System.Windows.Controls.Grid.SetColumn(d, 0);
-            c.Children.Add(d);
+            System.Windows.Controls.Grid.SetColumn(leftPanel, 0);
+            columnsGrid.Children.Add(leftPanel);
             // Only the bottom edge has a border, which draws a single rule under the header row.
-            System.Windows.Controls.Border e = new
+            System.Windows.Controls.Border leftHeader = new
             System.Windows.Controls.Border() { Background = new
             System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(248)), ((byte)(249)), ((byte)(251)))), BorderBrush = new
             System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(229)), ((byte)(233)), ((byte)(238)))), BorderThickness = new
@@ -179,15 +179,15 @@ namespace FileExplorer
             ((double)(0)), ((double)(1))), Padding = new
             System.Windows.Thickness(((double)(2)), ((double)(9)),
             ((double)(4)), ((double)(9))) };
-            LeftHeaderBorder = e;
-            System.Windows.Controls.Grid f = new System.Windows.Controls.Grid();
-            f.ColumnDefinitions.Add(new
+            LeftHeaderBorder = leftHeader;
+            System.Windows.Controls.Grid leftHeaderGrid = new System.Windows.Controls.Grid();
+            leftHeaderGrid.ColumnDefinitions.Add(new
             System.Windows.Controls.ColumnDefinition() { Width =
             System.Windows.GridLength.Auto });
-            f.ColumnDefinitions.Add(new
+            leftHeaderGrid.ColumnDefinitions.Add(new
             System.Windows.Controls.ColumnDefinition() { Width = new
             System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            System.Windows.Controls.TextBlock g = new
+            System.Windows.Controls.TextBlock titleText = new
             System.Windows.Controls.TextBlock() { Text =
             StringTable.StringTable.Lookup(1312),
             VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new
@@ -195,16 +195,16 @@ namespace FileExplorer
             ((double)(2)), ((double)(0))), FontSize = ((double)(13)),
             FontWeight = System.Windows.FontWeights.SemiBold, Foreground = new
             System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(40)), ((byte)(47)), ((byte)(54)))) };
-            TitleText = g;
-            System.Windows.Controls.Grid.SetColumn(g, 0);
-            f.Children.Add(g);
-            System.Windows.Controls.DockPanel h = new
+            TitleText = titleText;
+            System.Windows.Controls.Grid.SetColumn(titleText, 0);
+            leftHeaderGrid.Children.Add(titleText);
+            System.Windows.Controls.DockPanel searchPanel = new
             System.Windows.Controls.DockPanel() { LastChildFill = true,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, Margin = new
             System.Windows.Thickness(((double)(0)), ((double)(0)),
             ((double)(2)), ((double)(0))) };
-            System.Windows.Controls.Grid.SetColumn(h, 1);
-            f.Children.Add(h);
+            System.Windows.Controls.Grid.SetColumn(searchPanel, 1);
+            leftHeaderGrid.Children.Add(searchPanel);
             groupToggleButton = new System.Windows.Controls.Button() { Width = ((double)(26)),
             Height = ((double)(24)), Margin = new
             System.Windows.Thickness(((double)(6)), ((double)(0)),
@@ -222,7 +222,7 @@ namespace FileExplorer
             System.Windows.Controls.Dock.Right);
             // The group toggle button must be added before searchBox. LastChildFill makes the last child,
             // the text box, take the space left after the right-docked button.
-            h.Children.Add(groupToggleButton);
+            searchPanel.Children.Add(groupToggleButton);
             searchBox = new System.Windows.Controls.TextBox() { Height =
             ((double)(24)), Padding = new System.Windows.Thickness(((double)(6)), ((double)(3)), ((double)(6)), ((double)(3))), VerticalAlignment =
             System.Windows.VerticalAlignment.Center, HorizontalAlignment =
@@ -234,10 +234,10 @@ namespace FileExplorer
             searchBox.TextChanged += OnSearchTextChanged;
             searchBox.GotKeyboardFocus += OnGotKeyboardFocus;
             searchBox.LostKeyboardFocus += OnLostKeyboardFocus;
-            h.Children.Add(searchBox);
-            e.Child = f;
-            System.Windows.Controls.Grid.SetRow(e, 0);
-            d.Children.Add(e);
+            searchPanel.Children.Add(searchBox);
+            leftHeader.Child = leftHeaderGrid;
+            System.Windows.Controls.Grid.SetRow(leftHeader, 0);
+            leftPanel.Children.Add(leftHeader);
             navigationTree = new System.Windows.Controls.TreeView() { ItemsSource =
             rootNodes, BorderThickness = new
             System.Windows.Thickness(((double)(0))), Padding = new
@@ -277,25 +277,25 @@ namespace FileExplorer
             treeContextMenu.Items.Add(exportContainingFolderMenuItem);
             navigationTree.ContextMenu = treeContextMenu;
             System.Windows.Controls.Grid.SetRow(navigationTree, 1);
-            d.Children.Add(navigationTree);
+            leftPanel.Children.Add(navigationTree);
             // Its background repeats the root grid colour, so the gap between the panels blends
             // with the page.
-            System.Windows.Controls.GridSplitter i = new
+            System.Windows.Controls.GridSplitter splitter = new
             System.Windows.Controls.GridSplitter() { Width = ((double)(8)), HorizontalAlignment =
             System.Windows.HorizontalAlignment.Stretch, VerticalAlignment =
             System.Windows.VerticalAlignment.Stretch, Background = new
             System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(244)), ((byte)(246)), ((byte)(248)))) };
-            PanelSplitter = i;
-            System.Windows.Controls.Grid.SetColumn(i, 1);
-            c.Children.Add(i);
-            System.Windows.Controls.Grid k = new System.Windows.Controls.Grid();
-            k.RowDefinitions.Add(new System.Windows.Controls.RowDefinition() {
+            PanelSplitter = splitter;
+            System.Windows.Controls.Grid.SetColumn(splitter, 1);
+            columnsGrid.Children.Add(splitter);
+            System.Windows.Controls.Grid rightPanel = new System.Windows.Controls.Grid();
+            rightPanel.RowDefinitions.Add(new System.Windows.Controls.RowDefinition() {
             Height = System.Windows.GridLength.Auto });
-            k.RowDefinitions.Add(new System.Windows.Controls.RowDefinition() {
+            rightPanel.RowDefinitions.Add(new System.Windows.Controls.RowDefinition() {
             Height = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            System.Windows.Controls.Grid.SetColumn(k, 2);
-            c.Children.Add(k);
-            System.Windows.Controls.Border l = new
+            System.Windows.Controls.Grid.SetColumn(rightPanel, 2);
+            columnsGrid.Children.Add(rightPanel);
+            System.Windows.Controls.Border rightHeader = new
             System.Windows.Controls.Border() { Background = new
             System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(248)), ((byte)(249)), ((byte)(251)))), BorderBrush = new
             System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(229)), ((byte)(233)), ((byte)(238)))), BorderThickness = new
@@ -303,7 +303,7 @@ namespace FileExplorer
             ((double)(0)), ((double)(1))), Padding = new
             System.Windows.Thickness(((double)(10)), ((double)(9)),
             ((double)(10)), ((double)(9))) };
-            RightHeaderBorder = l;
+            RightHeaderBorder = rightHeader;
             StatusText = new System.Windows.Controls.TextBlock() { Text =
             StringTable.StringTable.Lookup(1462),
             FontSize = ((double)(13)), FontWeight =
@@ -311,7 +311,7 @@ namespace FileExplorer
             System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(40)), ((byte)(47)), ((byte)(54)))), TextTrimming =
             System.Windows.TextTrimming.CharacterEllipsis, VerticalAlignment =
             System.Windows.VerticalAlignment.Center };
-            System.Windows.Controls.DockPanel m = new System.Windows.Controls.DockPanel() {
+            System.Windows.Controls.DockPanel statusPanel = new System.Windows.Controls.DockPanel() {
             LastChildFill = true };
             // Back and forward start dimmed and ignore the mouse because the history is empty.
             // They are dimmed through IsHitTestVisible and Opacity rather than IsEnabled.
@@ -331,7 +331,7 @@ namespace FileExplorer
             // Back is therefore rightmost, then forward, then the filter box, and StatusText,
             // added last, fills the remaining width. Reordering these Add calls moves the
             // controls.
-            m.Children.Add(backButton);
+            statusPanel.Children.Add(backButton);
             forwardButton = new System.Windows.Controls.Button() { Width = ((double)(26)),
             Height = ((double)(24)), Margin = new
             System.Windows.Thickness(((double)(2)), ((double)(0)),
@@ -344,7 +344,7 @@ namespace FileExplorer
             ApplyButtonTheme(forwardButton);
             System.Windows.Controls.DockPanel.SetDock(forwardButton,
             System.Windows.Controls.Dock.Right);
-            m.Children.Add(forwardButton);
+            statusPanel.Children.Add(forwardButton);
             FilterCheckBox = new System.Windows.Controls.CheckBox() { Content =
             StringTable.StringTable.Lookup(1490),
             Margin = new System.Windows.Thickness(((double)(0)),
@@ -360,14 +360,14 @@ namespace FileExplorer
             FilterCheckBox.Unchecked += OnOptionChanged;
             System.Windows.Controls.DockPanel.SetDock(FilterCheckBox,
             System.Windows.Controls.Dock.Right);
-            m.Children.Add(FilterCheckBox);
-            m.Children.Add(StatusText);
-            l.Child = m;
-            System.Windows.Controls.Grid.SetRow(l, 0);
-            k.Children.Add(l);
-            System.Windows.Controls.Grid n = new System.Windows.Controls.Grid();
-            System.Windows.Controls.Grid.SetRow(n, 1);
-            k.Children.Add(n);
+            statusPanel.Children.Add(FilterCheckBox);
+            statusPanel.Children.Add(StatusText);
+            rightHeader.Child = statusPanel;
+            System.Windows.Controls.Grid.SetRow(rightHeader, 0);
+            rightPanel.Children.Add(rightHeader);
+            System.Windows.Controls.Grid browserPanel = new System.Windows.Controls.Grid();
+            System.Windows.Controls.Grid.SetRow(browserPanel, 1);
+            rightPanel.Children.Add(browserPanel);
             // The built-in browser context menu is turned off so that BrowserContextMenu, assigned
             // below, is the menu shown. Script errors are suppressed so broken preview pages do
             // not raise dialogs.
@@ -406,9 +406,9 @@ namespace FileExplorer
             // it.
             browserHost.Visibility =
             System.Windows.Visibility.Collapsed;
-            n.Children.Add(browserHost);
-            a.Children.Add(b);
-            this.Content = a;
+            browserPanel.Children.Add(browserHost);
+            rootGrid.Children.Add(outerBorder);
+            this.Content = rootGrid;
             // Theme colours, status and the placeholder preview are set before Loaded, so the
             // panel has content before it is first shown.
             ApplyThemeColors();
@@ -423,12 +423,12 @@ namespace FileExplorer
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OpenStartupDirectory()
         {
-            string a = lastDirectory;
+            string directory = lastDirectory;
             // Reopens the remembered folder only if it is non-blank and still exists. Otherwise
             // the user is asked to pick a folder.
-            if (!string.IsNullOrWhiteSpace(a) && System.IO.Directory.Exists(a))
+            if (!string.IsNullOrWhiteSpace(directory) && System.IO.Directory.Exists(directory))
             {
-                LoadDirectory(a, null);
+                LoadDirectory(directory, null);
                 return;
             }
             BrowseForFolder();
@@ -436,68 +436,68 @@ namespace FileExplorer
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void
-        OnSearchTextChanged(object a, System.Windows.Controls.TextChangedEventArgs
-        b)
+        OnSearchTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs
+        e)
         { RefreshTree();  }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static System.Windows.FrameworkElement CreateGroupToggleIcon(bool a)
+        private static System.Windows.FrameworkElement CreateGroupToggleIcon(bool grouped)
         {
-            System.Windows.Shapes.Path b = new
+            System.Windows.Shapes.Path icon = new
             System.Windows.Shapes.Path() { Data =
-            System.Windows.Media.Geometry.Parse(a ?
+            System.Windows.Media.Geometry.Parse(grouped ?
             StringTable.StringTable.Lookup(1668) :
             StringTable.StringTable.Lookup(1668)), Stretch =
             System.Windows.Media.Stretch.Uniform, Width = ((double)(12)),
-            Height = ((double)(12)), RenderTransform = a ? (System.Windows.Media.Transform)new
+            Height = ((double)(12)), RenderTransform = grouped ? (System.Windows.Media.Transform)new
             System.Windows.Media.ScaleTransform(-1, 1, 6, 6)
             : new System.Windows.Media.TranslateTransform(((double)(0)), ((double)(0))) };
-            b.SetResourceReference(System.Windows.Shapes.Shape.FillProperty,
+            icon.SetResourceReference(System.Windows.Shapes.Shape.FillProperty,
             Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
-            return b;
+            return icon;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static System.Windows.FrameworkElement CreateArrowIcon(bool a)
+        private static System.Windows.FrameworkElement CreateArrowIcon(bool isBack)
         {
-            // a selects between the two arrow geometries. The back button passes true and the
+            // isBack selects between the two arrow geometries. The back button passes true and the
             // forward button passes false.
-            System.Windows.Shapes.Path b = new
+            System.Windows.Shapes.Path icon = new
             System.Windows.Shapes.Path() { Data =
-            System.Windows.Media.Geometry.Parse(!a ?
+            System.Windows.Media.Geometry.Parse(!isBack ?
             StringTable.StringTable.Lookup(1798) :
             StringTable.StringTable.Lookup(1892)), Stretch =
             System.Windows.Media.Stretch.Uniform, Width = ((double)(10)),
             Height = ((double)(10)) };
-            b.SetResourceReference(System.Windows.Shapes.Shape.FillProperty,
+            icon.SetResourceReference(System.Windows.Shapes.Shape.FillProperty,
             Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
-            return b;
+            return icon;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void ApplyButtonTheme(System.Windows.Controls.Button a)
+        private static void ApplyButtonTheme(System.Windows.Controls.Button button)
         {
             // A null button is ignored.
-            if (a == null) { return; }
-            a.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty,
+            if (button == null) { return; }
+            button.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty,
             Microsoft.VisualStudio.PlatformUI.EnvironmentColors.SystemButtonFaceBrushKey);
-            a.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,
+            button.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,
             Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
-            a.SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty,
+            button.SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty,
             Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowBorderBrushKey);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void PushHistory(Explorer.Tree.TreeNodeViewModel a)
+        private void PushHistory(Explorer.Tree.TreeNodeViewModel node)
         {
             // While isNavigating is set, moving through history must not add to it. A null node is
             // never stored, so every entry in navigationHistory is non-null.
-            if (isNavigating || a == null)
+            if (isNavigating || node == null)
             {
                 return;
             }
             // Selecting the node that is already current adds nothing, so consecutive duplicates
             // never appear. The bounds check keeps the indexer safe while historyIndex is -1.
-            if (historyIndex >= 0 && historyIndex < navigationHistory.Count && (object)navigationHistory[historyIndex] == (object)a)
+            if (historyIndex >= 0 && historyIndex < navigationHistory.Count && (object)navigationHistory[historyIndex] == (object)node)
             {
                 return;
             }
@@ -509,7 +509,7 @@ namespace FileExplorer
             {
                 navigationHistory.RemoveRange(historyIndex + 1, navigationHistory.Count - historyIndex - 1);
             }
-            navigationHistory.Add(a);
+            navigationHistory.Add(node);
             // historyIndex always ends on the newest entry after a push, so forward navigation is
             // empty until the user goes back.
             historyIndex = navigationHistory.Count - 1;
@@ -531,15 +531,15 @@ namespace FileExplorer
             // this move. If it were set later, stepping back would record the target again and
             // drop the forward history.
             isNavigating = true;
-            Explorer.Tree.TreeNodeViewModel a = navigationHistory[historyIndex];
-            ExpandAncestors(a);
+            Explorer.Tree.TreeNodeViewModel target = navigationHistory[historyIndex];
+            ExpandAncestors(target);
             // The flag is cleared only once the dispatcher reaches ContextIdle, after
             // higher-priority queued work has run. Any selection change that expanding the
             // ancestors causes before then finds isNavigating still set, so it is not pushed and
             // does not cut off the forward entries.
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle, (Action)delegate
             {
-                RevealNode(a);
+                RevealNode(target);
                 isNavigating = false;
             });
         }
