@@ -269,8 +269,8 @@ namespace FileExplorer
         /// </summary>
         private sealed class StructuralMatcher
         {
-            public Declarations.Declaration structural;
-            internal bool Matches(Declarations.Declaration x) { return x.GetOffset() == structural.GetEndColumn(); }
+            public Declarations.Declaration parent;
+            internal bool Matches(Declarations.Declaration x) { return x.GetOffset() == parent.GetEndColumn(); }
         }
 
         /// <summary>
