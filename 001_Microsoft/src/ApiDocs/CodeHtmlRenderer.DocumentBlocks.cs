@@ -11,71 +11,71 @@ namespace ApiDocs
     internal static partial class CodeHtmlRenderer
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static string RenderDocument(string a, ParsedDocument b, List<Declaration> c, bool d = false) {
+        public static string RenderDocument(string title, ParsedDocument document, List<Declaration> declarations, bool visibleOnly = false) {
             // Both lists are sorted by line, so output follows source order. A null or empty list
             // produces only an error fragment, without the page template.
-            List<Declaration> e = c != null ? c.OrderBy(x => x.GetLine()).ToList() : new List<Declaration>();
-            if (e.Count == 0) {
+            List<Declaration> sorted = declarations != null ? declarations.OrderBy(x => x.GetLine()).ToList() : new List<Declaration>();
+            if (sorted.Count == 0) {
                 return RenderError(StringTable.StringTable.Lookup(16240));
             }
-            StringBuilder f = new StringBuilder();
+            StringBuilder html = new StringBuilder();
             // When the parsed document has no declarations, the requested ones stand in as the
             // pool for nested-member lookups.
-            List<Declaration> g = b != null && b.Declarations != null ? b.Declarations.OrderBy(h => h.GetLine()).ToList() : e;
+            List<Declaration> allDeclarations = document != null && document.Declarations != null ? document.Declarations.OrderBy(h => h.GetLine()).ToList() : sorted;
             // A single type declaration is written directly as a type block, with the wrapper flag
             // off.
-            if (e.Count == 1 && DirectDeclarationKinds.Contains(e[0].GetOwner())) {
-                WriteTypeBlock(f, e[0], g, d);
+            if (sorted.Count == 1 && DirectDeclarationKinds.Contains(sorted[0].GetOwner())) {
+                WriteTypeBlock(html, sorted[0], allDeclarations, visibleOnly);
             }
             else {
-                WriteMembers(f, e, g, d);
+                WriteMembers(html, sorted, allDeclarations, visibleOnly);
             }
-            return WrapInTemplate(string.IsNullOrWhiteSpace(a) ? StringTable.StringTable.Lookup(49610) : a, f.ToString(), b?.GetFullPath());
+            return WrapInTemplate(string.IsNullOrWhiteSpace(title) ? StringTable.StringTable.Lookup(49610) : title, html.ToString(), document?.GetFullPath());
         }
         
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static string WrapInTemplate(string a, string b, string c = null, string d = null) {
-            StringBuilder e = new StringBuilder();
-            e.AppendLine(StringTable.StringTable.Lookup(15008));
-            e.AppendLine(StringTable.StringTable.Lookup(49622));
-            e.AppendLine(StringTable.StringTable.Lookup(49664));
-            e.AppendLine(StringTable.StringTable.Lookup(49680));
-            e.AppendLine(StringTable.StringTable.Lookup(49740));
-            e.Append(StringTable.StringTable.Lookup(49862)).Append(HtmlEncode(a)).AppendLine(StringTable.StringTable.Lookup(49888));
-            e.AppendLine(StringTable.StringTable.Lookup(49908));
-            e.AppendLine(HeaderNote);
-            e.AppendLine(StringTable.StringTable.Lookup(49934));
-            e.AppendLine(StringTable.StringTable.Lookup(3042));
-            e.AppendLine(StringTable.StringTable.Lookup(7022));
-            e.AppendLine(StringTable.StringTable.Lookup(49962));
-            e.Append(StringTable.StringTable.Lookup(50048));
-            // RenderDocument never passes d, so this anchor appears only for other callers.
-            if (!string.IsNullOrWhiteSpace(d)) {
-                e.Append(' ').Append(HtmlEncode(d));
+        private static string WrapInTemplate(string title, string bodyHtml, string filePath = null, string anchor = null) {
+            StringBuilder html = new StringBuilder();
+            html.AppendLine(StringTable.StringTable.Lookup(15008));
+            html.AppendLine(StringTable.StringTable.Lookup(49622));
+            html.AppendLine(StringTable.StringTable.Lookup(49664));
+            html.AppendLine(StringTable.StringTable.Lookup(49680));
+            html.AppendLine(StringTable.StringTable.Lookup(49740));
+            html.Append(StringTable.StringTable.Lookup(49862)).Append(HtmlEncode(title)).AppendLine(StringTable.StringTable.Lookup(49888));
+            html.AppendLine(StringTable.StringTable.Lookup(49908));
+            html.AppendLine(HeaderNote);
+            html.AppendLine(StringTable.StringTable.Lookup(49934));
+            html.AppendLine(StringTable.StringTable.Lookup(3042));
+            html.AppendLine(StringTable.StringTable.Lookup(7022));
+            html.AppendLine(StringTable.StringTable.Lookup(49962));
+            html.Append(StringTable.StringTable.Lookup(50048));
+            // RenderDocument never passes anchor, so it appears only for other callers.
+            if (!string.IsNullOrWhiteSpace(anchor)) {
+                html.Append(' ').Append(HtmlEncode(anchor));
             }
-            e.AppendLine(StringTable.StringTable.Lookup(16042));
-            // b is already markup and is added without escaping. The title goes through EncodeHtml
-            // and the path through EscapeXmlText.
-            e.AppendLine(b);
-            e.AppendLine(StringTable.StringTable.Lookup(50120));
-            e.AppendLine(StringTable.StringTable.Lookup(50160));
-            e.AppendLine(StringTable.StringTable.Lookup(50204));
-            e.Append(StringTable.StringTable.Lookup(50232)).Append(EscapeXmlText(c ?? string.Empty)).AppendLine(StringTable.StringTable.Lookup(50268));
-            e.AppendLine(FooterNote);
-            e.AppendLine(StringTable.StringTable.Lookup(50276));
-            e.AppendLine(StringTable.StringTable.Lookup(7692));
-            e.AppendLine(StringTable.StringTable.Lookup(50306));
-            return e.ToString();
+            html.AppendLine(StringTable.StringTable.Lookup(16042));
+            // bodyHtml is already markup and is added without escaping. The title goes through
+            // HtmlEncode and the path through EscapeXmlText.
+            html.AppendLine(bodyHtml);
+            html.AppendLine(StringTable.StringTable.Lookup(50120));
+            html.AppendLine(StringTable.StringTable.Lookup(50160));
+            html.AppendLine(StringTable.StringTable.Lookup(50204));
+            html.Append(StringTable.StringTable.Lookup(50232)).Append(EscapeXmlText(filePath ?? string.Empty)).AppendLine(StringTable.StringTable.Lookup(50268));
+            html.AppendLine(FooterNote);
+            html.AppendLine(StringTable.StringTable.Lookup(50276));
+            html.AppendLine(StringTable.StringTable.Lookup(7692));
+            html.AppendLine(StringTable.StringTable.Lookup(50306));
+            return html.ToString();
         }
         
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static string EscapeXmlText(string a) {
-            if (string.IsNullOrEmpty(a)) {
+        private static string EscapeXmlText(string text) {
+            if (string.IsNullOrEmpty(text)) {
                 return string.Empty;
             }
             // The replacements run in sequence, so each one sees the output of the ones before it.
             // Reordering them can escape text twice.
-            return a
+            return text
                 .Replace(StringTable.StringTable.Lookup(16036), StringTable.StringTable.Lookup(50324))
                 .Replace(StringTable.StringTable.Lookup(16220), StringTable.StringTable.Lookup(50332))
                 .Replace(StringTable.StringTable.Lookup(43338), StringTable.StringTable.Lookup(50340))
@@ -83,345 +83,347 @@ namespace ApiDocs
         }
         
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void WriteMembers(StringBuilder a, List<Declaration> b, List<Declaration> c, bool d = false, bool e = false) {
+        private static void WriteMembers(StringBuilder html, List<Declaration> declarations, List<Declaration> allDeclarations, bool visibleOnly = false, bool withWrapper = false) {
             // The order of checks matters. Type kinds come first, then LiteralKeywords owners.
             // Owner 16686 goes to AppendMethodDoc only when its text parses as a function pointer;
             // every other declaration gets generic member output.
-            foreach (Declaration f in b.OrderBy(g => g.GetLine())) {
-                if (DirectDeclarationKinds.Contains(f.GetOwner())) {
-                    WriteTypeBlock(a, f, c, d, e);
-                } else if (LiteralKeywords.Contains(f.GetOwner())) {
-                    WriteMethodBlock(a, f, c, d);
-                } else if (f.GetOwner() == StringTable.StringTable.Lookup(16686) && IsFunctionPointerDeclaration(f.DeclarationText)) {
-                    AppendMethodDoc(a, f, c, d);
+            foreach (Declaration declaration in declarations.OrderBy(g => g.GetLine())) {
+                if (DirectDeclarationKinds.Contains(declaration.GetOwner())) {
+                    WriteTypeBlock(html, declaration, allDeclarations, visibleOnly, withWrapper);
+                } else if (LiteralKeywords.Contains(declaration.GetOwner())) {
+                    WriteMethodBlock(html, declaration, allDeclarations, visibleOnly);
+                } else if (declaration.GetOwner() == StringTable.StringTable.Lookup(16686) && IsFunctionPointerDeclaration(declaration.DeclarationText)) {
+                    AppendMethodDoc(html, declaration, allDeclarations, visibleOnly);
                 } else {
-                    AppendMemberDoc(a, f, c, d);
+                    AppendMemberDoc(html, declaration, allDeclarations, visibleOnly);
                 }
             }
         }
         
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void WriteTypeBlock(StringBuilder a, Declaration b, List<Declaration> c, bool d = false, bool e = false) {
-            // When d is set, a declaration for which HasOnlyVisibleAncestors returns false is
-            // dropped along with all its nested members, because the return comes before the
+        private static void WriteTypeBlock(StringBuilder html, Declaration declaration, List<Declaration> allDeclarations, bool visibleOnly = false, bool withWrapper = false) {
+            // When visibleOnly is set, a declaration for which HasOnlyVisibleAncestors returns false
+            // is dropped along with all its nested members, because the return comes before the
             // recursion below.
-            bool g = HasOnlyVisibleAncestors(b, c);
-            if (d && !g) {
+            bool isVisible = HasOnlyVisibleAncestors(declaration, allDeclarations);
+            if (visibleOnly && !isVisible) {
                 return;
             }
-            if (e) {
-                string h = BuildMemberAnchor(b);
-                a.Append(StringTable.StringTable.Lookup(50356)).Append(g ? StringTable.StringTable.Lookup(50456) : StringTable.StringTable.Lookup(50442))
-                    .Append(StringTable.StringTable.Lookup(50468)).Append(b.GetLine())
+            if (withWrapper) {
+                string anchor = BuildMemberAnchor(declaration);
+                html.Append(StringTable.StringTable.Lookup(50356)).Append(isVisible ? StringTable.StringTable.Lookup(50456) : StringTable.StringTable.Lookup(50442))
+                    .Append(StringTable.StringTable.Lookup(50468)).Append(declaration.GetLine())
                     .Append(StringTable.StringTable.Lookup(50498))
-                    .Append(HtmlEncode(h)).Append(StringTable.StringTable.Lookup(50666))
-                    .Append(ClassifyVisibility(b.GetOwner())).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(GetKindLabel(b.GetOwner()))).Append(StringTable.StringTable.Lookup(50796)).Append(HtmlEncode(GetSymbolName(b)))
+                    .Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(50666))
+                    .Append(ClassifyVisibility(declaration.GetOwner())).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(GetKindLabel(declaration.GetOwner()))).Append(StringTable.StringTable.Lookup(50796)).Append(HtmlEncode(GetSymbolName(declaration)))
                     .AppendLine(StringTable.StringTable.Lookup(50864));
-                a.Append(StringTable.StringTable.Lookup(50894)).Append(HtmlEncode(h)).AppendLine(StringTable.StringTable.Lookup(16042));
-                a.AppendLine(StringTable.StringTable.Lookup(50952));
+                html.Append(StringTable.StringTable.Lookup(50894)).Append(HtmlEncode(anchor)).AppendLine(StringTable.StringTable.Lookup(16042));
+                html.AppendLine(StringTable.StringTable.Lookup(50952));
             }
-            AppendMemberDoc(a, b, c, d);
-            // Nested members are the entries of c whose parent id (GetOffset) is this declaration's
-            // own id (GetEndColumn). An end column of 0 means no nested lookup is done.
-            if (b.GetEndColumn() != 0) {
-                List<Declaration> i = c.Where(j => j.GetOffset() == b.GetEndColumn()).OrderBy(k => k.GetLine()).ToList();
-                if (i.Count > 0) {
-                    WriteMembers(a, i, c, d, e);
+            AppendMemberDoc(html, declaration, allDeclarations, visibleOnly);
+            // Nested members are the entries of allDeclarations whose parent id (GetOffset) is this
+            // declaration's own id (GetEndColumn). An end column of 0 means no nested lookup is
+            // done.
+            if (declaration.GetEndColumn() != 0) {
+                List<Declaration> nestedMembers = allDeclarations.Where(j => j.GetOffset() == declaration.GetEndColumn()).OrderBy(k => k.GetLine()).ToList();
+                if (nestedMembers.Count > 0) {
+                    WriteMembers(html, nestedMembers, allDeclarations, visibleOnly, withWrapper);
                 }
             }
             // These closing lines are written under the same flag as the opening lines above, so
             // the wrapper output stays paired.
-            if (e) {
-                a.AppendLine(StringTable.StringTable.Lookup(45958));
-                a.AppendLine(StringTable.StringTable.Lookup(45958));
-                a.AppendLine(StringTable.StringTable.Lookup(45958));
+            if (withWrapper) {
+                html.AppendLine(StringTable.StringTable.Lookup(45958));
+                html.AppendLine(StringTable.StringTable.Lookup(45958));
+                html.AppendLine(StringTable.StringTable.Lookup(45958));
             }
         }
         
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void WriteMethodBlock(StringBuilder a, Declaration b, List<Declaration> c, bool d = false) {
+        private static void WriteMethodBlock(StringBuilder html, Declaration declaration, List<Declaration> allDeclarations, bool visibleOnly = false) {
             // The doc comment and signature are parsed before the visibility check, so they are
             // parsed even for blocks that are then skipped.
-            CommandSet e = ParseXmlDoc(b.GetName());
-            Command f = ParseMethodSignature(b, e);
-            bool g = HasOnlyVisibleAncestors(b, c);
-            if (d && !g) {
+            CommandSet doc = ParseXmlDoc(declaration.GetName());
+            Command command = ParseMethodSignature(declaration, doc);
+            bool isVisible = HasOnlyVisibleAncestors(declaration, allDeclarations);
+            if (visibleOnly && !isVisible) {
                 return;
             }
-            string h = BuildTypeAnchor(b);
-            string i = string.Empty;
-            if (!string.IsNullOrWhiteSpace(e.GetTitle())) {
-                i = e.GetTitle();
+            string anchor = BuildTypeAnchor(declaration);
+            string description = string.Empty;
+            if (!string.IsNullOrWhiteSpace(doc.GetTitle())) {
+                description = doc.GetTitle();
             }
             // Title and footer are joined with StringTable value 43184 between them only when both
             // are present.
-            if (!string.IsNullOrWhiteSpace(e.GetFooter())) {
-                if (!string.IsNullOrWhiteSpace(i)) {
-                    i += StringTable.StringTable.Lookup(43184);
+            if (!string.IsNullOrWhiteSpace(doc.GetFooter())) {
+                if (!string.IsNullOrWhiteSpace(description)) {
+                    description += StringTable.StringTable.Lookup(43184);
                 }
-                i += StringTable.StringTable.Lookup(51002) + e.GetFooter();
+                description += StringTable.StringTable.Lookup(51002) + doc.GetFooter();
             }
 
-            string k = b.DeclarationText ?? string.Empty;
-            string l;
+            string sourceText = declaration.DeclarationText ?? string.Empty;
+            string qualifiedName;
             // Modifiers are taken from the declaration text only when the doc gives neither a
-            // title nor a footer. k then loses them, which changes the signature text built at the
-            // end.
-            if (string.IsNullOrWhiteSpace(i)) {
-                string m;
-                k = ExtractInlineComment(k, out m);
-                if (!string.IsNullOrWhiteSpace(m)) {
-                    i = m;
+            // title nor a footer. sourceText then loses them, which changes the signature text built
+            // at the end.
+            if (string.IsNullOrWhiteSpace(description)) {
+                string inlineComment;
+                sourceText = ExtractInlineComment(sourceText, out inlineComment);
+                if (!string.IsNullOrWhiteSpace(inlineComment)) {
+                    description = inlineComment;
                 }
             }
 
-            a.Append(StringTable.StringTable.Lookup(51022)).Append(g ? StringTable.StringTable.Lookup(50456) : StringTable.StringTable.Lookup(50442))
-                .Append(StringTable.StringTable.Lookup(50468)).Append(b.GetLine()).AppendLine(StringTable.StringTable.Lookup(16042));
-            a.AppendLine(StringTable.StringTable.Lookup(51120));
-            l = GetQualifiedName(b, StringTable.StringTable.Lookup(51176));
-            a.Append(StringTable.StringTable.Lookup(51188)).Append(HtmlEncode(l)).AppendLine(StringTable.StringTable.Lookup(51232));
-            a.Append(StringTable.StringTable.Lookup(51354));
-            a.Append(StringTable.StringTable.Lookup(51438));
-            a.Append(StringTable.StringTable.Lookup(51556))
-                .Append(HtmlEncode(h))
+            html.Append(StringTable.StringTable.Lookup(51022)).Append(isVisible ? StringTable.StringTable.Lookup(50456) : StringTable.StringTable.Lookup(50442))
+                .Append(StringTable.StringTable.Lookup(50468)).Append(declaration.GetLine()).AppendLine(StringTable.StringTable.Lookup(16042));
+            html.AppendLine(StringTable.StringTable.Lookup(51120));
+            qualifiedName = GetQualifiedName(declaration, StringTable.StringTable.Lookup(51176));
+            html.Append(StringTable.StringTable.Lookup(51188)).Append(HtmlEncode(qualifiedName)).AppendLine(StringTable.StringTable.Lookup(51232));
+            html.Append(StringTable.StringTable.Lookup(51354));
+            html.Append(StringTable.StringTable.Lookup(51438));
+            html.Append(StringTable.StringTable.Lookup(51556))
+                .Append(HtmlEncode(anchor))
                 .Append(StringTable.StringTable.Lookup(51672));
-            a.Append(FormatSignatureName(f.Name, b.GetModifiers()));
-            a.Append(StringTable.StringTable.Lookup(49134))
-                .Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(f.GetSummary())))
-                .Append(StringTable.StringTable.Lookup(51770)).Append(HtmlEncode(i))
+            html.Append(FormatSignatureName(command.Name, declaration.GetModifiers()));
+            html.Append(StringTable.StringTable.Lookup(49134))
+                .Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(command.GetSummary())))
+                .Append(StringTable.StringTable.Lookup(51770)).Append(HtmlEncode(description))
                 .AppendLine(StringTable.StringTable.Lookup(51846));
             // The parameter header row is written only when at least one parameter was parsed.
-            if (f.Parameters.Count > 0) {
-                a.Append(StringTable.StringTable.Lookup(51870)).Append(HtmlEncode(h)).AppendLine(StringTable.StringTable.Lookup(51906));
-                foreach (Parameter o in f.Parameters) {
-                    a.Append(StringTable.StringTable.Lookup(51870)).Append(HtmlEncode(h))
+            if (command.Parameters.Count > 0) {
+                html.Append(StringTable.StringTable.Lookup(51870)).Append(HtmlEncode(anchor)).AppendLine(StringTable.StringTable.Lookup(51906));
+                foreach (Parameter parameter in command.Parameters) {
+                    html.Append(StringTable.StringTable.Lookup(51870)).Append(HtmlEncode(anchor))
                         .Append(StringTable.StringTable.Lookup(52180))
-                        .Append(FormatSignatureName(o.Name, b.GetModifiers()))
+                        .Append(FormatSignatureName(parameter.Name, declaration.GetModifiers()))
                         .Append(StringTable.StringTable.Lookup(51700))
-                        .Append(HtmlEncode(FallbackIfBlank(o.GetKind())))
+                        .Append(HtmlEncode(FallbackIfBlank(parameter.GetKind())))
                         .Append(StringTable.StringTable.Lookup(52244))
-                        .Append(HtmlEncode(FallbackIfBlank(o.GetDescription())))
+                        .Append(HtmlEncode(FallbackIfBlank(parameter.GetDescription())))
                         .Append(StringTable.StringTable.Lookup(52244))
-                        .Append(HtmlEncode(FallbackIfBlank(o.GetAlias())))
+                        .Append(HtmlEncode(FallbackIfBlank(parameter.GetAlias())))
                         .Append(StringTable.StringTable.Lookup(52316))
-                        .Append(HtmlEncode(FallbackIfBlank(o.DefaultValue)))
+                        .Append(HtmlEncode(FallbackIfBlank(parameter.DefaultValue)))
                         .Append(StringTable.StringTable.Lookup(52388))
-                        .Append(HtmlEncode(o.GetExample()))
+                        .Append(HtmlEncode(parameter.GetExample()))
                         .AppendLine(StringTable.StringTable.Lookup(51846));
                 }
             }
-            a.AppendLine(StringTable.StringTable.Lookup(52440));
-            a.Append(StringTable.StringTable.Lookup(52460))
-                .Append(HtmlEncode(h))
+            html.AppendLine(StringTable.StringTable.Lookup(52440));
+            html.Append(StringTable.StringTable.Lookup(52460))
+                .Append(HtmlEncode(anchor))
                 .Append(StringTable.StringTable.Lookup(16042))
-                .Append(HtmlEncode(BuildSourceSnippet(b.GetName(), k)))
+                .Append(HtmlEncode(BuildSourceSnippet(declaration.GetName(), sourceText)))
                 .AppendLine(StringTable.StringTable.Lookup(45958));
-            a.AppendLine(StringTable.StringTable.Lookup(45958));
+            html.AppendLine(StringTable.StringTable.Lookup(45958));
         }
         
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static bool IsFunctionPointerDeclaration(string a) {
-            if (string.IsNullOrWhiteSpace(a)) {
+        private static bool IsFunctionPointerDeclaration(string declaration) {
+            if (string.IsNullOrWhiteSpace(declaration)) {
                 return false;
             }
-            string b = NormalizeDeclaration(a);
-            bool c = b.StartsWith(StringTable.StringTable.Lookup(44982), StringComparison.Ordinal);
-            bool d = b.StartsWith(StringTable.StringTable.Lookup(45002), StringComparison.Ordinal);
-            if (!c && !d) {
+            string normalized = NormalizeDeclaration(declaration);
+            bool hasPlainPrefix = normalized.StartsWith(StringTable.StringTable.Lookup(44982), StringComparison.Ordinal);
+            bool hasAliasPrefix = normalized.StartsWith(StringTable.StringTable.Lookup(45002), StringComparison.Ordinal);
+            if (!hasPlainPrefix && !hasAliasPrefix) {
                 return false;
             }
             // For the second prefix, only the text after '=' is checked, and a declaration with no
             // '=' never counts as a function pointer.
-            if (d) {
-                int e = b.IndexOf('=');
-                if (e < 0) {
+            if (hasAliasPrefix) {
+                int equalsIndex = normalized.IndexOf('=');
+                if (equalsIndex < 0) {
                     return false;
                 }
-                return HasFunctionPointerSignature(b.Substring(e + 1).Trim());
+                return HasFunctionPointerSignature(normalized.Substring(equalsIndex + 1).Trim());
             }
-            return HasFunctionPointerSignature(b.Substring(8).Trim());
+            return HasFunctionPointerSignature(normalized.Substring(8).Trim());
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static bool HasFunctionPointerSignature(string a) {
-            // d counts open '<' so that parentheses inside template arguments are ignored. A '>'
-            // with no open '<' is treated as an ordinary character.
-            int b = 0;
-            int c = a.Length;
-            int d = 0;
-            while (b < c) {
-                char e = a[b];
-                if (e == '<') {
-                    d++;
-                    b++;
+        private static bool HasFunctionPointerSignature(string text) {
+            // angleDepth counts open '<' so that parentheses inside template arguments are ignored.
+            // A '>' with no open '<' is treated as an ordinary character.
+            int position = 0;
+            int length = text.Length;
+            int angleDepth = 0;
+            while (position < length) {
+                char current = text[position];
+                if (current == '<') {
+                    angleDepth++;
+                    position++;
                     continue;
                 }
-                if (e == '>' && d > 0) {
-                    d--;
-                    b++;
+                if (current == '>' && angleDepth > 0) {
+                    angleDepth--;
+                    position++;
                     continue;
                 }
-                if (d > 0) {
-                    b++;
+                if (angleDepth > 0) {
+                    position++;
                     continue;
                 }
                 // Matches a parenthesised group containing '*' that is followed, after optional
                 // whitespace, by another '('. For example, "void (*cb)(int)" gives true, while
                 // "int f(int*)" gives false because nothing follows the group. If the parentheses
                 // are unbalanced, the scan runs to the end and returns false.
-                if (e == '(') {
-                    int f = 1;
-                    b++;
-                    bool g = false;
-                    for (; b < c && f > 0; b++) {
-                        if (a[b] == '(') {
-                            f++;
-                        } else if (a[b] == ')') {
-                            f--;
-                        } else if (a[b] == '*') {
-                            g = true;
+                if (current == '(') {
+                    int parenDepth = 1;
+                    position++;
+                    bool hasStar = false;
+                    for (; position < length && parenDepth > 0; position++) {
+                        if (text[position] == '(') {
+                            parenDepth++;
+                        } else if (text[position] == ')') {
+                            parenDepth--;
+                        } else if (text[position] == '*') {
+                            hasStar = true;
                         }
                     }
-                    if (g) {
-                        int h = b;
-                        for (; h < c && char.IsWhiteSpace(a[h]); h++) {
+                    if (hasStar) {
+                        int next = position;
+                        for (; next < length && char.IsWhiteSpace(text[next]); next++) {
                         }
-                        if (h < c && a[h] == '(') {
+                        if (next < length && text[next] == '(') {
                             return true;
                         }
                     }
                 } else {
-                    b++;
+                    position++;
                 }
             }
             return false;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static Command ParseFunctionPointer(Declaration a, CommandSet b) {
-            Command c = new Command();
-            string d = NormalizeDeclaration(a.DeclarationText);
-            if (d.StartsWith(StringTable.StringTable.Lookup(45002), StringComparison.Ordinal)) {
-                int e = d.IndexOf('=');
-                if (e < 0) {
-                    c.Name = GetSymbolName(a);
-                    return c;
+        private static Command ParseFunctionPointer(Declaration declaration, CommandSet doc) {
+            Command command = new Command();
+            string normalized = NormalizeDeclaration(declaration.DeclarationText);
+            if (normalized.StartsWith(StringTable.StringTable.Lookup(45002), StringComparison.Ordinal)) {
+                int equalsIndex = normalized.IndexOf('=');
+                if (equalsIndex < 0) {
+                    command.Name = GetSymbolName(declaration);
+                    return command;
                 }
                 // The name is the text between the fixed 5-character prefix and '='. The alias
                 // flag passed to ParseSignature keeps this name from being overwritten.
-                c.Name = d.Substring(5, e - 5).Trim();
-                ParseSignature(d.Substring(e + 1).Trim().TrimEnd(';').Trim(), c, b, true);
+                command.Name = normalized.Substring(5, equalsIndex - 5).Trim();
+                ParseSignature(normalized.Substring(equalsIndex + 1).Trim().TrimEnd(';').Trim(), command, doc, true);
             } else {
                 // The fixed 8-character prefix is skipped. The trailing ';' is trimmed so it does
                 // not end up in the parameter text.
-                ParseSignature(d.Substring(8).Trim().TrimEnd(';').Trim(), c, b, false);
+                ParseSignature(normalized.Substring(8).Trim().TrimEnd(';').Trim(), command, doc, false);
             }
-            return c;
+            return command;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void ParseSignature(string a, Command b, CommandSet c, bool d) {
-            int e = 0;
-            int f = a.Length;
-            int g = 0;
-            int h = -1;
-            int i = -1;
+        private static void ParseSignature(string text, Command command, CommandSet doc, bool isAlias) {
+            int position = 0;
+            int length = text.Length;
+            int angleDepth = 0;
+            int groupStart = -1;
+            int groupEnd = -1;
             // Same scan as HasFunctionPointerSignature, but it records where the pointer group is.
-            // h is its '(' and i is its matching ')'.
-            for (; e < f; ) {
-                char j = a[e];
-                if (j == '<') {
-                    g++;
-                    e++;
+            // groupStart is its '(' and groupEnd is its matching ')'.
+            for (; position < length; ) {
+                char current = text[position];
+                if (current == '<') {
+                    angleDepth++;
+                    position++;
                     continue;
                 }
-                if (j == '>' && g > 0) {
-                    g--;
-                    e++;
+                if (current == '>' && angleDepth > 0) {
+                    angleDepth--;
+                    position++;
                     continue;
                 }
-                if (g > 0) {
-                    e++;
+                if (angleDepth > 0) {
+                    position++;
                     continue;
                 }
-                if (j == '(') {
-                    int k = 1;
-                    int l = e;
-                    e++;
-                    bool m = false;
-                    for (; e < f && k > 0; e++) {
-                        if (a[e] == '(') {
-                            k++;
-                        } else if (a[e] == ')') {
-                            k--;
-                        } else if (a[e] == '*') {
-                            m = true;
+                if (current == '(') {
+                    int parenDepth = 1;
+                    int start = position;
+                    position++;
+                    bool hasStar = false;
+                    for (; position < length && parenDepth > 0; position++) {
+                        if (text[position] == '(') {
+                            parenDepth++;
+                        } else if (text[position] == ')') {
+                            parenDepth--;
+                        } else if (text[position] == '*') {
+                            hasStar = true;
                         }
                     }
-                    if (!m) {
-                        // e already points past the group, so the outer loop must not advance it
+                    if (!hasStar) {
+                        // position already points past the group, so the outer loop must not advance it
                         // again.
                         continue;
                     }
-                    int n = e;
-                    for (; n < f && char.IsWhiteSpace(a[n]); n++) {
+                    int next = position;
+                    for (; next < length && char.IsWhiteSpace(text[next]); next++) {
                     }
-                    if (n >= f || a[n] != '(') {
+                    if (next >= length || text[next] != '(') {
                         continue;
                     }
-                    h = l;
-                    // The for loop increments e after the closing ')', so the ')' sits at e - 1.
-                    i = e - 1;
+                    groupStart = start;
+                    // The for loop increments position after the closing ')', so the ')' sits at
+                    // position - 1.
+                    groupEnd = position - 1;
                     break;
                 }
-                e++;
+                position++;
             }
             // No pointer group was found. A plain declaration then takes its whole text as the
             // name, and an alias keeps the name ParseFunctionPointer set from before '='.
-            if (h < 0) {
-                if (!d) {
-                    b.Name = a;
+            if (groupStart < 0) {
+                if (!isAlias) {
+                    command.Name = text;
                 }
                 return;
             }
-            // For "int (*Fn)(int a, char b)", the summary is "int", o is "*Fn", the name is "Fn"
-            // (the text after the last '*'), and the parameters are "int a" and "char b".
-            b.SetSummary(a.Substring(0, h).Trim());
-            string o = a.Substring(h + 1, i - h - 1).Trim();
-            if (!d) {
-                int p = o.LastIndexOf('*');
-                if (p >= 0) {
-                    b.Name = o.Substring(p + 1).Trim();
+            // For "int (*Fn)(int a, char b)", the summary is "int", pointerText is "*Fn", the name
+            // is "Fn" (the text after the last '*'), and the parameters are "int a" and "char b".
+            command.SetSummary(text.Substring(0, groupStart).Trim());
+            string pointerText = text.Substring(groupStart + 1, groupEnd - groupStart - 1).Trim();
+            if (!isAlias) {
+                int starIndex = pointerText.LastIndexOf('*');
+                if (starIndex >= 0) {
+                    command.Name = pointerText.Substring(starIndex + 1).Trim();
                 } else {
-                    b.Name = o;
+                    command.Name = pointerText;
                 }
             }
-            int q = i + 1;
-            for (; q < f && char.IsWhiteSpace(a[q]); q++) {
+            int listOpen = groupEnd + 1;
+            for (; listOpen < length && char.IsWhiteSpace(text[listOpen]); listOpen++) {
             }
-            if (q < f && a[q] == '(') {
-                int r = 1;
-                int s = q + 1;
-                int t = s;
-                // t stops on the matching ')' without passing it, so u excludes it. If the
-                // parentheses are unbalanced, u runs to the end of the text.
-                while (t < f && r > 0) {
-                    if (a[t] == '(') {
-                        r++;
-                    } else if (a[t] == ')') {
-                        r--;
+            if (listOpen < length && text[listOpen] == '(') {
+                int depth = 1;
+                int listStart = listOpen + 1;
+                int listEnd = listStart;
+                // listEnd stops on the matching ')' without passing it, so parameterList excludes
+                // it. If the parentheses are unbalanced, parameterList runs to the end of the text.
+                while (listEnd < length && depth > 0) {
+                    if (text[listEnd] == '(') {
+                        depth++;
+                    } else if (text[listEnd] == ')') {
+                        depth--;
                     }
-                    if (r > 0) {
-                        t++;
+                    if (depth > 0) {
+                        listEnd++;
                     }
                 }
-                string u = a.Substring(s, t - s);
-                List<string> v = SplitTopLevel(u, ',');
-                foreach (string w in v) {
-                    string x = w.Trim();
+                string parameterList = text.Substring(listStart, listEnd - listStart);
+                List<string> parts = SplitTopLevel(parameterList, ',');
+                foreach (string part in parts) {
+                    string parameterText = part.Trim();
                     // Blank entries and entries equal to StringTable value 52532 add no parameter.
-                    if (!string.IsNullOrWhiteSpace(x) && x != StringTable.StringTable.Lookup(52532)) {
-                        b.Parameters.Add(ParseParameter(x, c));
+                    if (!string.IsNullOrWhiteSpace(parameterText) && parameterText != StringTable.StringTable.Lookup(52532)) {
+                        command.Parameters.Add(ParseParameter(parameterText, doc));
                     }
                 }
             }
