@@ -156,12 +156,12 @@ namespace FileExplorer
             internal void CopyActiveDocumentText() { DeclarationTreeControl.activeInstance.CopyDocumentText(null, System.EventArgs.Empty); }
         }
         /// <summary>
-        /// Holds one document's parse result together with the view it updates. entry and View must
-        /// be set before either method runs.
+        /// Holds one document's parse result together with the view it updates. session and View
+        /// must be set before either method runs.
         /// </summary>
         private sealed class ParseOutcome
         {
-            public Sessions.ParseSession entry;
+            public Sessions.ParseSession session;
             public System.Collections.Generic.List<Declarations.Declaration> declarations;
             public string parseEngine;
             public System.Exception parseError;
@@ -171,12 +171,12 @@ namespace FileExplorer
             {
                 // The failure status is stored on every document, so switching to it later shows
                 // the right text even if it is not selected now.
-                this.entry.GetDocument().StatusText = StringTable.StringTable.Lookup(147806);
+                this.session.GetDocument().StatusText = StringTable.StringTable.Lookup(147806);
                 // Status bar and preview are touched only when this document is the selected one.
-                if (string.Equals(this.View.SelectedFilePath, this.entry.GetDocument().GetFullPath(), System.StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(this.View.SelectedFilePath, this.session.GetDocument().GetFullPath(), System.StringComparison.OrdinalIgnoreCase))
                 {
-                    this.View.UpdateStatusText(this.entry.GetDocument());
-                    this.View.ShowStatusMessage(this.entry.GetDocument(), null);
+                    this.View.UpdateStatusText(this.session.GetDocument());
+                    this.View.ShowStatusMessage(this.session.GetDocument(), null);
                     // The preview is replaced with a rendered error page instead of keeping the
                     // last file's content.
                     this.View.LoadPreview(ApiDocs.CodeHtmlRenderer.RenderError(StringTable.StringTable.Lookup(147816)));
@@ -190,33 +190,33 @@ namespace FileExplorer
             {
                 // The list is stored even when the parse failed, replacing whatever the document
                 // held before.
-                this.entry.GetDocument().Declarations = this.declarations;
-                this.entry.GetDocument().ParseEngine = this.parseEngine;
+                this.session.GetDocument().Declarations = this.declarations;
+                this.session.GetDocument().ParseEngine = this.parseEngine;
                 // IsParsed and HasFailed both derive from parseError, so they are always
                 // opposites.
-                this.entry.GetDocument().IsParsed = this.parseError == null;
-                this.entry.GetDocument().HasFailed = this.parseError != null;
+                this.session.GetDocument().IsParsed = this.parseError == null;
+                this.session.GetDocument().HasFailed = this.parseError != null;
                 // On success the text is formatted with the declaration count, plus an engine
                 // suffix built from two lookups around the engine name only when parseEngine is
                 // not blank. On failure a fixed text is used and the list is not read.
                 // declarations must therefore be non-null whenever parseError is null.
-                this.entry.GetDocument().StatusText = this.parseError == null ? string.Format(StringTable.StringTable.Lookup(147854), this.declarations.Count, string.IsNullOrWhiteSpace(this.parseEngine) ? string.Empty : StringTable.StringTable.Lookup(147878) + this.parseEngine + StringTable.StringTable.Lookup(102920)) : StringTable.StringTable.Lookup(2544);
+                this.session.GetDocument().StatusText = this.parseError == null ? string.Format(StringTable.StringTable.Lookup(147854), this.declarations.Count, string.IsNullOrWhiteSpace(this.parseEngine) ? string.Empty : StringTable.StringTable.Lookup(147878) + this.parseEngine + StringTable.StringTable.Lookup(102920)) : StringTable.StringTable.Lookup(2544);
                 // A missing search box counts as no filter. Trimming keeps a whitespace-only
                 // filter from counting as active.
-                string text = this.View.searchBox == null ? string.Empty : this.View.searchBox.Text.Trim();
-                bool flag = this.View.nodesByPath.ContainsKey(this.entry.GetDocument().GetFullPath());
+                string filter = this.View.searchBox == null ? string.Empty : this.View.searchBox.Text.Trim();
+                bool hasNode = this.View.nodesByPath.ContainsKey(this.session.GetDocument().GetFullPath());
                 // The tree is rebuilt only when three things hold: a filter is active, this file
                 // has no node yet, and the parse succeeded. Otherwise an existing node only gets
                 // its declaration children added. A failed file without a node leaves the tree
                 // untouched.
-                if (!string.IsNullOrWhiteSpace(text) && !flag && this.parseError == null)
+                if (!string.IsNullOrWhiteSpace(filter) && !hasNode && this.parseError == null)
                     this.View.RebuildTree(DeclarationTreeControl.lastDirectory);
-                else if (this.View.nodesByPath.TryGetValue(this.entry.GetDocument().GetFullPath(), out Explorer.Tree.TreeNodeViewModel node))
+                else if (this.View.nodesByPath.TryGetValue(this.session.GetDocument().GetFullPath(), out Explorer.Tree.TreeNodeViewModel node))
                     this.View.AddDeclarationNodes(node);
                 // Only the selected file reloads its preview. Paths are compared ordinally and
                 // case-insensitively.
-                if (string.Equals(this.View.SelectedFilePath, this.entry.GetDocument().GetFullPath(), System.StringComparison.OrdinalIgnoreCase))
-                    this.View.LoadFilePreview(this.entry.GetDocument());
+                if (string.Equals(this.View.SelectedFilePath, this.session.GetDocument().GetFullPath(), System.StringComparison.OrdinalIgnoreCase))
+                    this.View.LoadFilePreview(this.session.GetDocument());
                 // Counts are refreshed for every file, selected or not.
                 this.View.UpdateCounts();
             }
@@ -233,9 +233,9 @@ namespace FileExplorer
             {
                 await signal.WaitAsync(token);
                 ParseOutcome context = new ParseOutcome { View = this };
-                lock (syncLock) context.entry = PickNextScanJob();
-                if (context.entry == null) continue;
-                Parsing.ParsedDocument document = context.entry.GetDocument();
+                lock (syncLock) context.session = PickNextScanJob();
+                if (context.session == null) continue;
+                Parsing.ParsedDocument document = context.session.GetDocument();
                 Dispatcher.Invoke(new Action(delegate () { document.IsParsing = true; context.ApplyEntryStatus(); }));
                 try
                 {
@@ -245,7 +245,7 @@ namespace FileExplorer
                 {
                     context.parseError = ex;
                 }
-                context.entry.SetIsComplete(true);
+                context.session.SetIsComplete(true);
                 token.ThrowIfCancellationRequested();
                 Dispatcher.Invoke(new Action(delegate () { document.IsParsing = false; context.CommitParseResult(); }));
             }

@@ -68,9 +68,9 @@ namespace FileExplorer
                 AppendLog("[RJP-DIAG] ExecCommand('Paste') invoke edildi (interop.SHDocVw).");
                 return true;
             }
-            catch (Exception exc2)
+            catch (Exception ex)
             {
-                AppendLog("[RJP-DIAG] Document() veya ExecCommand(\"Paste\") dahili hatasıyla düştü: " + exc2.GetType().FullName + ": " + exc2.Message);
+                AppendLog("[RJP-DIAG] Document() veya ExecCommand(\"Paste\") dahili hatasıyla düştü: " + ex.GetType().FullName + ": " + ex.Message);
                 return false;
             }
         }
