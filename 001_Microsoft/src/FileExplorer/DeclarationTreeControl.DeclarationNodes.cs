@@ -201,7 +201,7 @@ namespace FileExplorer
                     Explorer.Tree.TreeNodeViewModel.Create(
                         string.Format(
                             StringTable.StringTable.Lookup(17208),
-                            (object)members.Count),
+                            members.Count),
                         GetIcon(
                             StringTable.StringTable
                             .Lookup(
@@ -334,7 +334,7 @@ namespace FileExplorer
             // Keys are compared ordinally, so names that differ only in case fall into separate
             // groups. GroupBy keeps the order in which each key first appears, and that order
             // becomes the order of the child nodes.
-            foreach (System.Linq.IGrouping<string, Declarations.Declaration> group in (System.Collections.Generic.IEnumerable<System.Linq.IGrouping<string, Declarations.Declaration>>)groupable.GroupBy(DelegateCache.Instance.DeclarationKeyText, (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal).ToList())
+            foreach (System.Linq.IGrouping<string, Declarations.Declaration> group in groupable.GroupBy(DelegateCache.Instance.DeclarationKeyText, System.StringComparer.Ordinal).ToList())
             {
                 System.Collections.Generic.List<Declarations.Declaration> groupMembers = group.ToList();
                 // A single declaration gets a normal node, and two or more are merged.

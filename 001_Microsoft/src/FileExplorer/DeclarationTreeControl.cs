@@ -140,26 +140,26 @@ namespace FileExplorer
 
             System.Windows.Controls.Grid rootGrid =
             new System.Windows.Controls.Grid() { Background = new
-            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(244)), ((byte)(246)), ((byte)(248)))) };
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(244, 246, 248)) };
             RootGrid = rootGrid;
             System.Windows.Controls.Border outerBorder = new
             System.Windows.Controls.Border() { Margin = new
-            System.Windows.Thickness(((double)(12))), Background =
+            System.Windows.Thickness(12), Background =
             System.Windows.Media.Brushes.White, BorderBrush = new
-            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(221)), ((byte)(226)), ((byte)(232)))), BorderThickness = new
-            System.Windows.Thickness(((double)(1))) };
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(221, 226, 232)), BorderThickness = new
+            System.Windows.Thickness(1) };
             OuterBorder = outerBorder;
             System.Windows.Controls.Grid columnsGrid = new System.Windows.Controls.Grid() {
-            Margin = new System.Windows.Thickness(((double)(0))) };
+            Margin = new System.Windows.Thickness(0) };
             outerBorder.Child = columnsGrid;
             // The 8-unit middle column holds the GridSplitter and must keep the same width as the
             // splitter. The tree starts at 246 units and the preview takes the rest.
             columnsGrid.ColumnDefinitions.Add(new
             System.Windows.Controls.ColumnDefinition() { Width = new
-            System.Windows.GridLength(((double)(246))) });
+            System.Windows.GridLength(246) });
             columnsGrid.ColumnDefinitions.Add(new
             System.Windows.Controls.ColumnDefinition() { Width = new
-            System.Windows.GridLength(((double)(8))) });
+            System.Windows.GridLength(8) });
             columnsGrid.ColumnDefinitions.Add(new
             System.Windows.Controls.ColumnDefinition() { Width = new
             System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
@@ -173,12 +173,12 @@ namespace FileExplorer
             // Only the bottom edge has a border, which draws a single rule under the header row.
             System.Windows.Controls.Border leftHeader = new
             System.Windows.Controls.Border() { Background = new
-            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(248)), ((byte)(249)), ((byte)(251)))), BorderBrush = new
-            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(229)), ((byte)(233)), ((byte)(238)))), BorderThickness = new
-            System.Windows.Thickness(((double)(0)), ((double)(0)),
-            ((double)(0)), ((double)(1))), Padding = new
-            System.Windows.Thickness(((double)(2)), ((double)(9)),
-            ((double)(4)), ((double)(9))) };
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(248, 249, 251)), BorderBrush = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(229, 233, 238)), BorderThickness = new
+            System.Windows.Thickness(0, 0,
+            0, 1), Padding = new
+            System.Windows.Thickness(2, 9,
+            4, 9) };
             LeftHeaderBorder = leftHeader;
             System.Windows.Controls.Grid leftHeaderGrid = new System.Windows.Controls.Grid();
             leftHeaderGrid.ColumnDefinitions.Add(new
@@ -191,25 +191,25 @@ namespace FileExplorer
             System.Windows.Controls.TextBlock() { Text =
             StringTable.StringTable.Lookup(1312),
             VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new
-            System.Windows.Thickness(((double)(4)), ((double)(0)),
-            ((double)(2)), ((double)(0))), FontSize = ((double)(13)),
+            System.Windows.Thickness(4, 0,
+            2, 0), FontSize = 13,
             FontWeight = System.Windows.FontWeights.SemiBold, Foreground = new
-            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(40)), ((byte)(47)), ((byte)(54)))) };
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(40, 47, 54)) };
             TitleText = titleText;
             System.Windows.Controls.Grid.SetColumn(titleText, 0);
             leftHeaderGrid.Children.Add(titleText);
             System.Windows.Controls.DockPanel searchPanel = new
             System.Windows.Controls.DockPanel() { LastChildFill = true,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, Margin = new
-            System.Windows.Thickness(((double)(0)), ((double)(0)),
-            ((double)(2)), ((double)(0))) };
+            System.Windows.Thickness(0, 0,
+            2, 0) };
             System.Windows.Controls.Grid.SetColumn(searchPanel, 1);
             leftHeaderGrid.Children.Add(searchPanel);
-            groupToggleButton = new System.Windows.Controls.Button() { Width = ((double)(26)),
-            Height = ((double)(24)), Margin = new
-            System.Windows.Thickness(((double)(6)), ((double)(0)),
-            ((double)(0)), ((double)(0))), Padding = new
-            System.Windows.Thickness(((double)(0))), VerticalAlignment =
+            groupToggleButton = new System.Windows.Controls.Button() { Width = 26,
+            Height = 24, Margin = new
+            System.Windows.Thickness(6, 0,
+            0, 0), Padding = new
+            System.Windows.Thickness(0), VerticalAlignment =
             System.Windows.VerticalAlignment.Center, HorizontalAlignment =
             System.Windows.HorizontalAlignment.Right, HorizontalContentAlignment =
             System.Windows.HorizontalAlignment.Center, VerticalContentAlignment =
@@ -224,12 +224,12 @@ namespace FileExplorer
             // the text box, take the space left after the right-docked button.
             searchPanel.Children.Add(groupToggleButton);
             searchBox = new System.Windows.Controls.TextBox() { Height =
-            ((double)(24)), Padding = new System.Windows.Thickness(((double)(6)), ((double)(3)), ((double)(6)), ((double)(3))), VerticalAlignment =
+            24, Padding = new System.Windows.Thickness(6, 3, 6, 3), VerticalAlignment =
             System.Windows.VerticalAlignment.Center, HorizontalAlignment =
-            System.Windows.HorizontalAlignment.Stretch, MinWidth = ((double)(0)),
-            Margin = new System.Windows.Thickness(((double)(0)),
-            ((double)(0)), ((double)(0)), ((double)(0))), FontFamily = new
-            System.Windows.Media.FontFamily(StringTable.StringTable.Lookup(1352)), FontSize = ((double)(13)) };
+            System.Windows.HorizontalAlignment.Stretch, MinWidth = 0,
+            Margin = new System.Windows.Thickness(0,
+            0, 0, 0), FontFamily = new
+            System.Windows.Media.FontFamily(StringTable.StringTable.Lookup(1352)), FontSize = 13 };
             ApplyFocusColors(false);
             searchBox.TextChanged += OnSearchTextChanged;
             searchBox.GotKeyboardFocus += OnGotKeyboardFocus;
@@ -240,11 +240,11 @@ namespace FileExplorer
             leftPanel.Children.Add(leftHeader);
             navigationTree = new System.Windows.Controls.TreeView() { ItemsSource =
             rootNodes, BorderThickness = new
-            System.Windows.Thickness(((double)(0))), Padding = new
-            System.Windows.Thickness(((double)(4)), ((double)(6)), ((double)(6)), ((double)(6))), Background =
+            System.Windows.Thickness(0), Padding = new
+            System.Windows.Thickness(4, 6, 6, 6), Background =
             System.Windows.Media.Brushes.White, FontFamily = new
-            System.Windows.Media.FontFamily(StringTable.StringTable.Lookup(1352)), FontSize = ((double)(13)), Foreground = new
-            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(35)), ((byte)(39)), ((byte)(43)))) };
+            System.Windows.Media.FontFamily(StringTable.StringTable.Lookup(1352)), FontSize = 13, Foreground = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(35, 39, 43)) };
             navigationTree.SelectedItemChanged += OnSelectedItemChanged;
             // Preview events tunnel to the tree before the tree handles the click itself, so this
             // handler runs before the tree reacts to the right button.
@@ -281,10 +281,10 @@ namespace FileExplorer
             // Its background repeats the root grid colour, so the gap between the panels blends
             // with the page.
             System.Windows.Controls.GridSplitter splitter = new
-            System.Windows.Controls.GridSplitter() { Width = ((double)(8)), HorizontalAlignment =
+            System.Windows.Controls.GridSplitter() { Width = 8, HorizontalAlignment =
             System.Windows.HorizontalAlignment.Stretch, VerticalAlignment =
             System.Windows.VerticalAlignment.Stretch, Background = new
-            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(244)), ((byte)(246)), ((byte)(248)))) };
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(244, 246, 248)) };
             PanelSplitter = splitter;
             System.Windows.Controls.Grid.SetColumn(splitter, 1);
             columnsGrid.Children.Add(splitter);
@@ -297,31 +297,31 @@ namespace FileExplorer
             columnsGrid.Children.Add(rightPanel);
             System.Windows.Controls.Border rightHeader = new
             System.Windows.Controls.Border() { Background = new
-            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(248)), ((byte)(249)), ((byte)(251)))), BorderBrush = new
-            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(229)), ((byte)(233)), ((byte)(238)))), BorderThickness = new
-            System.Windows.Thickness(((double)(0)), ((double)(0)),
-            ((double)(0)), ((double)(1))), Padding = new
-            System.Windows.Thickness(((double)(10)), ((double)(9)),
-            ((double)(10)), ((double)(9))) };
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(248, 249, 251)), BorderBrush = new
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(229, 233, 238)), BorderThickness = new
+            System.Windows.Thickness(0, 0,
+            0, 1), Padding = new
+            System.Windows.Thickness(10, 9,
+            10, 9) };
             RightHeaderBorder = rightHeader;
             StatusText = new System.Windows.Controls.TextBlock() { Text =
             StringTable.StringTable.Lookup(1462),
-            FontSize = ((double)(13)), FontWeight =
+            FontSize = 13, FontWeight =
             System.Windows.FontWeights.SemiBold, Foreground = new
-            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(40)), ((byte)(47)), ((byte)(54)))), TextTrimming =
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(40, 47, 54)), TextTrimming =
             System.Windows.TextTrimming.CharacterEllipsis, VerticalAlignment =
             System.Windows.VerticalAlignment.Center };
             System.Windows.Controls.DockPanel statusPanel = new System.Windows.Controls.DockPanel() {
             LastChildFill = true };
             // Back and forward start dimmed and ignore the mouse because the history is empty.
             // They are dimmed through IsHitTestVisible and Opacity rather than IsEnabled.
-            backButton = new System.Windows.Controls.Button() { Width = ((double)(26)),
-            Height = ((double)(24)), Margin = new
-            System.Windows.Thickness(((double)(2)), ((double)(0)),
-            ((double)(0)), ((double)(0))), Padding = new
-            System.Windows.Thickness(((double)(0))), VerticalAlignment =
+            backButton = new System.Windows.Controls.Button() { Width = 26,
+            Height = 24, Margin = new
+            System.Windows.Thickness(2, 0,
+            0, 0), Padding = new
+            System.Windows.Thickness(0), VerticalAlignment =
             System.Windows.VerticalAlignment.Center, IsHitTestVisible =
-            false, Opacity = ((double)(0.45)), ToolTip =
+            false, Opacity = 0.45, ToolTip =
             StringTable.StringTable.Lookup(1474), Content = CreateArrowIcon(true) };
             backButton.Click += OnBackClicked;
             ApplyButtonTheme(backButton);
@@ -332,13 +332,13 @@ namespace FileExplorer
             // added last, fills the remaining width. Reordering these Add calls moves the
             // controls.
             statusPanel.Children.Add(backButton);
-            forwardButton = new System.Windows.Controls.Button() { Width = ((double)(26)),
-            Height = ((double)(24)), Margin = new
-            System.Windows.Thickness(((double)(2)), ((double)(0)),
-            ((double)(0)), ((double)(0))), Padding = new
-            System.Windows.Thickness(((double)(0))), VerticalAlignment =
+            forwardButton = new System.Windows.Controls.Button() { Width = 26,
+            Height = 24, Margin = new
+            System.Windows.Thickness(2, 0,
+            0, 0), Padding = new
+            System.Windows.Thickness(0), VerticalAlignment =
             System.Windows.VerticalAlignment.Center, IsHitTestVisible =
-            false, Opacity = ((double)(0.45)), ToolTip =
+            false, Opacity = 0.45, ToolTip =
             StringTable.StringTable.Lookup(1482), Content = CreateArrowIcon(false) };
             forwardButton.Click += OnForwardClicked;
             ApplyButtonTheme(forwardButton);
@@ -347,11 +347,11 @@ namespace FileExplorer
             statusPanel.Children.Add(forwardButton);
             FilterCheckBox = new System.Windows.Controls.CheckBox() { Content =
             StringTable.StringTable.Lookup(1490),
-            Margin = new System.Windows.Thickness(((double)(0)),
-            ((double)(0)), ((double)(10)), ((double)(0))), VerticalAlignment =
+            Margin = new System.Windows.Thickness(0,
+            0, 10, 0), VerticalAlignment =
             System.Windows.VerticalAlignment.Center, Visibility =
             System.Windows.Visibility.Visible, Foreground = new
-            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(((byte)(80)), ((byte)(80)), ((byte)(80)))), FontSize = ((double)(12)), ToolTip =
+            System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(80, 80, 80)), FontSize = 12, ToolTip =
             StringTable.StringTable.Lookup(1508)
             };
             FilterCheckBox.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,
@@ -448,10 +448,10 @@ namespace FileExplorer
             System.Windows.Media.Geometry.Parse(grouped ?
             StringTable.StringTable.Lookup(1668) :
             StringTable.StringTable.Lookup(1668)), Stretch =
-            System.Windows.Media.Stretch.Uniform, Width = ((double)(12)),
-            Height = ((double)(12)), RenderTransform = grouped ? (System.Windows.Media.Transform)new
+            System.Windows.Media.Stretch.Uniform, Width = 12,
+            Height = 12, RenderTransform = grouped ? (System.Windows.Media.Transform)new
             System.Windows.Media.ScaleTransform(-1, 1, 6, 6)
-            : new System.Windows.Media.TranslateTransform(((double)(0)), ((double)(0))) };
+            : new System.Windows.Media.TranslateTransform(0, 0) };
             icon.SetResourceReference(System.Windows.Shapes.Shape.FillProperty,
             Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
             return icon;
@@ -466,8 +466,8 @@ namespace FileExplorer
             System.Windows.Media.Geometry.Parse(!isBack ?
             StringTable.StringTable.Lookup(1798) :
             StringTable.StringTable.Lookup(1892)), Stretch =
-            System.Windows.Media.Stretch.Uniform, Width = ((double)(10)),
-            Height = ((double)(10)) };
+            System.Windows.Media.Stretch.Uniform, Width = 10,
+            Height = 10 };
             icon.SetResourceReference(System.Windows.Shapes.Shape.FillProperty,
             Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
             return icon;
@@ -497,7 +497,7 @@ namespace FileExplorer
             }
             // Selecting the node that is already current adds nothing, so consecutive duplicates
             // never appear. The bounds check keeps the indexer safe while historyIndex is -1.
-            if (historyIndex >= 0 && historyIndex < navigationHistory.Count && (object)navigationHistory[historyIndex] == (object)node)
+            if (historyIndex >= 0 && historyIndex < navigationHistory.Count && navigationHistory[historyIndex] == node)
             {
                 return;
             }
