@@ -58,22 +58,22 @@ namespace Tests
 
             Assert.Equal("Widget", CodeTextHelper.ExtractDeclaredName(widget.DeclarationText));
             Assert.Equal("Inner", CodeTextHelper.ExtractDeclaredName(inner.DeclarationText));
-            Assert.Equal(L(2212), widget.GetOwner());
-            Assert.Equal(L(2198), inner.GetOwner());
-            Assert.Equal(L(16814), size.GetOwner());
-            Assert.Equal(L(16940), count.GetOwner());
-            Assert.Equal(L(16618), free.GetOwner());
+            Assert.Equal(L(2212), widget.GetMemberKind());
+            Assert.Equal(L(2198), inner.GetMemberKind());
+            Assert.Equal(L(16814), size.GetMemberKind());
+            Assert.Equal(L(16940), count.GetMemberKind());
+            Assert.Equal(L(16618), free.GetMemberKind());
 
             // Members carry their type's id as parent id; top-level declarations carry 0.
-            Assert.NotEqual(widget.GetEndColumn(), inner.GetEndColumn());
+            Assert.NotEqual(widget.GetId(), inner.GetId());
             foreach (Declaration member in new[] { size, count, inner })
             {
-                Assert.Equal(widget.GetEndColumn(), member.GetOffset());
-                Assert.Equal("Widget", member.GetModifiers());
+                Assert.Equal(widget.GetId(), member.GetParentId());
+                Assert.Equal("Widget", member.GetParentName());
             }
-            Assert.Equal(inner.GetEndColumn(), depth.GetOffset());
-            Assert.Equal(0, widget.GetOffset());
-            Assert.Equal(0, free.GetOffset());
+            Assert.Equal(inner.GetId(), depth.GetParentId());
+            Assert.Equal(0, widget.GetParentId());
+            Assert.Equal(0, free.GetParentId());
             Assert.Equal(2, depth.GetEndLine());
 
             // Start line, end line of the type block, and the doc comment above the field.

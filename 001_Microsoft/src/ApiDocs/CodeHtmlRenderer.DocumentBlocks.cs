@@ -24,7 +24,7 @@ namespace ApiDocs
             List<Declaration> allDeclarations = document != null && document.Declarations != null ? document.Declarations.OrderBy(h => h.GetLine()).ToList() : sorted;
             // A single type declaration is written directly as a type block, with the wrapper flag
             // off.
-            if (sorted.Count == 1 && DirectDeclarationKinds.Contains(sorted[0].GetOwner())) {
+            if (sorted.Count == 1 && DirectDeclarationKinds.Contains(sorted[0].GetMemberKind())) {
                 WriteTypeBlock(html, sorted[0], allDeclarations, visibleOnly);
             }
             else {
@@ -88,11 +88,11 @@ namespace ApiDocs
             // Owner 16686 goes to AppendMethodDoc only when its text parses as a function pointer;
             // every other declaration gets generic member output.
             foreach (Declaration declaration in declarations.OrderBy(g => g.GetLine())) {
-                if (DirectDeclarationKinds.Contains(declaration.GetOwner())) {
+                if (DirectDeclarationKinds.Contains(declaration.GetMemberKind())) {
                     WriteTypeBlock(html, declaration, allDeclarations, visibleOnly, withWrapper);
-                } else if (LiteralKeywords.Contains(declaration.GetOwner())) {
+                } else if (LiteralKeywords.Contains(declaration.GetMemberKind())) {
                     WriteMethodBlock(html, declaration, allDeclarations, visibleOnly);
-                } else if (declaration.GetOwner() == StringTable.StringTable.Lookup(16686) && IsFunctionPointerDeclaration(declaration.DeclarationText)) {
+                } else if (declaration.GetMemberKind() == StringTable.StringTable.Lookup(16686) && IsFunctionPointerDeclaration(declaration.DeclarationText)) {
                     AppendMethodDoc(html, declaration, allDeclarations, visibleOnly);
                 } else {
                     AppendMemberDoc(html, declaration, allDeclarations, visibleOnly);
@@ -115,17 +115,17 @@ namespace ApiDocs
                     .Append(StringTable.StringTable.Lookup(50468)).Append(declaration.GetLine())
                     .Append(StringTable.StringTable.Lookup(50498))
                     .Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(50666))
-                    .Append(ClassifyVisibility(declaration.GetOwner())).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(GetKindLabel(declaration.GetOwner()))).Append(StringTable.StringTable.Lookup(50796)).Append(HtmlEncode(GetSymbolName(declaration)))
+                    .Append(ClassifyVisibility(declaration.GetMemberKind())).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(GetKindLabel(declaration.GetMemberKind()))).Append(StringTable.StringTable.Lookup(50796)).Append(HtmlEncode(GetSymbolName(declaration)))
                     .AppendLine(StringTable.StringTable.Lookup(50864));
                 html.Append(StringTable.StringTable.Lookup(50894)).Append(HtmlEncode(anchor)).AppendLine(StringTable.StringTable.Lookup(16042));
                 html.AppendLine(StringTable.StringTable.Lookup(50952));
             }
             AppendMemberDoc(html, declaration, allDeclarations, visibleOnly);
-            // Nested members are the entries of allDeclarations whose parent id (GetOffset) is this
-            // declaration's own id (GetEndColumn). An end column of 0 means no nested lookup is
+            // Nested members are the entries of allDeclarations whose parent id (GetParentId) is this
+            // declaration's own id (GetId). An id of 0 means no nested lookup is
             // done.
-            if (declaration.GetEndColumn() != 0) {
-                List<Declaration> nestedMembers = allDeclarations.Where(j => j.GetOffset() == declaration.GetEndColumn()).OrderBy(k => k.GetLine()).ToList();
+            if (declaration.GetId() != 0) {
+                List<Declaration> nestedMembers = allDeclarations.Where(j => j.GetParentId() == declaration.GetId()).OrderBy(k => k.GetLine()).ToList();
                 if (nestedMembers.Count > 0) {
                     WriteMembers(html, nestedMembers, allDeclarations, visibleOnly, withWrapper);
                 }
@@ -186,7 +186,7 @@ namespace ApiDocs
             html.Append(StringTable.StringTable.Lookup(51556))
                 .Append(HtmlEncode(anchor))
                 .Append(StringTable.StringTable.Lookup(51672));
-            html.Append(FormatSignatureName(command.Name, declaration.GetModifiers()));
+            html.Append(FormatSignatureName(command.Name, declaration.GetParentName()));
             html.Append(StringTable.StringTable.Lookup(49134))
                 .Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(command.GetSummary())))
                 .Append(StringTable.StringTable.Lookup(51770)).Append(HtmlEncode(description))
@@ -197,7 +197,7 @@ namespace ApiDocs
                 foreach (Parameter parameter in command.Parameters) {
                     html.Append(StringTable.StringTable.Lookup(51870)).Append(HtmlEncode(anchor))
                         .Append(StringTable.StringTable.Lookup(52180))
-                        .Append(FormatSignatureName(parameter.Name, declaration.GetModifiers()))
+                        .Append(FormatSignatureName(parameter.Name, declaration.GetParentName()))
                         .Append(StringTable.StringTable.Lookup(51700))
                         .Append(HtmlEncode(FallbackIfBlank(parameter.GetKind())))
                         .Append(StringTable.StringTable.Lookup(52244))

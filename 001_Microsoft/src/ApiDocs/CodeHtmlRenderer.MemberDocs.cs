@@ -67,7 +67,7 @@ namespace ApiDocs
             builder.Append(StringTable.StringTable.Lookup(51354));
             builder.Append(StringTable.StringTable.Lookup(51438));
             builder.Append(StringTable.StringTable.Lookup(51556)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(51672));
-            builder.Append(FormatSignatureName(command.Name, declaration.GetModifiers()));
+            builder.Append(FormatSignatureName(command.Name, declaration.GetParentName()));
             builder.Append(StringTable.StringTable.Lookup(49134)).Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(command.GetSummary()))).Append(StringTable.StringTable.Lookup(51770)).Append(HtmlEncode(description)).AppendLine(StringTable.StringTable.Lookup(51846));
             // The header row is written only when at least one parameter exists. Each parameter
             // row reuses the same anchor.
@@ -76,7 +76,7 @@ namespace ApiDocs
                 builder.Append(StringTable.StringTable.Lookup(51870)).Append(HtmlEncode(anchor)).AppendLine(StringTable.StringTable.Lookup(51906));
                 foreach (CodeHtmlRenderer.Parameter parameter in command.Parameters)
                 {
-                    builder.Append(StringTable.StringTable.Lookup(51870)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(52180)).Append(FormatSignatureName(parameter.Name, declaration.GetModifiers())).Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(parameter.GetKind()))).Append(StringTable.StringTable.Lookup(52244)).Append(HtmlEncode(FallbackIfBlank(parameter.GetDescription()))).Append(StringTable.StringTable.Lookup(52244)).Append(HtmlEncode(FallbackIfBlank(parameter.GetAlias()))).Append(StringTable.StringTable.Lookup(52316)).Append(HtmlEncode(FallbackIfBlank(parameter.DefaultValue))).Append(StringTable.StringTable.Lookup(52388)).Append(HtmlEncode(parameter.GetExample())).AppendLine(StringTable.StringTable.Lookup(51846));
+                    builder.Append(StringTable.StringTable.Lookup(51870)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(52180)).Append(FormatSignatureName(parameter.Name, declaration.GetParentName())).Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(parameter.GetKind()))).Append(StringTable.StringTable.Lookup(52244)).Append(HtmlEncode(FallbackIfBlank(parameter.GetDescription()))).Append(StringTable.StringTable.Lookup(52244)).Append(HtmlEncode(FallbackIfBlank(parameter.GetAlias()))).Append(StringTable.StringTable.Lookup(52316)).Append(HtmlEncode(FallbackIfBlank(parameter.DefaultValue))).Append(StringTable.StringTable.Lookup(52388)).Append(HtmlEncode(parameter.GetExample())).AppendLine(StringTable.StringTable.Lookup(51846));
                 }
             }
 
@@ -117,7 +117,7 @@ namespace ApiDocs
             qualifiedName = GetQualifiedName(declaration, StringTable.StringTable.Lookup(52544));
             // The owner check ignores case. Only this branch writes a type cell, and the else
             // branch leaves it out.
-            if (declaration.GetOwner() != null && declaration.GetOwner().EndsWith(StringTable.StringTable.Lookup(16650), StringComparison.OrdinalIgnoreCase))
+            if (declaration.GetMemberKind() != null && declaration.GetMemberKind().EndsWith(StringTable.StringTable.Lookup(16650), StringComparison.OrdinalIgnoreCase))
             {
                 String symbolName = GetSymbolName(declaration);
                 // The ';' is trimmed first and then the initializer is cut off, so the return type
@@ -136,7 +136,7 @@ namespace ApiDocs
                 builder.Append(StringTable.StringTable.Lookup(52670));
                 builder.Append(StringTable.StringTable.Lookup(51438));
                 builder.Append(StringTable.StringTable.Lookup(51556)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(51672));
-                builder.Append(FormatSignatureName(GetSymbolName(declaration), declaration.GetModifiers()));
+                builder.Append(FormatSignatureName(GetSymbolName(declaration), declaration.GetParentName()));
                 builder.Append(StringTable.StringTable.Lookup(49134)).Append(StringTable.StringTable.Lookup(51700)).Append(HtmlEncode(FallbackIfBlank(returnType))).Append(StringTable.StringTable.Lookup(51770)).Append(HtmlEncode(description)).AppendLine(StringTable.StringTable.Lookup(51846));
             }
             else
@@ -145,7 +145,7 @@ namespace ApiDocs
                 builder.Append(StringTable.StringTable.Lookup(52670));
                 builder.Append(StringTable.StringTable.Lookup(51438));
                 builder.Append(StringTable.StringTable.Lookup(51556)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(51672));
-                builder.Append(FormatSignatureName(GetSymbolName(declaration), declaration.GetModifiers()));
+                builder.Append(FormatSignatureName(GetSymbolName(declaration), declaration.GetParentName()));
                 builder.Append(StringTable.StringTable.Lookup(49134)).Append(StringTable.StringTable.Lookup(51770)).Append(HtmlEncode(description)).AppendLine(StringTable.StringTable.Lookup(51846));
             }
 
@@ -440,7 +440,7 @@ namespace ApiDocs
                 return false;
             }
 
-            String owner = declaration.GetOwner() ?? String.Empty;
+            String owner = declaration.GetMemberKind() ?? String.Empty;
             // Only these six owner kinds can qualify. Any other owner returns false before the
             // text is parsed.
             if (owner != StringTable.StringTable.Lookup(16618) && owner != StringTable.StringTable.Lookup(16782) && owner != StringTable.StringTable.Lookup(16814) && owner != StringTable.StringTable.Lookup(16846) && owner != StringTable.StringTable.Lookup(16872) && owner != StringTable.StringTable.Lookup(16896))
@@ -497,20 +497,20 @@ namespace ApiDocs
             // The owner-specific cases are tried in order: direct kinds, function pointers, the
             // prefixed form with '=', then a parameter-list name. Reordering them changes which
             // rule wins.
-            if (DirectDeclarationKinds.Contains(declaration.GetOwner()))
+            if (DirectDeclarationKinds.Contains(declaration.GetMemberKind()))
             {
                 return CodeText.CodeTextHelper.ExtractDeclaredName(declaration.DeclarationText);
             }
 
             String text = NormalizeDeclaration(declaration.DeclarationText);
-            if (declaration.GetOwner() == StringTable.StringTable.Lookup(16686) && IsFunctionPointerDeclaration(declaration.DeclarationText))
+            if (declaration.GetMemberKind() == StringTable.StringTable.Lookup(16686) && IsFunctionPointerDeclaration(declaration.DeclarationText))
             {
                 return GetFunctionPointerName(text);
             }
 
             // For this form the name is the last space- or tab-separated word left of '='. For
             // example, "A B = C" gives "B".
-            if (declaration.GetOwner() == StringTable.StringTable.Lookup(16686) && text.StartsWith(StringTable.StringTable.Lookup(45002), StringComparison.Ordinal))
+            if (declaration.GetMemberKind() == StringTable.StringTable.Lookup(16686) && text.StartsWith(StringTable.StringTable.Lookup(45002), StringComparison.Ordinal))
             {
                 Int32 equalsIndex = text.IndexOf('=');
                 if (equalsIndex > 0)
@@ -529,7 +529,7 @@ namespace ApiDocs
                 }
             }
 
-            Boolean isVariable = declaration.GetOwner() == StringTable.StringTable.Lookup(16650) || declaration.GetOwner() == StringTable.StringTable.Lookup(16940) || declaration.GetOwner() == StringTable.StringTable.Lookup(16972);
+            Boolean isVariable = declaration.GetMemberKind() == StringTable.StringTable.Lookup(16650) || declaration.GetMemberKind() == StringTable.StringTable.Lookup(16940) || declaration.GetMemberKind() == StringTable.StringTable.Lookup(16972);
             // Variables skip the parameter-list search, so parentheses in an initializer are not
             // read as a function's parameters.
             if (!isVariable)

@@ -30,8 +30,8 @@ namespace ApiDocs
                 var first = node.GetAnnotations()[0];
                 // The class is the lowercased owner, but the colour tests compare the owner
                 // exactly. An owner matching none of them keeps the default colour set above.
-                cssClass = first.GetOwner().ToLowerInvariant();
-                var kind = first.GetOwner();
+                cssClass = first.GetMemberKind().ToLowerInvariant();
+                var kind = first.GetMemberKind();
                 if (kind == StringTable.StringTable.Lookup(2254))
                 {
                     color = StringTable.StringTable.Lookup(858);
@@ -129,7 +129,7 @@ namespace ApiDocs
             var all = document != null && document.Declarations != null ? document.Declarations.OrderBy(d => d.GetLine()).ToList() : sorted;
             // A lone declaration of a direct kind renders as a type block. Anything else renders
             // as a member list.
-            if (sorted.Count == 1 && DirectDeclarationKinds.Contains(sorted[0].GetOwner()))
+            if (sorted.Count == 1 && DirectDeclarationKinds.Contains(sorted[0].GetMemberKind()))
                 WriteTypeBlock(html, sorted[0], all, compact, false);
             else
                 WriteMembers(html, sorted, all, compact, false);

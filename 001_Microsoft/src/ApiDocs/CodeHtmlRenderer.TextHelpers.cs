@@ -124,7 +124,7 @@ private static string BuildMemberAnchor(Declarations.Declaration declaration) { 
         /// list is null, or when no entry matches the current id.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-private static bool HasOnlyVisibleAncestors(Declarations.Declaration declaration, List<Declarations.Declaration> declarations) { ParentMatcher matcher = new ParentMatcher(); if (declaration == null) return true; string name = GetSymbolName(declaration); if (!string.IsNullOrWhiteSpace(name) && !IsUserVisibleName(name)) return false; matcher.parentId = declaration.GetOffset(); while (matcher.parentId != 0 && declarations != null) { Declarations.Declaration parent = declarations.FirstOrDefault(matcher.MatchesParent); if (parent == null) break; string parentName = GetSymbolName(parent); if (!string.IsNullOrWhiteSpace(parentName) && !IsUserVisibleName(parentName)) return false; matcher.parentId = parent.GetOffset(); } return true; }
+private static bool HasOnlyVisibleAncestors(Declarations.Declaration declaration, List<Declarations.Declaration> declarations) { ParentMatcher matcher = new ParentMatcher(); if (declaration == null) return true; string name = GetSymbolName(declaration); if (!string.IsNullOrWhiteSpace(name) && !IsUserVisibleName(name)) return false; matcher.parentId = declaration.GetParentId(); while (matcher.parentId != 0 && declarations != null) { Declarations.Declaration parent = declarations.FirstOrDefault(matcher.MatchesParent); if (parent == null) break; string parentName = GetSymbolName(parent); if (!string.IsNullOrWhiteSpace(parentName) && !IsUserVisibleName(parentName)) return false; matcher.parentId = parent.GetParentId(); } return true; }
 
         /// <summary>
         /// Public entry point for filtering. It applies the same rules as HasOnlyVisibleAncestors.
@@ -141,7 +141,7 @@ private static bool HasOnlyVisibleAncestors(Declarations.Declaration declaration
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string RenderDocumentPage(Explorer.Tree.TreeNodeViewModel node,
 Func<string, string> linkResolver
-) { if (node == null) return RenderError(StringTable.StringTable.Lookup(53420)); StringBuilder treeHtml = new StringBuilder(); StringBuilder detailsHtml = new StringBuilder(); int nodeIndex = 0; if (node.Children != null) { foreach (Explorer.Tree.TreeNodeViewModel child in node.Children) WriteNode(child, 0, treeHtml, detailsHtml, ref nodeIndex, linkResolver); } string ownerKey = StringTable.StringTable.Lookup(53436); string ownerLabel = StringTable.StringTable.Lookup(17030); if (node.GetAnnotations() != null && node.GetAnnotations().Count > 0) { Declarations.Declaration first = node.GetAnnotations()[0]; ownerKey = first.GetOwner().ToLowerInvariant(); if (first.GetOwner() == StringTable.StringTable.Lookup(2212)) ownerLabel = StringTable.StringTable.Lookup(17036); else if (first.GetOwner() == StringTable.StringTable.Lookup(2228)) ownerLabel = StringTable.StringTable.Lookup(17042); } StringBuilder html = new StringBuilder(); html.AppendLine(StringTable.StringTable.Lookup(15008)); html.AppendLine(StringTable.StringTable.Lookup(49622)); html.AppendLine(StringTable.StringTable.Lookup(49664)); html.AppendLine(StringTable.StringTable.Lookup(49680)); html.AppendLine(StringTable.StringTable.Lookup(49740)); html.Append(StringTable.StringTable.Lookup(49862)).Append(HtmlEncode(node.Name)).AppendLine(StringTable.StringTable.Lookup(53450)); html.AppendLine(StringTable.StringTable.Lookup(49908)); html.AppendLine(HeaderNote); html.AppendLine(StringTable.StringTable.Lookup(53486)); html.AppendLine(StringTable.StringTable.Lookup(49934)); html.AppendLine(StringTable.StringTable.Lookup(3042)); html.AppendLine(StringTable.StringTable.Lookup(7022)); html.AppendLine(StringTable.StringTable.Lookup(65806)); html.AppendLine(StringTable.StringTable.Lookup(65866)); html.AppendLine(StringTable.StringTable.Lookup(65954)); html.Append(StringTable.StringTable.Lookup(66038)).Append(ownerKey).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(ownerLabel)).Append(StringTable.StringTable.Lookup(49134)); html.Append(StringTable.StringTable.Lookup(66132)).Append(HtmlEncode(node.Name)).AppendLine(StringTable.StringTable.Lookup(49134)); html.AppendLine(StringTable.StringTable.Lookup(50120)); html.AppendLine(StringTable.StringTable.Lookup(66238)); html.AppendLine(treeHtml.ToString()); html.AppendLine(StringTable.StringTable.Lookup(50120)); html.AppendLine(StringTable.StringTable.Lookup(66318)); html.AppendLine(StringTable.StringTable.Lookup(66350)); html.AppendLine(StringTable.StringTable.Lookup(66492)); html.AppendLine(detailsHtml.ToString()); html.AppendLine(StringTable.StringTable.Lookup(66318)); html.AppendLine(StringTable.StringTable.Lookup(66598)); html.AppendLine(StringTable.StringTable.Lookup(50204)); html.AppendLine(FooterNote); html.AppendLine(StringTable.StringTable.Lookup(66622)); html.AppendLine(StringTable.StringTable.Lookup(50276)); html.AppendLine(StringTable.StringTable.Lookup(7692)); html.AppendLine(StringTable.StringTable.Lookup(50306)); return html.ToString(); }
+) { if (node == null) return RenderError(StringTable.StringTable.Lookup(53420)); StringBuilder treeHtml = new StringBuilder(); StringBuilder detailsHtml = new StringBuilder(); int nodeIndex = 0; if (node.Children != null) { foreach (Explorer.Tree.TreeNodeViewModel child in node.Children) WriteNode(child, 0, treeHtml, detailsHtml, ref nodeIndex, linkResolver); } string ownerKey = StringTable.StringTable.Lookup(53436); string ownerLabel = StringTable.StringTable.Lookup(17030); if (node.GetAnnotations() != null && node.GetAnnotations().Count > 0) { Declarations.Declaration first = node.GetAnnotations()[0]; ownerKey = first.GetMemberKind().ToLowerInvariant(); if (first.GetMemberKind() == StringTable.StringTable.Lookup(2212)) ownerLabel = StringTable.StringTable.Lookup(17036); else if (first.GetMemberKind() == StringTable.StringTable.Lookup(2228)) ownerLabel = StringTable.StringTable.Lookup(17042); } StringBuilder html = new StringBuilder(); html.AppendLine(StringTable.StringTable.Lookup(15008)); html.AppendLine(StringTable.StringTable.Lookup(49622)); html.AppendLine(StringTable.StringTable.Lookup(49664)); html.AppendLine(StringTable.StringTable.Lookup(49680)); html.AppendLine(StringTable.StringTable.Lookup(49740)); html.Append(StringTable.StringTable.Lookup(49862)).Append(HtmlEncode(node.Name)).AppendLine(StringTable.StringTable.Lookup(53450)); html.AppendLine(StringTable.StringTable.Lookup(49908)); html.AppendLine(HeaderNote); html.AppendLine(StringTable.StringTable.Lookup(53486)); html.AppendLine(StringTable.StringTable.Lookup(49934)); html.AppendLine(StringTable.StringTable.Lookup(3042)); html.AppendLine(StringTable.StringTable.Lookup(7022)); html.AppendLine(StringTable.StringTable.Lookup(65806)); html.AppendLine(StringTable.StringTable.Lookup(65866)); html.AppendLine(StringTable.StringTable.Lookup(65954)); html.Append(StringTable.StringTable.Lookup(66038)).Append(ownerKey).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(ownerLabel)).Append(StringTable.StringTable.Lookup(49134)); html.Append(StringTable.StringTable.Lookup(66132)).Append(HtmlEncode(node.Name)).AppendLine(StringTable.StringTable.Lookup(49134)); html.AppendLine(StringTable.StringTable.Lookup(50120)); html.AppendLine(StringTable.StringTable.Lookup(66238)); html.AppendLine(treeHtml.ToString()); html.AppendLine(StringTable.StringTable.Lookup(50120)); html.AppendLine(StringTable.StringTable.Lookup(66318)); html.AppendLine(StringTable.StringTable.Lookup(66350)); html.AppendLine(StringTable.StringTable.Lookup(66492)); html.AppendLine(detailsHtml.ToString()); html.AppendLine(StringTable.StringTable.Lookup(66318)); html.AppendLine(StringTable.StringTable.Lookup(66598)); html.AppendLine(StringTable.StringTable.Lookup(50204)); html.AppendLine(FooterNote); html.AppendLine(StringTable.StringTable.Lookup(66622)); html.AppendLine(StringTable.StringTable.Lookup(50276)); html.AppendLine(StringTable.StringTable.Lookup(7692)); html.AppendLine(StringTable.StringTable.Lookup(50306)); return html.ToString(); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static string HtmlEncode(string text) { return System.Net.WebUtility.HtmlEncode(text); }
@@ -190,14 +190,14 @@ Func<string, string> linkResolver
         }
 
         /// <summary>
-        /// The owner name (held in Modifiers), the separator and the symbol name; the symbol name
+        /// The owner name (held in ParentName), the separator and the symbol name; the symbol name
         /// alone at top level.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static string GetQualifiedName(Declarations.Declaration declaration, string separator)
         {
             string name = GetSymbolName(declaration);
-            return string.IsNullOrWhiteSpace(declaration.GetModifiers()) ? name : declaration.GetModifiers() + separator + name;
+            return string.IsNullOrWhiteSpace(declaration.GetParentName()) ? name : declaration.GetParentName() + separator + name;
         }
 
         /// <summary>
@@ -365,12 +365,12 @@ Func<string, string> linkResolver
         private static string GetFunctionPointerName(string text) { return ParseFunctionPointer(new Declarations.Declaration { DeclarationText = text }, new CommandSet()).Name; }
 
         /// <summary>
-        /// Matches the declaration whose own id (end column) is parentId.
+        /// Matches the declaration whose own id is parentId.
         /// </summary>
         private sealed class ParentMatcher
         {
             public int parentId;
-            internal bool MatchesParent(Declarations.Declaration d) { return d.GetEndColumn() == parentId; }
+            internal bool MatchesParent(Declarations.Declaration d) { return d.GetId() == parentId; }
         }
     }
 }

@@ -573,7 +573,7 @@ namespace ApiDocs
 			{
 				// Only root declarations are passed as the top level. The full sorted list is
 				// passed as well, for lookups below the roots.
-				WriteMembers(builder, Enumerable.ToList(Enumerable.Where(declarations, (Declarations.Declaration d) => d.GetOffset() == 0)), declarations, includeAll, detailed);
+				WriteMembers(builder, Enumerable.ToList(Enumerable.Where(declarations, (Declarations.Declaration d) => d.GetParentId() == 0)), declarations, includeAll, detailed);
 			}
 			return WrapInTemplate(StringTable.StringTable.Lookup(49460), builder.ToString(), document.GetFullPath(), null);
 		}

@@ -136,7 +136,7 @@ namespace CodeText
                         var declaration = AddDeclaration(declarations, startLine, JoinLines(docLines), header, kind, depth, parentId, parentName, parentKind, access);
                         if (declaration != null)
                         {
-                            declaration.SetEndColumn(id);
+                            declaration.SetId(id);
                         }
 
                         int blockEnd = FindBlockEnd(lines, index, end);
@@ -205,11 +205,11 @@ namespace CodeText
             declaration.DeclarationText = text;
             declaration.SetKind(kind);
             declaration.SetEndLine(depth);
-            declaration.SetOffset(parentId);
-            declaration.SetModifiers(parentName);
-            declaration.SetTypeName(parentKind ?? string.Empty);
-            declaration.SetOwner(ResolveMemberKind(kind, text, parentKind, parentName));
-            declaration.SetComment(access);
+            declaration.SetParentId(parentId);
+            declaration.SetParentName(parentName);
+            declaration.SetParentKind(parentKind ?? string.Empty);
+            declaration.SetMemberKind(ResolveMemberKind(kind, text, parentKind, parentName));
+            declaration.SetAccess(access);
 
             declarations.Add(declaration);
             return declaration;

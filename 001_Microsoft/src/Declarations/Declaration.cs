@@ -1,7 +1,8 @@
 namespace Declarations
 {
     /// <summary>
-    /// One declaration with its start, end, offset, kind, modifiers, type, owner and comment.
+    /// One declaration with its start, end, id, parent id, kind, parent name, parent kind, member
+    /// kind and access.
     /// Numbers default to 0 and strings to null until set, and nothing here is announced on change.
     /// </summary>
     internal sealed class Declaration
@@ -12,12 +13,12 @@ namespace Declarations
         private string declarationText;
         private string kind;
         private int endLine;
-        private int endColumn;
-        private int offset;
-        private string modifiers;
-        private string typeName;
-        private string owner;
-        private string comment;
+        private int id;
+        private int parentId;
+        private string parentName;
+        private string parentKind;
+        private string memberKind;
+        private string access;
         public int GetLine()
         {
             return line;
@@ -77,67 +78,67 @@ namespace Declarations
             endLine = value;
         }
 
-        public int GetEndColumn()
+        public int GetId()
         {
-            return endColumn;
+            return id;
         }
 
-        public void SetEndColumn(int value)
+        public void SetId(int value)
         {
-            endColumn = value;
+            id = value;
         }
 
-        public int GetOffset()
+        public int GetParentId()
         {
-            return offset;
+            return parentId;
         }
 
         /// <summary>
-        /// Offset is stored apart from line and column, and nothing here keeps the two consistent.
+        /// The parent id is stored apart from line and column, and nothing here keeps the two consistent.
         /// </summary>
-        public void SetOffset(int value)
+        public void SetParentId(int value)
         {
-            offset = value;
+            parentId = value;
         }
 
-        public string GetModifiers()
+        public string GetParentName()
         {
-            return modifiers;
+            return parentName;
         }
 
-        public void SetModifiers(string value)
+        public void SetParentName(string value)
         {
-            modifiers = value;
+            parentName = value;
         }
 
-        public string GetTypeName()
+        public string GetParentKind()
         {
-            return typeName;
+            return parentKind;
         }
 
-        public void SetTypeName(string value)
+        public void SetParentKind(string value)
         {
-            typeName = value;
+            parentKind = value;
         }
 
-        public string GetOwner()
+        public string GetMemberKind()
         {
-            return owner;
+            return memberKind;
         }
 
-        public void SetOwner(string value)
+        public void SetMemberKind(string value)
         {
-            owner = value;
+            memberKind = value;
         }
 
-        public string GetComment()
+        public string GetAccess()
         {
-            return comment;
+            return access;
         }
 
-        public void SetComment(string value)
+        public void SetAccess(string value)
         {
-            comment = value;
+            access = value;
         }
     }
 }

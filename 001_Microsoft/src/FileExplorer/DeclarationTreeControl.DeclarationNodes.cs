@@ -19,7 +19,7 @@ namespace FileExplorer
         /// <summary>
         /// Builds the node for one declaration, then adds children from the matching entries of the
         /// full list allDeclarations. A base-type child is added only for three owner kinds.
-        /// Category children are added only when the end column is non-zero and something in
+        /// Category children are added only when the id is non-zero and something in
         /// allDeclarations matches.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -51,13 +51,13 @@ namespace FileExplorer
                     (
                     matcher.
                     parent.
-                    GetOwner(),
+                    GetMemberKind(),
                     name),
                     GetIcon
                     (
                     matcher.
                     parent.
-                    GetOwner()),
+                    GetMemberKind()),
                     new
                     System.
                     Collections.
@@ -67,13 +67,13 @@ namespace FileExplorer
                         parent
                     },
                     document,
-                        matcher.parent.GetOwner() + StringTable.StringTable.Lookup(17194) + name);
+                        matcher.parent.GetMemberKind() + StringTable.StringTable.Lookup(17194) + name);
             // Assigned only after the early returns below. The end-column check can return before
             // allDeclarations is scanned at all.
             System.Collections.Generic.List<Declarations.Declaration> members;
-            if (matcher.parent.GetOwner() == StringTable.StringTable
-                .Lookup(2198) || matcher.parent.GetOwner() == StringTable.StringTable
-                    .Lookup(2212) || matcher.parent.GetOwner() == StringTable.StringTable.Lookup
+            if (matcher.parent.GetMemberKind() == StringTable.StringTable
+                .Lookup(2198) || matcher.parent.GetMemberKind() == StringTable.StringTable
+                    .Lookup(2212) || matcher.parent.GetMemberKind() == StringTable.StringTable.Lookup
                         (
                         2228))
             {
@@ -132,9 +132,9 @@ namespace FileExplorer
                         );
                 }
             }
-            // A zero end column returns the node with at most the base-type child, without
+            // A zero id returns the node with at most the base-type child, without
             // filtering allDeclarations.
-            if (matcher.parent.GetEndColumn()
+            if (matcher.parent.GetId()
                 ==
                 0)
                 return
@@ -155,27 +155,27 @@ namespace FileExplorer
             if (matcher.
                 parent
                 .
-                GetOwner() == StringTable.StringTable
+                GetMemberKind() == StringTable.StringTable
                 .Lookup(2254))
                 AddTypeCategoryNodes(node, members, allDeclarations, document);
             else if (matcher.
                      parent
                      .
-                     GetOwner()
+                     GetMemberKind()
                      ==
                      StringTable.StringTable
                      .
                      Lookup(2198) || matcher.
                      parent
                      .
-                     GetOwner()
+                     GetMemberKind()
                      ==
                      StringTable.StringTable
                      .
                      Lookup(2212) || matcher.
                      parent
                      .
-                     GetOwner()
+                     GetMemberKind()
                      ==
                      StringTable.StringTable
                      .
@@ -187,7 +187,7 @@ namespace FileExplorer
                 .
                 parent
                 .
-                GetOwner()
+                GetMemberKind()
                 ==
                 StringTable
                 .

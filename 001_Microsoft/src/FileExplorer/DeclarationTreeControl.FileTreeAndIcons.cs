@@ -31,12 +31,12 @@ namespace FileExplorer
                 name = declaration.DeclarationText ?? string.Empty;
             }
 
-            // Modifiers are prefixed only at a nonzero offset. The prefix is skipped when the name
+            // The parent name is prefixed only at a nonzero parent id. The prefix is skipped when the name
             // already contains the separator, so a name that already carries one does not get it
             // twice.
-            if (declaration.GetOffset() != 0 && !string.IsNullOrWhiteSpace(declaration.GetModifiers()) && name.IndexOf(StringTable.StringTable.Lookup(308), StringComparison.Ordinal) < 0)
+            if (declaration.GetParentId() != 0 && !string.IsNullOrWhiteSpace(declaration.GetParentName()) && name.IndexOf(StringTable.StringTable.Lookup(308), StringComparison.Ordinal) < 0)
             {
-                return declaration.GetModifiers() + StringTable.StringTable.Lookup(308) + name;
+                return declaration.GetParentName() + StringTable.StringTable.Lookup(308) + name;
             }
 
             return name;
@@ -50,7 +50,7 @@ namespace FileExplorer
                 return string.Empty;
             }
 
-            var owner = declaration.GetOwner();
+            var owner = declaration.GetMemberKind();
             // These five owner kinds are the same ones given the first five badge colours in
             // CreateIcon. They skip the renderer and always use the declaration text.
             if (owner == StringTable.StringTable.Lookup(2254) || owner == StringTable.StringTable.Lookup(2198) || owner == StringTable.StringTable.Lookup(2212) || owner == StringTable.StringTable.Lookup(2228) || owner == StringTable.StringTable.Lookup(2242))
@@ -71,7 +71,7 @@ namespace FileExplorer
         private static string GetBaseTypeName(Declaration declaration)
         {
             var text = GetDisplayText(declaration);
-            var owner = declaration != null ? declaration.GetOwner() : string.Empty;
+            var owner = declaration != null ? declaration.GetMemberKind() : string.Empty;
             // && binds tighter than ||, so blank text returns at once whatever the owner is. Only
             // the six listed owner kinds go on to have their generic suffix stripped.
             if (owner != StringTable.StringTable.Lookup(16618) && owner != StringTable.StringTable.Lookup(16782) && owner != StringTable.StringTable.Lookup(16814) && owner != StringTable.StringTable.Lookup(16846) && owner != StringTable.StringTable.Lookup(16872) && owner != StringTable.StringTable.Lookup(16896) || string.IsNullOrWhiteSpace(text))

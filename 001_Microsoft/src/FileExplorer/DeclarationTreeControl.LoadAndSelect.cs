@@ -377,11 +377,11 @@ namespace FileExplorer
             if (selectedItem.GetAnnotations() != null && selectedItem.GetAnnotations().Count == 1)
             {
                 var declaration = selectedItem.GetAnnotations()[0];
-                if (declaration.GetOwner() == "function"
-                    || declaration.GetOwner() == "procedure"
-                    || declaration.GetOwner() == "constructor"
-                    || declaration.GetOwner() == "destructor"
-                    || declaration.GetOwner() == "operator")
+                if (declaration.GetMemberKind() == "function"
+                    || declaration.GetMemberKind() == "procedure"
+                    || declaration.GetMemberKind() == "constructor"
+                    || declaration.GetMemberKind() == "destructor"
+                    || declaration.GetMemberKind() == "operator")
                 {
                     browserHost.Visibility = Visibility.Visible;
                     PushHistory(selectedItem);
@@ -475,8 +475,8 @@ namespace FileExplorer
             return node != null
                 && node.GetAnnotations() != null
                 && node.GetAnnotations().Count == 1
-                && (node.GetAnnotations()[0].GetOwner() == "function"
-                    || node.GetAnnotations()[0].GetOwner() == "procedure");
+                && (node.GetAnnotations()[0].GetMemberKind() == "function"
+                    || node.GetAnnotations()[0].GetMemberKind() == "procedure");
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

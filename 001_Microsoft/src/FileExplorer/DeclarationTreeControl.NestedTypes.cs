@@ -17,7 +17,7 @@ namespace FileExplorer
             /// value, so each lookup need not return the same instance.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsOutsideExcludedKinds(DeclarationTreeControl.DeclarationItem item) { return item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2254) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2198) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2212) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2228) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(2242) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(16618) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(16782) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(16650) && item.Declaration().GetOwner() != StringTable.StringTable.Lookup(16686); }
+            internal bool IsOutsideExcludedKinds(DeclarationTreeControl.DeclarationItem item) { return item.Declaration().GetMemberKind() != StringTable.StringTable.Lookup(2254) && item.Declaration().GetMemberKind() != StringTable.StringTable.Lookup(2198) && item.Declaration().GetMemberKind() != StringTable.StringTable.Lookup(2212) && item.Declaration().GetMemberKind() != StringTable.StringTable.Lookup(2228) && item.Declaration().GetMemberKind() != StringTable.StringTable.Lookup(2242) && item.Declaration().GetMemberKind() != StringTable.StringTable.Lookup(16618) && item.Declaration().GetMemberKind() != StringTable.StringTable.Lookup(16782) && item.Declaration().GetMemberKind() != StringTable.StringTable.Lookup(16650) && item.Declaration().GetMemberKind() != StringTable.StringTable.Lookup(16686); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal string ToDisplayName(DeclarationTreeControl.DeclarationItem reference) { return DeclarationTreeControl.GetDisplayText(reference.Declaration()); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -27,7 +27,7 @@ namespace FileExplorer
             /// kind of K and a base type of T give K, separator, T.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal string DescribeKindAndName(DeclarationTreeControl.DeclarationItem item) { return item.Declaration().GetOwner() + StringTable.StringTable.Lookup(147800) + DeclarationTreeControl.GetBaseTypeName(item.Declaration()); }
+            internal string DescribeKindAndName(DeclarationTreeControl.DeclarationItem item) { return item.Declaration().GetMemberKind() + StringTable.StringTable.Lookup(147800) + DeclarationTreeControl.GetBaseTypeName(item.Declaration()); }
             /// <summary>
             /// First throws on an empty group. Groups produced by GroupBy always hold at least one
             /// element.
@@ -48,89 +48,89 @@ namespace FileExplorer
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal string RelativePathOf(Parsing.ParsedDocument item) { return item.RelativePath; }
             /// <summary>
-            /// At offset zero this and IsTopLevelSimpleKind never both hold. This one excludes the
+            /// At parent id zero this and IsTopLevelSimpleKind never both hold. This one excludes the
             /// five kinds 2254, 2198, 2212, 2228 and 2242, and that one requires them. Extension
             /// methods are left out here regardless of kind.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsReportableDeclaration(Declarations.Declaration e) { return e.GetOffset() == 0 && !ApiDocs.CodeHtmlRenderer.IsExtensionMethod(e) && e.GetOwner() != StringTable.StringTable.Lookup(2254) && e.GetOwner() != StringTable.StringTable.Lookup(2198) && e.GetOwner() != StringTable.StringTable.Lookup(2212) && e.GetOwner() != StringTable.StringTable.Lookup(2228) && e.GetOwner() != StringTable.StringTable.Lookup(2242); }
+            internal bool IsReportableDeclaration(Declarations.Declaration e) { return e.GetParentId() == 0 && !ApiDocs.CodeHtmlRenderer.IsExtensionMethod(e) && e.GetMemberKind() != StringTable.StringTable.Lookup(2254) && e.GetMemberKind() != StringTable.StringTable.Lookup(2198) && e.GetMemberKind() != StringTable.StringTable.Lookup(2212) && e.GetMemberKind() != StringTable.StringTable.Lookup(2228) && e.GetMemberKind() != StringTable.StringTable.Lookup(2242); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsPrimaryKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16618); }
+            internal bool IsPrimaryKind(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16618); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsSecondaryKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16650); }
+            internal bool IsSecondaryKind(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16650); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsTertiaryKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16686); }
+            internal bool IsTertiaryKind(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16686); }
             /// <summary>
             /// The complement of IsPrimaryKind, IsSecondaryKind and IsTertiaryKind, so exactly one
             /// of the four is true for any declaration.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsOtherKind(Declarations.Declaration e) { return e.GetOwner() != StringTable.StringTable.Lookup(16618) && e.GetOwner() != StringTable.StringTable.Lookup(16650) && e.GetOwner() != StringTable.StringTable.Lookup(16686); }
+            internal bool IsOtherKind(Declarations.Declaration e) { return e.GetMemberKind() != StringTable.StringTable.Lookup(16618) && e.GetMemberKind() != StringTable.StringTable.Lookup(16650) && e.GetMemberKind() != StringTable.StringTable.Lookup(16686); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsTopLevelSimpleKind(Declarations.Declaration e) { return e.GetOffset() == 0 && (e.GetOwner() == StringTable.StringTable.Lookup(2254) || e.GetOwner() == StringTable.StringTable.Lookup(2198) || e.GetOwner() == StringTable.StringTable.Lookup(2212) || e.GetOwner() == StringTable.StringTable.Lookup(2228) || e.GetOwner() == StringTable.StringTable.Lookup(2242)); }
+            internal bool IsTopLevelSimpleKind(Declarations.Declaration e) { return e.GetParentId() == 0 && (e.GetMemberKind() == StringTable.StringTable.Lookup(2254) || e.GetMemberKind() == StringTable.StringTable.Lookup(2198) || e.GetMemberKind() == StringTable.StringTable.Lookup(2212) || e.GetMemberKind() == StringTable.StringTable.Lookup(2228) || e.GetMemberKind() == StringTable.StringTable.Lookup(2242)); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsOpenKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(2254); }
+            internal bool IsOpenKind(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(2254); }
             /// <summary>
             /// Exact negation of IsOpenKind.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsNotOpenKind(Declarations.Declaration e) { return e.GetOwner() != StringTable.StringTable.Lookup(2254); }
+            internal bool IsNotOpenKind(Declarations.Declaration e) { return e.GetMemberKind() != StringTable.StringTable.Lookup(2254); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal string NormalizedDeclaration(Declarations.Declaration e) { return CodeText.CodeTextHelper.ExtractDeclaredName(e.DeclarationText); }
             /// <summary>
             /// True exactly when NestingLevel returns non-zero.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool HasNestedItems(Declarations.Declaration e) { return e.GetEndColumn() != 0; }
+            internal bool HasNestedItems(Declarations.Declaration e) { return e.GetId() != 0; }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal int NestingLevel(Declarations.Declaration e) { return e.GetEndColumn(); }
+            internal int NestingLevel(Declarations.Declaration e) { return e.GetId(); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsSpecialKindPairA(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16618) || e.GetOwner() == StringTable.StringTable.Lookup(16782); }
+            internal bool IsSpecialKindPairA(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16618) || e.GetMemberKind() == StringTable.StringTable.Lookup(16782); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsSpecialKindThirdA(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16650); }
+            internal bool IsSpecialKindThirdA(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16650); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsFinalKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16686); }
+            internal bool IsFinalKind(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16686); }
             /// <summary>
             /// Tests the same kind as IsOpenKind.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsClosedKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(2254); }
+            internal bool IsClosedKind(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(2254); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsSecondKindSet(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(2198) || e.GetOwner() == StringTable.StringTable.Lookup(2212) || e.GetOwner() == StringTable.StringTable.Lookup(2228) || e.GetOwner() == StringTable.StringTable.Lookup(2242); }
+            internal bool IsSecondKindSet(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(2198) || e.GetMemberKind() == StringTable.StringTable.Lookup(2212) || e.GetMemberKind() == StringTable.StringTable.Lookup(2228) || e.GetMemberKind() == StringTable.StringTable.Lookup(2242); }
             /// <summary>
             /// The complement of the union of IsSpecialKindPairA, IsSpecialKindThirdA, IsFinalKind,
             /// IsClosedKind and IsSecondKindSet. Together the six split every declaration with no
             /// overlap.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsNotAnyListedKind(Declarations.Declaration e) { return e.GetOwner() != StringTable.StringTable.Lookup(16618) && e.GetOwner() != StringTable.StringTable.Lookup(16782) && e.GetOwner() != StringTable.StringTable.Lookup(16650) && e.GetOwner() != StringTable.StringTable.Lookup(16686) && e.GetOwner() != StringTable.StringTable.Lookup(2254) && e.GetOwner() != StringTable.StringTable.Lookup(2198) && e.GetOwner() != StringTable.StringTable.Lookup(2212) && e.GetOwner() != StringTable.StringTable.Lookup(2228) && e.GetOwner() != StringTable.StringTable.Lookup(2242); }
+            internal bool IsNotAnyListedKind(Declarations.Declaration e) { return e.GetMemberKind() != StringTable.StringTable.Lookup(16618) && e.GetMemberKind() != StringTable.StringTable.Lookup(16782) && e.GetMemberKind() != StringTable.StringTable.Lookup(16650) && e.GetMemberKind() != StringTable.StringTable.Lookup(16686) && e.GetMemberKind() != StringTable.StringTable.Lookup(2254) && e.GetMemberKind() != StringTable.StringTable.Lookup(2198) && e.GetMemberKind() != StringTable.StringTable.Lookup(2212) && e.GetMemberKind() != StringTable.StringTable.Lookup(2228) && e.GetMemberKind() != StringTable.StringTable.Lookup(2242); }
             /// <summary>
             /// Same text as NormalizedDeclaration.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal string DeclarationKeyText(Declarations.Declaration e) { return CodeText.CodeTextHelper.ExtractDeclaredName(e.DeclarationText); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsKind16846Or16872(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16846) || e.GetOwner() == StringTable.StringTable.Lookup(16872); }
+            internal bool IsKind16846Or16872(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16846) || e.GetMemberKind() == StringTable.StringTable.Lookup(16872); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsKind16814(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16814); }
+            internal bool IsKind16814(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16814); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsKind16782(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16782); }
+            internal bool IsKind16782(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16782); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsKind16896(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16896); }
+            internal bool IsKind16896(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16896); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsKind16940(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16940); }
+            internal bool IsKind16940(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16940); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsKind16972(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16972); }
+            internal bool IsKind16972(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16972); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsMarkerKind(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(16686); }
+            internal bool IsMarkerKind(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16686); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsThirdKindSet(Declarations.Declaration e) { return e.GetOwner() == StringTable.StringTable.Lookup(2198) || e.GetOwner() == StringTable.StringTable.Lookup(2212) || e.GetOwner() == StringTable.StringTable.Lookup(2228) || e.GetOwner() == StringTable.StringTable.Lookup(2242); }
+            internal bool IsThirdKindSet(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(2198) || e.GetMemberKind() == StringTable.StringTable.Lookup(2212) || e.GetMemberKind() == StringTable.StringTable.Lookup(2228) || e.GetMemberKind() == StringTable.StringTable.Lookup(2242); }
             /// <summary>
             /// The complement of the IsKind16846Or16872 through IsThirdKindSet tests, including
             /// IsMarkerKind. Kind 2254 is not in that set, so such declarations fall here.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal bool IsUnlistedKind(Declarations.Declaration e) { return e.GetOwner() != StringTable.StringTable.Lookup(16846) && e.GetOwner() != StringTable.StringTable.Lookup(16872) && e.GetOwner() != StringTable.StringTable.Lookup(16814) && e.GetOwner() != StringTable.StringTable.Lookup(16782) && e.GetOwner() != StringTable.StringTable.Lookup(16896) && e.GetOwner() != StringTable.StringTable.Lookup(16940) && e.GetOwner() != StringTable.StringTable.Lookup(16972) && e.GetOwner() != StringTable.StringTable.Lookup(16686) && e.GetOwner() != StringTable.StringTable.Lookup(2198) && e.GetOwner() != StringTable.StringTable.Lookup(2212) && e.GetOwner() != StringTable.StringTable.Lookup(2228) && e.GetOwner() != StringTable.StringTable.Lookup(2242); }
+            internal bool IsUnlistedKind(Declarations.Declaration e) { return e.GetMemberKind() != StringTable.StringTable.Lookup(16846) && e.GetMemberKind() != StringTable.StringTable.Lookup(16872) && e.GetMemberKind() != StringTable.StringTable.Lookup(16814) && e.GetMemberKind() != StringTable.StringTable.Lookup(16782) && e.GetMemberKind() != StringTable.StringTable.Lookup(16896) && e.GetMemberKind() != StringTable.StringTable.Lookup(16940) && e.GetMemberKind() != StringTable.StringTable.Lookup(16972) && e.GetMemberKind() != StringTable.StringTable.Lookup(16686) && e.GetMemberKind() != StringTable.StringTable.Lookup(2198) && e.GetMemberKind() != StringTable.StringTable.Lookup(2212) && e.GetMemberKind() != StringTable.StringTable.Lookup(2228) && e.GetMemberKind() != StringTable.StringTable.Lookup(2242); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal bool IsChildSelected(Explorer.Tree.TreeNodeViewModel child) { return child.GetIsSelected(); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -264,13 +264,12 @@ namespace FileExplorer
         }
 
         /// <summary>
-        /// Matches the members of one type: the entries whose parent id (offset) is the type's own
-        /// id (end column).
+        /// Matches the members of one type: the entries whose parent id is the type's own id.
         /// </summary>
         private sealed class StructuralMatcher
         {
             public Declarations.Declaration parent;
-            internal bool Matches(Declarations.Declaration x) { return x.GetOffset() == parent.GetEndColumn(); }
+            internal bool Matches(Declarations.Declaration x) { return x.GetParentId() == parent.GetId(); }
         }
 
         /// <summary>
@@ -279,7 +278,7 @@ namespace FileExplorer
         private sealed class ScopeFilter
         {
             public System.Collections.Generic.HashSet<int> scopeIds;
-            internal bool Matches(Declarations.Declaration x) { return scopeIds.Contains(x.GetOffset()); }
+            internal bool Matches(Declarations.Declaration x) { return scopeIds.Contains(x.GetParentId()); }
         }
     }
 }

@@ -348,7 +348,7 @@ namespace FileExplorer
             {
                 // Kind and base type come only from the first declaration that has the name.
                 var first = group.First();
-                var kind = first.Declaration().GetOwner();
+                var kind = first.Declaration().GetMemberKind();
                 var baseTypeName = GetBaseTypeName(first.Declaration());
                 var count = group.Count();
                 var label = FormatKindPrefix(kind, baseTypeName);
