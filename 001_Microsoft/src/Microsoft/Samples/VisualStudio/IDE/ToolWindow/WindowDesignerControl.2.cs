@@ -92,9 +92,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             deferred.refreshPropertyPanelOnDeferredSelection = refreshPropertyPanelOnDeferredSelection;
             try
             {
-                // Nothing is changed when any precondition fails; fallbackName must already be
+                // Nothing is changed when any precondition fails; designedWindowName must already be
                 // set, because it keys every manager and registry call below.
-                if (windowHandle == IntPtr.Zero || designSurface == null || designSurface.IsDisposed || string.IsNullOrEmpty(this.fallbackName))
+                if (windowHandle == IntPtr.Zero || designSurface == null || designSurface.IsDisposed || string.IsNullOrEmpty(this.designedWindowName))
                     return false;
 
                 // 嵌入前先隐藏窗口
@@ -110,7 +110,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         wm.GetEffectivePropertyValue(windowElement, LookupStrings.StringTable.ed8tjWdwXl(139962), LookupStrings.StringTable.ed8tjWdwXl(139974)), out backColor))
                     backColor = 0xF0F0F0;
 
-                DesignerServices.ComponentRegistry.FFI7wadZ7H().o5QVtpaTBx(this.fallbackName, backColor);
+                DesignerServices.ComponentRegistry.FFI7wadZ7H().o5QVtpaTBx(this.designedWindowName, backColor);
 
                 // 从窗口元素获取属性
                 string[] sizeParts = (windowElement?.Attribute(LookupStrings.StringTable.ed8tjWdwXl(137872))?.Value ?? LookupStrings.StringTable.ed8tjWdwXl(139994)).Split(',');
@@ -217,13 +217,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 DesignerEnvironment.DesignerEnvironmentHelper.KT5hWqnxCv(this);
 
                 // 创建现有子控件
-                foreach (var child in WindowDesignerManager.Instance.CreateExistingChildControls(this.fallbackName))
+                foreach (var child in WindowDesignerManager.Instance.CreateExistingChildControls(this.designedWindowName))
                 {
                     childControls[child.WindowHandle] = child;
                 }
 
                 ApplyAllPropertiesFromXml(false, false);
-                DesignerServices.ComponentRegistry.FFI7wadZ7H().FHeViB9wsG(this.fallbackName);
+                DesignerServices.ComponentRegistry.FFI7wadZ7H().FHeViB9wsG(this.designedWindowName);
                 UiUpdateLock.Hd40YYIsaD();
                 // The same two calls also run in the catch block, so they happen on both the
                 // success and the failure path.
@@ -231,7 +231,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 // 完成嵌入后再显示窗口
                 ShowWindow(windowHandle, 5);
-                DesignerServices.ComponentRegistry.FFI7wadZ7H().NqoVI13qMZ(this.fallbackName);
+                DesignerServices.ComponentRegistry.FFI7wadZ7H().NqoVI13qMZ(this.designedWindowName);
                 RefreshBGColorSnapshotRowIfNeeded();
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(deferred.ApplyDeferredSelection));
                 return true;
@@ -520,10 +520,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         UpdatePropertyPanelSize(logicalWidth, logicalHeight);
 
                         // 同步到窗口元素，并记录属性变更
-                        if (!string.IsNullOrEmpty(this.fallbackName))
+                        if (!string.IsNullOrEmpty(this.designedWindowName))
                         {
                             WindowDesignerManager manager = WindowDesignerManager.Instance;
-                            WindowDesignerManager.WindowXmlData loaded = manager.GetLoadedWindow(this.fallbackName);
+                            WindowDesignerManager.WindowXmlData loaded = manager.GetLoadedWindow(this.designedWindowName);
                             if (loaded?.RootElement != null)
                             {
                                 // Old values are compared as floats against the rounded logical
@@ -555,13 +555,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                     long timestamp = Environment.TickCount;
                                     if (widthMeta != null && widthChanged)
                                     {
-                                        manager.RecordPropertyChange(this.fallbackName, LookupStrings.StringTable.ed8tjWdwXl(135140), oldWidthText, logicalWidth.ToString(), widthMeta.序号, widthMeta.类型, timestamp, null);
+                                        manager.RecordPropertyChange(this.designedWindowName, LookupStrings.StringTable.ed8tjWdwXl(135140), oldWidthText, logicalWidth.ToString(), widthMeta.序号, widthMeta.类型, timestamp, null);
                                     }
                                     if (heightMeta != null && heightChanged)
                                     {
-                                        manager.RecordPropertyChange(this.fallbackName, LookupStrings.StringTable.ed8tjWdwXl(135148), oldHeightText, logicalHeight.ToString(), heightMeta.序号, heightMeta.类型, timestamp, null);
+                                        manager.RecordPropertyChange(this.designedWindowName, LookupStrings.StringTable.ed8tjWdwXl(135148), oldHeightText, logicalHeight.ToString(), heightMeta.序号, heightMeta.类型, timestamp, null);
                                     }
-                                    manager.MarkDirty(this.fallbackName);
+                                    manager.MarkDirty(this.designedWindowName);
                                 }
                             }
                         }
@@ -677,7 +677,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             top = (float)(Math.Round(top / 8d, MidpointRounding.AwayFromZero) * 8d);
 
             WindowDesignerManager.CreatedDesignerControl created = WindowDesignerManager.Instance.CreateChildControl(
-                this.fallbackName, controlType, left, top, width, height, parentName, childIndex, true);
+                this.designedWindowName, controlType, left, top, width, height, parentName, childIndex, true);
             if (created == null)
                 return;
 
@@ -701,7 +701,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             nint parentHandle = this.embeddedWindowHandle;
             // Paged parents, an empty name, the window's own name, an unknown name or a dead
             // handle all use the embedded window's client origin.
-            if (childIndex < 0 && !string.IsNullOrEmpty(lookup.parentName) && !string.Equals(lookup.parentName, this.fallbackName, StringComparison.Ordinal))
+            if (childIndex < 0 && !string.IsNullOrEmpty(lookup.parentName) && !string.Equals(lookup.parentName, this.designedWindowName, StringComparison.Ordinal))
             {
                 WindowDesignerManager.CreatedDesignerControl parent = childControls.Values.FirstOrDefault(lookup.MatchesParentName);
                 if (parent != null && parent.WindowHandle != IntPtr.Zero && IsWindow(parent.WindowHandle))
@@ -718,11 +718,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             matcher.hit = hit;
             childIndex = -1;
             if (matcher.hit == null)
-                return this.fallbackName;
+                return this.designedWindowName;
 
             WindowDesignerManager.DynamicComponentInfo info = WindowDesignerManager.Instance.GetAllComponentsMetadata().FirstOrDefault(matcher.MatchesComponentType);
             if (info == null)
-                return this.fallbackName;
+                return this.designedWindowName;
 
             // Type 2 is the only type that yields a page index; a name with no recorded index gets
             // page 0.
@@ -736,7 +736,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (info.组件类型 == 1 || info.组件类型 == 4)
                 return matcher.hit.Name;
 
-            return this.fallbackName;
+            return this.designedWindowName;
         }
 
         /// <summary>按屏幕矩形设置子控件位置（对齐网格），并写回子控件矩形</summary>
@@ -766,7 +766,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             // The window gets device units; the manager stores the logical values.
             MoveWindow(control.WindowHandle, ToDeviceUnits(left), ToDeviceUnits(top), ToDeviceUnits(width), ToDeviceUnits(height), true);
-            WindowDesignerManager.Instance.UpdateChildControlRect(this.fallbackName, control.Name, left, top, width, height);
+            WindowDesignerManager.Instance.UpdateChildControlRect(this.designedWindowName, control.Name, left, top, width, height);
         }
 
         /// <summary>记录控件的页索引，并重新选中该控件</summary>

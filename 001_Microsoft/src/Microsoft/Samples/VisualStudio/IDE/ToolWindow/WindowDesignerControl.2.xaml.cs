@@ -24,9 +24,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
 
             WindowDesignerManager wm = WindowDesignerManager.Instance;
-            XElement rootWindow = wm.GetLoadedWindow(fallbackName)?.RootElement;
-            // The window itself is addressed by fallbackName, and other targets by WDName.
-            XElement target = string.Equals(targetName, fallbackName, StringComparison.Ordinal)
+            XElement rootWindow = wm.GetLoadedWindow(designedWindowName)?.RootElement;
+            // The window itself is addressed by designedWindowName, and other targets by WDName.
+            XElement target = string.Equals(targetName, designedWindowName, StringComparison.Ordinal)
                 ? rootWindow
                 : rootWindow?.Descendants().FirstOrDefault(e => string.Equals(e.Attribute("WDName")?.Value, targetName, StringComparison.Ordinal));
             if (target == null)
@@ -105,7 +105,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             newChild.SetAttributeValue("HorizontalAlignment", "Stretch");
             newChild.SetAttributeValue("VerticalAlignment", "Stretch");
             newChild.SetAttributeValue("Margin", "0,0,0,0");
-            wm.MarkDirty(fallbackName);
+            wm.MarkDirty(designedWindowName);
             return true;
         }
 
@@ -118,9 +118,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
 
             WindowDesignerManager wm = WindowDesignerManager.Instance;
-            XElement root = wm.GetLoadedWindow(fallbackName)?.RootElement;
+            XElement root = wm.GetLoadedWindow(designedWindowName)?.RootElement;
             XElement element = root?.Descendants().FirstOrDefault(e => string.Equals(e.Attribute("WDName")?.Value, control.Name, StringComparison.Ordinal));
-            XElement target = string.Equals(targetName, fallbackName, StringComparison.Ordinal)
+            XElement target = string.Equals(targetName, designedWindowName, StringComparison.Ordinal)
                 ? root
                 : root?.Descendants().FirstOrDefault(e => string.Equals(e.Attribute("WDName")?.Value, targetName, StringComparison.Ordinal));
             // Rejects a target inside the element's own subtree, which would make the element its
@@ -168,7 +168,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             // Taken before the element is detached so the recorded undo step starts from the
             // unchanged window.
-            WindowDesignerManager.WindowStateSnapshot beforeSnapshot = wm.CaptureWindowStateSnapshot(fallbackName);
+            WindowDesignerManager.WindowStateSnapshot beforeSnapshot = wm.CaptureWindowStateSnapshot(designedWindowName);
             element.Remove();
             // TryDockControl only finds children returned by GetLayoutChildren(target), so the
             // element is placed under the new parent first. Add puts it after the parent's
@@ -193,8 +193,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             // Taken after docking has rewritten the grid, so the move and the dock form one
             // recorded change.
-            WindowDesignerManager.WindowStateSnapshot afterSnapshot = wm.CaptureWindowStateSnapshot(fallbackName);
-            wm.RecordWindowSnapshotChange(fallbackName, control.Name, "DockExisting", -1, beforeSnapshot, afterSnapshot);
+            WindowDesignerManager.WindowStateSnapshot afterSnapshot = wm.CaptureWindowStateSnapshot(designedWindowName);
+            wm.RecordWindowSnapshotChange(designedWindowName, control.Name, "DockExisting", -1, beforeSnapshot, afterSnapshot);
             return SelectControl(control.Name, false);
         }
 
@@ -316,7 +316,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 int handleInsetY = 0;
                 // Each handle is pushed outward from the edges it sits on: indexes 0, 6, 7 left;
                 // 2, 3, 4 right; 0, 1, 2 up; 4, 5, 6 down. Middle handles move on one axis only.
-                if (useFallbackName)
+                if (isWindowSelected)
                 {
                     if (i is 0 or 6 or 7)
                     {
@@ -488,10 +488,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             for (int i = 0; i < handles.Length; i++)
             {
                 // A handle is locked, grey with the default cursor, in normal mode when the
-                // current designer's name is in pendingControlNames, and in fallback mode when
+                // current designer's name is in pendingControlNames, and with the window selected when
                 // IsEastOrSouthHandle is false for it.
-                bool lockedWindowHandle = (!useFallbackName && currentDesigner != null && pendingControlNames.Contains(currentDesigner.Name)) ||
-                                          (useFallbackName && !IsEastOrSouthHandle(handles[i]));
+                bool lockedWindowHandle = (!isWindowSelected && currentDesigner != null && pendingControlNames.Contains(currentDesigner.Name)) ||
+                                          (isWindowSelected && !IsEastOrSouthHandle(handles[i]));
                 handlePanels[i + 4].Cursor = lockedWindowHandle ? System.Windows.Forms.Cursors.Default : cursors[i];
                 Color borderColor = lockedWindowHandle
                     ? Color.FromArgb(160, 160, 160)
@@ -548,7 +548,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 // The walk stops at a control with no parent or one parented to the window itself.
-                if (string.IsNullOrEmpty(current.ParentName) || string.Equals(current.ParentName, fallbackName, StringComparison.Ordinal))
+                if (string.IsNullOrEmpty(current.ParentName) || string.Equals(current.ParentName, designedWindowName, StringComparison.Ordinal))
                 {
                     break;
                 }

@@ -63,8 +63,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 pendingSourceName = null;
                 pendingSourceIndex = -1;
                 var manager = WindowDesignerManager.Instance;
-                WindowDesignerManager.WindowStateSnapshot beforeSnapshot = manager.CaptureWindowStateSnapshot(fallbackName);
-                var createdControl = manager.CreateChildControl(fallbackName, controlType,
+                WindowDesignerManager.WindowStateSnapshot beforeSnapshot = manager.CaptureWindowStateSnapshot(designedWindowName);
+                var createdControl = manager.CreateChildControl(designedWindowName, controlType,
                     0f, 0f, null, null, parentName, childIndex, false);
                 // A failed create returns before any history is recorded. The pending source was
                 // already cleared above.
@@ -79,8 +79,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     DetectAndSaveContainerSize(createdControl.Name);
                 }
-                var afterSnapshot = manager.CaptureWindowStateSnapshot(fallbackName);
-                manager.RecordControlCreationHistory(fallbackName, createdControl.Name, parentName, childIndex, beforeSnapshot, afterSnapshot);
+                var afterSnapshot = manager.CaptureWindowStateSnapshot(designedWindowName);
+                manager.RecordControlCreationHistory(designedWindowName, createdControl.Name, parentName, childIndex, beforeSnapshot, afterSnapshot);
                 RefreshCreateMode(false, false);
                 SetSelectedControl(createdControl, true);
                 return;
@@ -118,7 +118,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             float height = (float)Math.Max(1.0, (screenRect.Bottom - screenRect.Top) / scale);
             // With a source index the control is placed by slot, so position is passed as 0,0 and
             // the real bounds are applied afterwards from the screen rectangle.
-            var childControl = WindowDesignerManager.Instance.CreateChildControl(fallbackName, controlType,
+            var childControl = WindowDesignerManager.Instance.CreateChildControl(designedWindowName, controlType,
                 sourceIndex >= 0 ? 0f : left,
                 sourceIndex >= 0 ? 0f : top,
                 width, height, sourceParentName,
@@ -186,9 +186,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             try
             {
-                if (!string.IsNullOrEmpty(fallbackName))
+                if (!string.IsNullOrEmpty(designedWindowName))
                 {
-                    ComponentRegistry.GetInstance().SkipSnapshot(fallbackName, visible);
+                    ComponentRegistry.GetInstance().SkipSnapshot(designedWindowName, visible);
                 }
             }
             catch (Exception)
@@ -202,7 +202,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private void RefreshPropertyPanel(string objectName)
         {
             var propertyPanel = GetPropertyPanel();
-            var loadedWindow = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName);
+            var loadedWindow = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
             if (propertyPanel == null || loadedWindow?.XmlDocument == null)
             {
                 return;
@@ -218,12 +218,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // designer's name or else the window name.
             if (_selectedObjects.Count <= 1)
             {
-                RefreshPropertyPanel(currentDesigner?.Name ?? fallbackName);
+                RefreshPropertyPanel(currentDesigner?.Name ?? designedWindowName);
                 return;
             }
 
             var propertyPanel = GetPropertyPanel();
-            var loadedWindow = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName);
+            var loadedWindow = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
             if (propertyPanel == null || loadedWindow?.XmlDocument == null)
             {
                 return;
@@ -233,7 +233,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // their own stored handle. A null window name is looked up as an empty string.
             propertyPanel.LoadMultiSelection(
                 loadedWindow.XmlDocument,
-                fallbackName,
+                designedWindowName,
                 _selectedObjects.Select(o => new PropertyPanelControl.MultiSelectionObject
                 {
                     Name = o.Name,
@@ -246,7 +246,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     Y = o.Y,
                     Width = o.Width,
                     Height = o.Height,
-                    WindowHandle = o.IsRoot ? WindowDesignerManager.GetWindowHandleByName(fallbackName ?? "") : o.WindowHandle
+                    WindowHandle = o.IsRoot ? WindowDesignerManager.GetWindowHandleByName(designedWindowName ?? "") : o.WindowHandle
                 }));
             // The layout designer stays disabled while several objects are selected.
             propertyPanel.SetLayoutDesignerEnabled(false, null);
@@ -335,9 +335,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     SetHostParent(_embeddedHwnd, 0);
                 }
-                if (!string.IsNullOrEmpty(fallbackName))
+                if (!string.IsNullOrEmpty(designedWindowName))
                 {
-                    ComponentRegistry.GetInstance().DetachWindow(fallbackName);
+                    ComponentRegistry.GetInstance().DetachWindow(designedWindowName);
                 }
             }
             catch (Exception)
@@ -371,12 +371,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             try
             {
-                if (string.IsNullOrEmpty(fallbackName))
+                if (string.IsNullOrEmpty(designedWindowName))
                 {
                     return false;
                 }
 
-                var oldWindow = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName);
+                var oldWindow = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
                 if (oldWindow?.RootElement == null)
                 {
                     return false;
@@ -408,7 +408,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 if (refreshPropertyPanel)
                 {
-                    RefreshPropertyPanel(fallbackName);
+                    RefreshPropertyPanel(designedWindowName);
                 }
 
                 return true;
@@ -449,7 +449,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             SelectRootWindow(false);
             if (refreshPropertyPanel)
             {
-                RefreshPropertyPanel(fallbackName);
+                RefreshPropertyPanel(designedWindowName);
             }
 
             return true;
@@ -462,12 +462,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             try
             {
-                if (_embeddedHwnd == System.IntPtr.Zero || string.IsNullOrEmpty(fallbackName))
+                if (_embeddedHwnd == System.IntPtr.Zero || string.IsNullOrEmpty(designedWindowName))
                 {
                     return false;
                 }
 
-                var rootElement = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName)?.RootElement;
+                var rootElement = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement;
                 if (rootElement == null)
                 {
                     return false;
@@ -517,7 +517,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // SWP_NOSIZE | SWP_NOMOVE | SWP_NOZORDER | SWP_NOACTIVATE | SWP_FRAMECHANGED
                 // (0x37). The style change does not redraw the frame without SWP_FRAMECHANGED.
                 SetWindowPos(_embeddedHwnd, System.IntPtr.Zero, 0, 0, 0, 0, 0x0037u);
-                ComponentRegistry.GetInstance().MarkExternalChangeApplied(fallbackName);
+                ComponentRegistry.GetInstance().MarkExternalChangeApplied(designedWindowName);
                 return true;
             }
             catch (Exception)
@@ -533,7 +533,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             try
             {
-                if (width <= 0 || height <= 0 || string.IsNullOrEmpty(fallbackName))
+                if (width <= 0 || height <= 0 || string.IsNullOrEmpty(designedWindowName))
                 {
                     return;
                 }
@@ -543,7 +543,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 isSizeSynced = false;
 
                 var manager = WindowDesignerManager.Instance;
-                var loadedWindow = manager.GetLoadedWindow(fallbackName);
+                var loadedWindow = manager.GetLoadedWindow(designedWindowName);
                 if (loadedWindow?.RootElement == null)
                 {
                     return;
@@ -585,7 +585,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (widthMeta != null && oldWidth != bounds[2])
                 {
                     manager.RecordPropertyChange(
-                        fallbackName,
+                        designedWindowName,
                         "宽度",
                         oldWidth,
                         bounds[2],
@@ -598,7 +598,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (heightMeta != null && oldHeight != bounds[3])
                 {
                     manager.RecordPropertyChange(
-                        fallbackName,
+                        designedWindowName,
                         "高度",
                         oldHeight,
                         bounds[3],
@@ -609,7 +609,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     );
                 }
 
-                manager.MarkDirty(fallbackName);
+                manager.MarkDirty(designedWindowName);
             }
             catch (Exception)
             {
@@ -642,7 +642,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
         public void SetWindowName(string windowName)
         {
-            fallbackName = windowName;
+            designedWindowName = windowName;
         }
         public void SetXmlFilePath(string xmlFilePath)
         {
@@ -659,7 +659,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             get
             {
-                return fallbackName;
+                return designedWindowName;
             }
         }
 
@@ -730,9 +730,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         internal string GetActiveWindowName()
         {
             // The window name is used when the flag is set or no designer is current.
-            if (useFallbackName || currentDesigner == null)
+            if (isWindowSelected || currentDesigner == null)
             {
-                return fallbackName;
+                return designedWindowName;
             }
 
             return currentDesigner.Name;
@@ -744,7 +744,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         public void ForceActivateTitleBar()
         {
             var activator = new TitleBarActivator();
-            activator.windowName = fallbackName;
+            activator.windowName = designedWindowName;
             if (string.IsNullOrEmpty(activator.windowName))
             {
                 return;
@@ -784,7 +784,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         private void OnUndoClicked(object sender, System.Windows.RoutedEventArgs e)
         {
-            PersistedWindowWPFControl.QueueUndoRedoInternal(fallbackName, true, "删除选中控件");
+            PersistedWindowWPFControl.QueueUndoRedoInternal(designedWindowName, true, "删除选中控件");
         }
 
         private void OnPrimaryActionClicked(object sender, System.Windows.RoutedEventArgs e)

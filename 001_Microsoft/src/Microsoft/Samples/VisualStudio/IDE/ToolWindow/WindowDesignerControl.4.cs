@@ -153,9 +153,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             htGps0GeO2.Stop();
             string text = pendingSelectionName;
             pendingSelectionName = null;
-            // Compare against fallbackName whenever useFallbackName is set or no designer is open;
+            // Compare against designedWindowName whenever isWindowSelected is set or no designer is open;
             // otherwise compare against the current designer's name.
-            string controlName = useFallbackName || currentDesigner == null ? fallbackName : currentDesigner.Name;
+            string controlName = isWindowSelected || currentDesigner == null ? designedWindowName : currentDesigner.Name;
             // The panel refreshes only if the requested name still names the current designer. A
             // null or empty request, or a designer switch since the request, makes the tick do
             // nothing.

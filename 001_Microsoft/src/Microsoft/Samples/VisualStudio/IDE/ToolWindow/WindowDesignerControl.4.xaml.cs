@@ -70,13 +70,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         /// <summary>
-        /// Fire-and-forget: returns at once when control, fallbackName or the component type is
+        /// Fire-and-forget: returns at once when control, designedWindowName or the component type is
         /// empty. Exceptions from the lookup and registration are caught, because one escaping an
         /// async void method would go to the dispatcher.
         /// </summary>
         private async void Template_PropertyChanged_SaveBindingAsync(WindowDesignerManager.CreatedDesignerControl control)
         {
-            if (control == null || string.IsNullOrEmpty(fallbackName) || string.IsNullOrEmpty(control.ComponentType)) return;
+            if (control == null || string.IsNullOrEmpty(designedWindowName) || string.IsNullOrEmpty(control.ComponentType)) return;
             UpdateTemplaterMember();
 
             try
@@ -95,7 +95,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var templateInfo = resources?.FirstOrDefault(res => res.ResourceKind == DesignerServices.ComponentRegistry.TemplateKind);
                 if (templateInfo != null)
                 {
-                    ComponentRegistry.RegisterTemplateBinding(fallbackName, control.Name, control.ComponentType, templateInfo);
+                    ComponentRegistry.RegisterTemplateBinding(designedWindowName, control.Name, control.ComponentType, templateInfo);
                 }
             }
             catch (Exception)
@@ -105,7 +105,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         private async void RegisterCurrentWindowTemplateBindingAsync()
         {
-            if (string.IsNullOrEmpty(fallbackName)) return;
+            if (string.IsNullOrEmpty(designedWindowName)) return;
             UpdateTemplaterMember();
 
             // The selected element's local name is used as the type, and its XML namespace is
@@ -113,7 +113,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var componentType = selectedElement?.Name.LocalName;
             if (string.IsNullOrEmpty(componentType))
             {
-                var loadedWindow = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName);
+                var loadedWindow = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
                 componentType = loadedWindow?.RootElement?.Name.LocalName;
             }
 
@@ -132,9 +132,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var templateInfo = resources?.FirstOrDefault(res => res.ResourceKind == DesignerServices.ComponentRegistry.TemplateKind);
                 if (templateInfo != null)
                 {
-                    // The window itself is registered under fallbackName as both window and member
+                    // The window itself is registered under designedWindowName as both window and member
                     // name.
-                    ComponentRegistry.RegisterTemplateBinding(fallbackName, fallbackName, componentType, templateInfo);
+                    ComponentRegistry.RegisterTemplateBinding(designedWindowName, designedWindowName, componentType, templateInfo);
                 }
             }
             catch (Exception)

@@ -35,11 +35,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private bool EnsureControlAttributes(string a)
         {
             string b = a;
-            if (string.IsNullOrEmpty(b) || string.IsNullOrEmpty(fallbackName))
+            if (string.IsNullOrEmpty(b) || string.IsNullOrEmpty(designedWindowName))
             {
                 return false;
             }
-            XElement c = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName)?.RootElement;
+            XElement c = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement;
             // Finds the first element anywhere in the window tree whose name attribute matches
             // exactly (ordinal, case-sensitive). If names repeat, later matches are ignored.
             XElement d = c?.Descendants().FirstOrDefault((XElement e) => string.Equals(e.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, b, StringComparison.Ordinal));
@@ -94,7 +94,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             WindowDesignerManager c = WindowDesignerManager.Instance;
             // This must be captured before any attribute is touched, or the recorded "before"
             // state would already contain the edit.
-            WindowDesignerManager.WindowStateSnapshot d = c.CaptureWindowStateSnapshot(fallbackName);
+            WindowDesignerManager.WindowStateSnapshot d = c.CaptureWindowStateSnapshot(designedWindowName);
             bool e = !HasDesignerAttributes(a);
             if (e)
             {
@@ -135,11 +135,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     RemoveGridAttributes(x);
                 }
             }
-            WindowDesignerManager.WindowStateSnapshot f = c.CaptureWindowStateSnapshot(fallbackName);
-            c.RecordWindowSnapshotChange(fallbackName, a, StringTable.StringTable.Lookup(133814), -1, d, f);
+            WindowDesignerManager.WindowStateSnapshot f = c.CaptureWindowStateSnapshot(designedWindowName);
+            c.RecordWindowSnapshotChange(designedWindowName, a, StringTable.StringTable.Lookup(133814), -1, d, f);
             // The XML is saved and marked dirty only after the history entry is recorded.
-            c.SaveWindowXml(fallbackName, true, false);
-            c.MarkDirty(fallbackName);
+            c.SaveWindowXml(designedWindowName, true, false);
+            c.MarkDirty(designedWindowName);
             UpdateDesignerState(!e);
             FindPropertyPanel()?.RefreshLayoutDesignerForCurrentObject();
             if (gridLayoutMenuItem != null)
@@ -189,7 +189,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     }
                     else
                     {
-                        ShowSelectedObjectInPanel(selectedDesigner?.Name ?? fallbackName);
+                        ShowSelectedObjectInPanel(selectedDesigner?.Name ?? designedWindowName);
                     }
                     a0.mainTabControl.SelectedIndex = 1;
                 }
@@ -264,14 +264,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return;
             }
-            WindowDesignerManager.WindowXmlData b = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName);
+            WindowDesignerManager.WindowXmlData b = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
             if (b?.RootElement == null)
             {
                 return;
             }
             // Selected controls with no matching XML element are dropped silently.
             List<XElement> c = selectedControls.Select(a0 => b.RootElement.Descendants().FirstOrDefault(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, a0.Name, StringComparison.Ordinal))).Where(a0 => a0 != null).ToList();
-            List<WindowDesignerManager.DesignerClipboardCustomData> d = WindowDesignerManager.Instance.CaptureCustomDataForClipboard(fallbackName, c);
+            List<WindowDesignerManager.DesignerClipboardCustomData> d = WindowDesignerManager.Instance.CaptureCustomDataForClipboard(designedWindowName, c);
             // Elements are deep-copied, so the clipboard XML is detached from the live tree. Null
             // names become empty strings and null data becomes an empty array before Base64
             // encoding.
@@ -338,7 +338,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             try
             {
                 // Every root child except the custom-data block is treated as a control to paste.
-                j = f.PasteControlElements(fallbackName, b.Elements().Where(a0 => !string.Equals(a0.Name.LocalName, StringTable.StringTable.Lookup(138560), StringComparison.Ordinal)), g, h, c);
+                j = f.PasteControlElements(designedWindowName, b.Elements().Where(a0 => !string.Equals(a0.Name.LocalName, StringTable.StringTable.Lookup(138560), StringComparison.Ordinal)), g, h, c);
             }
             finally
             {
@@ -352,7 +352,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 controlsByHandle[k.WindowHandle] = k;
             }
-            WindowDesignerManager.WindowXmlData l = f.GetLoadedWindow(fallbackName);
+            WindowDesignerManager.WindowXmlData l = f.GetLoadedWindow(designedWindowName);
             // Only controls that have a native handle and appear in the loaded XML are kept. If
             // none qualify, all created controls are used, so the selection is never empty here.
             List<WindowDesignerManager.CreatedDesignerControl> m = j
@@ -377,7 +377,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             selectedControls.AddRange(m);
             // The last pasted control becomes the primary selection.
             selectedDesigner = m.Last();
-            useFallbackName = false;
+            isWindowSelected = false;
             ApplyLoadedWindow();
             RefreshAllHandles();
             ShowSelectionInPanel();
@@ -391,7 +391,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return;
             }
-            WindowDesignerManager.WindowXmlData b = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName);
+            WindowDesignerManager.WindowXmlData b = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
             XElement c = b?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, a.Name, StringComparison.Ordinal));
             if (c == null || !IsGridContainer(c) || !GetWindowRect(a.WindowHandle, out RECT d))
             {
@@ -413,12 +413,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             b = -1;
             if (selectedDesigner == null || a == null)
             {
-                return fallbackName;
+                return designedWindowName;
             }
             WindowDesignerManager.DynamicComponentInfo c = a.GetAllComponentsMetadata().FirstOrDefault(MatchesComponentTypeInfo);
             if (c == null)
             {
-                return fallbackName;
+                return designedWindowName;
             }
             // Type 2 pastes into the tab page last remembered for this control, or into page 0 if
             // none was recorded.
@@ -434,7 +434,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // itself.
             if (c.组件类型 != 1 && c.组件类型 != 4)
             {
-                return fallbackName;
+                return designedWindowName;
             }
             return selectedDesigner.Name;
         }
@@ -453,7 +453,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return false;
             }
-            b = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName)?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, d, StringComparison.Ordinal));
+            b = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, d, StringComparison.Ordinal));
             if (b == null)
             {
                 return false;
@@ -487,7 +487,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool CanSwapTwoControls()
         {
-            if (useFallbackName || selectedControls.Count != 2)
+            if (isWindowSelected || selectedControls.Count != 2)
             {
                 return false;
             }
@@ -518,7 +518,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
 
-            WindowDesignerManager.WindowStateSnapshot f = a.CaptureWindowStateSnapshot(fallbackName);
+            WindowDesignerManager.WindowStateSnapshot f = a.CaptureWindowStateSnapshot(designedWindowName);
             string g = b.Attribute((XName)StringTable.StringTable.Lookup(134356))?.Value;
             string h = d.Attribute((XName)StringTable.StringTable.Lookup(134356))?.Value;
             // Empty or equal values return before any edit, so no history entry is recorded.
@@ -528,11 +528,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             b.SetAttributeValue((XName)StringTable.StringTable.Lookup(134356), (object)h);
             d.SetAttributeValue((XName)StringTable.StringTable.Lookup(134356), (object)g);
-            WindowDesignerManager.WindowStateSnapshot i = a.CaptureWindowStateSnapshot(fallbackName);
+            WindowDesignerManager.WindowStateSnapshot i = a.CaptureWindowStateSnapshot(designedWindowName);
             // A history entry for the root container is recorded under the window name; otherwise
             // under the container's own attribute.
-            string j = object.ReferenceEquals(c, a.GetLoadedWindow(fallbackName)?.RootElement) ? fallbackName : c.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value;
-            a.RecordWindowSnapshotChange(fallbackName, j, StringTable.StringTable.Lookup(133828), -1, f, i);
+            string j = object.ReferenceEquals(c, a.GetLoadedWindow(designedWindowName)?.RootElement) ? designedWindowName : c.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value;
+            a.RecordWindowSnapshotChange(designedWindowName, j, StringTable.StringTable.Lookup(133828), -1, f, i);
             RefreshOpenWindowFromManager(false, false);
             RefreshAllHandles();
             ShowSelectionInPanel();
@@ -581,8 +581,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Each control's flag is sent to the host first and then applied to the loaded XML.
             foreach (WindowDesignerManager.CreatedDesignerControl b in selectedControls)
             {
-                Designer.HostPipeClient.Instance().SetBoolProperty(fallbackName, b.Name, a);
-                WindowDesignerManager.Instance.ReorderControl(fallbackName, b.Name, a);
+                Designer.HostPipeClient.Instance().SetBoolProperty(designedWindowName, b.Name, a);
+                WindowDesignerManager.Instance.ReorderControl(designedWindowName, b.Name, a);
             }
             ApplyLoadedWindow();
             RaiseAllWindows();
@@ -595,7 +595,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             b = System.IntPtr.Zero;
             // True only for two or more native windows that share one valid native parent. Any
             // control that is in acceptedComponentNames or in grid layout makes this return false.
-            if (useFallbackName || a.Count < 2)
+            if (isWindowSelected || a.Count < 2)
             {
                 return false;
             }

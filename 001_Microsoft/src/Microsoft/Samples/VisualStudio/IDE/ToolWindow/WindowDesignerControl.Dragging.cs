@@ -27,8 +27,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void ApplyRectChange(WindowDesignerManager.ControlRectHistoryChange change)
         {
-            // Nothing is applied while fallbackName is empty.
-            if (change == null || string.IsNullOrEmpty(fallbackName))
+            // Nothing is applied while designedWindowName is empty.
+            if (change == null || string.IsNullOrEmpty(designedWindowName))
             {
                 return;
             }
@@ -78,7 +78,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // The changed control becomes selectedDesigner and window mode is left, even if
                 // the control was not selected before.
                 selectedDesigner = control;
-                useFallbackName = false;
+                isWindowSelected = false;
                 if (GetWindowRect(control.WindowHandle, out RECT rect))
                 {
                     LayoutResizeHandles(rect);
@@ -113,7 +113,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void ApplyRectChanges(IEnumerable<WindowDesignerManager.ControlRectHistoryChange> changes)
         {
-            if (changes == null || string.IsNullOrEmpty(fallbackName))
+            if (changes == null || string.IsNullOrEmpty(designedWindowName))
             {
                 return;
             }
@@ -210,7 +210,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // the new order.
                 selectedDesigner = reordered.FirstOrDefault(candidate => string.Equals(candidate.Name, previousPrimaryName, StringComparison.Ordinal))
                     ?? reordered.Last();
-                useFallbackName = false;
+                isWindowSelected = false;
                 RefreshAllHandles();
                 ShowSelectionInPanel();
                 DrawGridDots();
@@ -223,7 +223,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ApplyLoadedWindow()
         {
-            var loadedWindow = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName);
+            var loadedWindow = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
             if (loadedWindow?.RootElement == null)
             {
                 return;
@@ -232,7 +232,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Every named descendant of the root that maps to a live control is flagged through
             // the pipe before the window is activated.
             MarkElementsRecursive(loadedWindow.RootElement);
-            HostPipeClient.Instance().Activate(fallbackName);
+            HostPipeClient.Instance().Activate(designedWindowName);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -245,7 +245,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.Name == name);
                 if (control != null && IsWindow(control.WindowHandle))
                 {
-                    HostPipeClient.Instance().SetBoolProperty(fallbackName, control.Name, true);
+                    HostPipeClient.Instance().SetBoolProperty(designedWindowName, control.Name, true);
                 }
 
                 MarkElementsRecursive(child);
@@ -526,7 +526,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Branch order sets priority: window-mode handles first, then a resize handle on a
             // selected control, then a control under the pointer, and finally empty designer
             // space.
-            if (useFallbackName && IsHandleAllowedInWindowMode(resizeHandle))
+            if (isWindowSelected && IsHandleAllowedInWindowMode(resizeHandle))
             {
                 interactionState = resizeHandle;
             }
@@ -572,7 +572,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             // A selection containing a supported designer allows only a single-control move.
             // Resizes and multi-control moves end here after the handles are refreshed.
-            if (!useFallbackName && selectedControls.Any(IsSupportedDesigner))
+            if (!isWindowSelected && selectedControls.Any(IsSupportedDesigner))
             {
                 if (interactionState != ResizeHandle.Move || selectedControls.Count != 1)
                 {
@@ -582,7 +582,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
             }
 
-            IntPtr activeHandle = useFallbackName
+            IntPtr activeHandle = isWindowSelected
                 ? hostWindowHandle
                 : (selectedDesigner?.WindowHandle ?? IntPtr.Zero);
             // In window mode the host window is the drag target, otherwise the primary selected
@@ -640,7 +640,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ContinueDrag(POINT screenPoint)
         {
-            if (selectedDesigner == null && !useFallbackName)
+            if (selectedDesigner == null && !isWindowSelected)
             {
                 return;
             }
@@ -788,7 +788,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // and they snap width and height rather than edge positions, never below one grid
             // step. With grid 8, a width of 27 becomes 24 and a width of 3 becomes 8. Other
             // handles pass through unsnapped, and guides are never applied here.
-            if (useFallbackName)
+            if (isWindowSelected)
             {
                 int windowWidth = rect.Right - rect.Left;
                 int windowHeight = rect.Bottom - rect.Top;

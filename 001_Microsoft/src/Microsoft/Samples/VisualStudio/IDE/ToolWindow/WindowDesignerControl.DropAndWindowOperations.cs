@@ -68,10 +68,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 var manager = WindowDesignerManager.Instance;
                 var beforeState =
-                    manager.CaptureWindowStateSnapshot(fallbackName);
+                    manager.CaptureWindowStateSnapshot(designedWindowName);
 
                 var createdControl = manager.CreateChildControl(
-                    fallbackName,
+                    designedWindowName,
                     createPath,
                     0.0f,
                     0.0f,
@@ -96,10 +96,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 var afterState =
-                    manager.CaptureWindowStateSnapshot(fallbackName);
+                    manager.CaptureWindowStateSnapshot(designedWindowName);
 
                 manager.RecordControlCreationHistory(
-                    fallbackName,
+                    designedWindowName,
                     createdControl.Name,
                     parentName,
                     insertIndex,
@@ -161,7 +161,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             var createdChildControl =
                 WindowDesignerManager.Instance.CreateChildControl(
-                fallbackName,
+                designedWindowName,
                 createPath,
                 createTargetParentIndex >= 0 ? 0.0f : localX,
                 createTargetParentIndex >= 0 ? 0.0f : localY,
@@ -255,10 +255,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             try
             {
-                if (!string.IsNullOrEmpty(fallbackName))
+                if (!string.IsNullOrEmpty(designedWindowName))
                 {
                     Designer.HostPipeClient.Instance()
-                        .SetEnabled(fallbackName, enabled);
+                        .SetEnabled(designedWindowName, enabled);
                 }
             }
             catch (Exception)
@@ -273,7 +273,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             var propertyPanel = FindPropertyPanel();
             var loadedWindow = WindowDesignerManager.Instance
-                .GetLoadedWindow(fallbackName);
+                .GetLoadedWindow(designedWindowName);
             if (propertyPanel == null ||
                 loadedWindow?.XmlDocument == null)
             {
@@ -295,13 +295,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (selectedControls.Count <= 1)
             {
                 ShowSelectedObjectInPanel(
-                    selectedDesigner?.Name ?? fallbackName);
+                    selectedDesigner?.Name ?? designedWindowName);
                 return;
             }
 
             var propertyPanel = FindPropertyPanel();
             var loadedWindow = WindowDesignerManager.Instance
-                .GetLoadedWindow(fallbackName);
+                .GetLoadedWindow(designedWindowName);
             if (propertyPanel == null ||
                 loadedWindow?.XmlDocument == null)
             {
@@ -310,7 +310,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             propertyPanel.LoadMultiSelection(
                 loadedWindow.XmlDocument,
-                fallbackName,
+                designedWindowName,
                 ((IEnumerable<WindowDesignerManager.CreatedDesignerControl>)selectedControls).Select(control =>
                     new PropertyPanelControl.MultiSelectionObject
                     {
@@ -408,9 +408,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     ShowWindow(hostWindowHandle, 0);
                 }
 
-                if (!string.IsNullOrEmpty(fallbackName))
+                if (!string.IsNullOrEmpty(designedWindowName))
                 {
-                    Designer.HostPipeClient.Instance().ShowWindow(fallbackName);
+                    Designer.HostPipeClient.Instance().ShowWindow(designedWindowName);
                 }
             }
             catch (Exception)
@@ -445,13 +445,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             try
             {
-                if (string.IsNullOrEmpty(fallbackName))
+                if (string.IsNullOrEmpty(designedWindowName))
                 {
                     return false;
                 }
 
                 var loadedWindow = WindowDesignerManager.Instance
-                    .GetLoadedWindow(fallbackName);
+                    .GetLoadedWindow(designedWindowName);
                 if (loadedWindow?.RootElement == null)
                 {
                     return false;
@@ -490,7 +490,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 SelectWindow(false);
                 if (refreshPropertyPanel)
                 {
-                    ShowSelectedObjectInPanel(fallbackName);
+                    ShowSelectedObjectInPanel(designedWindowName);
                 }
                 return true;
             }
@@ -537,7 +537,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             SelectWindow(false);
             if (refreshPropertyPanel)
             {
-                ShowSelectedObjectInPanel(fallbackName);
+                ShowSelectedObjectInPanel(designedWindowName);
             }
             return true;
         }
@@ -549,13 +549,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             try
             {
                 if (hostWindowHandle == IntPtr.Zero ||
-                    string.IsNullOrEmpty(fallbackName))
+                    string.IsNullOrEmpty(designedWindowName))
                 {
                     return false;
                 }
 
                 var rootElement = WindowDesignerManager.Instance.GetLoadedWindow(
-                    fallbackName)?.RootElement;
+                    designedWindowName)?.RootElement;
                 if (rootElement == null)
                 {
                     return false;
@@ -636,7 +636,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     0,
                     0,
                     0x0020 | 0x0010 | 0x0004 | 0x0002 | 0x0001);
-                Designer.HostPipeClient.Instance().HideWindow(fallbackName);
+                Designer.HostPipeClient.Instance().HideWindow(designedWindowName);
                 return true;
             }
             catch (Exception)
@@ -652,7 +652,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             try
             {
                 if (width <= 0 || height <= 0 ||
-                    string.IsNullOrEmpty(fallbackName))
+                    string.IsNullOrEmpty(designedWindowName))
                 {
                     return;
                 }
@@ -662,7 +662,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 isSizeSynced = false;
 
                 var manager = WindowDesignerManager.Instance;
-                var loadedWindow = manager.GetLoadedWindow(fallbackName);
+                var loadedWindow = manager.GetLoadedWindow(designedWindowName);
                 if (loadedWindow?.RootElement == null)
                 {
                     return;
@@ -713,7 +713,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (widthMeta != null && oldWidth != sizeParts[2])
                 {
                     manager.RecordPropertyChange(
-                        fallbackName,
+                        designedWindowName,
                         StringTable.StringTable.Lookup(133886),
                         oldWidth,
                         sizeParts[2],
@@ -725,7 +725,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (heightMeta != null && oldHeight != sizeParts[3])
                 {
                     manager.RecordPropertyChange(
-                        fallbackName,
+                        designedWindowName,
                         StringTable.StringTable.Lookup(133894),
                         oldHeight,
                         sizeParts[3],
@@ -735,7 +735,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         null);
                 }
 
-                manager.MarkDirty(fallbackName);
+                manager.MarkDirty(designedWindowName);
             }
             catch (Exception)
             {
@@ -770,7 +770,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void SetWindowName(string windowName)
         {
-            fallbackName = windowName;
+            designedWindowName = windowName;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -798,7 +798,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             [System.Runtime.CompilerServices.MethodImpl(
                 System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get { return fallbackName; }
+            get { return designedWindowName; }
         }
 
         /// <summary>
@@ -919,9 +919,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal string GetActiveWindowName()
         {
-            if (useFallbackName || selectedDesigner == null)
+            if (isWindowSelected || selectedDesigner == null)
             {
-                return fallbackName;
+                return designedWindowName;
             }
 
             return selectedDesigner.Name;
@@ -938,7 +938,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void ForceActivateTitleBar()
         {
-            var windowName = fallbackName;
+            var windowName = designedWindowName;
             if (string.IsNullOrEmpty(windowName))
             {
                 return;
@@ -982,7 +982,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             // 撤销
             PersistedWindowWPFControl.QueueUndoRedoInternal(
-                fallbackName, true, StringTable.StringTable.Lookup(138958));
+                designedWindowName, true, StringTable.StringTable.Lookup(138958));
         }
 
         [System.Runtime.CompilerServices.MethodImpl(

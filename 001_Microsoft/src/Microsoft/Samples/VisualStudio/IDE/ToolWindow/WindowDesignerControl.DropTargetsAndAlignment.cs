@@ -18,7 +18,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 Dispatcher.BeginInvoke(new Action(context.InvokeRefresh));
                 return;
             }
-            XElement root = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName)?.RootElement;
+            XElement root = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement;
             if (root == null)
                 return;
             HashSet<string> names = new HashSet<string>(root.Descendants().Select(GetElementName).Where(name => name != null), StringComparer.Ordinal);
@@ -57,14 +57,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         // window from it.
         private void DeleteSelectedControls()
         {
-            if (useFallbackName || selectedControls.Count == 0)
+            if (isWindowSelected || selectedControls.Count == 0)
                 return;
             WindowDesignerManager manager = WindowDesignerManager.Instance;
             long group = manager.BeginHistoryGroup();
             try
             {
                 foreach (WindowDesignerManager.CreatedDesignerControl control in selectedControls.ToList())
-                    manager.DeleteChildControl(fallbackName, control.Name);
+                    manager.DeleteChildControl(designedWindowName, control.Name);
             }
             finally
             {
@@ -77,7 +77,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             selectedControls.Clear();
             selectedDesigner = null;
-            useFallbackName = false;
+            isWindowSelected = false;
             HideResizeHandles();
         }
 
@@ -149,7 +149,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private bool TryGetClientScreenRect(string objectName, out RECT bounds)
         {
             bounds = default(RECT);
-            IntPtr handle = string.Equals(objectName, fallbackName, StringComparison.Ordinal) ? hostWindowHandle
+            IntPtr handle = string.Equals(objectName, designedWindowName, StringComparison.Ordinal) ? hostWindowHandle
                 : controlsByHandle.Values.FirstOrDefault(control => string.Equals(control.Name, objectName, StringComparison.Ordinal))?.WindowHandle ?? IntPtr.Zero;
             POINT origin = new POINT();
             if (handle == IntPtr.Zero || !IsWindow(handle) || !GetClientRect(handle, out RECT client) || !ClientToScreen(handle, ref origin))
@@ -244,9 +244,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             actualGeometryWidth = -1;
             actualGeometryHeight = -1;
-            XElement root = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName)?.RootElement;
+            XElement root = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement;
             if (!FindControlElement(controlName, out XElement _, out XElement container)
-                || !TryGetClientScreenRect(ReferenceEquals(container, root) ? fallbackName : GetElementName(container), out RECT bounds)
+                || !TryGetClientScreenRect(ReferenceEquals(container, root) ? designedWindowName : GetElementName(container), out RECT bounds)
                 || !TryParseGridTracks(container.Attribute(StringTable.StringTable.Lookup(134384))?.Value, out List<GridTrack> rows)
                 || !TryParseGridTracks(container.Attribute(StringTable.StringTable.Lookup(134422))?.Value, out List<GridTrack> columns))
                 return null;
@@ -287,12 +287,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (cell[0] != row || cell[1] != column)
             {
                 WindowDesignerManager manager = WindowDesignerManager.Instance;
-                WindowDesignerManager.WindowStateSnapshot before = manager.CaptureWindowStateSnapshot(fallbackName);
+                WindowDesignerManager.WindowStateSnapshot before = manager.CaptureWindowStateSnapshot(designedWindowName);
                 cell[0] = row;
                 cell[1] = column;
                 element.SetAttributeValue(StringTable.StringTable.Lookup(134356), string.Join(StringTable.StringTable.Lookup(99150), cell));
-                manager.RecordWindowSnapshotChange(fallbackName, controlName, StringTable.StringTable.Lookup(133828), -1, before, manager.CaptureWindowStateSnapshot(fallbackName));
-                manager.MarkDirty(fallbackName);
+                manager.RecordWindowSnapshotChange(designedWindowName, controlName, StringTable.StringTable.Lookup(133828), -1, before, manager.CaptureWindowStateSnapshot(designedWindowName));
+                manager.MarkDirty(designedWindowName);
                 RefreshOpenWindowFromManager(false, false);
                 ShowSelectionInPanel();
             }
@@ -303,7 +303,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         // a grid) against the primary selection, as one undo step.
         private void AlignSelection(BorderSide side)
         {
-            if (useFallbackName || selectedDesigner == null || !TryGetWindowRect(selectedDesigner.WindowHandle, out RECT anchor))
+            if (isWindowSelected || selectedDesigner == null || !TryGetWindowRect(selectedDesigner.WindowHandle, out RECT anchor))
                 return;
             var controls = new List<WindowDesignerManager.CreatedDesignerControl>();
             var rects = new List<RECT>();
@@ -334,7 +334,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     int width = Math.Max(1, (int)Math.Round((arranged[i].Right - arranged[i].Left) / scale));
                     int height = Math.Max(1, (int)Math.Round((arranged[i].Bottom - arranged[i].Top) / scale));
                     MoveWindow(controls[i].WindowHandle, (int)Math.Round(x * scale), (int)Math.Round(y * scale), (int)Math.Round(width * scale), (int)Math.Round(height * scale), true);
-                    manager.UpdateChildControlRect(fallbackName, controls[i].Name, x, y, width, height);
+                    manager.UpdateChildControlRect(designedWindowName, controls[i].Name, x, y, width, height);
                 }
             }
             finally

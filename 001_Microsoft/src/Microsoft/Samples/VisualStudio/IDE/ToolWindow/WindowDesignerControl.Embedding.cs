@@ -93,7 +93,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             deferredRefresh.refreshPropertyPanelOnDeferredSelection = refreshPropertyPanelOnDeferredSelection;
             try
             {
-                if (windowHandle == IntPtr.Zero || hostPanel == null || hostPanel.IsDisposed || string.IsNullOrEmpty(fallbackName))
+                if (windowHandle == IntPtr.Zero || hostPanel == null || hostPanel.IsDisposed || string.IsNullOrEmpty(designedWindowName))
                     return false;
                 // 先隐藏，避免重设样式期间闪烁
                 ShowWindow(windowHandle, 0);
@@ -108,7 +108,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     xmlIndex = 0x00F0F0F0;
                 }
-                Designer.HostPipeClient.Instance().SetSelectedIndex(fallbackName, xmlIndex);
+                Designer.HostPipeClient.Instance().SetSelectedIndex(designedWindowName, xmlIndex);
 
                 string windowSize = windowElement?.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? StringTable.StringTable.Lookup(138740);
                 string[] coords = windowSize.Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
@@ -205,18 +205,18 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 controlsByHandle.Clear();
                 DesignerRegistry.WindowDesignerRegistry.RegisterDesigner(this);
 
-                foreach (var control in WindowDesignerManager.Instance.CreateExistingChildControls(fallbackName))
+                foreach (var control in WindowDesignerManager.Instance.CreateExistingChildControls(designedWindowName))
                 {
                     controlsByHandle[control.WindowHandle] = control;
                 }
 
                 RefreshOpenWindowFromManager(false, false);
-                Designer.HostPipeClient.Instance().Activate(fallbackName);
+                Designer.HostPipeClient.Instance().Activate(designedWindowName);
                 LibraryArchive.ArchiveCache.ResetCache();
                 ProjectPaths.CustomDataStore.ClearSnapshot();
 
                 ShowWindow(windowHandle, 5);
-                Designer.HostPipeClient.Instance().HideWindow(fallbackName);
+                Designer.HostPipeClient.Instance().HideWindow(designedWindowName);
                 RaiseAllWindows();
 
                 // The deferred refresh runs after work already queued on the dispatcher at a
@@ -508,10 +508,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         MoveWindow(hWnd, designerLeft, designerTop, newWidth, newHeight, true);
                         UpdatePropertyPanelSize(logicalWidth, logicalHeight);
 
-                        if (!string.IsNullOrEmpty(fallbackName))
+                        if (!string.IsNullOrEmpty(designedWindowName))
                         {
                             WindowDesignerManager manager = WindowDesignerManager.Instance;
-                            WindowDesignerManager.WindowXmlData windowData = manager.GetLoadedWindow(fallbackName);
+                            WindowDesignerManager.WindowXmlData windowData = manager.GetLoadedWindow(designedWindowName);
                             if (windowData?.RootElement != null)
                             {
                                 string[] coords = (windowData.RootElement.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? StringTable.StringTable.Lookup(138740)).Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
@@ -539,13 +539,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                     long timestamp = Environment.TickCount;
                                     if (widthMeta != null && widthChanged)
                                     {
-                                        manager.RecordPropertyChange(fallbackName, StringTable.StringTable.Lookup(133886), oldWidthText, logicalWidth.ToString(), widthMeta.序号, widthMeta.类型, timestamp, null);
+                                        manager.RecordPropertyChange(designedWindowName, StringTable.StringTable.Lookup(133886), oldWidthText, logicalWidth.ToString(), widthMeta.序号, widthMeta.类型, timestamp, null);
                                     }
                                     if (heightMeta != null && heightChanged)
                                     {
-                                        manager.RecordPropertyChange(fallbackName, StringTable.StringTable.Lookup(133894), oldHeightText, logicalHeight.ToString(), heightMeta.序号, heightMeta.类型, timestamp, null);
+                                        manager.RecordPropertyChange(designedWindowName, StringTable.StringTable.Lookup(133894), oldHeightText, logicalHeight.ToString(), heightMeta.序号, heightMeta.类型, timestamp, null);
                                     }
-                                    manager.MarkDirty(fallbackName);
+                                    manager.MarkDirty(designedWindowName);
                                 }
                             }
                         }
@@ -660,7 +660,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             relativeY = (float)(Math.Round(relativeY / 8d, MidpointRounding.AwayFromZero) * 8d);
 
             var control = WindowDesignerManager.Instance.CreateChildControl(
-                fallbackName,
+                designedWindowName,
                 控件类型,
                 relativeX,
                 relativeY,
@@ -692,7 +692,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             IntPtr targetHandle = hostWindowHandle;
             // Page containers, and the window itself, are measured from the host window. The host
             // is also used when the named parent is not found or its window is gone.
-            if (pageIndex < 0 && !string.IsNullOrEmpty(lookup.parentName) && !string.Equals(lookup.parentName, fallbackName, StringComparison.Ordinal))
+            if (pageIndex < 0 && !string.IsNullOrEmpty(lookup.parentName) && !string.Equals(lookup.parentName, designedWindowName, StringComparison.Ordinal))
             {
                 WindowDesignerManager.CreatedDesignerControl parent = controlsByHandle.Values.FirstOrDefault(lookup.Matches);
                 if (parent != null && parent.WindowHandle != IntPtr.Zero && IsWindow(parent.WindowHandle))
@@ -710,11 +710,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             filter.hit = hitControl;
             pageIndex = -1;
             if (filter.hit == null)
-                return fallbackName;
+                return designedWindowName;
 
             WindowDesignerManager.DynamicComponentInfo componentInfo = WindowDesignerManager.Instance.GetAllComponentsMetadata().FirstOrDefault(filter.MatchesComponentType);
             if (componentInfo == null)
-                return fallbackName;
+                return designedWindowName;
 
             // Type 2 children receive the page index remembered for that control, defaulting to 0.
             // Types 1 and 4 become the parent with no page. Everything else is placed on the
@@ -729,7 +729,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return filter.hit.Name;
             }
-            return fallbackName;
+            return designedWindowName;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -759,7 +759,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             // MoveWindow receives device pixels, while the XML gets the logical values.
             MoveWindow(control.WindowHandle, ScaleToDevice(left), ScaleToDevice(top), ScaleToDevice(width), ScaleToDevice(height), true);
-            WindowDesignerManager.Instance.UpdateChildControlRect(fallbackName, control.Name, left, top, width, height);
+            WindowDesignerManager.Instance.UpdateChildControlRect(designedWindowName, control.Name, left, top, width, height);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -14,7 +14,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private static IntPtr defaultHandle;
 
         // The designed window and the WinForms panel that hosts it.
-        private string fallbackName;
+        private string designedWindowName;
         private string currentXmlFilePath;
         private XElement _currentWindowElement;
         private IntPtr hostWindowHandle;
@@ -30,7 +30,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private readonly Dictionary<IntPtr, WindowDesignerManager.CreatedDesignerControl> controlsByHandle = new Dictionary<IntPtr, WindowDesignerManager.CreatedDesignerControl>();
         private readonly List<WindowDesignerManager.CreatedDesignerControl> selectedControls = new List<WindowDesignerManager.CreatedDesignerControl>();
         private WindowDesignerManager.CreatedDesignerControl selectedDesigner;
-        private bool useFallbackName;
+        private bool isWindowSelected;
         private readonly Dictionary<string, RECT> savedRectangles = new Dictionary<string, RECT>();
         private readonly Dictionary<string, int> controlPageIndexes = new Dictionary<string, int>();
         private readonly HashSet<string> acceptedComponentNames = new HashSet<string>();

@@ -333,13 +333,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             /// <summary>
             /// Resets selection, hides the loaded window in the host, then selects the window
-            /// again, always in this order. Owner.fallbackName is read when Run executes.
+            /// again, always in this order. Owner.designedWindowName is read when Run executes.
             /// </summary>
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void Run()
             {
                 Owner.ClearSelection();
-                Designer.HostPipeClient.Instance().HideWindow(Owner.fallbackName);
+                Designer.HostPipeClient.Instance().HideWindow(Owner.designedWindowName);
                 Owner.SelectWindow(refreshPropertyPanelOnDeferredSelection);
             }
         }

@@ -188,9 +188,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             selectionTimer.Stop();
             string val = pendingSelectionName;
             pendingSelectionName = null;
-            // This is the name the panel should currently show. It is fallbackName when the
-            // fallback is forced or nothing is selected.
-            string A_2 = (useFallbackName || selectedDesigner == null) ? fallbackName : selectedDesigner.Name;
+            // This is the name the panel should currently show. It is designedWindowName when the
+            // window itself is selected or nothing is selected.
+            string A_2 = (isWindowSelected || selectedDesigner == null) ? designedWindowName : selectedDesigner.Name;
             // A request is shown only if it still matches the current selection. Null or empty
             // names and names the selection has since moved past are dropped.
             if (!string.IsNullOrEmpty(val) && string.Equals(val, A_2, StringComparison.Ordinal))

@@ -27,8 +27,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (side == PlacementEdge.None || string.IsNullOrEmpty(targetName)
                 || string.IsNullOrEmpty(childName)) return false;
             var mgr = WindowDesignerManager.Instance;
-            var win = mgr.GetLoadedWindow(fallbackName)?.RootElement;
-            var targetElement = string.Equals(targetName, fallbackName,
+            var win = mgr.GetLoadedWindow(designedWindowName)?.RootElement;
+            var targetElement = string.Equals(targetName, designedWindowName,
                 StringComparison.Ordinal) ? win
                 : win?.Descendants().FirstOrDefault(n => string.Equals(
                     GetDesignerAttribute(n, StringTable.StringTable.Lookup(134806)),
@@ -73,7 +73,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             childElement.SetAttributeValue(StringTable.StringTable.Lookup(134604), StringTable.StringTable.Lookup(1184));
             childElement.SetAttributeValue(StringTable.StringTable.Lookup(134702), StringTable.StringTable.Lookup(1184));
             childElement.SetAttributeValue(StringTable.StringTable.Lookup(134766), StringTable.StringTable.Lookup(134788));
-            mgr.MarkDirty(fallbackName); return true;
+            mgr.MarkDirty(designedWindowName); return true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -82,11 +82,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             if (control == null || HasControlElement(control.Name)) return false;
             var mgr = WindowDesignerManager.Instance;
-            var root = mgr.GetLoadedWindow(fallbackName)?.RootElement;
+            var root = mgr.GetLoadedWindow(designedWindowName)?.RootElement;
             var element = root?.Descendants().FirstOrDefault(n => string.Equals(
                 GetDesignerAttribute(n, StringTable.StringTable.Lookup(134806)),
                 control.Name, StringComparison.Ordinal));
-            var target = string.Equals(targetName, fallbackName, StringComparison.Ordinal) ? root
+            var target = string.Equals(targetName, designedWindowName, StringComparison.Ordinal) ? root
                 : root?.Descendants().FirstOrDefault(n => string.Equals(
                     GetDesignerAttribute(n, StringTable.StringTable.Lookup(134806)),
                     targetName, StringComparison.Ordinal));
@@ -109,7 +109,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var originalParentIndex = originalParent?.Elements().TakeWhile(n => !ReferenceEquals(n, element)).Count() ?? -1;
             // Taken before any mutation so that the undo entry restores the original layout. The
             // after snapshot and the record happen only on success.
-            var beforeSnapshot = mgr.CaptureWindowStateSnapshot(fallbackName);
+            var beforeSnapshot = mgr.CaptureWindowStateSnapshot(designedWindowName);
             element.Remove(); destination.Add(element); excludedNames.Remove(control.Name);
             // Every false return from InsertEdgeTrack happens before it changes any attribute.
             // This rollback therefore only has to undo the move in the tree and restore
@@ -124,8 +124,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (previous != null) previous.AddBeforeSelf(element); else originalParent?.Add(element);
                 return false;
             }
-            var afterSnapshot = mgr.CaptureWindowStateSnapshot(fallbackName);
-            mgr.RecordWindowSnapshotChange(fallbackName, control.Name, StringTable.StringTable.Lookup(133852), -1, beforeSnapshot, afterSnapshot);
+            var afterSnapshot = mgr.CaptureWindowStateSnapshot(designedWindowName);
+            mgr.RecordWindowSnapshotChange(designedWindowName, control.Name, StringTable.StringTable.Lookup(133852), -1, beforeSnapshot, afterSnapshot);
             return SelectControlByName(control.Name, false);
         }
 
@@ -197,7 +197,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 resizeHandles[i+4].Padding = new Padding(borderWidth);
                 var dx=0; var dy=0;
-                if (useFallbackName)
+                if (isWindowSelected)
                 {
                     // Indices 0, 6 and 7 are on the left edge and 2, 3 and 4 on the right. Indices
                     // 0, 1 and 2 are on the top and 4, 5 and 6 on the bottom. The offset pushes
@@ -266,8 +266,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // In design mode, an accepted component locks all grips. In window mode, each grip
                 // is checked on its own. A locked grip shows the default cursor and a gray fill.
-                var gripLocked = (!useFallbackName && selectedDesigner != null && acceptedComponentNames.Contains(selectedDesigner.Name))
-                    || (useFallbackName && !IsHandleAllowedInWindowMode(grips[i]));
+                var gripLocked = (!isWindowSelected && selectedDesigner != null && acceptedComponentNames.Contains(selectedDesigner.Name))
+                    || (isWindowSelected && !IsHandleAllowedInWindowMode(grips[i]));
                 resizeHandles[i + 4].Cursor = gripLocked ? Cursors.Default : cursors[i];
                 var color = gripLocked ? System.Drawing.Color.FromArgb(160, 160, 160) : System.Drawing.Color.FromArgb(0, 0, 128);
                 // Controls[0] is the inner fill panel. The outer panel's padding leaves its white
@@ -301,7 +301,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     if (!controlPageIndexes.TryGetValue(current.ParentName ?? string.Empty, out var selected)) selected = 0;
                     if (selected != current.ParentTabIndex) return false;
                 }
-                if (string.IsNullOrEmpty(current.ParentName) || string.Equals(current.ParentName, fallbackName, StringComparison.Ordinal)) break;
+                if (string.IsNullOrEmpty(current.ParentName) || string.Equals(current.ParentName, designedWindowName, StringComparison.Ordinal)) break;
                 // If the parent is not among the tracked controls, current becomes null and the
                 // chain is accepted.
                 var parentName = current.ParentName; current = controlsByHandle.Values.FirstOrDefault(n => string.Equals(n.Name, parentName, StringComparison.Ordinal));

@@ -216,7 +216,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             // Guides are removed before every exit, including the early ones.
             HideAlignmentGuides();
-            if (interactionState == ResizeHandle.None || (selectedDesigner == null && !useFallbackName))
+            if (interactionState == ResizeHandle.None || (selectedDesigner == null && !isWindowSelected))
             {
                 return;
             }
@@ -296,7 +296,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // unzoomed units, rounded away from zero and at least 1, and the window is resized
             // from that value times zoom. Example: 301 pixels at zoom 1.5 store 201 and redraw as
             // 302 pixels.
-            if (useFallbackName)
+            if (isWindowSelected)
             {
                 int width = Math.Max(1, (int)Math.Round((currentDragRect.Right - currentDragRect.Left) / zoomScale, MidpointRounding.AwayFromZero));
                 int height = Math.Max(1, (int)Math.Round((currentDragRect.Bottom - currentDragRect.Top) / zoomScale, MidpointRounding.AwayFromZero));
@@ -349,7 +349,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         int width = Math.Max(1, (int)Math.Round((initialRect.Right - initialRect.Left) / resizedZoomScale));
                         int height = Math.Max(1, (int)Math.Round((initialRect.Bottom - initialRect.Top) / resizedZoomScale));
                         MoveWindow(selectedControl.WindowHandle, (int)Math.Round(x * resizedZoomScale), (int)Math.Round(y * resizedZoomScale), (int)Math.Round(width * resizedZoomScale), (int)Math.Round(height * resizedZoomScale), true);
-                        manager.UpdateChildControlRect(fallbackName, selectedControl.Name, x, y, width, height);
+                        manager.UpdateChildControlRect(designedWindowName, selectedControl.Name, x, y, width, height);
                     }
                 }
                 finally
@@ -366,7 +366,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
 
             // At this point selectedDesigner is non-null: the early return requires it or
-            // useFallbackName, and the useFallbackName branch has already returned.
+            // isWindowSelected, and the isWindowSelected branch has already returned.
             POINT clientOrigin = new POINT { X = 0, Y = 0 };
             IntPtr parentWindowHandle = FindControlHandle(selectedDesigner.Name);
             // Without a parent handle nothing is written, and the overlay and drag state were
@@ -394,7 +394,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
 
             WindowDesignerManager.Instance.UpdateChildControlRect(
-                    fallbackName,
+                    designedWindowName,
                     selectedDesigner.Name,
                     actualX,
                     actualY,
@@ -443,7 +443,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
             }
 
-            WindowDesignerManager.WindowXmlData windowData = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName);
+            WindowDesignerManager.WindowXmlData windowData = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
             // The first element whose name attribute matches exactly wins. A window that is not
             // loaded gives no element, which ends at the host window.
             XElement controlElement = windowData?.RootElement?
@@ -561,7 +561,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private void SelectControl(WindowDesignerManager.CreatedDesignerControl control, bool showPropertyPanel = true)
         {
             // This is computed before selectedDesigner is replaced. Passing null clears the
-            // selection without selecting the screen, and the panel then shows fallbackName.
+            // selection without selecting the screen, and the panel then shows designedWindowName.
             bool controlSelectionChanged = !ReferenceEquals(selectedDesigner, control);
             selectedControls.Clear();
             if (control != null)
@@ -570,9 +570,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
 
             selectedDesigner = control;
-            useFallbackName = false;
+            isWindowSelected = false;
             RefreshAllHandles();
-            string selectedObjectName = control?.Name ?? fallbackName;
+            string selectedObjectName = control?.Name ?? designedWindowName;
             PropertyPanelControl propertyPanel = FindPropertyPanel();
             // The panel is reloaded only when the selection changed or the panel shows a different
             // window or object, so repeated clicks do not reload it.
@@ -580,7 +580,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 || propertyPanel == null
                 || !string.Equals(
                     propertyPanel.GetCurrentWindowName(),
-                    fallbackName,
+                    designedWindowName,
                     StringComparison.Ordinal)
                 || !string.Equals(
                     propertyPanel.GetCurrentObjectName(),
@@ -595,7 +595,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private ResizeHandle GetResizeHandleAt(POINT point)
         {
             // The lookup relies on the full set of 12 panels that CreateResizeHandles builds.
-            if ((selectedDesigner == null && !useFallbackName) || resizeHandles.Count != 12)
+            if ((selectedDesigner == null && !isWindowSelected) || resizeHandles.Count != 12)
             {
                 return ResizeHandle.None;
             }
@@ -629,7 +629,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 // In screen mode, a hit on a disallowed handle returns None at once instead of
                 // trying the remaining handles.
-                if (useFallbackName && !IsHandleAllowedInWindowMode(resizeDirections[i]))
+                if (isWindowSelected && !IsHandleAllowedInWindowMode(resizeDirections[i]))
                 {
                     return ResizeHandle.None;
                 }
@@ -658,10 +658,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SelectWindow(bool showPropertyPanel = true)
         {
-            // This is computed before useFallbackName is set, so it is true only when the screen
+            // This is computed before isWindowSelected is set, so it is true only when the screen
             // was not already selected.
-            bool screenSelectionChanged = !useFallbackName;
-            useFallbackName = true;
+            bool screenSelectionChanged = !isWindowSelected;
+            isWindowSelected = true;
             selectedDesigner = null;
             selectedControls.Clear();
             HideAllHandles();
@@ -675,14 +675,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 || propertyPanel == null
                 || !string.Equals(
                     propertyPanel.GetCurrentWindowName(),
-                    fallbackName,
+                    designedWindowName,
                     StringComparison.Ordinal)
                 || !string.Equals(
                     propertyPanel.GetCurrentObjectName(),
-                    fallbackName,
+                    designedWindowName,
                     StringComparison.Ordinal)))
             {
-                ShowSelectedObjectInPanel(fallbackName);
+                ShowSelectedObjectInPanel(designedWindowName);
             }
         }
 
@@ -699,10 +699,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             if (string.Equals(
                     objectName,
-                    fallbackName,
+                    designedWindowName,
                     StringComparison.Ordinal))
             {
-                useFallbackName = true;
+                isWindowSelected = true;
                 selectedDesigner = null;
                 selectedControls.Clear();
                 HideAllHandles();
@@ -726,7 +726,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
 
-            useFallbackName = false;
+            isWindowSelected = false;
             selectedDesigner = targetControl;
             selectedControls.Clear();
             selectedControls.Add(targetControl);

@@ -61,7 +61,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             HideAlignmentGuides();
             // The drop target is read here, while dragState still holds the drag kind. It is
             // cleared on the next line, so this order matters.
-            if (dragState == ComponentFlags.None || (currentDesigner == null && !useFallbackName)) { return; } ComponentFlags state = dragState; string targetParentName = null; int targetIndex = -1; AnchorSide insertMode = AnchorSide.None; int gridColumn = -1; int gridRow = -1; bool isGridMove = (state == ComponentFlags.Move && isDragPending && selectedControls.Count == 1
+            if (dragState == ComponentFlags.None || (currentDesigner == null && !isWindowSelected)) { return; } ComponentFlags state = dragState; string targetParentName = null; int targetIndex = -1; AnchorSide insertMode = AnchorSide.None; int gridColumn = -1; int gridRow = -1; bool isGridMove = (state == ComponentFlags.Move && isDragPending && selectedControls.Count == 1
 && IsGridCellChild(selectedControls[0].Name)); if (isGridMove) { UpdateGridDropTarget(dragRect, selectedControls[0].Name); gridColumn = gridDropColumn; gridRow = gridDropRow; } else if (state == ComponentFlags.Move && isDragPending && selectedControls.Count == 1) { UpdateDropTarget(dragRect, selectedControls[0].Name); targetParentName = pendingParentName; targetIndex = pendingChildIndex; insertMode = pendingInsertMode; }
             // dragState is already None here, so every exit below leaves no drag active. An
             // unchanged rectangle writes nothing to the layout.
@@ -81,7 +81,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // The root is converted from device pixels to logical units, at least 1. Example: 300
             // px at scale 1.5 gives 200. Its position stays at the drag start's top-left, because
             // only east and south handles are offered for the root.
-            if (useFallbackName) { int rootWidth = Math.Max(1, (int)Math.Round((dragRect.Right - dragRect.Left) / scale, MidpointRounding.AwayFromZero)); int rootHeight = Math.Max(1, (int)Math.Round((dragRect.Bottom - dragRect.Top) / scale, MidpointRounding.AwayFromZero)); System.Drawing.Point location = designSurface.PointToClient(new System.Drawing.Point(dragStartRect.Left, dragStartRect.Top)); MoveWindow(rootWindowHandle, location.X, location.Y, (int)Math.Round(rootWidth * scale), (int)Math.Round(rootHeight * scale), true); ApplyRemoteResize(rootWidth, rootHeight);
+            if (isWindowSelected) { int rootWidth = Math.Max(1, (int)Math.Round((dragRect.Right - dragRect.Left) / scale, MidpointRounding.AwayFromZero)); int rootHeight = Math.Max(1, (int)Math.Round((dragRect.Bottom - dragRect.Top) / scale, MidpointRounding.AwayFromZero)); System.Drawing.Point location = designSurface.PointToClient(new System.Drawing.Point(dragStartRect.Left, dragStartRect.Top)); MoveWindow(rootWindowHandle, location.X, location.Y, (int)Math.Round(rootWidth * scale), (int)Math.Round(rootHeight * scale), true); ApplyRemoteResize(rootWidth, rootHeight);
                 if (GetWindowRect(rootWindowHandle, out RECT rootRect)) { LayoutResizeHandles(rootRect); } UpdateDesignSurface(); return; }
             // A group move applies the same delta to each control's start bounds from
             // boundsByName. Controls in pendingControlNames are skipped. All writes go inside one
@@ -90,7 +90,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         // Each control's bounds are stored in logical units relative to its own
                         // parent. MoveWindow gets those values scaled back, so the window matches
                         // the stored numbers after rounding.
-                        IntPtr controlParent = FindControlHandle(control.Name); POINT origin = new POINT { X = 0, Y = 0 }; if (controlParent != IntPtr.Zero && ClientToScreen(controlParent, ref origin)) { int newLeft = Math.Max(0, (int)Math.Round((startBounds.Left + deltaX - origin.X) / groupScale)); int newTop = Math.Max(0, (int)Math.Round((startBounds.Top + deltaY - origin.Y) / groupScale)); int newWidth = Math.Max(1, (int)Math.Round((startBounds.Right - startBounds.Left) / groupScale)); int newHeight = Math.Max(1, (int)Math.Round((startBounds.Bottom - startBounds.Top) / groupScale)); MoveWindow(control.WindowHandle, (int)Math.Round(newLeft * groupScale), (int)Math.Round(newTop * groupScale), (int)Math.Round(newWidth * groupScale), (int)Math.Round(newHeight * groupScale), true); manager.UpdateChildControlRect(fallbackName, control.Name, newLeft, newTop, newWidth, newHeight); }
+                        IntPtr controlParent = FindControlHandle(control.Name); POINT origin = new POINT { X = 0, Y = 0 }; if (controlParent != IntPtr.Zero && ClientToScreen(controlParent, ref origin)) { int newLeft = Math.Max(0, (int)Math.Round((startBounds.Left + deltaX - origin.X) / groupScale)); int newTop = Math.Max(0, (int)Math.Round((startBounds.Top + deltaY - origin.Y) / groupScale)); int newWidth = Math.Max(1, (int)Math.Round((startBounds.Right - startBounds.Left) / groupScale)); int newHeight = Math.Max(1, (int)Math.Round((startBounds.Bottom - startBounds.Top) / groupScale)); MoveWindow(control.WindowHandle, (int)Math.Round(newLeft * groupScale), (int)Math.Round(newTop * groupScale), (int)Math.Round(newWidth * groupScale), (int)Math.Round(newHeight * groupScale), true); manager.UpdateChildControlRect(designedWindowName, control.Name, newLeft, newTop, newWidth, newHeight); }
                     }
                 }
                 finally
@@ -107,7 +107,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             int width = Math.Max(1, (int)Math.Round((dragRect.Right - dragRect.Left) / scale, MidpointRounding.AwayFromZero));
             int height = Math.Max(1, (int)Math.Round((dragRect.Bottom - dragRect.Top) / scale, MidpointRounding.AwayFromZero)); MoveWindow(currentDesigner.WindowHandle, (int)Math.Round(left * scale), (int)Math.Round(top * scale), (int)Math.Round(width * scale), (int)Math.Round(height * scale), true); InvalidateRect(currentDesigner.WindowHandle, IntPtr.Zero, true); InvalidateRect(rootWindowHandle, IntPtr.Zero, false);
             if (GetWindowRect(currentDesigner.WindowHandle, out RECT windowRect)) { LayoutResizeHandles(windowRect); }
-            WindowDesignerManager.Instance.UpdateChildControlRect(fallbackName, currentDesigner.Name, left, top, width, height); RefreshDesignerControls(false, false); RefreshSelection();
+            WindowDesignerManager.Instance.UpdateChildControlRect(designedWindowName, currentDesigner.Name, left, top, width, height); RefreshDesignerControls(false, false); RefreshSelection();
             ScheduleDelayedRefresh(currentDesigner.Name); UpdateDesignSurface();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -132,7 +132,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             // If the control's element is missing, or its parent is the root element, the root
             // window is used. An unnamed or uncreated parent also ends at the root window.
-            XElement element = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName)?.RootElement?.Descendants().FirstOrDefault(node => string.Equals(node.Attribute(nameof(Name))?.Value, controlName, StringComparison.Ordinal)); XElement parentElement = element?.Parent; if (parentElement == null || parentElement == WindowDesignerManager.Instance.GetLoadedWindow(fallbackName).RootElement) { return rootWindowHandle; } string parentName = parentElement.Attribute(nameof(Name))?.Value;
+            XElement element = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement?.Descendants().FirstOrDefault(node => string.Equals(node.Attribute(nameof(Name))?.Value, controlName, StringComparison.Ordinal)); XElement parentElement = element?.Parent; if (parentElement == null || parentElement == WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName).RootElement) { return rootWindowHandle; } string parentName = parentElement.Attribute(nameof(Name))?.Value;
             if (!string.IsNullOrEmpty(parentName))
             {
                 var parentControl = controlsByHandle.Values.FirstOrDefault(item => item != null && string.Equals(item.Name, parentName, StringComparison.Ordinal));
@@ -168,7 +168,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             // The property panel is refreshed only when the selection changed, or the panel shows
             // another window or object. A null control selects the window's own name.
-            bool changed = currentDesigner != control; selectedControls.Clear(); if (control != null) { selectedControls.Add(control); } currentDesigner = control; useFallbackName = false; RefreshSelection(); string objectName = control?.Name ?? fallbackName; PropertyPanelControl panel = GetPropertyPanel(); if (refreshPanel && (changed || panel == null || !string.Equals(panel.GetCurrentWindowName(), fallbackName, StringComparison.Ordinal)
+            bool changed = currentDesigner != control; selectedControls.Clear(); if (control != null) { selectedControls.Add(control); } currentDesigner = control; isWindowSelected = false; RefreshSelection(); string objectName = control?.Name ?? designedWindowName; PropertyPanelControl panel = GetPropertyPanel(); if (refreshPanel && (changed || panel == null || !string.Equals(panel.GetCurrentWindowName(), designedWindowName, StringComparison.Ordinal)
                || !string.Equals(panel.GetCurrentObjectName(), objectName, StringComparison.Ordinal)))
             {
                 RefreshPropertyPanel(objectName);
@@ -178,21 +178,21 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private ComponentFlags GetResizeHandleAt(POINT screenPoint)
         {
             // Hit-testing needs all 12 handle panels, because indices 4 to 11 are used.
-            if (currentDesigner == null && !useFallbackName
+            if (currentDesigner == null && !isWindowSelected
                || handlePanels.Count != 12) { return ComponentFlags.None; }
             ComponentFlags[] handles = new ComponentFlags[] { ComponentFlags.LeftTop, ComponentFlags.Top, ComponentFlags.RightTop, ComponentFlags.Right, ComponentFlags.RightBottom, ComponentFlags.Bottom, ComponentFlags.LeftBottom, ComponentFlags.Left };
             // Panels 4 to 11 map in order to the handles array, matching the cursors set in
             // CreateResizeHandles. Hit areas are widened by 3 logical units. For the root only the
             // right, bottom and bottom-right handles respond.
-            for (int index = 0; index < 8; index++) { System.Drawing.Rectangle bounds = handlePanels[index + 4].RectangleToScreen(handlePanels[index + 4].ClientRectangle); int tolerance = ToDeviceUnits(3d); bounds.Inflate(tolerance, tolerance); if (bounds.Contains(screenPoint.X, screenPoint.Y)) { if (useFallbackName  && !IsEastOrSouthHandle(handles[index]) ) { return ComponentFlags.None; } return handles[index]; } } return ComponentFlags.None;
+            for (int index = 0; index < 8; index++) { System.Drawing.Rectangle bounds = handlePanels[index + 4].RectangleToScreen(handlePanels[index + 4].ClientRectangle); int tolerance = ToDeviceUnits(3d); bounds.Inflate(tolerance, tolerance); if (bounds.Contains(screenPoint.X, screenPoint.Y)) { if (isWindowSelected  && !IsEastOrSouthHandle(handles[index]) ) { return ComponentFlags.None; } return handles[index]; } } return ComponentFlags.None;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool IsEastOrSouthHandle(ComponentFlags handle) { switch (handle) { case ComponentFlags.Right: case ComponentFlags.Bottom: return true; } return handle == ComponentFlags.RightBottom; }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void SelectRootWindow(bool refreshPanel = true) { bool changed = !useFallbackName; useFallbackName = true; currentDesigner = null; selectedControls.Clear(); HideAllHandles(); if (rootWindowHandle != IntPtr.Zero && GetWindowRect(rootWindowHandle, out RECT rootRect)) { LayoutResizeHandles(rootRect); } PropertyPanelControl panel = GetPropertyPanel(); if (refreshPanel && (changed || panel == null || !string.Equals(panel.GetCurrentWindowName(), fallbackName, StringComparison.Ordinal)
-               || !string.Equals(panel.GetCurrentObjectName(), fallbackName, StringComparison.Ordinal)))
+        private void SelectRootWindow(bool refreshPanel = true) { bool changed = !isWindowSelected; isWindowSelected = true; currentDesigner = null; selectedControls.Clear(); HideAllHandles(); if (rootWindowHandle != IntPtr.Zero && GetWindowRect(rootWindowHandle, out RECT rootRect)) { LayoutResizeHandles(rootRect); } PropertyPanelControl panel = GetPropertyPanel(); if (refreshPanel && (changed || panel == null || !string.Equals(panel.GetCurrentWindowName(), designedWindowName, StringComparison.Ordinal)
+               || !string.Equals(panel.GetCurrentObjectName(), designedWindowName, StringComparison.Ordinal)))
         {
-            RefreshPropertyPanel(fallbackName);
+            RefreshPropertyPanel(designedWindowName);
     }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -200,7 +200,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             // Unlike SelectRootWindow and SetSelectedControl, this path never calls
             // RefreshPropertyPanel. An unknown name leaves the selection as it is.
-            if (string.IsNullOrEmpty(objectName) || rootWindowHandle == IntPtr.Zero) { return; } if (string.Equals(objectName, fallbackName, StringComparison.Ordinal)) { useFallbackName = true; currentDesigner = null; selectedControls.Clear(); HideAllHandles(); if (GetWindowRect(rootWindowHandle, out RECT rootRect)) { LayoutResizeHandles(rootRect); } UpdateSelectionVisuals(); return; } var control = controlsByHandle.Values.FirstOrDefault(item => item != null && string.Equals(item.Name, objectName, StringComparison.Ordinal)); if (control == null) { return; } useFallbackName = false; currentDesigner = control; selectedControls.Clear(); selectedControls.Add(control); RefreshSelection(); UpdateSelectionVisuals(); }
+            if (string.IsNullOrEmpty(objectName) || rootWindowHandle == IntPtr.Zero) { return; } if (string.Equals(objectName, designedWindowName, StringComparison.Ordinal)) { isWindowSelected = true; currentDesigner = null; selectedControls.Clear(); HideAllHandles(); if (GetWindowRect(rootWindowHandle, out RECT rootRect)) { LayoutResizeHandles(rootRect); } UpdateSelectionVisuals(); return; } var control = controlsByHandle.Values.FirstOrDefault(item => item != null && string.Equals(item.Name, objectName, StringComparison.Ordinal)); if (control == null) { return; } isWindowSelected = false; currentDesigner = control; selectedControls.Clear(); selectedControls.Add(control); RefreshSelection(); UpdateSelectionVisuals(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void UpdateControlHandle(string controlName, IntPtr currentHandle)
         {

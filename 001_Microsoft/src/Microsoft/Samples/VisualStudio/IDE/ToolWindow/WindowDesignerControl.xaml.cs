@@ -91,9 +91,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SyncTargetBounds()
         {
-            // In useFallbackName mode the handles follow the target window's screen rectangle.
+            // In isWindowSelected mode the handles follow the target window's screen rectangle.
             // Otherwise the selection redraw positions them.
-            if (useFallbackName)
+            if (isWindowSelected)
             {
                 WindowDesignerControl.RECT bounds;
                 if (hostWindowHandle != IntPtr.Zero && IsWindow(hostWindowHandle) && GetWindowRect(hostWindowHandle, out bounds))
@@ -115,7 +115,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 Dispatcher.BeginInvoke(new Action(RefreshEmbeddedLayout));
                 return;
             }
-            if (!useFallbackName)
+            if (!isWindowSelected)
             {
                 return;
             }
@@ -145,7 +145,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private void ApplyTargetBounds()
         {
             // Same handle placement as the end of RefreshLayout, without hiding or repainting.
-            if (!useFallbackName || hostWindowHandle == IntPtr.Zero || !IsWindow(hostWindowHandle))
+            if (!isWindowSelected || hostWindowHandle == IntPtr.Zero || !IsWindow(hostWindowHandle))
             {
                 return;
             }
@@ -191,7 +191,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // example, 400 x 300 at scale 1.25 becomes 500 x 375.
             pixelWidth = Math.Max(1, (int)Math.Round((double)context.logicalWidth * scale, MidpointRounding.AwayFromZero));
             pixelHeight = Math.Max(1, (int)Math.Round((double)context.logicalHeight * scale, MidpointRounding.AwayFromZero));
-            if (useFallbackName)
+            if (isWindowSelected)
             {
                 HideResizeHandles();
             }
@@ -346,14 +346,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void UpdateMenuState()
         {
-            // In useFallbackName mode everything selection-based is disabled, whatever
+            // In isWindowSelected mode everything selection-based is disabled, whatever
             // selectedControls holds.
-            bool hasSelection = selectedControls.Count > 0 && !useFallbackName;
+            bool hasSelection = selectedControls.Count > 0 && !isWindowSelected;
             // Every item is null-checked so this can run before BuildContextMenu has created the
             // menu.
             if (undoMenuItem != null)
             {
-                undoMenuItem.IsEnabled = WindowDesignerManager.Instance.HasUndo(fallbackName);
+                undoMenuItem.IsEnabled = WindowDesignerManager.Instance.HasUndo(designedWindowName);
             }
             if (cutMenuItem != null)
             {
@@ -380,7 +380,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 dropdownMenuItem.IsEnabled = hasSelection;
             }
             // Alignment and sizing need at least two selected controls.
-            bool hasMultiple = selectedControls.Count > 1 && !useFallbackName;
+            bool hasMultiple = selectedControls.Count > 1 && !isWindowSelected;
             if (alignLeftMenuItem != null)
             {
                 alignLeftMenuItem.IsEnabled = hasMultiple;
@@ -450,7 +450,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             if (renameMenuItem != null)
             {
-                renameMenuItem.IsEnabled = !string.IsNullOrEmpty(fallbackName);
+                renameMenuItem.IsEnabled = !string.IsNullOrEmpty(designedWindowName);
             }
         }
 
@@ -461,7 +461,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return;
             }
-            bool hasMultiple = selectedControls.Count > 1 && !useFallbackName;
+            bool hasMultiple = selectedControls.Count > 1 && !isWindowSelected;
             // The separator's presence marks whether all three group items are in the submenu.
             // They are added in order and removed in reverse.
             bool hasGroupItems = dropdownMenuItem.Items.Contains(groupSeparator);
@@ -490,15 +490,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private bool TryGetComponentName(out string name)
         {
             name = null;
-            if (string.IsNullOrEmpty(fallbackName))
+            if (string.IsNullOrEmpty(designedWindowName))
             {
                 return false;
             }
-            // In useFallbackName mode, or with no current designer, the name is fallbackName
+            // In isWindowSelected mode, or with no current designer, the name is designedWindowName
             // itself.
-            if (useFallbackName || selectedDesigner == null)
+            if (isWindowSelected || selectedDesigner == null)
             {
-                name = fallbackName;
+                name = designedWindowName;
                 return true;
             }
             // A component name is given only for exactly one selected control whose 组件类型 is 1, 2
@@ -525,18 +525,18 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             WindowDesignerControl.NameMatcher lookup = new WindowDesignerControl.NameMatcher();
             lookup.targetName = name;
-            if (string.IsNullOrEmpty(fallbackName) || string.IsNullOrEmpty(lookup.targetName))
+            if (string.IsNullOrEmpty(designedWindowName) || string.IsNullOrEmpty(lookup.targetName))
             {
                 return null;
             }
-            WindowDesignerManager.WindowXmlData window = WindowDesignerManager.Instance.GetLoadedWindow(fallbackName);
+            WindowDesignerManager.WindowXmlData window = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
             if (window?.RootElement == null)
             {
                 return null;
             }
-            // An ordinal match on fallbackName maps to the root element instead of searching
+            // An ordinal match on designedWindowName maps to the root element instead of searching
             // descendants.
-            if (string.Equals(lookup.targetName, fallbackName, StringComparison.Ordinal))
+            if (string.Equals(lookup.targetName, designedWindowName, StringComparison.Ordinal))
             {
                 return window.RootElement;
             }
