@@ -994,35 +994,35 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void OnGuidesOffClick(object sender, RoutedEventArgs e)
+        private void OnCopyClick(object sender, RoutedEventArgs e)
         {
             CopySelectionToClipboard(false);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void OnGuidesOnClick(object sender, RoutedEventArgs e)
+        private void OnCutClick(object sender, RoutedEventArgs e)
         {
             CopySelectionToClipboard(true);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void OnAutoSizeClick(object sender, RoutedEventArgs e)
+        private void OnPasteClick(object sender, RoutedEventArgs e)
         {
             PasteFromClipboard();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void OnAlignmentClick(object sender, RoutedEventArgs e)
+        private void OnToggleGridLayoutClick(object sender, RoutedEventArgs e)
         {
             ToggleGridLayout();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void OnLayoutCommandClick(object sender, RoutedEventArgs e)
+        private void OnSwapControlsClick(object sender, RoutedEventArgs e)
         {
             SwapTwoControls();
         }

@@ -81,27 +81,27 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             SetGridVisible(false);
         }
-        private void OnEnableSnapClick(object a, RoutedEventArgs b)
+        private void OnBringToFrontClick(object a, RoutedEventArgs b)
         {
             ReorderControls(true);
         }
-        private void OnDisableSnapClick(object a, RoutedEventArgs b)
+        private void OnSendToBackClick(object a, RoutedEventArgs b)
         {
             ReorderControls(false);
         }
-        private void OnShowRulersClick(object a, RoutedEventArgs b)
+        private void OnLockClick(object a, RoutedEventArgs b)
         {
             SetControlsSelected(true);
         }
-        private void OnHideRulersClick(object a, RoutedEventArgs b)
+        private void OnUnlockClick(object a, RoutedEventArgs b)
         {
             SetControlsSelected(false);
         }
-        private void OnUndoClick2(object a, RoutedEventArgs b)
+        private void OnShowPropertiesClick(object a, RoutedEventArgs b)
         {
             SelectMainTab();
         }
-        private void OnRedoClick(object a, RoutedEventArgs b)
+        private void OnContextMenuOpened(object a, RoutedEventArgs b)
         {
             UpdateMenuState();
         }

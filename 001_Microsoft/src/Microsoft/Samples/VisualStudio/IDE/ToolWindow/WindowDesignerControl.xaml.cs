@@ -228,26 +228,26 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             designerContextMenu.Items.Add(cutMenuItem);
 
             copyMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(1594), InputGestureText = StringTable.StringTable.Lookup(138066) };
-            copyMenuItem.Click += OnGuidesOffClick;
+            copyMenuItem.Click += OnCopyClick;
             designerContextMenu.Items.Add(copyMenuItem);
 
             deleteMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(132272), InputGestureText = StringTable.StringTable.Lookup(138082) };
-            deleteMenuItem.Click += OnGuidesOnClick;
+            deleteMenuItem.Click += OnCutClick;
             designerContextMenu.Items.Add(deleteMenuItem);
 
             pasteMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(132280), InputGestureText = StringTable.StringTable.Lookup(138098) };
-            pasteMenuItem.Click += OnAutoSizeClick;
+            pasteMenuItem.Click += OnPasteClick;
             designerContextMenu.Items.Add(pasteMenuItem);
 
             designerContextMenu.Items.Add(CreateSeparator());
 
             gridLayoutMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138114) };
-            gridLayoutMenuItem.Click += OnAlignmentClick;
+            gridLayoutMenuItem.Click += OnToggleGridLayoutClick;
             designerContextMenu.Items.Add(gridLayoutMenuItem);
 
             pasteSpecialMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138128) };
             // This item is not added to the top level. It lives only inside the submenu below.
-            pasteSpecialMenuItem.Click += OnLayoutCommandClick;
+            pasteSpecialMenuItem.Click += OnSwapControlsClick;
 
             dropdownMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138160) };
             // A disabled item that only serves as a caption at the top of the submenu.
@@ -308,26 +308,26 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             designerContextMenu.Items.Add(dropdownMenuItem);
 
             selectAllMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138326) };
-            selectAllMenuItem.Click += OnEnableSnapClick;
+            selectAllMenuItem.Click += OnBringToFrontClick;
             designerContextMenu.Items.Add(selectAllMenuItem);
 
             lockMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138338) };
-            lockMenuItem.Click += OnDisableSnapClick;
+            lockMenuItem.Click += OnSendToBackClick;
             designerContextMenu.Items.Add(lockMenuItem);
 
             hideMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138350) };
-            hideMenuItem.Click += OnShowRulersClick;
+            hideMenuItem.Click += OnLockClick;
             designerContextMenu.Items.Add(hideMenuItem);
 
             showMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138358) };
-            showMenuItem.Click += OnHideRulersClick;
+            showMenuItem.Click += OnUnlockClick;
             designerContextMenu.Items.Add(showMenuItem);
 
             renameMenuItem = new MenuItem { Header = StringTable.StringTable.Lookup(138370) };
-            renameMenuItem.Click += OnUndoClick2;
+            renameMenuItem.Click += OnShowPropertiesClick;
             designerContextMenu.Items.Add(renameMenuItem);
 
-            designerContextMenu.Opened += OnRedoClick;
+            designerContextMenu.Opened += OnContextMenuOpened;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
