@@ -16,130 +16,130 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
     /// </summary>
     public partial class WindowDesignerControl : UserControl
     {
-        private void OnDropdownOpened(object a, RoutedEventArgs b)
+        private void OnDropdownOpened(object sender, RoutedEventArgs e)
         {
             // The menu items are prepared before the popup is resized, so they are rebuilt even
             // when no popup part is found.
             UpdateSelectionSubmenu();
-            Popup A_0;
+            Popup popup;
             // The popup is found by its template part name, so a template without that part leaves
             // the dropdown at its default size.
-            if ((A_0 = dropdownMenuItem.Template?.FindName(StringTable.StringTable.Lookup(137514), dropdownMenuItem) as Popup) != null)
+            if ((popup = dropdownMenuItem.Template?.FindName(StringTable.StringTable.Lookup(137514), dropdownMenuItem) as Popup) != null)
             {
-                FrameworkElement A_1;
-                if ((A_1 = A_0.Child as FrameworkElement) != null)
+                FrameworkElement popupContent;
+                if ((popupContent = popup.Child as FrameworkElement) != null)
                 {
                     // Width, MinWidth and MaxWidth are all set to the same 160, so long item text
                     // can neither widen nor narrow the dropdown.
-                    A_1.Width = 160d;
-                    A_1.MinWidth = 160d;
-                    A_1.MaxWidth = 160d;
+                    popupContent.Width = 160d;
+                    popupContent.MinWidth = 160d;
+                    popupContent.MaxWidth = 160d;
                 }
             }
         }
-        private void OnAlignLeftClick(object a, RoutedEventArgs b)
+        private void OnAlignLeftClick(object sender, RoutedEventArgs e)
         {
             AlignSelection(BorderSide.Left);
         }
-        private void OnAlignRightClick(object a, RoutedEventArgs b)
+        private void OnAlignRightClick(object sender, RoutedEventArgs e)
         {
             AlignSelection(BorderSide.Right);
         }
-        private void OnAlignTopClick(object a, RoutedEventArgs b)
+        private void OnAlignTopClick(object sender, RoutedEventArgs e)
         {
             AlignSelection(BorderSide.Top);
         }
-        private void OnAlignBottomClick(object a, RoutedEventArgs b)
+        private void OnAlignBottomClick(object sender, RoutedEventArgs e)
         {
             AlignSelection(BorderSide.Bottom);
         }
-        private void OnAlignCenterHorizontalClick(object a, RoutedEventArgs b)
+        private void OnAlignCenterHorizontalClick(object sender, RoutedEventArgs e)
         {
             AlignSelection(BorderSide.CenterHorizontal);
         }
-        private void OnAlignCenterVerticalClick(object a, RoutedEventArgs b)
+        private void OnAlignCenterVerticalClick(object sender, RoutedEventArgs e)
         {
             AlignSelection(BorderSide.CenterVertical);
         }
-        private void OnDistributeHorizontalClick(object a, RoutedEventArgs b)
+        private void OnDistributeHorizontalClick(object sender, RoutedEventArgs e)
         {
             AlignSelection(BorderSide.DistributeHorizontal);
         }
-        private void OnDistributeVerticalClick(object a, RoutedEventArgs b)
+        private void OnDistributeVerticalClick(object sender, RoutedEventArgs e)
         {
             AlignSelection(BorderSide.DistributeVertical);
         }
-        private void OnMatchSizeClick(object a, RoutedEventArgs b)
+        private void OnMatchSizeClick(object sender, RoutedEventArgs e)
         {
             AlignSelection(BorderSide.MatchSize);
         }
-        private void OnShowGridClick(object a, RoutedEventArgs b)
+        private void OnShowGridClick(object sender, RoutedEventArgs e)
         {
             SetGridVisible(true);
         }
-        private void OnHideGridClick(object a, RoutedEventArgs b)
+        private void OnHideGridClick(object sender, RoutedEventArgs e)
         {
             SetGridVisible(false);
         }
-        private void OnBringToFrontClick(object a, RoutedEventArgs b)
+        private void OnBringToFrontClick(object sender, RoutedEventArgs e)
         {
             ReorderControls(true);
         }
-        private void OnSendToBackClick(object a, RoutedEventArgs b)
+        private void OnSendToBackClick(object sender, RoutedEventArgs e)
         {
             ReorderControls(false);
         }
-        private void OnLockClick(object a, RoutedEventArgs b)
+        private void OnLockClick(object sender, RoutedEventArgs e)
         {
             SetControlsSelected(true);
         }
-        private void OnUnlockClick(object a, RoutedEventArgs b)
+        private void OnUnlockClick(object sender, RoutedEventArgs e)
         {
             SetControlsSelected(false);
         }
-        private void OnShowPropertiesClick(object a, RoutedEventArgs b)
+        private void OnShowPropertiesClick(object sender, RoutedEventArgs e)
         {
             SelectMainTab();
         }
-        private void OnContextMenuOpened(object a, RoutedEventArgs b)
+        private void OnContextMenuOpened(object sender, RoutedEventArgs e)
         {
             UpdateMenuState();
         }
-        private bool MatchesComponentType(DynamicComponentInfo a)
+        private bool MatchesComponentType(DynamicComponentInfo info)
         {
             // Ordinal comparison makes the type match case-sensitive and culture-independent.
-            return string.Equals(a.名称, selectedDesigner.ComponentType, StringComparison.Ordinal);
+            return string.Equals(info.名称, selectedDesigner.ComponentType, StringComparison.Ordinal);
         }
-        private bool HasEditableName(XElement a)
+        private bool HasEditableName(XElement element)
         {
             // Elements without this attribute are never editable. A missing name attribute is
             // checked against excludedNames as an empty string.
-            if (a.Attribute(StringTable.StringTable.Lookup(134356)) != null)
+            if (element.Attribute(StringTable.StringTable.Lookup(134356)) != null)
             {
-                return !excludedNames.Contains(a.Attribute(StringTable.StringTable.Lookup(134806))?.Value ?? string.Empty);
+                return !excludedNames.Contains(element.Attribute(StringTable.StringTable.Lookup(134806))?.Value ?? string.Empty);
             }
             return false;
         }
         /// <summary>
         /// Same rule as HasEditableName.
         /// </summary>
-        private bool HasEditableName2(XElement a)
+        private bool HasEditableName2(XElement element)
         {
-            if (a.Attribute(StringTable.StringTable.Lookup(134356)) != null)
+            if (element.Attribute(StringTable.StringTable.Lookup(134356)) != null)
             {
-                return !excludedNames.Contains(a.Attribute(StringTable.StringTable.Lookup(134806))?.Value ?? string.Empty);
+                return !excludedNames.Contains(element.Attribute(StringTable.StringTable.Lookup(134806))?.Value ?? string.Empty);
             }
             return false;
         }
-        private bool MatchesComponentTypeInfo(DynamicComponentInfo a)
+        private bool MatchesComponentTypeInfo(DynamicComponentInfo info)
         {
-            return string.Equals(a.名称, selectedDesigner.ComponentType, StringComparison.Ordinal);
+            return string.Equals(info.名称, selectedDesigner.ComponentType, StringComparison.Ordinal);
         }
-        private bool IsSupportedControl(CreatedDesignerControl a)
+        private bool IsSupportedControl(CreatedDesignerControl control)
         {
-            return HasControlElement(a.Name);
+            return HasControlElement(control.Name);
         }
-        private void OnLayoutTimerTick(object a, EventArgs b)
+        private void OnLayoutTimerTick(object sender, EventArgs e)
         {
             // Stopping first makes each Start produce exactly one tick of panel and workspace
             // refresh.
@@ -173,29 +173,29 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 CaptureSnapshotOverlay();
             }
         }
-        private bool IsInAcceptedNames(CreatedDesignerControl a)
+        private bool IsInAcceptedNames(CreatedDesignerControl control)
         {
-            return acceptedComponentNames.Contains(a.Name);
+            return acceptedComponentNames.Contains(control.Name);
         }
-        private bool IsSupportedDesigner(CreatedDesignerControl a)
+        private bool IsSupportedDesigner(CreatedDesignerControl control)
         {
-            return HasControlElement(a.Name);
+            return HasControlElement(control.Name);
         }
-        private void OnSelectionTimerTick(object a, EventArgs b)
+        private void OnSelectionTimerTick(object sender, EventArgs e)
         {
             // The pending name is taken and cleared first, so a later tick never shows the same
             // request twice.
             selectionTimer.Stop();
-            string val = pendingSelectionName;
+            string requestedName = pendingSelectionName;
             pendingSelectionName = null;
             // This is the name the panel should currently show. It is designedWindowName when the
             // window itself is selected or nothing is selected.
-            string A_2 = (isWindowSelected || selectedDesigner == null) ? designedWindowName : selectedDesigner.Name;
+            string currentName = (isWindowSelected || selectedDesigner == null) ? designedWindowName : selectedDesigner.Name;
             // A request is shown only if it still matches the current selection. Null or empty
             // names and names the selection has since moved past are dropped.
-            if (!string.IsNullOrEmpty(val) && string.Equals(val, A_2, StringComparison.Ordinal))
+            if (!string.IsNullOrEmpty(requestedName) && string.Equals(requestedName, currentName, StringComparison.Ordinal))
             {
-                ShowSelectedObjectInPanel(val);
+                ShowSelectedObjectInPanel(requestedName);
             }
         }
 
