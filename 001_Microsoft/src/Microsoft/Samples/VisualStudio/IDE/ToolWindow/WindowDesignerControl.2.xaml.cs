@@ -488,9 +488,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             for (int i = 0; i < handles.Length; i++)
             {
                 // A handle is locked, grey with the default cursor, in normal mode when the
-                // current designer's name is in pendingControlNames, and with the window selected when
+                // current designer's name is in lockedControlNames, and with the window selected when
                 // IsEastOrSouthHandle is false for it.
-                bool lockedWindowHandle = (!isWindowSelected && currentDesigner != null && pendingControlNames.Contains(currentDesigner.Name)) ||
+                bool lockedWindowHandle = (!isWindowSelected && currentDesigner != null && lockedControlNames.Contains(currentDesigner.Name)) ||
                                           (isWindowSelected && !IsEastOrSouthHandle(handles[i]));
                 handlePanels[i + 4].Cursor = lockedWindowHandle ? System.Windows.Forms.Cursors.Default : cursors[i];
                 Color borderColor = lockedWindowHandle
@@ -635,7 +635,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             new System.Drawing.Point(topLeft.X - handleEdgeMargin, bottomRight.Y + handleEdgeMargin),
             new System.Drawing.Point(topLeft.X - handleEdgeMargin, (topLeft.Y + bottomRight.Y) / 2),
             ];
-            bool lockedWindowHandle = pendingControlNames.Contains(controlName);
+            bool lockedWindowHandle = lockedControlNames.Contains(controlName);
             Color borderColor = lockedWindowHandle
                 ? Color.FromArgb(160, 160, 160)
                 : Color.FromArgb(0, 0, 128);

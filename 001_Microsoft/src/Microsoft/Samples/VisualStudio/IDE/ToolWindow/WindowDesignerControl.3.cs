@@ -687,9 +687,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             RenameDictionaryKey<RECT>(boundsByName, oldName, newName);
             RenameDictionaryKey<int>(indexByName, oldName, newName);
             // Membership moves to the new name only when the old name was present.
-            if (pendingControlNames.Remove(oldName))
+            if (lockedControlNames.Remove(oldName))
             {
-                pendingControlNames.Add(newName);
+                lockedControlNames.Add(newName);
             }
             if (excludedIds.Remove(oldName))
             {

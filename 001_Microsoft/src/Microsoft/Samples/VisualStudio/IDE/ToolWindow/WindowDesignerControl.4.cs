@@ -138,7 +138,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         bool IsPendingControl(CreatedDesignerControl control)
         {
-            return pendingControlNames.Contains(control.Name);
+            return lockedControlNames.Contains(control.Name);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         bool IsControlNameAllowed(CreatedDesignerControl control)

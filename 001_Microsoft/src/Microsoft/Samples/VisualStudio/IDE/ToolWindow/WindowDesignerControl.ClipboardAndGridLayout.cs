@@ -559,17 +559,17 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void SetControlsSelected(bool a)
+        private void SetSelectionLocked(bool locked)
         {
-            foreach (WindowDesignerManager.CreatedDesignerControl b in selectedControls)
+            foreach (WindowDesignerManager.CreatedDesignerControl control in selectedControls)
             {
-                if (a)
+                if (locked)
                 {
-                    acceptedComponentNames.Add(b.Name);
+                    lockedControlNames.Add(control.Name);
                 }
                 else
                 {
-                    acceptedComponentNames.Remove(b.Name);
+                    lockedControlNames.Remove(control.Name);
                 }
             }
             RefreshAllHandles();
@@ -594,14 +594,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             a = selectedControls.Where(a0 => a0 != null).ToList();
             b = System.IntPtr.Zero;
             // True only for two or more native windows that share one valid native parent. Any
-            // control that is in acceptedComponentNames or in grid layout makes this return false.
+            // control that is in lockedControlNames or in grid layout makes this return false.
             if (isWindowSelected || a.Count < 2)
             {
                 return false;
             }
             foreach (WindowDesignerManager.CreatedDesignerControl c in a)
             {
-                if (acceptedComponentNames.Contains(c.Name) || HasControlElement(c.Name) || c.WindowHandle == System.IntPtr.Zero || !IsWindow(c.WindowHandle))
+                if (lockedControlNames.Contains(c.Name) || HasControlElement(c.Name) || c.WindowHandle == System.IntPtr.Zero || !IsWindow(c.WindowHandle))
                 {
                     return false;
                 }

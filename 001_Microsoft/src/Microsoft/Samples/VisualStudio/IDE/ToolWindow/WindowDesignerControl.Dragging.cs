@@ -545,9 +545,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     selectedDesigner = controlForOverlayPosition;
                 }
 
-                // If any selected control is in the accepted names, the click only selects and no
+                // If any selected control is locked, the click only selects and no
                 // drag starts.
-                if (selectedControls.Any(IsInAcceptedNames))
+                if (selectedControls.Any(IsLockedControl))
                 {
                     interactionState = ResizeHandle.None;
                     RefreshAllHandles();

@@ -853,9 +853,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 oldName,
                 newName);
 
-            if (acceptedComponentNames.Remove(oldName))
+            if (lockedControlNames.Remove(oldName))
             {
-                acceptedComponentNames.Add(newName);
+                lockedControlNames.Add(newName);
             }
 
             if (excludedNames.Remove(oldName))

@@ -309,7 +309,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var rects = new List<RECT>();
             foreach (WindowDesignerManager.CreatedDesignerControl control in selectedControls)
             {
-                if (!acceptedComponentNames.Contains(control.Name) && !HasControlElement(control.Name) && TryGetWindowRect(control.WindowHandle, out RECT rect))
+                if (!lockedControlNames.Contains(control.Name) && !HasControlElement(control.Name) && TryGetWindowRect(control.WindowHandle, out RECT rect))
                 {
                     controls.Add(control);
                     rects.Add(rect);

@@ -33,7 +33,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private bool isWindowSelected;
         private readonly Dictionary<string, RECT> savedRectangles = new Dictionary<string, RECT>();
         private readonly Dictionary<string, int> controlPageIndexes = new Dictionary<string, int>();
-        private readonly HashSet<string> acceptedComponentNames = new HashSet<string>();
+        private readonly HashSet<string> lockedControlNames = new HashSet<string>();
         private readonly HashSet<string> excludedNames = new HashSet<string>();
 
         // Drag and resize.

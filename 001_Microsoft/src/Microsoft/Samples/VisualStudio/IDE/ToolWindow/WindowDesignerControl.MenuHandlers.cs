@@ -91,11 +91,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
         private void OnLockClick(object sender, RoutedEventArgs e)
         {
-            SetControlsSelected(true);
+            SetSelectionLocked(true);
         }
         private void OnUnlockClick(object sender, RoutedEventArgs e)
         {
-            SetControlsSelected(false);
+            SetSelectionLocked(false);
         }
         private void OnShowPropertiesClick(object sender, RoutedEventArgs e)
         {
@@ -173,9 +173,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 CaptureSnapshotOverlay();
             }
         }
-        private bool IsInAcceptedNames(CreatedDesignerControl control)
+        private bool IsLockedControl(CreatedDesignerControl control)
         {
-            return acceptedComponentNames.Contains(control.Name);
+            return lockedControlNames.Contains(control.Name);
         }
         private bool IsSupportedDesigner(CreatedDesignerControl control)
         {

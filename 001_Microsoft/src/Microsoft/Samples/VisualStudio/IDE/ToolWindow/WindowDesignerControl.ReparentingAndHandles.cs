@@ -264,9 +264,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var cursors = new[] { Cursors.SizeNWSE, Cursors.SizeNS, Cursors.SizeNESW, Cursors.SizeWE, Cursors.SizeNWSE, Cursors.SizeNS, Cursors.SizeNESW, Cursors.SizeWE };
             for (var i = 0; i < grips.Length; i++)
             {
-                // In design mode, an accepted component locks all grips. In window mode, each grip
+                // In design mode, a locked control locks all grips. In window mode, each grip
                 // is checked on its own. A locked grip shows the default cursor and a gray fill.
-                var gripLocked = (!isWindowSelected && selectedDesigner != null && acceptedComponentNames.Contains(selectedDesigner.Name))
+                var gripLocked = (!isWindowSelected && selectedDesigner != null && lockedControlNames.Contains(selectedDesigner.Name))
                     || (isWindowSelected && !IsHandleAllowedInWindowMode(grips[i]));
                 resizeHandles[i + 4].Cursor = gripLocked ? Cursors.Default : cursors[i];
                 var color = gripLocked ? System.Drawing.Color.FromArgb(160, 160, 160) : System.Drawing.Color.FromArgb(0, 0, 128);
@@ -346,7 +346,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var topLeft = hostPanel.PointToClient(new System.Drawing.Point(rect.Left,rect.Top));
             var bottomRight = hostPanel.PointToClient(new System.Drawing.Point(rect.Right,rect.Bottom));
             var points = new[]{new System.Drawing.Point(topLeft.X-offset,topLeft.Y-offset),new System.Drawing.Point((topLeft.X+bottomRight.X)/2,topLeft.Y-offset),new System.Drawing.Point(bottomRight.X+offset,topLeft.Y-offset),new System.Drawing.Point(bottomRight.X+offset,(topLeft.Y+bottomRight.Y)/2),new System.Drawing.Point(bottomRight.X+offset,bottomRight.Y+offset),new System.Drawing.Point((topLeft.X+bottomRight.X)/2,bottomRight.Y+offset),new System.Drawing.Point(topLeft.X-offset,bottomRight.Y+offset),new System.Drawing.Point(topLeft.X-offset,(topLeft.Y+bottomRight.Y)/2)};
-            var locked = acceptedComponentNames.Contains(controlName);
+            var locked = lockedControlNames.Contains(controlName);
             for (var i=0;i<8;i++) { panels[i].Padding=new Padding(borderWidth); if (panels[i].Controls.Count > 0) panels[i].Controls[0].BackColor = locked ? System.Drawing.Color.FromArgb(160, 160, 160) : System.Drawing.Color.FromArgb(0, 0, 128); panels[i].SetBounds(points[i].X-half,points[i].Y-half,handleSize,handleSize); panels[i].Visible=true; panels[i].BringToFront(); }
         }
 

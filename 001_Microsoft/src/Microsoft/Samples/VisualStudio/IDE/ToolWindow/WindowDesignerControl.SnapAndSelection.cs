@@ -327,9 +327,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     foreach (WindowDesignerManager.CreatedDesignerControl selectedControl in selectedControls)
                     {
-                        // Controls named in acceptedComponentNames, and controls without a saved
+                        // Controls named in lockedControlNames, and controls without a saved
                         // starting rectangle, are left in place.
-                        if (acceptedComponentNames.Contains(selectedControl.Name) || !savedRectangles.TryGetValue(selectedControl.Name, out RECT initialRect))
+                        if (lockedControlNames.Contains(selectedControl.Name) || !savedRectangles.TryGetValue(selectedControl.Name, out RECT initialRect))
                         {
                             continue;
                         }
