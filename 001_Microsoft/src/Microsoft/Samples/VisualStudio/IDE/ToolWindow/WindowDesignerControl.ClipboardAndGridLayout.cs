@@ -32,47 +32,46 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// exist keep their values.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool EnsureControlAttributes(string a)
+        private bool EnsureControlAttributes(string controlName)
         {
-            string b = a;
-            if (string.IsNullOrEmpty(b) || string.IsNullOrEmpty(designedWindowName))
+            if (string.IsNullOrEmpty(controlName) || string.IsNullOrEmpty(designedWindowName))
             {
                 return false;
             }
-            XElement c = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement;
+            XElement root = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement;
             // Finds the first element anywhere in the window tree whose name attribute matches
             // exactly (ordinal, case-sensitive). If names repeat, later matches are ignored.
-            XElement d = c?.Descendants().FirstOrDefault((XElement e) => string.Equals(e.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, b, StringComparison.Ordinal));
-            if (d == null)
+            XElement element = root?.Descendants().FirstOrDefault((XElement e) => string.Equals(e.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, controlName, StringComparison.Ordinal));
+            if (element == null)
             {
                 return false;
             }
-            if (!IsGridContainer(GetLayoutParent(c, d)))
+            if (!IsGridContainer(GetLayoutParent(root, element)))
             {
                 return false;
             }
-            bool e0 = false;
-            if (d.Attribute((XName)StringTable.StringTable.Lookup(134356)) == null)
+            bool added = false;
+            if (element.Attribute((XName)StringTable.StringTable.Lookup(134356)) == null)
             {
-                d.SetAttributeValue((XName)StringTable.StringTable.Lookup(134356), (object)StringTable.StringTable.Lookup(134574));
-                e0 = true;
+                element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134356), (object)StringTable.StringTable.Lookup(134574));
+                added = true;
             }
-            if (d.Attribute((XName)StringTable.StringTable.Lookup(134604)) == null)
+            if (element.Attribute((XName)StringTable.StringTable.Lookup(134604)) == null)
             {
-                d.SetAttributeValue((XName)StringTable.StringTable.Lookup(134604), (object)StringTable.StringTable.Lookup(1184));
-                e0 = true;
+                element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134604), (object)StringTable.StringTable.Lookup(1184));
+                added = true;
             }
-            if (d.Attribute((XName)StringTable.StringTable.Lookup(134702)) == null)
+            if (element.Attribute((XName)StringTable.StringTable.Lookup(134702)) == null)
             {
-                d.SetAttributeValue((XName)StringTable.StringTable.Lookup(134702), (object)StringTable.StringTable.Lookup(1184));
-                e0 = true;
+                element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134702), (object)StringTable.StringTable.Lookup(1184));
+                added = true;
             }
-            if (d.Attribute((XName)StringTable.StringTable.Lookup(134766)) == null)
+            if (element.Attribute((XName)StringTable.StringTable.Lookup(134766)) == null)
             {
-                d.SetAttributeValue((XName)StringTable.StringTable.Lookup(134766), (object)StringTable.StringTable.Lookup(134788));
-                e0 = true;
+                element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134766), (object)StringTable.StringTable.Lookup(134788));
+                added = true;
             }
-            return e0;
+            return added;
         }
 
         /// <summary>
@@ -82,70 +81,70 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ToggleGridLayout()
         {
-            if (!TryGetComponentName(out string a))
+            if (!TryGetComponentName(out string name))
             {
                 return;
             }
-            XElement b = FindElementByName(a);
-            if (b == null)
+            XElement element = FindElementByName(name);
+            if (element == null)
             {
                 return;
             }
-            WindowDesignerManager c = WindowDesignerManager.Instance;
+            WindowDesignerManager manager = WindowDesignerManager.Instance;
             // This must be captured before any attribute is touched, or the recorded "before"
             // state would already contain the edit.
-            WindowDesignerManager.WindowStateSnapshot d = c.CaptureWindowStateSnapshot(designedWindowName);
-            bool e = !HasDesignerAttributes(a);
-            if (e)
+            WindowDesignerManager.WindowStateSnapshot before = manager.CaptureWindowStateSnapshot(designedWindowName);
+            bool toGrid = !HasDesignerAttributes(name);
+            if (toGrid)
             {
-                b.SetAttributeValue((XName)StringTable.StringTable.Lookup(134384), (object)StringTable.StringTable.Lookup(97548));
-                b.SetAttributeValue((XName)StringTable.StringTable.Lookup(134422), (object)StringTable.StringTable.Lookup(97548));
+                element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134384), (object)StringTable.StringTable.Lookup(97548));
+                element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134422), (object)StringTable.StringTable.Lookup(97548));
                 // These two attributes are always removed when switching to grid, even if they
                 // were set before.
-                b.Attribute((XName)StringTable.StringTable.Lookup(134824))?.Remove();
-                b.Attribute((XName)StringTable.StringTable.Lookup(134860))?.Remove();
+                element.Attribute((XName)StringTable.StringTable.Lookup(134824))?.Remove();
+                element.Attribute((XName)StringTable.StringTable.Lookup(134860))?.Remove();
                 // Defaults are written only when missing, so values the user set on an earlier
                 // grid pass are kept.
-                if (b.Attribute((XName)StringTable.StringTable.Lookup(134464)) == null)
+                if (element.Attribute((XName)StringTable.StringTable.Lookup(134464)) == null)
                 {
-                    b.SetAttributeValue((XName)StringTable.StringTable.Lookup(134464), (object)StringTable.StringTable.Lookup(134498));
+                    element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134464), (object)StringTable.StringTable.Lookup(134498));
                 }
-                if (b.Attribute((XName)StringTable.StringTable.Lookup(134530)) == null)
+                if (element.Attribute((XName)StringTable.StringTable.Lookup(134530)) == null)
                 {
-                    b.SetAttributeValue((XName)StringTable.StringTable.Lookup(134530), (object)StringTable.StringTable.Lookup(134556));
+                    element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134530), (object)StringTable.StringTable.Lookup(134556));
                 }
                 // Children get their grid attributes before ArrangeGridChildren runs, since
                 // arranging reads them.
-                foreach (XElement w in GetNamedElements(b))
+                foreach (XElement child in GetNamedElements(element))
                 {
-                    EnsureLayoutAttributes(w);
+                    EnsureLayoutAttributes(child);
                 }
-                TryAutoArrange(a);
+                TryAutoArrange(name);
             }
             else
             {
-                b.Attribute((XName)StringTable.StringTable.Lookup(134384))?.Remove();
-                b.Attribute((XName)StringTable.StringTable.Lookup(134422))?.Remove();
-                b.Attribute((XName)StringTable.StringTable.Lookup(134824))?.Remove();
-                b.Attribute((XName)StringTable.StringTable.Lookup(134860))?.Remove();
-                b.Attribute((XName)StringTable.StringTable.Lookup(134464))?.Remove();
-                b.Attribute((XName)StringTable.StringTable.Lookup(134530))?.Remove();
-                foreach (XElement x in GetNamedElements(b))
+                element.Attribute((XName)StringTable.StringTable.Lookup(134384))?.Remove();
+                element.Attribute((XName)StringTable.StringTable.Lookup(134422))?.Remove();
+                element.Attribute((XName)StringTable.StringTable.Lookup(134824))?.Remove();
+                element.Attribute((XName)StringTable.StringTable.Lookup(134860))?.Remove();
+                element.Attribute((XName)StringTable.StringTable.Lookup(134464))?.Remove();
+                element.Attribute((XName)StringTable.StringTable.Lookup(134530))?.Remove();
+                foreach (XElement child in GetNamedElements(element))
                 {
-                    RemoveGridAttributes(x);
+                    RemoveGridAttributes(child);
                 }
             }
-            WindowDesignerManager.WindowStateSnapshot f = c.CaptureWindowStateSnapshot(designedWindowName);
-            c.RecordWindowSnapshotChange(designedWindowName, a, StringTable.StringTable.Lookup(133814), -1, d, f);
+            WindowDesignerManager.WindowStateSnapshot after = manager.CaptureWindowStateSnapshot(designedWindowName);
+            manager.RecordWindowSnapshotChange(designedWindowName, name, StringTable.StringTable.Lookup(133814), -1, before, after);
             // The XML is saved and marked dirty only after the history entry is recorded.
-            c.SaveWindowXml(designedWindowName, true, false);
-            c.MarkDirty(designedWindowName);
-            UpdateDesignerState(!e);
+            manager.SaveWindowXml(designedWindowName, true, false);
+            manager.MarkDirty(designedWindowName);
+            UpdateDesignerState(!toGrid);
             FindPropertyPanel()?.RefreshLayoutDesignerForCurrentObject();
             if (gridLayoutMenuItem != null)
             {
                 // The header shows the action now available, so it flips with the new state.
-                gridLayoutMenuItem.Header = (e ? StringTable.StringTable.Lookup(138496) : StringTable.StringTable.Lookup(138114));
+                gridLayoutMenuItem.Header = (toGrid ? StringTable.StringTable.Lookup(138496) : StringTable.StringTable.Lookup(138114));
             }
         }
 
@@ -156,16 +155,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal void OpenControlDesigner(string a)
+        internal void OpenControlDesigner(string controlName)
         {
             UpdateDesignerState(true);
             // An empty or null argument falls back to the active window name.
-            string b = GetActiveWindowName();
-            if (!string.IsNullOrEmpty(a))
+            string objectName = GetActiveWindowName();
+            if (!string.IsNullOrEmpty(controlName))
             {
-                b = a;
+                objectName = controlName;
             }
-            ShowSelectedObjectInPanel(b);
+            ShowSelectedObjectInPanel(objectName);
             RefreshLayout();
         }
 
@@ -178,8 +177,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             try
             {
-                Microsoft.VisualStudio.Shell.WindowPane b = PackageToolWindow.GetInstance()?.GetPersistedWindow();
-                if (b?.Content is PersistedWindowWPFControl a0)
+                Microsoft.VisualStudio.Shell.WindowPane persistedWindow = PackageToolWindow.GetInstance()?.GetPersistedWindow();
+                if (persistedWindow?.Content is PersistedWindowWPFControl persistedControl)
                 {
                     // With several controls selected the panel shows the whole selection;
                     // otherwise it shows one object, falling back to the window itself.
@@ -191,7 +190,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     {
                         ShowSelectedObjectInPanel(selectedDesigner?.Name ?? designedWindowName);
                     }
-                    a0.mainTabControl.SelectedIndex = 1;
+                    persistedControl.mainTabControl.SelectedIndex = 1;
                 }
             }
             catch (System.Exception)
@@ -210,8 +209,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return;
             }
-            System.IntPtr a = GetParent(hostPanel.Handle);
-            if (a == System.IntPtr.Zero)
+            System.IntPtr parentHandle = GetParent(hostPanel.Handle);
+            if (parentHandle == System.IntPtr.Zero)
             {
                 return;
             }
@@ -223,12 +222,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             if (defaultHandle != System.IntPtr.Zero)
             {
-                SetClassLongPtr(a, -10, defaultHandle);
+                SetClassLongPtr(parentHandle, -10, defaultHandle);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ShowContextMenuAt(POINT a)
+        private void ShowContextMenuAt(POINT screenPoint)
         {
             // The menu is built lazily, but its items are updated on every open to match the
             // current selection.
@@ -241,46 +240,46 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // PointFromScreen throws when this control is not connected to a presentation
                 // source. In that case the menu falls back to raw screen coordinates.
-                System.Windows.Point b = PointFromScreen(new System.Windows.Point(a.X, a.Y));
+                System.Windows.Point localPoint = PointFromScreen(new System.Windows.Point(screenPoint.X, screenPoint.Y));
                 designerContextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.RelativePoint;
                 designerContextMenu.PlacementTarget = this;
-                designerContextMenu.HorizontalOffset = b.X;
-                designerContextMenu.VerticalOffset = b.Y;
+                designerContextMenu.HorizontalOffset = localPoint.X;
+                designerContextMenu.VerticalOffset = localPoint.Y;
             }
             catch
             {
                 designerContextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.AbsolutePoint;
                 designerContextMenu.PlacementTarget = null;
-                designerContextMenu.HorizontalOffset = a.X;
-                designerContextMenu.VerticalOffset = a.Y;
+                designerContextMenu.HorizontalOffset = screenPoint.X;
+                designerContextMenu.VerticalOffset = screenPoint.Y;
             }
             designerContextMenu.IsOpen = true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void CopySelectionToClipboard(bool a)
+        private void CopySelectionToClipboard(bool cut)
         {
             if (selectedControls.Count == 0)
             {
                 return;
             }
-            WindowDesignerManager.WindowXmlData b = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
-            if (b?.RootElement == null)
+            WindowDesignerManager.WindowXmlData windowData = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
+            if (windowData?.RootElement == null)
             {
                 return;
             }
             // Selected controls with no matching XML element are dropped silently.
-            List<XElement> c = selectedControls.Select(a0 => b.RootElement.Descendants().FirstOrDefault(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, a0.Name, StringComparison.Ordinal))).Where(a0 => a0 != null).ToList();
-            List<WindowDesignerManager.DesignerClipboardCustomData> d = WindowDesignerManager.Instance.CaptureCustomDataForClipboard(designedWindowName, c);
+            List<XElement> elements = selectedControls.Select(a0 => windowData.RootElement.Descendants().FirstOrDefault(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, a0.Name, StringComparison.Ordinal))).Where(a0 => a0 != null).ToList();
+            List<WindowDesignerManager.DesignerClipboardCustomData> customData = WindowDesignerManager.Instance.CaptureCustomDataForClipboard(designedWindowName, elements);
             // Elements are deep-copied, so the clipboard XML is detached from the live tree. Null
             // names become empty strings and null data becomes an empty array before Base64
             // encoding.
-            XElement e = new XElement((XName)StringTable.StringTable.Lookup(138522), c.Select(a0 => new XElement(a0)), new XElement((XName)StringTable.StringTable.Lookup(138560), d.Select(a0 => new XElement((XName)StringTable.StringTable.Lookup(138602), new XAttribute((XName)StringTable.StringTable.Lookup(138622), a0.ObjectName ?? string.Empty), new XAttribute((XName)StringTable.StringTable.Lookup(43352), a0.PropertyName ?? string.Empty), Convert.ToBase64String(a0.Data ?? System.Array.Empty<byte>())))));
-            System.Windows.Forms.DataObject f = new System.Windows.Forms.DataObject();
-            f.SetData(StringTable.StringTable.Lookup(138434), (object)e.ToString(SaveOptions.DisableFormatting));
+            XElement clipboardXml = new XElement((XName)StringTable.StringTable.Lookup(138522), elements.Select(a0 => new XElement(a0)), new XElement((XName)StringTable.StringTable.Lookup(138560), customData.Select(a0 => new XElement((XName)StringTable.StringTable.Lookup(138602), new XAttribute((XName)StringTable.StringTable.Lookup(138622), a0.ObjectName ?? string.Empty), new XAttribute((XName)StringTable.StringTable.Lookup(43352), a0.PropertyName ?? string.Empty), Convert.ToBase64String(a0.Data ?? System.Array.Empty<byte>())))));
+            System.Windows.Forms.DataObject dataObject = new System.Windows.Forms.DataObject();
+            dataObject.SetData(StringTable.StringTable.Lookup(138434), (object)clipboardXml.ToString(SaveOptions.DisableFormatting));
             // copy: true keeps the data on the clipboard after this process exits.
-            System.Windows.Forms.Clipboard.SetDataObject((object)f, copy: true);
-            if (a)
+            System.Windows.Forms.Clipboard.SetDataObject((object)dataObject, copy: true);
+            if (cut)
             {
                 DeleteSelectedControls();
             }
@@ -293,34 +292,34 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return;
             }
-            if (!(System.Windows.Forms.Clipboard.GetData(StringTable.StringTable.Lookup(138434)) is string a) || string.IsNullOrEmpty(a))
+            if (!(System.Windows.Forms.Clipboard.GetData(StringTable.StringTable.Lookup(138434)) is string text) || string.IsNullOrEmpty(text))
             {
                 return;
             }
-            XElement b;
+            XElement clipboardXml;
             try
             {
                 // Clipboard text that is not well-formed XML is ignored with no message.
-                b = XElement.Parse(a);
+                clipboardXml = XElement.Parse(text);
             }
             catch
             {
                 return;
             }
 
-            List<WindowDesignerManager.DesignerClipboardCustomData> c = new List<WindowDesignerManager.DesignerClipboardCustomData>();
-            XElement d = b.Element((XName)StringTable.StringTable.Lookup(138560));
-            if (d != null)
+            List<WindowDesignerManager.DesignerClipboardCustomData> customData = new List<WindowDesignerManager.DesignerClipboardCustomData>();
+            XElement customDataElement = clipboardXml.Element((XName)StringTable.StringTable.Lookup(138560));
+            if (customDataElement != null)
             {
-                foreach (XElement e in d.Elements((XName)StringTable.StringTable.Lookup(138602)))
+                foreach (XElement item in customDataElement.Elements((XName)StringTable.StringTable.Lookup(138602)))
                 {
                     try
                     {
-                        c.Add(new WindowDesignerManager.DesignerClipboardCustomData
+                        customData.Add(new WindowDesignerManager.DesignerClipboardCustomData
                         {
-                            ObjectName = e.Attribute((XName)StringTable.StringTable.Lookup(138622))?.Value,
-                            PropertyName = e.Attribute((XName)StringTable.StringTable.Lookup(43352))?.Value,
-                            Data = Convert.FromBase64String(e.Value ?? string.Empty),
+                            ObjectName = item.Attribute((XName)StringTable.StringTable.Lookup(138622))?.Value,
+                            PropertyName = item.Attribute((XName)StringTable.StringTable.Lookup(43352))?.Value,
+                            Data = Convert.FromBase64String(item.Value ?? string.Empty),
                         });
                     }
                     catch (System.FormatException)
@@ -329,54 +328,54 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
             }
 
-            WindowDesignerManager f = WindowDesignerManager.Instance;
-            string g = ResolvePasteParent(f, out int h);
+            WindowDesignerManager manager = WindowDesignerManager.Instance;
+            string parentName = ResolvePasteParent(manager, out int pageIndex);
             // All pasted elements share one history group. The group is closed in finally, so it
             // cannot stay open if pasting throws.
-            long i = f.BeginHistoryGroup();
-            List<WindowDesignerManager.CreatedDesignerControl> j;
+            long historyGroup = manager.BeginHistoryGroup();
+            List<WindowDesignerManager.CreatedDesignerControl> pasted;
             try
             {
                 // Every root child except the custom-data block is treated as a control to paste.
-                j = f.PasteControlElements(designedWindowName, b.Elements().Where(a0 => !string.Equals(a0.Name.LocalName, StringTable.StringTable.Lookup(138560), StringComparison.Ordinal)), g, h, c);
+                pasted = manager.PasteControlElements(designedWindowName, clipboardXml.Elements().Where(a0 => !string.Equals(a0.Name.LocalName, StringTable.StringTable.Lookup(138560), StringComparison.Ordinal)), parentName, pageIndex, customData);
             }
             finally
             {
-                f.EndHistoryGroup(i);
+                manager.EndHistoryGroup(historyGroup);
             }
-            if (j.Count == 0)
+            if (pasted.Count == 0)
             {
                 return;
             }
-            foreach (WindowDesignerManager.CreatedDesignerControl k in j)
+            foreach (WindowDesignerManager.CreatedDesignerControl control in pasted)
             {
-                controlsByHandle[k.WindowHandle] = k;
+                controlsByHandle[control.WindowHandle] = control;
             }
-            WindowDesignerManager.WindowXmlData l = f.GetLoadedWindow(designedWindowName);
+            WindowDesignerManager.WindowXmlData windowData = manager.GetLoadedWindow(designedWindowName);
             // Only controls that have a native handle and appear in the loaded XML are kept. If
             // none qualify, all created controls are used, so the selection is never empty here.
-            List<WindowDesignerManager.CreatedDesignerControl> m = j
-                .Where(n => n.WindowHandle != System.IntPtr.Zero && l?.RootElement?.Descendants().Any(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, n.Name, StringComparison.Ordinal)) == true)
+            List<WindowDesignerManager.CreatedDesignerControl> kept = pasted
+                .Where(control => control.WindowHandle != System.IntPtr.Zero && windowData?.RootElement?.Descendants().Any(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, control.Name, StringComparison.Ordinal)) == true)
                 .ToList();
-            if (m.Count == 0)
+            if (kept.Count == 0)
             {
-                m = j.ToList();
+                kept = pasted.ToList();
             }
-            foreach (WindowDesignerManager.CreatedDesignerControl n in m)
+            foreach (WindowDesignerManager.CreatedDesignerControl control in kept)
             {
                 // Names are added to the exclusion set before arranging. FindControlElement then
                 // treats these controls as outside grid layout.
-                excludedNames.Add(n.Name);
+                excludedNames.Add(control.Name);
             }
-            foreach (WindowDesignerManager.CreatedDesignerControl n in m)
+            foreach (WindowDesignerManager.CreatedDesignerControl control in kept)
             {
-                ArrangeControlBounds(n);
+                ArrangeControlBounds(control);
             }
             RefreshOpenWindowFromManager(false, false);
             selectedControls.Clear();
-            selectedControls.AddRange(m);
+            selectedControls.AddRange(kept);
             // The last pasted control becomes the primary selection.
-            selectedDesigner = m.Last();
+            selectedDesigner = kept.Last();
             isWindowSelected = false;
             ApplyLoadedWindow();
             RefreshAllHandles();
@@ -385,54 +384,54 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ArrangeControlBounds(WindowDesignerManager.CreatedDesignerControl a)
+        private void ArrangeControlBounds(WindowDesignerManager.CreatedDesignerControl control)
         {
-            if (a == null || a.WindowHandle == System.IntPtr.Zero || !IsWindow(a.WindowHandle))
+            if (control == null || control.WindowHandle == System.IntPtr.Zero || !IsWindow(control.WindowHandle))
             {
                 return;
             }
-            WindowDesignerManager.WindowXmlData b = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
-            XElement c = b?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, a.Name, StringComparison.Ordinal));
-            if (c == null || !IsGridContainer(c) || !GetWindowRect(a.WindowHandle, out RECT d))
+            WindowDesignerManager.WindowXmlData windowData = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
+            XElement element = windowData?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, control.Name, StringComparison.Ordinal));
+            if (element == null || !IsGridContainer(element) || !GetWindowRect(control.WindowHandle, out RECT rect))
             {
                 return;
             }
-            System.IntPtr e = FindControlHandle(a.Name);
-            POINT f = new POINT { X = 0, Y = 0 };
-            if (e == System.IntPtr.Zero || !ClientToScreen(e, ref f))
+            System.IntPtr parentHandle = FindControlHandle(control.Name);
+            POINT origin = new POINT { X = 0, Y = 0 };
+            if (parentHandle == System.IntPtr.Zero || !ClientToScreen(parentHandle, ref origin))
             {
                 return;
             }
-            MoveWindow(a.WindowHandle, d.Left - f.X, d.Top - f.Y, System.Math.Max(1, d.Right - d.Left), System.Math.Max(1, d.Bottom - d.Top), true);
+            MoveWindow(control.WindowHandle, rect.Left - origin.X, rect.Top - origin.Y, System.Math.Max(1, rect.Right - rect.Left), System.Math.Max(1, rect.Bottom - rect.Top), true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private string ResolvePasteParent(WindowDesignerManager a, out int b)
+        private string ResolvePasteParent(WindowDesignerManager manager, out int pageIndex)
         {
             // -1 means no tab page. It stays -1 unless the target has component type 2.
-            b = -1;
-            if (selectedDesigner == null || a == null)
+            pageIndex = -1;
+            if (selectedDesigner == null || manager == null)
             {
                 return designedWindowName;
             }
-            WindowDesignerManager.DynamicComponentInfo c = a.GetAllComponentsMetadata().FirstOrDefault(MatchesComponentTypeInfo);
-            if (c == null)
+            WindowDesignerManager.DynamicComponentInfo componentInfo = manager.GetAllComponentsMetadata().FirstOrDefault(MatchesComponentTypeInfo);
+            if (componentInfo == null)
             {
                 return designedWindowName;
             }
             // Type 2 pastes into the tab page last remembered for this control, or into page 0 if
             // none was recorded.
-            if (c.组件类型 == 2)
+            if (componentInfo.组件类型 == 2)
             {
-                if (!controlPageIndexes.TryGetValue(selectedDesigner.Name, out b))
+                if (!controlPageIndexes.TryGetValue(selectedDesigner.Name, out pageIndex))
                 {
-                    b = 0;
+                    pageIndex = 0;
                 }
                 return selectedDesigner.Name;
             }
             // Only types 1, 2 and 4 accept pasted children; anything else pastes into the window
             // itself.
-            if (c.组件类型 != 1 && c.组件类型 != 4)
+            if (componentInfo.组件类型 != 1 && componentInfo.组件类型 != 4)
             {
                 return designedWindowName;
             }
@@ -440,36 +439,35 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool FindControlElement(string a, out XElement b, out XElement c)
+        private bool FindControlElement(string controlName, out XElement element, out XElement layoutParent)
         {
-            b = null;
-            c = null;
-            string d = a;
-            if (string.IsNullOrEmpty(d))
+            element = null;
+            layoutParent = null;
+            if (string.IsNullOrEmpty(controlName))
             {
                 return false;
             }
-            if (excludedNames.Contains(d))
+            if (excludedNames.Contains(controlName))
             {
                 return false;
             }
-            b = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, d, StringComparison.Ordinal));
-            if (b == null)
+            element = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, controlName, StringComparison.Ordinal));
+            if (element == null)
             {
                 return false;
             }
             // A single wrapper element between the control and its container is skipped to reach
             // the layout parent.
-            c = string.Equals(b.Parent?.Name.LocalName, StringTable.StringTable.Lookup(138638), StringComparison.Ordinal) ? b.Parent?.Parent : b.Parent;
+            layoutParent = string.Equals(element.Parent?.Name.LocalName, StringTable.StringTable.Lookup(138638), StringComparison.Ordinal) ? element.Parent?.Parent : element.Parent;
             // True only for a control inside a grid container that already has the cell attribute
             // that EnsureControlAttributes adds.
-            return c != null && IsGridContainer(c) && b.Attribute((XName)StringTable.StringTable.Lookup(134356)) != null;
+            return layoutParent != null && IsGridContainer(layoutParent) && element.Attribute((XName)StringTable.StringTable.Lookup(134356)) != null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool HasControlElement(string a)
+        private bool HasControlElement(string controlName)
         {
-            return FindControlElement(a, out XElement _, out XElement _);
+            return FindControlElement(controlName, out XElement _, out XElement _);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -491,16 +489,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return false;
             }
-            if (!FindControlElement(selectedControls[0].Name, out XElement a, out XElement b) || !FindControlElement(selectedControls[1].Name, out XElement c, out XElement d))
+            if (!FindControlElement(selectedControls[0].Name, out XElement first, out XElement firstParent) || !FindControlElement(selectedControls[1].Name, out XElement second, out XElement secondParent))
             {
                 return false;
             }
             // Swapping requires the same layout container, the same direct XML parent, and the
             // cell attribute on both controls.
-            return object.ReferenceEquals(b, d)
-                && object.ReferenceEquals(a.Parent, c.Parent)
-                && a.Attribute((XName)StringTable.StringTable.Lookup(134356)) != null
-                && c.Attribute((XName)StringTable.StringTable.Lookup(134356)) != null;
+            return object.ReferenceEquals(firstParent, secondParent)
+                && object.ReferenceEquals(first.Parent, second.Parent)
+                && first.Attribute((XName)StringTable.StringTable.Lookup(134356)) != null
+                && second.Attribute((XName)StringTable.StringTable.Lookup(134356)) != null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -510,29 +508,29 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return;
             }
-            WindowDesignerManager a = WindowDesignerManager.Instance;
+            WindowDesignerManager manager = WindowDesignerManager.Instance;
             // The conditions are checked again because the XML may have changed since
             // CanSwapTwoControls ran.
-            if (!FindControlElement(selectedControls[0].Name, out XElement b, out XElement c) || !FindControlElement(selectedControls[1].Name, out XElement d, out XElement e) || !object.ReferenceEquals(c, e))
+            if (!FindControlElement(selectedControls[0].Name, out XElement first, out XElement firstParent) || !FindControlElement(selectedControls[1].Name, out XElement second, out XElement secondParent) || !object.ReferenceEquals(firstParent, secondParent))
             {
                 return;
             }
 
-            WindowDesignerManager.WindowStateSnapshot f = a.CaptureWindowStateSnapshot(designedWindowName);
-            string g = b.Attribute((XName)StringTable.StringTable.Lookup(134356))?.Value;
-            string h = d.Attribute((XName)StringTable.StringTable.Lookup(134356))?.Value;
+            WindowDesignerManager.WindowStateSnapshot before = manager.CaptureWindowStateSnapshot(designedWindowName);
+            string firstCell = first.Attribute((XName)StringTable.StringTable.Lookup(134356))?.Value;
+            string secondCell = second.Attribute((XName)StringTable.StringTable.Lookup(134356))?.Value;
             // Empty or equal values return before any edit, so no history entry is recorded.
-            if (string.IsNullOrEmpty(g) || string.IsNullOrEmpty(h) || string.Equals(g, h, StringComparison.Ordinal))
+            if (string.IsNullOrEmpty(firstCell) || string.IsNullOrEmpty(secondCell) || string.Equals(firstCell, secondCell, StringComparison.Ordinal))
             {
                 return;
             }
-            b.SetAttributeValue((XName)StringTable.StringTable.Lookup(134356), (object)h);
-            d.SetAttributeValue((XName)StringTable.StringTable.Lookup(134356), (object)g);
-            WindowDesignerManager.WindowStateSnapshot i = a.CaptureWindowStateSnapshot(designedWindowName);
+            first.SetAttributeValue((XName)StringTable.StringTable.Lookup(134356), (object)secondCell);
+            second.SetAttributeValue((XName)StringTable.StringTable.Lookup(134356), (object)firstCell);
+            WindowDesignerManager.WindowStateSnapshot after = manager.CaptureWindowStateSnapshot(designedWindowName);
             // A history entry for the root container is recorded under the window name; otherwise
             // under the container's own attribute.
-            string j = object.ReferenceEquals(c, a.GetLoadedWindow(designedWindowName)?.RootElement) ? designedWindowName : c.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value;
-            a.RecordWindowSnapshotChange(designedWindowName, j, StringTable.StringTable.Lookup(133828), -1, f, i);
+            string historyName = object.ReferenceEquals(firstParent, manager.GetLoadedWindow(designedWindowName)?.RootElement) ? designedWindowName : firstParent.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value;
+            manager.RecordWindowSnapshotChange(designedWindowName, historyName, StringTable.StringTable.Lookup(133828), -1, before, after);
             RefreshOpenWindowFromManager(false, false);
             RefreshAllHandles();
             ShowSelectionInPanel();
@@ -540,19 +538,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal void HandleClipboardCommand(int a)
+        internal void HandleClipboardCommand(int command)
         {
-            if (a == 4)
+            if (command == 4)
             {
                 CopySelectionToClipboard(false);
                 return;
             }
-            if (a == 5)
+            if (command == 5)
             {
                 CopySelectionToClipboard(true);
                 return;
             }
-            if (a == 6)
+            if (command == 6)
             {
                 PasteFromClipboard();
             }
@@ -576,50 +574,50 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ReorderControls(bool a)
+        private void ReorderControls(bool toFront)
         {
             // Each control's flag is sent to the host first and then applied to the loaded XML.
-            foreach (WindowDesignerManager.CreatedDesignerControl b in selectedControls)
+            foreach (WindowDesignerManager.CreatedDesignerControl control in selectedControls)
             {
-                Designer.HostPipeClient.Instance().SetBoolProperty(designedWindowName, b.Name, a);
-                WindowDesignerManager.Instance.ReorderControl(designedWindowName, b.Name, a);
+                Designer.HostPipeClient.Instance().SetBoolProperty(designedWindowName, control.Name, toFront);
+                WindowDesignerManager.Instance.ReorderControl(designedWindowName, control.Name, toFront);
             }
             ApplyLoadedWindow();
             RaiseAllWindows();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool TryGetCommonParentHandle(out List<WindowDesignerManager.CreatedDesignerControl> a, out System.IntPtr b)
+        private bool TryGetCommonParentHandle(out List<WindowDesignerManager.CreatedDesignerControl> controls, out System.IntPtr parentHandle)
         {
-            a = selectedControls.Where(a0 => a0 != null).ToList();
-            b = System.IntPtr.Zero;
+            controls = selectedControls.Where(a0 => a0 != null).ToList();
+            parentHandle = System.IntPtr.Zero;
             // True only for two or more native windows that share one valid native parent. Any
             // control that is in lockedControlNames or in grid layout makes this return false.
-            if (isWindowSelected || a.Count < 2)
+            if (isWindowSelected || controls.Count < 2)
             {
                 return false;
             }
-            foreach (WindowDesignerManager.CreatedDesignerControl c in a)
+            foreach (WindowDesignerManager.CreatedDesignerControl control in controls)
             {
-                if (lockedControlNames.Contains(c.Name) || HasControlElement(c.Name) || c.WindowHandle == System.IntPtr.Zero || !IsWindow(c.WindowHandle))
+                if (lockedControlNames.Contains(control.Name) || HasControlElement(control.Name) || control.WindowHandle == System.IntPtr.Zero || !IsWindow(control.WindowHandle))
                 {
                     return false;
                 }
-                System.IntPtr d = GetParent(c.WindowHandle);
-                if (d == System.IntPtr.Zero || !IsWindow(d))
+                System.IntPtr controlParent = GetParent(control.WindowHandle);
+                if (controlParent == System.IntPtr.Zero || !IsWindow(controlParent))
                 {
                     return false;
                 }
-                if (b == System.IntPtr.Zero)
+                if (parentHandle == System.IntPtr.Zero)
                 {
-                    b = d;
+                    parentHandle = controlParent;
                 }
-                else if (d != b)
+                else if (controlParent != parentHandle)
                 {
                     return false;
                 }
             }
-            return b != System.IntPtr.Zero;
+            return parentHandle != System.IntPtr.Zero;
         }
     }
 }
