@@ -23,7 +23,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             EnableSmartAlignmentByDefault = false;
             ShowAlignmentGuides = true;
-            defaultHandle = System.IntPtr.Zero;
+            hostBackgroundBrush = System.IntPtr.Zero;
         }
 
         /// <summary>

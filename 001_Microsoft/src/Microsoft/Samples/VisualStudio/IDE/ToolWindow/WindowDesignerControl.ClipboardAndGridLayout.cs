@@ -203,7 +203,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// the parent's class, not only this one.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ApplyDesignerCursor()
+        private void ApplyHostBackgroundBrush()
         {
             if (hostPanel == null || hostPanel.IsDisposed)
             {
@@ -216,13 +216,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             // The brush is created once and cached. Its color is fixed by the theme that is active
             // at that moment.
-            if (defaultHandle == System.IntPtr.Zero)
+            if (hostBackgroundBrush == System.IntPtr.Zero)
             {
-                defaultHandle = CreateSolidBrush((uint)(isDarkTheme ? 2499877 : 15326166));
+                hostBackgroundBrush = CreateSolidBrush((uint)(isDarkTheme ? 2499877 : 15326166));
             }
-            if (defaultHandle != System.IntPtr.Zero)
+            if (hostBackgroundBrush != System.IntPtr.Zero)
             {
-                SetClassLongPtr(parentHandle, -10, defaultHandle);
+                SetClassLongPtr(parentHandle, -10, hostBackgroundBrush);
             }
         }
 

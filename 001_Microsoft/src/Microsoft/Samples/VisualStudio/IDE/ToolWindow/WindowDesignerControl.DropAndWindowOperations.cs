@@ -26,7 +26,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             EnableSmartAlignmentByDefault = false;
             // 但显示对齐辅助线
             ShowAlignmentGuides = true;
-            defaultHandle = IntPtr.Zero;
+            hostBackgroundBrush = IntPtr.Zero;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(

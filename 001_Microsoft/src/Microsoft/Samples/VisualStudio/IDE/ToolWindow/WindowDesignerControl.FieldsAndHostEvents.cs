@@ -11,7 +11,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
     {
         private static bool EnableSmartAlignmentByDefault;
         private static bool ShowAlignmentGuides;
-        private static IntPtr defaultHandle;
+        private static IntPtr hostBackgroundBrush;
 
         // The designed window and the WinForms panel that hosts it.
         private string designedWindowName;
@@ -117,7 +117,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             uint themeColor = GlobalConfig.GetVsThemeBackgroundColor();
             isDarkTheme = (themeColor & 0xFF) <= 200 || ((themeColor >> 8) & 0xFF) <= 200 || ((themeColor >> 16) & 0xFF) <= 200;
-            ApplyDesignerCursor();
+            ApplyHostBackgroundBrush();
         }
 
         private static string GetDesignerAttribute(XElement element, string attributeName) => element?.Attribute(attributeName)?.Value;
