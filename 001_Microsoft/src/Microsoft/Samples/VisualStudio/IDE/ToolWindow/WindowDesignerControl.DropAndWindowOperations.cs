@@ -383,10 +383,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             HideResizeHandles();
             ClearSelection();
             HideOverlay();
-            disposableLayer?.Dispose();
-            disposableLayer = null;
-            overlayLayer?.Dispose();
-            overlayLayer = null;
+            dragBorderLayer?.Dispose();
+            dragBorderLayer = null;
+            highlightBorderLayer?.Dispose();
+            highlightBorderLayer = null;
             if (overlayPicture != null)
             {
                 overlayPicture.Image = null;

@@ -134,7 +134,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private void ShowMarkerAt(int x, int y)
         {
             int half = ScaleToDevice(3);
-            disposableLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(x - half, y - half, x + half, y + half), false, (float)GetDesignerRenderDpiScale(), null, true, 1f);
+            dragBorderLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(x - half, y - half, x + half, y + half), false, (float)GetDesignerRenderDpiScale(), null, true, 1f);
         }
 
         private RECT GetDropRect(POINT dropPoint) => new RECT
@@ -202,7 +202,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             pendingParentName = null;
             pendingInsertIndex = -1;
             pendingCreationMode = PlacementEdge.None;
-            overlayLayer?.HideBorder();
+            highlightBorderLayer?.HideBorder();
         }
 
         // A bar along the container edge where the dragged control would get a new track.
@@ -219,14 +219,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 case PlacementEdge.Bottom: bar.Top = bar.Bottom - thickness; break;
                 case PlacementEdge.Left: bar.Right = bar.Left + thickness; break;
             }
-            overlayLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(bar.Left, bar.Top, bar.Right, bar.Bottom), false, (float)GetDesignerRenderDpiScale(), System.Drawing.Color.DodgerBlue, true, 1f);
+            highlightBorderLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(bar.Left, bar.Top, bar.Right, bar.Bottom), false, (float)GetDesignerRenderDpiScale(), System.Drawing.Color.DodgerBlue, true, 1f);
         }
 
         private void ResetDropTarget()
         {
             actualGeometryWidth = -1;
             actualGeometryHeight = -1;
-            overlayLayer?.HideBorder();
+            highlightBorderLayer?.HideBorder();
         }
 
         // Outlines the grid cell that a grid child dragged to rect would move to.
@@ -234,7 +234,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             RECT? cell = ComputeActualGeometry(rect, controlName);
             if (cell.HasValue)
-                overlayLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(cell.Value.Left, cell.Value.Top, cell.Value.Right, cell.Value.Bottom), false, (float)GetDesignerRenderDpiScale(), System.Drawing.Color.DodgerBlue, false, 2f);
+                highlightBorderLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(cell.Value.Left, cell.Value.Top, cell.Value.Right, cell.Value.Bottom), false, (float)GetDesignerRenderDpiScale(), System.Drawing.Color.DodgerBlue, false, 2f);
         }
 
         // The cell of the control's grid container under the centre of rect: its column and row

@@ -185,15 +185,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 hostWindowHandle = windowHandle;
                 UpdateCanvasSize();
 
-                if (disposableLayer == null)
+                if (dragBorderLayer == null)
                 {
                     // 2 is GA_ROOT. Each overlay is attached to the top-level window that contains
                     // the host panel.
-                    disposableLayer = new BorderOverlay.LayeredBorderWindow(GetAncestor(hostPanel.Handle, 2u));
+                    dragBorderLayer = new BorderOverlay.LayeredBorderWindow(GetAncestor(hostPanel.Handle, 2u));
                 }
-                if (overlayLayer == null)
+                if (highlightBorderLayer == null)
                 {
-                    overlayLayer = new BorderOverlay.LayeredBorderWindow(GetAncestor(hostPanel.Handle, 2u));
+                    highlightBorderLayer = new BorderOverlay.LayeredBorderWindow(GetAncestor(hostPanel.Handle, 2u));
                 }
                 // Width and height are stored in logical units, rounded away from zero, so 380.5
                 // becomes 381.

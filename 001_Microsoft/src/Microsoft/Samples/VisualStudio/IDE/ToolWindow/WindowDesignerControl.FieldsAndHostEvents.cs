@@ -63,8 +63,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private System.Windows.Forms.PictureBox overlayPicture;
         private System.Drawing.Bitmap capturedImage;
         private DateTime snapshotRefreshUtc;
-        private BorderOverlay.LayeredBorderWindow disposableLayer;
-        private BorderOverlay.LayeredBorderWindow overlayLayer;
+        private BorderOverlay.LayeredBorderWindow dragBorderLayer;
+        private BorderOverlay.LayeredBorderWindow highlightBorderLayer;
 
         // Pending creation and drop.
         private string pendingWindowName;

@@ -132,11 +132,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void DrawOverlayRectangle(RECT rect, bool single)
         {
-            disposableLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom), single, (float)GetDesignerRenderDpiScale(), null, false, 1f);
+            dragBorderLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom), single, (float)GetDesignerRenderDpiScale(), null, false, 1f);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void HideOverlay() => disposableLayer?.HideBorder();
+        private void HideOverlay() => dragBorderLayer?.HideBorder();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void HighlightControl(string controlName)
@@ -150,15 +150,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (control == null || !IsValidControlChain(control) || !TryGetWindowRect(control.WindowHandle, out var rect)) { HideHighlight(); return; }
             // Created once, and only when the host panel has a live handle. Until then, ShowBorder
             // is skipped.
-            if (overlayLayer == null && hostPanel != null && !hostPanel.IsDisposed && hostPanel.IsHandleCreated) overlayLayer = new BorderOverlay.LayeredBorderWindow(GetAncestor(hostPanel.Handle, 2u));
-            overlayLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom), false, (float)GetDesignerRenderDpiScale(), System.Drawing.Color.Magenta, true, 3f);
+            if (highlightBorderLayer == null && hostPanel != null && !hostPanel.IsDisposed && hostPanel.IsHandleCreated) highlightBorderLayer = new BorderOverlay.LayeredBorderWindow(GetAncestor(hostPanel.Handle, 2u));
+            highlightBorderLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom), false, (float)GetDesignerRenderDpiScale(), System.Drawing.Color.Magenta, true, 3f);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void HideHighlight()
         {
             if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke((Action)(HideHighlight)); return; }
-            overlayLayer?.HideBorder();
+            highlightBorderLayer?.HideBorder();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
