@@ -27,10 +27,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (side == PlacementEdge.None || string.IsNullOrEmpty(targetName)
                 || string.IsNullOrEmpty(childName)) return false;
             var mgr = WindowDesignerManager.Instance;
-            var win = mgr.GetLoadedWindow(designedWindowName)?.RootElement;
+            var root = mgr.GetLoadedWindow(designedWindowName)?.RootElement;
             var targetElement = string.Equals(targetName, designedWindowName,
-                StringComparison.Ordinal) ? win
-                : win?.Descendants().FirstOrDefault(n => string.Equals(
+                StringComparison.Ordinal) ? root
+                : root?.Descendants().FirstOrDefault(n => string.Equals(
                     GetDesignerAttribute(n, StringTable.StringTable.Lookup(134806)),
                     targetName, StringComparison.Ordinal));
             if (targetElement == null) return false;
@@ -43,32 +43,32 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var childElement = GetNamedElements(targetElement).FirstOrDefault(n => string.Equals(GetElementName(n),
                 childName, StringComparison.Ordinal));
             if (childElement == null) return false;
-            var t = side == PlacementEdge.Top; var d = side == PlacementEdge.Bottom;
-            var l = side == PlacementEdge.Left; var r = side == PlacementEdge.Right;
+            var isTop = side == PlacementEdge.Top; var isBottom = side == PlacementEdge.Bottom;
+            var isLeft = side == PlacementEdge.Left; var isRight = side == PlacementEdge.Right;
             // Shifts every other child before the new track is added. A top edge moves each row
             // index (cell[0]) down by one, and a left edge moves each column index (cell[1]) right
             // by one. Bottom and right edges add a track past the existing ones, so nothing
             // shifts. A cell that fails to parse is rewritten as 0,0,1,1.
-            foreach (var nd in GetNamedElements(targetElement))
+            foreach (var sibling in GetNamedElements(targetElement))
             {
-                if (nd == childElement) continue; ResetDesignerAttachments(nd);
-                if (!TryParseIntList(nd.Attribute(StringTable.StringTable.Lookup(134356))?.Value, 4, new[] { 0, 0, 1, 1 }, out var cell))
+                if (sibling == childElement) continue; ResetDesignerAttachments(sibling);
+                if (!TryParseIntList(sibling.Attribute(StringTable.StringTable.Lookup(134356))?.Value, 4, new[] { 0, 0, 1, 1 }, out var cell))
                     cell = new[] { 0, 0, 1, 1 };
-                if (t) cell[0]++;
-                if (l) cell[1]++;
-                nd.SetAttributeValue(StringTable.StringTable.Lookup(134356), string.Join(StringTable.StringTable.Lookup(99150), cell));
+                if (isTop) cell[0]++;
+                if (isLeft) cell[1]++;
+                sibling.SetAttributeValue(StringTable.StringTable.Lookup(134356), string.Join(StringTable.StringTable.Lookup(99150), cell));
             }
-            if (t) targetElement.SetAttributeValue(StringTable.StringTable.Lookup(134384), StringTable.StringTable.Lookup(138646) + targetElement.Attribute(StringTable.StringTable.Lookup(134384)).Value);
-            else if (d) targetElement.SetAttributeValue(StringTable.StringTable.Lookup(134384), targetElement.Attribute(StringTable.StringTable.Lookup(134384)).Value + StringTable.StringTable.Lookup(138654));
-            else if (l) targetElement.SetAttributeValue(StringTable.StringTable.Lookup(134422), StringTable.StringTable.Lookup(138646) + targetElement.Attribute(StringTable.StringTable.Lookup(134422)).Value);
-            else if (r) targetElement.SetAttributeValue(StringTable.StringTable.Lookup(134422), targetElement.Attribute(StringTable.StringTable.Lookup(134422)).Value + StringTable.StringTable.Lookup(138654));
+            if (isTop) targetElement.SetAttributeValue(StringTable.StringTable.Lookup(134384), StringTable.StringTable.Lookup(138646) + targetElement.Attribute(StringTable.StringTable.Lookup(134384)).Value);
+            else if (isBottom) targetElement.SetAttributeValue(StringTable.StringTable.Lookup(134384), targetElement.Attribute(StringTable.StringTable.Lookup(134384)).Value + StringTable.StringTable.Lookup(138654));
+            else if (isLeft) targetElement.SetAttributeValue(StringTable.StringTable.Lookup(134422), StringTable.StringTable.Lookup(138646) + targetElement.Attribute(StringTable.StringTable.Lookup(134422)).Value);
+            else if (isRight) targetElement.SetAttributeValue(StringTable.StringTable.Lookup(134422), targetElement.Attribute(StringTable.StringTable.Lookup(134422)).Value + StringTable.StringTable.Lookup(138654));
             ResetDesignerAttachments(childElement);
             // The counts were read before the track was added, so rows.Count and columns.Count are
             // the index of an appended track. For example, with 3 rows and 2 columns: Bottom gives
             // row 3, column 0, span 1x2, and Left gives row 0, column 0, span 3x1. In both cases
             // the child covers the whole new edge.
-            var row = t ? 0 : d ? rows.Count : 0; var column = l ? 0 : r ? columns.Count : 0;
-            var rowSpan = (l || r) ? rows.Count : 1; var columnSpan = (t || d) ? columns.Count : 1;
+            var row = isTop ? 0 : isBottom ? rows.Count : 0; var column = isLeft ? 0 : isRight ? columns.Count : 0;
+            var rowSpan = (isLeft || isRight) ? rows.Count : 1; var columnSpan = (isTop || isBottom) ? columns.Count : 1;
             childElement.SetAttributeValue(StringTable.StringTable.Lookup(134356), string.Format(System.Globalization.CultureInfo.InvariantCulture, StringTable.StringTable.Lookup(138662), row, column, rowSpan, columnSpan));
             childElement.SetAttributeValue(StringTable.StringTable.Lookup(134604), StringTable.StringTable.Lookup(1184));
             childElement.SetAttributeValue(StringTable.StringTable.Lookup(134702), StringTable.StringTable.Lookup(1184));
