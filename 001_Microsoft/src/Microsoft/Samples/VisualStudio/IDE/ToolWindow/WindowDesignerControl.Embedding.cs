@@ -569,12 +569,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             try
             {
-                PropertyPanelControl gridContainer = FindPropertyPanel();
-                if (gridContainer != null)
+                PropertyPanelControl propertyPanel = FindPropertyPanel();
+                if (propertyPanel != null)
                 {
                     // Values are in logical units, matching what is written to the XML.
-                    gridContainer.UpdatePropertyValue(StringTable.StringTable.Lookup(133886), width.ToString());
-                    gridContainer.UpdatePropertyValue(StringTable.StringTable.Lookup(133894), height.ToString());
+                    propertyPanel.UpdatePropertyValue(StringTable.StringTable.Lookup(133886), width.ToString());
+                    propertyPanel.UpdatePropertyValue(StringTable.StringTable.Lookup(133894), height.ToString());
                 }
             }
             catch (Exception)
@@ -763,15 +763,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal void RegisterControlOrder(string 控件名, int 属性个数)
+        internal void SetSelectedPage(string controlName, int pageIndex)
         {
             ControlNameFilter2 filter = new ControlNameFilter2();
-            filter.controlName = 控件名;
-            // Empty names and negative counts are ignored.
-            if (string.IsNullOrEmpty(filter.controlName) || 属性个数 < 0) return;
+            filter.controlName = controlName;
+            // Empty names and negative page indexes are ignored.
+            if (string.IsNullOrEmpty(filter.controlName) || pageIndex < 0) return;
             // The value stored here is what ResolveParentName later reads as the page index for
             // drops onto this control.
-            controlPageIndexes[filter.controlName] = 属性个数;
+            controlPageIndexes[filter.controlName] = pageIndex;
             WindowDesignerManager.CreatedDesignerControl control = controlsByHandle.Values.FirstOrDefault(filter.Matches);
             if (control != null)
             {

@@ -197,7 +197,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         // Host event 105: the user switched a multi-page control's page.
-        internal void SelectTab(string controlName, int pageIndex) => RegisterControlOrder(controlName, pageIndex);
+        internal void SelectTab(string controlName, int pageIndex) => SetSelectedPage(controlName, pageIndex);
 
         // Host event 106: the window itself was clicked.
         internal void ActivateDialog() => SelectWindow(true);
