@@ -38,14 +38,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			[System.Diagnostics.DebuggerHidden]
 			void System.IDisposable.Dispose()
 			{
-				int a = this.state;
-				if ((uint)(a - -4) <= 1u || (uint)(a - 1) <= 1u)
+				int currentState = this.state;
+				if ((uint)(currentState - -4) <= 1u || (uint)(currentState - 1) <= 1u)
 				{
 					try
 					{
 						// In states -3 and 1 only the outer enumerator is open. The return still
 						// passes through the outer finally, so that enumerator is disposed.
-						if (a != -4 && a != 2)
+						if (currentState != -4 && currentState != 2)
 						{
 							return;
 						}
@@ -90,7 +90,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 							completed = true;
 							return false;
 						}
-						this.innerEnumerator = this.container.Elements().GetEnumerator();
+						this.childEnumerator = this.container.Elements().GetEnumerator();
 						this.state = -3;
 						break;
 					// State 1: the last item was a direct child. Resume the loop over the
@@ -116,9 +116,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 						{
 							// Nested items pass through unchanged. The order is depth-first, in
 							// document order.
-							if (this.innerEnumerator2.MoveNext())
+							if (this.nestedEnumerator.MoveNext())
 							{
-								this.currentElement = this.innerEnumerator2.Current;
+								this.currentElement = this.nestedEnumerator.Current;
 								this.state = 2;
 								completed = true;
 								return true;
@@ -126,14 +126,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 							// The nested enumerator is disposed as soon as it runs out, not held
 							// until the outer loop ends.
 							this.DisposeInnerEnumerator();
-							this.innerEnumerator2 = null;
+							this.nestedEnumerator = null;
 							resumeNested = false;
 						}
-						if (!this.innerEnumerator.MoveNext())
+						if (!this.childEnumerator.MoveNext())
 						{
 							break;
 						}
-						System.Xml.Linq.XElement child = this.innerEnumerator.Current;
+						System.Xml.Linq.XElement child = this.childEnumerator.Current;
 						if (child.Attribute((System.Xml.Linq.XName) StringTable.StringTable.Lookup(134806)) != null)
 						{
 							this.currentElement = child;
@@ -143,14 +143,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 						}
 						// Recursion goes into an unnamed child only, so a deep chain of unnamed
 						// elements nests one enumerator per level.
-						this.innerEnumerator2 = Microsoft.Samples.VisualStudio.IDE.ToolWindow.WindowDesignerControl.GetNamedElements(child).GetEnumerator();
+						this.nestedEnumerator = Microsoft.Samples.VisualStudio.IDE.ToolWindow.WindowDesignerControl.GetNamedElements(child).GetEnumerator();
 						this.state = -4;
 						resumeNested = true;
 					}
 					// Sets state -1 before returning false, so a later MoveNext lands in the
 					// default case.
 					this.DisposeOuterEnumerator();
-					this.innerEnumerator = null;
+					this.childEnumerator = null;
 					completed = true;
 					return false;
 				}
@@ -169,9 +169,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			private void DisposeOuterEnumerator()
 			{
 				this.state = -1;
-				if (this.innerEnumerator != null)
+				if (this.childEnumerator != null)
 				{
-					this.innerEnumerator.Dispose();
+					this.childEnumerator.Dispose();
 				}
 			}
 			/// <summary>
@@ -182,9 +182,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			private void DisposeInnerEnumerator()
 			{
 				this.state = -3;
-				if (this.innerEnumerator2 != null)
+				if (this.nestedEnumerator != null)
 				{
-					this.innerEnumerator2.Dispose();
+					this.nestedEnumerator.Dispose();
 				}
 			}
 			System.Xml.Linq.XElement System.Collections.Generic.IEnumerator<System.Xml.Linq.XElement>.Current
@@ -216,21 +216,21 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			[System.Diagnostics.DebuggerHidden]
 			System.Collections.Generic.IEnumerator<System.Xml.Linq.XElement> System.Collections.Generic.IEnumerable<System.Xml.Linq.XElement>.GetEnumerator()
 			{
-				Microsoft.Samples.VisualStudio.IDE.ToolWindow.WindowDesignerControl.ElementIterator a;
+				Microsoft.Samples.VisualStudio.IDE.ToolWindow.WindowDesignerControl.ElementIterator iterator;
 				// The instance is reused only when it has not been enumerated yet (-2) and the
 				// call is on the creating thread. Any other case gets a fresh instance, so two
 				// enumerations never share a cursor.
 				if (this.state == -2 && this.initialThreadId == System.Environment.CurrentManagedThreadId)
 				{
 					this.state = 0;
-					a = this;
+					iterator = this;
 				}
 				else
 				{
-					a = new Microsoft.Samples.VisualStudio.IDE.ToolWindow.WindowDesignerControl.ElementIterator(0);
+					iterator = new Microsoft.Samples.VisualStudio.IDE.ToolWindow.WindowDesignerControl.ElementIterator(0);
 				}
-				a.container = this.CurrentElement;
-				return a;
+				iterator.container = this.containerArgument;
+				return iterator;
 			}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 			[System.Diagnostics.DebuggerHidden]

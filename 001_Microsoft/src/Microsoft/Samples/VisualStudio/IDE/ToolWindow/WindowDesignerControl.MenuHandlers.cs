@@ -454,9 +454,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             private XElement currentElement;
             private int initialThreadId;
             private XElement container;
-            public XElement CurrentElement;
-            private IEnumerator<XElement> innerEnumerator;
-            private IEnumerator<XElement> innerEnumerator2;
+            public XElement containerArgument;
+            private IEnumerator<XElement> childEnumerator;
+            private IEnumerator<XElement> nestedEnumerator;
 
             /// <summary>
             /// The creating thread is recorded, as in compiler-style iterators, so that an
