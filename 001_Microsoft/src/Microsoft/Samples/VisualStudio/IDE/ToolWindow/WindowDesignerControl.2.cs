@@ -69,10 +69,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private static bool IsTrueString(string value)
         {
             // A null value matches none of the four strings, so it counts as false.
-            return string.Equals(value, LookupStrings.StringTable.ed8tjWdwXl(50464), StringComparison.OrdinalIgnoreCase)
-                || string.Equals(value, LookupStrings.StringTable.ed8tjWdwXl(139950), StringComparison.Ordinal)
-                || value == LookupStrings.StringTable.ed8tjWdwXl(135118)
-                || value == LookupStrings.StringTable.ed8tjWdwXl(97556);
+            return string.Equals(value, LookupStrings.StringTable.Lookup(50464), StringComparison.OrdinalIgnoreCase)
+                || string.Equals(value, LookupStrings.StringTable.Lookup(139950), StringComparison.Ordinal)
+                || value == LookupStrings.StringTable.Lookup(135118)
+                || value == LookupStrings.StringTable.Lookup(97556);
         }
 
         /// <summary>
@@ -106,14 +106,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var wm = WindowDesignerManager.Instance;
                 // This default is kept whenever the property value can't be parsed.
                 int backColor = 0xF0F0F0;
-                if (!WindowDesignerManager.UIX7C1G3mZ(
-                        wm.GetEffectivePropertyValue(windowElement, LookupStrings.StringTable.ed8tjWdwXl(139962), LookupStrings.StringTable.ed8tjWdwXl(139974)), out backColor))
+                if (!WindowDesignerManager.TryParseIntegerPrefix(
+                        wm.GetEffectivePropertyValue(windowElement, LookupStrings.StringTable.Lookup(139962), LookupStrings.StringTable.Lookup(139974)), out backColor))
                     backColor = 0xF0F0F0;
 
-                DesignerServices.ComponentRegistry.FFI7wadZ7H().o5QVtpaTBx(this.designedWindowName, backColor);
+                DesignerServices.ComponentRegistry.Instance().SetSelectedIndex(this.designedWindowName, backColor);
 
                 // 从窗口元素获取属性
-                string[] sizeParts = (windowElement?.Attribute(LookupStrings.StringTable.ed8tjWdwXl(137872))?.Value ?? LookupStrings.StringTable.ed8tjWdwXl(139994)).Split(',');
+                string[] sizeParts = (windowElement?.Attribute(LookupStrings.StringTable.Lookup(137872))?.Value ?? LookupStrings.StringTable.Lookup(139994)).Split(',');
                 // The size attribute is a comma-separated list: index 2 is the width and index 3
                 // the height. A missing or unparseable part falls back to 380 x 250.
                 float originalWidth = (sizeParts.Length > 2 && float.TryParse(sizeParts[2], out float width)) ? width : 380f;
@@ -126,16 +126,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // 边框选项：0=无边框，1/3=可调边框，其他=固定边框
                 int minOpt;
                 // An unparseable border option falls back to 2, a fixed frame.
-                if (!WindowDesignerManager.UIX7C1G3mZ(
-                        wm.GetEffectivePropertyValue(windowElement, LookupStrings.StringTable.ed8tjWdwXl(140024), LookupStrings.StringTable.ed8tjWdwXl(140032)), out minOpt))
+                if (!WindowDesignerManager.TryParseIntegerPrefix(
+                        wm.GetEffectivePropertyValue(windowElement, LookupStrings.StringTable.Lookup(140024), LookupStrings.StringTable.Lookup(140032)), out minOpt))
                     minOpt = 2;
 
                 bool hasSysMenu = IsTrueString(
-                    wm.GetEffectivePropertyValue(windowElement, LookupStrings.StringTable.ed8tjWdwXl(140038), LookupStrings.StringTable.ed8tjWdwXl(50464)));
+                    wm.GetEffectivePropertyValue(windowElement, LookupStrings.StringTable.Lookup(140038), LookupStrings.StringTable.Lookup(50464)));
                 bool allowMinimize = IsTrueString(
-                    wm.GetEffectivePropertyValue(windowElement, LookupStrings.StringTable.ed8tjWdwXl(140050), LookupStrings.StringTable.ed8tjWdwXl(50450)));
+                    wm.GetEffectivePropertyValue(windowElement, LookupStrings.StringTable.Lookup(140050), LookupStrings.StringTable.Lookup(50450)));
                 bool allowMaximize = IsTrueString(
-                    wm.GetEffectivePropertyValue(windowElement, LookupStrings.StringTable.ed8tjWdwXl(140064), LookupStrings.StringTable.ed8tjWdwXl(50450)));
+                    wm.GetEffectivePropertyValue(windowElement, LookupStrings.StringTable.Lookup(140064), LookupStrings.StringTable.Lookup(50450)));
 
                 // 清除 WS_POPUP | WS_CAPTION | WS_SYSMENU | WS_THICKFRAME | WS_MINIMIZEBOX | WS_MAXIMIZEBOX，加上 WS_CHILD | WS_CLIPSIBLINGS
                 int gWndStyle = GetWindowLong(windowHandle, -16);
@@ -199,9 +199,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // Overlays are created once per control and owned by the designer's root window
                 // (GetAncestor with GA_ROOT); later embeds reuse them.
                 if (outlineOverlay == null)
-                    outlineOverlay = new mcCioD4Ka4JeTnk6nBp.ENZxiP4qCt3CmdIpmWh(GetAncestor(designSurface.Handle, 2u));
+                    outlineOverlay = new BorderOverlay.LayeredBorderWindow(GetAncestor(designSurface.Handle, 2u));
                 if (activeOverlay == null)
-                    activeOverlay = new mcCioD4Ka4JeTnk6nBp.ENZxiP4qCt3CmdIpmWh(GetAncestor(designSurface.Handle, 2u));
+                    activeOverlay = new BorderOverlay.LayeredBorderWindow(GetAncestor(designSurface.Handle, 2u));
 
                 // The remote size is kept in logical pixels, rounded away from zero, and marked
                 // unsynced so the timers started next can push it.
@@ -214,7 +214,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // Children are rebuilt from scratch and keyed by window handle, so a repeated
                 // handle keeps only the last control created for it.
                 this.childControls.Clear();
-                DesignerEnvironment.DesignerEnvironmentHelper.KT5hWqnxCv(this);
+                DesignerEnvironment.DesignerEnvironmentHelper.RegisterDesigner(this);
 
                 // 创建现有子控件
                 foreach (var child in WindowDesignerManager.Instance.CreateExistingChildControls(this.designedWindowName))
@@ -223,15 +223,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 ApplyAllPropertiesFromXml(false, false);
-                DesignerServices.ComponentRegistry.FFI7wadZ7H().FHeViB9wsG(this.designedWindowName);
-                UiUpdateLock.Hd40YYIsaD();
+                DesignerServices.ComponentRegistry.Instance().Activate(this.designedWindowName);
+                UiUpdateLock.ResetCache();
                 // The same two calls also run in the catch block, so they happen on both the
                 // success and the failure path.
-                PaintSuspender.i8VwoVJvb();
+                PaintSuspender.ClearSnapshot();
 
                 // 完成嵌入后再显示窗口
                 ShowWindow(windowHandle, 5);
-                DesignerServices.ComponentRegistry.FFI7wadZ7H().NqoVI13qMZ(this.designedWindowName);
+                DesignerServices.ComponentRegistry.Instance().HideWindow(this.designedWindowName);
                 RefreshBGColorSnapshotRowIfNeeded();
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(deferred.ApplyDeferredSelection));
                 return true;
@@ -240,8 +240,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // Any exception leaves the window styled and reparented as far as embedding got,
                 // but still reports failure.
-                UiUpdateLock.Hd40YYIsaD();
-                PaintSuspender.i8VwoVJvb();
+                UiUpdateLock.ResetCache();
+                PaintSuspender.ClearSnapshot();
                 return false;
             }
         }
@@ -264,7 +264,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 double dpiScale = GetDpiScale();
 
-                string[] sizeParts = (windowElement?.Attribute(LookupStrings.StringTable.ed8tjWdwXl(137872))?.Value ?? LookupStrings.StringTable.ed8tjWdwXl(139994)).Split(',');
+                string[] sizeParts = (windowElement?.Attribute(LookupStrings.StringTable.Lookup(137872))?.Value ?? LookupStrings.StringTable.Lookup(139994)).Split(',');
                 float originalWidth = (sizeParts.Length > 2 && float.TryParse(sizeParts[2], out float width)) ? width : 380f;
                 float originalHeight = (sizeParts.Length > 3 && float.TryParse(sizeParts[3], out float height)) ? height : 250f;
 
@@ -528,9 +528,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             {
                                 // Old values are compared as floats against the rounded logical
                                 // size; changes under 0.001 are ignored.
-                                string[] parts = (loaded.RootElement.Attribute(LookupStrings.StringTable.ed8tjWdwXl(137872))?.Value ?? LookupStrings.StringTable.ed8tjWdwXl(139994)).Split(',');
-                                string oldWidthText = parts.Length > 2 ? parts[2] : LookupStrings.StringTable.ed8tjWdwXl(140078);
-                                string oldHeightText = parts.Length > 3 ? parts[3] : LookupStrings.StringTable.ed8tjWdwXl(140088);
+                                string[] parts = (loaded.RootElement.Attribute(LookupStrings.StringTable.Lookup(137872))?.Value ?? LookupStrings.StringTable.Lookup(139994)).Split(',');
+                                string oldWidthText = parts.Length > 2 ? parts[2] : LookupStrings.StringTable.Lookup(140078);
+                                string oldHeightText = parts.Length > 3 ? parts[3] : LookupStrings.StringTable.Lookup(140088);
                                 float oldWidth = parts.Length > 2 && float.TryParse(parts[2], out float parsedWidth) ? parsedWidth : 380f;
                                 float oldHeight = parts.Length > 3 && float.TryParse(parts[3], out float parsedHeight) ? parsedHeight : 250f;
                                 bool widthChanged = Math.Abs(oldWidth - logicalWidth) > 0.001f;
@@ -544,22 +544,22 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                     {
                                         parts[2] = logicalWidth.ToString();
                                         parts[3] = logicalHeight.ToString();
-                                        loaded.RootElement.SetAttributeValue(LookupStrings.StringTable.ed8tjWdwXl(137872), string.Join(LookupStrings.StringTable.ed8tjWdwXl(99158), parts));
+                                        loaded.RootElement.SetAttributeValue(LookupStrings.StringTable.Lookup(137872), string.Join(LookupStrings.StringTable.Lookup(99158), parts));
                                     }
 
                                     string rootName = loaded.RootElement?.Name.LocalName ?? "";
-                                    WindowDesignerManager.DynamicPropertyMeta widthMeta = manager.GetPropertyMetadata(rootName, LookupStrings.StringTable.ed8tjWdwXl(135140));
-                                    WindowDesignerManager.DynamicPropertyMeta heightMeta = manager.GetPropertyMetadata(rootName, LookupStrings.StringTable.ed8tjWdwXl(135148));
+                                    WindowDesignerManager.DynamicPropertyMeta widthMeta = manager.GetPropertyMetadata(rootName, LookupStrings.StringTable.Lookup(135140));
+                                    WindowDesignerManager.DynamicPropertyMeta heightMeta = manager.GetPropertyMetadata(rootName, LookupStrings.StringTable.Lookup(135148));
                                     // Width and height changes are recorded with the same
                                     // timestamp.
                                     long timestamp = Environment.TickCount;
                                     if (widthMeta != null && widthChanged)
                                     {
-                                        manager.RecordPropertyChange(this.designedWindowName, LookupStrings.StringTable.ed8tjWdwXl(135140), oldWidthText, logicalWidth.ToString(), widthMeta.序号, widthMeta.类型, timestamp, null);
+                                        manager.RecordPropertyChange(this.designedWindowName, LookupStrings.StringTable.Lookup(135140), oldWidthText, logicalWidth.ToString(), widthMeta.序号, widthMeta.类型, timestamp, null);
                                     }
                                     if (heightMeta != null && heightChanged)
                                     {
-                                        manager.RecordPropertyChange(this.designedWindowName, LookupStrings.StringTable.ed8tjWdwXl(135148), oldHeightText, logicalHeight.ToString(), heightMeta.序号, heightMeta.类型, timestamp, null);
+                                        manager.RecordPropertyChange(this.designedWindowName, LookupStrings.StringTable.Lookup(135148), oldHeightText, logicalHeight.ToString(), heightMeta.序号, heightMeta.类型, timestamp, null);
                                     }
                                     manager.MarkDirty(this.designedWindowName);
                                 }
@@ -585,8 +585,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 PropertyPanelControl propertyPanel = GetPropertyPanel();
                 if (propertyPanel != null)
                 {
-                    propertyPanel.UpdatePropertyValue(LookupStrings.StringTable.ed8tjWdwXl(135140), width.ToString());
-                    propertyPanel.UpdatePropertyValue(LookupStrings.StringTable.ed8tjWdwXl(135148), height.ToString());
+                    propertyPanel.UpdatePropertyValue(LookupStrings.StringTable.Lookup(135140), width.ToString());
+                    propertyPanel.UpdatePropertyValue(LookupStrings.StringTable.Lookup(135148), height.ToString());
                 }
             }
             catch (Exception)

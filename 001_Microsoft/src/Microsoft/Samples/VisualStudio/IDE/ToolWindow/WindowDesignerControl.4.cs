@@ -31,37 +31,37 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void AlignLeftEdge(object sender, RoutedEventArgs e) => f0SsPVWTDr(AlignEdge.Left);
+        void AlignLeftEdge(object sender, RoutedEventArgs e) => AlignSelection(AlignEdge.Left);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void AlignRightEdge(object sender, RoutedEventArgs e) => f0SsPVWTDr(AlignEdge.Right);
+        void AlignRightEdge(object sender, RoutedEventArgs e) => AlignSelection(AlignEdge.Right);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void AlignTopEdge(object sender, RoutedEventArgs e) => f0SsPVWTDr(AlignEdge.Top);
+        void AlignTopEdge(object sender, RoutedEventArgs e) => AlignSelection(AlignEdge.Top);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void AlignBottomEdge(object sender, RoutedEventArgs e) => f0SsPVWTDr(AlignEdge.Bottom);
+        void AlignBottomEdge(object sender, RoutedEventArgs e) => AlignSelection(AlignEdge.Bottom);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void AlignToHorizontalCenter(object sender, RoutedEventArgs e) => f0SsPVWTDr(AlignEdge.CenterHorizontal);
+        void AlignToHorizontalCenter(object sender, RoutedEventArgs e) => AlignSelection(AlignEdge.CenterHorizontal);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void AlignToVerticalCenter(object sender, RoutedEventArgs e) => f0SsPVWTDr(AlignEdge.CenterVertical);
+        void AlignToVerticalCenter(object sender, RoutedEventArgs e) => AlignSelection(AlignEdge.CenterVertical);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void DistributeHorizontally(object sender, RoutedEventArgs e) => f0SsPVWTDr(AlignEdge.SameWidth);
+        void DistributeHorizontally(object sender, RoutedEventArgs e) => AlignSelection(AlignEdge.SameWidth);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void DistributeVertically(object sender, RoutedEventArgs e) => f0SsPVWTDr(AlignEdge.SameHeight);
+        void DistributeVertically(object sender, RoutedEventArgs e) => AlignSelection(AlignEdge.SameHeight);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void MatchSize(object sender, RoutedEventArgs e) => f0SsPVWTDr(AlignEdge.SameSize);
+        void MatchSize(object sender, RoutedEventArgs e) => AlignSelection(AlignEdge.SameSize);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void EnableSnapping(object sender, RoutedEventArgs e) => Hwys6GGY8T(true);
+        void EnableSnapping(object sender, RoutedEventArgs e) => ReorderControls(true);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void DisableSnapping(object sender, RoutedEventArgs e) => Hwys6GGY8T(false);
+        void DisableSnapping(object sender, RoutedEventArgs e) => ReorderControls(false);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void ShowGuides(object sender, RoutedEventArgs e) => NOHsN2073l(true);
+        void ShowGuides(object sender, RoutedEventArgs e) => SetGridVisible(true);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void HideGuides(object sender, RoutedEventArgs e) => NOHsN2073l(false);
+        void HideGuides(object sender, RoutedEventArgs e) => SetGridVisible(false);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void ShowRulers(object sender, RoutedEventArgs e) => mC2sbO3lri(true);
+        void ShowRulers(object sender, RoutedEventArgs e) => SetSelectionLocked(true);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void HideRulers(object sender, RoutedEventArgs e) => mC2sbO3lri(false);
+        void HideRulers(object sender, RoutedEventArgs e) => SetSelectionLocked(false);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void ResetLayout(object sender, RoutedEventArgs e) => NpnshK61T5();
+        void ResetLayout(object sender, RoutedEventArgs e) => SelectMainTab();
         [MethodImpl(MethodImplOptions.NoInlining)]
         void RefreshDesigner(object sender, RoutedEventArgs e) => UpdateMenuState();
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -97,7 +97,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         bool IsControlNameValid(CreatedDesignerControl control)
         {
-            return xvZsc9U5A6(control.Name);
+            return HasControlElement(control.Name);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         void OnRefreshTimerTick(object sender, EventArgs e)
@@ -105,12 +105,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // The timer is stopped before the work, so each start produces a single refresh.
             refreshTimer.Stop();
             UpdatePropertyPanelSelection();
-            CR6GjJf4As();
+            RaiseAllWindows();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         void ScheduleDeferredUpdate()
         {
-            if (!DesignerEnvironment.DesignerEnvironmentHelper.NjqhCZTvC3(this))
+            if (!DesignerEnvironment.DesignerEnvironmentHelper.IsActiveDesigner(this))
             {
                 return;
             }
@@ -129,11 +129,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             // Checked again because the environment may change between scheduling and this
             // background callback running.
-            if (!DesignerEnvironment.DesignerEnvironmentHelper.NjqhCZTvC3(this))
+            if (!DesignerEnvironment.DesignerEnvironmentHelper.IsActiveDesigner(this))
             {
                 return;
             }
-            xr2G347LN9();
+            CaptureSnapshotOverlay();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         bool IsPendingControl(CreatedDesignerControl control)
@@ -143,14 +143,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         bool IsControlNameAllowed(CreatedDesignerControl control)
         {
-            return xvZsc9U5A6(control.Name);
+            return HasControlElement(control.Name);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         void OnSelectionRefreshTimerTick(object sender, EventArgs e)
         {
             // Stopping first makes each start of the timer yield one tick. Clearing the pending
             // name means a later tick with no new request refreshes nothing.
-            htGps0GeO2.Stop();
+            selectionTimer.Stop();
             string text = pendingSelectionName;
             pendingSelectionName = null;
             // Compare against designedWindowName whenever isWindowSelected is set or no designer is open;
