@@ -101,14 +101,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 WindowDesignerManager manager = WindowDesignerManager.Instance;
 
-                int xmlIndex = 0x00F0F0F0;
+                int backColor = 0x00F0F0F0;
                 // An out parameter's earlier value is never kept, so the default has to be
                 // assigned again whenever parsing fails.
-                if (!WindowDesignerManager.TryParseIntegerPrefix(manager.GetEffectivePropertyValue(windowElement, StringTable.StringTable.Lookup(138708), StringTable.StringTable.Lookup(138720)), out xmlIndex))
+                if (!WindowDesignerManager.TryParseIntegerPrefix(manager.GetEffectivePropertyValue(windowElement, StringTable.StringTable.Lookup(138708), StringTable.StringTable.Lookup(138720)), out backColor))
                 {
-                    xmlIndex = 0x00F0F0F0;
+                    backColor = 0x00F0F0F0;
                 }
-                Designer.HostPipeClient.Instance().SetSelectedIndex(designedWindowName, xmlIndex);
+                Designer.HostPipeClient.Instance().SetSelectedIndex(designedWindowName, backColor);
 
                 string windowSize = windowElement?.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? StringTable.StringTable.Lookup(138740);
                 string[] coords = windowSize.Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
