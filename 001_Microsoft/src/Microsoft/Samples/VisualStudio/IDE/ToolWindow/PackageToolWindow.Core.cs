@@ -43,15 +43,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (mcs == null) return;
 
             Guid set = GuidList.CommandSetGuid;
-            AddCommand(mcs, set, 0x2023, OnOpenItemFileInvoked, UpdateLaunchCommandStatus);
-            AddCommand(mcs, set, 0x2024, OnOpenAltItemFileInvoked, UpdateLaunchCommandStatus);
-            AddCommand(mcs, set, 0x2025, OnShowDeclarationCommand, UpdateCodeCommandVisibility);
-            AddCommand(mcs, set, 0x2026, InsertNextTestStub, UpdateCodeCommandState);
+            AddCommand(mcs, set, 0x2023, OnOpenClassHeaderInvoked, UpdateClassHeaderCommandStatus);
+            AddCommand(mcs, set, 0x2024, OnOpenLocalizedHeaderInvoked, UpdateClassHeaderCommandStatus);
+            AddCommand(mcs, set, 0x2025, OnDeleteFunctionInvoked, UpdateCodeCommandVisibility);
+            AddCommand(mcs, set, 0x2026, InsertNextMethodMarker, UpdateCodeCommandState);
             AddCommand(mcs, set, 0x2027, OnToggleFlagClicked, OnQueryFlagMenu);
-            AddCommand(mcs, set, 0x2028, RunDocumentAction, UpdateDocumentCommandStatus);
-            AddCommand(mcs, set, 0x2029, RunProjectAction, UpdateActiveDocumentStatus);
-            AddCommand(mcs, set, 0x202A, ShowDocumentMetric, UpdateActiveEditorCommandStatus);
-            AddCommand(mcs, set, 0x202B, OnLaunchSelectedFileInvoked, UpdateSelectedFileCommandStatus);
+            AddCommand(mcs, set, 0x2028, OnInsertBaseClassFunctionsInvoked, UpdateDocumentCommandStatus);
+            AddCommand(mcs, set, 0x2029, OnCreateClassInvoked, UpdateActiveDocumentStatus);
+            AddCommand(mcs, set, 0x202A, OnRemoveMarkerBlocksInvoked, UpdateActiveEditorCommandStatus);
+            AddCommand(mcs, set, 0x202B, OnRevealResourceHeaderInvoked, UpdateSelectedFileCommandStatus);
             AddCommand(mcs, set, 0x202C, OnLaunchMainToolInvoked, null);
             AddCommand(mcs, set, 0x202D, OnGenerateCommentInvoked, UpdateActiveEditorCommandStatus);
             AddCommand(mcs, set, 0x202E, (s, e) => ShowProjectReport(), UpdateProjectKindStatus);

@@ -60,7 +60,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
         }
 
-        private void RunDocumentAction(object sender, EventArgs e)
+        private void OnInsertBaseClassFunctionsInvoked(object sender, EventArgs e)
         {
             ThreadHelper.ThrowIfNotOnUIThread(StringTable.StringTable.Lookup(123528));
             try
@@ -99,7 +99,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             catch{}
         }
 
-        private void RunProjectAction(object sender, EventArgs e)
+        private void OnCreateClassInvoked(object sender, EventArgs e)
         {
             ThreadHelper.ThrowIfNotOnUIThread(StringTable.StringTable.Lookup(123690));
             try
@@ -114,7 +114,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
         }
 
-        private void ShowDocumentMetric(object sender, EventArgs e)
+        private void OnRemoveMarkerBlocksInvoked(object sender, EventArgs e)
         {
             ThreadHelper.ThrowIfNotOnUIThread(StringTable.StringTable.Lookup(123812));
             try
@@ -176,7 +176,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         }
 
-        private void UpdateLaunchCommandStatus(object sender, EventArgs e)
+        private void UpdateClassHeaderCommandStatus(object sender, EventArgs e)
         {
             var item = sender as OleMenuCommand; if (item==null) return;
             item.Visible=false; item.Enabled=false;
@@ -188,7 +188,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             	string target;
             	
             	// Command 0x2023 targets the plain header and 0x2024 the header in the localized
-            	// subfolder. These paths match the ones OpenItemFile builds, so the entry shows
+            	// subfolder. These paths match the ones OpenClassHeader builds, so the entry shows
             	// only when that file exists. Any other ID keeps the entry hidden.
             	if (item.CommandID.ID == 0x2023)
             	{
@@ -210,19 +210,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         }
 
-        private void OnOpenItemFileInvoked(object sender, EventArgs e)
+        private void OnOpenClassHeaderInvoked(object sender, EventArgs e)
         {
             ThreadHelper.ThrowIfNotOnUIThread(StringTable.StringTable.Lookup(124132));
-            OpenItemFile(false);
+            OpenClassHeader(false);
         }
 
-        private void OnOpenAltItemFileInvoked(object sender, EventArgs e)
+        private void OnOpenLocalizedHeaderInvoked(object sender, EventArgs e)
         {
             ThreadHelper.ThrowIfNotOnUIThread(StringTable.StringTable.Lookup(124184));
-            OpenItemFile(true);
+            OpenClassHeader(true);
         }
 
-        private void OpenItemFile(bool useLocalization)
+        private void OpenClassHeader(bool useLocalization)
         {
             try {
                 var tool = GetSelectedItemInfo();
@@ -277,7 +277,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             } catch { return null; }
         }
 
-        private void OnLaunchSelectedFileInvoked(object sender, EventArgs e)
+        private void OnRevealResourceHeaderInvoked(object sender, EventArgs e)
         {
             ThreadHelper.ThrowIfNotOnUIThread(StringTable.StringTable.Lookup(124424));
             try {

@@ -537,7 +537,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// <summary>
         /// Inserts the next numbered method marker at the insertion point.
         /// </summary>
-        private void InsertNextTestStub(object sender, EventArgs e)
+        private void InsertNextMethodMarker(object sender, EventArgs e)
         {
             // This check is outside the try, so a call from a background thread throws instead of
             // being ignored.

@@ -13,7 +13,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// always goes first, so the line number kept for the other one still points at it. Any
         /// exception ends the command quietly through the outer catch.
         /// </summary>
-        private void OnShowDeclarationCommand(object sender, EventArgs e)
+        private void OnDeleteFunctionInvoked(object sender, EventArgs e)
         {
             // The DTE, the code model and the text edit points below are used only from the UI
             // thread, so the command fails fast if called from elsewhere.
