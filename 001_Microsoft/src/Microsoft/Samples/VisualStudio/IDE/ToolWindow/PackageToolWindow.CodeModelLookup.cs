@@ -63,7 +63,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (found == null && nameParts.Length == 1)
             {
                 // 見つからない場合、ベースクラス名で再検索
-                string baseName = FindAttributeValue(namespaceElements, nameParts[0]);
+                string baseName = FindInheritsValue(namespaceElements, nameParts[0]);
                 // Requiring a different name stops a type whose Inherits value equals its own name
                 // from recursing into itself.
                 if (!string.IsNullOrEmpty(baseName) && baseName != nameParts[0])
@@ -113,7 +113,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             string firstPart = scopeParts[0];
             // Only the first scope part is replaced. With "Alias::Inner::func", where Alias
             // resolves to "Base<T>", the result is "Base<T>::Inner::func".
-            string baseName = FindAttributeValue(namespaceElements, firstPart);
+            string baseName = FindInheritsValue(namespaceElements, firstPart);
             if (!string.IsNullOrEmpty(baseName) && baseName != firstPart)
             {
                 scopeParts[0] = baseName;
@@ -131,7 +131,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// <param name="namespaceElements">検索対象のネームスペース要素コレクション</param>
         /// <param name="baseName">ベースクラス名</param>
         /// <returns>解決されたベースクラス名</returns>
-        private string FindAttributeValue(CodeElements namespaceElements, string baseName)
+        private string FindInheritsValue(CodeElements namespaceElements, string baseName)
         {
             ThreadHelper.ThrowIfNotOnUIThread("FindAttributeValue");
 
@@ -177,7 +177,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         CodeNamespace codeNamespace = element as CodeNamespace;
                         if (codeNamespace != null)
                         {
-                            string result = FindAttributeValue(codeNamespace.Members, baseName);
+                            string result = FindInheritsValue(codeNamespace.Members, baseName);
                             if (!string.IsNullOrEmpty(result))
                             {
                                 return result;

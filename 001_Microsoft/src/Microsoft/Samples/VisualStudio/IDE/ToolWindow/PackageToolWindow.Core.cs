@@ -191,7 +191,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// <summary>
         /// Marker style from the active document's language; both flags stay as given without one.
         /// </summary>
-        private void ReadLoaderFlags(ref bool isCSharp, ref bool isCOrCpp)
+        private void ReadDocumentLanguage(ref bool isCSharp, ref bool isCOrCpp)
         {
             Document doc = (GetService(typeof(DTE)) as DTE)?.ActiveDocument;
             if (doc == null) return;

@@ -135,7 +135,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// Returns the designer shown in the active window frame. It returns null when there is no
         /// frame, when the frame's view is not a DesignerToolWindow, or when any call fails.
         /// </summary>
-        private DesignerToolWindow GetSelectedItemInfo()
+        private DesignerToolWindow GetActiveDesigner()
         {
             try
             {
@@ -166,7 +166,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var item = sender as OleMenuCommand; if (item==null) return;
             item.Visible=false; item.Enabled=false;
             try {
-            	var tool = GetSelectedItemInfo();
+            	var tool = GetActiveDesigner();
             	if (tool == null) return;
             	string path = tool.FilePath;
             	if (string.IsNullOrEmpty(path)) return;
@@ -181,7 +181,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var item = sender as OleMenuCommand; if (item==null) return;
             item.Visible=false; item.Enabled=false;
             try {
-            	var tool = GetSelectedItemInfo();
+            	var tool = GetActiveDesigner();
             	if (tool == null) return;
             	string uueClass = tool.GetUueClassName();
             	if (string.IsNullOrEmpty(uueClass)) return;
@@ -192,13 +192,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             	// only when that file exists. Any other ID keeps the entry hidden.
             	if (item.CommandID.ID == 0x2023)
             	{
-            		string baseDir = DeriveUueHFileName(tool.FilePath);
+            		string baseDir = GetUueBaseDirectory(tool.FilePath);
             		if (baseDir == null) return;
             		target = Path.Combine(baseDir, "ue_Classes", uueClass + ".h");
             	}
             	else if (item.CommandID.ID == 0x2024)
             	{
-            		string baseDir = DeriveUueHFileName(tool.FilePath);
+            		string baseDir = GetUueBaseDirectory(tool.FilePath);
             		if (baseDir == null) return;
             		target = Path.Combine(baseDir, "ue_Classes", StringTable.StringTable.Lookup(294), uueClass + StringTable.StringTable.Lookup(124118));
             	}
@@ -225,11 +225,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private void OpenClassHeader(bool useLocalization)
         {
             try {
-                var tool = GetSelectedItemInfo();
+                var tool = GetActiveDesigner();
                 if (tool == null) return;
                 string uueClass = tool.GetUueClassName();
                 if (string.IsNullOrEmpty(uueClass)) return;
-                string baseDir = DeriveUueHFileName(tool.FilePath);
+                string baseDir = GetUueBaseDirectory(tool.FilePath);
                 if (baseDir == null) return;
                 string target;
                 // true targets the localized subfolder variant, false targets the plain header in
@@ -255,7 +255,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(124336), ex));
             }
         }
-        private string DeriveUueHFileName(string rh)
+        private string GetUueBaseDirectory(string rh)
         {
             if (string.IsNullOrEmpty(rh)) return null;
             try {
@@ -281,7 +281,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             ThreadHelper.ThrowIfNotOnUIThread(StringTable.StringTable.Lookup(124424));
             try {
-                var tool = GetSelectedItemInfo();
+                var tool = GetActiveDesigner();
                 if (tool == null) return;
                 string rh = tool.FilePath;
                 // The message tells apart a path that was never stored from a file that is missing

@@ -585,9 +585,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // determine file type
                 bool isCSharp = true;
                 bool isCOrCpp = false;
-                // ReadLoaderFlags may overwrite both flags. C# is tested first, so it wins if both
+                // ReadDocumentLanguage may overwrite both flags. C# is tested first, so it wins if both
                 // end up true. If neither flag changes, the C# format is used.
-                ReadLoaderFlags(ref isCSharp, ref isCOrCpp);
+                ReadDocumentLanguage(ref isCSharp, ref isCOrCpp);
                 
                 // find insertion position
                 int insertLine;
