@@ -219,13 +219,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         private partial class IDefinitionLocation
         {
-            private string description;
+            private string label;
             /// <summary>File path of the candidate.</summary>
-            public string Text { get; set; }
+            public string FilePath { get; set; }
             /// <summary>First line of the candidate.</summary>
-            public int Index { get; set; }
+            public int StartLine { get; set; }
             /// <summary>Last line of the candidate.</summary>
-            public int Level { get; set; }
+            public int EndLine { get; set; }
         }
     }
 }

@@ -9,13 +9,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private partial class IDefinitionLocation
         {
             /// <summary>
-            /// The picker's display label is kept in the description field; the path is in Text.
+            /// The picker's display label; the path is in FilePath.
             /// </summary>
-            public string GetFilePath() { return this.description; }
+            public string GetLabel() { return this.label; }
             /// <summary>
-            /// Any value, null included, replaces description as given.
+            /// Any value, null included, replaces the label as given.
             /// </summary>
-            public void SetFilePath(string a) { this.description = a; }
+            public void SetLabel(string label) { this.label = label; }
         }
 
         #endregion

@@ -380,13 +380,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 				{
 					// 找到了候选方法定义，记录下来
 					var location = new IDefinitionLocation();
-					// Text holds the file path, Index the start line and Level the end line.
-					// FilePath holds the display label cut to 80 characters plus "...", which the
+					// The label is the matched line cut to 80 characters plus "...", which the
 					// picker reads back.
-					location.Text = filePath;
-					location.Index = i;
-					location.Level = bodyEndLine;
-					location.SetFilePath(lineText.Length > 80 ? lineText.Substring(0, 80) + "..." : lineText);
+					location.FilePath = filePath;
+					location.StartLine = i;
+					location.EndLine = bodyEndLine;
+					location.SetLabel(lineText.Length > 80 ? lineText.Substring(0, 80) + "..." : lineText);
 					results.Add(location);
 					Trace.WriteLine(string.Format("SearchMethodByText: Candidate '{0}' at lines {1}-{2}", lineText.Substring(0, Math.Min(60, lineText.Length)), i, bodyEndLine));
 				}
@@ -481,8 +480,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
 		foreach (var item in candidates)
 		{
-			string fileName = System.IO.Path.GetFileName(item.Text);
-			listbox.Items.Add(string.Format("{0}  [{1}]  -  {2}", item.GetFilePath(), fileName, item.Index));
+			string fileName = System.IO.Path.GetFileName(item.FilePath);
+			listbox.Items.Add(string.Format("{0}  [{1}]  -  {2}", item.GetLabel(), fileName, item.StartLine));
 		}
 		if (listbox.Items.Count > 0)
 		{
@@ -499,7 +498,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			// indexes candidates directly.
 			var candidate = candidates[sel];
 			// Only opens the file, and the dialog stays open.
-			dte.ItemOperations.OpenFile(candidate.Text, EnvDTE.Constants.vsViewKindTextView);
+			dte.ItemOperations.OpenFile(candidate.FilePath, EnvDTE.Constants.vsViewKindTextView);
 		};
 
 		listbox.MouseDoubleClick += delegate(object s, System.Windows.Input.MouseButtonEventArgs e) { goToAction(); };

@@ -375,17 +375,17 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 IDefinitionLocation chosenDef = ShowCandidatePicker(candidates);
                                 if (chosenDef != null)
                                 {
-                                    // Index is used as the first line and Level as the last line
-                                    // of the chosen block.
-                                    Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(115418), chosenDef.Text, chosenDef.Index, chosenDef.Level));
-                                    if (string.Equals(chosenDef.Text, currentFilePath, StringComparison.OrdinalIgnoreCase))
+                                    // StartLine is the first line and EndLine the last line of
+                                    // the chosen block.
+                                    Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(115418), chosenDef.FilePath, chosenDef.StartLine, chosenDef.EndLine));
+                                    if (string.Equals(chosenDef.FilePath, currentFilePath, StringComparison.OrdinalIgnoreCase))
                                     {
                                         // Same ordering rule as above, applied to the picked block
                                         // and the declaration line.
-                                        if (chosenDef.Index > declLine)
+                                        if (chosenDef.StartLine > declLine)
                                         {
-                                            DeleteLines(dte, chosenDef.Index, chosenDef.Level);
-                                            Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(115490), chosenDef.Index, chosenDef.Level));
+                                            DeleteLines(dte, chosenDef.StartLine, chosenDef.EndLine);
+                                            Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(115490), chosenDef.StartLine, chosenDef.EndLine));
                                             RemoveStatement(dte, declLine, declaration);
                                             Trace.WriteLine(StringTable.StringTable.Lookup(115230));
                                         }
@@ -393,8 +393,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                         {
                                             RemoveStatement(dte, declLine, declaration);
                                             Trace.WriteLine(StringTable.StringTable.Lookup(115230));
-                                            DeleteLines(dte, chosenDef.Index, chosenDef.Level);
-                                            Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(115490), chosenDef.Index, chosenDef.Level));
+                                            DeleteLines(dte, chosenDef.StartLine, chosenDef.EndLine);
+                                            Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(115490), chosenDef.StartLine, chosenDef.EndLine));
                                         }
                                     }
                                     else
@@ -402,16 +402,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                         // Paths are compared case-insensitively.
                                         var docToUse = System.Linq.Enumerable.FirstOrDefault(
                                             System.Linq.Enumerable.Cast<EnvDTE.Document>(dte.Documents),
-                                            d => string.Equals(d.FullName, chosenDef.Text, StringComparison.OrdinalIgnoreCase));
+                                            d => string.Equals(d.FullName, chosenDef.FilePath, StringComparison.OrdinalIgnoreCase));
                                         // DeleteLines and RemoveStatement receive only dte and
                                         // line numbers, so the file they act on is picked by
                                         // activating it first. The current file is activated again
                                         // before the declaration is removed.
                                         if (docToUse != null) docToUse.Activate();
-                                        else dte.ItemOperations.OpenFile(chosenDef.Text, StringTable.StringTable.Lookup(108918));
+                                        else dte.ItemOperations.OpenFile(chosenDef.FilePath, StringTable.StringTable.Lookup(108918));
 
-                                        DeleteLines(dte, chosenDef.Index, chosenDef.Level);
-                                        Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(115550), chosenDef.Index, chosenDef.Level));
+                                        DeleteLines(dte, chosenDef.StartLine, chosenDef.EndLine);
+                                        Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(115550), chosenDef.StartLine, chosenDef.EndLine));
 
                                         var currentDoc = System.Linq.Enumerable.FirstOrDefault(
                                             System.Linq.Enumerable.Cast<EnvDTE.Document>(dte.Documents),
