@@ -362,10 +362,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     {
                         className = fullClassName.Substring(0, lastColon);
                         // 最後のスコープ名を取得
-                        int templateIdx = className.LastIndexOf("::");
-                        if (templateIdx >= 0)
+                        int scopeIdx = className.LastIndexOf("::");
+                        if (scopeIdx >= 0)
                         {
-                            className = className.Substring(templateIdx + 2);
+                            className = className.Substring(scopeIdx + 2);
                         }
                     }
                 }

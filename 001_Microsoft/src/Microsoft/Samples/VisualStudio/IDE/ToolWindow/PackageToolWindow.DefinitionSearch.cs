@@ -214,11 +214,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 							if (GetMethodSignature(element) == sigKey)
 							{
 								// 使用编辑器文本交叉验证
-								var s = element.GetStartPoint(vsCMPart.vsCMPartWholeWithAttributes);
-								var e = element.GetEndPoint(vsCMPart.vsCMPartWholeWithAttributes);
-								var ep = s.CreateEditPoint();
-								string txt = ep.GetText(e);
-								if (txt.Contains("(") &&!txt.Contains("!(") && !txt.Contains("//[("))
+								var start = element.GetStartPoint(vsCMPart.vsCMPartWholeWithAttributes);
+								var end = element.GetEndPoint(vsCMPart.vsCMPartWholeWithAttributes);
+								var editPoint = start.CreateEditPoint();
+								string elementText = editPoint.GetText(end);
+								if (elementText.Contains("(") &&!elementText.Contains("!(") && !elementText.Contains("//[("))
 								{
 									Trace.WriteLine(string.Format("FindMethodByName: Found '{0}' at line {1} (actual name confirmed)", methodName, methodLine));
 									return element;
@@ -411,7 +411,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 		var dte = (EnvDTE.DTE)GetService(typeof(EnvDTE.DTE));
 		if (dte == null) return null;
 
-		var arewindow = new System.Windows.Window
+		var pickerWindow = new System.Windows.Window
 		{
 			Title = "BeginInvokeOnMainThread - Method References",
 			Width = 650,
@@ -421,27 +421,27 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			Topmost = true
 		};
 
-		var cdockpanel = new System.Windows.Controls.DockPanel
+		var dockPanel = new System.Windows.Controls.DockPanel
 		{
 			Margin = new System.Windows.Thickness(10)
 		};
 
-		var ctblock = new System.Windows.Controls.TextBlock
+		var headerText = new System.Windows.Controls.TextBlock
 		{
 			Text = candidates.Count > 0 ? string.Format("Found {0} candidate(s)", candidates.Count) : "No candidates",
 			Margin = new System.Windows.Thickness(0, 0, 0, 8),
 			FontSize = 13
 		};
-		System.Windows.Controls.DockPanel.SetDock(ctblock, System.Windows.Controls.Dock.Top);
-		cdockpanel.Children.Add(ctblock);
+		System.Windows.Controls.DockPanel.SetDock(headerText, System.Windows.Controls.Dock.Top);
+		dockPanel.Children.Add(headerText);
 
-		var cbuttonpanel = new System.Windows.Controls.StackPanel
+		var buttonPanel = new System.Windows.Controls.StackPanel
 		{
 			Orientation = System.Windows.Controls.Orientation.Horizontal,
 			HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
 			Margin = new System.Windows.Thickness(0, 8, 0, 0)
 		};
-		System.Windows.Controls.DockPanel.SetDock(cbuttonpanel, System.Windows.Controls.Dock.Bottom);
+		System.Windows.Controls.DockPanel.SetDock(buttonPanel, System.Windows.Controls.Dock.Bottom);
 
 		var gotobtn = new System.Windows.Controls.Button
 		{
@@ -511,23 +511,23 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			{
 				selectedCandidate = candidates[sel];
 			}
-			arewindow.Close();
+			pickerWindow.Close();
 		};
 
-		cancelbtn.Click += delegate(object s, System.Windows.RoutedEventArgs e) { arewindow.Close(); };
+		cancelbtn.Click += delegate(object s, System.Windows.RoutedEventArgs e) { pickerWindow.Close(); };
 
-		cbuttonpanel.Children.Add(gotobtn);
-		cbuttonpanel.Children.Add(okbtn);
-		cbuttonpanel.Children.Add(cancelbtn);
-		cdockpanel.Children.Add(cbuttonpanel);
+		buttonPanel.Children.Add(gotobtn);
+		buttonPanel.Children.Add(okbtn);
+		buttonPanel.Children.Add(cancelbtn);
+		dockPanel.Children.Add(buttonPanel);
 		// The list box is added last so that DockPanel's default LastChildFill gives it the
 		// remaining space.
-		cdockpanel.Children.Add(listbox);
-		arewindow.Content = cdockpanel;
+		dockPanel.Children.Add(listbox);
+		pickerWindow.Content = dockPanel;
 
 		// ShowDialog blocks until the window closes, so selectedCandidate already reflects the
 		// user's choice.
-		arewindow.ShowDialog();
+		pickerWindow.ShowDialog();
 		return selectedCandidate;
 	}
 

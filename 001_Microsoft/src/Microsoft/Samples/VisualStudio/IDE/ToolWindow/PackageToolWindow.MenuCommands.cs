@@ -84,11 +84,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 DTE dte=(DTE)GetService(typeof(DTE));
                 if(dte?.ActiveDocument==null)return;
-                var fn=dte.ActiveDocument.Name??string.Empty;
+                var fileName=dte.ActiveDocument.Name??string.Empty;
                 // Shows only for .h, .c or .cs names, or a document whose language is C/C++. The
                 // entry then also needs the text ENGIN_DLL (case-sensitive) somewhere in the
                 // document. The whole document is read on every status query.
-                if(!(fn.EndsWith(".h",System.StringComparison.OrdinalIgnoreCase)||fn.EndsWith(".c",System.StringComparison.OrdinalIgnoreCase)||fn.EndsWith(".cs",System.StringComparison.OrdinalIgnoreCase)||string.Equals(dte.ActiveDocument.Language,"C/C++",System.StringComparison.OrdinalIgnoreCase)))return;
+                if(!(fileName.EndsWith(".h",System.StringComparison.OrdinalIgnoreCase)||fileName.EndsWith(".c",System.StringComparison.OrdinalIgnoreCase)||fileName.EndsWith(".cs",System.StringComparison.OrdinalIgnoreCase)||string.Equals(dte.ActiveDocument.Language,"C/C++",System.StringComparison.OrdinalIgnoreCase)))return;
                 var doc=dte.ActiveDocument.Object("TextDocument") as TextDocument;
                 if(doc==null)return;
                 var text=doc.StartPoint.CreateEditPoint().GetText(doc.EndPoint);
@@ -459,10 +459,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             try
             {
                 DTE dte = (DTE)GetService(typeof(DTE));
-                Project p = GetStartupProject(dte);
-                if (p == null || p.Kind != StringTable.StringTable.Lookup(125214)) return;
+                Project project = GetStartupProject(dte);
+                if (project == null || project.Kind != StringTable.StringTable.Lookup(125214)) return;
                 item.Visible = true; item.Enabled = true;
-                if (!HasGameType(p)) item.Checked = true;
+                if (!HasGameType(project)) item.Checked = true;
             }
             catch { }
         }
@@ -492,8 +492,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             try
             {
                 DTE dte = (DTE)GetService(typeof(DTE));
-                Project p = GetStartupProject(dte);
-                if (p != null && p.Kind == StringTable.StringTable.Lookup(125214)) { item.Visible = true; item.Enabled = true; }
+                Project project = GetStartupProject(dte);
+                if (project != null && project.Kind == StringTable.StringTable.Lookup(125214)) { item.Visible = true; item.Enabled = true; }
             }
             catch { }
         }

@@ -203,7 +203,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             }
                             
                             // 参数匹配（或无参数这两种情况都匹配），查找方法体的开始位置
-                            bool containsParenthesis = false;
+                            bool hasBody = false;
                             // The body's '{' must be on the signature line or on one of the next
                             // five lines, capped at the last line. If a line ending in ';' comes
                             // first, it marks a declaration, and this candidate is dropped.
@@ -217,7 +217,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 
                                 if (checkLine.Contains("{"))
                                 {
-                                    containsParenthesis = true;
+                                    hasBody = true;
                                     openBraceLine = braceSearchLine;
                                     break;
                                 }
@@ -229,7 +229,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 }
                             }
 
-                            if (containsParenthesis)
+                            if (hasBody)
                             {
                                 Trace.WriteLine($"Found method body: Line {line}, opening brace at line {openBraceLine}");
                                 
@@ -299,12 +299,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             
             // 分割参数并进行标准化
             var paramList = new System.Text.StringBuilder();
-            var params_ = parameters.Split(',');
+            var paramTexts = parameters.Split(',');
             
-            for (int i = 0; i < params_.Length; i++)
+            for (int i = 0; i < paramTexts.Length; i++)
             {
                 // 去除参数两端的空格
-                string param = params_[i].Trim();
+                string param = paramTexts[i].Trim();
                 
                 // 去除常量值
                 int equalIndex = param.IndexOf('=');
