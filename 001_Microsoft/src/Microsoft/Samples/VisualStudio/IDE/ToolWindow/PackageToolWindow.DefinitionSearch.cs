@@ -216,8 +216,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 								// 使用编辑器文本交叉验证
 								var start = element.GetStartPoint(vsCMPart.vsCMPartWholeWithAttributes);
 								var end = element.GetEndPoint(vsCMPart.vsCMPartWholeWithAttributes);
-								var editPoint = start.CreateEditPoint();
-								string elementText = editPoint.GetText(end);
+								string elementText = start.CreateEditPoint().GetText(end);
 								if (elementText.Contains("(") &&!elementText.Contains("!(") && !elementText.Contains("//[("))
 								{
 									Trace.WriteLine(string.Format("FindMethodByName: Found '{0}' at line {1} (actual name confirmed)", methodName, methodLine));
