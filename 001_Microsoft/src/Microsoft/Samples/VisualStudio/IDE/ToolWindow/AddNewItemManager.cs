@@ -80,8 +80,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             cmd.Visible = true;
                             cmd.Enabled = true;
 
-                            string filename = cmd.CommandID.ID == 0x2011 ? "文件夹(命名为日期)" : "文件夹";
-                            cmd.Text = "添加新文件(到" + filename + ")...";
+                            string folderLabel = cmd.CommandID.ID == 0x2011 ? "文件夹(命名为日期)" : "文件夹";
+                            cmd.Text = "添加新文件(到" + folderLabel + ")...";
                         }
                     }
                     catch { }
@@ -110,31 +110,31 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 dynamic target = item.ProjectItem.Object;
                 if (target == null) return;
 
-                bool sd = false; // 是否为“文件夹(命名为日期)”  
+                bool isDateFolder = false; // 是否为“文件夹(命名为日期)”  
                 if (cmd != null && cmd.CommandID.ID == 0x2011) // 文件夹(命名为日期)  
                 {
-                    sd = true; // “文件夹(命名为日期)”菜单被单击  
+                    isDateFolder = true; // “文件夹(命名为日期)”菜单被单击  
                 }
 
-                // pname is the directory that holds the project file.
-                string pname = Path.GetDirectoryName(item.ProjectItem.ContainingProject.FullName);
-                string sname = target.FullName;
-                if (!sd)
+                // projectDir is the directory that holds the project file.
+                string projectDir = Path.GetDirectoryName(item.ProjectItem.ContainingProject.FullName);
+                string subDir = target.FullName;
+                if (!isDateFolder)
                 {
                     // Outside date mode, everything up to and including the first backslash is
                     // dropped, so "A\B\C" becomes "B\C" under the project directory. With no
                     // backslash, the project directory itself is the target. In date mode FullName
                     // is kept whole, and if it is rooted, Path.Combine returns it unchanged.
-                    int i = sname.IndexOf('\\');
+                    int i = subDir.IndexOf('\\');
                     if (i >= 0) {
-                        sname = sname.Substring(i + 1); 
+                        subDir = subDir.Substring(i + 1); 
                     } else {
-                        sname = ""; // 无子目录，直接使用项目目录  
+                        subDir = ""; // 无子目录，直接使用项目目录  
                     }
                 }
 
                 // 将文件输出到选中的文件夹目录
-                string targetDir = Path.Combine(pname, sname);                
+                string targetDir = Path.Combine(projectDir, subDir);                
                 // The directory is created before the dialog opens, so the path typed into it
                 // already exists.
                 if (!Directory.Exists(targetDir))
@@ -144,7 +144,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 
                 // Spawn a background task that waits for the dialog to appear
                 // (which can take several seconds to load) and then fills in the path
-                TryFillLocationField(pname,targetDir);
+                TryFillLocationField(projectDir,targetDir);
                 // The polling task is started first so it is already waiting when the dialog
                 // becomes the foreground window. If the command fails, that is swallowed, and the
                 // task stops after its time limit.
@@ -171,7 +171,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// Gives up if the dialog does not appear within about five seconds.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void TryFillLocationField(string PName, string targetDir)
+        private void TryFillLocationField(string projectDir, string targetDir)
         {
             Task.Run(async () =>
             {
