@@ -81,8 +81,8 @@ namespace PersistedToolWindow
             ThreadHelper.ThrowIfNotOnUIThread("SaveFile");
             if (!IsDirty()) return true;
             // Run blocks the UI thread until the user answers the save prompt.
-            bool rt = ThreadHelper.JoinableTaskFactory.Run(async () => await PersistedWindowWPFControl.ConfirmSaveAsync());
-            if (rt && this.frameNotifier != null)
+            bool confirmed = ThreadHelper.JoinableTaskFactory.Run(async () => await PersistedWindowWPFControl.ConfirmSaveAsync());
+            if (confirmed && this.frameNotifier != null)
             {
                 // This sets the one-shot bypass so the close raised by the following CloseFrame is
                 // accepted without prompting again. When frameNotifier is null, the answer is
@@ -90,7 +90,7 @@ namespace PersistedToolWindow
                 this.frameNotifier.AllowClose();
                 if (Frame is IVsWindowFrame f) f.CloseFrame(0x00010100);
             }
-            return rt;
+            return confirmed;
         }
 
         /// <summary>
@@ -104,8 +104,8 @@ namespace PersistedToolWindow
             private bool closeInProgress;
 
             internal void AllowClose() => bypassPrompt = true;
-            public HtmlFrameNotify(PlaceholderToolWindow o) => owner = o;
-            public void SetFrame(IVsWindowFrame f) => frame = f;
+            public HtmlFrameNotify(PlaceholderToolWindow owner) => this.owner = owner;
+            public void SetFrame(IVsWindowFrame frame) => this.frame = frame;
             public int OnClose(ref uint f)
             {
                 ThreadHelper.ThrowIfNotOnUIThread("HtmlFrameNotify.OnClose");

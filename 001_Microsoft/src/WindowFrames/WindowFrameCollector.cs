@@ -68,9 +68,9 @@ namespace WindowFrames
         [SuppressMessage("Microsoft.Performance","CA1822")]
         internal object GetFrameProperty(IVsWindowFrame frame, int propid)
         {
-            object var = null;
-            ErrorHandler.ThrowOnFailure(frame.GetProperty(propid, out var));
-            return var;
+            object value = null;
+            ErrorHandler.ThrowOnFailure(frame.GetProperty(propid, out value));
+            return value;
         }
 
         [SuppressMessage("Microsoft.Performance","CA1822")]
@@ -88,15 +88,15 @@ namespace WindowFrames
                 // Order is the 0-based position in m_windows, matching the indexer. The list is
                 // rebuilt on every read.
                 int order = 0;
-                ArrayList ynlist = new ArrayList();
+                ArrayList frameInfos = new ArrayList();
                 foreach (IVsWindowFrame frame in m_windows)
                 {
-                    WindowFrameInfo nframe = CreateFrameInfo(frame);
-                    nframe.Order = order;
-                    ynlist.Add(nframe);
+                    WindowFrameInfo frameInfo = CreateFrameInfo(frame);
+                    frameInfo.Order = order;
+                    frameInfos.Add(frameInfo);
                     order++;
                 }
-                return ynlist;
+                return frameInfos;
             }
         }
 
