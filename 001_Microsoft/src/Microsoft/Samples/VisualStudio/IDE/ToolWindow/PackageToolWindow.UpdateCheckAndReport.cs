@@ -360,7 +360,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             // Index -8 sets the window's owner to the hidden dialog, so the about
                             // window stays above it. If no handle appeared in time, the about
                             // window runs unowned.
-                            SetWindowLong(handle, -8, helper.Handle);
+                            SetWindowLongPtr(handle, -8, helper.Handle);
                         }
 
                         // WaitForExit blocks, so it runs on the thread pool. The hidden dialog
