@@ -125,9 +125,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     // dropped, so "A\B\C" becomes "B\C" under the project directory. With no
                     // backslash, the project directory itself is the target. In date mode FullName
                     // is kept whole, and if it is rooted, Path.Combine returns it unchanged.
-                    int i = subDir.IndexOf('\\');
-                    if (i >= 0) {
-                        subDir = subDir.Substring(i + 1); 
+                    int firstBackslash = subDir.IndexOf('\\');
+                    if (firstBackslash >= 0) {
+                        subDir = subDir.Substring(firstBackslash + 1); 
                     } else {
                         subDir = ""; // 无子目录，直接使用项目目录  
                     }
