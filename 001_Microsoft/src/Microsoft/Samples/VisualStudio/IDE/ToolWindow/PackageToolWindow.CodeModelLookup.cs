@@ -133,7 +133,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// <returns>解決されたベースクラス名</returns>
         private string FindInheritsValue(CodeElements namespaceElements, string baseName)
         {
-            ThreadHelper.ThrowIfNotOnUIThread("FindAttributeValue");
+            ThreadHelper.ThrowIfNotOnUIThread("FindInheritsValue");
 
             const int vcElementKind = 2000;
 
@@ -159,7 +159,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             string innerBaseName = GetPropertyValue(element, "Inherits") as string;
                             if (!string.IsNullOrEmpty(innerBaseName))
                             {
-                                Trace.WriteLine("FindAttributeValue: Found innerBaseName " + baseName + " -> " + innerBaseName);
+                                Trace.WriteLine("FindInheritsValue: Found innerBaseName " + baseName + " -> " + innerBaseName);
                                 return innerBaseName;
                             }
                         }
