@@ -16,7 +16,7 @@ namespace BaseTypeAnalysis
     internal static partial class BaseTypeExtractor
     {
         // The picker's reload request: a list whose only entry is null.
-        private static readonly List<CodeMember> Um3PPPFET5 = new List<CodeMember> { null };
+        private static readonly List<CodeMember> ReloadRequest = new List<CodeMember> { null };
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static List<CodeMember> ShowMemberPicker(List<CodeMember> members, string ownerName)
@@ -195,7 +195,7 @@ namespace BaseTypeAnalysis
             // dialog also returned true.
             if (state.isRefresh)
             {
-                return Um3PPPFET5;
+                return ReloadRequest;
             }
             // Any result other than true, including a closed window, returns null.
             if (result == true)
