@@ -99,8 +99,8 @@ namespace Tests
             var found = results.Cast<object>().ToList();
             Assert.Equal(new[] { "OnDraw", "OnClose" }, found.Select(m => get(m, "GetName")));
             Assert.Equal(new object[] { true, false }, found.Select(m => get(m, "get_IsPureVirtual")));
-            Assert.Equal("void OnDraw(int x, int y) = 0", get(found[0], "GetSummary"));
-            Assert.Equal(comment, get(found[0], "GetAccess"));
+            Assert.Equal("void OnDraw(int x, int y) = 0", get(found[0], "GetDisplaySignature"));
+            Assert.Equal(comment, get(found[0], "GetComment"));
         }
     }
 }

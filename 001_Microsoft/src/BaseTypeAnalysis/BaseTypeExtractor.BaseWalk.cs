@@ -198,27 +198,27 @@ namespace BaseTypeAnalysis
                     {
                         var reference = cachedMember;
                         if (members.Any(existing => string.Equals(
-                            existing.GetAttributes(),
-                            reference.GetAttributes(),
+                            existing.GetMatchKey(),
+                            reference.GetMatchKey(),
                             StringComparison.Ordinal)))
                         {
                             continue;
                         }
 
                         var copy = new CodeMember();
-                        copy.SetReturnType(reference.GetReturnType());
+                        copy.SetDeclaringBase(reference.GetDeclaringBase());
                         copy.SetName(reference.GetName());
-                        copy.SetModifiers(reference.GetModifiers());
+                        copy.SetReturnType(reference.GetReturnType());
                         copy.Parameters = reference.Parameters;
-                        copy.SetSummary(reference.GetSummary());
+                        copy.SetDisplaySignature(reference.GetDisplaySignature());
                         copy.DeclarationText = reference.DeclarationText;
-                        copy.SetIsConst(reference.IsConst());
+                        copy.SetIsOverride(reference.IsOverride());
                         copy.IsPureVirtual = reference.IsPureVirtual;
-                        // The static flag is recomputed from this call's attributeNames, not
+                        // The already-declared flag is recomputed from this call's attributeNames, not
                         // copied, so one cached entry can give different flags across calls.
-                        copy.SetIsStatic(attributeNames.Contains(reference.GetAttributes()));
-                        copy.SetAttributes(reference.GetAttributes());
-                        copy.SetAccess(reference.GetAccess());
+                        copy.SetIsAlreadyDeclared(attributeNames.Contains(reference.GetMatchKey()));
+                        copy.SetMatchKey(reference.GetMatchKey());
+                        copy.SetComment(reference.GetComment());
                         members.Add(copy);
                     }
 
@@ -433,25 +433,25 @@ namespace BaseTypeAnalysis
                 {
                     var reference = cachedMember;
                     if (members.Any(existing => string.Equals(
-                        existing.GetAttributes(),
-                        reference.GetAttributes(),
+                        existing.GetMatchKey(),
+                        reference.GetMatchKey(),
                         StringComparison.Ordinal)))
                     {
                         continue;
                     }
 
                     var copy = new CodeMember();
-                    copy.SetReturnType(reference.GetReturnType());
+                    copy.SetDeclaringBase(reference.GetDeclaringBase());
                     copy.SetName(reference.GetName());
-                    copy.SetModifiers(reference.GetModifiers());
+                    copy.SetReturnType(reference.GetReturnType());
                     copy.Parameters = reference.Parameters;
-                    copy.SetSummary(reference.GetSummary());
+                    copy.SetDisplaySignature(reference.GetDisplaySignature());
                     copy.DeclarationText = reference.DeclarationText;
-                    copy.SetIsConst(reference.IsConst());
+                    copy.SetIsOverride(reference.IsOverride());
                     copy.IsPureVirtual = reference.IsPureVirtual;
-                    copy.SetIsStatic(attributeNames.Contains(reference.GetAttributes()));
-                    copy.SetAttributes(reference.GetAttributes());
-                    copy.SetAccess(reference.GetAccess());
+                    copy.SetIsAlreadyDeclared(attributeNames.Contains(reference.GetMatchKey()));
+                    copy.SetMatchKey(reference.GetMatchKey());
+                    copy.SetComment(reference.GetComment());
                     members.Add(copy);
                 }
 
@@ -554,25 +554,25 @@ namespace BaseTypeAnalysis
             {
                 var reference = cachedMember;
                 if (members.Any(existing => string.Equals(
-                    existing.GetAttributes(),
-                    reference.GetAttributes(),
+                    existing.GetMatchKey(),
+                    reference.GetMatchKey(),
                     StringComparison.Ordinal)))
                 {
                     continue;
                 }
 
                 var copy = new CodeMember();
-                copy.SetReturnType(reference.GetReturnType());
+                copy.SetDeclaringBase(reference.GetDeclaringBase());
                 copy.SetName(reference.GetName());
-                copy.SetModifiers(reference.GetModifiers());
+                copy.SetReturnType(reference.GetReturnType());
                 copy.Parameters = reference.Parameters;
-                copy.SetSummary(reference.GetSummary());
+                copy.SetDisplaySignature(reference.GetDisplaySignature());
                 copy.DeclarationText = reference.DeclarationText;
-                copy.SetIsConst(reference.IsConst());
+                copy.SetIsOverride(reference.IsOverride());
                 copy.IsPureVirtual = reference.IsPureVirtual;
-                copy.SetIsStatic(attributeNames.Contains(reference.GetAttributes()));
-                copy.SetAttributes(reference.GetAttributes());
-                copy.SetAccess(reference.GetAccess());
+                copy.SetIsAlreadyDeclared(attributeNames.Contains(reference.GetMatchKey()));
+                copy.SetMatchKey(reference.GetMatchKey());
+                copy.SetComment(reference.GetComment());
                 members.Add(copy);
             }
 

@@ -63,9 +63,9 @@ namespace BaseTypeAnalysis
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal bool MatchesNodeKey(CodeMember v)
             {
-                // GetAttributes is compared to the stored key by string value. Both being null
+                // GetMatchKey is compared to the stored key by string value. Both being null
                 // also counts as a match.
-                return (v.GetAttributes() == this.matchKey);
+                return (v.GetMatchKey() == this.matchKey);
             }
         }
 
@@ -142,9 +142,9 @@ namespace BaseTypeAnalysis
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal bool MatchesReferenceItem(CodeMember v)
             {
-                // Two members match when their GetAttributes strings are equal. Reference must be
+                // Two members match when their GetMatchKey strings are equal. Reference must be
                 // set before this filter is used.
-                return (v.GetAttributes() == this.Reference.GetAttributes());
+                return (v.GetMatchKey() == this.Reference.GetMatchKey());
             }
         }
 
@@ -156,7 +156,7 @@ namespace BaseTypeAnalysis
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal bool MatchesReferenceFilter(CodeMember v)
             {
-                return (v.GetAttributes() == this.Reference.GetAttributes());
+                return (v.GetMatchKey() == this.Reference.GetMatchKey());
             }
         }
 
@@ -168,7 +168,7 @@ namespace BaseTypeAnalysis
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal bool MatchesReferenceChecker(CodeMember v)
             {
-                return (v.GetAttributes() == this.Reference.GetAttributes());
+                return (v.GetMatchKey() == this.Reference.GetMatchKey());
             }
         }
 
@@ -180,7 +180,7 @@ namespace BaseTypeAnalysis
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal bool MatchesKeyValue(CodeMember v)
             {
-                return (v.GetAttributes() == this.matchKey);
+                return (v.GetMatchKey() == this.matchKey);
             }
         }
 
@@ -251,8 +251,8 @@ namespace BaseTypeAnalysis
             {
                 foreach (Tuple<CheckBox, CodeMember> b in this.allCheckBoxes)
                 {
-                    // Boxes for static members keep whatever state they had.
-                    if (!b.Item2.IsStatic())
+                    // Boxes for already declared members keep whatever state they had.
+                    if (!b.Item2.IsAlreadyDeclared())
                         b.Item1.IsChecked = new Nullable<bool>(true);
                 }
             }
@@ -262,7 +262,7 @@ namespace BaseTypeAnalysis
             {
                 foreach (Tuple<CheckBox, CodeMember> b in this.allCheckBoxes)
                 {
-                    if (!b.Item2.IsStatic())
+                    if (!b.Item2.IsAlreadyDeclared())
                         b.Item1.IsChecked = new Nullable<bool>(false);
                 }
             }
@@ -300,8 +300,8 @@ namespace BaseTypeAnalysis
 
                 foreach (Tuple<CheckBox, CodeMember> allCheckBox in this.allCheckBoxes)
                 {
-                    // Static members are never returned, even if their boxes are checked.
-                    if (allCheckBox.Item1.IsChecked == true && !allCheckBox.Item2.IsStatic())
+                    // Already declared members are never returned, even if their boxes are checked.
+                    if (allCheckBox.Item1.IsChecked == true && !allCheckBox.Item2.IsAlreadyDeclared())
                         this.selected.Add(allCheckBox.Item2);
                 }
 
@@ -322,7 +322,7 @@ namespace BaseTypeAnalysis
         private sealed class CommonHandlers
         {
             /// <summary>
-            /// This is one shared instance that supplies the static-member filter and the
+            /// This is one shared instance that supplies the already-declared filter and the
             /// settings-button handler.
             /// </summary>
             public static readonly CommonHandlers Instance;
@@ -338,7 +338,7 @@ namespace BaseTypeAnalysis
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal bool IsExcluded(CodeMember v)
             {
-                return v.IsStatic();
+                return v.IsAlreadyDeclared();
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]

@@ -609,24 +609,24 @@ internal static partial class BaseTypeExtractor
 									var isDeclaredInHeader = existingKeys.Contains(matchKey);
 									// The first declaration with a given key wins. Later ones are
 									// ignored even if their text differs.
-									if (!results.Any(r => r.GetAttributes() == matchKey))
+									if (!results.Any(r => r.GetMatchKey() == matchKey))
 									{
 										var declaration = returnType + " " + funcName + "(" + parameters + ")";
 										if (isPureVirtual) declaration += " = 0";
 										if (hasOverride) declaration += " override";
 
 										var member = new CodeMember();
-										member.SetReturnType(fileOrigin);
+										member.SetDeclaringBase(fileOrigin);
 										member.SetName(funcName);
-										member.SetModifiers(returnType);
+										member.SetReturnType(returnType);
 										member.Parameters = parameters;
-										member.SetSummary(declaration);
+										member.SetDisplaySignature(declaration);
 										member.DeclarationText = line;
-										member.SetIsConst(hasOverride);
+										member.SetIsOverride(hasOverride);
 										member.IsPureVirtual = isPureVirtual;
-										member.SetIsStatic(isDeclaredInHeader);
-										member.SetAttributes(matchKey);
-										member.SetAccess(fullDecl);
+										member.SetIsAlreadyDeclared(isDeclaredInHeader);
+										member.SetMatchKey(matchKey);
+										member.SetComment(fullDecl);
 										results.Add(member);
 										Trace.WriteLine(string.Format("[CSharpBEAuto] Parsed macro func: {0} (inHeader={1}, cpp_lines={2})",
 											declaration, isDeclaredInHeader,

@@ -24,17 +24,17 @@ namespace BaseTypeAnalysis
             var state = new DialogState { selected = new List<CodeMember>() };
             var groups = new Dictionary<string, List<CodeMember>>(StringComparer.Ordinal);
             var groupOrder = new List<string>();
-            // Members are grouped by the GetReturnType value with ordinal comparison. groupOrder
+            // Members are grouped by the GetDeclaringBase value with ordinal comparison. groupOrder
             // keeps first-seen order because Dictionary enumeration order is not guaranteed. An
             // empty list yields an empty tree.
             foreach (var member in members)
             {
-                if (!groups.ContainsKey(member.GetReturnType()))
+                if (!groups.ContainsKey(member.GetDeclaringBase()))
                 {
-                    groups[member.GetReturnType()] = new List<CodeMember>();
-                    groupOrder.Add(member.GetReturnType());
+                    groups[member.GetDeclaringBase()] = new List<CodeMember>();
+                    groupOrder.Add(member.GetDeclaringBase());
                 }
-                groups[member.GetReturnType()].Add(member);
+                groups[member.GetDeclaringBase()].Add(member);
             }
             uint themeColor = GlobalConfig.GetVsThemeBackgroundColor();
             // Light theme only when each of the three low bytes of the colour exceeds 120; e.g.
@@ -145,8 +145,8 @@ namespace BaseTypeAnalysis
                 foreach (var member in groupMembers)
                 {
                     var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 1, 0, 1) };
-                    // Static members start checked and disabled, so the user cannot change them.
-                    var checkBox = new CheckBox { IsChecked = member.IsStatic(), IsEnabled = !member.IsStatic(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
+                    // Already declared members start checked and disabled, so the user cannot change them.
+                    var checkBox = new CheckBox { IsChecked = member.IsAlreadyDeclared(), IsEnabled = !member.IsAlreadyDeclared(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
                     row.Children.Add(checkBox);
                     if (member.IsPureVirtual)
                     {
@@ -154,14 +154,14 @@ namespace BaseTypeAnalysis
                         pureVirtualBadge.Child = new TextBlock { Text = StringTable.StringTable.Lookup(105078), FontSize = 10, Foreground = Brushes.White, FontWeight = FontWeights.Bold };
                         row.Children.Add(pureVirtualBadge);
                     }
-                    var nameText = new TextBlock { Text = member.GetSummary(), FontFamily = new FontFamily(StringTable.StringTable.Lookup(105086)), FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center, Style = CreateTextStyle(member.IsStatic() ? dimBrush : textBrush), FontStyle = member.IsStatic() ? FontStyles.Italic : FontStyles.Normal };
-                    if (member.IsStatic())
+                    var nameText = new TextBlock { Text = member.GetDisplaySignature(), FontFamily = new FontFamily(StringTable.StringTable.Lookup(105086)), FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center, Style = CreateTextStyle(member.IsAlreadyDeclared() ? dimBrush : textBrush), FontStyle = member.IsAlreadyDeclared() ? FontStyles.Italic : FontStyles.Normal };
+                    if (member.IsAlreadyDeclared())
                     {
                         nameText.TextDecorations = null;
                         nameText.ToolTip = StringTable.StringTable.Lookup(105106);
                     }
                     row.Children.Add(nameText);
-                    if (member.IsStatic())
+                    if (member.IsAlreadyDeclared())
                     {
                         var noteText = new TextBlock { Text = StringTable.StringTable.Lookup(105126), FontSize = 11, Style = CreateTextStyle(dimBrush), VerticalAlignment = VerticalAlignment.Center, FontStyle = FontStyles.Italic };
                         row.Children.Add(noteText);

@@ -18,17 +18,17 @@ namespace BaseTypeAnalysis
         // 클래스 멤버에 삽입할 함수 기본 템플릿 구조
         private class CodeMember
         {
-            public string GetReturnType()
+            public string GetDeclaringBase()
             {
-                return returnType;
+                return declaringBase;
             }
 
-            public void SetReturnType(string value)
+            public void SetDeclaringBase(string value)
             {
-                returnType = value;
+                declaringBase = value;
             }
 
-            private string returnType;
+            private string declaringBase;
 
             public string GetName()
             {
@@ -42,18 +42,18 @@ namespace BaseTypeAnalysis
 
             private string name;
 
-            // 앞에 붙을 수식자 (static, virtual 등)
-            public string GetModifiers()
+            // 함수 이름 앞에 붙는 반환 형식
+            public string GetReturnType()
             {
-                return modifiers;
+                return returnType;
             }
 
-            public void SetModifiers(string value)
+            public void SetReturnType(string value)
             {
-                modifiers = value;
+                returnType = value;
             }
 
-            private string modifiers;
+            private string returnType;
 
             public string Parameters
             {
@@ -69,17 +69,17 @@ namespace BaseTypeAnalysis
 
             private string parameters;
 
-            public string GetSummary()
+            public string GetDisplaySignature()
             {
-                return summary;
+                return displaySignature;
             }
 
-            public void SetSummary(string value)
+            public void SetDisplaySignature(string value)
             {
-                summary = value;
+                displaySignature = value;
             }
 
-            private string summary;
+            private string displaySignature;
 
             public string DeclarationText
             {
@@ -95,18 +95,18 @@ namespace BaseTypeAnalysis
 
             private string declarationText;
 
-            // const 메서드 여부 (예: FuncName() const)
-            public bool IsConst()
+            // override 지정 여부 (예: FuncName() override)
+            public bool IsOverride()
             {
-                return isConst;
+                return isOverride;
             }
 
-            public void SetIsConst(bool value)
+            public void SetIsOverride(bool value)
             {
-                isConst = value;
+                isOverride = value;
             }
 
-            private bool isConst;
+            private bool isOverride;
 
             // 순수 가상(= 0) 선언 여부
             public bool IsPureVirtual
@@ -123,41 +123,41 @@ namespace BaseTypeAnalysis
 
             private bool isPureVirtual;
 
-            public bool IsStatic()
+            public bool IsAlreadyDeclared()
             {
-                return isStatic;
+                return isAlreadyDeclared;
             }
 
-            public void SetIsStatic(bool value)
+            public void SetIsAlreadyDeclared(bool value)
             {
-                isStatic = value;
+                isAlreadyDeclared = value;
             }
 
-            private bool isStatic;
+            private bool isAlreadyDeclared;
 
-            public string GetAttributes()
+            public string GetMatchKey()
             {
-                return attributes;
+                return matchKey;
             }
 
-            public void SetAttributes(string value)
+            public void SetMatchKey(string value)
             {
-                attributes = value;
+                matchKey = value;
             }
 
-            private string attributes;
+            private string matchKey;
 
-            public string GetAccess()
+            public string GetComment()
             {
-                return access;
+                return comment;
             }
 
-            public void SetAccess(string value)
+            public void SetComment(string value)
             {
-                access = value;
+                comment = value;
             }
 
-            private string access;
+            private string comment;
         }
 
         // 캐싱용 모델
@@ -471,9 +471,9 @@ namespace BaseTypeAnalysis
 
                     builder.Append(indent);
 
-                    if (!string.IsNullOrEmpty(newMember.GetModifiers()))
+                    if (!string.IsNullOrEmpty(newMember.GetReturnType()))
                     {
-                        builder.Append(newMember.GetModifiers()).Append(" ");
+                        builder.Append(newMember.GetReturnType()).Append(" ");
                     }
 
                     var functionName = newMember.GetName();
@@ -482,17 +482,17 @@ namespace BaseTypeAnalysis
 
                     var fullName = string.Concat(className, "::", functionName);
 
-                    // This produces text such as "static Foo::Bar (int x)". Modifiers come
+                    // This produces text such as "void Foo::Bar (int x)". The return type comes
                     // first, and a space always separates the name from the parameter list.
                     builder.Append(fullName);
                     builder.Append(" (").Append(newMember.Parameters).Append(")");
 
                     var typeStyleGlue = "";
-                        if (!string.IsNullOrEmpty(newMember.GetModifiers()))
+                        if (!string.IsNullOrEmpty(newMember.GetReturnType()))
                     {
-                        var modifier = newMember.GetModifiers().Trim();
-                        if (modifier == "static") typeStyleGlue = "STATIC";
-                        else if (modifier == "inline") typeStyleGlue = "INLINE";
+                        var returnType = newMember.GetReturnType().Trim();
+                        if (returnType == "static") typeStyleGlue = "STATIC";
+                        else if (returnType == "inline") typeStyleGlue = "INLINE";
                     }
 
                     // When both settings are on, the brace on a new line wins over the space

@@ -122,23 +122,18 @@ namespace BaseTypeAnalysis
                     string signature = BuildSignature(returnType, member.Name, parameters, isOverride, isPureVirtual);
                     string comment = GetLeadingComment(member);
 
-                    // Values are handed to the setters by position, not by setter name: the file
-                    // name goes to SetReturnType, returnType to SetModifiers, the signature to
-                    // SetSummary, isOverride to SetIsConst, isValid to SetIsStatic, the key to
-                    // SetAttributes and the comment to SetAccess. Code that reads CodeMember must
-                    // use the same mapping.
                     BaseTypeExtractor.CodeMember codeMember = new BaseTypeExtractor.CodeMember();
-                    codeMember.SetReturnType(fileName);
+                    codeMember.SetDeclaringBase(fileName);
                     codeMember.SetName(member.Name);
-                    codeMember.SetModifiers(returnType);
+                    codeMember.SetReturnType(returnType);
                     codeMember.Parameters = parameters;
-                    codeMember.SetSummary(signature);
+                    codeMember.SetDisplaySignature(signature);
                     codeMember.DeclarationText = declaration;
-                    codeMember.SetIsConst(isOverride);
+                    codeMember.SetIsOverride(isOverride);
                     codeMember.IsPureVirtual = isPureVirtual;
-                    codeMember.SetIsStatic(isValid);
-                    codeMember.SetAttributes(candidate.matchKey);
-                    codeMember.SetAccess(comment);
+                    codeMember.SetIsAlreadyDeclared(isValid);
+                    codeMember.SetMatchKey(candidate.matchKey);
+                    codeMember.SetComment(comment);
                     results.Add(codeMember);
                     System.Diagnostics.Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(104102), signature, isValid));
                 }
