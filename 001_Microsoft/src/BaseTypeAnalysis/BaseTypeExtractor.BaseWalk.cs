@@ -152,7 +152,7 @@ namespace BaseTypeAnalysis
             CodeElement classElement,
             List<CodeMember> members,
             HashSet<string> visited,
-            HashSet<string> attributeNames)
+            HashSet<string> declaredKeys)
         {
             // The walk reads EnvDTE elements and recurses on the same thread, so the UI-thread
             // check covers every level.
@@ -214,9 +214,9 @@ namespace BaseTypeAnalysis
                         copy.DeclarationText = reference.DeclarationText;
                         copy.SetIsOverride(reference.IsOverride());
                         copy.IsPureVirtual = reference.IsPureVirtual;
-                        // The already-declared flag is recomputed from this call's attributeNames, not
+                        // The already-declared flag is recomputed from this call's declaredKeys, not
                         // copied, so one cached entry can give different flags across calls.
-                        copy.SetIsAlreadyDeclared(attributeNames.Contains(reference.GetMatchKey()));
+                        copy.SetIsAlreadyDeclared(declaredKeys.Contains(reference.GetMatchKey()));
                         copy.SetMatchKey(reference.GetMatchKey());
                         copy.SetComment(reference.GetComment());
                         members.Add(copy);
@@ -235,7 +235,7 @@ namespace BaseTypeAnalysis
                                 fileEntries.ContainsKey(cachedKey))
                             {
                                 visited.Add(cachedKey);
-                                CopyInheritedMembers(cachedKey, members, visited, attributeNames);
+                                CopyInheritedMembers(cachedKey, members, visited, declaredKeys);
                             }
                         }
                     }
@@ -284,7 +284,7 @@ namespace BaseTypeAnalysis
                             // Members appended from here to the end of the list belong to this
                             // base alone. They become its cache entry.
                             var parsedStart = members.Count;
-                            ParseMethodDeclarations(filePath, key, baseName, members, attributeNames);
+                            ParseMethodDeclarations(filePath, key, baseName, members, declaredKeys);
                             var parsedBases = FindInheritanceList(filePath, key);
                             var parsedMembers = new List<CodeMember>();
                             for (var parsedIndex = parsedStart; parsedIndex < members.Count; parsedIndex++)
@@ -310,7 +310,7 @@ namespace BaseTypeAnalysis
                                 if (!string.IsNullOrEmpty(parsedKey) && !visited.Contains(parsedKey))
                                 {
                                     visited.Add(parsedKey);
-                                    CollectInheritedMembers(dte, codeModel, parsedKey, parsedBase, members, visited, attributeNames);
+                                    CollectInheritedMembers(dte, codeModel, parsedKey, parsedBase, members, visited, declaredKeys);
                                 }
                             }
 
@@ -333,7 +333,7 @@ namespace BaseTypeAnalysis
                 // same reason as the parsed path: the entry must hold only this base's own
                 // methods.
                 var startCount = members.Count;
-                CollectMethods(baseElement, baseName, members, attributeNames);
+                CollectMethods(baseElement, baseName, members, declaredKeys);
                 var baseTypes = GetCppDeclarations(baseElement);
                 var newMembers = new List<CodeMember>();
                 for (var index = startCount; index < members.Count; index++)
@@ -364,7 +364,7 @@ namespace BaseTypeAnalysis
                     baseTypes.Count));
                 // Recurses with the base element to walk its bases; the shared visited set stops
                 // repeats.
-                CollectMembers(dte, codeModel, baseElement, members, visited, attributeNames);
+                CollectMembers(dte, codeModel, baseElement, members, visited, declaredKeys);
             }
         }
 
@@ -418,7 +418,7 @@ namespace BaseTypeAnalysis
             string baseName,
             List<CodeMember> members,
             HashSet<string> visited,
-            HashSet<string> attributeNames)
+            HashSet<string> declaredKeys)
         {
             ThreadHelper.ThrowIfNotOnUIThread(
                 StringTable.Lookup(102324));
@@ -449,7 +449,7 @@ namespace BaseTypeAnalysis
                     copy.DeclarationText = reference.DeclarationText;
                     copy.SetIsOverride(reference.IsOverride());
                     copy.IsPureVirtual = reference.IsPureVirtual;
-                    copy.SetIsAlreadyDeclared(attributeNames.Contains(reference.GetMatchKey()));
+                    copy.SetIsAlreadyDeclared(declaredKeys.Contains(reference.GetMatchKey()));
                     copy.SetMatchKey(reference.GetMatchKey());
                     copy.SetComment(reference.GetComment());
                     members.Add(copy);
@@ -463,7 +463,7 @@ namespace BaseTypeAnalysis
                         if (!string.IsNullOrEmpty(cachedKey) && !visited.Contains(cachedKey))
                         {
                             visited.Add(cachedKey);
-                            CollectInheritedMembers(dte, codeModel, cachedKey, cachedBase, members, visited, attributeNames);
+                            CollectInheritedMembers(dte, codeModel, cachedKey, cachedBase, members, visited, declaredKeys);
                         }
                     }
                 }
@@ -489,7 +489,7 @@ namespace BaseTypeAnalysis
                         StringTable.Lookup(102474) + key +
                             StringTable.Lookup(102250) + filePath);
                     var parsedStart = members.Count;
-                    ParseMethodDeclarations(filePath, key, baseName, members, attributeNames);
+                    ParseMethodDeclarations(filePath, key, baseName, members, declaredKeys);
                     var parsedBases = FindInheritanceList(filePath, key);
                     var parsedMembers = new List<CodeMember>();
                     for (var parsedIndex = parsedStart; parsedIndex < members.Count; parsedIndex++)
@@ -510,7 +510,7 @@ namespace BaseTypeAnalysis
                         if (!string.IsNullOrEmpty(parsedKey) && !visited.Contains(parsedKey))
                         {
                             visited.Add(parsedKey);
-                            CollectInheritedMembers(dte, codeModel, parsedKey, parsedBase, members, visited, attributeNames);
+                            CollectInheritedMembers(dte, codeModel, parsedKey, parsedBase, members, visited, declaredKeys);
                         }
                     }
                 }
@@ -518,7 +518,7 @@ namespace BaseTypeAnalysis
             else
             {
                 var startCount = members.Count;
-                CollectMethods(baseElement, baseName, members, attributeNames);
+                CollectMethods(baseElement, baseName, members, declaredKeys);
                 var baseTypes = GetCppDeclarations(baseElement);
                 var newMembers = new List<CodeMember>();
                 for (var index = startCount; index < members.Count; index++)
@@ -533,7 +533,7 @@ namespace BaseTypeAnalysis
                 fileEntries[key] = entry;
                 // Walks the found element's own bases through CollectMembers with the same visited
                 // set.
-                CollectMembers(dte, codeModel, baseElement, members, visited, attributeNames);
+                CollectMembers(dte, codeModel, baseElement, members, visited, declaredKeys);
             }
         }
 
@@ -542,7 +542,7 @@ namespace BaseTypeAnalysis
             string key,
             List<CodeMember> members,
             HashSet<string> visited,
-            HashSet<string> attributeNames)
+            HashSet<string> declaredKeys)
         {
             SettingsCacheEntry cached;
             if (!fileEntries.TryGetValue(key, out cached))
@@ -570,7 +570,7 @@ namespace BaseTypeAnalysis
                 copy.DeclarationText = reference.DeclarationText;
                 copy.SetIsOverride(reference.IsOverride());
                 copy.IsPureVirtual = reference.IsPureVirtual;
-                copy.SetIsAlreadyDeclared(attributeNames.Contains(reference.GetMatchKey()));
+                copy.SetIsAlreadyDeclared(declaredKeys.Contains(reference.GetMatchKey()));
                 copy.SetMatchKey(reference.GetMatchKey());
                 copy.SetComment(reference.GetComment());
                 members.Add(copy);
@@ -586,7 +586,7 @@ namespace BaseTypeAnalysis
                     if (!string.IsNullOrEmpty(cachedKey) && !visited.Contains(cachedKey))
                     {
                         visited.Add(cachedKey);
-                        CopyInheritedMembers(cachedKey, members, visited, attributeNames);
+                        CopyInheritedMembers(cachedKey, members, visited, declaredKeys);
                     }
                 }
             }

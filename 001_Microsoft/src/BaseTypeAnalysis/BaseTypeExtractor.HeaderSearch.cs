@@ -487,7 +487,7 @@ internal static partial class BaseTypeExtractor
     /// collects the lines that precede each declaration and records every declaration
     /// whose key is not yet in the results.
     /// </summary>
-    private static void ParseMethodDeclarations(string filePath, string className, string fileOrigin, List<CodeMember> results, HashSet<string> existingKeys)
+    private static void ParseMethodDeclarations(string filePath, string className, string baseName, List<CodeMember> results, HashSet<string> existingKeys)
     {
 		try
 		{
@@ -616,7 +616,7 @@ internal static partial class BaseTypeExtractor
 										if (hasOverride) declaration += " override";
 
 										var member = new CodeMember();
-										member.SetDeclaringBase(fileOrigin);
+										member.SetDeclaringBase(baseName);
 										member.SetName(funcName);
 										member.SetReturnType(returnType);
 										member.Parameters = parameters;

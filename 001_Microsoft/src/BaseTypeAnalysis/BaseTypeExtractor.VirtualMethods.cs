@@ -31,7 +31,7 @@ namespace BaseTypeAnalysis
         /// pure-virtual methods as candidates, skipping duplicate keys.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void CollectMethods(EnvDTE.CodeElement element, string fileName, System.Collections.Generic.List<BaseTypeExtractor.CodeMember> results, System.Collections.Generic.HashSet<string> validKeys)
+        private static void CollectMethods(EnvDTE.CodeElement element, string baseName, System.Collections.Generic.List<BaseTypeExtractor.CodeMember> results, System.Collections.Generic.HashSet<string> declaredKeys)
         {
             // EnvDTE code-model objects are COM objects and must be touched on the UI thread.
             Microsoft.VisualStudio.Shell.ThreadHelper.ThrowIfNotOnUIThread(StringTable.StringTable.Lookup(103800));
@@ -103,9 +103,9 @@ namespace BaseTypeAnalysis
                     if (!isVirtual) continue;
 
                     candidate.matchKey = GetFunctionSignature(member);
-                    // A key missing from validKeys does not filter the member out; the result is
+                    // A key missing from declaredKeys does not filter the member out; the result is
                     // only stored on it.
-                    bool isValid = validKeys.Contains(candidate.matchKey);
+                    bool isDeclared = declaredKeys.Contains(candidate.matchKey);
 
                     // MatchesKeyValue compares the candidate's key with each earlier result. The
                     // check runs before parameters are built, so duplicates cost no parameter
@@ -123,7 +123,7 @@ namespace BaseTypeAnalysis
                     string comment = GetLeadingComment(member);
 
                     BaseTypeExtractor.CodeMember codeMember = new BaseTypeExtractor.CodeMember();
-                    codeMember.SetDeclaringBase(fileName);
+                    codeMember.SetDeclaringBase(baseName);
                     codeMember.SetName(member.Name);
                     codeMember.SetReturnType(returnType);
                     codeMember.Parameters = parameters;
@@ -131,11 +131,11 @@ namespace BaseTypeAnalysis
                     codeMember.DeclarationText = declaration;
                     codeMember.SetIsOverride(isOverride);
                     codeMember.IsPureVirtual = isPureVirtual;
-                    codeMember.SetIsAlreadyDeclared(isValid);
+                    codeMember.SetIsAlreadyDeclared(isDeclared);
                     codeMember.SetMatchKey(candidate.matchKey);
                     codeMember.SetComment(comment);
                     results.Add(codeMember);
-                    System.Diagnostics.Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(104102), signature, isValid));
+                    System.Diagnostics.Trace.WriteLine(string.Format(StringTable.StringTable.Lookup(104102), signature, isDeclared));
                 }
                 catch { }
             }
