@@ -171,7 +171,7 @@ namespace BaseTypeAnalysis
             foreach (var baseName in baseNames)
             {
                 // The key is the base name after StripGenericArguments and Trim. The same key is
-                // used for the visited set and for fileEntries.
+                // used for the visited set and for baseTypeCache.
                 var key = StripGenericArguments(baseName).Trim();
                 if (string.IsNullOrEmpty(key) || visited.Contains(key))
                 {
@@ -185,10 +185,10 @@ namespace BaseTypeAnalysis
                     StringTable.Lookup(101502) + baseName +
                         StringTable.Lookup(101554) + key + StringTable.Lookup(2302));
 
-                SettingsCacheEntry cached;
+                BaseTypeCacheEntry cached;
                 // On a cache hit, members and bases are replayed from the entry without touching
                 // the code model.
-                if (fileEntries.TryGetValue(key, out cached))
+                if (baseTypeCache.TryGetValue(key, out cached))
                 {
                     Trace.WriteLine(
                         StringTable.Lookup(101576) + key +
@@ -222,9 +222,9 @@ namespace BaseTypeAnalysis
                         members.Add(copy);
                     }
 
-                    if (cached.GetUsings() != null)
+                    if (cached.GetBaseTypes() != null)
                     {
-                        foreach (var cachedBase in cached.GetUsings())
+                        foreach (var cachedBase in cached.GetBaseTypes())
                         {
                             var cachedKey = StripGenericArguments(cachedBase).Trim();
                             // Only bases that are already cached are followed here, because
@@ -232,7 +232,7 @@ namespace BaseTypeAnalysis
                             // unvisited.
                             if (!string.IsNullOrEmpty(cachedKey) &&
                                 !visited.Contains(cachedKey) &&
-                                fileEntries.ContainsKey(cachedKey))
+                                baseTypeCache.ContainsKey(cachedKey))
                             {
                                 visited.Add(cachedKey);
                                 CopyInheritedMembers(cachedKey, members, visited, declaredKeys);
@@ -292,13 +292,13 @@ namespace BaseTypeAnalysis
                                 parsedMembers.Add(members[parsedIndex]);
                             }
 
-                            var parsedEntry = new SettingsCacheEntry();
+                            var parsedEntry = new BaseTypeCacheEntry();
                             parsedEntry.SetFileName(filePath);
-                            parsedEntry.SetUsings(parsedBases);
+                            parsedEntry.SetBaseTypes(parsedBases);
                             parsedEntry.SetMembers(parsedMembers);
                             // Cached before recursing into its bases, so the slice holds only this
                             // base's members and not those of deeper ancestors.
-                            fileEntries[key] = parsedEntry;
+                            baseTypeCache[key] = parsedEntry;
                             Trace.WriteLine(string.Format(
                                 StringTable.Lookup(101936),
                                 key,
@@ -352,11 +352,11 @@ namespace BaseTypeAnalysis
                 {
                 }
 
-                var entry = new SettingsCacheEntry();
+                var entry = new BaseTypeCacheEntry();
                 entry.SetFileName(fileName);
-                entry.SetUsings(baseTypes);
+                entry.SetBaseTypes(baseTypes);
                 entry.SetMembers(newMembers);
-                fileEntries[key] = entry;
+                baseTypeCache[key] = entry;
                 Trace.WriteLine(string.Format(
                     StringTable.Lookup(102098),
                     key,
@@ -422,10 +422,10 @@ namespace BaseTypeAnalysis
         {
             ThreadHelper.ThrowIfNotOnUIThread(
                 StringTable.Lookup(102324));
-            SettingsCacheEntry cached;
+            BaseTypeCacheEntry cached;
             // Unlike the cache path in CollectMembers, uncached bases of a cached entry are
             // resolved here through the full lookup, not skipped.
-            if (fileEntries.TryGetValue(key, out cached))
+            if (baseTypeCache.TryGetValue(key, out cached))
             {
                 Trace.WriteLine(
                     StringTable.Lookup(102406) + key);
@@ -455,9 +455,9 @@ namespace BaseTypeAnalysis
                     members.Add(copy);
                 }
 
-                if (cached.GetUsings() != null)
+                if (cached.GetBaseTypes() != null)
                 {
-                    foreach (var cachedBase in cached.GetUsings())
+                    foreach (var cachedBase in cached.GetBaseTypes())
                     {
                         var cachedKey = StripGenericArguments(cachedBase).Trim();
                         if (!string.IsNullOrEmpty(cachedKey) && !visited.Contains(cachedKey))
@@ -499,11 +499,11 @@ namespace BaseTypeAnalysis
 
                     // Cached before following its bases, so the entry holds only the members
                     // parsed for this key.
-                    var parsedEntry = new SettingsCacheEntry();
+                    var parsedEntry = new BaseTypeCacheEntry();
                     parsedEntry.SetFileName(filePath);
-                    parsedEntry.SetUsings(parsedBases);
+                    parsedEntry.SetBaseTypes(parsedBases);
                     parsedEntry.SetMembers(parsedMembers);
-                    fileEntries[key] = parsedEntry;
+                    baseTypeCache[key] = parsedEntry;
                     foreach (var parsedBase in parsedBases)
                     {
                         var parsedKey = StripGenericArguments(parsedBase).Trim();
@@ -526,11 +526,11 @@ namespace BaseTypeAnalysis
                     newMembers.Add(members[index]);
                 }
 
-                var entry = new SettingsCacheEntry();
+                var entry = new BaseTypeCacheEntry();
                 entry.SetFileName(baseElement.ProjectItem?.FileNames[1] ?? "");
-                entry.SetUsings(baseTypes);
+                entry.SetBaseTypes(baseTypes);
                 entry.SetMembers(newMembers);
-                fileEntries[key] = entry;
+                baseTypeCache[key] = entry;
                 // Walks the found element's own bases through CollectMembers with the same visited
                 // set.
                 CollectMembers(dte, codeModel, baseElement, members, visited, declaredKeys);
@@ -544,8 +544,8 @@ namespace BaseTypeAnalysis
             HashSet<string> visited,
             HashSet<string> declaredKeys)
         {
-            SettingsCacheEntry cached;
-            if (!fileEntries.TryGetValue(key, out cached))
+            BaseTypeCacheEntry cached;
+            if (!baseTypeCache.TryGetValue(key, out cached))
             {
                 return;
             }
@@ -576,9 +576,9 @@ namespace BaseTypeAnalysis
                 members.Add(copy);
             }
 
-            if (cached.GetUsings() != null)
+            if (cached.GetBaseTypes() != null)
             {
-                foreach (var cachedBase in cached.GetUsings())
+                foreach (var cachedBase in cached.GetBaseTypes())
                 {
                     var cachedKey = StripGenericArguments(cachedBase).Trim();
                     // Bases are marked visited before recursing, so a cycle among cached entries

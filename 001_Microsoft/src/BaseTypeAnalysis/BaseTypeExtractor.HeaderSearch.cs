@@ -13,7 +13,7 @@ namespace BaseTypeAnalysis {
 
 internal static partial class BaseTypeExtractor
 {
-    private static readonly Dictionary<string, SettingsCacheEntry> fileEntries = new Dictionary<string, SettingsCacheEntry>();
+    private static readonly Dictionary<string, BaseTypeCacheEntry> baseTypeCache = new Dictionary<string, BaseTypeCacheEntry>();
     private static string cachedInstallPath;
     private static bool isEnabled;
     private static CodeStyleOptions cachedOptions;
@@ -26,7 +26,7 @@ internal static partial class BaseTypeExtractor
     {
         // Only the include search state is cleared here. Loaded format options stay cached, so the
         // next registry lookup is forced but the settings file is not re-read.
-        fileEntries.Clear();
+        baseTypeCache.Clear();
         cachedInstallPath = null;
         isEnabled = false;
         Trace.WriteLine("[CSharpBEAuto] Header cache cleared for settings reload");

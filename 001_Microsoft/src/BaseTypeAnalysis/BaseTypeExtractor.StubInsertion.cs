@@ -161,7 +161,7 @@ namespace BaseTypeAnalysis
         }
 
         // 캐싱용 모델
-        private class SettingsCacheEntry
+        private class BaseTypeCacheEntry
         {
             public string GetFileName()
             {
@@ -175,17 +175,17 @@ namespace BaseTypeAnalysis
 
             private string fileName;
 
-            public List<string> GetUsings()
+            public List<string> GetBaseTypes()
             {
-                return usings;
+                return baseTypes;
             }
 
-            public void SetUsings(List<string> value)
+            public void SetBaseTypes(List<string> value)
             {
-                usings = value;
+                baseTypes = value;
             }
 
-            private List<string> usings;
+            private List<string> baseTypes;
 
             public List<CodeMember> GetMembers()
             {
