@@ -42,7 +42,7 @@ namespace BaseTypeAnalysis
         /// and when the call fails.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static async Task<bool> InitializeAsync()
+        private static async Task<bool> IsHostRespondingAsync()
         {
             try
             {
@@ -207,7 +207,7 @@ namespace BaseTypeAnalysis
                 this.chkForwardBE.IsEnabled = false;
                 try
                 {
-                    bool a = await InitializeAsync();
+                    bool a = await IsHostRespondingAsync();
                     if (a)
                         return;
                     // On failure the box reverts to unchecked before the warning is shown.
@@ -278,7 +278,7 @@ namespace BaseTypeAnalysis
                     bool a;
                     try
                     {
-                        a = await InitializeAsync();
+                        a = await IsHostRespondingAsync();
                     }
                     finally
                     {
