@@ -46,8 +46,8 @@ namespace BaseTypeAnalysis
         {
             try
             {
-                var c = PersistedWindowWPFControl.Instance;
-                return c != null && (await c.WSCall(19000, null)).Item1 == 19000;
+                var control = PersistedWindowWPFControl.Instance;
+                return control != null && (await control.WSCall(19000, null)).Item1 == 19000;
             }
             catch (Exception)
             {
@@ -108,19 +108,19 @@ namespace BaseTypeAnalysis
             internal void ApplyAndClose(object s, RoutedEventArgs e)
             {
                 CodeStyleOptions c = this.tempSettings;
-                Nullable<bool> a = this.chkBraceNewLine.IsChecked;
-                bool b = true;
+                Nullable<bool> checkState = this.chkBraceNewLine.IsChecked;
+                bool expected = true;
                 // A null (indeterminate) check state counts as false. For example, IsChecked ==
                 // null gives BraceOnNewLine = false.
-                c.BraceOnNewLine = (a.GetValueOrDefault() == b & a.HasValue);
+                c.BraceOnNewLine = (checkState.GetValueOrDefault() == expected & checkState.HasValue);
                 CodeStyleOptions d = this.tempSettings;
-                a = this.chkSpaceBeforeBrace.IsChecked;
-                b = true;
-                d.SpaceBeforeBrace = (a.GetValueOrDefault() == b & a.HasValue);
+                checkState = this.chkSpaceBeforeBrace.IsChecked;
+                expected = true;
+                d.SpaceBeforeBrace = (checkState.GetValueOrDefault() == expected & checkState.HasValue);
                 CodeStyleOptions f = this.tempSettings;
-                a = this.chkDeclarationOnly.IsChecked;
-                b = true;
-                f.DeclarationOnly = (a.GetValueOrDefault() == b & a.HasValue);
+                checkState = this.chkDeclarationOnly.IsChecked;
+                expected = true;
+                f.DeclarationOnly = (checkState.GetValueOrDefault() == expected & checkState.HasValue);
                 SaveFormatOptions(this.tempSettings);
                 this.window.DialogResult = new Nullable<bool>(true);
                 this.window.Close();
@@ -207,8 +207,8 @@ namespace BaseTypeAnalysis
                 this.chkForwardBE.IsEnabled = false;
                 try
                 {
-                    bool a = await IsHostRespondingAsync();
-                    if (a)
+                    bool hostResponds = await IsHostRespondingAsync();
+                    if (hostResponds)
                         return;
                     // On failure the box reverts to unchecked before the warning is shown.
                     this.chkForwardBE.IsChecked = false;
@@ -225,14 +225,14 @@ namespace BaseTypeAnalysis
             {
                 if (e.Key != System.Windows.Input.Key.Space)
                     return;
-                TreeViewItem a = this.treeView.SelectedItem as TreeViewItem;
-                CheckBox b;
+                TreeViewItem selectedNode = this.treeView.SelectedItem as TreeViewItem;
+                CheckBox checkBox;
                 // Space toggles only an enabled box on the selected node. Otherwise the event is
                 // left unhandled, so the tree keeps its default behaviour.
-                if (a == null || !this.checkBoxByNode.TryGetValue(a, out b) || !b.IsEnabled)
+                if (selectedNode == null || !this.checkBoxByNode.TryGetValue(selectedNode, out checkBox) || !checkBox.IsEnabled)
                     return;
                 // A null state is treated as unchecked, so it becomes checked.
-                b.IsChecked = new Nullable<bool>(!(b.IsChecked == true));
+                checkBox.IsChecked = new Nullable<bool>(!(checkBox.IsChecked == true));
                 e.Handled = true;
             }
 
@@ -249,21 +249,21 @@ namespace BaseTypeAnalysis
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void OnSelectAll(object s, RoutedEventArgs e)
             {
-                foreach (Tuple<CheckBox, CodeMember> b in this.allCheckBoxes)
+                foreach (Tuple<CheckBox, CodeMember> entry in this.allCheckBoxes)
                 {
                     // Boxes for already declared members keep whatever state they had.
-                    if (!b.Item2.IsAlreadyDeclared())
-                        b.Item1.IsChecked = new Nullable<bool>(true);
+                    if (!entry.Item2.IsAlreadyDeclared())
+                        entry.Item1.IsChecked = new Nullable<bool>(true);
                 }
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void OnDeselectAll(object s, RoutedEventArgs e)
             {
-                foreach (Tuple<CheckBox, CodeMember> b in this.allCheckBoxes)
+                foreach (Tuple<CheckBox, CodeMember> entry in this.allCheckBoxes)
                 {
-                    if (!b.Item2.IsAlreadyDeclared())
-                        b.Item1.IsChecked = new Nullable<bool>(false);
+                    if (!entry.Item2.IsAlreadyDeclared())
+                        entry.Item1.IsChecked = new Nullable<bool>(false);
                 }
             }
 
@@ -275,16 +275,16 @@ namespace BaseTypeAnalysis
                 if (this.chkForwardBE.IsChecked == true)
                 {
                     this.btnOk.IsEnabled = false;
-                    bool a;
+                    bool hostResponds;
                     try
                     {
-                        a = await IsHostRespondingAsync();
+                        hostResponds = await IsHostRespondingAsync();
                     }
                     finally
                     {
                         this.btnOk.IsEnabled = true;
                     }
-                    if (!a)
+                    if (!hostResponds)
                     {
                         this.chkForwardBE.IsChecked = new Nullable<bool>(false);
                         MessageBox.Show(StringTable.StringTable.Lookup(151400), StringTable.StringTable.Lookup(151388), MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -294,9 +294,9 @@ namespace BaseTypeAnalysis
 
                 // The options are reloaded so that only ForwardBEWindowEvent changes and the other
                 // saved settings are kept.
-                CodeStyleOptions m = LoadFormatOptions();
-                m.ForwardBEWindowEvent = this.chkForwardBE.IsChecked == true;
-                SaveFormatOptions(m);
+                CodeStyleOptions options = LoadFormatOptions();
+                options.ForwardBEWindowEvent = this.chkForwardBE.IsChecked == true;
+                SaveFormatOptions(options);
 
                 foreach (Tuple<CheckBox, CodeMember> allCheckBox in this.allCheckBoxes)
                 {
@@ -362,11 +362,11 @@ namespace BaseTypeAnalysis
                     // calls must run on the UI thread.
                     await Task.Delay(300);
                     await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
-                    string e = StringTable.StringTable.Lookup(133388);
+                    string commandName = StringTable.StringTable.Lookup(133388);
                     try
                     {
                         // dte must be assigned before ExecuteCommandAsync is called.
-                        this.dte.ExecuteCommand(e, "");
+                        this.dte.ExecuteCommand(commandName, "");
                     }
                     catch (Exception)
                     {
@@ -380,9 +380,9 @@ namespace BaseTypeAnalysis
                         }
                     }
                 }
-                catch (Exception f)
+                catch (Exception ex)
                 {
-                    Trace.WriteLine(StringTable.StringTable.Lookup(151478) + f.Message);
+                    Trace.WriteLine(StringTable.StringTable.Lookup(151478) + ex.Message);
                 }
             }
         }
