@@ -107,20 +107,17 @@ namespace BaseTypeAnalysis
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void ApplyAndClose(object s, RoutedEventArgs e)
             {
-                CodeStyleOptions c = this.tempSettings;
                 Nullable<bool> checkState = this.chkBraceNewLine.IsChecked;
                 bool expected = true;
                 // A null (indeterminate) check state counts as false. For example, IsChecked ==
                 // null gives BraceOnNewLine = false.
-                c.BraceOnNewLine = (checkState.GetValueOrDefault() == expected & checkState.HasValue);
-                CodeStyleOptions d = this.tempSettings;
+                this.tempSettings.BraceOnNewLine = (checkState.GetValueOrDefault() == expected & checkState.HasValue);
                 checkState = this.chkSpaceBeforeBrace.IsChecked;
                 expected = true;
-                d.SpaceBeforeBrace = (checkState.GetValueOrDefault() == expected & checkState.HasValue);
-                CodeStyleOptions f = this.tempSettings;
+                this.tempSettings.SpaceBeforeBrace = (checkState.GetValueOrDefault() == expected & checkState.HasValue);
                 checkState = this.chkDeclarationOnly.IsChecked;
                 expected = true;
-                f.DeclarationOnly = (checkState.GetValueOrDefault() == expected & checkState.HasValue);
+                this.tempSettings.DeclarationOnly = (checkState.GetValueOrDefault() == expected & checkState.HasValue);
                 SaveFormatOptions(this.tempSettings);
                 this.window.DialogResult = new Nullable<bool>(true);
                 this.window.Close();
