@@ -20,9 +20,9 @@ namespace BaseTypeAnalysis
             public bool ForwardBEWindowEvent
             {
                 [MethodImpl(MethodImplOptions.NoInlining)]
-                get { return this.reservedFlag; }
+                get { return this.forwardBEWindowEvent; }
                 [MethodImpl(MethodImplOptions.NoInlining)]
-                set { this.reservedFlag = value; }
+                set { this.forwardBEWindowEvent = value; }
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]

@@ -15,7 +15,7 @@ internal static partial class BaseTypeExtractor
 {
     private static readonly Dictionary<string, BaseTypeCacheEntry> baseTypeCache = new Dictionary<string, BaseTypeCacheEntry>();
     private static string cachedInstallPath;
-    private static bool isEnabled;
+    private static bool installPathLookedUp;
     private static CodeStyleOptions cachedOptions;
     private static readonly List<CodeMember> parsedMembers = new List<CodeMember>();
 
@@ -28,7 +28,7 @@ internal static partial class BaseTypeExtractor
         // next registry lookup is forced but the settings file is not re-read.
         baseTypeCache.Clear();
         cachedInstallPath = null;
-        isEnabled = false;
+        installPathLookedUp = false;
         Trace.WriteLine("[CSharpBEAuto] Header cache cleared for settings reload");
     }
 
@@ -40,9 +40,9 @@ internal static partial class BaseTypeExtractor
     {
         // The registry is read at most once per reset. A failed or empty lookup is cached as null
         // too, and only ResetCache clears the flag so the next call reads the registry again.
-        if (isEnabled)
+        if (installPathLookedUp)
             return cachedInstallPath;
-        isEnabled = true;
+        installPathLookedUp = true;
 
         try
         {

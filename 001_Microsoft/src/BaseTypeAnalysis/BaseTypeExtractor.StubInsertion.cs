@@ -246,7 +246,7 @@ namespace BaseTypeAnalysis
 
             private bool declarationOnly;
 
-            private bool reservedFlag;
+            private bool forwardBEWindowEvent;
         }
 
         /// <summary>
