@@ -147,9 +147,9 @@ namespace BaseTypeAnalysis
                 .Replace("\t", " ");
 
             // Only look at the text before the opening brace
-            int colonPos = normalized.IndexOf('{');
+            int bracePos = normalized.IndexOf('{');
             // Text after the first '{' is dropped. With no brace, the whole text is scanned.
-            string beforeBrace = colonPos >= 0 ? normalized.Substring(0, colonPos) : normalized;
+            string beforeBrace = bracePos >= 0 ? normalized.Substring(0, bracePos) : normalized;
 
             // Find colon that's not part of ::
             int inheritanceColon = -1;

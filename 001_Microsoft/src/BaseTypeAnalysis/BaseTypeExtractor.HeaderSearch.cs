@@ -243,10 +243,10 @@ internal static partial class BaseTypeExtractor
             var project = dte.ActiveDocument?.ProjectItem?.ContainingProject;
             if (project != null)
             {
-                var slnDir = Path.GetDirectoryName(project.FullName);
-                var kitFw = Path.Combine(slnDir, StringTable.StringTable.Lookup(620));
-                if (Directory.Exists(kitFw))
-                    return kitFw;
+                var projectDir = Path.GetDirectoryName(project.FullName);
+                var frameworkDir = Path.Combine(projectDir, StringTable.StringTable.Lookup(620));
+                if (Directory.Exists(frameworkDir))
+                    return frameworkDir;
             }
         }
         catch { }
@@ -264,10 +264,10 @@ internal static partial class BaseTypeExtractor
         // 1) Project-relative, for one specific include
         if (string.Equals(includeValue, StringTable.StringTable.Lookup(98476), StringComparison.OrdinalIgnoreCase))
         {
-            var slnBaseDir = GetProjectConfigDirectory(dte);
-            if (slnBaseDir != null)
+            var projectFrameworkDir = GetProjectConfigDirectory(dte);
+            if (projectFrameworkDir != null)
             {
-                var candidate = Path.Combine(slnBaseDir, StringTable.StringTable.Lookup(98476));
+                var candidate = Path.Combine(projectFrameworkDir, StringTable.StringTable.Lookup(98476));
                 if (File.Exists(candidate))
                     return candidate;
             }
@@ -304,13 +304,13 @@ internal static partial class BaseTypeExtractor
             // Match: #include <...> (angle-bracket include only)
             if (line.StartsWith(StringTable.StringTable.Lookup(98494), StringComparison.Ordinal))
             {
-                var openQuote = line.IndexOf('<');
-                var closeQuote = line.IndexOf('>');
+                var openAngle = line.IndexOf('<');
+                var closeAngle = line.IndexOf('>');
                 // The first '<' and the first '>' on the line are used. An empty "<>" adds
                 // nothing.
-                if (openQuote >= 0 && closeQuote > openQuote)
+                if (openAngle >= 0 && closeAngle > openAngle)
                 {
-                    var value = line.Substring(openQuote + 1, closeQuote - openQuote - 1).Trim();
+                    var value = line.Substring(openAngle + 1, closeAngle - openAngle - 1).Trim();
                     if (!string.IsNullOrEmpty(value))
                         result.Add(value);
                 }
@@ -497,8 +497,8 @@ internal static partial class BaseTypeExtractor
 			int braceLevel = 0;
 
 			// Lines collected ahead of the next declaration
-			var msgBuf = new List<string>();
-			bool accumulating = false;
+			var commentLines = new List<string>();
+			bool inBlockComment = false;
 
 			foreach (var rawLine in lines)
 			{
@@ -515,8 +515,8 @@ internal static partial class BaseTypeExtractor
 						// otherwise the level is 0 there and the walk stops.
 						if (line.Contains("{"))
 							braceLevel = 1;
-						msgBuf.Clear();
-						accumulating = false;
+						commentLines.Clear();
+						inBlockComment = false;
 						continue;
 					}
 				}
@@ -544,34 +544,34 @@ internal static partial class BaseTypeExtractor
 
 					// A multi-line comment keeps collecting lines until a line holds the closing
 					// marker.
-					if (accumulating)
+					if (inBlockComment)
 					{
-						msgBuf.Add(origLine);
+						commentLines.Add(origLine);
 						if (line.Contains(StringTable.StringTable.Lookup(43330)))
-							accumulating = false;
+							inBlockComment = false;
 					}
 					else if (line.StartsWith(StringTable.StringTable.Lookup(42802), StringComparison.Ordinal))
 					{
-						msgBuf.Add(origLine);
+						commentLines.Add(origLine);
 					}
 					else if (line.StartsWith(StringTable.StringTable.Lookup(42810), StringComparison.Ordinal))
 					{
-						msgBuf.Add(origLine);
+						commentLines.Add(origLine);
 						// Keep collecting until the closing marker is found
 						if (!line.Contains(StringTable.StringTable.Lookup(43330)))
-							accumulating = true;
+							inBlockComment = true;
 					}
 					else if (string.IsNullOrEmpty(line))
 					{
 						// A blank line or any other line clears the buffer. Only lines directly
 						// above a declaration are attached to it.
-						msgBuf.Clear();
+						commentLines.Clear();
 					}
 					else if (line.StartsWith(StringTable.StringTable.Lookup(44608), StringComparison.Ordinal))
 					{
 						// Join the collected lines without their common indent
-						var fullDecl = TrimCommonIndent(msgBuf);
-						msgBuf.Clear();
+						var comment = TrimCommonIndent(commentLines);
+						commentLines.Clear();
 						var afterOn = line.Substring(8).Trim();
 						var parenOpen = afterOn.IndexOf('(');
 						if (parenOpen >= 0)
@@ -626,11 +626,11 @@ internal static partial class BaseTypeExtractor
 										member.IsPureVirtual = isPureVirtual;
 										member.SetIsAlreadyDeclared(isDeclaredInHeader);
 										member.SetMatchKey(matchKey);
-										member.SetComment(fullDecl);
+										member.SetComment(comment);
 										results.Add(member);
 										Trace.WriteLine(string.Format("[CSharpBEAuto] Parsed macro func: {0} (inHeader={1}, cpp_lines={2})",
 											declaration, isDeclaredInHeader,
-											string.IsNullOrEmpty(fullDecl) ? 0 : fullDecl.Split('\n').Length));
+											string.IsNullOrEmpty(comment) ? 0 : comment.Split('\n').Length));
 									}
 								}
 							}
@@ -638,7 +638,7 @@ internal static partial class BaseTypeExtractor
 					}
 					else
 					{
-						msgBuf.Clear();
+						commentLines.Clear();
 					}
 				}
 			}
@@ -674,17 +674,17 @@ internal static partial class BaseTypeExtractor
         if (minIndent == int.MaxValue) minIndent = 0;
 
         // Remove min indent from every line
-        var sb = new List<string>(lines.Count);
+        var trimmedLines = new List<string>(lines.Count);
         foreach (var line in lines)
         {
             // A line no longer than the minimum is blank, so it is emptied of its spaces and tabs.
             if (line.Length <= minIndent)
-                sb.Add(line.TrimStart(' ', '\t'));
+                trimmedLines.Add(line.TrimStart(' ', '\t'));
             else
-                sb.Add(line.Substring(minIndent));
+                trimmedLines.Add(line.Substring(minIndent));
         }
         // Lines are joined with "\n" only, whatever line ending the file used.
-        return string.Join("\n", sb);
+        return string.Join("\n", trimmedLines);
     }
 }
 
