@@ -26,10 +26,10 @@ namespace BaseTypeAnalysis
     internal static partial class BaseTypeExtractor
     {
         /// <summary>
-        /// Get C++ declarations - try code model first, fallback to text parsing
+        /// Get the C++ base type names - try code model first, fallback to text parsing
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static List<string> GetCppDeclarations(CodeElement elem)
+        private static List<string> GetBaseTypeNames(CodeElement elem)
         {
             // Code model and text point objects must be used on the UI thread, so this throws when
             // called from another thread.

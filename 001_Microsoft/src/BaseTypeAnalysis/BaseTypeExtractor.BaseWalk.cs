@@ -158,7 +158,7 @@ namespace BaseTypeAnalysis
             // check covers every level.
             ThreadHelper.ThrowIfNotOnUIThread(
                 StringTable.Lookup(101380));
-            var baseNames = GetCppDeclarations(classElement);
+            var baseNames = GetBaseTypeNames(classElement);
             // A class with no bases ends this branch of the walk.
             if (baseNames.Count == 0)
             {
@@ -334,7 +334,7 @@ namespace BaseTypeAnalysis
                 // methods.
                 var startCount = members.Count;
                 CollectMethods(baseElement, baseName, members, declaredKeys);
-                var baseTypes = GetCppDeclarations(baseElement);
+                var baseTypes = GetBaseTypeNames(baseElement);
                 var newMembers = new List<CodeMember>();
                 for (var index = startCount; index < members.Count; index++)
                 {
@@ -519,7 +519,7 @@ namespace BaseTypeAnalysis
             {
                 var startCount = members.Count;
                 CollectMethods(baseElement, baseName, members, declaredKeys);
-                var baseTypes = GetCppDeclarations(baseElement);
+                var baseTypes = GetBaseTypeNames(baseElement);
                 var newMembers = new List<CodeMember>();
                 for (var index = startCount; index < members.Count; index++)
                 {
