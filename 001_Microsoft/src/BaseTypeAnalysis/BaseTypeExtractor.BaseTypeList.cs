@@ -41,8 +41,7 @@ namespace BaseTypeAnalysis
             {
                 // The element is read through dynamic binding, so Children is looked up at run
                 // time. Any failure lands in the outer catch and falls through to text parsing.
-                var elemObj = (object)elem;
-                dynamic dynElem = elemObj;
+                dynamic dynElem = elem;
                 var children = dynElem.Children;
                 if (children != null)
                 {

@@ -333,8 +333,7 @@ internal static partial class BaseTypeExtractor
             if (doc == null)
                 return null;
 
-            var sp = doc.StartPoint.CreateEditPoint();
-            var text = sp.GetText(doc.EndPoint);
+            var text = doc.StartPoint.CreateEditPoint().GetText(doc.EndPoint);
             var includes = ParseIncludeDirectives(text);
 
             foreach (var includePath in includes)

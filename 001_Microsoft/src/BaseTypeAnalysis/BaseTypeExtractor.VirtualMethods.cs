@@ -117,7 +117,7 @@ namespace BaseTypeAnalysis
                     // value when there is one. A parameter that throws is replaced by a
                     // placeholder entry, so the count stays the same. Non-CodeFunction members, or
                     // a failure while reading the parameter list, leave parameters empty.
-                    try { EnvDTE.CodeFunction function = member as EnvDTE.CodeFunction; if (function != null) { System.Collections.Generic.List<string> parameterTexts = new System.Collections.Generic.List<string>(); foreach (EnvDTE.CodeParameter parameter in function.Parameters) { try { string typeName = parameter.Type.AsString; string parameterName = parameter.Name; string defaultValue = ""; try { object parameterObject = parameter; defaultValue = GetDynamicMember(parameterObject, StringTable.StringTable.Lookup(104064)); } catch { } string parameterText = typeName + StringTable.StringTable.Lookup(42818) + parameterName; if (!string.IsNullOrEmpty(defaultValue)) parameterText += StringTable.StringTable.Lookup(104092) + defaultValue; parameterTexts.Add(parameterText); } catch { parameterTexts.Add(StringTable.StringTable.Lookup(520)); } } parameters = string.Join(StringTable.StringTable.Lookup(102262), parameterTexts); } } catch { }
+                    try { EnvDTE.CodeFunction function = member as EnvDTE.CodeFunction; if (function != null) { System.Collections.Generic.List<string> parameterTexts = new System.Collections.Generic.List<string>(); foreach (EnvDTE.CodeParameter parameter in function.Parameters) { try { string typeName = parameter.Type.AsString; string parameterName = parameter.Name; string defaultValue = ""; try { defaultValue = GetDynamicMember(parameter, StringTable.StringTable.Lookup(104064)); } catch { } string parameterText = typeName + StringTable.StringTable.Lookup(42818) + parameterName; if (!string.IsNullOrEmpty(defaultValue)) parameterText += StringTable.StringTable.Lookup(104092) + defaultValue; parameterTexts.Add(parameterText); } catch { parameterTexts.Add(StringTable.StringTable.Lookup(520)); } } parameters = string.Join(StringTable.StringTable.Lookup(102262), parameterTexts); } } catch { }
 
                     string signature = BuildSignature(returnType, member.Name, parameters, isOverride, isPureVirtual);
                     string comment = GetLeadingComment(member);
@@ -211,12 +211,12 @@ namespace BaseTypeAnalysis
             Microsoft.VisualStudio.Shell.ThreadHelper.ThrowIfNotOnUIThread(StringTable.StringTable.Lookup(104264));
             try
             {
-                if (((EnvDTE._DTE)dte).Solution != null)
+                if (dte.Solution != null)
                 {
                     int projectCount = 0;
                     // Projects are searched in solution order, and the first one with a match
                     // wins.
-                    foreach (EnvDTE.Project project in ((EnvDTE._Solution)((EnvDTE._DTE)dte).Solution).Projects)
+                    foreach (EnvDTE.Project project in dte.Solution.Projects)
                     {
                         // The count is used only for the trace message when nothing is found.
                         projectCount++;
