@@ -69,11 +69,11 @@ namespace BlockRemoval
                     undoOpened = true;
                 }
 
-                foreach (RemovalTarget item in targets)
+                foreach (RemovalTarget target in targets)
                 {
-                    EditPoint editPoint = CreateEditPointAt(document, text, item.StartOffset);
-                    EditPoint editPoint2 = CreateEditPointAt(document, text, item.EndOffset);
-                    editPoint.Delete(editPoint2);
+                    EditPoint startPoint = CreateEditPointAt(document, text, target.StartOffset);
+                    EditPoint endPoint = CreateEditPointAt(document, text, target.EndOffset);
+                    startPoint.Delete(endPoint);
                 }
             }
             finally
@@ -131,17 +131,17 @@ namespace BlockRemoval
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static List<RemovalTarget> FindTargets(string text)
         {
-            List<RemovalTarget> list = new List<RemovalTarget>();
+            List<RemovalTarget> targets = new List<RemovalTarget>();
             Match startMarker = MatchStartMarker(text);
             if (!startMarker.Success)
             {
-                return list;
+                return targets;
             }
 
             Match endMarker = MatchEndMarker(text, startMarker);
             if (!endMarker.Success)
             {
-                return list;
+                return targets;
             }
 
             // The enclosing block is the innermost brace still open at the start marker.
@@ -151,7 +151,7 @@ namespace BlockRemoval
             // block. An unbalanced block gives -1 and is rejected.
             if (outerOpen < 0 || outerClose <= endMarker.Index)
             {
-                return list;
+                return targets;
             }
 
             // The outer name is the identifier right after the outer closing brace, e.g. "} Foo;"
@@ -159,15 +159,15 @@ namespace BlockRemoval
             string outerName = ReadIdentifier(text, outerClose + 1);
             if (string.IsNullOrEmpty(outerName))
             {
-                return list;
+                return targets;
             }
 
-            foreach (Match item in Regex.Matches(text.Substring(startMarker.Index + startMarker.Length, endMarker.Index - startMarker.Index - startMarker.Length), StringTable.StringTable.Lookup(109114)))
+            foreach (Match blockMatch in Regex.Matches(text.Substring(startMarker.Index + startMarker.Length, endMarker.Index - startMarker.Index - startMarker.Length), StringTable.StringTable.Lookup(109114)))
             {
-                int blockStart = startMarker.Index + startMarker.Length + item.Index;
+                int blockStart = startMarker.Index + startMarker.Length + blockMatch.Index;
                 // Searching from the match's last character finds a '{' that ends the match
                 // itself.
-                int innerOpen = text.IndexOf('{', blockStart + item.Length - 1);
+                int innerOpen = text.IndexOf('{', blockStart + blockMatch.Length - 1);
                 if (innerOpen < 0 || innerOpen >= endMarker.Index)
                 {
                     continue;
@@ -192,14 +192,14 @@ namespace BlockRemoval
                 {
                     // Depth 1 from innerOpen keeps only members directly inside the inner block,
                     // not ones in nested braces.
-                    if (GetBraceDepth(text, innerOpen, member.Index) == 1 && TryCreateTarget(text, member, innerOpen, innerClose, outerOpen, outerClose, outerName, innerName, out RemovalTarget value))
+                    if (GetBraceDepth(text, innerOpen, member.Index) == 1 && TryCreateTarget(text, member, innerOpen, innerClose, outerOpen, outerClose, outerName, innerName, out RemovalTarget target))
                     {
-                        list.Add(value);
+                        targets.Add(target);
                     }
                 }
             }
 
-            return list;
+            return targets;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
