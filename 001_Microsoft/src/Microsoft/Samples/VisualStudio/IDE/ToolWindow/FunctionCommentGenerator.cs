@@ -118,10 +118,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         // EnvDTE lines and offsets are 1-based. GetLines(i, i + 1) returns line i
                         // only.
                         startEp.MoveToLineAndOffset(i, 1);
-                        string l = startEp.GetLines(i, i + 1);
-                        sb.Append(l);
+                        string lineText = startEp.GetLines(i, i + 1);
+                        sb.Append(lineText);
 
-                        foreach (char c in l)
+                        foreach (char c in lineText)
                         {
                             if (c == '(') { openCount++; hasParens = true; }
                             else if (c == ')') openCount--;
@@ -233,7 +233,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             try
             {
-                dynamic e = element;
+                dynamic dynElement = element;
                 FunctionInfo info = new FunctionInfo { Name = element.Name };
 
                 // テンプレート検出
@@ -241,7 +241,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     // IsTemplate is set only when the dynamic FunctionKind exposes a Count above
                     // zero. Any failure while reading it leaves the flag false.
-                    if (e.FunctionKind != null && e.FunctionKind.Count > 0)
+                    if (dynElement.FunctionKind != null && dynElement.FunctionKind.Count > 0)
                     {
                         info.IsTemplate = true;
                     }
@@ -251,7 +251,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // 返り値の型を取得
                 try
                 {
-                    info.ReturnType = e.Type;
+                    info.ReturnType = dynElement.Type;
                     if (!string.IsNullOrEmpty(info.ReturnType))
                     {
                         info.ReturnType = info.ReturnType.Trim();
@@ -267,7 +267,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // パラメータを取得
                 try
                 {
-                    dynamic paramsCol = e.Parameters;
+                    dynamic paramsCol = dynElement.Parameters;
                     if (paramsCol != null)
                     {
                         foreach (object param in paramsCol)
@@ -292,7 +292,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                         string rawParamText = sp.CreateEditPoint().GetText(ep);
                                         var result = ParseParameterText(rawParamText);
                                         string paramNameWithoutDefault = result.Item1;
-                                        string dv = result.Item2;
+                                        string parsedDefaultValue = result.Item2;
 
                                         if (!string.IsNullOrEmpty(paramNameWithoutDefault))
                                         {
@@ -301,7 +301,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                             // keeps the EnvDTE name.
                                             paramName = paramNameWithoutDefault;
                                         }
-                                        defaultValue = dv;
+                                        defaultValue = parsedDefaultValue;
                                     }
                                     catch { }
                                 }
