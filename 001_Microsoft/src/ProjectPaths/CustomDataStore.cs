@@ -336,9 +336,9 @@ namespace ProjectPaths
                     : new Dictionary<string, byte[]>(StringComparer.Ordinal);
                 lock (localLock)
                 {
-                    Dictionary<string, LocalRecord> record;
-                    if (localRecords.TryGetValue(workspaceFile, out record))
-                        foreach (KeyValuePair<string, LocalRecord> pair in record)
+                    Dictionary<string, LocalRecord> local;
+                    if (localRecords.TryGetValue(workspaceFile, out local))
+                        foreach (KeyValuePair<string, LocalRecord> pair in local)
                             if (pair.Key.EndsWith(suffix, StringComparison.Ordinal))
                             {
                                 if (pair.Value.Deleted)
@@ -384,24 +384,24 @@ namespace ProjectPaths
 
             lock (localLock)
             {
-                Dictionary<string, LocalRecord> record;
-                if (!localRecords.TryGetValue(workspaceFile, out record))
+                Dictionary<string, LocalRecord> local;
+                if (!localRecords.TryGetValue(workspaceFile, out local))
                 {
-                    record = new Dictionary<string, LocalRecord>(
+                    local = new Dictionary<string, LocalRecord>(
                         StringComparer.Ordinal);
-                    localRecords[workspaceFile] = record;
+                    localRecords[workspaceFile] = local;
                 }
                 // Earlier pending changes of this scope are dropped first, so the overlay holds
                 // only the difference from disk.
-                foreach (string key in record.Keys.Where(
+                foreach (string key in local.Keys.Where(
                     key => key.EndsWith(suffix, StringComparison.Ordinal)).ToList())
-                    record.Remove(key);
-                var dependencyKeys = new HashSet<string>(
+                    local.Remove(key);
+                var scopeKeys = new HashSet<string>(
                     diskCopy.Keys.Where(key => key.EndsWith(suffix, StringComparison.Ordinal)),
                     StringComparer.Ordinal);
                 foreach (string key in replacement.Keys)
-                    dependencyKeys.Add(key);
-                foreach (string key in dependencyKeys)
+                    scopeKeys.Add(key);
+                foreach (string key in scopeKeys)
                 {
                     byte[] previous, next;
                     bool hadPrevious = diskCopy.TryGetValue(key, out previous);
@@ -410,16 +410,16 @@ namespace ProjectPaths
                     // Example: disk holds a and b, the replacement holds b unchanged and c, so the
                     // result is a deleted, c written and nothing for b.
                     if (!replacement.TryGetValue(key, out next))
-                        record[key] = new LocalRecord { Deleted = true };
+                        local[key] = new LocalRecord { Deleted = true };
                     else if (!hadPrevious || !previous.SequenceEqual(next))
-                        record[key] = new LocalRecord
+                        local[key] = new LocalRecord
                         {
                             Data = (byte[])next.Clone()
                         };
                 }
                 // Removing an empty overlay keeps localRecords from growing with files that have
                 // nothing pending.
-                if (record.Count == 0)
+                if (local.Count == 0)
                     localRecords.Remove(workspaceFile);
             }
             InvalidateSnapshotFor(workspaceFile);
@@ -621,11 +621,11 @@ namespace ProjectPaths
             bool moved = false;
             // The disk rename is committed and the gate released before the overlay is touched.
             // The result is true if the key moved on disk, in the overlay or both.
-            using (StoreLease workspace =
+            using (StoreLease lease =
                 OpenLease(root))
             {
-                moved = workspace.Rename(id, newId);
-                workspace.Commit();
+                moved = lease.Rename(id, newId);
+                lease.Commit();
             }
             string workspaceFile = GetStoreFile(root);
             lock (localLock)
@@ -742,22 +742,22 @@ namespace ProjectPaths
             // Rejects an id with no divider or with nothing after the scope prefix.
             if (dividerAt <= StringTable.StringTable.Lookup(300).Length)
                 return false;
-            string left = id.Substring(0, dividerAt);
-            if (!left.StartsWith(
+            string scopePart = id.Substring(0, dividerAt);
+            if (!scopePart.StartsWith(
                 StringTable.StringTable.Lookup(300),
                 StringComparison.Ordinal) ||
-                left.Length == StringTable.StringTable.Lookup(300).Length)
+                scopePart.Length == StringTable.StringTable.Lookup(300).Length)
                 return false;
             string ownerPart = id.Substring(dividerAt + 2);
             // Validation failures turn into false, so callers of TryNormalizeId never see an
             // exception for a malformed id.
-            try { ValidateIdParts(left, ownerPart); }
+            try { ValidateIdParts(scopePart, ownerPart); }
             catch (ArgumentException) { return false; }
 
             // The scope part goes last so that scope filters elsewhere can select keys with
             // EndsWith.
             key = StringTable.StringTable.Lookup(520) + ownerPart +
-                StringTable.StringTable.Lookup(526) + left +
+                StringTable.StringTable.Lookup(526) + scopePart +
                 StringTable.StringTable.Lookup(354);
             return true;
         }
