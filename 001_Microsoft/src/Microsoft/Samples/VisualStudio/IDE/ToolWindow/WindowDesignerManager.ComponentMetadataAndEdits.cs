@@ -285,8 +285,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // ===== 类型10：取得图片绝对路径后打包传给DLL =====
                 else if (propertyType == 10)
                 {
-                    var picAbsPath = ProjectPaths.CustomDataStore.ReadEntry(windowInfo.ProjectPath, windowInfo.WindowName, objectName, propertyName);
-                    valueData = FB.Pack(new object[] { picAbsPath });
+                    var customData = ProjectPaths.CustomDataStore.ReadEntry(windowInfo.ProjectPath, windowInfo.WindowName, objectName, propertyName);
+                    valueData = FB.Pack(new object[] { customData });
                 }
 
                 // ===== 标题栏按键图片：写入 XML + 重建嵌入窗口 =====
@@ -325,13 +325,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     string[] parts = rectAttr.Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
                     // Falls back to 380 by 250 when the rect attribute has too few comma-separated
                     // parts or a part does not parse.
-                    float oldW = parts.Length > 2 && float.TryParse(parts[2], out float pow) ? pow : 380f;
-                    float oldH = parts.Length > 3 && float.TryParse(parts[3], out float poh) ? poh : 250f;
-                    float.TryParse(valueText, out float newLogical);
+                    float windowWidth = parts.Length > 2 && float.TryParse(parts[2], out float storedWidth) ? storedWidth : 380f;
+                    float windowHeight = parts.Length > 3 && float.TryParse(parts[3], out float storedHeight) ? storedHeight : 250f;
+                    float.TryParse(valueText, out float newSize);
                     // Only the width and height properties replace the stored size; an X or Y
                     // change resends the size already stored.
-                    if (propertyName == StringTable.StringTable.Lookup(133886)) oldW = newLogical;
-                    if (propertyName == StringTable.StringTable.Lookup(133894)) oldH = newLogical;
+                    if (propertyName == StringTable.StringTable.Lookup(133886)) windowWidth = newSize;
+                    if (propertyName == StringTable.StringTable.Lookup(133894)) windowHeight = newSize;
 
                     // In this branch the native setter is never called, so with saveToFile false
                     // only the XML below changes. Host bounds always start at 10,10 logical. At
@@ -346,8 +346,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             winScale = wg.DpiX / 96f;
                         int initX = (int)Math.Round(10 * winScale);
                         int initY = (int)Math.Round(10 * winScale);
-                        int winW = (int)Math.Round(oldW * winScale);
-                        int winH = (int)Math.Round(oldH * winScale);
+                        int winW = (int)Math.Round(windowWidth * winScale);
+                        int winH = (int)Math.Round(windowHeight * winScale);
                         Designer.HostPipeClient.Instance().SetBounds(windowInfo.WindowName, initX, initY, winW, winH);
 
                         WindowDesignerControl designer = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowInfo.WindowName);

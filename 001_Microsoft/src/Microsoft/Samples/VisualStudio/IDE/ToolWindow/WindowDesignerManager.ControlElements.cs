@@ -76,9 +76,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // the type has no creation callback. Its subtree is still walked below.
                 if (!string.IsNullOrEmpty(controlName) && componentInfo != null && componentInfo.fn创建 != IntPtr.Zero)
                 {
-                    var data1 = WindowParameterBuilder.BuildWindowCreationParameters(element, xmlData.ProjectPath, xmlData.WindowName);
-                    var tagName = GetPrimaryPropertyValue(componentInfo, element);
-                    var windowHandle = HostPipeClient.Instance().CreateControl(xmlData.WindowName, controlName, typeName, parentControlName, data1, tagName, parentTabIndex);
+                    var creationParameters = WindowParameterBuilder.BuildWindowCreationParameters(element, xmlData.ProjectPath, xmlData.WindowName);
+                    var primaryValue = GetPrimaryPropertyValue(componentInfo, element);
+                    var windowHandle = HostPipeClient.Instance().CreateControl(xmlData.WindowName, controlName, typeName, parentControlName, creationParameters, primaryValue, parentTabIndex);
                     if (windowHandle != IntPtr.Zero)
                     {
                         created.Add(new CreatedDesignerControl
@@ -168,10 +168,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static string GetPrimaryPropertyValue(DynamicComponentInfo componentInfo, XElement element)
         {
-            var tagMeta = componentInfo?.属性列表?.FirstOrDefault(m => m.名称 == StringTable.StringTable.Lookup(141056));
+            var primaryMeta = componentInfo?.属性列表?.FirstOrDefault(m => m.名称 == StringTable.StringTable.Lookup(141056));
             // Returns empty when the component has no such property or the element lacks the
             // attribute.
-            return tagMeta != null ? element?.Attribute(tagMeta.名称)?.Value ?? string.Empty : string.Empty;
+            return primaryMeta != null ? element?.Attribute(primaryMeta.名称)?.Value ?? string.Empty : string.Empty;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -534,7 +534,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 var objectName = panel?.GetCurrentObjectName() ?? string.Empty;
                 var propertyValues = CollectPropertyValues(componentType, objectName, panel?.GetCurrentWindowName());
-                var action = HostPipeClient.Instance().QueryItems(
+                var response = HostPipeClient.Instance().QueryItems(
                     componentType,
                     propName,
                     ResolveEnumValue(componentType, propName, currentValue),
@@ -542,8 +542,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     propertyValues,
                     0);
                 // The returned actions are applied even when Succeeded is false.
-                ApplyPropertyActions(componentType, objectName, panel?.GetCurrentWindowName(), panel, action.Items);
-                return action.Succeeded;
+                ApplyPropertyActions(componentType, objectName, panel?.GetCurrentWindowName(), panel, response.Items);
+                return response.Succeeded;
             }
             catch (Exception)
             {

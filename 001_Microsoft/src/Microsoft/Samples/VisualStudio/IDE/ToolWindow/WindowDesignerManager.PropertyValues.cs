@@ -280,7 +280,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var layout = CppStructParser.Instance.GetLayout("MethodAndPropertyInfo3");
                 if (layout == null) return new List<DynamicPropertyMeta>();
 
-                int sz = layout.TotalSize;
+                int stride = layout.TotalSize;
                 var indexField    = layout.FindField("序号");
                 var nameField     = layout.FindField("名称");
                 var typeField     = layout.FindField("类型");
@@ -294,9 +294,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 for (int i = 0; i < info.属性个数; i++)
                 {
                     // Entries are laid out back to back with a stride of TotalSize, e.g. i=2 and
-                    // sz=40 gives base+80. Entries with no name are skipped, so list positions can
-                    // differ from 序号.
-                    IntPtr entryBase = IntPtr.Add(info.属性元信息, i * sz);
+                    // stride=40 gives base+80. Entries with no name are skipped, so list positions
+                    // can differ from 序号.
+                    IntPtr entryBase = IntPtr.Add(info.属性元信息, i * stride);
 
                     string name = nameField != null ? CppStructParser.ReadUtf16StringField(entryBase, nameField) : null;
                     if (string.IsNullOrEmpty(name)) continue;
@@ -354,8 +354,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     packedParams = FB.Pack(new object[] { LibraryArchive.ArchiveCache.ReadMember(windowData.ProjectPath, propertyTextValue) });
                 else if (dataType == 10)
                 {
-                    var colorRecord = ProjectPaths.CustomDataStore.ReadEntry(windowData.ProjectPath, windowData.WindowName, objectName, propertyName);
-                    packedParams = FB.Pack(new object[] { colorRecord });
+                    var customData = ProjectPaths.CustomDataStore.ReadEntry(windowData.ProjectPath, windowData.WindowName, objectName, propertyName);
+                    packedParams = FB.Pack(new object[] { customData });
                 }
 
                 if (componentType == StringTable.StringTable.Lookup(109760))
@@ -390,8 +390,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                         WriteXmlPropertyValue(windowData, propertyName, propertyTextValue, null);
 
-                        var ptrControl = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName);
-                        ptrControl?.RefreshEmbeddedLayout();
+                        var designer = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName);
+                        designer?.RefreshEmbeddedLayout();
 
                         // This branch returns before the unchanged-value check and without a
                         // native property call, so a change is recorded even when the value is the
@@ -407,10 +407,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     WriteXmlPropertyValue(windowData, propertyName, propertyTextValue, null);
                     RecordPropertyChange(windowData.WindowName, propertyName, beforeValue, propertyTextValue, propertyIndex, dataType, 0, null);
                     MarkDirty(windowData.WindowName);
-                    var ptrControl = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName);
+                    var designer = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName);
                     // XML and history are updated before the recreate, so they keep the new value
                     // even when this returns false.
-                    return ptrControl?.RecreateEmbeddedWindowForBorderChange(true) == true;
+                    return designer?.RecreateEmbeddedWindowForBorderChange(true) == true;
                 }
 
                 if (componentType == StringTable.StringTable.Lookup(109760))
@@ -423,8 +423,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         WriteXmlPropertyValue(windowData, propertyName, propertyTextValue, null);
                         RecordPropertyChange(windowData.WindowName, propertyName, beforeValue, propertyTextValue, propertyIndex, dataType, 0, null);
                         MarkDirty(windowData.WindowName);
-                        var ptrControl = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName);
-                        return ptrControl != null && ptrControl.ApplyRootCaptionButtonStylesFromXml();
+                        var designer = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName);
+                        return designer != null && designer.ApplyRootCaptionButtonStylesFromXml();
                     }
                 }
 
@@ -474,12 +474,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return Designer.HostPipeClient.Instance().SetProperty(windowData.WindowName, componentType, propertyIndex,
                     packedParams ?? new byte[0]);
 
-            var hObj = Designer.HostPipeClient.Instance().CreateItemHandle(windowData.WindowName, objectName, componentType, propertyIndex,
+            var newHandle = Designer.HostPipeClient.Instance().CreateItemHandle(windowData.WindowName, objectName, componentType, propertyIndex,
                     packedParams ?? new byte[0]);
-            if (hObj == IntPtr.Zero) return false;
+            if (newHandle == IntPtr.Zero) return false;
 
-            var ptrControl = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName);
-            ptrControl?.UpdateControlHandle(objectName, hObj);
+            var designer = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName);
+            designer?.UpdateControlHandle(objectName, newHandle);
             return true;
         }
 
@@ -490,14 +490,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (windowData == null) return false;
 
             // An empty object name addresses the window itself.
-            var hObj = Designer.HostPipeClient.Instance().CreateNodeHandle(windowData.WindowName, isWindowObject ? "" : objectName, componentType, propertyIndex,
+            var newHandle = Designer.HostPipeClient.Instance().CreateNodeHandle(windowData.WindowName, isWindowObject ? "" : objectName, componentType, propertyIndex,
                     propertyTextValue);
-            if (hObj == IntPtr.Zero) return false;
+            if (newHandle == IntPtr.Zero) return false;
 
             if (!isWindowObject)
             {
-                var ptrControl = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName);
-                ptrControl?.UpdateControlHandle(objectName, hObj);
+                var designer = DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowData.WindowName);
+                designer?.UpdateControlHandle(objectName, newHandle);
             }
 
             return true;
@@ -513,9 +513,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             if (string.Equals(propertyName, StringTable.StringTable.Lookup(138708), StringComparison.Ordinal))
             {
-                // Text that is not an integer leaves the host's selected index unchanged.
-                if (int.TryParse(propertyTextValue, out var autoShown))
-                    Designer.HostPipeClient.Instance().SetSelectedIndex(windowData.WindowName, autoShown);
+                // Text that is not an integer leaves the host's design background unchanged.
+                if (int.TryParse(propertyTextValue, out var designBackground))
+                    Designer.HostPipeClient.Instance().SetSelectedIndex(windowData.WindowName, designBackground);
             }
         }
 
@@ -528,11 +528,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 if (!string.IsNullOrEmpty(ownerWindowName))
                 {
-                    if (!loadedWindows.TryGetValue(ownerWindowName, out var wd) || wd.RootElement == null)
+                    if (!loadedWindows.TryGetValue(ownerWindowName, out var windowData) || windowData.RootElement == null)
                         return null;
-                    if (wd.WindowName == objectName ||
-                        wd.RootElement.Descendants().Any(d => d.GetNameOrIndex() == objectName))
-                        return wd;
+                    if (windowData.WindowName == objectName ||
+                        windowData.RootElement.Descendants().Any(d => d.GetNameOrIndex() == objectName))
+                        return windowData;
                     return null;
                 }
 
@@ -572,19 +572,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // result is "2.右". Entries without a dot are skipped and the first match wins.
             foreach (var part in meta.枚举值.Split('|'))
             {
-                int di = part.IndexOf('.');
-                if (di >= 0 && part.Substring(0, di).Trim() == text.Trim()) return part.Trim();
+                int dotIndex = part.IndexOf('.');
+                if (dotIndex >= 0 && part.Substring(0, dotIndex).Trim() == text.Trim()) return part.Trim();
             }
             return text;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private string FilterValueCharacters(string s)
+        private string FilterValueCharacters(string text)
         {
-            if (string.IsNullOrEmpty(s)) return s;
+            if (string.IsNullOrEmpty(text)) return text;
             // Signs and decimal points are dropped, so "-12.5" becomes "125". char.IsDigit also
             // keeps non-ASCII decimal digits.
-            return new string(s.Where(char.IsDigit).ToArray());
+            return new string(text.Where(char.IsDigit).ToArray());
         }
     }
 }

@@ -88,7 +88,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     {
                         // This writes the rect into the control's rect attribute. It returns false
                         // when no control has that name or the rect is empty.
-                        if (!RenameControl(windowName, rectChange.ControlName, rectChange.NewValue))
+                        if (!SetControlRect(windowName, rectChange.ControlName, rectChange.NewValue))
                             continue;
 
                         undoStacks[windowName].Push(rectChange);
@@ -481,7 +481,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
         }
 
-        private bool RenameControl(string windowName, string controlName, string rect)
+        private bool SetControlRect(string windowName, string controlName, string rect)
         {
             var windowData = GetLoadedWindow(windowName);
             var control = windowData?.RootElement?

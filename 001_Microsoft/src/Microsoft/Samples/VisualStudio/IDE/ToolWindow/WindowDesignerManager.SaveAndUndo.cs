@@ -305,12 +305,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (unsavedNames.Count == 0) return true;
 
             long nowTick = Environment.TickCount;
-            // A second request within 500 ms repeats the previous answer stored in isInitialized2
-            // instead of showing another dialog. A stored tick of 0 means no dialog has been shown
-            // yet.
+            // A second request within 500 ms repeats the previous answer stored in
+            // lastCloseDialogAnswer instead of showing another dialog. A stored tick of 0 means no
+            // dialog has been shown yet.
             if (nowTick - lastCloseDialogTick < 500 && lastCloseDialogTick != 0)
             {
-                return isInitialized2;
+                return lastCloseDialogAnswer;
             }
             lastCloseDialogTick = nowTick;
 
@@ -326,13 +326,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // This returns true even if some windows failed to save.
                 SaveAllUnsaved();
-                isInitialized2 = true;
+                lastCloseDialogAnswer = true;
                 return true;
             }
             else if (result == System.Windows.MessageBoxResult.Cancel)
             {
                 // Cancel changes nothing, and the caller should abort the close.
-                isInitialized2 = false;
+                lastCloseDialogAnswer = false;
                 return false;
             }
 
@@ -347,7 +347,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
                 ClearDirty(wName);
             }
-            isInitialized2 = true;
+            lastCloseDialogAnswer = true;
             return true;
         }
 
@@ -358,17 +358,17 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             long nowTick = Environment.TickCount;
             // This is a per-window 500 ms debounce. The previous answer for the window is kept in
-            // dirtyFlags.
-            if (lastUpdateTimes.TryGetValue(windowName, out long prevTick))
+            // closeDialogAnswers.
+            if (closeDialogTicks.TryGetValue(windowName, out long prevTick))
             {
                 if (nowTick - prevTick < 500)
                 {
-                    return dirtyFlags[windowName];
+                    return closeDialogAnswers[windowName];
                 }
             }
             // The timestamp is recorded before the dialog opens, so the window starts from the
             // moment it was shown.
-            lastUpdateTimes[windowName] = nowTick;
+            closeDialogTicks[windowName] = nowTick;
 
             var result = System.Windows.MessageBox.Show(
                 StringTable.StringTable.Lookup(141156) + windowName,
@@ -381,12 +381,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // The save result is ignored, and the close still proceeds.
                 SaveWindowXml(windowName, true, waitForMakeBec: false);
-                dirtyFlags[windowName] = true;
+                closeDialogAnswers[windowName] = true;
                 return true;
             }
             else if (result == System.Windows.MessageBoxResult.Cancel)
             {
-                dirtyFlags[windowName] = false;
+                closeDialogAnswers[windowName] = false;
                 return false;
             }
             
@@ -396,7 +396,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 CustomDataStore.DiscardScope(data.ProjectPath, data.WindowName);
             }
             ClearDirty(windowName);
-            dirtyFlags[windowName] = true;
+            closeDialogAnswers[windowName] = true;
             return true;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -509,9 +509,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     List<ControlRectHistoryChange> rectChangesApplied = new List<ControlRectHistoryChange>();
                     foreach (var change in rectChanges)
                     {
-                        // RenameControl is called with the entry's OldValue. An entry that fails
+                        // SetControlRect is called with the entry's OldValue. An entry that fails
                         // is not pushed to redo and is not put back on the undo stack.
-                        if (RenameControl(windowName, change.ControlName, change.OldValue))
+                        if (SetControlRect(windowName, change.ControlName, change.OldValue))
                         {
                             redoStacks[windowName].Push(change);
                             rectChangesApplied.Add(new ControlRectHistoryChange { ControlName = change.ControlName, Rect = change.OldValue });

@@ -45,9 +45,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private string lastPropertyObjectName;
         private bool lastWindowSnapshotRecorded;
         private static long lastCloseDialogTick;
-        private static bool isInitialized2;
-        private static Dictionary<string, long> lastUpdateTimes = new Dictionary<string, long>();
-        private static Dictionary<string, bool> dirtyFlags = new Dictionary<string, bool>();
+        private static bool lastCloseDialogAnswer;
+        private static Dictionary<string, long> closeDialogTicks = new Dictionary<string, long>();
+        private static Dictionary<string, bool> closeDialogAnswers = new Dictionary<string, bool>();
 
         /// <summary>
         /// 脏状态变化时触发的事件
@@ -208,7 +208,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 // 构建XML文件路径
-                string caoPath = Path.Combine(projectPath, "SPA", windowName + ".cpp");
+                string cppPath = Path.Combine(projectPath, "SPA", windowName + ".cpp");
                 // For projectPath "C:\p" and windowName "Main", this gives
                 // "C:\p\SPA\xml\Main.wndxml". The .cpp path is only recorded here and is never
                 // read.
@@ -239,7 +239,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     WindowName = windowName,
                     ProjectPath = projectPath,
-                    CppFilePath = caoPath,
+                    CppFilePath = cppPath,
                     XmlFilePath = xmlPath,
                     XmlDocument = xmlDocument,
                     RootElement = rootElement
@@ -294,23 +294,23 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 if (meta != null)
                 {
-                    foreach (DynamicPropertyMeta meta1 in meta)
+                    foreach (DynamicPropertyMeta propertyMeta in meta)
                     {
-                        if (meta1.名称 == StringTable.StringTable.Lookup(133870))
+                        if (propertyMeta.名称 == StringTable.StringTable.Lookup(133870))
                         {
-                            left = meta1.GetDefaultValueString();
+                            left = propertyMeta.GetDefaultValueString();
                         }
-                        else if (meta1.名称 == StringTable.StringTable.Lookup(133878))
+                        else if (propertyMeta.名称 == StringTable.StringTable.Lookup(133878))
                         {
-                            top = meta1.GetDefaultValueString();
+                            top = propertyMeta.GetDefaultValueString();
                         }
-                        else if (meta1.名称 == StringTable.StringTable.Lookup(133886))
+                        else if (propertyMeta.名称 == StringTable.StringTable.Lookup(133886))
                         {
-                            width = meta1.GetDefaultValueString();
+                            width = propertyMeta.GetDefaultValueString();
                         }
-                        else if (meta1.名称 == StringTable.StringTable.Lookup(133894))
+                        else if (propertyMeta.名称 == StringTable.StringTable.Lookup(133894))
                         {
-                            height = meta1.GetDefaultValueString();
+                            height = propertyMeta.GetDefaultValueString();
                         }
                     }
                 }
@@ -328,19 +328,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // 添加窗口属性
                 if (meta != null)
                 {
-                    foreach (DynamicPropertyMeta meta1 in meta)
+                    foreach (DynamicPropertyMeta propertyMeta in meta)
                     {
-                        if (StructuredPanelItemsProperty.IsPropertyName(meta1.名称))
+                        if (StructuredPanelItemsProperty.IsPropertyName(propertyMeta.名称))
                         {
                             // Position and size are already packed into the single rect attribute,
                             // so they are not written again as separate attributes.
                             continue;
                         }
 
-                        string value = meta1.GetDefaultValueString();
+                        string value = propertyMeta.GetDefaultValueString();
                         // When a default value string is null, SetAttributeValue adds no
                         // attribute.
-                        rootElement.SetAttributeValue(meta1.名称, value);
+                        rootElement.SetAttributeValue(propertyMeta.名称, value);
                     }
                 }
 
@@ -374,12 +374,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             lock (loadedWindows)
             {
-                WindowXmlData cjData;
+                WindowXmlData windowData;
                 // Returns null for a window that is not loaded. A null name makes the dictionary
                 // throw ArgumentNullException.
-                if (loadedWindows.TryGetValue(windowName, out cjData))
+                if (loadedWindows.TryGetValue(windowName, out windowData))
                 {
-                    return cjData;
+                    return windowData;
                 }
             }
             return null;
@@ -787,18 +787,18 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // Failures while moving these per-window entries are swallowed, so the rename of
                 // the maps above still stands.
-                long oldOriginVersion;
-                if (lastUpdateTimes.TryGetValue(oldName, out oldOriginVersion))
+                long closeDialogTick;
+                if (closeDialogTicks.TryGetValue(oldName, out closeDialogTick))
                 {
-                    lastUpdateTimes.Remove(oldName);
-                    lastUpdateTimes[newName] = oldOriginVersion;
+                    closeDialogTicks.Remove(oldName);
+                    closeDialogTicks[newName] = closeDialogTick;
                 }
                 
-                bool oldObservation;
-                if (dirtyFlags.TryGetValue(oldName, out oldObservation))
+                bool closeDialogAnswer;
+                if (closeDialogAnswers.TryGetValue(oldName, out closeDialogAnswer))
                 {
-                    dirtyFlags.Remove(oldName);
-                    dirtyFlags[newName] = oldObservation;
+                    closeDialogAnswers.Remove(oldName);
+                    closeDialogAnswers[newName] = closeDialogAnswer;
                 }
             }
             catch (Exception)

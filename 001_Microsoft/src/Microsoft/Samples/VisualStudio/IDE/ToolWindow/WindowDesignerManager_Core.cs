@@ -202,13 +202,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 // Reads from the caller's unmodified element, not from the copy.
-                string customData = GetPrimaryPropertyValue(windowMetadata, windowElement);
+                string primaryValue = GetPrimaryPropertyValue(windowMetadata, windowElement);
 
                 IntPtr windowHandle = HostPipeClient.Instance().CreateWindow(
                     windowName,
                     StringTable.StringTable.Lookup(109760),
                     windowParamBytes,
-                    customData
+                    primaryValue
                 );
 
                 if (windowHandle != IntPtr.Zero)
@@ -271,9 +271,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     return null;
                 }
 
-                string customData = GetPrimaryPropertyValue(metadata, childElement);
+                string primaryValue = GetPrimaryPropertyValue(metadata, childElement);
 
-                IntPtr controlHandle = HostPipeClient.Instance().CreateControl(windowName, generatedName, componentType, parentName, paramBytes, customData, parentTabIndex);
+                IntPtr controlHandle = HostPipeClient.Instance().CreateControl(windowName, generatedName, componentType, parentName, paramBytes, primaryValue, parentTabIndex);
                 if (controlHandle == IntPtr.Zero)
                 {
                     return null;
