@@ -281,7 +281,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow {
                 
                 internal void ApplyTextColor() {
                     string text = this.EditorTextBox.Text;
-                    this.colorPreview.Background = int.TryParse(text, out int bgr) ? new System.Windows.Media.SolidColorBrush(BgrToColor(bgr)) : (System.Windows.Media.Brush)System.Windows.Media.Brushes.Transparent;
+                    this.colorPreview.Background = int.TryParse(text, out int bgr) ? new System.Windows.Media.SolidColorBrush(BgrToColor(bgr)) : System.Windows.Media.Brushes.Transparent;
                     if (!this.Owner.isUpdating && text != this.Owner.currentText) {
                         this.Owner.currentText = text;
                         this.Owner.Owner.SetPropertyValue(this.Owner.GetTrimmedTitle(), text);

@@ -461,7 +461,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             // Entries are contiguous, and entry i starts at base + i * TotalSize. A field missing
             // from the layout reads as 0 or null. The first entry with a matching name wins.
-            int stride = (int)layout.TotalSize;
+            int stride = layout.TotalSize;
             var fSeq = layout.FindField(StringTable.StringTable.Lookup(141082));
             var fName = layout.FindField(StringTable.StringTable.Lookup(136692));
             var fType = layout.FindField(StringTable.StringTable.Lookup(16598));
@@ -473,7 +473,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             for (int i = 0; i < componentInfo.属性个数; i++)
             {
-                var ptr = IntPtr.Add(componentInfo.属性元信息, i * (int)stride);
+                var ptr = IntPtr.Add(componentInfo.属性元信息, i * stride);
                 var name = fName != null ? CppStructParser.ReadUtf16StringField(ptr, fName) : null;
 
                 if (name == propertyName)

@@ -205,14 +205,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // Compares the attribute value ordinally, so names differing only in case do not
                 // match. If the attribute is missing, the match succeeds only when oldName is also
                 // null.
-                return string.Equals(element.Attribute((XName)global::StringTable.StringTable.Lookup(134806))?.Value, oldName, StringComparison.Ordinal);
+                return string.Equals(element.Attribute(global::StringTable.StringTable.Lookup(134806))?.Value, oldName, StringComparison.Ordinal);
             }
 
             internal bool IsNewNameMatch(XElement element)
             {
                 // Same rule as IsOldNameMatch, applied to newName: ordinal, and a missing
                 // attribute matches only a null newName.
-                return string.Equals(element.Attribute((XName)global::StringTable.StringTable.Lookup(134806))?.Value, newName, StringComparison.Ordinal);
+                return string.Equals(element.Attribute(global::StringTable.StringTable.Lookup(134806))?.Value, newName, StringComparison.Ordinal);
             }
         }
 

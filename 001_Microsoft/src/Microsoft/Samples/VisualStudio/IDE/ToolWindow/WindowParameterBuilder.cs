@@ -307,7 +307,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 ? ProjectPaths.CustomDataStore.ReadEntry(projectPath, ownerWindowName, ownerName, propName)
                                 : ProjectPaths.CustomDataStore.Read(projectPath, val);
                         }
-                        numericBuffer.Add((object)image);
+                        numericBuffer.Add(image);
                     }
                     break;
                 case 7:
