@@ -212,8 +212,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 case float f:
                                     writer.Write(f);
                                     break;
-                                case byte[] enumData:
-                                    writer.Write(enumData);
+                                case byte[] bytes:
+                                    writer.Write(bytes);
                                     break;
                                 case bool b:
                                     writer.Write(b ? (byte)1 : (byte)0);
@@ -326,7 +326,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             // True when there is a non-empty value or a column memo was built; this flag is packed
             // alongside each value.
-            bool isNull = !string.IsNullOrEmpty(val) || memo != null;
+            bool hasValue = !string.IsNullOrEmpty(val) || memo != null;
             // The index is captured before the placeholder is added, so the binaryStorage key
             // equals the slot that PackMergedBlob looks up.
             int currentIdx = numericBuffer.Count;
@@ -337,7 +337,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 case 2:
                 case 3:
                     int intValue = 0;
-                    if (isNull)
+                    if (hasValue)
                     {
                         string intStr = val;
                         int dotIndex = val.IndexOf('.');
@@ -347,35 +347,35 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         }
                         int.TryParse(intStr, out intValue);
                     }
-                    binaryStorage[currentIdx] = FB.Pack(new object[] { intValue, isNull });
+                    binaryStorage[currentIdx] = FB.Pack(new object[] { intValue, hasValue });
                     break;
                 case 1:
                     bool boolValue = false;
-                    if (isNull)
+                    if (hasValue)
                     {
                         boolValue = val.ToLower() == "true" || val == "1" || val == "真";
                     }
-                    binaryStorage[currentIdx] = FB.Pack(new object[] { boolValue, isNull });
+                    binaryStorage[currentIdx] = FB.Pack(new object[] { boolValue, hasValue });
                     break;
                 case 4:
                     if (propName == "m_L" || propName == "m_T" || propName == "m_R" || propName == "m_B")
                     {
                         float floatVal = 0.0f;
-                        if (isNull) float.TryParse(val, out floatVal);
-                        binaryStorage[currentIdx] = FB.Pack(new object[] { floatVal, isNull });
+                        if (hasValue) float.TryParse(val, out floatVal);
+                        binaryStorage[currentIdx] = FB.Pack(new object[] { floatVal, hasValue });
                     }
                     else
                     {
                         double doubleVal = 0.0;
-                        if (isNull) double.TryParse(val, out doubleVal);
-                        binaryStorage[currentIdx] = FB.Pack(new object[] { doubleVal, isNull });
+                        if (hasValue) double.TryParse(val, out doubleVal);
+                        binaryStorage[currentIdx] = FB.Pack(new object[] { doubleVal, hasValue });
                     }
                     break;
                 case 6:
                     binaryStorage[currentIdx] = FB.Pack(new object[] { 0, false });
                     break;
                 case 5:
-                    binaryStorage[currentIdx] = FB.Pack(new object[] { LibraryArchive.ArchiveCache.ReadCachedMember(projectPath, val), isNull });
+                    binaryStorage[currentIdx] = FB.Pack(new object[] { LibraryArchive.ArchiveCache.ReadCachedMember(projectPath, val), hasValue });
                     break;
                 case 10: // Binary / Memo
                     {
@@ -386,11 +386,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 ? ProjectPaths.CustomDataStore.ReadEntry(projectPath, ownerWindowName, ownerName, propName)
                                 : ProjectPaths.CustomDataStore.Read(projectPath, val);
                         }
-                        binaryStorage[currentIdx] = FB.Pack(new object[] { image, isNull });
+                        binaryStorage[currentIdx] = FB.Pack(new object[] { image, hasValue });
                     }
                     break;
                 case 7:
-                    binaryStorage[currentIdx] = FB.Pack(new object[] { 0, isNull });
+                    binaryStorage[currentIdx] = FB.Pack(new object[] { 0, hasValue });
                     break;
                 default:
                     binaryStorage[currentIdx] = FB.Pack(new object[] { 0, false });
