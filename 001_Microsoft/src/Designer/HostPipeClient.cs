@@ -48,14 +48,14 @@ namespace Designer
             EnsureConnected();
             return SendRequest(2, HostFb.Pack(new byte[][] { }));
         }
-        public IntPtr CreateWindow(string windowName, string windowClass, byte[] definition, string parentName = null)
+        public IntPtr CreateWindow(string windowName, string windowClass, byte[] definition, string fontText = null)
         {
             byte[] handle = HostFb.GetBytes(SendRequest(3, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.String(windowClass),
                 HostFb.Bytes(definition),
-                HostFb.String(parentName ?? string.Empty)
+                HostFb.String(fontText ?? string.Empty)
             })), 0);
 
             // A reply shorter than 4 bytes carries no handle, and the caller gets IntPtr.Zero.
@@ -69,7 +69,7 @@ namespace Designer
             return new IntPtr((int)BitConverter.ToUInt32(handle, 0));
         }
 
-        public IntPtr CreateControl(string windowName, string controlName, string controlType, string parentName, byte[] definition, string text = null, int index = -1)
+        public IntPtr CreateControl(string windowName, string controlName, string controlType, string parentName, byte[] definition, string fontText = null, int parentTabIndex = -1)
         {
             byte[] handle = HostFb.GetBytes(SendRequest(12, HostFb.Pack(new[]
             {
@@ -78,8 +78,8 @@ namespace Designer
                 HostFb.String(controlType),
                 HostFb.String(parentName),
                 HostFb.Bytes(definition),
-                HostFb.String(text ?? string.Empty),
-                HostFb.Int32(index)
+                HostFb.String(fontText ?? string.Empty),
+                HostFb.Int32(parentTabIndex)
             })), 0);
 
             if (handle.Length < 4)
@@ -89,12 +89,12 @@ namespace Designer
 
             return new IntPtr((int)BitConverter.ToUInt32(handle, 0));
         }
-        public bool EmbedWindow(string windowName, IntPtr handle, int x, int y, int width, int height)
+        public bool EmbedWindow(string windowName, IntPtr parentHandle, int x, int y, int width, int height)
         {
             SendRequest(4, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
-                HostFb.UInt32((uint)handle.ToInt64()),
+                HostFb.UInt32((uint)parentHandle.ToInt64()),
                 HostFb.Int32(x),
                 HostFb.Int32(y),
                 HostFb.Int32(width),
@@ -104,27 +104,27 @@ namespace Designer
             return true;
         }
 
-        public bool SetProperty(string controlName, string propertyName, int valueType, byte[] value)
+        public bool SetProperty(string windowName, string componentName, int propertyIndex, byte[] packedValue)
         {
             SendRequest(5, HostFb.Pack(new[]
             {
-                HostFb.String(controlName),
-                HostFb.String(propertyName),
-                HostFb.Int32(valueType),
-                HostFb.Bytes(value)
+                HostFb.String(windowName),
+                HostFb.String(componentName),
+                HostFb.Int32(propertyIndex),
+                HostFb.Bytes(packedValue)
             }));
             return true;
         }
 
-        public IntPtr CreateItemHandle(string windowName, string controlName, string itemName, int index, byte[] data)
+        public IntPtr SetControlProperty(string windowName, string controlName, string componentName, int propertyIndex, byte[] packedValue)
         {
             byte[] handle = HostFb.GetBytes(SendRequest(13, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.String(controlName),
-                HostFb.String(itemName),
-                HostFb.Int32(index),
-                HostFb.Bytes(data)
+                HostFb.String(componentName),
+                HostFb.Int32(propertyIndex),
+                HostFb.Bytes(packedValue)
             })), 0);
 
             if (handle.Length < 4)
@@ -135,15 +135,15 @@ namespace Designer
             return new IntPtr((int)BitConverter.ToUInt32(handle, 0));
         }
 
-        public IntPtr CreateNodeHandle(string controlName, string parentNode, string text, int index, string key)
+        public IntPtr SetFontProperty(string windowName, string controlName, string componentName, int propertyIndex, string fontText)
         {
             byte[] handle = HostFb.GetBytes(SendRequest(19, HostFb.Pack(new[]
             {
-                HostFb.String(controlName),
-                HostFb.String(parentNode ?? ""),
-                HostFb.String(text),
-                HostFb.Int32(index),
-                HostFb.String(key ?? "")
+                HostFb.String(windowName),
+                HostFb.String(controlName ?? ""),
+                HostFb.String(componentName),
+                HostFb.Int32(propertyIndex),
+                HostFb.String(fontText ?? "")
             })), 0);
 
             if (handle.Length < 4)
@@ -154,43 +154,43 @@ namespace Designer
             return new IntPtr((int)BitConverter.ToUInt32(handle, 0));
         }
 
-        public bool SetEnabled(string controlName, bool enabled)
+        public bool SetEnabled(string windowName, bool placementMode)
         {
             SendRequest(14, HostFb.Pack(new[]
             {
-                HostFb.String(controlName),
-                HostFb.Bool(enabled)
+                HostFb.String(windowName),
+                HostFb.Bool(placementMode)
             }));
             return true;
         }
 
-        public bool SetSelectedIndex(string controlName, int index)
+        public bool SetSelectedIndex(string windowName, int backgroundColor)
         {
             SendRequest(16, HostFb.Pack(new[]
             {
-                HostFb.String(controlName),
-                HostFb.Int32(index)
+                HostFb.String(windowName),
+                HostFb.Int32(backgroundColor)
             }));
             return true;
         }
 
-        public bool SetText(string controlName, string text)
+        public bool SetText(string windowName, string controlName)
         {
             SendRequest(15, HostFb.Pack(new[]
             {
-                HostFb.String(controlName),
-                HostFb.String(text)
+                HostFb.String(windowName),
+                HostFb.String(controlName)
             }));
             return true;
         }
 
-        public bool SetBoolProperty(string controlName, string propertyName, bool value)
+        public bool SetBoolProperty(string windowName, string controlName, bool front)
         {
             SendRequest(17, HostFb.Pack(new[]
             {
+                HostFb.String(windowName),
                 HostFb.String(controlName),
-                HostFb.String(propertyName),
-                HostFb.Bool(value)
+                HostFb.Bool(front)
             }));
             return true;
         }
@@ -204,11 +204,11 @@ namespace Designer
             return true;
         }
 
-        public bool SetBounds(string controlName, int x, int y, int width, int height)
+        public bool SetBounds(string windowName, int x, int y, int width, int height)
         {
             SendRequest(6, HostFb.Pack(new[]
             {
-                HostFb.String(controlName),
+                HostFb.String(windowName),
                 HostFb.Int32(x),
                 HostFb.Int32(y),
                 HostFb.Int32(width),
@@ -238,7 +238,7 @@ namespace Designer
             }
         }
 
-        public void AttachWindow(string windowName, string parentName)
+        public void AttachWindow(string oldName, string newName)
         {
             // Like ShowWindow, this only acts on a running helper, but request errors reach the
             // caller.
@@ -249,12 +249,12 @@ namespace Designer
 
             SendRequest(9, HostFb.Pack(new[]
             {
-                HostFb.String(windowName),
-                HostFb.String(parentName)
+                HostFb.String(oldName),
+                HostFb.String(newName)
             }));
         }
 
-        public void NotifyEvent(string windowName, string eventName, string argument)
+        public void RenameControl(string windowName, string oldName, string newName)
         {
             // This never starts the helper; an empty window name skips the call.
             if (!IsHostAlive() || string.IsNullOrEmpty(windowName))
@@ -265,8 +265,8 @@ namespace Designer
             SendRequest(22, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
-                HostFb.String(eventName),
-                HostFb.String(argument)
+                HostFb.String(oldName),
+                HostFb.String(newName)
             }));
         }
 
@@ -290,12 +290,12 @@ namespace Designer
             }
         }
 
-        public ItemQueryResult QueryItems(string windowName, string controlName, string itemType, string filter, IDictionary<string, string> properties, int flags = 0)
+        public ItemQueryResult InvokePropertyPanel(string componentType, string propertyName, string currentValue, string newValue, IDictionary<string, string> propertyValues, int order = 0)
         {
             List<byte[]> packedProperties = new List<byte[]>();
-            if (properties != null)
+            if (propertyValues != null)
             {
-                foreach (KeyValuePair<string, string> pair in properties)
+                foreach (KeyValuePair<string, string> pair in propertyValues)
                 {
                     // Each property is sent as a packed key/value pair in the order the dictionary
                     // enumerates.
@@ -305,12 +305,12 @@ namespace Designer
 
             byte[] response = SendRequest(8, HostFb.Pack(new[]
             {
-                HostFb.String(windowName),
-                HostFb.String(controlName),
-                HostFb.String(itemType),
-                HostFb.String(filter),
+                HostFb.String(componentType),
+                HostFb.String(propertyName),
+                HostFb.String(currentValue),
+                HostFb.String(newValue),
                 HostFb.List(packedProperties),
-                HostFb.Int32(flags)
+                HostFb.Int32(order)
             }));
             // Field 0 is the success flag and field 1 is a packed list. Each item is
             // [id][name][value][enabled].
@@ -335,12 +335,12 @@ namespace Designer
             return result;
         }
 
-        public List<WindowDescriptor> ListWindows(string className, string titleFilter)
+        public List<WindowDescriptor> ListWindows(string moduleName, string componentType)
         {
             byte[] response = SendRequest(21, HostFb.Pack(new[]
             {
-                HostFb.String(className ?? string.Empty),
-                HostFb.String(titleFilter ?? string.Empty)
+                HostFb.String(moduleName ?? string.Empty),
+                HostFb.String(componentType ?? string.Empty)
             }));
             List<WindowDescriptor> windows = new List<WindowDescriptor>();
             // Here the reply itself is the list with no wrapping field. Each entry is

@@ -463,13 +463,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // is changed.
                 var affectedFiles = RenameInProjectFiles(dte, xmlData.ProjectPath, windowName2, oldName, newNameTrim);
 
-                HostPipeClient.Instance().NotifyEvent(windowName2, oldName, newNameTrim);
+                HostPipeClient.Instance().RenameControl(windowName2, oldName, newNameTrim);
 
                 if (wm.RenameControlInState(windowName2, oldName, newNameTrim) == false)
                 {
                     // If the state rename fails, the reverse notification tells the host to go
                     // back to the old name.
-                    try { HostPipeClient.Instance().NotifyEvent(windowName2, newNameTrim, oldName); } catch { }
+                    try { HostPipeClient.Instance().RenameControl(windowName2, newNameTrim, oldName); } catch { }
 
                     return false;
                 }

@@ -534,7 +534,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 var objectName = panel?.GetCurrentObjectName() ?? string.Empty;
                 var propertyValues = CollectPropertyValues(componentType, objectName, panel?.GetCurrentWindowName());
-                var response = HostPipeClient.Instance().QueryItems(
+                var response = HostPipeClient.Instance().InvokePropertyPanel(
                     componentType,
                     propName,
                     ResolveEnumValue(componentType, propName, currentValue),
@@ -563,7 +563,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var objectName = panel.GetCurrentObjectName() ?? string.Empty;
                 var windowName = panel.GetCurrentWindowName();
                 var propertyValues = CollectPropertyValues(componentType, objectName, windowName);
-                var response = HostPipeClient.Instance().QueryItems(componentType, null, null, null, propertyValues, 11);
+                var response = HostPipeClient.Instance().InvokePropertyPanel(componentType, null, null, null, propertyValues, 11);
                 ApplyPropertyActions(componentType, objectName, windowName, panel, response.Items);
             }
             catch (Exception)

@@ -474,7 +474,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return Designer.HostPipeClient.Instance().SetProperty(windowData.WindowName, componentType, propertyIndex,
                     packedParams ?? new byte[0]);
 
-            var newHandle = Designer.HostPipeClient.Instance().CreateItemHandle(windowData.WindowName, objectName, componentType, propertyIndex,
+            var newHandle = Designer.HostPipeClient.Instance().SetControlProperty(windowData.WindowName, objectName, componentType, propertyIndex,
                     packedParams ?? new byte[0]);
             if (newHandle == IntPtr.Zero) return false;
 
@@ -490,7 +490,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (windowData == null) return false;
 
             // An empty object name addresses the window itself.
-            var newHandle = Designer.HostPipeClient.Instance().CreateNodeHandle(windowData.WindowName, isWindowObject ? "" : objectName, componentType, propertyIndex,
+            var newHandle = Designer.HostPipeClient.Instance().SetFontProperty(windowData.WindowName, isWindowObject ? "" : objectName, componentType, propertyIndex,
                     propertyTextValue);
             if (newHandle == IntPtr.Zero) return false;
 
