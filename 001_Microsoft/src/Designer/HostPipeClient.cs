@@ -361,19 +361,19 @@ namespace Designer
             return windows;
         }
 
-        public bool InvokeEvent(
-            string funcType,
-            string eventType,
-            string windowSample,
+        public bool InvokeCustomPropertyEditor(
             string windowName,
-            byte[] eventDataBinary,
-            IDictionary<string, byte[]> contextDataBinary,
-            out byte[] resultEventDataBinary)
+            string componentName,
+            string propertyName,
+            string currentDisplayValue,
+            byte[] currentData,
+            IDictionary<string, byte[]> customProperties,
+            out byte[] editedData)
         {
             List<byte[]> context = new List<byte[]>();
-            if (contextDataBinary != null)
+            if (customProperties != null)
             {
-                foreach (KeyValuePair<string, byte[]> pair in contextDataBinary)
+                foreach (KeyValuePair<string, byte[]> pair in customProperties)
                 {
                     context.Add(HostFb.Pack(new[]
                     {
@@ -385,16 +385,16 @@ namespace Designer
 
             byte[] response = SendRequest(20, HostFb.Pack(new[]
             {
-                HostFb.String(funcType),
-                HostFb.String(eventType),
-                HostFb.String(windowSample),
-                HostFb.String(windowName ?? string.Empty),
-                HostFb.Bytes(eventDataBinary ?? new byte[0]),
+                HostFb.String(windowName),
+                HostFb.String(componentName),
+                HostFb.String(propertyName),
+                HostFb.String(currentDisplayValue ?? string.Empty),
+                HostFb.Bytes(currentData ?? new byte[0]),
                 HostFb.List(context)
             }));
             bool handled = HostFb.GetBool(response, 0);
             // Reply data is read only when the event was handled; otherwise the out value is null.
-            resultEventDataBinary = handled ? HostFb.GetBytes(response, 1) : null;
+            editedData = handled ? HostFb.GetBytes(response, 1) : null;
             return handled;
         }
         public bool IsHostAlive()
@@ -431,7 +431,7 @@ namespace Designer
                 }
 
                 // The current process id and a fresh GUID make each launch's pipe name distinct.
-                string pipesName = string.Concat(
+                string pipeName = string.Concat(
                     StringTable.StringTable.Lookup(140156),
                     Process.GetCurrentProcess().Id,
                     StringTable.StringTable.Lookup(852),
@@ -441,7 +441,7 @@ namespace Designer
                 {
                     FileName = hostPath,
                     Arguments = StringTable.StringTable.Lookup(140186) +
-                                QuoteArgument(pipesName) +
+                                QuoteArgument(pipeName) +
                                 StringTable.StringTable.Lookup(140204) +
                                 Process.GetCurrentProcess().Id +
                                 StringTable.StringTable.Lookup(140236) +
@@ -458,7 +458,7 @@ namespace Designer
                     throw new InvalidOperationException(StringTable.StringTable.Lookup(140270));
                 }
 
-                pipe = new NamedPipeClientStream(StringTable.StringTable.Lookup(852), pipesName, PipeDirection.InOut, PipeOptions.Asynchronous);
+                pipe = new NamedPipeClientStream(StringTable.StringTable.Lookup(852), pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                 try
                 {
                     // The connection attempt waits at most 15000 ms. On failure the helper is

@@ -74,7 +74,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 // The blocking pipe call runs on a worker thread so the UI stays
                                 // responsive. The continuation then resumes on the calling
                                 // context.
-                                bool accepted = await Task.Run(() => Designer.HostPipeClient.Instance().InvokeEvent(Owner.Owner.GetCurrentWindowName(), Owner.Owner.GetCurrentObjectType(), Owner.GetTrimmedTitle(), oldVal, currentData, relatedCustomProperties, out editedData));
+                                bool accepted = await Task.Run(() => Designer.HostPipeClient.Instance().InvokeCustomPropertyEditor(Owner.Owner.GetCurrentWindowName(), Owner.Owner.GetCurrentObjectType(), Owner.GetTrimmedTitle(), oldVal, currentData, relatedCustomProperties, out editedData));
                                 if (!accepted)
                                 {
                                     return;
