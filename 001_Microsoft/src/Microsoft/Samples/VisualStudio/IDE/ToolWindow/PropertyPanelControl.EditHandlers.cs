@@ -31,16 +31,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         WindowDesignerManager designer = WindowDesignerManager.Instance;
                         WindowDesignerManager.WindowXmlData windowData = designer.GetLoadedWindow(Owner.Owner.GetCurrentWindowName());
                         WindowDesignerManager.DynamicPropertyMeta propertyMeta = designer.GetPropertyMetadata(Owner.Owner.GetCurrentObjectType(), Owner.GetTrimmedTitle());
-                        // Returning here happens before the session flag is taken, so nothing
-                        // needs resetting.
+                        // Returning here happens before the gate is taken, so nothing needs
+                        // resetting.
                         if (windowData == null || propertyMeta == null)
                         {
                             return;
                         }
-                        // The session field acts as a 0/1 gate: only one custom-property edit can
-                        // run at a time. A second call returns at once, and the finally block puts
+                        // customEditInProgress acts as a 0/1 gate: only one custom-property edit
+                        // can run at a time. A second call returns at once, and the finally block puts
                         // the gate back to 0.
-                        if (Interlocked.CompareExchange(ref PropertyPanelControl.nextSessionId, 1, 0) != 0)
+                        if (Interlocked.CompareExchange(ref PropertyPanelControl.customEditInProgress, 1, 0) != 0)
                         {
                             return;
                         }
@@ -126,7 +126,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             {
                                 mainWindow.IsEnabled = true;
                             }
-                            Interlocked.Exchange(ref PropertyPanelControl.nextSessionId, 0);
+                            Interlocked.Exchange(ref PropertyPanelControl.customEditInProgress, 0);
                         }
                         return;
                     }

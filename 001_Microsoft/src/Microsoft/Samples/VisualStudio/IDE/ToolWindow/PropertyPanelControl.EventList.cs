@@ -30,7 +30,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (string.IsNullOrWhiteSpace(objectType))
             {
                 eventComboBox.Items.Clear();
-                boundEventName = null;
+                loadedEventListKey = null;
                 return false;
             }
 
@@ -43,7 +43,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (string.IsNullOrWhiteSpace(moduleName))
                 {
                     eventComboBox.Items.Clear();
-                    boundEventName = null;
+                    loadedEventListKey = null;
                     return false;
                 }
 
@@ -59,7 +59,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 eventComboBox.Items.Clear();
-                var defaultEvents = EventBindings.BindingService.GetDefaultEvents(windowName2, reqWindow, objectType);
+                var defaultEvents = EventBindings.BindingService.GetDefaultEvents(currentWindowName, reqWindow, objectType);
                 // The component's own events come first, the common events (IsVisible carries the
                 // host's IsCommon) after the separator.
                 var methodEventItems = items.Where(CachedSelectors.Instance.IsVisibleItem).ToList();
@@ -88,14 +88,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 // Cache key checked by EventComboBox_MouseDown to skip reloading the same list.
-                boundEventName = JoinKey(windowName2, reqWindow, objectType);
+                loadedEventListKey = JoinKey(currentWindowName, reqWindow, objectType);
                 return eventComboBox.Items.Count > 0;
             }
             catch (Exception)
             {
                 // The key is cleared too, so the next click tries the load again.
                 eventComboBox.Items.Clear();
-                boundEventName = null;
+                loadedEventListKey = null;
                 return false;
             }
         }
@@ -109,10 +109,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
 
-            string requestedKey = JoinKey(windowName2, currentObjectName, objectType);
+            string requestedKey = JoinKey(currentWindowName, currentObjectName, objectType);
             // The list already holds this window, object and type, so only the check marks are
             // refreshed and the click opens the list as usual.
-            if (string.Equals(boundEventName, requestedKey, StringComparison.Ordinal))
+            if (string.Equals(loadedEventListKey, requestedKey, StringComparison.Ordinal))
             {
                 RefreshEventCheckStates(objectType);
                 return;
@@ -122,12 +122,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             e.Handled = true;
             // A load is already running; repeated clicks are ignored rather than starting a second
             // one.
-            if (hasUnsavedChanges)
+            if (isLoadingEventList)
             {
                 return;
             }
 
-            hasUnsavedChanges = true;
+            isLoadingEventList = true;
             try
             {
                 if (await ValidateObjectTypeAsync(objectType))
@@ -139,7 +139,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             finally
             {
                 // Reset in finally so a failed load does not block later clicks.
-                hasUnsavedChanges = false;
+                isLoadingEventList = false;
             }
         }
 
@@ -183,7 +183,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             RefreshMultiSelectionItem();
 
             await ShowObjectProperties(selectedText);
-            DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.SelectByObjectName(selectedText);
+            DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(currentWindowName)?.SelectByObjectName(selectedText);
 
             if (isRefreshQueued && !objectComboBox.IsDropDownOpen)
             {

@@ -32,13 +32,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private bool isInitialized = false;
         private Dictionary<string, ObjectInfo> objectInfos = new Dictionary<string, ObjectInfo>();
         private string currentObjectName;
-        private string windowName2;
+        private string currentWindowName;
         private XDocument designDocument;
         private bool isLayoutDirty;
         private readonly List<MultiSelectionObject> multiSelectedObjects = new List<MultiSelectionObject>();
 
         private ComboBoxItem multiSelectionItem;
-        private static int nextSessionId = 0;
+        private static int customEditInProgress = 0;
         private ContextMenu contextMenu;
 
         private bool isDarkTheme;
@@ -47,8 +47,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private List<PropertyRow> propertyRows;
         private int currentIndex;
         private Action commitHandler;
-        private string boundEventName;
-        private bool hasUnsavedChanges;
+        private string loadedEventListKey;
+        private bool isLoadingEventList;
         private static int[] customColors;
         private static readonly Regex includePattern;
         private bool isComponentLoaded;
@@ -62,7 +62,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // The flag is cleared before posting. ContextIdle runs the handler after pending input
             // and layout work.
             this.isRefreshQueued = false;
-            handler.windowName = this.windowName2;
+            handler.windowName = this.currentWindowName;
             _ = this.Dispatcher.BeginInvoke(new Action(handler.CloseOrDefer), DispatcherPriority.ContextIdle);
         }
 
@@ -73,7 +73,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         public string GetCurrentWindowName()
         {
-            return this.windowName2;
+            return this.currentWindowName;
         }
         #endregion
 
@@ -212,9 +212,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             this.SetLayoutDesignerEnabled(true, null);
             // The window is marked dirty only when defaults or normalization actually changed the
             // XML. Merely showing the rows never dirties it.
-            if (changed && !string.IsNullOrEmpty(this.windowName2))
+            if (changed && !string.IsNullOrEmpty(this.currentWindowName))
             {
-                WindowDesignerManager.Instance.MarkDirty(this.windowName2);
+                WindowDesignerManager.Instance.MarkDirty(this.currentWindowName);
             }
         }
 

@@ -248,7 +248,7 @@ public partial class PropertyPanelControl : UserControl
 	private void ApplyAttributeChange(XElement targetElement, string attributeName, string value)
 	{
 		// Nothing is applied until a window name is set.
-		if (targetElement == null || string.IsNullOrEmpty(windowName2))
+		if (targetElement == null || string.IsNullOrEmpty(currentWindowName))
 		{
 			return;
 		}
@@ -281,23 +281,23 @@ public partial class PropertyPanelControl : UserControl
 		WindowDesignerManager instance = WindowDesignerManager.Instance;
 		// The before snapshot must be taken before the attribute is set, and the after snapshot
 		// only once the designer selection has been refreshed. The undo record pairs the two.
-		WindowDesignerManager.WindowStateSnapshot beforeSnapshot = instance.CaptureWindowStateSnapshot(windowName2);
+		WindowDesignerManager.WindowStateSnapshot beforeSnapshot = instance.CaptureWindowStateSnapshot(currentWindowName);
 		// SetAttributeValue with null would remove the attribute, so null is written as an empty
 		// value and the attribute stays.
 		targetElement.SetAttributeValue(attributeName, value ?? string.Empty);
 		if (IsRequiredLayoutAttribute(attributeName))
 		{
-			string settingsSummary = ((targetElement == designDocument?.Root) ? windowName2 : targetElement.Attribute(StringTable.StringTable.Lookup(134806))?.Value);
-			DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.SelectByObjectName(settingsSummary);
+			string settingsSummary = ((targetElement == designDocument?.Root) ? currentWindowName : targetElement.Attribute(StringTable.StringTable.Lookup(134806))?.Value);
+			DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(currentWindowName)?.SelectByObjectName(settingsSummary);
 		}
-		WindowDesignerManager.WindowStateSnapshot afterSnapshot = instance.CaptureWindowStateSnapshot(windowName2);
+		WindowDesignerManager.WindowStateSnapshot afterSnapshot = instance.CaptureWindowStateSnapshot(currentWindowName);
 		// The window root is identified by the window name. A child is identified by its name
 		// attribute, falling back to the current object name when that attribute is absent.
-		string targetArtifactId = ((targetElement != designDocument?.Root) ? (targetElement.Attribute(StringTable.StringTable.Lookup(134806))?.Value ?? currentObjectName) : windowName2);
-		instance.RecordWindowSnapshotChange(windowName2, targetArtifactId, StringTable.StringTable.Lookup(133814), -1, beforeSnapshot, afterSnapshot);
-		instance.SaveWindowXml(windowName2, true, false);
-		instance.MarkDirty(windowName2);
-		DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.RefreshEmbeddedLayout();
+		string targetArtifactId = ((targetElement != designDocument?.Root) ? (targetElement.Attribute(StringTable.StringTable.Lookup(134806))?.Value ?? currentObjectName) : currentWindowName);
+		instance.RecordWindowSnapshotChange(currentWindowName, targetArtifactId, StringTable.StringTable.Lookup(133814), -1, beforeSnapshot, afterSnapshot);
+		instance.SaveWindowXml(currentWindowName, true, false);
+		instance.MarkDirty(currentWindowName);
+		DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(currentWindowName)?.RefreshEmbeddedLayout();
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
@@ -327,7 +327,7 @@ public partial class PropertyPanelControl : UserControl
 		{
 			// Multi-selection is already excluded here, so the second clause reduces to "the
 			// object is not the window itself". Rows already present also skip the load.
-			if (designDocument != null && objectInfos != null && !string.IsNullOrEmpty(currentObjectName) && multiSelectedObjects.Count <= 0 && (!(currentObjectName == windowName2) || multiSelectedObjects.Count >= 2) && !HasPropertyRows)
+			if (designDocument != null && objectInfos != null && !string.IsNullOrEmpty(currentObjectName) && multiSelectedObjects.Count <= 0 && (!(currentObjectName == currentWindowName) || multiSelectedObjects.Count >= 2) && !HasPropertyRows)
 			{
 				await ReloadCurrentObjectAsync();
 			}
@@ -349,7 +349,7 @@ public partial class PropertyPanelControl : UserControl
 	{
 		objectInfos = new Dictionary<string, ObjectInfo>();
 		currentObjectName = "";
-		windowName2 = "";
+		currentWindowName = "";
 		multiSelectedObjects = new List<MultiSelectionObject>();
 		propertyRows = new List<PropertyRow>();
 		currentIndex = -1;
@@ -443,7 +443,7 @@ public partial class PropertyPanelControl : UserControl
 		{
 			menu.IsOpen = false;
 		}
-		DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName2)?.HideHighlight();
+		DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(currentWindowName)?.HideHighlight();
 		if (multiSelectionItem != null && objectComboBox.Items.Contains(multiSelectionItem))
 		{
 			objectComboBox.Items.Remove(multiSelectionItem);
@@ -492,7 +492,7 @@ public partial class PropertyPanelControl : UserControl
 		{
 			ClearMultiSelectionMenu();
 			// The grouped entry is offered only for one selected element that is not the window.
-			if (multiSelectedObjects.Count > 0 || designDocument?.Root == null || string.IsNullOrEmpty(currentObjectName) || string.Equals(currentObjectName, windowName2, StringComparison.Ordinal))
+			if (multiSelectedObjects.Count > 0 || designDocument?.Root == null || string.IsNullOrEmpty(currentObjectName) || string.Equals(currentObjectName, currentWindowName, StringComparison.Ordinal))
 			{
 				return;
 			}

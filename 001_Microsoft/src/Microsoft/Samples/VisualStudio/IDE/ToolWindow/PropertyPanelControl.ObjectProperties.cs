@@ -30,17 +30,17 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             try
             {
                 string objectType = GetCurrentObjectType();
-                if (string.IsNullOrEmpty(windowName2) || string.IsNullOrEmpty(currentObjectName) || string.IsNullOrEmpty(objectType))
+                if (string.IsNullOrEmpty(currentWindowName) || string.IsNullOrEmpty(currentObjectName) || string.IsNullOrEmpty(objectType))
                 {
                     return;
                 }
 
-                // A true result clears boundEventName, so no handler is treated as bound to the
-                // current object after the toggle.
-                bool shouldInvokeCallback = BindingService.ToggleEventBinding(windowName2, currentObjectName, objectType, selectedItem.GetEventInfo());
+                // A true result clears loadedEventListKey, so the next click on the event list
+                // loads it again for the current object after the toggle.
+                bool shouldInvokeCallback = BindingService.ToggleEventBinding(currentWindowName, currentObjectName, objectType, selectedItem.GetEventInfo());
                 if (shouldInvokeCallback)
                 {
-                    boundEventName = null;
+                    loadedEventListKey = null;
                 }
             }
             catch (Exception ex)
@@ -57,7 +57,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// </summary>
         private void RefreshEventCheckStates(string itemName)
         {
-            HashSet<string> supports = BindingService.GetBoundEvents(windowName2, currentObjectName, itemName);
+            HashSet<string> supports = BindingService.GetBoundEvents(currentWindowName, currentObjectName, itemName);
             foreach (var item in eventComboBox.Items)
             {
                 var menuItem = item as CheckableMenuItem;
@@ -107,7 +107,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     commitHandler = null;
                     propertyRows.Clear();
                     currentObjectName = null;
-                    windowName2 = null;
+                    currentWindowName = null;
                     return;
                 }
                 
@@ -119,7 +119,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     windowName = "root";
                 }
                 
-                windowName2 = windowName;
+                currentWindowName = windowName;
                 
                 string windowType = rootElement.Name.LocalName;
                 
@@ -188,7 +188,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 multiSelectedObjects.Clear();
                 multiSelectedObjects.AddRange(selected);
                 designDocument = windowXml;
-                windowName2 = windowName;
+                currentWindowName = windowName;
                 // The combo shows a count label such as "3项" for three objects instead of an
                 // object name. That label is also the only objectInfos key.
                 currentObjectName = $"{selected.Count}项";
@@ -351,7 +351,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             // The window name matches whichever element is passed in, at any depth. At the top
             // call that is the document root, which has no name attribute to compare.
-            if (string.Equals(name, windowName2, StringComparison.Ordinal))
+            if (string.Equals(name, currentWindowName, StringComparison.Ordinal))
             {
                 return element;
             }
@@ -566,10 +566,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // Custom data (type 10) is never shown inline. Outside multi-selection the row
                 // shows "..." when stored data exists for this window/object/property key, and is
                 // empty otherwise.
-                if (r.TypeId == 10 && multiSelectedObjects.Count == 0 && !string.IsNullOrEmpty(windowName2) && !string.IsNullOrEmpty(objectName))
+                if (r.TypeId == 10 && multiSelectedObjects.Count == 0 && !string.IsNullOrEmpty(currentWindowName) && !string.IsNullOrEmpty(objectName))
                 {
-                    string propKey = CustomDataStore.BuildId(windowName2, objectName, r.名称);
-                    var windowData = WindowDesignerManager.Instance.GetLoadedWindow(windowName2);
+                    string propKey = CustomDataStore.BuildId(currentWindowName, objectName, r.名称);
+                    var windowData = WindowDesignerManager.Instance.GetLoadedWindow(currentWindowName);
                     displayValue = windowData != null && CustomDataStore.Read(windowData.ProjectPath, propKey).Length > 0
                         ? "..."
                         : string.Empty;
@@ -673,9 +673,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 objectInfos.Remove(oldName);
                 objectInfos[newName] = info;
             }
-            if (windowName2 == oldName)
+            if (currentWindowName == oldName)
             {
-                windowName2 = newName;
+                currentWindowName = newName;
             }
             if (currentObjectName == oldName)
             {
@@ -752,7 +752,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             }
 
                             byte[] packedData = PersistedWindowWPFControl.ConvertAndPackPropertyValueStatic(meta.类型, propertyValue, propertyName);
-                            manager.SetPropertyValue(target.ObjectType, target.Name, meta.序号, packedData, propertyName, propertyValue, windowName2);
+                            manager.SetPropertyValue(target.ObjectType, target.Name, meta.序号, packedData, propertyName, propertyValue, currentWindowName);
                         }
                     }
                     finally
@@ -776,7 +776,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         if (meta != null)
                         {
                             byte[] packedData = PersistedWindowWPFControl.ConvertAndPackPropertyValueStatic(meta.类型, propertyValue, propertyName);
-                            bool success = manager.SetPropertyValue(elementType, currentObjectName, meta.序号, packedData, propertyName, propertyValue, windowName2);
+                            bool success = manager.SetPropertyValue(elementType, currentObjectName, meta.序号, packedData, propertyName, propertyValue, currentWindowName);
 
                             if (success)
                             {
@@ -800,7 +800,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 var packedData2 = PersistedWindowWPFControl.ConvertAndPackPropertyValueStatic(metaLocal.类型, propertyValue, propertyName);
-                string propertyOldValue = WindowDesignerManager.Instance.GetCurrentPropertyTextValue(currentObjectName, propertyName, windowName2);
+                string propertyOldValue = WindowDesignerManager.Instance.GetCurrentPropertyTextValue(currentObjectName, propertyName, currentWindowName);
 
                 // The callback can veto the change. The table text is then set back to the value
                 // read before the edit, and nothing is written.
@@ -812,7 +812,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 bool result = WindowDesignerManager.Instance.SetPropertyValue(
-                    objectType, currentObjectName, metaLocal.序号, packedData2, propertyName, propertyValue, windowName2);
+                    objectType, currentObjectName, metaLocal.序号, packedData2, propertyName, propertyValue, currentWindowName);
                 if (result)
                 {
                     WindowDesignerManager.Instance.InvokePropertyPanelResponseCallback(objectType, this);

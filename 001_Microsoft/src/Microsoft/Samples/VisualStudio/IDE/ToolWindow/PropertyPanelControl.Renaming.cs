@@ -430,12 +430,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     return false;
 
                 var wm = WindowDesignerManager.Instance;
-                var xmlData = wm.GetLoadedWindow(windowName2);
+                var xmlData = wm.GetLoadedWindow(currentWindowName);
                 if (xmlData?.RootElement == null || string.IsNullOrEmpty(xmlData.ProjectPath))
                     return false;
 
                 // 新名不能等于窗口自身根名（避免命名空间冲突）
-                if (string.Equals(newNameTrim, windowName2, StringComparison.Ordinal))
+                if (string.Equals(newNameTrim, currentWindowName, StringComparison.Ordinal))
                 {
                     return false;
                 }
@@ -461,27 +461,27 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 // Project sources are rewritten before the host is notified and the designer state
                 // is changed.
-                var affectedFiles = RenameInProjectFiles(dte, xmlData.ProjectPath, windowName2, oldName, newNameTrim);
+                var affectedFiles = RenameInProjectFiles(dte, xmlData.ProjectPath, currentWindowName, oldName, newNameTrim);
 
-                HostPipeClient.Instance().RenameControl(windowName2, oldName, newNameTrim);
+                HostPipeClient.Instance().RenameControl(currentWindowName, oldName, newNameTrim);
 
-                if (wm.RenameControlInState(windowName2, oldName, newNameTrim) == false)
+                if (wm.RenameControlInState(currentWindowName, oldName, newNameTrim) == false)
                 {
                     // If the state rename fails, the reverse notification tells the host to go
                     // back to the old name.
-                    try { HostPipeClient.Instance().RenameControl(windowName2, newNameTrim, oldName); } catch { }
+                    try { HostPipeClient.Instance().RenameControl(currentWindowName, newNameTrim, oldName); } catch { }
 
                     return false;
                 }
 
                 {
-                    var blockMgr = WindowDesignerRegistry.FindDesignerByWindowName(windowName2);
+                    var blockMgr = WindowDesignerRegistry.FindDesignerByWindowName(currentWindowName);
                     blockMgr?.RenameControl(oldName, newNameTrim);
                 }
 
                 RenameObject(oldName, newNameTrim);
 
-                boundEventName = null;
+                loadedEventListKey = null;
                 try
                 {
                     PackageToolWindow.GetInstance()?.ReportErrorsToOutput(oldName, newNameTrim, affectedFiles);

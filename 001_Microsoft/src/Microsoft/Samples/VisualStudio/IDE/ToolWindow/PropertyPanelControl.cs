@@ -328,7 +328,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         private void OnHelpClicked(object sender, RoutedEventArgs e)
         {
-            WindowDesignerRegistry.FindDesignerByWindowName(this.windowName2)?.HideHighlight();
+            WindowDesignerRegistry.FindDesignerByWindowName(this.currentWindowName)?.HideHighlight();
         }
 
         /// <summary>
@@ -340,7 +340,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             string objectName = (sender as MenuItem)?.Tag as string;
             if (!string.IsNullOrEmpty(objectName))
             {
-                WindowDesignerRegistry.FindDesignerByWindowName(this.windowName2)?.HighlightControl(objectName);
+                WindowDesignerRegistry.FindDesignerByWindowName(this.currentWindowName)?.HighlightControl(objectName);
             }
         }
 
@@ -374,7 +374,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             private string name;
             private string type;
-            private int typeId2;
+            private int typeId;
             private string value;
             private bool isNullable;
             private string enumValue;
@@ -411,12 +411,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 [MethodImpl(MethodImplOptions.NoInlining)]
                 get
                 {
-                    return this.typeId2;
+                    return this.typeId;
                 }
                 [MethodImpl(MethodImplOptions.NoInlining)]
                 set
                 {
-                    this.typeId2 = value;
+                    this.typeId = value;
                 }
             }
             public string 值
@@ -487,19 +487,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
         public class ObjectInfo
         {
-            private string objectType3;
+            private string objectType;
             private string dllPath;
             public string ObjectType
             {
                 [MethodImpl(MethodImplOptions.NoInlining)]
                 get
                 {
-                    return this.objectType3;
+                    return this.objectType;
                 }
                 [MethodImpl(MethodImplOptions.NoInlining)]
                 set
                 {
-                    this.objectType3 = value;
+                    this.objectType = value;
                 }
             }
             public string DllPath
@@ -519,7 +519,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         public sealed class MultiSelectionObject
         {
             private string name;
-            private string objectType2;
+            private string objectType;
             public string Name
             {
                 [MethodImpl(MethodImplOptions.NoInlining)]
@@ -538,12 +538,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 [MethodImpl(MethodImplOptions.NoInlining)]
                 get
                 {
-                    return this.objectType2;
+                    return this.objectType;
                 }
                 [MethodImpl(MethodImplOptions.NoInlining)]
                 set
                 {
-                    this.objectType2 = value;
+                    this.objectType = value;
                 }
             }
         }
