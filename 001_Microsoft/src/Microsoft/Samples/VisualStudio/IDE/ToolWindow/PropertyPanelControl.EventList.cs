@@ -14,15 +14,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
     {
         private struct ColorChooserData
         {
-            public int LayoutTag;
-            public IntPtr LeftOffset;
-            public IntPtr RightOffset;
+            public int lStructSize;
+            public IntPtr hwndOwner;
+            public IntPtr hInstance;
+            public int rgbResult;
+            public IntPtr lpCustColors;
             public int Flags;
-            public IntPtr TopOffset;
-            public int Kind;
-            public IntPtr BottomOffset;
-            public IntPtr ExtentA;
-            public IntPtr ExtentB;
+            public IntPtr lCustData;
+            public IntPtr lpfnHook;
+            public IntPtr lpTemplateName;
         }
 
         private async Task<bool> ValidateObjectTypeAsync(string objectType)

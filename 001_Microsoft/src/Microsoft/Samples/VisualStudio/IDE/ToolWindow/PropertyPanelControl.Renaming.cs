@@ -31,53 +31,54 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// extra parts are ignored, and any exception is swallowed.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void HandleIncomingMessage(string fieldName)
+        private void HandleIncomingMessage(string message)
         {
             try
             {
-                var parts = fieldName.Split('|');
+                var parts = message.Split('|');
                 if (parts.Length < 3)
                     return;
 
                 string colorType = parts[0];
                 string textBoxName = parts[1];
-                string delayMsStr = parts[2];
+                string initialColorText = parts[2];
 
                 if (colorType != StringTable.StringTable.Lookup(136644))
                     return;
 
-                // A missing or unparsable number stays 0. The parsed number goes into Flags as the
-                // starting value, and Flags is read back after the dialog as the chosen value.
-                int delayMs = 0;
-                if (!string.IsNullOrEmpty(delayMsStr))
-                    int.TryParse(delayMsStr, out delayMs);
+                // A missing or unparsable number stays 0. The parsed number goes into rgbResult as
+                // the starting value, and rgbResult is read back after the dialog as the chosen
+                // value.
+                int initialColor = 0;
+                if (!string.IsNullOrEmpty(initialColorText))
+                    int.TryParse(initialColorText, out initialColor);
 
                 var cc = new ColorChooserData();
-                // LayoutTag must hold the struct's marshaled size for the native ChooseColor call.
-                cc.LayoutTag = Marshal.SizeOf(typeof(ColorChooserData));
-                cc.LeftOffset = Process.GetCurrentProcess().MainWindowHandle;
-                cc.Flags = delayMs;
-                cc.Kind = 0x00000003; // CC_RGBINIT | CC_FULLOPEN
+                // lStructSize must hold the struct's marshaled size for the native ChooseColor call.
+                cc.lStructSize = Marshal.SizeOf(typeof(ColorChooserData));
+                cc.hwndOwner = Process.GetCurrentProcess().MainWindowHandle;
+                cc.rgbResult = initialColor;
+                cc.Flags = 0x00000003; // CC_RGBINIT | CC_FULLOPEN
 
                 // customColors is pinned because native code reads and writes it through the raw
-                // address in TopOffset. It is freed in the finally block so it never stays pinned
-                // after an exception.
-                GCHandle hCustom = GCHandle.Alloc(customColors, GCHandleType.Pinned);
-                cc.TopOffset = hCustom.AddrOfPinnedObject();
+                // address in lpCustColors. It is freed in the finally block so it never stays
+                // pinned after an exception.
+                GCHandle customColorsHandle = GCHandle.Alloc(customColors, GCHandleType.Pinned);
+                cc.lpCustColors = customColorsHandle.AddrOfPinnedObject();
                 try
                 {
                     if (ChooseColor(ref cc))
                     {
                         // The row text is updated first and then the property value, both with the
                         // same decimal string.
-                        string strVal = cc.Flags.ToString();
-                        InvokeSetTableText(textBoxName, strVal);
-                        SetPropertyValue(textBoxName, strVal);
+                        string colorText = cc.rgbResult.ToString();
+                        InvokeSetTableText(textBoxName, colorText);
+                        SetPropertyValue(textBoxName, colorText);
                     }
                 }
                 finally
                 {
-                    hCustom.Free();
+                    customColorsHandle.Free();
                 }
             }
             catch (Exception)
