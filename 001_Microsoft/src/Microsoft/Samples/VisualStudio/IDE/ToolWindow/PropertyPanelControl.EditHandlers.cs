@@ -379,8 +379,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             public static readonly CachedSelectors Instance = new CachedSelectors();
             public static Func<XElement, bool> HasNameAttributeFilter;
-            public static Func<Designer.HostPipeClient.WindowDescriptor, bool> VisibleItemFilter;
-            public static Func<Designer.HostPipeClient.WindowDescriptor, bool> HiddenItemFilter;
+            public static Func<Designer.HostPipeClient.WindowDescriptor, bool> OwnEventFilter;
+            public static Func<Designer.HostPipeClient.WindowDescriptor, bool> CommonEventFilter;
             public static Func<MultiSelectionObject, bool> ObjectSelectionFilter;
             public static Func<App.Catalog.CatalogItem, int> GroupCountSelector;
             public static Func<App.Search.TextMatch, int> ItemOrderSelector;
@@ -392,12 +392,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return !string.IsNullOrEmpty(item.Attribute(StringTable.StringTable.Lookup(134806))?.Value);
             }
 
-            internal bool IsVisibleItem(Designer.HostPipeClient.WindowDescriptor item)
+            internal bool IsOwnEvent(Designer.HostPipeClient.WindowDescriptor item)
             {
                 return item != null && !item.IsVisible;
             }
 
-            internal bool IsHiddenItem(Designer.HostPipeClient.WindowDescriptor item)
+            internal bool IsCommonEvent(Designer.HostPipeClient.WindowDescriptor item)
             {
                 return item != null && item.IsVisible;
             }

@@ -25,7 +25,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             public IntPtr lpTemplateName;
         }
 
-        private async Task<bool> ValidateObjectTypeAsync(string objectType)
+        private async Task<bool> LoadEventListAsync(string objectType)
         {
             if (string.IsNullOrWhiteSpace(objectType))
             {
@@ -34,7 +34,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return false;
             }
 
-            string reqWindow = currentObjectName;
+            string requestedObjectName = currentObjectName;
             try
             {
                 var allMeta = WindowDesignerManager.Instance.GetAllComponentsMetadata();
@@ -52,27 +52,27 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var items = await Task.Run(() => Designer.HostPipeClient.Instance().ListWindows(moduleName, objectType));
                 // The query ran off the UI thread, so the selection may have changed meanwhile; a
                 // stale result is dropped and the list is left untouched.
-                if (!string.Equals(reqWindow, currentObjectName, StringComparison.Ordinal) ||
+                if (!string.Equals(requestedObjectName, currentObjectName, StringComparison.Ordinal) ||
                     !string.Equals(objectType, GetCurrentObjectType(), StringComparison.Ordinal))
                 {
                     return false;
                 }
 
                 eventComboBox.Items.Clear();
-                var defaultEvents = EventBindings.BindingService.GetDefaultEvents(currentWindowName, reqWindow, objectType);
+                var boundEvents = EventBindings.BindingService.GetDefaultEvents(currentWindowName, requestedObjectName, objectType);
                 // The component's own events come first, the common events (IsVisible carries the
                 // host's IsCommon) after the separator.
-                var methodEventItems = items.Where(CachedSelectors.Instance.IsVisibleItem).ToList();
-                var propertyEventItems = items.Where(CachedSelectors.Instance.IsHiddenItem).ToList();
+                var ownEvents = items.Where(CachedSelectors.Instance.IsOwnEvent).ToList();
+                var commonEvents = items.Where(CachedSelectors.Instance.IsCommonEvent).ToList();
 
-                foreach (var item in methodEventItems)
+                foreach (var item in ownEvents)
                 {
-                    eventComboBox.Items.Add(new CheckableMenuItem(item, defaultEvents.Contains(item.WindowName)));
+                    eventComboBox.Items.Add(new CheckableMenuItem(item, boundEvents.Contains(item.WindowName)));
                 }
 
                 // The separator goes in only when both groups have items, and it cannot be hit or
                 // focused, so it can never be picked.
-                if (methodEventItems.Count > 0 && propertyEventItems.Count > 0)
+                if (ownEvents.Count > 0 && commonEvents.Count > 0)
                 {
                     eventComboBox.Items.Add(new ComboBoxItem
                     {
@@ -82,13 +82,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     });
                 }
 
-                foreach (var item in propertyEventItems)
+                foreach (var item in commonEvents)
                 {
-                    eventComboBox.Items.Add(new CheckableMenuItem(item, defaultEvents.Contains(item.WindowName)));
+                    eventComboBox.Items.Add(new CheckableMenuItem(item, boundEvents.Contains(item.WindowName)));
                 }
 
                 // Cache key checked by EventComboBox_MouseDown to skip reloading the same list.
-                loadedEventListKey = JoinKey(currentWindowName, reqWindow, objectType);
+                loadedEventListKey = JoinKey(currentWindowName, requestedObjectName, objectType);
                 return eventComboBox.Items.Count > 0;
             }
             catch (Exception)
@@ -130,7 +130,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             isLoadingEventList = true;
             try
             {
-                if (await ValidateObjectTypeAsync(objectType))
+                if (await LoadEventListAsync(objectType))
                 {
                     // 打开组合框下拉菜单
                     eventComboBox.IsDropDownOpen = true;
