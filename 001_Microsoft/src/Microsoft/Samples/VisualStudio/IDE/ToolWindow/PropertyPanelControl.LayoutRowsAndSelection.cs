@@ -153,11 +153,11 @@ public partial class PropertyPanelControl : UserControl
 		{
 			if (userSelecting && combo.SelectedItem is string selectedItem)
 			{
-				int separator2 = selectedItem.IndexOf('.');
-				string itemValue2 = ((separator2 > 0) ? selectedItem.Substring(0, separator2) : selectedItem);
-				if (!string.Equals(itemValue2, defaultValue, StringComparison.Ordinal) || element.Attribute(attributeName) != null)
+				int selectedSeparator = selectedItem.IndexOf('.');
+				string selectedValue = ((selectedSeparator > 0) ? selectedItem.Substring(0, selectedSeparator) : selectedItem);
+				if (!string.Equals(selectedValue, defaultValue, StringComparison.Ordinal) || element.Attribute(attributeName) != null)
 				{
-					ApplyAttributeChange(element, attributeName, itemValue2);
+					ApplyAttributeChange(element, attributeName, selectedValue);
 				}
 			}
 			userSelecting = false;
@@ -256,20 +256,20 @@ public partial class PropertyPanelControl : UserControl
 		// saved.
 		if (IsRequiredLayoutAttribute(attributeName))
 		{
-			if (!TryNormalizeNumberList(value, out var selectionArtifactId))
+			if (!TryNormalizeNumberList(value, out var normalizedNumbers))
 			{
 				return;
 			}
-			value = selectionArtifactId;
+			value = normalizedNumbers;
 		}
 		else if (attributeName == StringTable.StringTable.Lookup(134464) || attributeName == StringTable.StringTable.Lookup(134530))
 		{
 			// The first attribute needs four integers and the second needs two.
-			if (!TryNormalizeIntegerList(value, (attributeName == StringTable.StringTable.Lookup(134464)) ? 4 : 2, out var normalizedColor))
+			if (!TryNormalizeIntegerList(value, (attributeName == StringTable.StringTable.Lookup(134464)) ? 4 : 2, out var normalizedIntegers))
 			{
 				return;
 			}
-			value = normalizedColor;
+			value = normalizedIntegers;
 		}
 		// The comparison runs after normalization, and a missing attribute counts as empty.
 		// Re-committing the same text, such as Return followed by LostFocus, therefore records no
@@ -287,14 +287,14 @@ public partial class PropertyPanelControl : UserControl
 		targetElement.SetAttributeValue(attributeName, value ?? string.Empty);
 		if (IsRequiredLayoutAttribute(attributeName))
 		{
-			string settingsSummary = ((targetElement == designDocument?.Root) ? currentWindowName : targetElement.Attribute(StringTable.StringTable.Lookup(134806))?.Value);
-			DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(currentWindowName)?.SelectByObjectName(settingsSummary);
+			string objectName = ((targetElement == designDocument?.Root) ? currentWindowName : targetElement.Attribute(StringTable.StringTable.Lookup(134806))?.Value);
+			DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(currentWindowName)?.SelectByObjectName(objectName);
 		}
 		WindowDesignerManager.WindowStateSnapshot afterSnapshot = instance.CaptureWindowStateSnapshot(currentWindowName);
 		// The window root is identified by the window name. A child is identified by its name
 		// attribute, falling back to the current object name when that attribute is absent.
-		string targetArtifactId = ((targetElement != designDocument?.Root) ? (targetElement.Attribute(StringTable.StringTable.Lookup(134806))?.Value ?? currentObjectName) : currentWindowName);
-		instance.RecordWindowSnapshotChange(currentWindowName, targetArtifactId, StringTable.StringTable.Lookup(133814), -1, beforeSnapshot, afterSnapshot);
+		string targetObjectName = ((targetElement != designDocument?.Root) ? (targetElement.Attribute(StringTable.StringTable.Lookup(134806))?.Value ?? currentObjectName) : currentWindowName);
+		instance.RecordWindowSnapshotChange(currentWindowName, targetObjectName, StringTable.StringTable.Lookup(133814), -1, beforeSnapshot, afterSnapshot);
 		instance.SaveWindowXml(currentWindowName, true, false);
 		instance.MarkDirty(currentWindowName);
 		DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(currentWindowName)?.RefreshEmbeddedLayout();
@@ -390,8 +390,8 @@ public partial class PropertyPanelControl : UserControl
 		}
 		Style style = TryFindResource(StringTable.StringTable.Lookup(134952)) as Style;
 		System.Windows.Media.Brush borderBrush = getThemeBrush(EnvironmentColors.ToolWindowBorderBrushKey, new SolidColorBrush(Color.FromRgb(62, 62, 64)));
-		ComboBox[] array = new ComboBox[2] { objectComboBox, eventComboBox };
-		foreach (ComboBox comboBox in array)
+		ComboBox[] comboBoxes = new ComboBox[2] { objectComboBox, eventComboBox };
+		foreach (ComboBox comboBox in comboBoxes)
 		{
 			if (style != null)
 			{
@@ -496,10 +496,10 @@ public partial class PropertyPanelControl : UserControl
 			{
 				return;
 			}
-			XElement xElement = FindElementByName(designDocument.Root, currentObjectName);
+			XElement currentElement = FindElementByName(designDocument.Root, currentObjectName);
 			// Descendants at every depth count, but only those with a name attribute.
-			List<XElement> array = xElement?.Descendants().Where((XElement element) => element.Attribute(StringTable.StringTable.Lookup(134806)) != null).ToList() ?? new List<XElement>();
-			if (array.Count == 0)
+			List<XElement> namedDescendants = currentElement?.Descendants().Where((XElement element) => element.Attribute(StringTable.StringTable.Lookup(134806)) != null).ToList() ?? new List<XElement>();
+			if (namedDescendants.Count == 0)
 			{
 				return;
 			}
@@ -515,52 +515,52 @@ public partial class PropertyPanelControl : UserControl
 			{
 				Width = GridLength.Auto
 			});
-			TextBlock textBlock = new TextBlock
+			TextBlock countText = new TextBlock
 			{
-				Text = StringTable.StringTable.Lookup(136332) + array.Count.ToString(CultureInfo.InvariantCulture) + StringTable.StringTable.Lookup(136344),
+				Text = StringTable.StringTable.Lookup(136332) + namedDescendants.Count.ToString(CultureInfo.InvariantCulture) + StringTable.StringTable.Lookup(136344),
 				VerticalAlignment = VerticalAlignment.Center
 			};
-			TextBlock child = new TextBlock
+			TextBlock suffixText = new TextBlock
 			{
 				Text = StringTable.StringTable.Lookup(136362),
 				Margin = new Thickness(8.0, 0.0, 2.0, 0.0),
 				VerticalAlignment = VerticalAlignment.Center
 			};
-			Grid.SetColumn(textBlock, 0);
-			Grid.SetColumn(child, 1);
-			grid.Children.Add(textBlock);
-			grid.Children.Add(child);
+			Grid.SetColumn(countText, 0);
+			Grid.SetColumn(suffixText, 1);
+			grid.Children.Add(countText);
+			grid.Children.Add(suffixText);
 			multiSelectionItem = new ComboBoxItem
 			{
 				Content = grid,
 				HorizontalContentAlignment = HorizontalAlignment.Stretch,
 				ToolTip = currentObjectName + StringTable.StringTable.Lookup(136368)
 			};
-			if (TryFindResource(StringTable.StringTable.Lookup(136382)) is Style style2)
+			if (TryFindResource(StringTable.StringTable.Lookup(136382)) is Style itemStyle)
 			{
-				multiSelectionItem.Style = style2;
+				multiSelectionItem.Style = itemStyle;
 			}
 			contextMenu = new ContextMenu
 			{
 				MaxHeight = 420.0
 			};
-			if (TryFindResource(StringTable.StringTable.Lookup(136428)) is Style style)
+			if (TryFindResource(StringTable.StringTable.Lookup(136428)) is Style menuStyle)
 			{
-				contextMenu.Style = style;
+				contextMenu.Style = menuStyle;
 			}
 			contextMenu.Closed += OnHelpClicked;
-			foreach (XElement xElement2 in array)
+			foreach (XElement descendant in namedDescendants)
 			{
-				string text = xElement2.Attribute(StringTable.StringTable.Lookup(134806))?.Value;
-				string localName = xElement2.Name.LocalName;
+				string childName = descendant.Attribute(StringTable.StringTable.Lookup(134806))?.Value;
+				string localName = descendant.Name.LocalName;
 				MenuItem menuItem = new MenuItem
 				{
-					Header = text + StringTable.StringTable.Lookup(136490) + localName + StringTable.StringTable.Lookup(132638),
-					Tag = text
+					Header = childName + StringTable.StringTable.Lookup(136490) + localName + StringTable.StringTable.Lookup(132638),
+					Tag = childName
 				};
-				if (TryFindResource(StringTable.StringTable.Lookup(136496)) is Style style3)
+				if (TryFindResource(StringTable.StringTable.Lookup(136496)) is Style menuItemStyle)
 				{
-					menuItem.Style = style3;
+					menuItem.Style = menuItemStyle;
 				}
 				menuItem.MouseEnter += OnMenuItemMouseDown;
 				menuItem.Click += OnObjectMenuItemClick;
