@@ -359,7 +359,7 @@ public partial class PropertyPanelControl : UserControl
 		ApplyThemeBrushes();
 		SizeChanged += OnPanelSizeChanged;
 		objectComboBox.Loaded += DisableComboPopupAnimation;
-		objectComboBox.DropDownClosed += OnPendingRefreshTick;
+		objectComboBox.DropDownClosed += OnObjectDropDownClosed;
 		eventComboBox.PreviewMouseLeftButtonDown += EventComboBox_MouseDown;
 		eventComboBox.SelectionChanged += OnEventSelectionChanged;
 	}
@@ -548,7 +548,7 @@ public partial class PropertyPanelControl : UserControl
 			{
 				contextMenu.Style = menuStyle;
 			}
-			contextMenu.Closed += OnHelpClicked;
+			contextMenu.Closed += OnContextMenuClosed;
 			foreach (XElement descendant in namedDescendants)
 			{
 				string childName = descendant.Attribute(StringTable.StringTable.Lookup(134806))?.Value;
@@ -562,7 +562,7 @@ public partial class PropertyPanelControl : UserControl
 				{
 					menuItem.Style = menuItemStyle;
 				}
-				menuItem.MouseEnter += OnMenuItemMouseDown;
+				menuItem.MouseEnter += OnMenuItemMouseEnter;
 				menuItem.Click += OnObjectMenuItemClick;
 				contextMenu.Items.Add(menuItem);
 			}

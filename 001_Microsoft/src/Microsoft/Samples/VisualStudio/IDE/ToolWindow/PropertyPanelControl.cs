@@ -302,9 +302,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         /// <summary>
-        /// Refreshes only if a refresh is still queued when the timer fires.
+        /// Refreshes only if a refresh is still queued when the drop-down closes.
         /// </summary>
-        private void OnPendingRefreshTick(object sender, EventArgs e)
+        private void OnObjectDropDownClosed(object sender, EventArgs e)
         {
             if (this.isRefreshQueued)
             {
@@ -326,16 +326,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
         }
 
-        private void OnHelpClicked(object sender, RoutedEventArgs e)
+        private void OnContextMenuClosed(object sender, RoutedEventArgs e)
         {
             WindowDesignerRegistry.FindDesignerByWindowName(this.currentWindowName)?.HideHighlight();
         }
 
         /// <summary>
-        /// Highlights the object on mouse down without changing the selection; empty or missing
-        /// tags are ignored.
+        /// Highlights the object when the pointer enters the item, without changing the
+        /// selection; empty or missing tags are ignored.
         /// </summary>
-        private void OnMenuItemMouseDown(object sender, MouseEventArgs e)
+        private void OnMenuItemMouseEnter(object sender, MouseEventArgs e)
         {
             string objectName = (sender as MenuItem)?.Tag as string;
             if (!string.IsNullOrEmpty(objectName))
