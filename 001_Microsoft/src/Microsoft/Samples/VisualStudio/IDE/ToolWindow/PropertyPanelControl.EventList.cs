@@ -156,7 +156,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if(objectComboBox.SelectedItem == multiSelectionItem)
                 return;
 
-            if (isLayoutDirty)
+            if (isLoadingObjects)
             {
                 return;
             }
@@ -170,7 +170,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // 先保存之前可能在编辑的Event
             CommitPendingEdits();
 
-            String selectedText = GetObjectTypeFromItem(objectComboBox.SelectedItem);
+            String selectedText = GetObjectNameFromItem(objectComboBox.SelectedItem);
 
             // 如果没有选中有效文本，退出
             if (string.IsNullOrEmpty(selectedText))

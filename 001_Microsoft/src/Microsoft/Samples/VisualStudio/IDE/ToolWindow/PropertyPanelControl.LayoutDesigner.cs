@@ -34,7 +34,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private string currentObjectName;
         private string currentWindowName;
         private XDocument designDocument;
-        private bool isLayoutDirty;
+        private bool isLoadingObjects;
         private readonly List<MultiSelectionObject> multiSelectedObjects = new List<MultiSelectionObject>();
 
         private ComboBoxItem multiSelectionItem;

@@ -416,7 +416,7 @@ public partial class PropertyPanelControl : UserControl
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	private static string GetObjectTypeFromItem(object item)
+	private static string GetObjectNameFromItem(object item)
 	{
 		if (item == null || item is ComboBoxItem)
 		{

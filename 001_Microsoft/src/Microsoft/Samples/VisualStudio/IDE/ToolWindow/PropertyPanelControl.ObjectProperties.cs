@@ -55,15 +55,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// Ticks exactly the entries whose event name is in the bound set and unticks the rest.
         /// Entries without event info are left unchanged.
         /// </summary>
-        private void RefreshEventCheckStates(string itemName)
+        private void RefreshEventCheckStates(string objectType)
         {
-            HashSet<string> supports = BindingService.GetBoundEvents(currentWindowName, currentObjectName, itemName);
+            HashSet<string> boundEvents = BindingService.GetBoundEvents(currentWindowName, currentObjectName, objectType);
             foreach (var item in eventComboBox.Items)
             {
                 var menuItem = item as CheckableMenuItem;
                 if (menuItem?.GetEventInfo() != null)
                 {
-                    menuItem.SetChecked(supports.Contains(menuItem.GetEventInfo().WindowName));
+                    menuItem.SetChecked(boundEvents.Contains(menuItem.GetEventInfo().WindowName));
                 }
             }
             // Regenerates the item views so the new check states are drawn.
@@ -84,7 +84,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             try
             {
                 // Stays true for the whole load and is reset in finally, even if the load throws.
-                isLayoutDirty = true;
+                isLoadingObjects = true;
                 // A single-window load always leaves multi-selection mode, so later edits go to
                 // one object again.
                 multiSelectedObjects.Clear();
@@ -147,7 +147,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     int selectedIndex = 0;
                     for (int index = 0; index < objectComboBox.Items.Count; index++)
                     {
-                        if (string.Equals(GetObjectTypeFromItem(objectComboBox.Items[index]), selectedName, StringComparison.Ordinal))
+                        if (string.Equals(GetObjectNameFromItem(objectComboBox.Items[index]), selectedName, StringComparison.Ordinal))
                         {
                             selectedIndex = index;
                             break;
@@ -167,7 +167,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             finally
             {
-                isLayoutDirty = false;
+                isLoadingObjects = false;
             }
         }
         
@@ -182,7 +182,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
 
-            isLayoutDirty = true;
+            isLoadingObjects = true;
             try
             {
                 multiSelectedObjects.Clear();
@@ -243,7 +243,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             finally
             {
-                isLayoutDirty = false;
+                isLoadingObjects = false;
             }
         }
         
@@ -294,7 +294,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // name that is not found leaves the selection as it was.
             for (int i = 0; i < objectComboBox.Items.Count; i++)
             {
-                if (GetObjectTypeFromItem(objectComboBox.Items[i]) == objectName)
+                if (GetObjectNameFromItem(objectComboBox.Items[i]) == objectName)
                 {
                     objectComboBox.SelectedIndex = i;
                     break;
@@ -560,15 +560,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 AddPropertyRow(objectRow, true);
             }
             
-            foreach (var r in rows)
+            foreach (var sourceRow in rows)
             {
-                string displayValue = r.值;
+                string displayValue = sourceRow.值;
                 // Custom data (type 10) is never shown inline. Outside multi-selection the row
                 // shows "..." when stored data exists for this window/object/property key, and is
                 // empty otherwise.
-                if (r.TypeId == 10 && multiSelectedObjects.Count == 0 && !string.IsNullOrEmpty(currentWindowName) && !string.IsNullOrEmpty(objectName))
+                if (sourceRow.TypeId == 10 && multiSelectedObjects.Count == 0 && !string.IsNullOrEmpty(currentWindowName) && !string.IsNullOrEmpty(objectName))
                 {
-                    string propKey = CustomDataStore.BuildId(currentWindowName, objectName, r.名称);
+                    string propKey = CustomDataStore.BuildId(currentWindowName, objectName, sourceRow.名称);
                     var windowData = WindowDesignerManager.Instance.GetLoadedWindow(currentWindowName);
                     displayValue = windowData != null && CustomDataStore.Read(windowData.ProjectPath, propKey).Length > 0
                         ? "..."
@@ -577,14 +577,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 var row = new PropertyRowInfo
                 {
-                    名称 = r.子项 ? "\u3000\u3000" + r.名称 : r.名称,
-                    类型 = r.类型,
-                    TypeId = r.TypeId,
+                    名称 = sourceRow.子项 ? "\u3000\u3000" + sourceRow.名称 : sourceRow.名称,
+                    类型 = sourceRow.类型,
+                    TypeId = sourceRow.TypeId,
                     值 = displayValue,
-                    可空 = r.可空,
-                    枚举值 = r.枚举值,
-                    子项 = r.子项,
-                    不确定值 = r.不确定值
+                    可空 = sourceRow.可空,
+                    枚举值 = sourceRow.枚举值,
+                    子项 = sourceRow.子项,
+                    不确定值 = sourceRow.不确定值
                 };
                 AddPropertyRow(row);
             }
@@ -687,7 +687,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 for (int i = 0; i < objectComboBox.Items.Count; i++)
                 {
-                    if (objectComboBox.Items[i] is string text && GetObjectTypeFromItem(text) == oldName)
+                    if (objectComboBox.Items[i] is string text && GetObjectNameFromItem(text) == oldName)
                     {
                         bool selected = objectComboBox.SelectedIndex == i;
                         objectComboBox.Items[i] = newName + text.Substring(oldName.Length);
@@ -799,7 +799,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     return;
                 }
 
-                var packedData2 = PersistedWindowWPFControl.ConvertAndPackPropertyValueStatic(metaLocal.类型, propertyValue, propertyName);
+                var packedValue = PersistedWindowWPFControl.ConvertAndPackPropertyValueStatic(metaLocal.类型, propertyValue, propertyName);
                 string propertyOldValue = WindowDesignerManager.Instance.GetCurrentPropertyTextValue(currentObjectName, propertyName, currentWindowName);
 
                 // The callback can veto the change. The table text is then set back to the value
@@ -812,7 +812,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 bool result = WindowDesignerManager.Instance.SetPropertyValue(
-                    objectType, currentObjectName, metaLocal.序号, packedData2, propertyName, propertyValue, currentWindowName);
+                    objectType, currentObjectName, metaLocal.序号, packedValue, propertyName, propertyValue, currentWindowName);
                 if (result)
                 {
                     WindowDesignerManager.Instance.InvokePropertyPanelResponseCallback(objectType, this);
