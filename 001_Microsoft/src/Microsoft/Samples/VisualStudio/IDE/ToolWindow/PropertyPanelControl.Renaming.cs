@@ -378,16 +378,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 try { RenameObject(oldName, newName); } catch (Exception) { }
                 try { PersistedWindowWPFControl.SendWindowRenamedAsync(oldName, newName); } catch (Exception) { }
 
-                foreach (var af in affectedFiles)
+                foreach (var file in affectedFiles)
                 {
                     // The old file is deleted only when its path differs ignoring case. On a
                     // case-insensitive file system, a case-only rename would otherwise delete the
                     // new file. The attribute is reset so read-only files can be deleted. Delete
                     // failures are collected rather than stopping the loop.
-                    if (!string.Equals(af.SourceName, af.TargetName, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(file.SourceName, file.TargetName, StringComparison.OrdinalIgnoreCase))
                     {
-                        try { if (File.Exists(af.SourceName)) { try { File.SetAttributes(af.SourceName, FileAttributes.Normal); } catch { } File.Delete(af.SourceName); } }
-                        catch (Exception ex) { outcomeLines.Add(StringTable.StringTable.Lookup(136900) + Path.GetFileName(af.SourceName) + StringTable.StringTable.Lookup(136914) + ex.Message); }
+                        try { if (File.Exists(file.SourceName)) { try { File.SetAttributes(file.SourceName, FileAttributes.Normal); } catch { } File.Delete(file.SourceName); } }
+                        catch (Exception ex) { outcomeLines.Add(StringTable.StringTable.Lookup(136900) + Path.GetFileName(file.SourceName) + StringTable.StringTable.Lookup(136914) + ex.Message); }
                     }
                 }
 
@@ -395,13 +395,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 summary.AppendLine(StringTable.StringTable.Lookup(136928) + oldName + StringTable.StringTable.Lookup(126296) + newName);
                 summary.AppendLine(StringTable.StringTable.Lookup(136944) + backupFilePath);
                 summary.AppendLine(string.Format(StringTable.StringTable.Lookup(136956), affectedFiles.Count));
-                var totalSubs = affectedFiles.Sum(a => (int?)a.Occurrences ?? 0);
-                summary.AppendLine(string.Format(StringTable.StringTable.Lookup(136980), totalSubs));
+                var totalOccurrences = affectedFiles.Sum(a => (int?)a.Occurrences ?? 0);
+                summary.AppendLine(string.Format(StringTable.StringTable.Lookup(136980), totalOccurrences));
                 if (outcomeLines.Count > 0)
                 {
                     summary.AppendLine();
                     summary.AppendLine(StringTable.StringTable.Lookup(137008));
-                    foreach (var l in outcomeLines) summary.AppendLine(StringTable.StringTable.Lookup(43344) + l);
+                    foreach (var line in outcomeLines) summary.AppendLine(StringTable.StringTable.Lookup(43344) + line);
                 }
 
                 return true;
@@ -430,8 +430,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (!IsValidIdentifier(newNameTrim))
                     return false;
 
-                var wm = WindowDesignerManager.Instance;
-                var xmlData = wm.GetLoadedWindow(currentWindowName);
+                var manager = WindowDesignerManager.Instance;
+                var xmlData = manager.GetLoadedWindow(currentWindowName);
                 if (xmlData?.RootElement == null || string.IsNullOrEmpty(xmlData.ProjectPath))
                     return false;
 
@@ -443,8 +443,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 // The first descendant whose Name attribute equals oldName ordinally is the
                 // target. Elements without the attribute never match.
-                var elem = xmlData.RootElement.Descendants().FirstOrDefault(e => (string)e.Attribute(StringTable.StringTable.Lookup(134806)) == oldName);
-                if (elem == null)
+                var oldElement = xmlData.RootElement.Descendants().FirstOrDefault(e => (string)e.Attribute(StringTable.StringTable.Lookup(134806)) == oldName);
+                if (oldElement == null)
                     return false;
 
                 // 检查新名是否已被占用
@@ -466,7 +466,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 HostPipeClient.Instance().RenameControl(currentWindowName, oldName, newNameTrim);
 
-                if (wm.RenameControlInState(currentWindowName, oldName, newNameTrim) == false)
+                if (manager.RenameControlInState(currentWindowName, oldName, newNameTrim) == false)
                 {
                     // If the state rename fails, the reverse notification tells the host to go
                     // back to the old name.
@@ -476,8 +476,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 {
-                    var blockMgr = WindowDesignerRegistry.FindDesignerByWindowName(currentWindowName);
-                    blockMgr?.RenameControl(oldName, newNameTrim);
+                    var designer = WindowDesignerRegistry.FindDesignerByWindowName(currentWindowName);
+                    designer?.RenameControl(oldName, newNameTrim);
                 }
 
                 RenameObject(oldName, newNameTrim);
@@ -501,13 +501,13 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static bool IsValidIdentifier(string s)
+        private static bool IsValidIdentifier(string name)
         {
-            if (string.IsNullOrEmpty(s)) return false;
-            if (!IsIdentifierStart(s[0])) return false;
-            for (var i = 1; i < s.Length; i++)
+            if (string.IsNullOrEmpty(name)) return false;
+            if (!IsIdentifierStart(name[0])) return false;
+            for (var i = 1; i < name.Length; i++)
             {
-                if (!IsIdentifierPart(s[i])) return false;
+                if (!IsIdentifierPart(name[i])) return false;
             }
             return true;
         }
@@ -523,7 +523,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             string windowName, string oldName, string newName)
         {
             var result = new List<ScanRecord>();
-            var candidates = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+            var skippedFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
                 StringTable.StringTable.Lookup(127254),
                 StringTable.StringTable.Lookup(127268),
@@ -543,10 +543,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // 同时覆盖磁盘枚举 + 已开编辑器文档
             var docsToProcess = new HashSet<string>(StringComparer.OrdinalIgnoreCase);  // 含磁盘 + DTE 已开文档
 
-            foreach (var path in EnumerateFiles(projectPath, candidates))
+            foreach (var path in EnumerateFiles(projectPath, skippedFolders))
             {
                 var ext = (Path.GetExtension(path) ?? string.Empty).ToLowerInvariant();
-                if (!IsReservedFolderName(ext)) continue;
+                if (!IsSourceFileExtension(ext)) continue;
 
                 string content = null;
                 // Files that cannot be read or decoded are skipped.
@@ -554,9 +554,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 catch { continue; }
 
                 bool isDeclFile = MentionsWindow(path, content, windowName);
-                var occToday = new List<TextMatch>();
-                RewriteSourceNames(content, windowName, oldName, newName, occToday, isDeclFile);
-                if (occToday.Count > 0)
+                var matches = new List<TextMatch>();
+                RewriteSourceNames(content, windowName, oldName, newName, matches, isDeclFile);
+                if (matches.Count > 0)
                     docsToProcess.Add(Path.GetFullPath(path));
             }
 
@@ -570,16 +570,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     if (!full.StartsWith(Path.GetFullPath(projectPath), StringComparison.OrdinalIgnoreCase))
                         continue;
                     var ext = (Path.GetExtension(full) ?? string.Empty).ToLowerInvariant();
-                    if (!IsReservedFolderName(ext)) continue;
+                    if (!IsSourceFileExtension(ext)) continue;
 
                     var textDoc = doc.Object(StringTable.StringTable.Lookup(98566)) as EnvDTE.TextDocument;
                     if (textDoc == null) continue;
                     var content = textDoc.StartPoint.CreateEditPoint().GetText(textDoc.EndPoint) ?? string.Empty;
 
                     bool isDeclFile = MentionsWindow(full, content, windowName);
-                    var occInCurrent = new List<TextMatch>();
-                    RewriteSourceNames(content, windowName, oldName, newName, occInCurrent, isDeclFile);
-                    if (occInCurrent.Count > 0) docsToProcess.Add(full);
+                    var matches = new List<TextMatch>();
+                    RewriteSourceNames(content, windowName, oldName, newName, matches, isDeclFile);
+                    if (matches.Count > 0) docsToProcess.Add(full);
                 }
                 catch { /* ignore */ }
             }
@@ -587,31 +587,31 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             foreach (var path in docsToProcess)
             {
                 // 优先使用已开的 document 对象（更快、对已编辑未落盘状态也安全）
-                var d = FindOpenDocument(dte, path);
+                var openDocument = FindOpenDocument(dte, path);
                 // An open document is edited through its buffer so unsaved edits are included and
                 // markers are kept. Only files that are not open are written to disk.
-                if (d != null)
+                if (openDocument != null)
                 {
-                    if (d.Object(StringTable.StringTable.Lookup(98566)) is EnvDTE.TextDocument textDoc)
+                    if (openDocument.Object(StringTable.StringTable.Lookup(98566)) is EnvDTE.TextDocument textDoc)
                     {
                         var editPoint = textDoc.StartPoint.CreateEditPoint();
                         var content = editPoint.GetText(textDoc.EndPoint) ?? string.Empty;
 
-                        var local = new List<TextMatch>();
+                        var matches = new List<TextMatch>();
                         bool isDeclFile = MentionsWindow(path, content, windowName);
-                        var replaced = RewriteSourceNames(content, windowName, oldName, newName, local, isDeclFile);
+                        var replaced = RewriteSourceNames(content, windowName, oldName, newName, matches, isDeclFile);
                         // Nothing is written or reported unless matches were found and the text
                         // actually changed. Ordinal is the first matching line, Total the match
                         // count.
-                        if (local.Count > 0 && !string.Equals(content, replaced, StringComparison.Ordinal))
+                        if (matches.Count > 0 && !string.Equals(content, replaced, StringComparison.Ordinal))
                         {
                             var endPoint = textDoc.EndPoint.CreateEditPoint();
                             editPoint.ReplaceText(endPoint, replaced, (int)EnvDTE.vsEPReplaceTextOptions.vsEPReplaceTextKeepMarkers);
                             result.Add(new ScanRecord
                             {
                                 Label = path,
-                                Ordinal = local.Min(o => o.Line),
-                                Total = local.Count,
+                                Ordinal = matches.Min(o => o.Line),
+                                Total = matches.Count,
                             });
                         }
                     }
@@ -620,10 +620,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     // 文档未启用时直接文件 I/O
                     DetectEncoding(File.ReadAllBytes(path), out var content, out var encoding, out var isBOM);
-                    var local = new List<TextMatch>();
+                    var matches = new List<TextMatch>();
                     bool isDeclFile = MentionsWindow(path, content, windowName);
-                    var replaced = RewriteSourceNames(content, windowName, oldName, newName, local, isDeclFile);
-                    if (local.Count > 0 && !string.Equals(content, replaced, StringComparison.Ordinal))
+                    var replaced = RewriteSourceNames(content, windowName, oldName, newName, matches, isDeclFile);
+                    if (matches.Count > 0 && !string.Equals(content, replaced, StringComparison.Ordinal))
                     {
                         // The text is re-encoded with the encoding and BOM flag detected when it
                         // was read.
@@ -631,8 +631,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         result.Add(new ScanRecord
                         {
                             Label = path,
-                            Ordinal = local.Min(o => o.Line),
-                            Total = local.Count,
+                            Ordinal = matches.Min(o => o.Line),
+                            Total = matches.Count,
                         });
                     }
                 }
@@ -649,12 +649,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (dte == null || string.IsNullOrEmpty(path)) return null;
             string target;
             try { target = Path.GetFullPath(path); } catch { return null; }
-            foreach (EnvDTE.Document d in ((EnvDTE._DTE)dte).Documents)
+            foreach (EnvDTE.Document document in ((EnvDTE._DTE)dte).Documents)
             {
                 try
                 {
-                    if (string.Equals(Path.GetFullPath(d.FullName), target, StringComparison.OrdinalIgnoreCase))
-                        return d;
+                    if (string.Equals(Path.GetFullPath(document.FullName), target, StringComparison.OrdinalIgnoreCase))
+                        return document;
                 }
                 catch { }
             }
@@ -743,7 +743,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// </summary>
         private static List<CatalogItem> CollectFilesToRename(string projectPath, string oldName, string newName, string oldDllName, string newDllName)
         {
-            var sources = EnumerateFiles(projectPath, new HashSet<string>()).Where(path => IsReservedFolderName((Path.GetExtension(path) ?? string.Empty).ToLowerInvariant())).ToList();
+            var sources = EnumerateFiles(projectPath, new HashSet<string>()).Where(path => IsSourceFileExtension((Path.GetExtension(path) ?? string.Empty).ToLowerInvariant())).ToList();
             var renamedFiles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var path in sources)
             {

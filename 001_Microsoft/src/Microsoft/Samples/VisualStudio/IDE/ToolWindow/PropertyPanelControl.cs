@@ -201,16 +201,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// <summary>
         /// Same exact, case-sensitive matching as IsKnownName.
         /// </summary>
-        private static bool IsReservedFolderName(string name)
+        private static bool IsSourceFileExtension(string extension)
         {
-            return name == StringTable.StringTable.Lookup(104818)
-                || name == StringTable.StringTable.Lookup(2110)
-                || name == StringTable.StringTable.Lookup(16916)
-                || name == StringTable.StringTable.Lookup(137278)
-                || name == StringTable.StringTable.Lookup(137290)
-                || name == StringTable.StringTable.Lookup(120456)
-                || name == StringTable.StringTable.Lookup(137300)
-                || name == StringTable.StringTable.Lookup(137310);
+            return extension == StringTable.StringTable.Lookup(104818)
+                || extension == StringTable.StringTable.Lookup(2110)
+                || extension == StringTable.StringTable.Lookup(16916)
+                || extension == StringTable.StringTable.Lookup(137278)
+                || extension == StringTable.StringTable.Lookup(137290)
+                || extension == StringTable.StringTable.Lookup(120456)
+                || extension == StringTable.StringTable.Lookup(137300)
+                || extension == StringTable.StringTable.Lookup(137310);
         }
 
         /// <summary>
