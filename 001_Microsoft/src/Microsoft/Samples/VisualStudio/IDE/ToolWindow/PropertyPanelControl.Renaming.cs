@@ -395,7 +395,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 summary.AppendLine(StringTable.StringTable.Lookup(136928) + oldName + StringTable.StringTable.Lookup(126296) + newName);
                 summary.AppendLine(StringTable.StringTable.Lookup(136944) + backupFilePath);
                 summary.AppendLine(string.Format(StringTable.StringTable.Lookup(136956), affectedFiles.Count));
-                var totalOccurrences = affectedFiles.Sum(a => (int?)a.Occurrences ?? 0);
+                var totalOccurrences = affectedFiles.Sum(a => a.Occurrences);
                 summary.AppendLine(string.Format(StringTable.StringTable.Lookup(136980), totalOccurrences));
                 if (outcomeLines.Count > 0)
                 {
@@ -649,7 +649,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (dte == null || string.IsNullOrEmpty(path)) return null;
             string target;
             try { target = Path.GetFullPath(path); } catch { return null; }
-            foreach (EnvDTE.Document document in ((EnvDTE._DTE)dte).Documents)
+            foreach (EnvDTE.Document document in dte.Documents)
             {
                 try
                 {
