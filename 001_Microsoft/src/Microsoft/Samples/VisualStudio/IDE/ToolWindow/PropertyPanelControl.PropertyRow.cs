@@ -19,7 +19,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             public Grid GetRoot()
             {
-                return root2;
+                return root;
             }
 
             public Border GetLeftCell()
@@ -114,7 +114,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             public PropertyRow(PropertyPanelControl owner, string title, string typeName, int index, string value, bool allowEmpty, string options, bool isTitle, bool suppressDefaults = false)
             {
-                initialized = true;
+                isActive = true;
                 this.owner = owner;
                 this.title = title;
                 this.typeName = typeName;
@@ -126,11 +126,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 // Every row has a fixed height of 20 and a name column 95 wide. The editor takes
                 // the remaining width.
-                root2 = new Grid { Height = 20 };
-                root2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(95) });
-                root2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                root = new Grid { Height = 20 };
+                root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(95) });
+                root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-                root2.MouseLeftButtonDown += OnEditorClick;
+                root.MouseLeftButtonDown += OnEditorClick;
 
                 leftCell = new Border
                 {
@@ -166,7 +166,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     label.SetResourceReference(TextBlock.ForegroundProperty, EnvironmentColors.ToolWindowTextBrushKey);
                 }
                 leftCell.Child = label;
-                root2.Children.Add(leftCell);
+                root.Children.Add(leftCell);
 
                 rightCell = new Border
                 {
@@ -175,7 +175,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 rightCell.SetResourceReference(Border.BackgroundProperty, EnvironmentColors.ToolWindowBackgroundBrushKey);
                 rightCell.SetResourceReference(Border.BorderBrushProperty, EnvironmentColors.ToolWindowBorderBrushKey);
                 Grid.SetColumn(rightCell, 1);
-                root2.Children.Add(rightCell);
+                root.Children.Add(rightCell);
 
                 var inner = new Grid();
                 inner.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -282,12 +282,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             {
                                 // If no default exists under the trimmed name, the name itself
                                 // becomes the value.
-                                string dv = owner.GetDefaultValueByName(GetTrimmedTitle());
-                                if (string.IsNullOrEmpty(dv))
+                                string defaultValue = owner.GetDefaultValueByName(GetTrimmedTitle());
+                                if (string.IsNullOrEmpty(defaultValue))
                                 {
-                                    dv = GetTrimmedTitle();
+                                    defaultValue = GetTrimmedTitle();
                                 }
-                                editBox.Text = dv;
+                                editBox.Text = defaultValue;
                             }
                             else if (allowEmpty && !string.IsNullOrEmpty(currentText))
                             {
@@ -338,16 +338,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // Matching ignores case and surrounding spaces, so " True " selects 開啟. When no
                 // empty item exists, an empty value falls to 關閉. An unrecognised value such as
                 // "maybe" leaves nothing selected.
-                var v = (value ?? "").Trim().ToLower();
-                if (v == "on" || v == "true" || v == "開啟")
+                var normalized = (value ?? "").Trim().ToLower();
+                if (normalized == "on" || normalized == "true" || normalized == "開啟")
                 {
                     cb.SelectedItem = "開啟";
                 }
-                else if (v == "off" || v == "false" || v == "關閉" || (!allowEmptyOption && string.IsNullOrEmpty(v)))
+                else if (normalized == "off" || normalized == "false" || normalized == "關閉" || (!allowEmptyOption && string.IsNullOrEmpty(normalized)))
                 {
                     cb.SelectedItem = "關閉";
                 }
-                else if (allowEmptyOption && string.IsNullOrEmpty(v))
+                else if (allowEmptyOption && string.IsNullOrEmpty(normalized))
                 {
                     cb.SelectedIndex = 0;
                 }
@@ -396,19 +396,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var items = new List<Tuple<string, string>>(); // (value, display)
                 if (!string.IsNullOrEmpty(options))
                 {
-                    foreach (var seg in options.Split('|'))
+                    foreach (var segment in options.Split('|'))
                     {
-                        int idx = seg.IndexOf('.');
-                        if (idx >= 0)
+                        int dot = segment.IndexOf('.');
+                        if (dot >= 0)
                         {
-                            string k = seg.Substring(0, idx).Trim();
-                            string nm = seg.Substring(idx + 1).Trim();
-                            if (k == "" && nm == "")
+                            string optionKey = segment.Substring(0, dot).Trim();
+                            string optionName = segment.Substring(dot + 1).Trim();
+                            if (optionKey == "" && optionName == "")
                             {
                                 hasEmptyOption = true;
                                 continue;
                             }
-                            items.Add(Tuple.Create(k, k + " . " + nm));
+                            items.Add(Tuple.Create(optionKey, optionKey + " . " + optionName));
                         }
                     }
                 }
@@ -418,20 +418,20 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     cb.Items.Add(new ComboItem { Value = "", Display = "" });
                 }
-                foreach (var it in items)
+                foreach (var option in items)
                 {
-                    cb.Items.Add(new ComboItem { Value = it.Item1, Display = it.Item2 });
+                    cb.Items.Add(new ComboItem { Value = option.Item1, Display = option.Item2 });
                 }
 
                 bool selected = false;
                 // Items are matched by key alone. With duplicate keys, the first one wins.
                 if (!string.IsNullOrEmpty(key))
                 {
-                    foreach (var o in cb.Items)
+                    foreach (var item in cb.Items)
                     {
-                        if (o is ComboItem rec && rec.Value == key)
+                        if (item is ComboItem comboItem && comboItem.Value == key)
                         {
-                            cb.SelectedItem = rec;
+                            cb.SelectedItem = comboItem;
                             selected = true;
                             break;
                         }

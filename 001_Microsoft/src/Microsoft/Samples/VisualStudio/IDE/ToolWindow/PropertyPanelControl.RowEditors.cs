@@ -139,18 +139,18 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow {
                 } else {
                     if (isLightTheme) {
                         GetLeftCell().Background = new System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(208, 222, 227));
-                        if (initialized) GetLabel().Foreground = new System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(1, 1, 128));
+                        if (isActive) GetLabel().Foreground = new System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(1, 1, 128));
                         else GetLabel().SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.SystemGrayTextBrushKey);
                     } else {
                         GetLeftCell().SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.CommandBarOptionsBackgroundBrushKey);
-                        if (initialized) GetLabel().SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
+                        if (isActive) GetLabel().SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextBrushKey);
                         else GetLabel().SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, Microsoft.VisualStudio.PlatformUI.EnvironmentColors.SystemGrayTextBrushKey);
                     }
                     if (GetEditorButton() != null) GetEditorButton().Visibility = System.Windows.Visibility.Collapsed;
                     if ((GetEditor() as System.Windows.Controls.ComboBox) is var plainCombo && plainCombo != null) plainCombo.Tag = null;
                 }
             }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetActiveState(bool active) { initialized = active; uint themeColor = GlobalConfig.GetVsThemeBackgroundColor(); bool isLightTheme = (themeColor & 0xFF) > 200 && ((themeColor >> 8) & 0xFF) > 200 && ((themeColor >> 16) & 0xFF) > 200;
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetActiveState(bool active) { isActive = active; uint themeColor = GlobalConfig.GetVsThemeBackgroundColor(); bool isLightTheme = (themeColor & 0xFF) > 200 && ((themeColor >> 8) & 0xFF) > 200 && ((themeColor >> 16) & 0xFF) > 200;
                 if (active) { if (isLightTheme)
                     {
                         GetLabel().Foreground = new System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(1, 1, 128));

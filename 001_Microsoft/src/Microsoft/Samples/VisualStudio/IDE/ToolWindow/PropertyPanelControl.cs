@@ -631,7 +631,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private partial class PropertyRow
         {
             private readonly PropertyPanelControl owner;
-            private readonly Grid root2;
+            private readonly Grid root;
             private readonly Border leftCell;
             private readonly TextBlock label;
             private FrameworkElement editor;
@@ -643,7 +643,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             private readonly string typeName;
             private string currentText;
             private bool isUpdating;
-            private bool initialized;
+            private bool isActive;
             private bool suppressDefaults;
             private bool allowEmpty;
             private readonly int index;
