@@ -43,14 +43,14 @@ namespace Designer
         {
         }
 
-        public byte[] FetchState()
+        public byte[] GetCatalog()
         {
             EnsureConnected();
-            return SendRequest(2, HostFb.Pack(new byte[][] { }));
+            return SendRequest(HostMessage.GetCatalog, HostFb.Pack(new byte[][] { }));
         }
         public IntPtr CreateWindow(string windowName, string windowClass, byte[] definition, string fontText = null)
         {
-            byte[] handle = HostFb.GetBytes(SendRequest(3, HostFb.Pack(new[]
+            byte[] handle = HostFb.GetBytes(SendRequest(HostMessage.CreateWindow, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.String(windowClass),
@@ -71,7 +71,7 @@ namespace Designer
 
         public IntPtr CreateControl(string windowName, string controlName, string controlType, string parentName, byte[] definition, string fontText = null, int parentTabIndex = -1)
         {
-            byte[] handle = HostFb.GetBytes(SendRequest(12, HostFb.Pack(new[]
+            byte[] handle = HostFb.GetBytes(SendRequest(HostMessage.CreateControl, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.String(controlName),
@@ -91,7 +91,7 @@ namespace Designer
         }
         public bool EmbedWindow(string windowName, IntPtr parentHandle, int x, int y, int width, int height)
         {
-            SendRequest(4, HostFb.Pack(new[]
+            SendRequest(HostMessage.AttachWindow, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.UInt32((uint)parentHandle.ToInt64()),
@@ -106,7 +106,7 @@ namespace Designer
 
         public bool SetProperty(string windowName, string componentName, int propertyIndex, byte[] packedValue)
         {
-            SendRequest(5, HostFb.Pack(new[]
+            SendRequest(HostMessage.SetProperty, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.String(componentName),
@@ -118,7 +118,7 @@ namespace Designer
 
         public IntPtr SetControlProperty(string windowName, string controlName, string componentName, int propertyIndex, byte[] packedValue)
         {
-            byte[] handle = HostFb.GetBytes(SendRequest(13, HostFb.Pack(new[]
+            byte[] handle = HostFb.GetBytes(SendRequest(HostMessage.SetControlProperty, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.String(controlName),
@@ -137,7 +137,7 @@ namespace Designer
 
         public IntPtr SetFontProperty(string windowName, string controlName, string componentName, int propertyIndex, string fontText)
         {
-            byte[] handle = HostFb.GetBytes(SendRequest(19, HostFb.Pack(new[]
+            byte[] handle = HostFb.GetBytes(SendRequest(HostMessage.SetFontProperty, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.String(controlName ?? ""),
@@ -154,9 +154,9 @@ namespace Designer
             return new IntPtr((int)BitConverter.ToUInt32(handle, 0));
         }
 
-        public bool SetEnabled(string windowName, bool placementMode)
+        public bool SetDesignCursor(string windowName, bool placementMode)
         {
-            SendRequest(14, HostFb.Pack(new[]
+            SendRequest(HostMessage.SetDesignCursor, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.Bool(placementMode)
@@ -164,9 +164,9 @@ namespace Designer
             return true;
         }
 
-        public bool SetSelectedIndex(string windowName, int backgroundColor)
+        public bool SetDesignBackground(string windowName, int backgroundColor)
         {
-            SendRequest(16, HostFb.Pack(new[]
+            SendRequest(HostMessage.SetDesignBackground, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.Int32(backgroundColor)
@@ -174,9 +174,9 @@ namespace Designer
             return true;
         }
 
-        public bool SetText(string windowName, string controlName)
+        public bool DestroyControl(string windowName, string controlName)
         {
-            SendRequest(15, HostFb.Pack(new[]
+            SendRequest(HostMessage.DestroyControl, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.String(controlName)
@@ -184,9 +184,9 @@ namespace Designer
             return true;
         }
 
-        public bool SetBoolProperty(string windowName, string controlName, bool front)
+        public bool ReorderControl(string windowName, string controlName, bool front)
         {
-            SendRequest(17, HostFb.Pack(new[]
+            SendRequest(HostMessage.ReorderControl, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.String(controlName),
@@ -195,9 +195,9 @@ namespace Designer
             return true;
         }
 
-        public bool Activate(string windowName)
+        public bool RestoreControlZOrder(string windowName)
         {
-            SendRequest(18, HostFb.Pack(new[]
+            SendRequest(HostMessage.RestoreControlZOrder, HostFb.Pack(new[]
             {
                 HostFb.String(windowName)
             }));
@@ -206,7 +206,7 @@ namespace Designer
 
         public bool SetBounds(string windowName, int x, int y, int width, int height)
         {
-            SendRequest(6, HostFb.Pack(new[]
+            SendRequest(HostMessage.ResizeWindow, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.Int32(x),
@@ -217,7 +217,7 @@ namespace Designer
             return true;
         }
 
-        public void ShowWindow(string windowName)
+        public void DestroyWindow(string windowName)
         {
             // This does not start the helper; with no live host or no window name it does nothing,
             // and request errors are swallowed.
@@ -228,7 +228,7 @@ namespace Designer
 
             try
             {
-                SendRequest(7, HostFb.Pack(new[]
+                SendRequest(HostMessage.DestroyWindow, HostFb.Pack(new[]
                 {
                     HostFb.String(windowName)
                 }));
@@ -238,16 +238,16 @@ namespace Designer
             }
         }
 
-        public void AttachWindow(string oldName, string newName)
+        public void RenameWindow(string oldName, string newName)
         {
-            // Like ShowWindow, this only acts on a running helper, but request errors reach the
+            // Like DestroyWindow, this only acts on a running helper, but request errors reach the
             // caller.
             if (!IsHostAlive())
             {
                 return;
             }
 
-            SendRequest(9, HostFb.Pack(new[]
+            SendRequest(HostMessage.RenameWindow, HostFb.Pack(new[]
             {
                 HostFb.String(oldName),
                 HostFb.String(newName)
@@ -262,7 +262,7 @@ namespace Designer
                 return;
             }
 
-            SendRequest(22, HostFb.Pack(new[]
+            SendRequest(HostMessage.RenameControl, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.String(oldName),
@@ -270,9 +270,9 @@ namespace Designer
             }));
         }
 
-        public void HideWindow(string windowName)
+        public void ForceActivate(string windowName)
         {
-            // Same rule as ShowWindow: no start and no exceptions.
+            // Same rule as DestroyWindow: no start and no exceptions.
             if (!IsHostAlive() || string.IsNullOrEmpty(windowName))
             {
                 return;
@@ -280,7 +280,7 @@ namespace Designer
 
             try
             {
-                SendRequest(10, HostFb.Pack(new[]
+                SendRequest(HostMessage.ForceActivate, HostFb.Pack(new[]
                 {
                     HostFb.String(windowName)
                 }));
@@ -303,7 +303,7 @@ namespace Designer
                 }
             }
 
-            byte[] response = SendRequest(8, HostFb.Pack(new[]
+            byte[] response = SendRequest(HostMessage.InvokePropertyPanel, HostFb.Pack(new[]
             {
                 HostFb.String(componentType),
                 HostFb.String(propertyName),
@@ -335,9 +335,9 @@ namespace Designer
             return result;
         }
 
-        public List<WindowDescriptor> ListWindows(string moduleName, string componentType)
+        public List<WindowDescriptor> GetComponentEvents(string moduleName, string componentType)
         {
-            byte[] response = SendRequest(21, HostFb.Pack(new[]
+            byte[] response = SendRequest(HostMessage.GetComponentEvents, HostFb.Pack(new[]
             {
                 HostFb.String(moduleName ?? string.Empty),
                 HostFb.String(componentType ?? string.Empty)
@@ -383,7 +383,7 @@ namespace Designer
                 }
             }
 
-            byte[] response = SendRequest(20, HostFb.Pack(new[]
+            byte[] response = SendRequest(HostMessage.InvokeCustomPropertyEditor, HostFb.Pack(new[]
             {
                 HostFb.String(windowName),
                 HostFb.String(componentName),
@@ -497,17 +497,18 @@ namespace Designer
                 readerThread.Start();
 
                 // Passing false keeps the handshake from re-entering the start path while
-                // startLock is held. The helper must report exactly version 1.4, or the start
-                // throws, and the rejected helper is stopped so the next request starts over.
-                byte[] handshake = SendRequest(1, HostFb.Pack(new byte[][] { }), false);
-                int versionMajor = HostFb.GetInt(handshake, 0);
-                int versionMinor = HostFb.GetInt(handshake, 1);
-                if (versionMajor != 1 || versionMinor != 4)
+                // startLock is held. The helper must report protocol version 1 and a pointer size
+                // of 4 (a 32-bit process), or the start throws, and the rejected helper is stopped
+                // so the next request starts over.
+                byte[] handshake = SendRequest(HostMessage.Hello, HostFb.Pack(new byte[][] { }), false);
+                int protocolVersion = HostFb.GetInt(handshake, 0);
+                int pointerSize = HostFb.GetInt(handshake, 1);
+                if (protocolVersion != HostMessage.ProtocolVersion || pointerSize != 4)
                 {
                     try { hostProcess.Kill(); } catch { }
                     pipe.Dispose();
                     pipe = null;
-                    throw new InvalidDataException(StringTable.StringTable.Lookup(140390) + versionMajor + StringTable.StringTable.Lookup(1124) + versionMinor);
+                    throw new InvalidDataException(StringTable.StringTable.Lookup(140390) + protocolVersion + StringTable.StringTable.Lookup(1124) + pointerSize);
                 }
             }
         }
@@ -620,7 +621,7 @@ namespace Designer
             // 105: [windowName][controlName][tabIndex]
             // 106: [windowName]
             // 104: [windowName][action][controlName][rootX][rootY][modifiers]
-            if (tag == 101)
+            if (tag == HostMessage.EventResizeCompleted)
             {
                 // Resize is the only event that carries explicit rectangle sizes.
                 int width = HostFb.GetInt(payload, 1);
@@ -632,7 +633,7 @@ namespace Designer
                     DesignerWindows.DesignerToolWindow.GetWindowByName(windowName)?.Designer?.ApplyRemoteResize(width, height);
                 };
             }
-            else if (tag == 105)
+            else if (tag == HostMessage.EventMultiTabChanged)
             {
                 string controlName = HostFb.GetString(payload, 1);
                 int tabIndex = HostFb.GetInt(payload, 2);
@@ -641,19 +642,19 @@ namespace Designer
                     DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName)?.SelectTab(controlName, tabIndex);
                 };
             }
-            else if (tag == 106)
+            else if (tag == HostMessage.EventRootSelected)
             {
                 action = delegate
                 {
                     DesignerRegistry.WindowDesignerRegistry.FindDesignerByWindowName(windowName)?.ActivateDialog();
                 };
             }
-            else if (tag == 103)
+            else if (tag == HostMessage.EventCommitPendingEdits)
             {
                 // Tag 103 runs a static commit and uses no payload fields.
                 action = PersistedWindowWPFControl.CommitPendingEditsStatic;
             }
-            else if (tag == 104)
+            else if (tag == HostMessage.EventDesignerPointer)
             {
                 int pointerAction = HostFb.GetInt(payload, 1);
                 string controlName = HostFb.GetString(payload, 2);
@@ -725,7 +726,7 @@ namespace Designer
                     {
                         // Passing false ensures the shutdown request can never launch a fresh
                         // helper, and any failure is ignored.
-                        SendRequest(11, HostFb.Pack(new byte[][] { }), false);
+                        SendRequest(HostMessage.Shutdown, HostFb.Pack(new byte[][] { }), false);
                     }
                     catch
                     {

@@ -388,7 +388,7 @@ namespace DesignerWindows
                 pane.StartUiThread();
                 IntPtr handle = pane.uiThread.CreateWindow(data.RootElement, data.WindowName);
                 if (handle != IntPtr.Zero && !pane.designer.EmbedExternalWindow(handle, data.RootElement))
-                    global::Designer.HostPipeClient.Instance().ShowWindow(data.WindowName);
+                    global::Designer.HostPipeClient.Instance().DestroyWindow(data.WindowName);
             }
             return pane;
         }

@@ -49,7 +49,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 // Runs the pipe query in the background so the UI thread stays free while it
                 // waits.
-                var items = await Task.Run(() => Designer.HostPipeClient.Instance().ListWindows(moduleName, objectType));
+                var items = await Task.Run(() => Designer.HostPipeClient.Instance().GetComponentEvents(moduleName, objectType));
                 // The query ran off the UI thread, so the selection may have changed meanwhile; a
                 // stale result is dropped and the list is left untouched.
                 if (!string.Equals(requestedObjectName, currentObjectName, StringComparison.Ordinal) ||

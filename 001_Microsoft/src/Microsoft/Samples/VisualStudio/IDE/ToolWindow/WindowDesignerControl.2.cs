@@ -110,7 +110,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         wm.GetEffectivePropertyValue(windowElement, LookupStrings.StringTable.Lookup(139962), LookupStrings.StringTable.Lookup(139974)), out backColor))
                     backColor = 0xF0F0F0;
 
-                DesignerServices.ComponentRegistry.Instance().SetSelectedIndex(this.designedWindowName, backColor);
+                DesignerServices.ComponentRegistry.Instance().SetDesignBackground(this.designedWindowName, backColor);
 
                 // 从窗口元素获取属性
                 string[] sizeParts = (windowElement?.Attribute(LookupStrings.StringTable.Lookup(137872))?.Value ?? LookupStrings.StringTable.Lookup(139994)).Split(',');
@@ -223,7 +223,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 ApplyAllPropertiesFromXml(false, false);
-                DesignerServices.ComponentRegistry.Instance().Activate(this.designedWindowName);
+                DesignerServices.ComponentRegistry.Instance().RestoreControlZOrder(this.designedWindowName);
                 UiUpdateLock.ResetCache();
                 // The same two calls also run in the catch block, so they happen on both the
                 // success and the failure path.
@@ -231,7 +231,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 // 完成嵌入后再显示窗口
                 ShowWindow(windowHandle, 5);
-                DesignerServices.ComponentRegistry.Instance().HideWindow(this.designedWindowName);
+                DesignerServices.ComponentRegistry.Instance().ForceActivate(this.designedWindowName);
                 RefreshBGColorSnapshotRowIfNeeded();
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(deferred.ApplyDeferredSelection));
                 return true;

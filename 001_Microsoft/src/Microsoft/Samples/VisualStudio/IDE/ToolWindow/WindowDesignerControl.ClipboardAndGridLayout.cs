@@ -579,7 +579,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Each control's flag is sent to the host first and then applied to the loaded XML.
             foreach (WindowDesignerManager.CreatedDesignerControl control in selectedControls)
             {
-                Designer.HostPipeClient.Instance().SetBoolProperty(designedWindowName, control.Name, toFront);
+                Designer.HostPipeClient.Instance().ReorderControl(designedWindowName, control.Name, toFront);
                 WindowDesignerManager.Instance.ReorderControl(designedWindowName, control.Name, toFront);
             }
             ApplyLoadedWindow();

@@ -232,7 +232,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Every named descendant of the root that maps to a live control is flagged through
             // the pipe before the window is activated.
             MarkElementsRecursive(loadedWindow.RootElement);
-            HostPipeClient.Instance().Activate(designedWindowName);
+            HostPipeClient.Instance().RestoreControlZOrder(designedWindowName);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -245,7 +245,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 var control = controlsByHandle.Values.FirstOrDefault(candidate => candidate.Name == name);
                 if (control != null && IsWindow(control.WindowHandle))
                 {
-                    HostPipeClient.Instance().SetBoolProperty(designedWindowName, control.Name, true);
+                    HostPipeClient.Instance().ReorderControl(designedWindowName, control.Name, true);
                 }
 
                 MarkElementsRecursive(child);

@@ -258,7 +258,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (!string.IsNullOrEmpty(designedWindowName))
                 {
                     Designer.HostPipeClient.Instance()
-                        .SetEnabled(designedWindowName, enabled);
+                        .SetDesignCursor(designedWindowName, enabled);
                 }
             }
             catch (Exception)
@@ -410,7 +410,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 if (!string.IsNullOrEmpty(designedWindowName))
                 {
-                    Designer.HostPipeClient.Instance().ShowWindow(designedWindowName);
+                    Designer.HostPipeClient.Instance().DestroyWindow(designedWindowName);
                 }
             }
             catch (Exception)
@@ -475,7 +475,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         loadedWindow.RootElement,
                         refreshPropertyPanel))
                 {
-                    Designer.HostPipeClient.Instance().ShowWindow(loadedWindow.WindowName);
+                    Designer.HostPipeClient.Instance().DestroyWindow(loadedWindow.WindowName);
                     return false;
                 }
 
@@ -636,7 +636,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     0,
                     0,
                     0x0020 | 0x0010 | 0x0004 | 0x0002 | 0x0001);
-                Designer.HostPipeClient.Instance().HideWindow(designedWindowName);
+                Designer.HostPipeClient.Instance().ForceActivate(designedWindowName);
                 return true;
             }
             catch (Exception)
@@ -947,7 +947,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             Task.Run(() =>
             {
                 SyncTry.TryCatch(
-                    () => Designer.HostPipeClient.Instance().HideWindow(windowName),
+                    () => Designer.HostPipeClient.Instance().ForceActivate(windowName),
                     exception =>
                     {
                     });

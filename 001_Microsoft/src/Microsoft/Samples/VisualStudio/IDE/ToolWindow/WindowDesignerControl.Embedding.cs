@@ -108,7 +108,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     backColor = 0x00F0F0F0;
                 }
-                Designer.HostPipeClient.Instance().SetSelectedIndex(designedWindowName, backColor);
+                Designer.HostPipeClient.Instance().SetDesignBackground(designedWindowName, backColor);
 
                 string windowSize = windowElement?.Attribute(StringTable.StringTable.Lookup(136618))?.Value ?? StringTable.StringTable.Lookup(138740);
                 string[] coords = windowSize.Split(new[] { StringTable.StringTable.Lookup(99150) }, StringSplitOptions.None);
@@ -211,12 +211,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
 
                 RefreshOpenWindowFromManager(false, false);
-                Designer.HostPipeClient.Instance().Activate(designedWindowName);
+                Designer.HostPipeClient.Instance().RestoreControlZOrder(designedWindowName);
                 LibraryArchive.ArchiveCache.ResetCache();
                 ProjectPaths.CustomDataStore.ClearSnapshot();
 
                 ShowWindow(windowHandle, 5);
-                Designer.HostPipeClient.Instance().HideWindow(designedWindowName);
+                Designer.HostPipeClient.Instance().ForceActivate(designedWindowName);
                 RaiseAllWindows();
 
                 // The deferred refresh runs after work already queued on the dispatcher at a

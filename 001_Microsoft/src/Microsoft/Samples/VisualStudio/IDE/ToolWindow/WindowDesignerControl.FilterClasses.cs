@@ -339,7 +339,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             internal void Run()
             {
                 Owner.ClearSelection();
-                Designer.HostPipeClient.Instance().HideWindow(Owner.designedWindowName);
+                Designer.HostPipeClient.Instance().ForceActivate(Owner.designedWindowName);
                 Owner.SelectWindow(refreshPropertyPanelOnDeferredSelection);
             }
         }
@@ -505,7 +505,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // Asks the host on every call; nothing is cached. ComponentMatcher and its control
                 // must be set first.
-                return Designer.HostPipeClient.Instance().ListWindows(moduleName, ComponentMatcher.control.ComponentType);
+                return Designer.HostPipeClient.Instance().GetComponentEvents(moduleName, ComponentMatcher.control.ComponentType);
             }
         }
 

@@ -515,7 +515,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 // Text that is not an integer leaves the host's design background unchanged.
                 if (int.TryParse(propertyTextValue, out var designBackground))
-                    Designer.HostPipeClient.Instance().SetSelectedIndex(windowData.WindowName, designBackground);
+                    Designer.HostPipeClient.Instance().SetDesignBackground(windowData.WindowName, designBackground);
             }
         }
 

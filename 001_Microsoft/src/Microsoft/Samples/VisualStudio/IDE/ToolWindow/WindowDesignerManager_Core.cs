@@ -56,7 +56,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     // isInitialized is set only after parsing succeeds. On failure the list is
                     // replaced with an empty one, the flag stays false, and the exception is
                     // rethrown, so the next call fetches again.
-                    dynamicComponents = ComponentInfoParser.ParseComponents(HostPipeClient.Instance().FetchState());
+                    dynamicComponents = ComponentInfoParser.ParseComponents(HostPipeClient.Instance().GetCatalog());
 
                     // 只有成功获取到元数据后,才标记为已加载
                     isInitialized = true;
@@ -289,7 +289,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     PushControlCreationHistory(windowName, childElement, parentName, parentTabIndex, childIndex, null, null);
                 }
 
-                HostPipeClient.Instance().SetBoolProperty(windowName, generatedName, true);
+                HostPipeClient.Instance().ReorderControl(windowName, generatedName, true);
                 MarkDirty(windowName);
 
                 return new CreatedDesignerControl

@@ -30,7 +30,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // handle is dropped. Nothing is sent when no window was ever created.
             if (!string.IsNullOrEmpty(currentWindowName))
             {
-                HostPipeClient.Instance().ShowWindow(currentWindowName);
+                HostPipeClient.Instance().DestroyWindow(currentWindowName);
             }
             windowHandle = IntPtr.Zero;
             IsRunning = false;
@@ -52,7 +52,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
 
-            HostPipeClient.Instance().AttachWindow(oldName, newName);
+            HostPipeClient.Instance().RenameWindow(oldName, newName);
             // Only the tracked name follows the rename, compared case-sensitively, so Stop shows
             // the window under its new name.
             if (string.Equals(currentWindowName, oldName, StringComparison.Ordinal))
