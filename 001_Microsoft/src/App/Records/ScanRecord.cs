@@ -3,8 +3,8 @@ namespace App.Records
     /// <summary>A rewritten file: its path, the first line changed and the count of changes.</summary>
     public sealed class ScanRecord
     {
-        public string Label { get; set; }
-        public int Ordinal { get; set; }
-        public int Total { get; set; }
+        public string FilePath { get; set; }
+        public int FirstLine { get; set; }
+        public int MatchCount { get; set; }
     }
 }

@@ -155,7 +155,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             IVsOutputWindowPane pane = GetOutputPane();
             if (pane == null) return;
             foreach (var file in affectedFiles)
-                pane.OutputStringThreadSafe(string.Format("{0}({1}): {2} -> {3} ({4})\r\n", file.Label, file.Ordinal, oldName, newName, file.Total));
+                pane.OutputStringThreadSafe(string.Format("{0}({1}): {2} -> {3} ({4})\r\n", file.FilePath, file.FirstLine, oldName, newName, file.MatchCount));
             pane.Activate();
         }
 

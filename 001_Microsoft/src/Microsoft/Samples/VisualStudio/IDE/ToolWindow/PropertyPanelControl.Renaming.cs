@@ -601,17 +601,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         bool isDeclFile = MentionsWindow(path, content, windowName);
                         var replaced = RewriteSourceNames(content, windowName, oldName, newName, matches, isDeclFile);
                         // Nothing is written or reported unless matches were found and the text
-                        // actually changed. Ordinal is the first matching line, Total the match
-                        // count.
+                        // actually changed.
                         if (matches.Count > 0 && !string.Equals(content, replaced, StringComparison.Ordinal))
                         {
                             var endPoint = textDoc.EndPoint.CreateEditPoint();
                             editPoint.ReplaceText(endPoint, replaced, (int)EnvDTE.vsEPReplaceTextOptions.vsEPReplaceTextKeepMarkers);
                             result.Add(new ScanRecord
                             {
-                                Label = path,
-                                Ordinal = matches.Min(o => o.Line),
-                                Total = matches.Count,
+                                FilePath = path,
+                                FirstLine = matches.Min(o => o.Line),
+                                MatchCount = matches.Count,
                             });
                         }
                     }
@@ -630,9 +629,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         File.WriteAllBytes(path, EncodeWithPreamble(replaced, encoding, isBOM));
                         result.Add(new ScanRecord
                         {
-                            Label = path,
-                            Ordinal = matches.Min(o => o.Line),
-                            Total = matches.Count,
+                            FilePath = path,
+                            FirstLine = matches.Min(o => o.Line),
+                            MatchCount = matches.Count,
                         });
                     }
                 }
