@@ -11,7 +11,7 @@ using System.Windows.Media;
 namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 {
     /// <summary>
-    /// PropertyPanelControl.xaml 的互動邏輯
+    /// PropertyPanelControl 的互動邏輯
     /// </summary>
     public partial class PropertyPanelControl : UserControl
     {
