@@ -33,7 +33,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             get { return channel.IsConnected; }
         }
 
-        public static bool HasEmbeddedWindowMsg100 { get; set; }
+        public static bool HasEmbeddedWindow { get; set; }
 
         public ITrackSelection TrackSelection { get; set; }
 

@@ -133,7 +133,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 NativeMethods.RedrawWindow(windowHandle, IntPtr.Zero, IntPtr.Zero, 
                     RdwInvalidate | RdwErase | RdwAllChildren | RdwUpdateNow);
 
-                PersistedWindowWPFControl.HasEmbeddedWindowMsg100 = true;
+                PersistedWindowWPFControl.HasEmbeddedWindow = true;
 
                 // Hide the "no window loaded" overlay
                 this.PlaceholderOverlay.Visibility = Visibility.Collapsed;
