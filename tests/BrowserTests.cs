@@ -74,13 +74,13 @@ namespace Tests
             Assert.Equal(inner.GetId(), depth.GetParentId());
             Assert.Equal(0, widget.GetParentId());
             Assert.Equal(0, free.GetParentId());
-            Assert.Equal(2, depth.GetEndLine());
+            Assert.Equal(2, depth.GetDepth());
 
             // Start line, end line of the type block, and the doc comment above the field.
             Assert.Equal(1, widget.GetLine());
-            Assert.Equal(8, widget.GetColumn());
+            Assert.Equal(8, widget.GetEndLine());
             Assert.Equal(4, count.GetLine());
-            Assert.Contains("Number of items", count.GetName());
+            Assert.Contains("Number of items", count.GetDocComment());
         }
 
         [Fact]

@@ -143,7 +143,7 @@ namespace ApiDocs
         private static void WriteMethodBlock(StringBuilder html, Declaration declaration, List<Declaration> allDeclarations, bool visibleOnly = false) {
             // The doc comment and signature are parsed before the visibility check, so they are
             // parsed even for blocks that are then skipped.
-            CommandSet doc = ParseXmlDoc(declaration.GetName());
+            CommandSet doc = ParseXmlDoc(declaration.GetDocComment());
             Command command = ParseMethodSignature(declaration, doc);
             bool isVisible = HasOnlyVisibleAncestors(declaration, allDeclarations);
             if (visibleOnly && !isVisible) {
@@ -215,7 +215,7 @@ namespace ApiDocs
             html.Append(StringTable.StringTable.Lookup(52460))
                 .Append(HtmlEncode(anchor))
                 .Append(StringTable.StringTable.Lookup(16042))
-                .Append(HtmlEncode(BuildSourceSnippet(declaration.GetName(), sourceText)))
+                .Append(HtmlEncode(BuildSourceSnippet(declaration.GetDocComment(), sourceText)))
                 .AppendLine(StringTable.StringTable.Lookup(45958));
             html.AppendLine(StringTable.StringTable.Lookup(45958));
         }

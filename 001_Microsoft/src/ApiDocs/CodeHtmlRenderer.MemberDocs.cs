@@ -20,7 +20,7 @@ namespace ApiDocs
             String source;
             String qualifiedName;
             // The text from GetName is what gets parsed as the doc comment here.
-            doc = ParseXmlDoc(declaration.GetName());
+            doc = ParseXmlDoc(declaration.GetDocComment());
             command = ParseFunctionPointer(declaration, doc);
             visible = HasOnlyVisibleAncestors(declaration, ancestors);
             // The filter applies only when visibleOnly is set. Otherwise entries are still
@@ -81,7 +81,7 @@ namespace ApiDocs
             }
 
             builder.AppendLine(StringTable.StringTable.Lookup(52440));
-            builder.Append(StringTable.StringTable.Lookup(52460)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(BuildSourceSnippet(declaration.GetName(), source))).AppendLine(StringTable.StringTable.Lookup(45958));
+            builder.Append(StringTable.StringTable.Lookup(52460)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(BuildSourceSnippet(declaration.GetDocComment(), source))).AppendLine(StringTable.StringTable.Lookup(45958));
             builder.AppendLine(StringTable.StringTable.Lookup(45958));
         }
 
@@ -100,7 +100,7 @@ namespace ApiDocs
             }
 
             anchor = BuildTypeAnchor(declaration);
-            description = !String.IsNullOrWhiteSpace(declaration.GetName()) ? ExtractSummaryText(declaration.GetName()) : String.Empty;
+            description = !String.IsNullOrWhiteSpace(declaration.GetDocComment()) ? ExtractSummaryText(declaration.GetDocComment()) : String.Empty;
             source = declaration.DeclarationText ?? String.Empty;
             if (String.IsNullOrWhiteSpace(description))
             {
@@ -150,7 +150,7 @@ namespace ApiDocs
             }
 
             builder.AppendLine(StringTable.StringTable.Lookup(52440));
-            builder.Append(StringTable.StringTable.Lookup(52460)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(BuildSourceSnippet(declaration.GetName(), source))).AppendLine(StringTable.StringTable.Lookup(45958));
+            builder.Append(StringTable.StringTable.Lookup(52460)).Append(HtmlEncode(anchor)).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(BuildSourceSnippet(declaration.GetDocComment(), source))).AppendLine(StringTable.StringTable.Lookup(45958));
             builder.AppendLine(StringTable.StringTable.Lookup(45958));
         }
 

@@ -145,7 +145,7 @@ namespace CodeText
                             ParseRange(lines, index + 1, blockEnd, depth + 1, declarations, ref counter, id, name, kind);
                             if (declaration != null)
                             {
-                                declaration.SetColumn(blockEnd + 1);
+                                declaration.SetEndLine(blockEnd + 1);
                             }
                             index = blockEnd;
                         }
@@ -200,11 +200,11 @@ namespace CodeText
 
             var declaration = new Declaration();
             declaration.SetLine(startLine);
-            declaration.SetColumn(startLine);
-            declaration.SetName(docComment);
+            declaration.SetEndLine(startLine);
+            declaration.SetDocComment(docComment);
             declaration.DeclarationText = text;
             declaration.SetKind(kind);
-            declaration.SetEndLine(depth);
+            declaration.SetDepth(depth);
             declaration.SetParentId(parentId);
             declaration.SetParentName(parentName);
             declaration.SetParentKind(parentKind ?? string.Empty);

@@ -1,18 +1,18 @@
 namespace Declarations
 {
     /// <summary>
-    /// One declaration with its start, end, id, parent id, kind, parent name, parent kind, member
-    /// kind and access.
+    /// One declaration with its start and end lines, doc comment, nesting depth, id, parent id,
+    /// kind, parent name, parent kind, member kind and access.
     /// Numbers default to 0 and strings to null until set, and nothing here is announced on change.
     /// </summary>
     internal sealed class Declaration
     {
         private int line;
-        private int column;
-        private string name;
+        private int endLine;
+        private string docComment;
         private string declarationText;
         private string kind;
-        private int endLine;
+        private int depth;
         private int id;
         private int parentId;
         private string parentName;
@@ -29,24 +29,27 @@ namespace Declarations
             line = value;
         }
 
-        public int GetColumn()
+        public int GetEndLine()
         {
-            return column;
+            return endLine;
         }
 
-        public void SetColumn(int value)
+        /// <summary>
+        /// The end line is not checked to fall after the start.
+        /// </summary>
+        public void SetEndLine(int value)
         {
-            column = value;
+            endLine = value;
         }
 
-        public string GetName()
+        public string GetDocComment()
         {
-            return name;
+            return docComment;
         }
 
-        public void SetName(string value)
+        public void SetDocComment(string value)
         {
-            name = value;
+            docComment = value;
         }
 
         public string DeclarationText
@@ -65,17 +68,14 @@ namespace Declarations
             kind = value;
         }
 
-        public int GetEndLine()
+        public int GetDepth()
         {
-            return endLine;
+            return depth;
         }
 
-        /// <summary>
-        /// The end position is not checked to fall after the start.
-        /// </summary>
-        public void SetEndLine(int value)
+        public void SetDepth(int value)
         {
-            endLine = value;
+            depth = value;
         }
 
         public int GetId()
@@ -94,7 +94,7 @@ namespace Declarations
         }
 
         /// <summary>
-        /// The parent id is stored apart from line and column, and nothing here keeps the two consistent.
+        /// The parent id is stored apart from the start and end lines, and nothing here keeps them consistent.
         /// </summary>
         public void SetParentId(int value)
         {

@@ -393,13 +393,13 @@ namespace FileExplorer
                         StartParseJob(document.GetFullPath());
                     }
 
-                    if (document != null && declaration.GetLine() > 0 && declaration.GetColumn() >= declaration.GetLine())
+                    if (document != null && declaration.GetLine() > 0 && declaration.GetEndLine() >= declaration.GetLine())
                     {
                         try
                         {
                             var lines = File.ReadAllLines(document.GetFullPath(), Encoding.UTF8);
                             int first = Math.Max(0, declaration.GetLine() - 1);
-                            int last = Math.Min(lines.Length - 1, declaration.GetColumn() - 1);
+                            int last = Math.Min(lines.Length - 1, declaration.GetEndLine() - 1);
                             var sb = new StringBuilder();
                             for (int i = first; i <= last; i++)
                             {
@@ -410,7 +410,7 @@ namespace FileExplorer
                             string fileName = Path.GetFileName(document.GetFullPath());
                             UpdateStatusText(document);
                             ShowStatusMessage(document, selectedItem.GetToolTip() ?? "Declaration Only");
-                            LoadPreview(CodeHtmlRenderer.RenderCodeListing(fileName + " • Lines " + declaration.GetLine() + "-" + declaration.GetColumn() + global::StringTable.StringTable.Lookup(2302), snippet));
+                            LoadPreview(CodeHtmlRenderer.RenderCodeListing(fileName + " • Lines " + declaration.GetLine() + "-" + declaration.GetEndLine() + global::StringTable.StringTable.Lookup(2302), snippet));
                             return;
                         }
                         catch

@@ -140,7 +140,7 @@ namespace FileExplorer
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal int StartPosition(Declarations.Declaration x) { return x.GetLine(); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal int EndPosition(Declarations.Declaration x) { return x.GetEndLine(); }
+            internal int NestingDepth(Declarations.Declaration x) { return x.GetDepth(); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal string TrimLine(string line) { return line.Trim(); }
             /// <summary>
