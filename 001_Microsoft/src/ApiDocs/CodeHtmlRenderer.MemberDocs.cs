@@ -440,10 +440,10 @@ namespace ApiDocs
                 return false;
             }
 
-            String owner = declaration.GetMemberKind() ?? String.Empty;
-            // Only these six owner kinds can qualify. Any other owner returns false before the
+            String memberKind = declaration.GetMemberKind() ?? String.Empty;
+            // Only these six member kinds can qualify. Any other kind returns false before the
             // text is parsed.
-            if (owner != StringTable.StringTable.Lookup(16618) && owner != StringTable.StringTable.Lookup(16782) && owner != StringTable.StringTable.Lookup(16814) && owner != StringTable.StringTable.Lookup(16846) && owner != StringTable.StringTable.Lookup(16872) && owner != StringTable.StringTable.Lookup(16896))
+            if (memberKind != StringTable.StringTable.Lookup(16618) && memberKind != StringTable.StringTable.Lookup(16782) && memberKind != StringTable.StringTable.Lookup(16814) && memberKind != StringTable.StringTable.Lookup(16846) && memberKind != StringTable.StringTable.Lookup(16872) && memberKind != StringTable.StringTable.Lookup(16896))
             {
                 return false;
             }

@@ -18,7 +18,7 @@ namespace FileExplorer
     {
         /// <summary>
         /// Builds the node for one declaration, then adds children from the matching entries of the
-        /// full list allDeclarations. A base-type child is added only for three owner kinds.
+        /// full list allDeclarations. A base-type child is added only for three member kinds.
         /// Category children are added only when the id is non-zero and something in
         /// allDeclarations matches.
         /// </summary>
@@ -43,8 +43,8 @@ namespace FileExplorer
                 ExtractDeclaredName(
                 matcher.
                 parent.DeclarationText);
-            // The identifier is the owner kind, a fixed separator and the declared name, so two
-            // declarations with the same name but different owners get different identifiers.
+            // The identifier is the member kind, a fixed separator and the declared name, so two
+            // declarations with the same name but different kinds get different identifiers.
             Explorer.Tree.TreeNodeViewModel node = Explorer.Tree.TreeNodeViewModel
                 .
                 Create(FormatKindPrefix
@@ -77,7 +77,7 @@ namespace FileExplorer
                         (
                         2228))
             {
-                // The base-type child appears only for these three owner kinds, and only when a
+                // The base-type child appears only for these three member kinds, and only when a
                 // non-blank base name is parsed from the declaration text.
                 string baseName = ParseBaseTypeName(
                         matcher
@@ -150,7 +150,7 @@ namespace FileExplorer
             // is kept.
             if (members.Count == 0)
                 return node;
-            // Owner kinds not listed here get no category children even when members is
+            // Member kinds not listed here get no category children even when members is
             // non-empty.
             if (matcher.
                 parent

@@ -51,7 +51,7 @@ namespace FileExplorer
             }
 
             var owner = declaration.GetMemberKind();
-            // These five owner kinds are the same ones given the first five badge colours in
+            // These five member kinds are the same ones given the first five badge colours in
             // CreateIcon. They skip the renderer and always use the declaration text.
             if (owner == StringTable.StringTable.Lookup(2254) || owner == StringTable.StringTable.Lookup(2198) || owner == StringTable.StringTable.Lookup(2212) || owner == StringTable.StringTable.Lookup(2228) || owner == StringTable.StringTable.Lookup(2242))
             {
@@ -73,7 +73,7 @@ namespace FileExplorer
             var text = GetDisplayText(declaration);
             var owner = declaration != null ? declaration.GetMemberKind() : string.Empty;
             // && binds tighter than ||, so blank text returns at once whatever the owner is. Only
-            // the six listed owner kinds go on to have their generic suffix stripped.
+            // the six listed member kinds go on to have their generic suffix stripped.
             if (owner != StringTable.StringTable.Lookup(16618) && owner != StringTable.StringTable.Lookup(16782) && owner != StringTable.StringTable.Lookup(16814) && owner != StringTable.StringTable.Lookup(16846) && owner != StringTable.StringTable.Lookup(16872) && owner != StringTable.StringTable.Lookup(16896) || string.IsNullOrWhiteSpace(text))
             {
                 return text;
