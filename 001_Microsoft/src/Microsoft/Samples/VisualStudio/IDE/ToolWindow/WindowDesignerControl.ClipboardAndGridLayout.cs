@@ -41,7 +41,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             XElement root = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement;
             // Finds the first element anywhere in the window tree whose name attribute matches
             // exactly (ordinal, case-sensitive). If names repeat, later matches are ignored.
-            XElement element = root?.Descendants().FirstOrDefault((XElement e) => string.Equals(e.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, controlName, StringComparison.Ordinal));
+            XElement element = root?.Descendants().FirstOrDefault((XElement e) => string.Equals(e.Attribute(StringTable.StringTable.Lookup(134806))?.Value, controlName, StringComparison.Ordinal));
             if (element == null)
             {
                 return false;
@@ -51,24 +51,24 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return false;
             }
             bool added = false;
-            if (element.Attribute((XName)StringTable.StringTable.Lookup(134356)) == null)
+            if (element.Attribute(StringTable.StringTable.Lookup(134356)) == null)
             {
-                element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134356), (object)StringTable.StringTable.Lookup(134574));
+                element.SetAttributeValue(StringTable.StringTable.Lookup(134356), StringTable.StringTable.Lookup(134574));
                 added = true;
             }
-            if (element.Attribute((XName)StringTable.StringTable.Lookup(134604)) == null)
+            if (element.Attribute(StringTable.StringTable.Lookup(134604)) == null)
             {
-                element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134604), (object)StringTable.StringTable.Lookup(1184));
+                element.SetAttributeValue(StringTable.StringTable.Lookup(134604), StringTable.StringTable.Lookup(1184));
                 added = true;
             }
-            if (element.Attribute((XName)StringTable.StringTable.Lookup(134702)) == null)
+            if (element.Attribute(StringTable.StringTable.Lookup(134702)) == null)
             {
-                element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134702), (object)StringTable.StringTable.Lookup(1184));
+                element.SetAttributeValue(StringTable.StringTable.Lookup(134702), StringTable.StringTable.Lookup(1184));
                 added = true;
             }
-            if (element.Attribute((XName)StringTable.StringTable.Lookup(134766)) == null)
+            if (element.Attribute(StringTable.StringTable.Lookup(134766)) == null)
             {
-                element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134766), (object)StringTable.StringTable.Lookup(134788));
+                element.SetAttributeValue(StringTable.StringTable.Lookup(134766), StringTable.StringTable.Lookup(134788));
                 added = true;
             }
             return added;
@@ -97,21 +97,21 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             bool toGrid = !HasDesignerAttributes(name);
             if (toGrid)
             {
-                element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134384), (object)StringTable.StringTable.Lookup(97548));
-                element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134422), (object)StringTable.StringTable.Lookup(97548));
+                element.SetAttributeValue(StringTable.StringTable.Lookup(134384), StringTable.StringTable.Lookup(97548));
+                element.SetAttributeValue(StringTable.StringTable.Lookup(134422), StringTable.StringTable.Lookup(97548));
                 // These two attributes are always removed when switching to grid, even if they
                 // were set before.
-                element.Attribute((XName)StringTable.StringTable.Lookup(134824))?.Remove();
-                element.Attribute((XName)StringTable.StringTable.Lookup(134860))?.Remove();
+                element.Attribute(StringTable.StringTable.Lookup(134824))?.Remove();
+                element.Attribute(StringTable.StringTable.Lookup(134860))?.Remove();
                 // Defaults are written only when missing, so values the user set on an earlier
                 // grid pass are kept.
-                if (element.Attribute((XName)StringTable.StringTable.Lookup(134464)) == null)
+                if (element.Attribute(StringTable.StringTable.Lookup(134464)) == null)
                 {
-                    element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134464), (object)StringTable.StringTable.Lookup(134498));
+                    element.SetAttributeValue(StringTable.StringTable.Lookup(134464), StringTable.StringTable.Lookup(134498));
                 }
-                if (element.Attribute((XName)StringTable.StringTable.Lookup(134530)) == null)
+                if (element.Attribute(StringTable.StringTable.Lookup(134530)) == null)
                 {
-                    element.SetAttributeValue((XName)StringTable.StringTable.Lookup(134530), (object)StringTable.StringTable.Lookup(134556));
+                    element.SetAttributeValue(StringTable.StringTable.Lookup(134530), StringTable.StringTable.Lookup(134556));
                 }
                 // Children get their grid attributes before ArrangeGridChildren runs, since
                 // arranging reads them.
@@ -123,12 +123,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             else
             {
-                element.Attribute((XName)StringTable.StringTable.Lookup(134384))?.Remove();
-                element.Attribute((XName)StringTable.StringTable.Lookup(134422))?.Remove();
-                element.Attribute((XName)StringTable.StringTable.Lookup(134824))?.Remove();
-                element.Attribute((XName)StringTable.StringTable.Lookup(134860))?.Remove();
-                element.Attribute((XName)StringTable.StringTable.Lookup(134464))?.Remove();
-                element.Attribute((XName)StringTable.StringTable.Lookup(134530))?.Remove();
+                element.Attribute(StringTable.StringTable.Lookup(134384))?.Remove();
+                element.Attribute(StringTable.StringTable.Lookup(134422))?.Remove();
+                element.Attribute(StringTable.StringTable.Lookup(134824))?.Remove();
+                element.Attribute(StringTable.StringTable.Lookup(134860))?.Remove();
+                element.Attribute(StringTable.StringTable.Lookup(134464))?.Remove();
+                element.Attribute(StringTable.StringTable.Lookup(134530))?.Remove();
                 foreach (XElement child in GetNamedElements(element))
                 {
                     RemoveGridAttributes(child);
@@ -269,16 +269,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
             // Selected controls with no matching XML element are dropped silently.
-            List<XElement> elements = selectedControls.Select(a0 => windowData.RootElement.Descendants().FirstOrDefault(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, a0.Name, StringComparison.Ordinal))).Where(a0 => a0 != null).ToList();
+            List<XElement> elements = selectedControls.Select(a0 => windowData.RootElement.Descendants().FirstOrDefault(x => string.Equals(x.Attribute(StringTable.StringTable.Lookup(134806))?.Value, a0.Name, StringComparison.Ordinal))).Where(a0 => a0 != null).ToList();
             List<WindowDesignerManager.DesignerClipboardCustomData> customData = WindowDesignerManager.Instance.CaptureCustomDataForClipboard(designedWindowName, elements);
             // Elements are deep-copied, so the clipboard XML is detached from the live tree. Null
             // names become empty strings and null data becomes an empty array before Base64
             // encoding.
-            XElement clipboardXml = new XElement((XName)StringTable.StringTable.Lookup(138522), elements.Select(a0 => new XElement(a0)), new XElement((XName)StringTable.StringTable.Lookup(138560), customData.Select(a0 => new XElement((XName)StringTable.StringTable.Lookup(138602), new XAttribute((XName)StringTable.StringTable.Lookup(138622), a0.ObjectName ?? string.Empty), new XAttribute((XName)StringTable.StringTable.Lookup(43352), a0.PropertyName ?? string.Empty), Convert.ToBase64String(a0.Data ?? System.Array.Empty<byte>())))));
+            XElement clipboardXml = new XElement(StringTable.StringTable.Lookup(138522), elements.Select(a0 => new XElement(a0)), new XElement(StringTable.StringTable.Lookup(138560), customData.Select(a0 => new XElement(StringTable.StringTable.Lookup(138602), new XAttribute(StringTable.StringTable.Lookup(138622), a0.ObjectName ?? string.Empty), new XAttribute(StringTable.StringTable.Lookup(43352), a0.PropertyName ?? string.Empty), Convert.ToBase64String(a0.Data ?? System.Array.Empty<byte>())))));
             System.Windows.Forms.DataObject dataObject = new System.Windows.Forms.DataObject();
-            dataObject.SetData(StringTable.StringTable.Lookup(138434), (object)clipboardXml.ToString(SaveOptions.DisableFormatting));
+            dataObject.SetData(StringTable.StringTable.Lookup(138434), clipboardXml.ToString(SaveOptions.DisableFormatting));
             // copy: true keeps the data on the clipboard after this process exits.
-            System.Windows.Forms.Clipboard.SetDataObject((object)dataObject, copy: true);
+            System.Windows.Forms.Clipboard.SetDataObject(dataObject, copy: true);
             if (cut)
             {
                 DeleteSelectedControls();
@@ -308,17 +308,17 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
 
             List<WindowDesignerManager.DesignerClipboardCustomData> customData = new List<WindowDesignerManager.DesignerClipboardCustomData>();
-            XElement customDataElement = clipboardXml.Element((XName)StringTable.StringTable.Lookup(138560));
+            XElement customDataElement = clipboardXml.Element(StringTable.StringTable.Lookup(138560));
             if (customDataElement != null)
             {
-                foreach (XElement item in customDataElement.Elements((XName)StringTable.StringTable.Lookup(138602)))
+                foreach (XElement item in customDataElement.Elements(StringTable.StringTable.Lookup(138602)))
                 {
                     try
                     {
                         customData.Add(new WindowDesignerManager.DesignerClipboardCustomData
                         {
-                            ObjectName = item.Attribute((XName)StringTable.StringTable.Lookup(138622))?.Value,
-                            PropertyName = item.Attribute((XName)StringTable.StringTable.Lookup(43352))?.Value,
+                            ObjectName = item.Attribute(StringTable.StringTable.Lookup(138622))?.Value,
+                            PropertyName = item.Attribute(StringTable.StringTable.Lookup(43352))?.Value,
                             Data = Convert.FromBase64String(item.Value ?? string.Empty),
                         });
                     }
@@ -355,7 +355,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // Only controls that have a native handle and appear in the loaded XML are kept. If
             // none qualify, all created controls are used, so the selection is never empty here.
             List<WindowDesignerManager.CreatedDesignerControl> kept = pasted
-                .Where(control => control.WindowHandle != System.IntPtr.Zero && windowData?.RootElement?.Descendants().Any(x => string.Equals(x.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, control.Name, StringComparison.Ordinal)) == true)
+                .Where(control => control.WindowHandle != System.IntPtr.Zero && windowData?.RootElement?.Descendants().Any(x => string.Equals(x.Attribute(StringTable.StringTable.Lookup(134806))?.Value, control.Name, StringComparison.Ordinal)) == true)
                 .ToList();
             if (kept.Count == 0)
             {
@@ -391,7 +391,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
             WindowDesignerManager.WindowXmlData windowData = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName);
-            XElement element = windowData?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, control.Name, StringComparison.Ordinal));
+            XElement element = windowData?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute(StringTable.StringTable.Lookup(134806))?.Value, control.Name, StringComparison.Ordinal));
             if (element == null || !IsGridContainer(element) || !GetWindowRect(control.WindowHandle, out RECT rect))
             {
                 return;
@@ -451,7 +451,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 return false;
             }
-            element = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value, controlName, StringComparison.Ordinal));
+            element = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement?.Descendants().FirstOrDefault(a0 => string.Equals(a0.Attribute(StringTable.StringTable.Lookup(134806))?.Value, controlName, StringComparison.Ordinal));
             if (element == null)
             {
                 return false;
@@ -461,7 +461,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             layoutParent = string.Equals(element.Parent?.Name.LocalName, StringTable.StringTable.Lookup(138638), StringComparison.Ordinal) ? element.Parent?.Parent : element.Parent;
             // True only for a control inside a grid container that already has the cell attribute
             // that EnsureControlAttributes adds.
-            return layoutParent != null && IsGridContainer(layoutParent) && element.Attribute((XName)StringTable.StringTable.Lookup(134356)) != null;
+            return layoutParent != null && IsGridContainer(layoutParent) && element.Attribute(StringTable.StringTable.Lookup(134356)) != null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -497,8 +497,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // cell attribute on both controls.
             return object.ReferenceEquals(firstParent, secondParent)
                 && object.ReferenceEquals(first.Parent, second.Parent)
-                && first.Attribute((XName)StringTable.StringTable.Lookup(134356)) != null
-                && second.Attribute((XName)StringTable.StringTable.Lookup(134356)) != null;
+                && first.Attribute(StringTable.StringTable.Lookup(134356)) != null
+                && second.Attribute(StringTable.StringTable.Lookup(134356)) != null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -517,19 +517,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
 
             WindowDesignerManager.WindowStateSnapshot before = manager.CaptureWindowStateSnapshot(designedWindowName);
-            string firstCell = first.Attribute((XName)StringTable.StringTable.Lookup(134356))?.Value;
-            string secondCell = second.Attribute((XName)StringTable.StringTable.Lookup(134356))?.Value;
+            string firstCell = first.Attribute(StringTable.StringTable.Lookup(134356))?.Value;
+            string secondCell = second.Attribute(StringTable.StringTable.Lookup(134356))?.Value;
             // Empty or equal values return before any edit, so no history entry is recorded.
             if (string.IsNullOrEmpty(firstCell) || string.IsNullOrEmpty(secondCell) || string.Equals(firstCell, secondCell, StringComparison.Ordinal))
             {
                 return;
             }
-            first.SetAttributeValue((XName)StringTable.StringTable.Lookup(134356), (object)secondCell);
-            second.SetAttributeValue((XName)StringTable.StringTable.Lookup(134356), (object)firstCell);
+            first.SetAttributeValue(StringTable.StringTable.Lookup(134356), secondCell);
+            second.SetAttributeValue(StringTable.StringTable.Lookup(134356), firstCell);
             WindowDesignerManager.WindowStateSnapshot after = manager.CaptureWindowStateSnapshot(designedWindowName);
             // A history entry for the root container is recorded under the window name; otherwise
             // under the container's own attribute.
-            string historyName = object.ReferenceEquals(firstParent, manager.GetLoadedWindow(designedWindowName)?.RootElement) ? designedWindowName : firstParent.Attribute((XName)StringTable.StringTable.Lookup(134806))?.Value;
+            string historyName = object.ReferenceEquals(firstParent, manager.GetLoadedWindow(designedWindowName)?.RootElement) ? designedWindowName : firstParent.Attribute(StringTable.StringTable.Lookup(134806))?.Value;
             manager.RecordWindowSnapshotChange(designedWindowName, historyName, StringTable.StringTable.Lookup(133828), -1, before, after);
             RefreshOpenWindowFromManager(false, false);
             RefreshAllHandles();
