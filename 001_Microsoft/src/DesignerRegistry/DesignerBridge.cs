@@ -153,7 +153,7 @@ namespace DesignerRegistry
             if (deferDeactivation && designer != null)
             {
                 // Defer deactivation until the dispatcher is idle.
-                designer.Dispatcher.BeginInvoke((Delegate)lambdaAction, DispatcherPriority.ApplicationIdle);
+                designer.Dispatcher.BeginInvoke(lambdaAction, DispatcherPriority.ApplicationIdle);
             }
             else
             {
@@ -272,7 +272,7 @@ namespace DesignerRegistry
             // Posted to the UI thread without waiting. With no WPF Application, the cursor is not
             // changed and ComponentChanged is not raised. Handlers receive null when placement
             // ends.
-            System.Windows.Application.Current?.Dispatcher.BeginInvoke((Delegate)(Action)delegate
+            System.Windows.Application.Current?.Dispatcher.BeginInvoke((Action)delegate
             {
                 System.Windows.Input.Mouse.OverrideCursor = (string.IsNullOrEmpty(componentName) ? null : System.Windows.Input.Cursors.Cross);
                 componentChanged?.Invoke(componentName);
@@ -292,7 +292,7 @@ namespace DesignerRegistry
             {
                 // Runs on a thread-pool thread, so its order relative to the posted cursor update
                 // is not fixed.
-                Task.Run((Action)delegate
+                Task.Run(delegate
                 {
                     designer.SetWindowLockState(placementMode);
                 });

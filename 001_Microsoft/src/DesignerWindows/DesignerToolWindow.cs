@@ -213,7 +213,7 @@ namespace DesignerWindows
                 return false;
             }
             // A pane without a designer counts as clean.
-            bool? dirty = pane.designer == null ? (bool?)null : WindowDesignerManager.Instance.HasUnsavedChanges(pane.windowName);
+            bool? dirty = pane.designer == null ? null : WindowDesignerManager.Instance.HasUnsavedChanges(pane.windowName);
             return dirty == true;
         }
 

@@ -449,7 +449,7 @@ namespace FileExplorer
             StringTable.StringTable.Lookup(1668) :
             StringTable.StringTable.Lookup(1668)), Stretch =
             System.Windows.Media.Stretch.Uniform, Width = 12,
-            Height = 12, RenderTransform = grouped ? (System.Windows.Media.Transform)new
+            Height = 12, RenderTransform = grouped ? new
             System.Windows.Media.ScaleTransform(-1, 1, 6, 6)
             : new System.Windows.Media.TranslateTransform(0, 0) };
             icon.SetResourceReference(System.Windows.Shapes.Shape.FillProperty,

@@ -76,7 +76,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 if (dte?.ActiveDocument == null) return false;
                 TextSelection selection = dte.ActiveDocument.Selection as TextSelection;
-                FileCodeModel fileCodeModel = dte.ActiveDocument.ProjectItem?.FileCodeModel as FileCodeModel;
+                FileCodeModel fileCodeModel = dte.ActiveDocument.ProjectItem?.FileCodeModel;
                 
                 if (selection == null || fileCodeModel == null) return false;
 

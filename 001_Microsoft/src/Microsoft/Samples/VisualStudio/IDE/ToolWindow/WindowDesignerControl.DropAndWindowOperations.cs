@@ -311,7 +311,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             propertyPanel.LoadMultiSelection(
                 loadedWindow.XmlDocument,
                 designedWindowName,
-                ((IEnumerable<WindowDesignerManager.CreatedDesignerControl>)selectedControls).Select(control =>
+                selectedControls.Select(control =>
                     new PropertyPanelControl.MultiSelectionObject
                     {
                         Name = control.Name,

@@ -340,7 +340,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 				System.Xml.Linq.XElement b = (root == null ? null : System.Linq.Enumerable.FirstOrDefault<System.Xml.Linq.XElement>(root.Descendants(), new System.Func<System.Xml.Linq.XElement, bool>(a.MatchesControlElement)))?.Parent;
 				// Reference comparison. With no pasted data, both sides are null, so the method
 				// returns true.
-				if ((object) b != (object) this.pastedData?.RootElement)
+				if (b != this.pastedData?.RootElement)
 				{
 					if (!string.Equals(b?.Attribute((System.Xml.Linq.XName) StringTable.StringTable.Lookup(134806))?.Value, this.pasteParentName, System.StringComparison.Ordinal))
 					{
@@ -571,7 +571,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			{
 				// Math.Round rounds halves to even. For grid 8 and origin 3, value 23 gives 2.5,
 				// which rounds to 2, giving 19. Expects a non-zero grid.
-				return axisOrigin + (int) System.Math.Round((double) (value - axisOrigin) / (double) this.grid) * this.grid;
+				return axisOrigin + (int) System.Math.Round((value - axisOrigin) / (double) this.grid) * this.grid;
 			}
 		}
 		/// <summary>

@@ -189,8 +189,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             scale = GetDesignerRenderDpiScale();
             // Logical size times DPI scale, rounded half away from zero and never below 1 px. For
             // example, 400 x 300 at scale 1.25 becomes 500 x 375.
-            pixelWidth = Math.Max(1, (int)Math.Round((double)context.logicalWidth * scale, MidpointRounding.AwayFromZero));
-            pixelHeight = Math.Max(1, (int)Math.Round((double)context.logicalHeight * scale, MidpointRounding.AwayFromZero));
+            pixelWidth = Math.Max(1, (int)Math.Round(context.logicalWidth * scale, MidpointRounding.AwayFromZero));
+            pixelHeight = Math.Max(1, (int)Math.Round(context.logicalHeight * scale, MidpointRounding.AwayFromZero));
             if (isWindowSelected)
             {
                 HideResizeHandles();
