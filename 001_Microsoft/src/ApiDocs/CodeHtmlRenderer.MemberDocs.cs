@@ -19,7 +19,7 @@ namespace ApiDocs
             String description = String.Empty;
             String source;
             String qualifiedName;
-            // The text from GetName is what gets parsed as the doc comment here.
+            // The text from GetDocComment is what gets parsed as the doc comment here.
             doc = ParseXmlDoc(declaration.GetDocComment());
             command = ParseFunctionPointer(declaration, doc);
             visible = HasOnlyVisibleAncestors(declaration, ancestors);
@@ -115,7 +115,7 @@ namespace ApiDocs
             builder.Append(StringTable.StringTable.Lookup(51022)).Append(visible ? StringTable.StringTable.Lookup(50456) : StringTable.StringTable.Lookup(50442)).Append(StringTable.StringTable.Lookup(50468)).Append(declaration.GetLine()).AppendLine(StringTable.StringTable.Lookup(16042));
             builder.AppendLine(StringTable.StringTable.Lookup(51120));
             qualifiedName = GetQualifiedName(declaration, StringTable.StringTable.Lookup(52544));
-            // The owner check ignores case. Only this branch writes a type cell, and the else
+            // The member kind check ignores case. Only this branch writes a type cell, and the else
             // branch leaves it out.
             if (declaration.GetMemberKind() != null && declaration.GetMemberKind().EndsWith(StringTable.StringTable.Lookup(16650), StringComparison.OrdinalIgnoreCase))
             {
@@ -494,7 +494,7 @@ namespace ApiDocs
                 return String.Empty;
             }
 
-            // The owner-specific cases are tried in order: direct kinds, function pointers, the
+            // The kind-specific cases are tried in order: direct kinds, function pointers, the
             // prefixed form with '=', then a parameter-list name. Reordering them changes which
             // rule wins.
             if (DirectDeclarationKinds.Contains(declaration.GetMemberKind()))

@@ -28,8 +28,8 @@ namespace ApiDocs
             {
                 // Only the first annotation decides both the CSS class and the colour.
                 var first = node.GetAnnotations()[0];
-                // The class is the lowercased owner, but the colour tests compare the owner
-                // exactly. An owner matching none of them keeps the default colour set above.
+                // The class is the lowercased member kind, but the colour tests compare the kind
+                // exactly. A kind matching none of them keeps the default colour set above.
                 cssClass = first.GetMemberKind().ToLowerInvariant();
                 var kind = first.GetMemberKind();
                 if (kind == StringTable.StringTable.Lookup(2254))

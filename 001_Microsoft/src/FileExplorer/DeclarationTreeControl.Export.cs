@@ -48,7 +48,7 @@ namespace FileExplorer {
 			{
 				Declaration declaration = node.GetAnnotations()[0];
 				// A name is taken from the declaration text only when there is a single annotation
-				// whose owner matches one of these four values. Otherwise the node name is used.
+				// whose member kind matches one of these four values. Otherwise the node name is used.
 				if (declaration.GetMemberKind() == StringTable.StringTable.Lookup(2198) || declaration.GetMemberKind() == StringTable.StringTable.Lookup(2212) ||
 				    declaration.GetMemberKind() == StringTable.StringTable.Lookup(2228) || declaration.GetMemberKind() == StringTable.StringTable.Lookup(2254))
 				{
