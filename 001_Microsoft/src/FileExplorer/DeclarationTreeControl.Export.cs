@@ -74,8 +74,8 @@ namespace FileExplorer {
 			if (sd.ShowDialog(Window.GetWindow(this)) == true) {
 				try {
 					// A missing checkbox counts as unchecked.
-					bool useOriginalIndent = FilterCheckBox != null && FilterCheckBox.IsChecked == true;
-					string content = NormalizeOutput(CodeHtmlRenderer.RenderDocument(node.GetToolTip() ?? node.Name, document, node.GetAnnotations(), useOriginalIndent));
+					bool visibleOnly = FilterCheckBox != null && FilterCheckBox.IsChecked == true;
+					string content = NormalizeOutput(CodeHtmlRenderer.RenderDocument(node.GetToolTip() ?? node.Name, document, node.GetAnnotations(), visibleOnly));
 					File.WriteAllText(sd.FileName, content, Encoding.UTF8);
 					System.Windows.MessageBox.Show(Window.GetWindow(this), StringTable.StringTable.Lookup(2486) + sd.FileName, StringTable.StringTable.Lookup(1422), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
 				}
