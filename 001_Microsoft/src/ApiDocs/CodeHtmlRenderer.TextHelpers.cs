@@ -91,12 +91,12 @@ private static string BuildMemberAnchor(Declarations.Declaration declaration) { 
         /// empty string.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static string GetDeclarationSource(Declarations.Declaration declaration)
+        private static string GetDeclaredName(Declarations.Declaration declaration)
         {
             if (declaration != null)
             {
-                string source = CodeText.CodeTextHelper.ExtractDeclaredName(declaration.DeclarationText);
-                if (source != null) return source;
+                string name = CodeText.CodeTextHelper.ExtractDeclaredName(declaration.DeclarationText);
+                if (name != null) return name;
                 return string.Empty;
             }
             return string.Empty;
