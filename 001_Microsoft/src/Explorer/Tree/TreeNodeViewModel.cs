@@ -14,7 +14,7 @@ namespace Explorer.Tree
     /// </summary>
     internal sealed class TreeNodeViewModel : INotifyPropertyChanged
     {
-        private readonly ParsedDocument sourceNode;
+        private readonly ParsedDocument sourceDocument;
         private string name;
         private string fullPath;
         private bool isDirectory;
@@ -32,21 +32,21 @@ namespace Explorer.Tree
             string name,
             string fullPath,
             bool isDirectory,
-            ParsedDocument sourceNode,
+            ParsedDocument sourceDocument,
             ImageSource iconSource)
         {
             Name = name;
             FullPath = fullPath;
             this.isDirectory = isDirectory;
-            this.sourceNode = sourceNode;
+            this.sourceDocument = sourceDocument;
             IconSource = iconSource;
             Children = new ObservableCollection<TreeNodeViewModel>();
             // Directories start expanded. No one can have subscribed yet, so no event reaches a
             // listener.
             IsExpanded = isDirectory;
-            if (this.sourceNode != null)
+            if (this.sourceDocument != null)
             {
-                this.sourceNode.PropertyChanged += OnSourceNodePropertyChanged;
+                this.sourceDocument.PropertyChanged += OnSourceDocumentPropertyChanged;
             }
         }
 
@@ -188,7 +188,7 @@ namespace Explorer.Tree
 
         public ParsedDocument GetSourceItem()
         {
-            return sourceNode;
+            return sourceDocument;
         }
 
         /// <summary>
@@ -199,12 +199,12 @@ namespace Explorer.Tree
         {
             get
             {
-                if (sourceNode == null || string.IsNullOrWhiteSpace(sourceNode.StatusText))
+                if (sourceDocument == null || string.IsNullOrWhiteSpace(sourceDocument.StatusText))
                 {
                     return string.Empty;
                 }
 
-                return " - " + sourceNode.StatusText;
+                return " - " + sourceDocument.StatusText;
             }
         }
 
@@ -243,9 +243,9 @@ namespace Explorer.Tree
 
         /// <summary>
         /// Changes to the three Git properties also re-raise StatusText so bindings read it again,
-        /// although the getter reads only sourceNode.StatusText.
+        /// although the getter reads only sourceDocument.StatusText.
         /// </summary>
-        private void OnSourceNodePropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void OnSourceDocumentPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "StatusText" ||
                 e.PropertyName == "GitChangeMarker" ||
