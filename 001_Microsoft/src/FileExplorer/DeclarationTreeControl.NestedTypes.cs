@@ -11,7 +11,7 @@ namespace FileExplorer
         private sealed partial class DelegateCache
         {
             internal static readonly DelegateCache Instance = new DelegateCache();
-            internal static Func<DeclarationItem, Declarations.Declaration> ReferenceOwnerSelector;
+            internal static Func<DeclarationItem, Declarations.Declaration> ItemSymbolSelector;
             /// <summary>
             /// Excludes the same nine kinds that IsNotAnyListedKind excludes. String != compares by
             /// value, so each lookup need not return the same instance.
@@ -40,7 +40,7 @@ namespace FileExplorer
             /// instances map items the same way.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal System.Collections.Generic.IEnumerable<Declarations.Declaration> SelectSymbols(System.Linq.IGrouping<string, DeclarationTreeControl.DeclarationItem> group) { return group.Select<DeclarationTreeControl.DeclarationItem, Declarations.Declaration>(DeclarationTreeControl.DelegateCache.ReferenceOwnerSelector ?? (DeclarationTreeControl.DelegateCache.ReferenceOwnerSelector = new System.Func<DeclarationTreeControl.DeclarationItem, Declarations.Declaration>(DeclarationTreeControl.DelegateCache.Instance.ItemSymbol))); }
+            internal System.Collections.Generic.IEnumerable<Declarations.Declaration> SelectSymbols(System.Linq.IGrouping<string, DeclarationTreeControl.DeclarationItem> group) { return group.Select<DeclarationTreeControl.DeclarationItem, Declarations.Declaration>(DeclarationTreeControl.DelegateCache.ItemSymbolSelector ?? (DeclarationTreeControl.DelegateCache.ItemSymbolSelector = new System.Func<DeclarationTreeControl.DeclarationItem, Declarations.Declaration>(DeclarationTreeControl.DelegateCache.Instance.ItemSymbol))); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal Declarations.Declaration ItemSymbol(DeclarationTreeControl.DeclarationItem item) { return item.Declaration(); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -257,10 +257,10 @@ namespace FileExplorer
         private sealed class DeclarationItem
         {
             private readonly Declarations.Declaration declaration;
-            private readonly Parsing.ParsedDocument tree;
-            public DeclarationItem(Declarations.Declaration declaration, Parsing.ParsedDocument tree) { this.declaration = declaration; this.tree = tree; }
+            private readonly Parsing.ParsedDocument document;
+            public DeclarationItem(Declarations.Declaration declaration, Parsing.ParsedDocument document) { this.declaration = declaration; this.document = document; }
             public Declarations.Declaration Declaration() { return declaration; }
-            public Parsing.ParsedDocument Tree() { return tree; }
+            public Parsing.ParsedDocument Tree() { return document; }
         }
 
         /// <summary>
