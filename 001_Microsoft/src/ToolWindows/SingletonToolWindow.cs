@@ -241,10 +241,10 @@ namespace ToolWindows
             ownerHandle = handle;
             if (ownerHandle != IntPtr.Zero)
             {
-                var owner = new WindowInteropHelper(this);
+                var interopHelper = new WindowInteropHelper(this);
                 // Owning the window by the main IDE window keeps it above that window. A zero
                 // handle leaves it unowned.
-                owner.Owner = ownerHandle;
+                interopHelper.Owner = ownerHandle;
             }
         }
 
@@ -254,9 +254,9 @@ namespace ToolWindows
             var windowWidth = Width;
             var windowHeight = Height;
             const double referenceDpi = 96.0;
-            NativeRect workspaceRectByPixels;
+            NativeRect ownerRectInPixels;
 
-            if (ownerHandle != IntPtr.Zero && GetWindowRect(ownerHandle, out workspaceRectByPixels))
+            if (ownerHandle != IntPtr.Zero && GetWindowRect(ownerHandle, out ownerRectInPixels))
             {
                 var dpi = GetDpiForWindow(ownerHandle);
                 // A zero result means the DPI could not be read, so 96 is used and no scaling
@@ -270,10 +270,10 @@ namespace ToolWindows
                 // at x=0 becomes 1280 units and a 980-wide window gets Left = 150.
                 var scale = referenceDpi / dpi;
 
-                var workspaceLeft = workspaceRectByPixels.Left * scale;
-                var workspaceTop = workspaceRectByPixels.Top * scale;
-                var workspaceWidth = Math.Max(0, workspaceRectByPixels.Right - workspaceRectByPixels.Left) * scale;
-                var workspaceHeight = Math.Max(0, workspaceRectByPixels.Bottom - workspaceRectByPixels.Top) * scale;
+                var ownerLeft = ownerRectInPixels.Left * scale;
+                var ownerTop = ownerRectInPixels.Top * scale;
+                var ownerWidth = Math.Max(0, ownerRectInPixels.Right - ownerRectInPixels.Left) * scale;
+                var ownerHeight = Math.Max(0, ownerRectInPixels.Bottom - ownerRectInPixels.Top) * scale;
                 var screen = System.Windows.Forms.Screen.FromHandle(ownerHandle).WorkingArea;
                 var screenLeft = screen.Left * scale;
                 var screenTop = screen.Top * scale;
@@ -282,8 +282,8 @@ namespace ToolWindows
 
                 // A window larger than the owner is aligned to the owner's top-left corner instead
                 // of being given a negative offset.
-                Left = workspaceLeft + Math.Max(0, (workspaceWidth - windowWidth) / 2);
-                Top = workspaceTop + Math.Max(0, (workspaceHeight - windowHeight) / 2);
+                Left = ownerLeft + Math.Max(0, (ownerWidth - windowWidth) / 2);
+                Top = ownerTop + Math.Max(0, (ownerHeight - windowHeight) / 2);
 
                 // Keeps the window inside the owner's monitor work area. If the window is larger
                 // than that area, Max wins and the left or top edge is pinned to the screen.
