@@ -56,8 +56,7 @@ namespace ToolWindows
             if (instance == null)
             {
                 instance = new SingletonToolWindow();
-                var owner = GetMainWindowHandle();
-                instance.SetOwner(owner);
+                instance.SetOwner(GetMainWindowHandle());
             }
 
             // Centring happens only when the window is hidden, so a position the user chose is
@@ -108,8 +107,7 @@ namespace ToolWindows
             if (instance == null)
             {
                 instance = new SingletonToolWindow();
-                var owner = GetMainWindowHandle();
-                instance.SetOwner(owner);
+                instance.SetOwner(GetMainWindowHandle());
             }
 
             if (!instance.IsVisible)
@@ -138,8 +136,7 @@ namespace ToolWindows
             if (instance == null)
             {
                 instance = new SingletonToolWindow();
-                var owner = GetMainWindowHandle();
-                instance.SetOwner(owner);
+                instance.SetOwner(GetMainWindowHandle());
             }
 
             var previousRootPath = instance.tempDirectory;
