@@ -63,7 +63,7 @@ namespace FileExplorer {
 			// The starting folder is lastDirectory only when it names an existing directory.
 			// Otherwise it is the document's folder, or the dialog default when there is no
 			// document.
-			SaveFileDialog sd = new SaveFileDialog {
+			SaveFileDialog saveDialog = new SaveFileDialog {
 				Filter = StringTable.StringTable.Lookup(2316),
 				FileName = suggestBase + StringTable.StringTable.Lookup(2366),
 				InitialDirectory = (!string.IsNullOrWhiteSpace(lastDirectory) && Directory.Exists(lastDirectory))
@@ -71,13 +71,13 @@ namespace FileExplorer {
 					: (document != null ? Path.GetDirectoryName(document.GetFullPath()) : null)
 			};
 
-			if (sd.ShowDialog(Window.GetWindow(this)) == true) {
+			if (saveDialog.ShowDialog(Window.GetWindow(this)) == true) {
 				try {
 					// A missing checkbox counts as unchecked.
 					bool visibleOnly = FilterCheckBox != null && FilterCheckBox.IsChecked == true;
 					string content = NormalizeOutput(CodeHtmlRenderer.RenderDocument(node.GetToolTip() ?? node.Name, document, node.GetAnnotations(), visibleOnly));
-					File.WriteAllText(sd.FileName, content, Encoding.UTF8);
-					System.Windows.MessageBox.Show(Window.GetWindow(this), StringTable.StringTable.Lookup(2486) + sd.FileName, StringTable.StringTable.Lookup(1422), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
+					File.WriteAllText(saveDialog.FileName, content, Encoding.UTF8);
+					System.Windows.MessageBox.Show(Window.GetWindow(this), StringTable.StringTable.Lookup(2486) + saveDialog.FileName, StringTable.StringTable.Lookup(1422), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
 				}
 				catch (Exception ex) {
 					System.Windows.MessageBox.Show(Window.GetWindow(this), StringTable.StringTable.Lookup(2514) + ex.Message, StringTable.StringTable.Lookup(1422), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
@@ -126,7 +126,7 @@ namespace FileExplorer {
 				return;
 			}
 
-			SaveFileDialog sd = new SaveFileDialog {
+			SaveFileDialog saveDialog = new SaveFileDialog {
 				Filter = StringTable.StringTable.Lookup(2316),
 				FileName = Path.GetFileNameWithoutExtension(document.GetFullPath()) + StringTable.StringTable.Lookup(2366),
 				InitialDirectory = (!string.IsNullOrWhiteSpace(lastDirectory) && Directory.Exists(lastDirectory))
@@ -134,11 +134,11 @@ namespace FileExplorer {
 					: Path.GetDirectoryName(document.GetFullPath())
 			};
 
-			if (sd.ShowDialog(Window.GetWindow(this)) == true) {
+			if (saveDialog.ShowDialog(Window.GetWindow(this)) == true) {
 				try {
 					string content = NormalizeOutput(CodeHtmlRenderer.RenderDeclarations(document, false, true));
-					File.WriteAllText(sd.FileName, content, Encoding.UTF8);
-					System.Windows.MessageBox.Show(Window.GetWindow(this), StringTable.StringTable.Lookup(2590) + sd.FileName, StringTable.StringTable.Lookup(1422), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
+					File.WriteAllText(saveDialog.FileName, content, Encoding.UTF8);
+					System.Windows.MessageBox.Show(Window.GetWindow(this), StringTable.StringTable.Lookup(2590) + saveDialog.FileName, StringTable.StringTable.Lookup(1422), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
 				}
 				catch (Exception ex) {
 					System.Windows.MessageBox.Show(Window.GetWindow(this), StringTable.StringTable.Lookup(2624) + ex.Message, StringTable.StringTable.Lookup(1422), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
