@@ -42,7 +42,7 @@ namespace ApiDocs
             };
             // This set is also ordinal and case-sensitive. A null lookup result would be stored as
             // an ordinary member, because HashSet accepts null.
-            LiteralKeywords = new HashSet<string>(StringComparer.Ordinal)
+            MethodMemberKinds = new HashSet<string>(StringComparer.Ordinal)
             {
                 StringTable.StringTable.Lookup(16618),
                 StringTable.StringTable.Lookup(16814),

@@ -84,16 +84,16 @@ namespace ApiDocs
         
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void WriteMembers(StringBuilder html, List<Declaration> declarations, List<Declaration> allDeclarations, bool visibleOnly = false, bool withWrapper = false) {
-            // The order of checks matters. Type kinds come first, then LiteralKeywords owners.
-            // Owner 16686 goes to AppendMethodDoc only when its text parses as a function pointer;
+            // The order of checks matters. Type kinds come first, then MethodMemberKinds.
+            // Member kind 16686 goes to AppendFunctionPointerDoc only when its text parses as a function pointer;
             // every other declaration gets generic member output.
             foreach (Declaration declaration in declarations.OrderBy(g => g.GetLine())) {
                 if (DirectDeclarationKinds.Contains(declaration.GetMemberKind())) {
                     WriteTypeBlock(html, declaration, allDeclarations, visibleOnly, withWrapper);
-                } else if (LiteralKeywords.Contains(declaration.GetMemberKind())) {
+                } else if (MethodMemberKinds.Contains(declaration.GetMemberKind())) {
                     WriteMethodBlock(html, declaration, allDeclarations, visibleOnly);
                 } else if (declaration.GetMemberKind() == StringTable.StringTable.Lookup(16686) && IsFunctionPointerDeclaration(declaration.DeclarationText)) {
-                    AppendMethodDoc(html, declaration, allDeclarations, visibleOnly);
+                    AppendFunctionPointerDoc(html, declaration, allDeclarations, visibleOnly);
                 } else {
                     AppendMemberDoc(html, declaration, allDeclarations, visibleOnly);
                 }

@@ -10,7 +10,7 @@ namespace ApiDocs
     internal static partial class CodeHtmlRenderer
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static void AppendMethodDoc(StringBuilder builder, Declarations.Declaration declaration, List<Declarations.Declaration> ancestors, Boolean visibleOnly = false)
+        static void AppendFunctionPointerDoc(StringBuilder builder, Declarations.Declaration declaration, List<Declarations.Declaration> ancestors, Boolean visibleOnly = false)
         {
             CodeHtmlRenderer.CommandSet doc;
             CodeHtmlRenderer.Command command;

@@ -104,7 +104,7 @@ namespace ApiDocs
             }
             else if (node.GetAnnotations() != null && node.GetAnnotations().Count > 0)
             {
-                details.AppendLine(RenderDeclarations(node.GetItemModel(), node.GetAnnotations()));
+                details.AppendLine(RenderDeclarations(node.GetDocument(), node.GetAnnotations()));
             }
             else
             {

@@ -11,7 +11,7 @@ namespace ApiDocs
         private static readonly string HeaderNote;
         private static readonly string FooterNote;
         private static readonly System.Collections.Generic.HashSet<string> DirectDeclarationKinds;
-        private static readonly System.Collections.Generic.HashSet<string> LiteralKeywords;
+        private static readonly System.Collections.Generic.HashSet<string> MethodMemberKinds;
         private static readonly System.Text.RegularExpressions.Regex IdentifierRegex;
         private static readonly System.Text.RegularExpressions.Regex TokenPattern;
         private static readonly System.Collections.Generic.HashSet<string> Keywords;

@@ -103,7 +103,7 @@ namespace FileExplorer
                             .Lookup(17004)
                         )
                     );
-                    baseNode.SetItemModel(
+                    baseNode.SetDocument(
                         document
                     );
                     // The identifier joins the declared name and the base name with a separator,
@@ -281,7 +281,7 @@ namespace FileExplorer
                     group.Where(
                         DelegateCache.Instance.HasNestedItems)
                     .Select(
-                        DelegateCache.Instance.NestingLevel)
+                        DelegateCache.Instance.DeclarationId)
                 );
             // If no member of the group has nested items, the group node stays a leaf.
             if (filter.scopeIds

@@ -24,7 +24,7 @@ namespace FileExplorer {
 				return;
 			}
 
-			ParsedDocument document = node.GetItemModel();
+			ParsedDocument document = node.GetDocument();
 
 			if (document != null) {
 				if (!document.IsParsed || document.Declarations == null) {

@@ -341,7 +341,7 @@ namespace FileExplorer
             {
                 browserHost.Visibility = Visibility.Visible;
                 PushHistory(selectedItem);
-                var document = selectedItem.GetItemModel();
+                var document = selectedItem.GetDocument();
                 SelectedFilePath = document?.GetFullPath();
                 string fileName = document == null ? string.Empty : Path.GetFileName(document.GetFullPath());
                 string sourceContext = selectedItem.GetToolTip() ?? "Raw";
@@ -370,7 +370,7 @@ namespace FileExplorer
                 browserHost.Visibility = Visibility.Visible;
                 PushHistory(selectedItem);
                 SelectedFilePath = null;
-                ShowDeclarations(selectedItem.GetAnnotations(), selectedItem.GetToolTip() ?? "Declaration", selectedItem.GetItemModel());
+                ShowDeclarations(selectedItem.GetAnnotations(), selectedItem.GetToolTip() ?? "Declaration", selectedItem.GetDocument());
                 return;
             }
 
@@ -385,7 +385,7 @@ namespace FileExplorer
                 {
                     browserHost.Visibility = Visibility.Visible;
                     PushHistory(selectedItem);
-                    var document = selectedItem.GetItemModel();
+                    var document = selectedItem.GetDocument();
                     SelectedFilePath = document?.GetFullPath();
                     // A parse starts only once: not while parsed, and never again after a failure.
                     if (document != null && !document.IsParsed && !document.HasFailed)
@@ -430,7 +430,7 @@ namespace FileExplorer
             {
                 browserHost.Visibility = Visibility.Visible;
                 PushHistory(selectedItem);
-                var document = selectedItem.GetItemModel();
+                var document = selectedItem.GetDocument();
                 SelectedFilePath = document?.GetFullPath();
                 if (document != null && !document.IsParsed && !document.HasFailed)
                 {
@@ -588,7 +588,7 @@ namespace FileExplorer
                 FileName = name + ".txt",
                 InitialDirectory = !string.IsNullOrWhiteSpace(lastDirectory) && Directory.Exists(lastDirectory)
                     ? lastDirectory
-                    : node.GetItemModel() != null ? Path.GetDirectoryName(node.GetItemModel().GetFullPath()) : null,
+                    : node.GetDocument() != null ? Path.GetDirectoryName(node.GetDocument().GetFullPath()) : null,
             };
 
             // ShowDialog returns a nullable bool, so only an explicit true writes.

@@ -78,12 +78,12 @@ namespace FileExplorer
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal string NormalizedDeclaration(Declarations.Declaration e) { return CodeText.CodeTextHelper.ExtractDeclaredName(e.DeclarationText); }
             /// <summary>
-            /// True exactly when NestingLevel returns non-zero.
+            /// True exactly when DeclarationId returns non-zero.
             /// </summary>
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal bool HasNestedItems(Declarations.Declaration e) { return e.GetId() != 0; }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            internal int NestingLevel(Declarations.Declaration e) { return e.GetId(); }
+            internal int DeclarationId(Declarations.Declaration e) { return e.GetId(); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal bool IsSpecialKindPairA(Declarations.Declaration e) { return e.GetMemberKind() == StringTable.StringTable.Lookup(16618) || e.GetMemberKind() == StringTable.StringTable.Lookup(16782); }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -260,7 +260,7 @@ namespace FileExplorer
             private readonly Parsing.ParsedDocument document;
             public DeclarationItem(Declarations.Declaration declaration, Parsing.ParsedDocument document) { this.declaration = declaration; this.document = document; }
             public Declarations.Declaration Declaration() { return declaration; }
-            public Parsing.ParsedDocument Tree() { return document; }
+            public Parsing.ParsedDocument Document() { return document; }
         }
 
         /// <summary>

@@ -74,7 +74,7 @@ namespace FileExplorer
             // source item on the node.
             if (node.GetAnnotations() != null)
             {
-                ShowDeclarations(node.GetAnnotations(), node.GetToolTip() ?? StringTable.StringTable.Lookup(2308), node.GetItemModel());
+                ShowDeclarations(node.GetAnnotations(), node.GetToolTip() ?? StringTable.StringTable.Lookup(2308), node.GetDocument());
                 return;
             }
 
@@ -259,7 +259,7 @@ namespace FileExplorer
             {
                 // The override filter runs before the search text, so a search only matches among
                 // overrides when the box is checked.
-                items = items.Where(item => ContainsDeclaration(item.Declaration(), item.Tree().Declarations)).ToList();
+                items = items.Where(item => ContainsDeclaration(item.Declaration(), item.Document().Declarations)).ToList();
             }
 
             if (items.Count == 0)
@@ -314,10 +314,10 @@ namespace FileExplorer
             {
                 // Each node gets the declaration list of its whole file, and that list is pruned
                 // when the filter is on.
-                var node = BuildDeclarationNode(item.Declaration(), item.Tree().Declarations, item.Tree());
+                var node = BuildDeclarationNode(item.Declaration(), item.Document().Declarations, item.Document());
                 if (IsFilterChecked)
                 {
-                    PruneNonMatchingNodes(node, item.Tree().Declarations);
+                    PruneNonMatchingNodes(node, item.Document().Declarations);
                 }
 
                 node.SetToolTip(groupName + StringTable.StringTable.Lookup(16756) + GetBaseTypeName(item.Declaration()));
@@ -358,7 +358,7 @@ namespace FileExplorer
                     label += string.Format(StringTable.StringTable.Lookup(16766), count);
                 }
 
-                var node = TreeNodeViewModel.Create(label, GetIcon(kind), group.Select(item => item.Declaration()).ToList(), first.Tree(), groupName + StringTable.StringTable.Lookup(16756) + baseTypeName);
+                var node = TreeNodeViewModel.Create(label, GetIcon(kind), group.Select(item => item.Declaration()).ToList(), first.Document(), groupName + StringTable.StringTable.Lookup(16756) + baseTypeName);
                 parent.Children.Add(node);
             }
 

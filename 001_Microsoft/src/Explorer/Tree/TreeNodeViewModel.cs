@@ -23,7 +23,7 @@ namespace Explorer.Tree
         private ImageSource iconSource;
         private ObservableCollection<TreeNodeViewModel> children;
         private List<Declaration> annotations;
-        private ParsedDocument itemModel;
+        private ParsedDocument document;
         private string toolTip;
         private string identifier;
         private PropertyChangedEventHandler propertyChangedHandler;
@@ -139,14 +139,14 @@ namespace Explorer.Tree
             annotations = value;
         }
 
-        public ParsedDocument GetItemModel()
+        public ParsedDocument GetDocument()
         {
-            return itemModel;
+            return document;
         }
 
-        public void SetItemModel(ParsedDocument value)
+        public void SetDocument(ParsedDocument value)
         {
-            itemModel = value;
+            document = value;
         }
 
         public string GetToolTip()
@@ -176,12 +176,12 @@ namespace Explorer.Tree
             string name,
             ImageSource iconSource,
             List<Declaration> annotations,
-            ParsedDocument itemModel,
+            ParsedDocument document,
             string toolTip)
         {
             TreeNodeViewModel node = new TreeNodeViewModel(name, null, false, null, iconSource);
             node.SetAnnotations(annotations);
-            node.SetItemModel(itemModel);
+            node.SetDocument(document);
             node.SetToolTip(toolTip);
             return node;
         }
