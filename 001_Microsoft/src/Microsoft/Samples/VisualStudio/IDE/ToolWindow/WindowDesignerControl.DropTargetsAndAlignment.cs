@@ -224,26 +224,26 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         private void ResetDropTarget()
         {
-            actualGeometryWidth = -1;
-            actualGeometryHeight = -1;
+            dropCellColumn = -1;
+            dropCellRow = -1;
             highlightBorderLayer?.HideBorder();
         }
 
         // Outlines the grid cell that a grid child dragged to rect would move to.
         private void UpdateDropTarget(RECT rect, string controlName)
         {
-            RECT? cell = ComputeActualGeometry(rect, controlName);
+            RECT? cell = FindDropCell(rect, controlName);
             if (cell.HasValue)
                 highlightBorderLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(cell.Value.Left, cell.Value.Top, cell.Value.Right, cell.Value.Bottom), false, (float)GetDesignerRenderDpiScale(), System.Drawing.Color.DodgerBlue, false, 2f);
         }
 
         // The cell of the control's grid container under the centre of rect: its column and row
-        // go to actualGeometryWidth and actualGeometryHeight (-1 outside the grid), and its screen
+        // go to dropCellColumn and dropCellRow (-1 outside the grid), and its screen
         // bounds are returned.
-        private RECT? ComputeActualGeometry(RECT rect, string controlName)
+        private RECT? FindDropCell(RECT rect, string controlName)
         {
-            actualGeometryWidth = -1;
-            actualGeometryHeight = -1;
+            dropCellColumn = -1;
+            dropCellRow = -1;
             XElement root = WindowDesignerManager.Instance.GetLoadedWindow(designedWindowName)?.RootElement;
             if (!FindControlElement(controlName, out XElement _, out XElement container)
                 || !TryGetClientScreenRect(ReferenceEquals(container, root) ? designedWindowName : GetElementName(container), out RECT bounds)
@@ -254,8 +254,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             int column = FindTrack(columns.Select(track => track.Value).ToArray(), (rect.Left + rect.Right) / 2 - bounds.Left, bounds.Right - bounds.Left, out int left, out int right);
             if (row < 0 || column < 0)
                 return null;
-            actualGeometryWidth = column;
-            actualGeometryHeight = row;
+            dropCellColumn = column;
+            dropCellRow = row;
             return new RECT { Left = bounds.Left + left, Top = bounds.Top + top, Right = bounds.Left + right, Bottom = bounds.Top + bottom };
         }
 
@@ -279,7 +279,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         // Moves a grid child to another cell, keeping its spans, as one undo step.
-        private void ApplyActualSize(string controlName, int column, int row)
+        private void MoveToGridCell(string controlName, int column, int row)
         {
             if (!FindControlElement(controlName, out XElement element, out XElement _))
                 return;

@@ -50,8 +50,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private RECT dragStartRect;
         private RECT resizeStartRect;
         private RECT resizeTrackRect;
-        private int actualGeometryWidth;
-        private int actualGeometryHeight;
+        private int dropCellColumn;
+        private int dropCellRow;
         private bool gridDotsHidden;
 
         // Handles, guides and overlays.

@@ -227,19 +227,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             string propertyChangeName = null;
             int propertyChangeDelta = -1;
             PlacementEdge resizePropertyKind = PlacementEdge.None;
-            int actualResizeWidth = -1;
-            int actualResizeHeight = -1;
+            int cellColumn = -1;
+            int cellRow = -1;
             // This branch and the next apply only when exactly one control was dragged. The values
             // they compute are used after the no-change check.
-            bool resizeActualGeometryApplied = finishedResizeMode == ResizeHandle.Move
+            bool isGridCellMove = finishedResizeMode == ResizeHandle.Move
                 && isDraggingControl
                 && selectedControls.Count == 1
                 && HasControlElement(selectedControls[0].Name);
-            if (resizeActualGeometryApplied)
+            if (isGridCellMove)
             {
-                ComputeActualGeometry(currentDragRect, selectedControls[0].Name);
-                actualResizeWidth = actualGeometryWidth;
-                actualResizeHeight = actualGeometryHeight;
+                FindDropCell(currentDragRect, selectedControls[0].Name);
+                cellColumn = dropCellColumn;
+                cellRow = dropCellRow;
             }
             else if (finishedResizeMode == ResizeHandle.Move && isDraggingControl && selectedControls.Count == 1)
             {
@@ -266,11 +266,11 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             HideOverlay();
             EndDragCapture();
             ClearDragFeedback();
-            if (resizeActualGeometryApplied)
+            if (isGridCellMove)
             {
-                if (actualResizeWidth >= 0 && actualResizeHeight >= 0)
+                if (cellColumn >= 0 && cellRow >= 0)
                 {
-                    ApplyActualSize(selectedControls[0].Name, actualResizeWidth, actualResizeHeight);
+                    MoveToGridCell(selectedControls[0].Name, cellColumn, cellRow);
                 }
                 else
                 {
