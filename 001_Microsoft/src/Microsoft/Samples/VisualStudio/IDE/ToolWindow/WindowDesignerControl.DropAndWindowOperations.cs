@@ -38,8 +38,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             ResolveCreateTargetParent(dropPoint, null);
             string parentName = pendingParentName;
-            int insertIndex = pendingInsertIndex;
-            PlacementEdge placementMode =
+            int insertPageIndex = pendingInsertPageIndex;
+            PlacementEdge insertEdge =
                 pendingCreationMode;
 
             pendingWindowName = null;
@@ -60,7 +60,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
 
-            if (placementMode != default(PlacementEdge) &&
+            if (insertEdge != default(PlacementEdge) &&
                 !string.IsNullOrEmpty(parentName))
             {
                 pendingDropTargetName = null;
@@ -78,7 +78,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     null,
                     null,
                     parentName,
-                    insertIndex,
+                    insertPageIndex,
                     false);
                 if (createdControl == null)
                 {
@@ -89,7 +89,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (!InsertEdgeTrack(
                         parentName,
                         createdControl.Name,
-                        placementMode))
+                        insertEdge))
                 {
                     EnsureControlAttributes(
                         createdControl.Name);
@@ -102,7 +102,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     designedWindowName,
                     createdControl.Name,
                     parentName,
-                    insertIndex,
+                    insertPageIndex,
                     beforeState,
                     afterState);
 

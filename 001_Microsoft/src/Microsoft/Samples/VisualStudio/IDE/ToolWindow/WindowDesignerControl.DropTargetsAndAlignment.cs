@@ -170,7 +170,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private void ResolveInsertionTarget(POINT point, RECT item, string movingName)
         {
             pendingParentName = null;
-            pendingInsertIndex = -1;
+            pendingInsertPageIndex = -1;
             pendingCreationMode = PlacementEdge.None;
             WindowDesignerManager.CreatedDesignerControl hit = HitTestControl(point.X, point.Y);
             // A moving control is never its own target: its parent is.
@@ -186,7 +186,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (edge == PlacementEdge.None)
                 return;
             pendingParentName = containerName;
-            pendingInsertIndex = pageIndex;
+            pendingInsertPageIndex = pageIndex;
             pendingCreationMode = edge;
         }
 
@@ -200,7 +200,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private void ResetInsertionMarker()
         {
             pendingParentName = null;
-            pendingInsertIndex = -1;
+            pendingInsertPageIndex = -1;
             pendingCreationMode = PlacementEdge.None;
             highlightBorderLayer?.HideBorder();
         }

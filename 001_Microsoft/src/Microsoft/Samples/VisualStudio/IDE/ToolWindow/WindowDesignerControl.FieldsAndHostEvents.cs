@@ -71,7 +71,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private string pendingDropTargetName;
         private int pendingDropIndex = -1;
         private string pendingParentName;
-        private int pendingInsertIndex = -1;
+        private int pendingInsertPageIndex = -1;
         private PlacementEdge pendingCreationMode;
         private bool pendingPositionFromDrop;
         private POINT lastDropPoint;

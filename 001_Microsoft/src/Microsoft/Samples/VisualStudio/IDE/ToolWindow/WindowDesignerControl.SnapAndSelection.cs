@@ -224,9 +224,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             // The mode is copied because interactionState is reset to None below, before the
             // branches that still need it.
             ResizeHandle finishedResizeMode = interactionState;
-            string propertyChangeName = null;
-            int propertyChangeDelta = -1;
-            PlacementEdge resizePropertyKind = PlacementEdge.None;
+            string insertParentName = null;
+            int insertPageIndex = -1;
+            PlacementEdge insertEdge = PlacementEdge.None;
             int cellColumn = -1;
             int cellRow = -1;
             // This branch and the next apply only when exactly one control was dragged. The values
@@ -244,9 +244,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             else if (finishedResizeMode == ResizeHandle.Move && isDraggingControl && selectedControls.Count == 1)
             {
                 ResolveDropTarget(currentDragRect, selectedControls[0].Name);
-                propertyChangeName = pendingParentName;
-                propertyChangeDelta = pendingInsertIndex;
-                resizePropertyKind = pendingCreationMode;
+                insertParentName = pendingParentName;
+                insertPageIndex = pendingInsertPageIndex;
+                insertEdge = pendingCreationMode;
             }
 
             interactionState = ResizeHandle.None;
@@ -282,10 +282,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             // When TryReparentControl succeeds, the drop is handled there. When it fails, the code
             // falls through to the position handling below.
-            if (resizePropertyKind != PlacementEdge.None
-                && !string.IsNullOrEmpty(propertyChangeName)
+            if (insertEdge != PlacementEdge.None
+                && !string.IsNullOrEmpty(insertParentName)
                 && selectedControls.Count == 1
-                && TryReparentControl(selectedControls[0], propertyChangeName, propertyChangeDelta, resizePropertyKind))
+                && TryReparentControl(selectedControls[0], insertParentName, insertPageIndex, insertEdge))
             {
                 return;
             }
