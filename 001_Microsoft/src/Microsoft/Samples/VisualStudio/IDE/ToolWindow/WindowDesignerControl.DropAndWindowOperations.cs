@@ -33,7 +33,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void HandleDrop(POINT dropPoint)
         {
-            string createPath = pendingWindowName;
+            string componentType = pendingComponentType;
             bool positionFromDrop = pendingPositionFromDrop;
 
             ResolveCreateTargetParent(dropPoint, null);
@@ -42,20 +42,20 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             PlacementEdge insertEdge =
                 pendingCreationMode;
 
-            pendingWindowName = null;
+            pendingComponentType = null;
             pendingPositionFromDrop = false;
             HideOverlay();
             ResetEmbeddedPick();
 
-            string actualCreatePath;
+            string takenComponentType;
             DesignerRegistry.WindowDesignerRegistry.TakePendingComponent(
-                out actualCreatePath);
-            if (!string.IsNullOrEmpty(actualCreatePath))
+                out takenComponentType);
+            if (!string.IsNullOrEmpty(takenComponentType))
             {
-                createPath = actualCreatePath;
+                componentType = takenComponentType;
             }
 
-            if (string.IsNullOrEmpty(createPath))
+            if (string.IsNullOrEmpty(componentType))
             {
                 return;
             }
@@ -72,7 +72,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 var createdControl = manager.CreateChildControl(
                     designedWindowName,
-                    createPath,
+                    componentType,
                     0.0f,
                     0.0f,
                     null,
@@ -114,7 +114,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (!positionFromDrop)
             {
                 CreateControlAtPoint(
-                    createPath,
+                    componentType,
                     lastDropPoint.X,
                     lastDropPoint.Y,
                     null,
@@ -162,7 +162,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var createdChildControl =
                 WindowDesignerManager.Instance.CreateChildControl(
                 designedWindowName,
-                createPath,
+                componentType,
                 createTargetParentIndex >= 0 ? 0.0f : localX,
                 createTargetParentIndex >= 0 ? 0.0f : localY,
                 localWidth,
@@ -201,7 +201,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void ReleaseCreateControlMode()
         {
-            pendingWindowName = null;
+            pendingComponentType = null;
             pendingDropTargetName = null;
             pendingDropIndex = -1;
             pendingPositionFromDrop = false;

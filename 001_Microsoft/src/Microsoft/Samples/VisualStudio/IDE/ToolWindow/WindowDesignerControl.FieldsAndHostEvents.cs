@@ -67,7 +67,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private BorderOverlay.LayeredBorderWindow highlightBorderLayer;
 
         // Pending creation and drop.
-        private string pendingWindowName;
+        private string pendingComponentType;
         private string pendingDropTargetName;
         private int pendingDropIndex = -1;
         private string pendingParentName;
