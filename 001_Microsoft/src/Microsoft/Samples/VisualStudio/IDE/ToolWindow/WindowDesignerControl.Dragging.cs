@@ -515,12 +515,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             HideAlignmentGuides();
 
             var resizeHandle = GetResizeHandleAt(screenPoint);
-            WindowDesignerManager.CreatedDesignerControl controlForOverlayPosition = hitControl;
+            WindowDesignerManager.CreatedDesignerControl pressedControl = hitControl;
             // Outside multi mode, a fresh hit test replaces hitControl unless the press lands on a
             // resize handle.
             if (!multiControlMode && resizeHandle == ResizeHandle.None && IsPointInsideDesigner(screenPoint.X, screenPoint.Y))
             {
-                controlForOverlayPosition = HitTestControl(screenPoint.X, screenPoint.Y);
+                pressedControl = HitTestControl(screenPoint.X, screenPoint.Y);
             }
 
             // Branch order sets priority: window-mode handles first, then a resize handle on a
@@ -534,15 +534,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 interactionState = resizeHandle;
             }
-            else if (controlForOverlayPosition != null)
+            else if (pressedControl != null)
             {
-                if (!selectedControls.Contains(controlForOverlayPosition))
+                if (!selectedControls.Contains(pressedControl))
                 {
-                    SelectControl(controlForOverlayPosition, true);
+                    SelectControl(pressedControl, true);
                 }
                 else
                 {
-                    selectedDesigner = controlForOverlayPosition;
+                    selectedDesigner = pressedControl;
                 }
 
                 // If any selected control is locked, the click only selects and no
