@@ -100,10 +100,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             var originalXmlParent = element.Parent;
             // Position of the control's page among its parent's page elements, or -1 when the XML
             // parent is not a page. It must equal pageIndex, so a control never changes page here.
-            var originalXmlIndex = string.Equals(originalXmlParent?.Name.LocalName, StringTable.StringTable.Lookup(138638), StringComparison.Ordinal)
+            var originalPageIndex = string.Equals(originalXmlParent?.Name.LocalName, StringTable.StringTable.Lookup(138638), StringComparison.Ordinal)
                 ? originalXmlParent.Parent?.Elements(StringTable.StringTable.Lookup(138638)).TakeWhile(
                     n => !ReferenceEquals(n, originalXmlParent)).Count() ?? -1 : -1;
-            if (originalXmlIndex != pageIndex) return false;
+            if (originalPageIndex != pageIndex) return false;
             XElement destination = target; if (pageIndex >= 0) { destination = target.Elements(StringTable.StringTable.Lookup(138638)).ElementAtOrDefault(pageIndex); if (destination == null) return false; }
             var originalParent = element.Parent;
             var originalParentIndex = originalParent?.Elements().TakeWhile(n => !ReferenceEquals(n, element)).Count() ?? -1;
@@ -120,8 +120,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (!InsertEdgeTrack(targetName, control.Name, side))
             {
                 excludedNames.Add(control.Name); element.Remove();
-                var previous = originalParentIndex >= 0 ? originalParent?.Elements().ElementAtOrDefault(originalParentIndex) : null;
-                if (previous != null) previous.AddBeforeSelf(element); else originalParent?.Add(element);
+                var followingSibling = originalParentIndex >= 0 ? originalParent?.Elements().ElementAtOrDefault(originalParentIndex) : null;
+                if (followingSibling != null) followingSibling.AddBeforeSelf(element); else originalParent?.Add(element);
                 return false;
             }
             var afterSnapshot = mgr.CaptureWindowStateSnapshot(designedWindowName);
@@ -130,9 +130,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void DrawOverlayRectangle(RECT rect, bool single)
+        private void DrawOverlayRectangle(RECT rect, bool shadow)
         {
-            dragBorderLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom), single, (float)GetDesignerRenderDpiScale(), null, false, 1f);
+            dragBorderLayer?.ShowBorder(System.Drawing.Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom), shadow, (float)GetDesignerRenderDpiScale(), null, false, 1f);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
