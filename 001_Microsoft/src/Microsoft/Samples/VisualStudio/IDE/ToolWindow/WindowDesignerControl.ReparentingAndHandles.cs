@@ -369,8 +369,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnHandleMouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            // A nonzero interactionState is required, so moves without an active drag are ignored.
-            if (activeHandlePanel == null || interactionState == 0) return; var panel=sender as Panel;
+            // An interactionState other than None is required, so moves without an active drag are ignored.
+            if (activeHandlePanel == null || interactionState == ResizeHandle.None) return; var panel=sender as Panel;
             var screen=panel.PointToScreen(e.Location); ContinueDrag(new POINT{X=screen.X,Y=screen.Y});
         }
 
