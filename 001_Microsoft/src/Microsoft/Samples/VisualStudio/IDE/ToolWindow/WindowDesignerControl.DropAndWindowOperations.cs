@@ -841,7 +841,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
 
             RenameDictionaryKey<List<System.Windows.Forms.Panel>>(
-                guidePanels,
+                secondaryHandlePanels,
                 oldName,
                 newName);
             RenameDictionaryKey<RECT>(

@@ -57,7 +57,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         // Handles, guides and overlays.
         private readonly List<WinFormsPanel> resizeHandles = new List<WinFormsPanel>();
         private WinFormsPanel activeHandlePanel;
-        private readonly Dictionary<string, List<WinFormsPanel>> guidePanels = new Dictionary<string, List<WinFormsPanel>>();
+        private readonly Dictionary<string, List<WinFormsPanel>> secondaryHandlePanels = new Dictionary<string, List<WinFormsPanel>>();
         private WinFormsPanel horizontalGuidePanel;
         private WinFormsPanel verticalGuidePanel;
         private System.Windows.Forms.PictureBox overlayPicture;

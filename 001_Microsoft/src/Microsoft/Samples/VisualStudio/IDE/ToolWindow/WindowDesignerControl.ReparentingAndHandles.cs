@@ -314,7 +314,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             HideAllHandles();
             // The primary selection gets the full grip layout, and the other selected controls get
-            // guide panels.
+            // handle panels.
             if (selectedDesigner != null && TryGetWindowRect(selectedDesigner.WindowHandle, out var selectedRect)) LayoutResizeHandles(selectedRect);
             foreach (var control in selectedControls)
             {
@@ -326,9 +326,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void PositionHandlesAround(string controlName, RECT rect)
         {
-            // Eight guide panels are created per control name and cached, so later calls only
+            // Eight handle panels are created per control name and cached, so later calls only
             // reposition them.
-            if (!guidePanels.TryGetValue(controlName, out var panels))
+            if (!secondaryHandlePanels.TryGetValue(controlName, out var panels))
             {
                 panels = new List<Panel>();
                 for (var i=0;i<8;i++)
@@ -337,7 +337,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     panel.Controls.Add(new Panel{Dock=DockStyle.Fill,BackColor=System.Drawing.Color.FromArgb(0, 0, 128),TabStop=false});
                     hostPanel.Controls.Add(panel); panels.Add(panel);
                 }
-                guidePanels[controlName]=panels;
+                secondaryHandlePanels[controlName]=panels;
             }
             var scale = GetDesignerRenderDpiScale();
             var handleSize = Math.Max(3, (int)Math.Round(6 * scale));
@@ -353,7 +353,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void HideAllHandles()
         {
-            foreach (var panels in guidePanels.Values) foreach (var panel in panels) panel.Visible = false;
+            foreach (var panels in secondaryHandlePanels.Values) foreach (var panel in panels) panel.Visible = false;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
