@@ -441,10 +441,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 overlayPicture.Image = capturedImage;
                 // Screen coordinates are converted to hostPanel client coordinates so the overlay
                 // sits exactly over the host window.
-                var inlineHostClientPoint = hostPanel.PointToClient(new System.Drawing.Point(rect.Left, rect.Top));
+                var overlayOrigin = hostPanel.PointToClient(new System.Drawing.Point(rect.Left, rect.Top));
                 overlayPicture.SetBounds(
-                    inlineHostClientPoint.X,
-                    inlineHostClientPoint.Y,
+                    overlayOrigin.X,
+                    overlayOrigin.Y,
                     width,
                     height);
                 previousSnapshotImage?.Dispose();

@@ -168,7 +168,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (resizeHandles.Count != 12) return;
             // Screen bounds of the eight grips are captured before they move.
             // InvalidateStaleHandles can then repaint the areas they leave.
-            var trackedChildren = resizeHandles.Skip(4).Where(panel => panel != null && !panel.IsDisposed && panel.IsHandleCreated)
+            var previousGripBounds = resizeHandles.Skip(4).Where(panel => panel != null && !panel.IsDisposed && panel.IsHandleCreated)
                 .Select(panel => new KeyValuePair<Panel, System.Drawing.Rectangle>(panel, panel.RectangleToScreen(panel.ClientRectangle))).ToList();
             var topLeft = hostPanel.PointToClient(new System.Drawing.Point(rect.Left, rect.Top));
             var bottomRight = hostPanel.PointToClient(new System.Drawing.Point(rect.Right, rect.Bottom));
@@ -213,7 +213,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 resizeHandles[i+4].SetBounds(points[i].X+dx-half,points[i].Y+dy-half,handleSize,handleSize);
             }
 
-            InvalidateStaleHandles(trackedChildren);
+            InvalidateStaleHandles(previousGripBounds);
             UpdateHandleCursors();
             for (var i = 4; i < resizeHandles.Count; i++)
             {
