@@ -317,7 +317,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (finishedResizeMode == ResizeHandle.Move && savedRectangles.Count > 1)
             {
                 double resizedZoomScale = GetDesignerRenderDpiScale();
-                int formDelta = currentDragRect.Left - dragStartRect.Left;
+                int leftDelta = currentDragRect.Left - dragStartRect.Left;
                 int topDelta = currentDragRect.Top - dragStartRect.Top;
                 WindowDesignerManager manager = WindowDesignerManager.Instance;
                 // All updates share one history group so that a single undo reverts the whole
@@ -335,8 +335,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         }
 
                         IntPtr parentHandle = FindControlHandle(selectedControl.Name);
-                        POINT parentRectangle = new POINT { X = 0, Y = 0 };
-                        if (parentHandle == IntPtr.Zero || !ClientToScreen(parentHandle, ref parentRectangle))
+                        POINT parentOrigin = new POINT { X = 0, Y = 0 };
+                        if (parentHandle == IntPtr.Zero || !ClientToScreen(parentHandle, ref parentOrigin))
                         {
                             continue;
                         }
@@ -344,8 +344,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         // Positions are relative to the client origin of each control's own parent
                         // and are converted to unzoomed units. They are clamped at 0, so a control
                         // dragged past the parent's left or top edge stays inside it.
-                        int x = Math.Max(0, (int)Math.Round((initialRect.Left + formDelta - parentRectangle.X) / resizedZoomScale));
-                        int y = Math.Max(0, (int)Math.Round((initialRect.Top + topDelta - parentRectangle.Y) / resizedZoomScale));
+                        int x = Math.Max(0, (int)Math.Round((initialRect.Left + leftDelta - parentOrigin.X) / resizedZoomScale));
+                        int y = Math.Max(0, (int)Math.Round((initialRect.Top + topDelta - parentOrigin.Y) / resizedZoomScale));
                         int width = Math.Max(1, (int)Math.Round((initialRect.Right - initialRect.Left) / resizedZoomScale));
                         int height = Math.Max(1, (int)Math.Round((initialRect.Bottom - initialRect.Top) / resizedZoomScale));
                         MoveWindow(selectedControl.WindowHandle, (int)Math.Round(x * resizedZoomScale), (int)Math.Round(y * resizedZoomScale), (int)Math.Round(width * resizedZoomScale), (int)Math.Round(height * resizedZoomScale), true);
@@ -388,9 +388,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             InvalidateRect(selectedDesigner.WindowHandle, IntPtr.Zero, true);
             InvalidateRect(hostWindowHandle, IntPtr.Zero, false);
-            if (GetWindowRect(selectedDesigner.WindowHandle, out RECT updatedParentRect))
+            if (GetWindowRect(selectedDesigner.WindowHandle, out RECT updatedRect))
             {
-                LayoutResizeHandles(updatedParentRect);
+                LayoutResizeHandles(updatedRect);
             }
 
             WindowDesignerManager.Instance.UpdateChildControlRect(
