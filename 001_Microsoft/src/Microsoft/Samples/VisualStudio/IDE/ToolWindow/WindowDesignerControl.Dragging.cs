@@ -748,7 +748,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     ResetInsertionMarker();
                     UpdateInsertionMarker(rect, selectedControls[0].Name);
-                    if (pendingCreationMode != PlacementEdge.None)
+                    if (pendingInsertEdge != PlacementEdge.None)
                     {
                         HideAlignmentGuides();
                     }
@@ -756,7 +756,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             else
             {
-                if (pendingCreationMode != PlacementEdge.None)
+                if (pendingInsertEdge != PlacementEdge.None)
                 {
                     ResetDropTarget();
                 }

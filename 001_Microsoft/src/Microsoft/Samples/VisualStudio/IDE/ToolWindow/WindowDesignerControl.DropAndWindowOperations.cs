@@ -40,7 +40,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             string parentName = pendingParentName;
             int insertPageIndex = pendingInsertPageIndex;
             PlacementEdge insertEdge =
-                pendingCreationMode;
+                pendingInsertEdge;
 
             pendingComponentType = null;
             pendingPositionFromDrop = false;

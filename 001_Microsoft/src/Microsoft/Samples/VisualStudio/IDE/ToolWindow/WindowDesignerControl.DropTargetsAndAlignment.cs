@@ -171,7 +171,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             pendingParentName = null;
             pendingInsertPageIndex = -1;
-            pendingCreationMode = PlacementEdge.None;
+            pendingInsertEdge = PlacementEdge.None;
             WindowDesignerManager.CreatedDesignerControl hit = HitTestControl(point.X, point.Y);
             // A moving control is never its own target: its parent is.
             while (hit != null && string.Equals(hit.Name, movingName, StringComparison.Ordinal))
@@ -187,7 +187,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             pendingParentName = containerName;
             pendingInsertPageIndex = pageIndex;
-            pendingCreationMode = edge;
+            pendingInsertEdge = edge;
         }
 
         private static PlacementEdge FindNearestEdge(RECT bounds, RECT item, int band)
@@ -201,7 +201,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         {
             pendingParentName = null;
             pendingInsertPageIndex = -1;
-            pendingCreationMode = PlacementEdge.None;
+            pendingInsertEdge = PlacementEdge.None;
             highlightBorderLayer?.HideBorder();
         }
 
@@ -209,10 +209,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private void UpdateInsertionMarker(RECT rect, string controlName)
         {
             ResolveDropTarget(rect, controlName);
-            if (pendingCreationMode == PlacementEdge.None || !TryGetClientScreenRect(pendingParentName, out RECT bar))
+            if (pendingInsertEdge == PlacementEdge.None || !TryGetClientScreenRect(pendingParentName, out RECT bar))
                 return;
             int thickness = ScaleToDevice(3);
-            switch (pendingCreationMode)
+            switch (pendingInsertEdge)
             {
                 case PlacementEdge.Top: bar.Bottom = bar.Top + thickness; break;
                 case PlacementEdge.Right: bar.Left = bar.Right - thickness; break;

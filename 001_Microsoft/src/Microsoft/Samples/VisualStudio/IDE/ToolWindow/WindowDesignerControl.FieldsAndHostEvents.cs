@@ -72,7 +72,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private int pendingDropIndex = -1;
         private string pendingParentName;
         private int pendingInsertPageIndex = -1;
-        private PlacementEdge pendingCreationMode;
+        private PlacementEdge pendingInsertEdge;
         private bool pendingPositionFromDrop;
         private POINT lastDropPoint;
         private string pendingSelectionName;

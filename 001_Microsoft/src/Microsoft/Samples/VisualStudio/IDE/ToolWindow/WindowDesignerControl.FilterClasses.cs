@@ -153,7 +153,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // Gives half weight when the container and edge are the ones already pending on
                 // Owner. Example: scale 1.5 gives 6.0 for the pending pair and 12.0 for any other.
                 // Context.Owner must be set before this is called.
-                return string.Equals(Context.Owner.pendingParentName, containerName, StringComparison.Ordinal) && Context.Owner.pendingCreationMode == candidate ? 4.0 * scale : 8.0 * scale;
+                return string.Equals(Context.Owner.pendingParentName, containerName, StringComparison.Ordinal) && Context.Owner.pendingInsertEdge == candidate ? 4.0 * scale : 8.0 * scale;
             }
         }
 

@@ -246,7 +246,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 ResolveDropTarget(currentDragRect, selectedControls[0].Name);
                 insertParentName = pendingParentName;
                 insertPageIndex = pendingInsertPageIndex;
-                insertEdge = pendingCreationMode;
+                insertEdge = pendingInsertEdge;
             }
 
             interactionState = ResizeHandle.None;
