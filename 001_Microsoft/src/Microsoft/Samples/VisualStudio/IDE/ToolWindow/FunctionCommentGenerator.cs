@@ -591,15 +591,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     inDescription = false;
                     inReturn = false;
-                    string paramContent = trimmed;
-                    if (paramContent.StartsWith("/**"))
-                    {
-                        paramContent = paramContent.Substring(paramContent.IndexOf("\\param") + 6).Trim();
-                    }
-                    else
-                    {
-                        paramContent = paramContent.Substring(paramContent.IndexOf("\\param") + 6).Trim();
-                    }
+                    string paramContent = trimmed.Substring(trimmed.IndexOf("\\param") + 6).Trim();
                     string paramDesc = ExtractParamDescription(paramContent);
                     info.ParamDescriptions.Add(paramDesc);
                 }
@@ -607,15 +599,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 {
                     inDescription = false;
                     inReturn = true;
-                    string retContent = trimmed;
-                    if (retContent.StartsWith("/**"))
-                    {
-                        retContent = retContent.Substring(retContent.IndexOf("\\return") + 7).Trim();
-                    }
-                    else
-                    {
-                        retContent = retContent.Substring(retContent.IndexOf("\\return") + 7).Trim();
-                    }
+                    string retContent = trimmed.Substring(trimmed.IndexOf("\\return") + 7).Trim();
                     // A "{type}" prefix is dropped, so "\return {int} count" becomes "count".
                     // If nothing follows the brace, the text is kept as it is.
                     if (retContent.StartsWith("{"))
