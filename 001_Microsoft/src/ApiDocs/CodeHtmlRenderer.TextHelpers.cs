@@ -185,7 +185,7 @@ Func<string, string> linkResolver
         {
             int start = FindCommentStart(text ?? string.Empty);
             if (start < 0) { comment = null; return text; }
-            comment = text.Substring(start).Trim().TrimStart('/', '*', '!', '<').TrimEnd('*', '/').Trim();
+            comment = StripCommentMarker(text.Substring(start));
             return text.Substring(0, start).TrimEnd();
         }
 
