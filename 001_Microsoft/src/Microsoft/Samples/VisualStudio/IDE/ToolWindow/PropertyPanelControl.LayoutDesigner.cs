@@ -218,7 +218,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
         }
 
-        private static bool HasLayoutAttributes(XElement element)
+        internal static bool HasLayoutAttributes(XElement element)
         {
             // Both attributes are required. A null element yields false, and && keeps the second
             // lookup from running on null.

@@ -125,8 +125,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private static string GetElementName(XElement element) => element.GetNameOrIndex();
 
         // A grid container carries both track lists.
-        private static bool IsGridContainer(XElement element) =>
-            element?.Attribute(StringTable.StringTable.Lookup(134384)) != null && element.Attribute(StringTable.StringTable.Lookup(134422)) != null;
+        private static bool IsGridContainer(XElement element) => PropertyPanelControl.HasLayoutAttributes(element);
 
         // The nearest named ancestor, or the root: page elements in between are skipped.
         private static XElement GetLayoutParent(XElement root, XElement element)
