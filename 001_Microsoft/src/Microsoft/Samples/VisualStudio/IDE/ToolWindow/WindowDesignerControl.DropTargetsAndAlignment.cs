@@ -325,16 +325,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             {
                 for (int i = 0; i < controls.Count; i++)
                 {
-                    IntPtr parent = FindControlHandle(controls[i].Name);
-                    POINT origin = new POINT();
-                    if (arranged[i].Equals(rects[i]) || parent == IntPtr.Zero || !ClientToScreen(parent, ref origin))
-                        continue;
-                    int x = Math.Max(0, (int)Math.Round((arranged[i].Left - origin.X) / scale));
-                    int y = Math.Max(0, (int)Math.Round((arranged[i].Top - origin.Y) / scale));
-                    int width = Math.Max(1, (int)Math.Round((arranged[i].Right - arranged[i].Left) / scale));
-                    int height = Math.Max(1, (int)Math.Round((arranged[i].Bottom - arranged[i].Top) / scale));
-                    MoveWindow(controls[i].WindowHandle, (int)Math.Round(x * scale), (int)Math.Round(y * scale), (int)Math.Round(width * scale), (int)Math.Round(height * scale), true);
-                    manager.UpdateChildControlRect(designedWindowName, controls[i].Name, x, y, width, height);
+                    if (!arranged[i].Equals(rects[i]))
+                        MoveControlToScreenRect(manager, controls[i], arranged[i], scale);
                 }
             }
             finally
@@ -345,6 +337,28 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             RefreshAllHandles();
             ShowSelectionInPanel();
             RaiseAllWindows();
+        }
+
+        // Moves a control to a screen rectangle and stores its new rect, inside the caller's
+        // history group.
+        private void MoveControlToScreenRect(WindowDesignerManager manager, WindowDesignerManager.CreatedDesignerControl control, RECT target, double zoomScale)
+        {
+            IntPtr parentHandle = FindControlHandle(control.Name);
+            POINT parentOrigin = new POINT { X = 0, Y = 0 };
+            if (parentHandle == IntPtr.Zero || !ClientToScreen(parentHandle, ref parentOrigin))
+            {
+                return;
+            }
+
+            // Positions are relative to the client origin of each control's own parent
+            // and are converted to unzoomed units. They are clamped at 0, so a control
+            // dragged past the parent's left or top edge stays inside it.
+            int x = Math.Max(0, (int)Math.Round((target.Left - parentOrigin.X) / zoomScale));
+            int y = Math.Max(0, (int)Math.Round((target.Top - parentOrigin.Y) / zoomScale));
+            int width = Math.Max(1, (int)Math.Round((target.Right - target.Left) / zoomScale));
+            int height = Math.Max(1, (int)Math.Round((target.Bottom - target.Top) / zoomScale));
+            MoveWindow(control.WindowHandle, (int)Math.Round(x * zoomScale), (int)Math.Round(y * zoomScale), (int)Math.Round(width * zoomScale), (int)Math.Round(height * zoomScale), true);
+            manager.UpdateChildControlRect(designedWindowName, control.Name, x, y, width, height);
         }
 
         // Edges and centres go to the anchor's; distributing keeps the outermost two and spaces the

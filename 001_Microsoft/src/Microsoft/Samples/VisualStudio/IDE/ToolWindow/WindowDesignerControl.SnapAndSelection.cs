@@ -334,22 +334,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                             continue;
                         }
 
-                        IntPtr parentHandle = FindControlHandle(selectedControl.Name);
-                        POINT parentOrigin = new POINT { X = 0, Y = 0 };
-                        if (parentHandle == IntPtr.Zero || !ClientToScreen(parentHandle, ref parentOrigin))
-                        {
-                            continue;
-                        }
-
-                        // Positions are relative to the client origin of each control's own parent
-                        // and are converted to unzoomed units. They are clamped at 0, so a control
-                        // dragged past the parent's left or top edge stays inside it.
-                        int x = Math.Max(0, (int)Math.Round((initialRect.Left + leftDelta - parentOrigin.X) / resizedZoomScale));
-                        int y = Math.Max(0, (int)Math.Round((initialRect.Top + topDelta - parentOrigin.Y) / resizedZoomScale));
-                        int width = Math.Max(1, (int)Math.Round((initialRect.Right - initialRect.Left) / resizedZoomScale));
-                        int height = Math.Max(1, (int)Math.Round((initialRect.Bottom - initialRect.Top) / resizedZoomScale));
-                        MoveWindow(selectedControl.WindowHandle, (int)Math.Round(x * resizedZoomScale), (int)Math.Round(y * resizedZoomScale), (int)Math.Round(width * resizedZoomScale), (int)Math.Round(height * resizedZoomScale), true);
-                        manager.UpdateChildControlRect(designedWindowName, selectedControl.Name, x, y, width, height);
+                        MoveControlToScreenRect(manager, selectedControl, new RECT { Left = initialRect.Left + leftDelta, Top = initialRect.Top + topDelta, Right = initialRect.Right + leftDelta, Bottom = initialRect.Bottom + topDelta }, resizedZoomScale);
                     }
                 }
                 finally
