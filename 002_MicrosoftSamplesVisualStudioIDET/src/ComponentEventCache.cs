@@ -51,7 +51,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// </summary>
         public ComponentEventCache(string pluginPath, Action<string> log, IEnumerable<string> moduleNames = null)
         {
-            _pluginPath = Path.GetFullPath(string.IsNullOrEmpty(pluginPath) ? "." : pluginPath);
+            _pluginPath = Path.GetFullPath(pluginPath ?? string.Empty);
             _log = log ?? delegate { };
             if (moduleNames != null)
             {

@@ -53,7 +53,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 if (library != null && library.MetadataLoaded && !string.IsNullOrWhiteSpace(library.ModuleName))
                     eventModuleFiles.Add(library.ModuleName);
             }
-            _eventCache = new ComponentEventCache(_pluginPath, _log, eventModuleFiles);
+            // Without a plugin path there are no headers to read events from.
+            if (!string.IsNullOrEmpty(_pluginPath))
+                _eventCache = new ComponentEventCache(_pluginPath, _log, eventModuleFiles);
             _windows = new NativeWindowManager(_loader, SendEvent, _log);
             // maxNumberOfServerInstances is 1, so a second client cannot connect while this one
             // holds the pipe.
