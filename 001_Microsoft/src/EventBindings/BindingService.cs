@@ -61,14 +61,8 @@ namespace EventBindings
             Match head = Regex.Match(text, @"^[^\r\n;{}]*(?<![\p{L}\p{N}_])" + Regex.Escape(handler) + @"\s*\([^;{}]*\)\s*\{", RegexOptions.Multiline);
             if (head.Success)
             {
-                int depth = 0;
-                int end = head.Index + head.Length - 1;
-                for (; end < text.Length; end++)
-                {
-                    if (text[end] == '{') depth++;
-                    else if (text[end] == '}' && --depth == 0) break;
-                }
-                end = Math.Min(end + 1, text.Length);
+                int close = BlockRemoval.BlockRemover.FindMatchingCloseBrace(text, head.Index + head.Length - 1);
+                int end = close < 0 ? text.Length : close + 1;
                 while (end < text.Length && (text[end] == '\r' || text[end] == '\n')) end++;
                 text = text.Remove(head.Index, end - head.Index);
             }
