@@ -159,15 +159,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             pane.Activate();
         }
 
-        private static Project GetStartupProject(DTE dte)
-        {
-            try
-            {
-                var names = dte?.Solution?.SolutionBuild?.StartupProjects as object[];
-                return names != null && names.Length > 0 ? dte.Solution.Item(names[0]) : null;
-            }
-            catch { return null; }
-        }
+        private static Project GetStartupProject(DTE dte) => PropertyPanelControl.FindStartupProject(dte);
 
         private static bool HasGameType(Project project) => project.Globals.get_VariableExists("GameType");
 

@@ -218,7 +218,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         /// every project, including ones nested below solution folders. Any exception from the
         /// automation model ends the search with null.
         /// </summary>
-        private static Project FindStartupProject(DTE dte)
+        internal static Project FindStartupProject(DTE dte)
         {
             try
             {
