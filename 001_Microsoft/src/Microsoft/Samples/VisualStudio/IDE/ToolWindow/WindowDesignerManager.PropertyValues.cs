@@ -577,14 +577,5 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             return text;
         }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private string FilterValueCharacters(string text)
-        {
-            if (string.IsNullOrEmpty(text)) return text;
-            // Signs and decimal points are dropped, so "-12.5" becomes "125". char.IsDigit also
-            // keeps non-ASCII decimal digits.
-            return new string(text.Where(char.IsDigit).ToArray());
-        }
     }
 }
