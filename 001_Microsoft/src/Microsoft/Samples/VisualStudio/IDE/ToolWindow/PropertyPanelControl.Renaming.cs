@@ -779,19 +779,14 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         private static void WriteZipArchive(string zipPath, string projectPath, List<CatalogItem> files)
         {
             string root = Path.GetFullPath(projectPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            using (var archive = new System.IO.Compression.ZipArchive(File.Create(zipPath), System.IO.Compression.ZipArchiveMode.Create))
+            var entries = new Dictionary<string, byte[]>();
+            foreach (var file in files)
             {
-                foreach (var file in files)
-                {
-                    string full = Path.GetFullPath(file.SourceName);
-                    string entry = full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full.Substring(root.Length) : Path.GetFileName(full);
-                    using (Stream target = archive.CreateEntry(entry.Replace('\\', '/')).Open())
-                    {
-                        byte[] data = File.ReadAllBytes(full);
-                        target.Write(data, 0, data.Length);
-                    }
-                }
+                string full = Path.GetFullPath(file.SourceName);
+                string entry = full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full.Substring(root.Length) : Path.GetFileName(full);
+                entries[entry.Replace('\\', '/')] = File.ReadAllBytes(full);
             }
+            PackedArchive.ArchiveFile.SaveArchive(zipPath, entries);
         }
 
         /// <summary>
