@@ -750,6 +750,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     renamedFiles[Path.GetFullPath(path)] = Path.Combine(Path.GetDirectoryName(path), newName + Path.GetExtension(path));
             }
             var items = new List<CatalogItem>();
+            var dte = Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(EnvDTE.DTE)) as EnvDTE.DTE;
             foreach (var path in sources)
             {
                 string content;
@@ -757,6 +758,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 bool isBOM;
                 try { DetectEncoding(File.ReadAllBytes(path), out content, out encoding, out isBOM); }
                 catch { continue; }
+                // ApplyFileChanges rewrites an open file in its buffer, so its text, unsaved edits
+                // included, is what gets renamed.
+                if (FindOpenDocument(dte, path)?.Object(StringTable.StringTable.Lookup(98566)) is EnvDTE.TextDocument openText)
+                    content = openText.StartPoint.CreateEditPoint().GetText(openText.EndPoint) ?? string.Empty;
                 var item = new CatalogItem { SourceName = path };
                 string text = RewriteSourceNames(content, oldName, oldDllName, newDllName, item.Matches, true);
                 text = RewriteSourceNames(text, oldName, oldName, newName, item.Matches, true);
