@@ -93,7 +93,7 @@ namespace ApiDocs
             // 44.
             var indent = 12 + depth * 16;
             nodes.Append(StringTable.StringTable.Lookup(71262)).Append(id).Append(StringTable.StringTable.Lookup(71368)).Append(indent).Append(StringTable.StringTable.Lookup(71418));
-            nodes.Append(StringTable.StringTable.Lookup(71432)).Append(cssClass).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(color)).Append(StringTable.StringTable.Lookup(49134));
+            nodes.Append(StringTable.StringTable.Lookup(71432)).Append(HtmlEncode(cssClass)).Append(StringTable.StringTable.Lookup(16042)).Append(HtmlEncode(color)).Append(StringTable.StringTable.Lookup(49134));
             nodes.Append(StringTable.StringTable.Lookup(71494)).Append(HtmlEncode(node.Name)).Append(StringTable.StringTable.Lookup(49134));
             nodes.AppendLine(StringTable.StringTable.Lookup(45958));
             details.Append(StringTable.StringTable.Lookup(71546)).Append(id).AppendLine(StringTable.StringTable.Lookup(16042));
