@@ -281,6 +281,8 @@ namespace BaseTypeAnalysis
                     {
                         this.btnOk.IsEnabled = true;
                     }
+                    if (!this.window.IsVisible)
+                        return;
                     if (!hostResponds)
                     {
                         this.chkForwardBE.IsChecked = new Nullable<bool>(false);
