@@ -440,7 +440,9 @@ namespace DesignerWindows
                 if ((contextPackage.FindToolWindow(typeof(DesignerToolWindow), value, false) as DesignerToolWindow)?.Frame is IVsWindowFrame
                     vsWindowFrame)
                 {
-                    vsWindowFrame.CloseFrame(0x10100);
+                    // A declined close keeps the frame open, so its id mapping stays.
+                    if (ErrorHandler.Failed(vsWindowFrame.CloseFrame(0x10100)))
+                        return;
                 }
                 // The id mapping is dropped even if no frame was found, so the next open of this
                 // name gets a new id.
