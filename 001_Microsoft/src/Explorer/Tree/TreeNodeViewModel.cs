@@ -64,7 +64,7 @@ namespace Explorer.Tree
         internal void SetDuplicateNumber(int originalPosition)
         {
             int openParen = Name != null ? Name.LastIndexOf("(", StringComparison.Ordinal) : -1;
-            if (openParen < 0 || !Name.EndsWith(")", StringComparison.Ordinal))
+            if (openParen < 0 || !Name.EndsWith(")", StringComparison.Ordinal) || Name.Length - openParen - 3 < 0)
             {
                 return;
             }
