@@ -29,6 +29,11 @@ namespace Tests
                 "    };",
                 "};",
                 "int Free(int a)" + end);
+            return Read(source);
+        }
+
+        static List<Declaration> Read(string source)
+        {
             string dir = Path.Combine(Path.GetTempPath(), "BrowserTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             try
@@ -81,6 +86,11 @@ namespace Tests
             Assert.Equal(8, widget.GetEndLine());
             Assert.Equal(4, count.GetLine());
             Assert.Contains("Number of items", count.GetDocComment());
+
+            // A shift in an initializer does not hide the semicolon that ends the statement.
+            List<Declaration> shifted = Read("int Mask = 1 << 3;" + L(42796) + "\nint Next();" + L(42796));
+            Assert.Equal(2, shifted.Count);
+            Assert.StartsWith("int Next", shifted[1].DeclarationText);
         }
 
         [Fact]

@@ -896,13 +896,13 @@ namespace CodeText
                     continue;
                 }
 
-                if (current == '{' && parenDepth == 0 && angleDepth == 0 && bracketDepth == 0)
+                if (current == '{' && parenDepth == 0 && bracketDepth == 0)
                 {
                     opensBlock = true;
                     return;
                 }
 
-                if (current == ';' && parenDepth == 0 && angleDepth == 0 && bracketDepth == 0)
+                if (current == ';' && parenDepth == 0 && bracketDepth == 0)
                 {
                     endsWithSemicolon = true;
                     return;
