@@ -225,7 +225,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                 string val = ((ValuePattern)vpObj).Current.Value;
                                 // If several edits match, the last one becomes locationEdit.
                                 // otherEdit is the first non-blank edit that does not match.
-                                if (val.Contains(".sln") || val.StartsWith(@"C:\"))
+                                if (val.Contains(".sln") || (val.Length >= 3 && char.IsLetter(val[0]) && val[1] == ':' && val[2] == '\\'))
                                     locationEdit = edit;
                                 else if (otherEdit == null && !string.IsNullOrWhiteSpace(val))
                                     otherEdit = edit;
