@@ -544,13 +544,29 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 // Search backwards for #region
                 bool found = false;
                 int foundLine = -1;
+                int depth = 0;
                 for (int line = currentLine; line >= 1; line--)
                 {
                     string lineText = editPoint.GetLines(line, line + 1);
 
+                    // Region ends passed on the way up are matched with their own starts
+                    string trimmedText = (lineText ?? string.Empty).Trim();
+                    if (line < currentLine &&
+                        (trimmedText.StartsWith("#endregion", StringComparison.OrdinalIgnoreCase) ||
+                         trimmedText.StartsWith("#End Region", StringComparison.OrdinalIgnoreCase)))
+                    {
+                        depth++;
+                        continue;
+                    }
+
                     // Check if line contains #region (but not #endregion)
                     if (IsRegionStartLine(lineText))
                     {
+                        if (depth > 0)
+                        {
+                            depth--;
+                            continue;
+                        }
                         found = true;
                         foundLine = line;
                         break;
