@@ -3,8 +3,8 @@ using System.Xml;
 namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 {
     /// <summary>
-    /// Forwards every call unchanged to another XmlWriter. The output is whatever the inner writer,
-    /// built from the given settings, produces.
+    /// Forwards every call to another XmlWriter, built from the given settings, except that every
+    /// end element is written in full.
     /// </summary>
     public class FullEndElementXmlWriter : XmlWriter
     {
@@ -25,12 +25,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         /// <summary>
-        /// Forwarded as-is. Whether an empty element gets a short or a full end tag is left to the
-        /// inner writer.
+        /// Forwarded as a full end element, so an empty element always gets a full end tag
+        /// rather than the short form.
         /// </summary>
         public override void WriteEndElement()
         {
-            mWriter.WriteEndElement();
+            mWriter.WriteFullEndElement();
         }
 
         public override void WriteFullEndElement()
