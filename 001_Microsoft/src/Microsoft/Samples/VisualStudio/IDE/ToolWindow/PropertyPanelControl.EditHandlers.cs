@@ -116,8 +116,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                                     designer.RecordCustomPropertyChange(Owner.Owner.GetCurrentWindowName(), objectName, Owner.GetTrimmedTitle(), propertyMeta.序号, currentData, editedData);
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                MessageBox.Show(ex.Message, StringTable.StringTable.Lookup(150670), MessageBoxButton.OK, MessageBoxImage.Error);
                             }
                         }
                         finally
