@@ -483,7 +483,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 }
                 bool systemMenuEnabled = IsTrueString(manager.GetEffectivePropertyValue(rootElement, "显示最小化按钮", "显示最小化按钮标志"));
                 bool minimizeBoxEnabled = IsTrueString(manager.GetEffectivePropertyValue(rootElement, "勿显示标题栏控制按钮", "勿显示标题栏控制按钮标志"));
-                bool maximizeBoxEnabled = IsTrueString(manager.GetEffectivePropertyValue(rootElement, "勿显示标题栏最大化按钮", "勿显示标题栏控制按钮标志"));
+                bool maximizeBoxEnabled = IsTrueString(manager.GetEffectivePropertyValue(rootElement, "勿显示标题栏最大化按钮", "勿显示标题栏最大化按钮标志"));
                 int style = GetWindowLong(_embeddedHwnd, -16);
                 // Clears WS_SYSMENU, WS_MINIMIZEBOX and WS_MAXIMIZEBOX (0x00080000 | 0x00020000 |
                 // 0x00010000) so that only the bits set below remain.
