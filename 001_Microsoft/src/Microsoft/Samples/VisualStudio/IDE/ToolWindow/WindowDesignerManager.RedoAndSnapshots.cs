@@ -157,14 +157,15 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     return true;
                 }
 
-                // Plain property edits group on GroupId alone, with no kind check, so any adjacent
-                // entries with the same nonzero id are redone together.
+                // Plain property edits group on GroupId and kind, so adjacent entries of the same
+                // kind with the same nonzero id are redone together.
                 var groupId = redoChange.GroupId;
                 var changes = new List<PropertyChange> { redoChange };
 
                 if (groupId != 0)
                 {
                     while (redoStacks[windowName].Count > 0
+                           && redoStacks[windowName].Peek().Kind == redoChange.Kind
                            && redoStacks[windowName].Peek().GroupId == groupId)
                     {
                         changes.Add(redoStacks[windowName].Pop());

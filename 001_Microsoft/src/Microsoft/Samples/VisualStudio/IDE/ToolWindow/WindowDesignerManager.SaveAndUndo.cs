@@ -578,9 +578,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
                 if (groupId != 0)
                 {
-                    // Unlike the branches above, this gathers every consecutive entry with the
-                    // group id, whatever its kind.
-                    while (undoStacks[windowName].Count > 0 && undoStacks[windowName].Peek().GroupId == groupId)
+                    // Like the branches above, only consecutive entries of the same kind and group
+                    // id are gathered.
+                    while (undoStacks[windowName].Count > 0 && undoStacks[windowName].Peek().Kind == first.Kind && undoStacks[windowName].Peek().GroupId == groupId)
                     {
                         changes.Add(undoStacks[windowName].Pop());
                     }
