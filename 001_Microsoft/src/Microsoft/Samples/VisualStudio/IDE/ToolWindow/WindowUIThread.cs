@@ -63,7 +63,19 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         public void InvokeOnUIThread(Action action)
         {
-            action?.Invoke();
+            if (action == null)
+            {
+                return;
+            }
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            if (dispatcher == null || dispatcher.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                dispatcher.Invoke(action);
+            }
         }
 
         public static IntPtr GetVSMainWindowHandleStatic()
