@@ -109,7 +109,11 @@ namespace PlaceholderWindows
         internal bool ConfirmClose()
         {
             ThreadHelper.ThrowIfNotOnUIThread();
-            if (!HasModifiedCaption()) return true;
+            if (!HasModifiedCaption())
+            {
+                (Frame as IVsWindowFrame)?.CloseFrame(FrameCloseFlags);
+                return true;
+            }
             // Blocks the UI thread until the dialog answers; JoinableTaskFactory.Run lets
             // main-thread continuations run meanwhile instead of deadlocking.
             bool closed = ThreadHelper.JoinableTaskFactory.Run(async () => await
