@@ -39,7 +39,7 @@ namespace Tests
             string module = Path.Combine(plugin, "BEModG", "ModA");
             Directory.CreateDirectory(Path.Combine(module, "base"));
             File.WriteAllText(Path.Combine(module, "Button.h"),
-                "class Button : public Base {\npublic:\n  void 事件_单击(int x);\n  void 通用事件_获得焦点();\n};");
+                "class Button : public Base<int, char> {\npublic:\n  void 事件_单击(int x);\n  void 通用事件_获得焦点();\n};");
             File.WriteAllText(Path.Combine(module, "base", "Base.h"),
                 "struct Base { void 事件_单击(); void 事件_被双击() { } };");
 

@@ -340,7 +340,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             string bases = classMatch.Groups["bases"].Value;
             if (!string.IsNullOrWhiteSpace(bases))
             {
-                foreach (string raw in bases.Split(','))
+                foreach (string raw in SplitTopLevelCommas(bases))
                 {
                     string name = NormalizeBaseType(raw);
                     if (!string.IsNullOrEmpty(name) && !baseTypes.Contains(name, StringComparer.Ordinal))
@@ -359,6 +359,32 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return;
             }
             ParseClassLevelStatements(clean.Substring(openBrace + 1, closeBrace - openBrace - 1), typeName, events);
+        }
+
+        private static List<string> SplitTopLevelCommas(string text)
+        {
+            List<string> parts = new List<string>();
+            int depth = 0;
+            int start = 0;
+            for (int i = 0; i < text.Length; i++)
+            {
+                char ch = text[i];
+                if (ch == '<')
+                {
+                    depth++;
+                }
+                else if (ch == '>' && depth > 0)
+                {
+                    depth--;
+                }
+                else if (ch == ',' && depth == 0)
+                {
+                    parts.Add(text.Substring(start, i - start));
+                    start = i + 1;
+                }
+            }
+            parts.Add(text.Substring(start));
+            return parts;
         }
 
         private static string NormalizeBaseType(string raw)
