@@ -101,6 +101,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 offsets.Add(offset);
                 if (arg is string s)
                     offset += Encoding.Unicode.GetByteCount(s) + 2;
+                else if (arg is byte[] b)
+                    offset += b.Length;
                 else if (arg is double)
                     offset += 8;
                 else if (arg is float)
@@ -125,6 +127,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                         w.Write(Encoding.Unicode.GetBytes(s));
                         w.Write((byte)0);
                         w.Write((byte)0);
+                    }
+                    else if (arg is byte[] b)
+                    {
+                        w.Write(b);
                     }
                     else if (arg is double d)
                     {
