@@ -25,7 +25,6 @@ namespace CodeText
             bool collecting = false;
             int startLine = 0;
             int parenDepth = 0;
-            int angleDepth = 0;
             int bracketDepth = 0;
             var access = parentKind == StringTable.StringTable.Lookup(2212) || parentKind == StringTable.StringTable.Lookup(2228)
                 ? StringTable.StringTable.Lookup(43584)
@@ -110,7 +109,7 @@ namespace CodeText
                     buffer.AppendLine(line);
                 }
 
-                ScanLine(line, ref parenDepth, ref angleDepth, ref bracketDepth, out bool endsWithSemicolon, out bool opensBlock);
+                ScanLine(line, ref parenDepth, ref bracketDepth, out bool endsWithSemicolon, out bool opensBlock);
 
                 if (opensBlock)
                 {
@@ -165,7 +164,7 @@ namespace CodeText
                         }
                     }
 
-                    Reset(buffer, ref collecting, ref parenDepth, ref angleDepth, ref bracketDepth, docLines, preambleLines);
+                    Reset(buffer, ref collecting, ref parenDepth, ref bracketDepth, docLines, preambleLines);
                 }
                 else if (endsWithSemicolon)
                 {
@@ -175,17 +174,16 @@ namespace CodeText
                         AddDeclaration(declarations, startLine, JoinLines(docLines), statement, GetDeclarationKind(statement), depth, parentId, parentName, parentKind, access);
                     }
 
-                    Reset(buffer, ref collecting, ref parenDepth, ref angleDepth, ref bracketDepth, docLines, preambleLines);
+                    Reset(buffer, ref collecting, ref parenDepth, ref bracketDepth, docLines, preambleLines);
                 }
             }
         }
 
-        private static void Reset(StringBuilder buffer, ref bool collecting, ref int parenDepth, ref int angleDepth, ref int bracketDepth, List<string> docLines, List<string> preambleLines)
+        private static void Reset(StringBuilder buffer, ref bool collecting, ref int parenDepth, ref int bracketDepth, List<string> docLines, List<string> preambleLines)
         {
             buffer.Clear();
             collecting = false;
             parenDepth = 0;
-            angleDepth = 0;
             bracketDepth = 0;
             docLines.Clear();
             preambleLines.Clear();
@@ -856,7 +854,7 @@ namespace CodeText
             return false;
         }
 
-        private static void ScanLine(string line, ref int parenDepth, ref int angleDepth, ref int bracketDepth, out bool endsWithSemicolon, out bool opensBlock)
+        private static void ScanLine(string line, ref int parenDepth, ref int bracketDepth, out bool endsWithSemicolon, out bool opensBlock)
         {
             endsWithSemicolon = false;
             opensBlock = false;
@@ -883,16 +881,6 @@ namespace CodeText
                 if (current == ']')
                 {
                     if (bracketDepth > 0) bracketDepth--;
-                    continue;
-                }
-                if (current == '<')
-                {
-                    angleDepth++;
-                    continue;
-                }
-                if (current == '>')
-                {
-                    if (angleDepth > 0) angleDepth--;
                     continue;
                 }
 
