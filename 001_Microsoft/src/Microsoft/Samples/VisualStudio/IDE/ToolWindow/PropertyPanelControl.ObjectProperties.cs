@@ -344,6 +344,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
         private async void OnObjectSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            currentObjectName = GetObjectNameFromItem(objectComboBox.SelectedItem) ?? currentObjectName;
             await ShowObjectProperties(currentObjectName);
         }
 
