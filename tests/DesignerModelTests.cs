@@ -31,6 +31,7 @@ namespace Tests
             window.Properties.Add(Prop(6, "Caption", 6, null));
             window.Properties.Add(Prop(7, "Tag", 0, BitConverter.GetBytes(7), 1));
             window.Properties.Add(Prop(8, "Font", 7, null));
+            window.Properties.Add(Prop(9, "Title", 6, null, 1));
             var button = new UiComponentInfo { ModuleName = "UI2", GroupName = "Input", Name = "Button", ComponentType = 1, IconData = new byte[] { 9, 9 }, HasCreateFunction = true, HasPropertyPanelCallback = true };
             button.Properties.Add(Prop(0, "Caption", 6, null));
             var catalog = new HostCatalog { PointerSize = 4 };
@@ -145,6 +146,11 @@ namespace Tests
             var window = Catalog().Libraries[0].Components[0];
             var element = new XElement(L.Lookup(109760), new XAttribute(L.Lookup(136618), string.Join(Sep, 0, 0, 640, 480)));
             Assert.Equal(HostWindowParameterBuilder.Build(window, "Main"), WindowParameterBuilder.BuildWindowCreationParameters(element, null, "Main"));
+
+            element.SetAttributeValue("Title", "Hi");
+            byte[] title = FB.GetBytes(WindowParameterBuilder.BuildWindowCreationParameters(element, null, "Main"), 9);
+            Assert.Equal(System.Text.Encoding.Unicode.GetBytes("Hi"), FB.GetBytes(title, 0));
+            Assert.True(FB.GetBool(title, 1));
         }
     }
 }

@@ -100,6 +100,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 double number; double.TryParse(value, out number);
                 return FB.Pack(number, hasValue);
             }
+            // Text is packed as the same UTF-16 bytes as a plain text value.
+            if (type == 6) return FB.Pack(Encoding.Unicode.GetBytes(value ?? string.Empty), hasValue);
             // Unsupported nullable types are packed as an int 0 marked absent.
             return FB.Pack(0, false);
         }

@@ -372,7 +372,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     }
                     break;
                 case 6:
-                    binaryStorage[currentIdx] = FB.Pack(new object[] { 0, false });
+                    binaryStorage[currentIdx] = FB.Pack(new object[] { Encoding.Unicode.GetBytes(val ?? ""), hasValue });
                     break;
                 case 5:
                     binaryStorage[currentIdx] = FB.Pack(new object[] { LibraryArchive.ArchiveCache.ReadCachedMember(projectPath, val), hasValue });
