@@ -509,7 +509,7 @@ namespace ProjectPaths
         /*  ======================================================================
         Writes the local overlay of one scope to the store file. Deleted or empty
         entries are removed from the disk copy; the file itself is deleted when
-        nothing is left. The flushed keys then leave the local overlay.
+        nothing is left. The flushed records then leave the local overlay.
         ====================================================================== */
         public static void FlushScope(
             string root,
@@ -561,15 +561,17 @@ namespace ProjectPaths
                     PackedArchive.ArchiveFile.SaveArchive(
                         workspaceFile,
                         diskCopy);
-                // Only the keys just flushed leave the overlay. Pending changes of other scopes
-                // stay.
+                // Only the records just flushed leave the overlay. A key written or deleted again
+                // since the copy above, and pending changes of other scopes, stay.
                 lock (localLock)
                 {
                     Dictionary<string, LocalRecord> current;
                     if (localRecords.TryGetValue(workspaceFile, out current))
                     {
-                        foreach (string key in local.Keys)
-                            current.Remove(key);
+                        LocalRecord record;
+                        foreach (KeyValuePair<string, LocalRecord> pair in local)
+                            if (current.TryGetValue(pair.Key, out record) && record == pair.Value)
+                                current.Remove(pair.Key);
                         if (current.Count == 0)
                             localRecords.Remove(workspaceFile);
                     }
