@@ -369,58 +369,63 @@ namespace ProjectPaths
             string suffix;
             string workspaceFile = GetStoreFile(root);
             suffix = ScopeSuffix(scope);
-            Dictionary<string, byte[]> diskCopy = File.Exists(workspaceFile)
-                ? PackedArchive.ArchiveFile.ReadArchive(workspaceFile)
-                : new Dictionary<string, byte[]>(StringComparer.Ordinal);
-            // Keys are compared as storage keys, and any key not ending in this scope's suffix is
-            // dropped without error. A null replacement marks every disk key of the scope deleted.
-            Dictionary<string, byte[]> replacement = current == null
-                ? new Dictionary<string, byte[]>(StringComparer.Ordinal)
-                : current.Where(
-                    pair => pair.Key.EndsWith(suffix, StringComparison.Ordinal)).ToDictionary(
-                    pair => pair.Key,
-                    pair => pair.Value == null ? new byte[0] : (byte[])pair.Value.Clone(),
-                    StringComparer.Ordinal);
-
-            lock (localLock)
+            // The file gate keeps a lease, FlushScope or RenameNamespace from saving the file
+            // between this load and the diff below.
+            lock (GetFileGate(workspaceFile))
             {
-                Dictionary<string, LocalRecord> local;
-                if (!localRecords.TryGetValue(workspaceFile, out local))
-                {
-                    local = new Dictionary<string, LocalRecord>(
+                Dictionary<string, byte[]> diskCopy = File.Exists(workspaceFile)
+                    ? PackedArchive.ArchiveFile.ReadArchive(workspaceFile)
+                    : new Dictionary<string, byte[]>(StringComparer.Ordinal);
+                // Keys are compared as storage keys, and any key not ending in this scope's suffix is
+                // dropped without error. A null replacement marks every disk key of the scope deleted.
+                Dictionary<string, byte[]> replacement = current == null
+                    ? new Dictionary<string, byte[]>(StringComparer.Ordinal)
+                    : current.Where(
+                        pair => pair.Key.EndsWith(suffix, StringComparison.Ordinal)).ToDictionary(
+                        pair => pair.Key,
+                        pair => pair.Value == null ? new byte[0] : (byte[])pair.Value.Clone(),
                         StringComparer.Ordinal);
-                    localRecords[workspaceFile] = local;
-                }
-                // Earlier pending changes of this scope are dropped first, so the overlay holds
-                // only the difference from disk.
-                foreach (string key in local.Keys.Where(
-                    key => key.EndsWith(suffix, StringComparison.Ordinal)).ToList())
-                    local.Remove(key);
-                var scopeKeys = new HashSet<string>(
-                    diskCopy.Keys.Where(key => key.EndsWith(suffix, StringComparison.Ordinal)),
-                    StringComparer.Ordinal);
-                foreach (string key in replacement.Keys)
-                    scopeKeys.Add(key);
-                foreach (string key in scopeKeys)
+
+                lock (localLock)
                 {
-                    byte[] previous, next;
-                    bool hadPrevious = diskCopy.TryGetValue(key, out previous);
-                    // Diffs against the disk copy: a key missing from the replacement becomes a
-                    // pending deletion, and a key whose bytes equal the disk copy gets no record.
-                    // Example: disk holds a and b, the replacement holds b unchanged and c, so the
-                    // result is a deleted, c written and nothing for b.
-                    if (!replacement.TryGetValue(key, out next))
-                        local[key] = new LocalRecord { Deleted = true };
-                    else if (!hadPrevious || !previous.SequenceEqual(next))
-                        local[key] = new LocalRecord
-                        {
-                            Data = (byte[])next.Clone()
-                        };
+                    Dictionary<string, LocalRecord> local;
+                    if (!localRecords.TryGetValue(workspaceFile, out local))
+                    {
+                        local = new Dictionary<string, LocalRecord>(
+                            StringComparer.Ordinal);
+                        localRecords[workspaceFile] = local;
+                    }
+                    // Earlier pending changes of this scope are dropped first, so the overlay holds
+                    // only the difference from disk.
+                    foreach (string key in local.Keys.Where(
+                        key => key.EndsWith(suffix, StringComparison.Ordinal)).ToList())
+                        local.Remove(key);
+                    var scopeKeys = new HashSet<string>(
+                        diskCopy.Keys.Where(key => key.EndsWith(suffix, StringComparison.Ordinal)),
+                        StringComparer.Ordinal);
+                    foreach (string key in replacement.Keys)
+                        scopeKeys.Add(key);
+                    foreach (string key in scopeKeys)
+                    {
+                        byte[] previous, next;
+                        bool hadPrevious = diskCopy.TryGetValue(key, out previous);
+                        // Diffs against the disk copy: a key missing from the replacement becomes a
+                        // pending deletion, and a key whose bytes equal the disk copy gets no record.
+                        // Example: disk holds a and b, the replacement holds b unchanged and c, so the
+                        // result is a deleted, c written and nothing for b.
+                        if (!replacement.TryGetValue(key, out next))
+                            local[key] = new LocalRecord { Deleted = true };
+                        else if (!hadPrevious || !previous.SequenceEqual(next))
+                            local[key] = new LocalRecord
+                            {
+                                Data = (byte[])next.Clone()
+                            };
+                    }
+                    // Removing an empty overlay keeps localRecords from growing with files that have
+                    // nothing pending.
+                    if (local.Count == 0)
+                        localRecords.Remove(workspaceFile);
                 }
-                // Removing an empty overlay keeps localRecords from growing with files that have
-                // nothing pending.
-                if (local.Count == 0)
-                    localRecords.Remove(workspaceFile);
             }
             InvalidateSnapshotFor(workspaceFile);
         }
