@@ -324,10 +324,10 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             if (result == System.Windows.MessageBoxResult.Yes)
             {
-                // This returns true even if some windows failed to save.
+                // The close goes on only when every window saved; one that failed stays dirty.
                 SaveAllUnsaved();
-                lastCloseDialogAnswer = true;
-                return true;
+                lastCloseDialogAnswer = GetAllUnsavedWindowNames().Count == 0;
+                return lastCloseDialogAnswer;
             }
             else if (result == System.Windows.MessageBoxResult.Cancel)
             {
@@ -379,10 +379,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 
             if (result == System.Windows.MessageBoxResult.Yes)
             {
-                // The save result is ignored, and the close still proceeds.
-                SaveWindowXml(windowName, true, waitForMakeBec: false);
-                closeDialogAnswers[windowName] = true;
-                return true;
+                // The close goes on only when the save succeeded.
+                closeDialogAnswers[windowName] = SaveWindowXml(windowName, true, waitForMakeBec: false);
+                return closeDialogAnswers[windowName];
             }
             else if (result == System.Windows.MessageBoxResult.Cancel)
             {
