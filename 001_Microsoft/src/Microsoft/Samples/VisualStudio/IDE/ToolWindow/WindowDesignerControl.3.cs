@@ -743,7 +743,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
         public void ForceActivateTitleBar()
         {
-            var activator = new TitleBarActivator();
+            var activator = new ActivationRequest();
             activator.windowName = designedWindowName;
             if (string.IsNullOrEmpty(activator.windowName))
             {
@@ -751,7 +751,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             }
             // Runs on the thread pool and is not awaited, so this returns before the work
             // finishes.
-            Task.Run(new Action(activator.CloseWindowQuietly));
+            Task.Run(new Action(activator.ForceActivate));
         }
         [Obsolete("The WndProc is installed in BEWin32.host.exe.")]
         private void SendNcActivate()
