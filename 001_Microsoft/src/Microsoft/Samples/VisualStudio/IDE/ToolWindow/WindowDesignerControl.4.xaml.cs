@@ -48,7 +48,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             Left = 0,
             Right = 1,
             Top = 2,
-            Bottom = 3
+            Bottom = 3,
+            CenterHorizontal = 4,
+            CenterVertical = 5,
+            SameWidth = 6,
+            SameHeight = 7,
+            SameSize = 8
         }
 
         internal struct NativeMessageInfo
