@@ -101,6 +101,8 @@ namespace Tests
             Assert.Equal(new object[] { true, false }, found.Select(m => get(m, "get_IsPureVirtual")));
             Assert.Equal("void OnDraw(int x, int y) = 0", get(found[0], "GetDisplaySignature"));
             Assert.Equal(comment, get(found[0], "GetComment"));
+            // Stub bodies forward the parameters by name.
+            Assert.Equal("count, name, r", typeof(BaseTypeExtractor).GetMethod("ExtractParameterNames", Any).Invoke(null, new object[] { "int count, const char* name = 0, std::vector<int>& r" }));
         }
     }
 }

@@ -279,7 +279,7 @@ namespace BaseTypeAnalysis
                     continue;
                 }
 
-                var match = Regex.Match(token, @"[A-Za-z_][A-Za-z0-9_:]*(?:\s*<[^<>;]*>)?(?:\s*[&*])*\s*$");
+                var match = Regex.Match(token, @"([A-Za-z_][A-Za-z0-9_:]*(?:\s*<[^<>;]*>)?(?:\s*[&*])*)\s*$");
                 if (match.Success)
                 {
                     if (builder.Length > 0)
