@@ -49,6 +49,9 @@ namespace Tests
             FunctionCommentGenerator.ApplyDefaultValues(info, "void f(std::map<int, int> m, int n = 2)");
             Assert.Null(info.Parameters[0].DefaultValue);
             Assert.Equal("2", info.Parameters[1].DefaultValue);
+            // A default that is a call keeps its closing parenthesis.
+            FunctionCommentGenerator.ApplyDefaultValues(info, "void f(int m = g(1, 2), int n = h())");
+            Assert.Equal(new[] { "g(1,2)", "h()" }, info.Parameters.Select(p => p.DefaultValue));
         }
 
         [Fact]

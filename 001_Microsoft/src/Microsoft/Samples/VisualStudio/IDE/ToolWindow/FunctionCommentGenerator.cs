@@ -341,9 +341,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (string.IsNullOrWhiteSpace(rawText)) return ("", null);
             
             rawText = rawText.Trim();
-            // A trailing ')' is dropped so that it does not become part of the name or the default
-            // value.
-            if (rawText.EndsWith(")")) rawText = rawText.Substring(0, rawText.Length - 1).Trim();
+            // A trailing ')' with no '(' to match it is dropped so that it does not become part of
+            // the name or the default value. A default such as "f(1)" keeps its own ')'.
+            if (rawText.EndsWith(")") && rawText.Split(')').Length > rawText.Split('(').Length) rawText = rawText.Substring(0, rawText.Length - 1).Trim();
 
             string defaultValue = null;
             int eqIdx = rawText.IndexOf('=');
