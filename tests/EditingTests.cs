@@ -38,6 +38,11 @@ namespace Tests
             var again = SumFunction();
             FunctionCommentGenerator.MergeExistingComment(again, existing);
             Assert.Equal(comment, FunctionCommentGenerator.BuildCommentBlock(again, "    "));
+
+            // A one-line block closes on its title line; the closing marker is not read into the title.
+            var oneLine = new FunctionCommentGenerator.ExistingCommentInfo();
+            FunctionCommentGenerator.ParseCommentLines(oneLine, new List<string> { "    /** Sum */" });
+            Assert.Equal("Sum", oneLine.Title);
         }
 
         [Fact]

@@ -573,6 +573,9 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                     if (titleIdx >= 0)
                     {
                         string extractedTitle = trimmed.Substring(titleIdx + 3).Trim();
+                        // A one-line block such as "/** Title */" closes on this line; the closing
+                        // marker is not part of the title.
+                        if (extractedTitle.EndsWith("*/")) extractedTitle = extractedTitle.Substring(0, extractedTitle.Length - 2).Trim();
                         if (!string.IsNullOrEmpty(extractedTitle))
                         {
                             info.Title = extractedTitle;
