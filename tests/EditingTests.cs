@@ -57,6 +57,9 @@ namespace Tests
             // A default that is a call keeps its closing parenthesis.
             FunctionCommentGenerator.ApplyDefaultValues(info, "void f(int m = g(1, 2), int n = h())");
             Assert.Equal(new[] { "g(1,2)", "h()" }, info.Parameters.Select(p => p.DefaultValue));
+            // An inline body on the same line is not read into the last default.
+            FunctionCommentGenerator.ApplyDefaultValues(info, "void f(int m = 1, int n = 2) { g(); }");
+            Assert.Equal("2", info.Parameters[1].DefaultValue);
         }
 
         [Fact]

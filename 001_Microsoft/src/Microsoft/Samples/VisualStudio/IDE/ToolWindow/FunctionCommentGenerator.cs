@@ -434,7 +434,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
             if (functionInfo == null || string.IsNullOrWhiteSpace(fullText)) return;
 
             int openIdx = fullText.IndexOf('(');
-            int closeIdx = fullText.LastIndexOf(')');
+            int closeIdx = BlockRemoval.BlockRemover.FindClosingParenthesis(fullText, openIdx);
 
             if (openIdx < 0 || closeIdx <= openIdx) return;
 
