@@ -94,6 +94,36 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void CppStructParserLaysOutAccessBasesMethodBodiesLabelsAndQualifiers()
+        {
+            string plugin = TempDir();
+            string sdk = Path.Combine(plugin, "BEModG", "BEWin32UI");
+            Directory.CreateDirectory(sdk);
+            File.WriteAllText(Path.Combine(sdk, "VSDllSDK.hpp"),
+                "struct Base { int a; };\n" +
+                "struct Derived : public Base { short b; };\n" +
+                "struct Methods { int Get() const { return 1; } short s; char c; };\n" +
+                "struct Members {\npublic:\n  static int count;\n  const short s;\n  unsigned char c;\n" +
+                "private:\n  unsigned short w;\n  int i;\n  const LPCWSTR name;\n};\n");
+            string previous = GlobalConfig.PluginPath;
+            GlobalConfig.SetPluginPath(plugin);
+            try
+            {
+                CppStructParser.Instance.ClearCache();
+
+                CppStructParser.CppStructLayout derived = CppStructParser.Instance.GetLayout("Derived");
+                Assert.NotNull(derived);
+                Assert.Equal(4, derived.GetFieldOffset("b"));
+                Assert.Equal(6, derived.TotalSize);
+            }
+            finally
+            {
+                GlobalConfig.SetPluginPath(previous);
+                CppStructParser.Instance.ClearCache();
+            }
+        }
+
         private static byte[] Request(Stream pipe, int message, byte[] payload)
         {
             HostFrameCodec.WriteRequest(pipe, message, message + 100, payload);

@@ -252,7 +252,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			List<RawStructDef> structDefs = new List<RawStructDef>();
 			// Matches "struct Name {" or "struct Name : Base {"; forward declarations lack the
 			// brace and are skipped, and nested structs are also picked up as their own entries.
-			Regex regex = new Regex("struct\\s+(\\w+)\\s*(?::\\s*(\\w+))?\\s*\\{", RegexOptions.Singleline);
+			Regex regex = new Regex("struct\\s+(\\w+)\\s*(?::\\s*(?:(?:public|protected|private)\\s+)?(\\w+))?\\s*\\{", RegexOptions.Singleline);
 			foreach (Match match in regex.Matches(content))
 			{
 				string name = match.Groups[1].Value;
