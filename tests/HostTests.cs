@@ -116,6 +116,16 @@ namespace Tests
                 Assert.NotNull(derived);
                 Assert.Equal(4, derived.GetFieldOffset("b"));
                 Assert.Equal(6, derived.TotalSize);
+
+                CppStructParser.CppStructLayout members = CppStructParser.Instance.GetLayout("Members");
+                Assert.Equal("s,c,w,i,name", string.Join(",", members.Fields.ConvertAll(f => f.Name)));
+                Assert.Equal("short", members.FindField("s").RawType);
+                Assert.Equal(2, members.GetFieldOffset("c"));
+                Assert.Equal(3, members.GetFieldOffset("w"));
+                Assert.Equal(5, members.GetFieldOffset("i"));
+                Assert.Equal(9, members.GetFieldOffset("name"));
+                Assert.Equal("utf16", members.FindField("name").StringEncoding);
+                Assert.Equal(9 + IntPtr.Size, members.TotalSize);
             }
             finally
             {

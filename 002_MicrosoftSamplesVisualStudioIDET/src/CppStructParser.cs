@@ -369,11 +369,16 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			// cannot break the split.
 			foreach (string rawStatement in body.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries))
 			{
-				string statement = rawStatement.Trim();
-				if (string.IsNullOrWhiteSpace(statement) || statement.StartsWith("#") || statement.StartsWith("enum") || statement.StartsWith("constexpr"))
+				// An access label ahead of a member is dropped, and static members take no room in
+				// the layout.
+				string statement = Regex.Replace(rawStatement.Trim(), "^(?:(?:public|protected|private)\\s*:\\s*)+", "");
+				if (string.IsNullOrWhiteSpace(statement) || statement.StartsWith("#") || statement.StartsWith("enum") || statement.StartsWith("constexpr") || Regex.IsMatch(statement, "^static\\b"))
 				{
 					continue;
 				}
+				// Drops const and volatile, so "const short s" is sized as a short and
+				// "int Get() const" keeps its parentheses in the name.
+				statement = Regex.Replace(statement, "\\b(?:const|volatile)\\b", " ").Trim();
 				// Drops default member initialisers, for example "int x = 5" becomes "int x".
 				int equalsIndex = FindTopLevelEquals(statement);
 				if (equalsIndex >= 0)
@@ -587,6 +592,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			case "COLORREF":
 			case "HRESULT":
 			case "float":
+			case "unsigned int":
+			case "unsigned":
 				return 4;
 			case "double":
 			case "long long":
@@ -595,6 +602,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			case "__int64":
 			case "uint64_t":
 			case "int64_t":
+			case "unsigned long long":
 				return 8;
 			case "short":
 			case "SHORT":
@@ -602,6 +610,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			case "USHORT":
 			case "wchar_t":
 			case "WCHAR":
+			case "unsigned short":
 				return 2;
 			case "char":
 			case "CHAR":
@@ -610,6 +619,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 			case "UCHAR":
 			case "bool":
 			case "BOOLEAN":
+			case "unsigned char":
 				return 1;
 			case "__union_8bytes":
 				return 8;
