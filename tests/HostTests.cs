@@ -117,6 +117,12 @@ namespace Tests
                 Assert.Equal(4, derived.GetFieldOffset("b"));
                 Assert.Equal(6, derived.TotalSize);
 
+                CppStructParser.CppStructLayout methods = CppStructParser.Instance.GetLayout("Methods");
+                Assert.Equal("s,c", string.Join(",", methods.Fields.ConvertAll(f => f.Name)));
+                Assert.Equal(2, methods.FindField("s").Size);
+                Assert.Equal(2, methods.GetFieldOffset("c"));
+                Assert.Equal(3, methods.TotalSize);
+
                 CppStructParser.CppStructLayout members = CppStructParser.Instance.GetLayout("Members");
                 Assert.Equal("s,c,w,i,name", string.Join(",", members.Fields.ConvertAll(f => f.Name)));
                 Assert.Equal("short", members.FindField("s").RawType);

@@ -411,7 +411,8 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 		/// <summary>
 		/// Drops every top-level brace block. A block preceded by "union" or "union Name" is
 		/// replaced with the placeholder type __union_8bytes so the member after it keeps an 8-byte
-		/// slot; other blocks, such as method bodies, vanish with only the text before them kept.
+		/// slot; other blocks vanish with only the text before them kept, and a method body's
+		/// header is ended with ';'.
 		/// </summary>
 		private string RemoveNestedBlocks(string body)
 		{
@@ -449,6 +450,12 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
 						{
 							output.Clear();
 							output.Append(textBeforeBlock);
+							// A body after a ')' is a method's, so its header is ended here and
+							// does not run into the next member.
+							if (trimmed.Substring(trimmed.LastIndexOf(';') + 1).Contains(")"))
+							{
+								output.Append(';');
+							}
 						}
 					}
 				}
