@@ -301,7 +301,20 @@ namespace App.LineFormatting
             if (dte == null)
                 return;
 
-            Document doc = dte.ActiveDocument;
+            // The line number belongs to this view's buffer, so the format goes to the open
+            // document that holds that buffer, which need not be the active one.
+            ITextDocument textDocument;
+            if (!textView.TextBuffer.Properties.TryGetProperty(typeof(ITextDocument), out textDocument))
+                return;
+            Document doc = null;
+            foreach (Document openDocument in dte.Documents)
+            {
+                if (string.Equals(openDocument.FullName, textDocument.FilePath, StringComparison.OrdinalIgnoreCase))
+                {
+                    doc = openDocument;
+                    break;
+                }
+            }
             if (doc == null)
                 return;
 
