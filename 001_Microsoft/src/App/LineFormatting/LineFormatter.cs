@@ -368,7 +368,8 @@ namespace App.LineFormatting
                 if (history != null)
                 {
                     // wrap meddler into a single undo block! Rollback pop if noop.
-                    using (var transaction = history.CreateTransaction("Curly Smart Format"))
+                    ITextUndoTransaction transaction = history.CreateTransaction("Curly Smart Format");
+                    using (transaction)
                     {
                         try
                         {
@@ -389,7 +390,7 @@ namespace App.LineFormatting
                         transaction.Complete();
                     }
 
-                    // If EnvDTE didn't change the line (no-op), rollback the empty undo transaction so undo count doesn't increase!
+                    // If EnvDTE didn't change the line (no-op), rollback the format's undo step so undo count doesn't increase!
                     try
                     {
                         if (lineTextBeforeFormat != null)
@@ -400,11 +401,13 @@ namespace App.LineFormatting
                                 string textAfterFormat = snapshotAfterFormat.GetLineFromLineNumber(targetLineNumber).GetText();
                                 if (lineTextBeforeFormat == textAfterFormat)
                                 {
-                                    if (history.CanUndo)
+                                    if (history.LastUndoTransaction == transaction)
                                     {
                                         // Only the target line is compared. When its text is
                                         // unchanged, the step just completed is undone, so a
-                                        // format that did nothing leaves no undo entry.
+                                        // format that did nothing leaves no undo entry. A step with
+                                        // no changes may not be stacked at all; the top entry is
+                                        // then the user's own edit, which must stay.
                                         history.Undo(1);
                                     }
                                 }
