@@ -306,15 +306,7 @@ namespace App.LineFormatting
             ITextDocument textDocument;
             if (!textView.TextBuffer.Properties.TryGetProperty(typeof(ITextDocument), out textDocument))
                 return;
-            Document doc = null;
-            foreach (Document openDocument in dte.Documents)
-            {
-                if (string.Equals(openDocument.FullName, textDocument.FilePath, StringComparison.OrdinalIgnoreCase))
-                {
-                    doc = openDocument;
-                    break;
-                }
-            }
+            Document doc = Microsoft.Samples.VisualStudio.IDE.ToolWindow.PropertyPanelControl.FindOpenDocument(dte, textDocument.FilePath);
             if (doc == null)
                 return;
 

@@ -641,7 +641,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static EnvDTE.Document FindOpenDocument(EnvDTE.DTE dte, string path)
+        internal static EnvDTE.Document FindOpenDocument(EnvDTE.DTE dte, string path)
         {
             // Paths are normalized and compared ignoring case. Documents whose FullName throws are
             // skipped.
