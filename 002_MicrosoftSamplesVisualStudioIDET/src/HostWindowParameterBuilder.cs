@@ -101,7 +101,7 @@ namespace Microsoft.Samples.VisualStudio.IDE.ToolWindow
                 return FB.Pack(number, hasValue);
             }
             // Text is packed as the same UTF-16 bytes as a plain text value.
-            if (type == 6) return FB.Pack(Encoding.Unicode.GetBytes(value ?? string.Empty), hasValue);
+            if (type == 6) return FB.Pack(BuildValue(type, value, name), hasValue);
             // Unsupported nullable types are packed as an int 0 marked absent.
             return FB.Pack(0, false);
         }
